@@ -1,0 +1,6 @@
+namespace ZallaNix.UIForm
+{
+    public partial class EditInstanceViewModel
+    {
+    }
+}

@@ -1,0 +1,62 @@
+using Autodesk.Revit.Attributes;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using ZallaNix.PanelScheduleMakerNS;
+using System;
+
+namespace ZallaNix
+{
+    /// <summary>
+    /// Manual mode leaves it to the called code to open its own transactions; Revit opens none for
+    /// this command.
+    /// </summary>
+    [Transaction(TransactionMode.Manual)]
+    public class cmd_3_7_Sch_PanelScheduleUpdate : IExternalCommand
+    {
+        public static string name = "Update Panel Schedule";
+        /// <summary>
+        /// Matches name, and is the string used for both analytics and error reporting.
+        /// </summary>
+        public static string namePulldown = "Update Panel Schedule";
+        public Autodesk.Revit.UI.Result Execute(ExternalCommandData commandData, ref string message, Autodesk.Revit.DB.ElementSet elements)
+        {
+            using (var action = DMAnalytics.BeginCommand())
+            {
+                // The current form is cleared before the try block, so it is reset even when a
+                // check rejects the run.
+                DMThread.currentForm = null;
+                try
+                {
+                    if (!DMCommand.CheckProjectDocument(commandData))
+                    {
+                        return Autodesk.Revit.UI.Result.Succeeded;
+                    }
+
+                    Document document = commandData.Application.ActiveUIDocument.Document;
+
+                    // An update is attempted only from a drafting view; any other view returns
+                    // Succeeded without a message here.
+                    if (!DMUtil.IsDraftingView(document))
+                    {
+                        return Autodesk.Revit.UI.Result.Succeeded;
+                    }
+
+                    // Analytics is armed only after both the project and view checks pass.
+                    DMAnalytics.ArmCommand(namePulldown);
+                    using (new DMUtil.WorkeshareCaches())
+                    {
+                        // Selection and update both happen inside the WorkeshareCaches scope,
+                        // which is disposed when the call returns or throws.
+                        PanelScheduleMakerOperations.SelectAndUpdate(commandData.Application.ActiveUIDocument);
+                    }
+                    return Autodesk.Revit.UI.Result.Succeeded;
+                }
+                catch (Exception ex)
+                {
+                    DMCommand.HandleException(namePulldown, commandData.Application.Application, ex);
+                    return Autodesk.Revit.UI.Result.Failed;
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,11 @@
+namespace ZallaNix.UIForm
+{
+    /// <summary>
+    /// Has no members.
+    /// </summary>
+    public class NewGroupModel
+    {
+        public NewGroupModel()
+        { }
+    }
+}
