@@ -1,0 +1,45 @@
+// Stand-in for the Revit API (not the real Autodesk assembly): written from the calls in this repository only.
+using System;
+
+namespace Autodesk.Revit.UI
+{
+    /// <summary>
+    /// No one is there to answer a dialog: it writes its title and texts to the console and
+    /// returns its default result.
+    /// </summary>
+    public class TaskDialog
+    {
+        public TaskDialog(string title)
+        {
+            Title = title;
+        }
+
+        public string Title { get; }
+
+        public string MainInstruction { get; set; }
+
+        public string MainContent { get; set; }
+
+        public string ExpandedContent { get; set; }
+
+        public TaskDialogCommonButtons CommonButtons { get; set; }
+
+        public TaskDialogResult DefaultButton { get; set; }
+
+        public TaskDialogResult Show()
+        {
+            Console.WriteLine("[TaskDialog] " + Title);
+            foreach (var text in new[] { MainInstruction, MainContent, ExpandedContent })
+            {
+                if (!string.IsNullOrEmpty(text))
+                    Console.WriteLine(text);
+            }
+            return DefaultButton;
+        }
+
+        public static TaskDialogResult Show(string title, string mainInstruction)
+        {
+            return new TaskDialog(title) { MainInstruction = mainInstruction, DefaultButton = TaskDialogResult.Close }.Show();
+        }
+    }
+}
