@@ -22,7 +22,7 @@ using ModelContextProtocol.Server;
 ///   lands on the intended Revit. If the pipe drops, the bridge stops.
 ///
 /// Discovery file:  %LOCALAPPDATA%\DorleRa Software\MCP\Bridge-&lt;product&gt;-&lt;year&gt;-&lt;revit-pid&gt;.json
-///   { Product, Year, Port, Url, Pipe, Pid, RevitPid, StartedUtc }
+///   { product, revitYear, port, url, pipe, pid, revitPid, startedUtc }
 /// </summary>
 internal class Program
 {
@@ -207,7 +207,7 @@ internal class Program
 
         // ----- discovery publishing -----
         //
-        // The discovery file IS the identity: its Port and Pipe fields let the router
+        // The discovery file IS the identity: its port and pipe fields let the router
         // connect to this bridge directly.
         //
         // Publishing is deferred to the app.Lifetime.ApplicationStarted callback below, since
@@ -402,7 +402,7 @@ internal class Program
         var entry = new
         {
             Product = product,
-            Year = year,
+            RevitYear = year,
             Port = port,
             Url = $"http://127.0.0.1:{port}/",
             Pipe = pipeName,
@@ -410,7 +410,7 @@ internal class Program
             RevitPid = revitPid,
             StartedUtc = DateTime.UtcNow.ToString("o")
         };
-        var json = JsonSerializer.Serialize(entry, new JsonSerializerOptions { WriteIndented = true });
+        var json = JsonSerializer.Serialize(entry, new JsonSerializerOptions { WriteIndented = true, PropertyNamingPolicy = JsonNamingPolicy.CamelCase });
 
         // Write-then-rename: readers see either the previous file or the fully-formed new one,
         // never a partial.
