@@ -6,7 +6,6 @@ using System.IO;
 using System.Linq;
 using System.Xml.XPath;
 using System.Reflection;
-using Arebis.TypedUnits;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
@@ -19,7 +18,6 @@ using WinForms = System.Windows.Forms;
 using Bitmap = System.Drawing.Bitmap;
 using ContextMenuStrip = System.Windows.Forms.ContextMenuStrip;
 using TextBox = System.Windows.Forms.TextBox;
-using DMEleccss = System.Collections.Generic.Dictionary<double?, ZallaNix.EleccssParametersStruct>;
 
 namespace ZallaNix
 {

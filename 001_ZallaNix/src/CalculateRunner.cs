@@ -4,7 +4,6 @@ using Autodesk.Revit.UI;
 using ZallaNix.MCP;
 using ZallaNix.Utilities;
 using ZallaNix.Utilities.Extensions;
-using Segment;
 
 namespace ZallaNix
 {

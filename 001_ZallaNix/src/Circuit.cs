@@ -21,7 +21,7 @@ namespace ZallaNix
     /// types for device addresses and wire conversion options. Sizing settings are read from and
     /// written to per-element info records, not to the Revit circuit itself.
     /// </summary>
-    class Circuit
+    static class Circuit
     {
         #region static Circuit
 
@@ -2009,7 +2009,7 @@ namespace ZallaNix
             return IsFeeder(es, out panelDowstream);
         }
 
-        public static bool IsFeeder(ElectricalSystem es, out FamilyInstance panelDowstream)
+        public static bool IsFeeder(this ElectricalSystem es, out FamilyInstance panelDowstream)
         {
             panelDowstream = DistributionEquipment.FindDownstreamPanelOnCircuit(es);
             return panelDowstream != null;

@@ -15,7 +15,7 @@ using System.Windows;
 namespace ZallaNix
 {
     [System.Reflection.Obfuscation(Exclude = false, Feature = "all", ApplyToMembers = true)]
-    internal class DMLicense
+    internal static class DMLicense
     {
         internal static CryptoLicense cl = null; //crypto license
 
@@ -129,7 +129,7 @@ namespace ZallaNix
         /// Inverse of DemoValue. It strips exactly one trailing suffix, whatever the current trial
         /// state. For example, "12 AWG (…Trial)" becomes "12 AWG".
         /// </summary>
-        public static string RealValue(string markedValue)
+        public static string RealValue(this string markedValue)
         {
             if (string.IsNullOrEmpty(markedValue))
             {
@@ -795,13 +795,13 @@ sValidated);
                         }
                         else if (pp.LastError.ErrorNumber == 9203)
                         {
-                            var ts = DateTime.Today - pp.EffectiveEndDate;
-                            if (ts.Days >= iExpirationLongGracePeriod)
+                            var ts2 = DateTime.Today - pp.EffectiveEndDate;
+                            if (ts2.Days >= iExpirationLongGracePeriod)
                             {
                                 NoteLapsedLicense(pp.EffectiveEndDate);
                                 return DemoLicenseMessage(bDoDialog, uidoc, dtReleaseDate);
                             }
-                            if (NoteGracePeriod(pp.EffectiveEndDate, ts))
+                            if (NoteGracePeriod(pp.EffectiveEndDate, ts2))
                             {
                                 var dialog = new TaskDialog("ElectroBIM");
                                 dialog.TitleAutoPrefix = false;

@@ -6,7 +6,6 @@ using Autodesk.Revit.UI;
 using ZallaNix.Utilities;
 using ZallaNix.Utilities.Extensions;
 using Newtonsoft.Json;
-using Segment.Model;
 using Application = Autodesk.Revit.ApplicationServices.Application;
 using Document = Autodesk.Revit.DB.Document;
 

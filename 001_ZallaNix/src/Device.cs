@@ -488,8 +488,8 @@ namespace ZallaNix
                                 esi.iBreakerSizeMethod == FamilyOptions.iEqu_breakerSize_custom_familyDefault ||
                                 esi.iBreakerSize_SharedParameter == FamilyOptions.iSharedParameter_UseParameter)
                             {
-                                Autodesk.Revit.DB.ExtensibleStorage.Schema schemaWA = EC_Schemas.ElectricalSchemas.GetWireAmpacitySchema();
-                                Element storage = EC_Schemas.ElementInfo.GetDocumentDataStorage(device);
+                                Autodesk.Revit.DB.ExtensibleStorage.Schema schemaWA = ElectricalSchemas.GetWireAmpacitySchema();
+                                Element storage = ElementInfo.GetDocumentDataStorage(device);
                                 DMTable tableWireAmpacity = new DMTable(schemaWA, storage);
                                 int iIndex = tableWireAmpacity.GetFieldInt("sxWireAmpacity", esi.sxBreakerSize, sErrorOn, ref bDisplayError);
                                 return tableWireAmpacity.GetFieldInt("iAmpacity", iIndex);

@@ -6,7 +6,6 @@ using System.Windows.Documents;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
 using ZallaNix.Electrical;
-using ZallaNix.PanelScheduleMaker;
 using ZallaNix.PanelScheduleMakerNS;
 using ZallaNix.Utilities.SelectNone;
 using ZallaNix.Utilities.Extensions;
@@ -14,12 +13,12 @@ using ZallaNix.Utilities.Extensions;
 namespace ZallaNix
 {
 
-    internal partial class DistributionEquipment
+    internal static partial class DistributionEquipment
     {
 
         // Find Feeders fed from this distribution equipment
         // based on Distribution Equipment's MEP Model
-        public static List<ElectricalSystem> FindFeeders(FamilyInstance panel)
+        public static List<ElectricalSystem> FindFeeders(this FamilyInstance panel)
         {
             // If feeders have been calculated, return cached value.
             // Otherwise, calculate and return value.

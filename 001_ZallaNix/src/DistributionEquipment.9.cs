@@ -1,12 +1,8 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
-using MSCL;
 using ZallaNix.Utilities.Membership;
-using ZallaNix.Panels;
-using ZallaNix.Forms;
 using Autodesk.Revit.DB.Electrical;
-using ZallaNix.WPF_CCF;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -36,7 +36,7 @@ namespace ZallaNix
         /// <returns>True if the equipment is a panel</returns>
         /// <remarks>12/27/2012 - First Version</remarks>
         /// <remarks>10/8/2014 - Changed to allow panels that don't have any of the required parameters</remarks>
-        public static bool IsPanel(FamilyInstance equipmentToCheck)
+        public static bool IsPanel(this FamilyInstance equipmentToCheck)
         {
             return IsPanel(equipmentToCheck, IsPanelCache);
         }
@@ -123,7 +123,7 @@ namespace ZallaNix
         /// <remarks>12/27/2012 - First Version</remarks>
         /// <seealso cref="DistributionEquipment.FindUpstreamPanels(FamilyInstance)"/>
         /// <seealso cref="DistributionEquipment.FindDownstreamPanels(FamilyInstance)"/>
-        public static List<FamilyInstance> OrderPanels(FamilyInstance panel)
+        public static List<FamilyInstance> OrderPanels(this FamilyInstance panel)
         {
             List<FamilyInstance> orderPanels = new List<FamilyInstance>();
             // Ids already placed; a panel reached along two paths or through a connection loop is
@@ -174,7 +174,7 @@ namespace ZallaNix
         /// <remarks>12/27/2012 - First Version</remarks>
         /// <seealso cref="DistributionEquipment.FindUpstreamPanels(FamilyInstance)"/>
         /// <seealso cref="DistributionEquipment.FindAllPanels(Document, bool, bool, bool)"/>
-        public static List<FamilyInstance> OrderPanels(Document doc)
+        public static List<FamilyInstance> OrderPanels(this Document doc)
         {
             List<FamilyInstance> orderPanels = new List<FamilyInstance>();
 

@@ -1,7 +1,6 @@
 using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
-using ZallaNix.RevitMVVM;
 using ZallaNix.UIForm.FeederId;
 using ZallaNix.Utilities.Extensions;
 

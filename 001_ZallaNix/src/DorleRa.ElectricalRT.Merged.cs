@@ -14,9 +14,7 @@ using Newtonsoft.Json;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.Analysis;
 using Autodesk.Revit.DB.Electrical;
-using PLUSManaged;
 using View = Autodesk.Revit.DB.View;
 
 

@@ -4,9 +4,6 @@ using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.ExtensibleStorage;
 using ZallaNix.Utilities;
-using ZallaNix.LoadModels;
-using ZallaNix.ConnectorNetsClasses;
-using ZallaNix.ElementClasses;
 using ZallaNix.GenerateNetCode.ConnectElements;
 
 namespace ZallaNix
@@ -20,7 +17,7 @@ namespace ZallaNix
         /// document can be modified, the changes are also saved; otherwise they stay only on the
         /// returned info object.
         /// </summary>
-        public static DMElementInfo GetDocumentInfo(Document doc)
+        public static DMElementInfo GetDocumentInfo(this Document doc)
         {
             // When the cache flag is set, the cached object is returned as is: no version check or
             // upgrade runs, and doc is not read.

@@ -5,15 +5,11 @@ using System.Text;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.DB;
 using ZallaNix.Utilities.Extensions;
-using ZallaNix.Services;
 using static Autodesk.Revit.DB.SpecTypeId;
-using ZallaNix.Template.Family.Base.Model;
 using ZallaNix.UIForm;
 using ZallaNix.Utilities.Global;
 using static ZallaNix.OneLineDiagram;
 using ZallaNix.Evolve;
-using ZallaNix.Evolve.CrossConduit;
-using static ZallaNix.OneLineDiagram.LineGraphics;
 
 namespace ZallaNix
 {
@@ -316,7 +312,7 @@ namespace ZallaNix
         {
 
             // FQS
-            infoDocument.SetBool(Quality_Control_Fields.Instance_Fields.QC_Instance.EligibilityString, false);
+            infoDocument.SetBool(UIForm.Quality_Control_Fields.Instance_Fields.QC_Instance.EligibilityString, false);
 
             // Conduit Run
             infoDocument.SetInt(EvolveConduitRun.IdCounterFieldName, 1);

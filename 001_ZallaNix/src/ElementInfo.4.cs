@@ -9,7 +9,7 @@ using System.Xml.Linq;
 
 namespace ZallaNix
 {
-    internal partial class ElementInfo
+    internal static partial class ElementInfo
     {
         #region Panel Info
         /// <summary>
@@ -17,7 +17,7 @@ namespace ZallaNix
         /// settings saved under an older version number, then caching the result. A cache hit is
         /// returned as it was stored, with no version check and no copy reset.
         /// </summary>
-        public static DMElementInfo GetPanelInfo(FamilyInstance panel)
+        public static DMElementInfo GetPanelInfo(this FamilyInstance panel)
         {
             // The cache is used only when it has been created; when it is null, every call reads,
             // upgrades and resets the panel settings again.
@@ -592,7 +592,7 @@ namespace ZallaNix
         /// Circuit settings follow the same scheme as panels but use plain integer versions and no
         /// cache.
         /// </summary>
-        public static DMElementInfo GetCircuitInfo(ElectricalSystem circuit)
+        public static DMElementInfo GetCircuitInfo(this ElectricalSystem circuit)
         {
             DMElementInfo info = GetElementInfo(circuit);
             int version = info.GetInt(DMElementInfoKeys.iVersion);

@@ -492,7 +492,7 @@ namespace ZallaNix
             return infoInstance;
         }
 
-        public static DMElementInfo GetOneLineInstanceElectricalSystemInfo(FamilyInstance f)
+        public static DMElementInfo GetOneLineInstanceElectricalSystemInfo(this FamilyInstance f)
         {
             DMElementInfo infoFamily = GetElementInfo(f);
             int version = infoFamily.GetInt("iVersion");
@@ -516,7 +516,7 @@ namespace ZallaNix
             return infoFamily;
         }
 
-        public static DMElementInfo GetOneLineLabelInfo(IndependentTag tag)
+        public static DMElementInfo GetOneLineLabelInfo(this IndependentTag tag)
         {
             DMElementInfo infoInstance = GetElementInfo(tag);
             int version = infoInstance.GetInt("iVersion");

@@ -2,6 +2,7 @@ using Autodesk.Revit.DB;
 using System;
 using System.Collections.Generic;
 using Autodesk.Revit.DB.ExtensibleStorage;
+using ZallaNix.UIForm;
 
 namespace ZallaNix
 {
@@ -44,7 +45,7 @@ namespace ZallaNix
         /// Returns the record for a family instance, initialising or upgrading it to the current
         /// version first.
         /// </summary>
-        public static DMElementInfo GetFamilyInstanceInfo(FamilyInstance fi)
+        public static DMElementInfo GetFamilyInstanceInfo(this FamilyInstance fi)
         {
             DMElementInfo infoFamilyInstance = ElementInfo.GetElementInfo(fi);
 
@@ -228,7 +229,7 @@ namespace ZallaNix
         /// a fresh record, which is stamped with version 1 and saved when possible. No upgrade
         /// steps exist yet.
         /// </summary>
-        public static DMElementInfo GetSCGInfo(Element ele)
+        public static DMElementInfo GetSCGInfo(this Element ele)
         {
             DMElementInfo infoSCG = ElementInfo.GetElementInfo(ele);
 

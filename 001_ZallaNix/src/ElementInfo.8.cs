@@ -1,5 +1,5 @@
 #region References
-using ZallaNix.OneLineDiagram;
+using static ZallaNix.OneLineDiagram;
 #endregion
 
 

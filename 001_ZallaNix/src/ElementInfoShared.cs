@@ -3,7 +3,6 @@ using Autodesk.Revit.DB.ExtensibleStorage;
 using ZallaNix.Utilities;
 using ZallaNix.Utilities.Extensions;
 using ZallaNix.Utilities.Shared;
-using Segment.Model;
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;

@@ -1,5 +1,6 @@
 using System;
 using System.Text;
+using ZallaNix.UIForm;
 
 namespace ZallaNix {
     public class EquipmentSizingInfo {

@@ -17,9 +17,6 @@ using Autodesk.Revit.DB.ExtensibleStorage;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
 
-using LicensingModel;
-using LicensingModel.Interface;
-using Segment.View.Wpf;
 
 using ZallaNix;
 using ZallaNix.Utilities.Extensions;

@@ -6,7 +6,6 @@ using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.UI;
 using ZallaNix.Utilities;
 using ZallaNix.Utilities.Extensions;
-using PLUSManaged;
 using Transaction = Autodesk.Revit.DB.Transaction;
 
 namespace ZallaNix

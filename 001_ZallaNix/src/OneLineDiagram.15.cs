@@ -9,9 +9,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.Exceptions;
 using System.Windows;
-using LogicNP.CryptoLicensing;
 using System.IO;
-using ZallaNix.LicenseSetting; 
 using Autodesk.Revit.UI.Selection;
 #endregion
 

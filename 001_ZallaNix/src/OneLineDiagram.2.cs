@@ -5,12 +5,8 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.DB.ExtensibleStorage;
 using Autodesk.Revit.UI;
-using ZallaNix.OneLine;
-using ZallaNix.Globalization;
-using ZallaNix.Properties;
 using ZallaNix.Utilities;
 using ZallaNix.Utilities.Extensions;
-using ZallaNix.UIModel;
 using ZallaNix.UIForm;
 
 namespace ZallaNix

@@ -18,7 +18,6 @@ using Newtonsoft.Json.Linq;
 using NPOI.HPSF;
 using NPOI.HSSF.UserModel;
 using NPOI.POIFS.FileSystem;
-using PLUSManaged;
 namespace ZallaNix
 {
 	public static partial class OneLineDiagram

@@ -5,7 +5,6 @@ using System.Linq;
 using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.UI;
 using ZallaNix.Utilities.Extensions;
-using CL = ZallaNix.Utilities.CustomLogging;
 
 namespace ZallaNix
 {

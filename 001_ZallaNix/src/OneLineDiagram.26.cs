@@ -3,7 +3,6 @@ using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.UI;
 using ZallaNix.Customization;
 using ZallaNix.UIForm;
-using GenerateSingleLine.DistributionTree;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -12,7 +11,7 @@ using System.IO;
 using System.Linq.Expressions;
 using System.Windows.Markup;
 using ZallaNix.Utilities.Extensions;
-using GenerateSingleLine.GenerateSettings;
+using static ZallaNix.GenerateSingleLine.GenerateSettings;
 
 namespace ZallaNix
 {

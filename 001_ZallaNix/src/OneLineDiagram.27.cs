@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using ZallaNix.Utilities.Extensions;
-using GenerateSingleLine.GenerateSettings;
+using static ZallaNix.GenerateSingleLine.GenerateSettings;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.UI;

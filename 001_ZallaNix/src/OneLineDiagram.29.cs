@@ -60,7 +60,7 @@ namespace ZallaNix
             return eCircuit as ElectricalSystem;
         }
 
-        public static Autodesk.Revit.DB.FamilyInstance DeviceFromModel(Autodesk.Revit.DB.FamilyInstance deviceModel, ElementId idViewToCheckOn)
+        public static Autodesk.Revit.DB.FamilyInstance DeviceFromModel(this Autodesk.Revit.DB.FamilyInstance deviceModel, ElementId idViewToCheckOn)
         {
             if (deviceModel != null)
             {

@@ -2,12 +2,9 @@ using System.Collections.Generic;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using ZallaNix.GenerateSingleLine.GenerateSettings;
-using ZallaNix.OneLine;
-using ZallaNix.Globalization;
+using static ZallaNix.GenerateSingleLine.GenerateSettings;
 using ZallaNix.Utilities;
 using ZallaNix.Utilities.Extensions;
-using ZallaNix.UIModel;
 using ZallaNix.UIForm;
 
 namespace ZallaNix

@@ -9,7 +9,6 @@ using ZallaNix.Utilities.DataManagement;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.DB.Electrical;
 using ZallaNix.DMElectrical.WireSize;
-using ZallaNix.Checks;
 
 namespace ZallaNix
 {

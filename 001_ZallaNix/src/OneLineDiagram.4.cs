@@ -4,11 +4,8 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.Exceptions;
 using Autodesk.Revit.UI;
-using ZallaNix.OneLine;
-using ZallaNix.Properties;
 using ZallaNix.Utilities;
 using ZallaNix.Utilities.Extensions;
-using ZallaNix.UIModel;
 
 namespace ZallaNix
 {

@@ -2,10 +2,6 @@ using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.DB.Events;
-using ZallaNix.OneLine;
-using ZallaNix.Globalization;
-using ZallaNix.UI;
-using ZallaNix.UIModel;
 using ZallaNix.Utilities;
 using ZallaNix.UIForm;
 

@@ -2,14 +2,9 @@ using System.Windows;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.UI;
-using ZallaNix.OneLine;
-using ZallaNix.Globalization;
-using ZallaNix.UI;
-using ZallaNix.UI.Schedule;
 using ZallaNix.Utilities;
 using ZallaNix.Utilities.Extensions;
 using ZallaNix.Utilities.Database;
-using ZallaNix.UIModel;
 using ZallaNix.UIForm;
 
 namespace ZallaNix

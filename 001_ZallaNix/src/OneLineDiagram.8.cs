@@ -756,7 +756,7 @@ namespace ZallaNix
         /// into its stored info. The next update pass then picks the plain graphic. Panels keep
         /// separate values for connections 1 and 2. It must run inside an open transaction.
         /// </summary>
-        public static void SetOCPorIDtoNone(FamilyInstance fiSegment, DMElementInfo infoOneLine)
+        public static void SetOCPorIDtoNone(this FamilyInstance fiSegment, DMElementInfo infoOneLine)
         {
             Document doc = fiSegment.Document;
 
@@ -864,14 +864,14 @@ namespace ZallaNix
         /// <summary>
         /// These flag writers save during a transaction and must be called with one open.
         /// </summary>
-        public static void SetIsOCPSegment(FamilyInstance fi, bool isOCP)
+        public static void SetIsOCPSegment(this FamilyInstance fi, bool isOCP)
         {
             DMElementInfo infoOneLine = ElementInfo.GetOneLineInstanceElectricalSystemInfo(fi);
             infoOneLine.SetBool("IsOCPSegment", isOCP);
             infoOneLine.SaveDuringTransaction();
         }
 
-        private static bool GetIsOCPSegment(FamilyInstance fi)
+        private static bool GetIsOCPSegment(this FamilyInstance fi)
         {
             DMElementInfo infoOneLine = ElementInfo.GetOneLineInstanceElectricalSystemInfo(fi);
             return infoOneLine.GetBool("IsOCPSegment");

@@ -7,7 +7,6 @@ using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.DB.Architecture;
 using System.IO;
 using ZallaNix.UIForm;
-using ZallaNix.Controls;
 using Newtonsoft.Json.Linq;
 using Autodesk.Revit.Exceptions;
 using ZallaNix;

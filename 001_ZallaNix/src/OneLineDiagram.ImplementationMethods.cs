@@ -1,10 +1,6 @@
 using Autodesk.Revit.DB;
-using ZallaNix.DMElectrical;
 using System;
 using Autodesk.Revit.DB.Architecture;
-using ZallaNix.Extensions;
-using ZallaNix.LibraryModel;
-using ZallaNix.Presentation;
 using Autodesk.Revit.UI;
 using NPOI.SS.UserModel;
 

@@ -12,7 +12,6 @@ using Autodesk.Revit.Attributes;
 using Autodesk.Revit.Exceptions;
 using ZallaNix.Utilities.Extensions;
 using ZallaNix.UIForm;
-using LogicNP.CryptoLicensing;
 
 namespace ZallaNix
 {

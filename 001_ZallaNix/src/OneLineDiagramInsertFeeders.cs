@@ -250,7 +250,7 @@ namespace ZallaNix
             info.SaveDuringTransaction();
         }
 
-        public static bool GetIsDefaultSegment(FamilyInstance fi)
+        public static bool GetIsDefaultSegment(this FamilyInstance fi)
         {
             DMElementInfo info = ElementInfo.GetOneLineInstanceElectricalSystemInfo(fi);
             return info.GetBool("IsDefaultSegment");

@@ -7,8 +7,6 @@ using Autodesk.Revit.ApplicationServices;
 using ZallaNix.UIForm;
 using ZallaNix.Utilities.Extensions;
 using Segment.Model;
-using Segment.Revit;
-using Segment.Revit.Electrical;
 using System;
 using System.Collections.Generic;
 using System.Linq;

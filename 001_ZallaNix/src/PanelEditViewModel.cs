@@ -14,7 +14,7 @@ namespace ZallaNix
 namespace UIForm
 {
 
-    public partial class PanelEditViewModel : ZallaNix.UIForm.PanelTreeListMultiViewModelBase
+    public partial class PanelEditViewModel : ZallaNix.PanelTreeListMultiViewModelBase
     {
         public bool PanelScheduleFooterTextIsEnabled
         {

@@ -8,8 +8,6 @@ using Autodesk.Revit;
 using Autodesk.Revit.DB;
 using OpenFileDialog = Microsoft.Win32.OpenFileDialog;
 
-using DorleRaElectrical;
-
 namespace ZallaNix
 {
     class PerDocumentData

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using com.softwarekey.Client.Licensing;
 using com.softwarekey.Client.Licensing.Network;
-using com.softwarekey.Client.Utils;
 using Newtonsoft.Json;
 
 namespace ZallaNix

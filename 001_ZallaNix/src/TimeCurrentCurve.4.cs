@@ -1,20 +1,15 @@
 using System;
 using System.IO;
 using System.Resources;
-using System.Data.OleDb;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Security.Cryptography;
 
 using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.Visual;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.Attributes;
 using System.Xml.Linq;
-
-using static ZallaNix.RTConstants;
-using PlatformCommon;
 
 namespace ZallaNix
 {

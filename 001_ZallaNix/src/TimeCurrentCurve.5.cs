@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using ZallaNix.Utilities.Extensions;
 using Autodesk.Revit.DB;
-using PLUSManaged.Dictionaries;
-using Jet64Lib;
 using ZallaNix.Utilities.SystemEx;
 using System.Linq;
 
@@ -15,7 +13,7 @@ namespace ZallaNix
     /// newest-first with Insert(0, ...) and reversed near the end so they run from long times
     /// toward short times.
     /// </summary>
-    public class TimeCurrentCurve : IDisposable
+    public partial class TimeCurrentCurve : IDisposable
     {
         /// <summary>
         /// Returns false when the breaker database cannot be opened or any required row is not

@@ -1,5 +1,4 @@
 using Autodesk.Revit.DB;
-using Jet64Lib;
 
 using System;
 using System.Collections.Generic;

@@ -9,8 +9,6 @@ using Autodesk.Revit.UI;
 
 using Jet64Lib;
 
-using Segment.Model;
-using Segment.Revit.Services;
 
 using ZallaNix.Electrical;
 

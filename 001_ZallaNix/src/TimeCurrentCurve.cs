@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Data.OleDb;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.ElectricalAnalysis;
 using Autodesk.Revit.DB.Electrical;
@@ -10,9 +9,7 @@ using Autodesk.Revit.UI.Selection;
 using System.Text;
 using System.Linq;
 using ZallaNix.UIForm;
-using ZallaNix.Digicore;
 using ZallaNix.Electrical;
-using Colors2;
 
 namespace ZallaNix
 {

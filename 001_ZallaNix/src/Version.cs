@@ -6,7 +6,6 @@ using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 
-using PLUSManaged;
 using ZallaNix;
 
 namespace ZallaNix

@@ -1,5 +1,4 @@
 using System.IO.Compression;
-using com.softwarekey.Client.Licensing;
 using com.softwarekey.Client.Utils;
 using com.softwarekey.Client.Compatibility.ProtectionPLUS4;
 

@@ -8,7 +8,7 @@ using Autodesk.Revit.DB.Electrical;
 
 namespace ZallaNix
 {
-    class WireSizeCustomization
+    partial class WireSizeCustomization
     {
         /// <summary>
         /// Writes two entities to the document's data storage: the voltage groups, then the

@@ -9,7 +9,7 @@ using System.Linq;
 using System.Reflection;
 
 namespace ZallaNix {
-	class WireSizeCustomization {
+	partial class WireSizeCustomization {
 
 		public WireSizeCustomization() { }
 

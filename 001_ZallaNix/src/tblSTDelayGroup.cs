@@ -1,5 +1,4 @@
 using Jet64Lib;
-using PLUSManaged;
 
 namespace ZallaNix
 {

@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using ZallaNix.Electrical;
 using Jet64Lib;
-using Segment.Model;
 
 namespace ZallaNix.Electrical
 {

@@ -561,7 +561,7 @@ namespace ZallaNix.MCP
             if (doc.IsReadOnly) return false;       // e.g. a linked/snapshot copy; nothing to configure
 
             // More than one copy of the project data: which one is current needs the user's decision.
-            if (!ProjectDataStorage.Resolve(doc, makeTrueDataCopy: false))
+            if (!ProjectDataStorage.Resolve(doc, bAllowPrompt: false))
                 throw new McpException(-32003,
                     "'" + doc.Title + "' contains more than one copy of its " + McpServerHost.Product
                     + " project data, and which one is current needs a person to decide. Ask the user to run any "

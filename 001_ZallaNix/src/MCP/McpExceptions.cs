@@ -14,6 +14,8 @@ namespace ZallaNix.MCP
     // A protocol-level failure, reported to the caller as a JSON-RPC error object with the matching Code.
     internal sealed class McpException : Exception
     {
+        public const int InvalidParams = McpErrorCodes.InvalidParams;
+
         public McpException(int code, string message, JToken data = null)
             : base(message)
         {

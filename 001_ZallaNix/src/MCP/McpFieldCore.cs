@@ -338,6 +338,8 @@ namespace ZallaNix.MCP
             {
                 case CustomValueMode.TypedOnly:
                 case CustomValueMode.TypedOrOption:
+                case CustomValueMode.ViaSelectedItem:
+                case CustomValueMode.Text when SetCustomText == null:
                     SetValue(vm, rawInput);
                     return;
 
@@ -345,6 +347,7 @@ namespace ZallaNix.MCP
                 // the typed text goes in; reversing the order could let the sentinel write
                 // overwrite the text.
                 case CustomValueMode.ViaCustomText:
+                case CustomValueMode.Text:
                     if (!string.IsNullOrEmpty(CustomSentinel))
                         SetValue(vm, CustomSentinel);
                     if (SetCustomText == null)

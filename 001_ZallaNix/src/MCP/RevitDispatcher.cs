@@ -63,6 +63,8 @@ namespace ZallaNix.MCP
             return tcs.Task;
         }
 
+        public static Task<Newtonsoft.Json.Linq.JToken> RunAsync(Func<Autodesk.Revit.UI.UIApplication, Newtonsoft.Json.Linq.JObject> work) => RunAsync<Newtonsoft.Json.Linq.JToken>(work);
+
         public static Task RunAsync(Action<Autodesk.Revit.UI.UIApplication> work)
         {
             // The Action form is wrapped into a Func that returns true, so it shares the same

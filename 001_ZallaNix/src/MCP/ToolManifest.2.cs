@@ -497,11 +497,11 @@ namespace ZallaNix.MCP
             };
             // Each setting is a separate optional property. Schema is called with no required
             // names, so {} is a valid object that keeps the stored breaker and settings.
-            properties["ltDelay"] = BreakerSettingValue("Long-time delay");
-            properties["stPickup"] = BreakerSettingValue("Short-time pickup");
-            properties["stDelay"] = BreakerSettingValue("Short-time delay");
-            properties["i2t"] = BreakerSettingValue("I2t (also 'on' / 'off')");
-            properties["instPickup"] = BreakerSettingValue("Instantaneous pickup");
+            properties["ltDelay"] = ValueOrNoneSchema("Long-time delay");
+            properties["stPickup"] = ValueOrNoneSchema("Short-time pickup");
+            properties["stDelay"] = ValueOrNoneSchema("Short-time delay");
+            properties["i2t"] = ValueOrNoneSchema("I2t (also 'on' / 'off')");
+            properties["instPickup"] = ValueOrNoneSchema("Instantaneous pickup");
 
             // The description is added after Schema builds the object, because Schema itself never
             // sets one.

@@ -231,17 +231,6 @@ namespace ZallaNix.MCP
             return Schema(props);
         }
 
-        private static JObject XyzSchema()
-        {
-            var props = new JObject
-            {
-                ["x"] = new JObject { ["type"] = new JArray("number", "string") },
-                ["y"] = new JObject { ["type"] = new JArray("number", "string") },
-                ["z"] = new JObject { ["type"] = new JArray("number", "string") }
-            };
-            return Schema(props, "x", "y", "z");
-        }
-
         private static JObject Merged(JObject a, JObject b)
         {
             // Properties of b overwrite same-named ones in a, and a is changed in place and

@@ -65,7 +65,7 @@ namespace ZallaNix.MCP
 
         /// <summary>The named tool's gate; Safe when the tool has none or is unknown.</summary>
         public static ToolGate GateOf(string toolName)
-        => toolName != null && _gateByName.Value.TryGetValue(toolName, out var g) ? g : ToolGate.Safe;
+        => toolName != null && _gateByName.Value.TryGetValue(toolName, out var g) ? g : ToolGate.None;
 
         /// <summary>True when the named tool is Dangerous-gated.</summary>
         public static bool IsDangerousTool(string toolName) => GateOf(toolName) == ToolGate.Dangerous;

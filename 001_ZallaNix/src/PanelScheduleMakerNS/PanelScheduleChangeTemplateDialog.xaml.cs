@@ -1,7 +1,6 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
 using ZallaNix.UIForm;
-using ZallaNix.UIForm.DesignSetting;
 using System;
 using System.Runtime.InteropServices;
 using System.Windows;

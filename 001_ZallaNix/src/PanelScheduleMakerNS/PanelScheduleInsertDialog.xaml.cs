@@ -2,7 +2,6 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
 using ZallaNix.UIForm;
 using ZallaNix.Utilities.Extensions;
-using ZallaNix.Panels;
 using ZallaNix.Utilities;
 using System;
 using System.Collections.Generic;

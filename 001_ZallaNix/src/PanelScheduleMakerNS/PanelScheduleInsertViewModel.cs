@@ -1,6 +1,5 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
-using ZallaNix.Panels;
 using ZallaNix.Utilities;
 using ZallaNix.Utilities.Extensions;
 using System;

@@ -1,6 +1,6 @@
 using Autodesk.Revit.DB;
 using ZallaNix.Utilities.Extensions;
-using OneLineDiagram;
+using static ZallaNix.OneLineDiagram;
 using System.Collections.Generic;
 using System.Linq;
 

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls.Primitives;
-using OneLineDiagram;
+using static ZallaNix.OneLineDiagram;
 using System.IO;
 using Autodesk.Revit.DB;
 using ZallaNix.ManageDevices;

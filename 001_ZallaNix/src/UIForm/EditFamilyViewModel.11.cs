@@ -5,18 +5,17 @@ namespace ZallaNix.UIForm
     using System.Linq;
     using Autodesk.Revit.DB;
 
-    using OneLineDiagram;
-    using OneLineDiagram.EquipmentGraphics;
+    using static ZallaNix.OneLineDiagram;
+    using static ZallaNix.OneLineDiagram.EquipmentGraphics;
     using _FamilyOptions = OneLineDiagram.EquipmentGraphics.FamilyOptions;
 
-    using OneLineDiagram.FeederGraphics;
+    using static ZallaNix.OneLineDiagram.FeederGraphics;
 
     using EditFamilyModelSpace;
     using ZallaNix.UIForm.EditFamilyModelSpace;
 
     using System.Windows.Controls;
     using System.Windows.Input;
-    using DMUtilSpace;
 
     #region  EditFamilyViewModel
 

@@ -9,8 +9,7 @@ using Autodesk.Revit.DB;
 
 using Utility = ZallaNix.Utility;
 using Data = ZallaNix.Data;
-using OneLineDiagram;
-using PLUSManaged;
+using static ZallaNix.OneLineDiagram;
 
 using LookupValue = ZallaNix.Excel.Lookup.LookupValue;
 

@@ -1,8 +1,6 @@
 using Autodesk.Revit.DB;
-using LogicNP.CryptoLicensing;
-using OneLineDiagram;
-using static OneLineDiagram.EquipmentGraphics;
-using PLUSManaged;
+using static ZallaNix.OneLineDiagram;
+using static ZallaNix.OneLineDiagram.EquipmentGraphics;
 using System;
 using System.Collections.Generic;
 using System.Linq;

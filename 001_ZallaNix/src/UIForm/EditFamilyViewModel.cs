@@ -6,7 +6,7 @@ using System.Windows.Controls;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
-using DMUtil;
+using NaturalComparer = ZallaNix.DMUtil.NaturalComparer;
 using static ZallaNix.OpenDialogWindow;
 using System.Collections.ObjectModel;
 using ZallaNix.Config;

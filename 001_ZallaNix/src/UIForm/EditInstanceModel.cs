@@ -14,9 +14,9 @@ using Exception = System.Exception;
 using File = System.IO.File;
 using Path = System.IO.Path;
 using Environment = System.Environment;
-using OneLineDiagram;
-using Group = OneLineDiagram.EquipmentGraphics.Group;
-using OneLine = OneLineDiagram.EquipmentGraphics.OneLine;
+using static ZallaNix.OneLineDiagram;
+using Group = ZallaNix.OneLineDiagram.EquipmentGraphics.Group;
+using OneLine = ZallaNix.OneLineDiagram.EquipmentGraphics.OneLine;
 using Document = Autodesk.Revit.DB.Document;
 
 

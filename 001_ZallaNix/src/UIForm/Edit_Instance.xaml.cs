@@ -5,7 +5,7 @@ using System.Windows.Controls;
 using System.Windows.Threading;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
-using OneLineDiagram;
+using static ZallaNix.OneLineDiagram;
 using ZallaNix.RevitClasses;
 using ZallaNix.UIForm.Common;
 using ZallaNix.Utilities.Extensions;

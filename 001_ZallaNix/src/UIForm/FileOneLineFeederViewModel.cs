@@ -1,10 +1,10 @@
-using OneLineDiagram.FeederGraphics;
+using static ZallaNix.OneLineDiagram.FeederGraphics;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Windows.Input;
-using static OneLineDiagram.FeederGraphics.Group;
+using static ZallaNix.OneLineDiagram.FeederGraphics.Group;
 using System.IO;
 using Autodesk.Revit.DB;
 using System.Collections.ObjectModel;

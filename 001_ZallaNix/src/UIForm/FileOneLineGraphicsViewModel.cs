@@ -1,7 +1,7 @@
 using ZallaNix.Customization;
 using ZallaNix.Utilities.Extensions;
-using OneLineDiagram;
-using OneLineDiagram.EquipmentGraphics;
+using static ZallaNix.OneLineDiagram;
+using static ZallaNix.OneLineDiagram.EquipmentGraphics;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

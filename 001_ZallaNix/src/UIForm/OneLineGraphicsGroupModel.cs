@@ -1,6 +1,6 @@
 using ZallaNix.UIForm.Custom;
 using ZallaNix.Utilities.Extensions;
-using OneLineDiagram.EquipmentGraphics;
+using static ZallaNix.OneLineDiagram.EquipmentGraphics;
 using System;
 
 namespace ZallaNix.UIForm

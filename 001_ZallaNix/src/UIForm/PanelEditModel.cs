@@ -6,8 +6,8 @@ using Autodesk.Revit.DB.ExtensibleStorage;
 using Autodesk.Revit.UI;
 using ZallaNix.Enums;
 using ElecDBReader;
-using GenerateSingleLine.GenerateSettings;
-using OneLineDiagram;
+using static ZallaNix.GenerateSingleLine.GenerateSettings;
+using static ZallaNix.OneLineDiagram;
 using static ZallaNix.UIForm.XfmrSize.XfmrSizeList;
 using ZallaNix.Utilities.Extensions;
 

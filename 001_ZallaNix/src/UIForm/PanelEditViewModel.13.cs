@@ -6,7 +6,6 @@ using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using ZallaNix.Util;
 using ZallaNix.Util.Tree;
-using PLUS.Revit.Core;
 
 namespace ZallaNix.UIForm
 {

@@ -10,9 +10,8 @@ using Autodesk.Revit.DB.Electrical;
 
 using DRAWING = System.Drawing;
 using System.Linq.Expressions;
-using OneLineDiagram;
-using OneLineDiagram.EquipmentGraphics;
-using OneLineDiagram.Properties;
+using static ZallaNix.OneLineDiagram;
+using static ZallaNix.OneLineDiagram.EquipmentGraphics;
 
 namespace ZallaNix.UIForm
 {

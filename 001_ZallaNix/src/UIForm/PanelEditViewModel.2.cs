@@ -9,7 +9,6 @@ using ZallaNix.UIForm.SideBarViewUtilities;
 using ZallaNix.Utilities.Docs;
 using ZallaNix.Utilities.Exceptions;
 using ZallaNix.Utilities.Extensions;
-using LogicNP.CryptoLicensing;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Input;
 using DorleRaElectrical.UIForm;
-using PLUSManaged;
 
 namespace ZallaNix.UIForm
 {

@@ -3,7 +3,6 @@ using ZallaNix.Utilities;
 using DeviceEdit;
 using DialogF_MIS;
 using EquipmentF_MIS.ModelView;
-using MahApps.Metro.Controls;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -28,7 +27,6 @@ using EquipmentDialog;
 using DMDictionary;
 using ZallaNix.Electrical;
 using ZallaNix.Modules.ElectricalDesign;
-using BuildingCoder;
 using DMSchedule;
 using ZallaNix.InternalSchedule;
 

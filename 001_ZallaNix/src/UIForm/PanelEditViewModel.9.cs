@@ -12,7 +12,6 @@ using ZallaNix.Electrical;
 using ZallaNix.UIForm.Panel;
 using ZallaNix.Utilities;
 using ZallaNix.Utilities.Units;
-using PLUSManaged;
 using static ZallaNix.Utilities.ExceptionErrors;
 
 namespace ZallaNix.UIForm

@@ -8,7 +8,7 @@ using System.Runtime.CompilerServices;
 using ZallaNix.UIForm;
 using ZallaNix.Utilities;
 using ZallaNix.Electrical;
-using ZallaNix.Calculate;
+using static ZallaNix.Calculate;
 using ZallaNix.Utilities.Extensions;
 
 using Autodesk.Revit.Attributes;

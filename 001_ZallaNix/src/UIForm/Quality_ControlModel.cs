@@ -10,7 +10,7 @@ using ZallaNix.UIForm.Helper;
 using static ZallaNix.UIForm.Quality_ControlRow;
 using ZallaNix.UIForm.Quality_Control_Fields.Live_Fields;
 using static ZallaNix.Features.PowerLoads.LoadChanger;
-using OneLineDiagram;
+using static ZallaNix.OneLineDiagram;
 using Autodesk.Revit.DB.ExtensibleStorage;
 using Autodesk.Revit.DB.Events;
 using static ZallaNix.UIForm.Quality_Control_Fields.Panel_Fields;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using ZallaNix;
 using ZallaNix.Electrical;
-using DMUtil;
+using NaturalComparer = ZallaNix.DMUtil.NaturalComparer;
 
 namespace ZallaNix.UIForm
 {

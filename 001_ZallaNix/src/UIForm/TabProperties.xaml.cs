@@ -1,7 +1,6 @@
 using ZallaNix.UIForm;
-using OneLineDiagram;
-using OneLineDiagram.Classes;
-using static OneLineDiagram.EquipmentGraphics;
+using static ZallaNix.OneLineDiagram;
+using static ZallaNix.OneLineDiagram.EquipmentGraphics;
 using System;
 using System.Collections.Generic;
 using System.Linq;

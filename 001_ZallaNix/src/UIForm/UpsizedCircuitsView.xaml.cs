@@ -1,4 +1,4 @@
-using ZallaNix.Circuit;
+using static ZallaNix.Circuit;
 using System;
 using System.CodeDom;
 using System.CodeDom.Compiler;

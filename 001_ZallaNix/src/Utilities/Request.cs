@@ -2,10 +2,15 @@ using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using System.Threading;
-using ZallaNix.UI.FlexForm.ConductorSizing;
 
 namespace ZallaNix.Utilities
 {
+    /// <summary>Work queued for the external event, run in a valid Revit API context.</summary>
+    public interface IDMRequest
+    {
+        void Execute();
+    }
+
     /// <summary>
     /// Placeholder for an empty slot. Taking it runs nothing.
     /// </summary>
@@ -27,12 +32,21 @@ namespace ZallaNix.Utilities
               <IDMRequest>(ref requestObj, new NoneRequest());
         }
         /// <summary>
-        /// Overwrites a request that has not been taken yet; the last one made wins.
+        /// Queues behind a request that has not been taken yet, so both run when it is taken.
         /// </summary>
         public void Make(IDMRequest requestObj)
         {
-            Interlocked.Exchange
-              <IDMRequest>(ref this.requestObj, requestObj);
+            IDMRequest pending;
+            do pending = this.requestObj;
+            while (Interlocked.CompareExchange(ref this.requestObj,
+                pending is NoneRequest ? requestObj : new PairRequest(pending, requestObj), pending) != pending);
+        }
+
+        private sealed class PairRequest : IDMRequest
+        {
+            private readonly IDMRequest first, second;
+            public PairRequest(IDMRequest first, IDMRequest second) { this.first = first; this.second = second; }
+            public void Execute() { try { first.Execute(); } finally { second.Execute(); } }
         }
     }
 

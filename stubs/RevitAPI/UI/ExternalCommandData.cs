@@ -3,5 +3,11 @@ namespace Autodesk.Revit.UI
 {
     public class ExternalCommandData
     {
+        public ExternalCommandData(UIApplication application)
+        {
+            Application = application;
+        }
+
+        public UIApplication Application { get; }
     }
 }

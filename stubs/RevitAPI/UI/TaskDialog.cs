@@ -1,5 +1,7 @@
 // Stand-in for the Revit API (not the real Autodesk assembly): written from the calls in this repository only.
 using System;
+using System.Collections.Generic;
+using System.Linq;
 
 namespace Autodesk.Revit.UI
 {
@@ -9,6 +11,8 @@ namespace Autodesk.Revit.UI
     /// </summary>
     public class TaskDialog
     {
+        private readonly List<string> _commandLinks = new List<string>();
+
         public TaskDialog(string title)
         {
             Title = title;
@@ -26,10 +30,19 @@ namespace Autodesk.Revit.UI
 
         public TaskDialogResult DefaultButton { get; set; }
 
+        public bool TitleAutoPrefix { get; set; }
+
+        public TaskDialogIcon MainIcon { get; set; }
+
+        public void AddCommandLink(TaskDialogCommandLinkId id, string mainContent, string supportingContent = null)
+        {
+            _commandLinks.Add(id + ": " + mainContent + (supportingContent == null ? "" : " (" + supportingContent + ")"));
+        }
+
         public TaskDialogResult Show()
         {
             Console.WriteLine("[TaskDialog] " + Title);
-            foreach (var text in new[] { MainInstruction, MainContent, ExpandedContent })
+            foreach (var text in new[] { MainInstruction, MainContent, ExpandedContent }.Concat(_commandLinks))
             {
                 if (!string.IsNullOrEmpty(text))
                     Console.WriteLine(text);

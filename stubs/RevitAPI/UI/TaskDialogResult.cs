@@ -9,6 +9,10 @@ namespace Autodesk.Revit.UI
         Retry,
         Yes,
         No,
-        Close
+        Close,
+        CommandLink1,
+        CommandLink2,
+        CommandLink3,
+        CommandLink4
     }
 }

@@ -476,7 +476,7 @@ namespace ZallaNix.MCP.CoordinationGraph
         /// has two upstream panels, and Main when it has a main disconnect. A panel fed from a transformer without
         /// a main breaker has none.
         /// </summary>
-        private static List<BreakerCurvePosition> PanelPositions(FamilyInstance fi, out string noneReason)
+        internal static List<BreakerCurvePosition> PanelPositions(FamilyInstance fi, out string noneReason)
         {
             noneReason = null;
             if (DistributionEquipment.IsXFMR(fi))

@@ -6,8 +6,6 @@ using Autodesk.Revit.DB.ExtensibleStorage;
 using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
-using ZallaNix.MechElectPlumbUI;
-using ExtensibleStorageDM;
 
 namespace ZallaNix.MCP.CustomizationTables
 {

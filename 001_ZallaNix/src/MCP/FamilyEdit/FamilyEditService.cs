@@ -468,7 +468,7 @@ namespace ZallaNix.MCP.FamilyEdit
             };
             // Single-line graphics are skipped for compact detail. A failure while reading them is
             // swallowed, so the result then simply has no singleLineGraphics entry.
-            if (spec.Detail != McpDetailLevel.Compact)
+            if (spec.Detail != McpDetailLevel.Standard)
                 try
                 {
                     result["singleLineGraphics"] = FamilyGraphicsService.DescribeAll(famDoc, typeLabel);

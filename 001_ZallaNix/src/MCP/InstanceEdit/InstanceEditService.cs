@@ -2,10 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
-using ZallaNix.Common.ElectricalSystems;
-using ZallaNix.MCP.Core;
+using Autodesk.Revit.UI;
 using ZallaNix.MCP.Tools;
-using ZallaNix.ModelData;
 using ZallaNix.UIForm;
 using ZallaNix.Utilities.Extensions;
 using Newtonsoft.Json.Linq;
@@ -88,7 +86,7 @@ namespace ZallaNix.MCP.InstanceEdit
             using (scope = new McpWriteScope(uidoc.Application, 1))
             using (new DMUtil.WorkeshareCaches())
             using (new OneLineDiagram.Caches())
-            using (new DistributionEquipment.Caches(warn: true))
+            using (new DistributionEquipment.Caches(true))
             using (new ElementInfo.FamilyInfoCache())
             {
                 foreach (var fi in resolved)
@@ -251,11 +249,11 @@ namespace ZallaNix.MCP.InstanceEdit
             col.ResolvedCount = resolved.Count;
 
             JObject result;
-            using (var warnings = new SuppressRevitWarnings(uidoc.Document.Application, isTransientOpen: true))
+            using (var warnings = new SuppressRevitWarnings(uidoc.Document.Application, true))
             using (var dialogs = new SuppressRevitDialogs(uidoc.Application, 1))
             using (new DMUtil.WorkeshareCaches())
             using (new OneLineDiagram.Caches())
-            using (new DistributionEquipment.Caches(warn: true))
+            using (new DistributionEquipment.Caches(true))
             using (new ElementInfo.FamilyInfoCache())
             using (var tg = new TransactionGroup(doc, "Set devices (MCP)"))
             {
@@ -428,7 +426,7 @@ namespace ZallaNix.MCP.InstanceEdit
             };
             if (!spec.InCollection) dev["detail"] = spec.DetailLabel;
 
-            if (spec.Detail != McpDetailLevel.Default)
+            if (spec.Detail != McpDetailLevel.Standard)
             {
                 // Graphics are added only above the default detail level, and a failure here
                 // leaves the field description intact.
@@ -438,7 +436,7 @@ namespace ZallaNix.MCP.InstanceEdit
 
             // With field keys, loadSource appears only when asked for as an identity block;
             // without them, only above the default detail level.
-            if (spec.HasFieldKeys ? spec.WantsIdentityBlock("loadSource") : spec.Detail != McpDetailLevel.Default)
+            if (spec.HasFieldKeys ? spec.WantsIdentityBlock("loadSource") : spec.Detail != McpDetailLevel.Standard)
             {
                 try { dev["loadSource"] = ElectricalLoadSource.ForDevice(fi); }
                 catch { /* diagnostic only, so never fatal for field reads */ }

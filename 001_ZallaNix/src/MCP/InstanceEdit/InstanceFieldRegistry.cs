@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Autodesk.Revit.DB;
-using ZallaNix.Model;
 using ZallaNix.UIForm;
-using static ZallaNix.InformationTab;
 
 namespace ZallaNix.MCP.InstanceEdit
 {

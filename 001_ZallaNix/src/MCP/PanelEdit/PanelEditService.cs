@@ -74,7 +74,7 @@ namespace ZallaNix.MCP.PanelEdit
             // however many panels are being described.
             using (new OneLineDiagram.Caches())
             // One description batch, one tree-wide comparison reused for every node.
-            using (new DistributionEquipment.Caches(readOnly: true))
+            using (new DistributionEquipment.Caches(true))
             // Read each family's information once for the whole batch.
             using (new ElementInfo.FamilyInfoCache())
             {
@@ -177,13 +177,13 @@ namespace ZallaNix.MCP.PanelEdit
             collection.ResolvedCount = resolved.Count;
 
             bool halt = false;
-            using (var warnings = new SuppressRevitWarnings(uidoc.Document.Application, consoleLog: true))
-            using (var dialogs = new SuppressRevitDialogs(uidoc.Application, resultToReturn: 1))
+            using (var warnings = new SuppressRevitWarnings(uidoc.Document.Application, true))
+            using (var dialogs = new SuppressRevitDialogs(uidoc.Application, 1))
             using (new DMUtil.WorkeshareCaches())
             // Serve the single-line graphics lookups off the cached lists.
             using (new OneLineDiagram.Caches())
             // Freeze the panel↔feeder comparison for the batch instead of redoing it per panel.
-            using (new DistributionEquipment.Caches(readOnly: true))
+            using (new DistributionEquipment.Caches(true))
             // Read each family's information once for the whole batch.
             using (new ElementInfo.FamilyInfoCache())
             {
@@ -421,7 +421,7 @@ namespace ZallaNix.MCP.PanelEdit
                 try { d["slotSummary"] = CircuitToolsShared.SlotSummaryToJson(CircuitToolsShared.ReadSlots(fi)); }
                 catch { /* descriptive only */ }
             }
-            if (spec.Detail != McpDetailLevel.Summary)
+            if (spec.Detail != McpDetailLevel.Standard)
             {
                 // The single-line graphics of this panel (read-only).
                 try { d["singleLineGraphics"] = SingleLineGraphicsService.DescribeAll(vm.Model, fi.Document, fi); }

@@ -6,9 +6,9 @@ using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.UI;
 using ZallaNix.Utilities.Extensions;
 using Newtonsoft.Json.Linq;
-using static OneLineDiagram;
-using static OneLineDiagram.FeederGraphics;
-using static DistributionEquipment;
+using static ZallaNix.OneLineDiagram;
+using static ZallaNix.OneLineDiagram.FeederGraphics;
+using static ZallaNix.DistributionEquipment;
 
 namespace ZallaNix.MCP.PanelEdit
 {

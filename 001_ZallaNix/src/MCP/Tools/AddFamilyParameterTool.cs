@@ -159,7 +159,7 @@ namespace ZallaNix.MCP.Tools
 
                 JObject result = FamilyManagerCommon.Header(famDoc);
                 result["created"] = true;
-                result["parameter"] = FamilyManagerCommon.ParameterJson(famDoc, newParam!, current, includeCategories: true);
+                result["parameter"] = FamilyManagerCommon.ParameterJson(famDoc, newParam!, current, true);
                 // elementOptions is added only when OptionsJson has something to report.
                 JObject? perElement = FamilyManagerCommon.OptionsJson(famDoc, newParam!);
                 if (perElement != null) result["elementOptions"] = perElement;
@@ -195,8 +195,8 @@ namespace ZallaNix.MCP.Tools
                 again["created"] = false;
                 again["alreadyPresent"] = true;
                 again["sharedParameterFile"] = openScope.FilePath;
-                again["sharedParameter"] = SharedParameterFileScope.DefinitionJson(null, definition, includeGuid: true);
-                again["parameter"] = FamilyManagerCommon.ParameterJson(famDoc, alreadyThere, currentAlready, includeCategories: true);
+                again["sharedParameter"] = SharedParameterFileScope.DefinitionJson(null, definition, true);
+                again["parameter"] = FamilyManagerCommon.ParameterJson(famDoc, alreadyThere, currentAlready, true);
                 return again;
             }
 
@@ -232,8 +232,8 @@ namespace ZallaNix.MCP.Tools
             JObject result = FamilyManagerCommon.Header(famDoc);
             result["created"] = true;
             result["sharedParameterFile"] = openScope.FilePath;
-            result["sharedParameter"] = SharedParameterFileScope.DefinitionJson(null, definition, includeGuid: true);
-            result["parameter"] = FamilyManagerCommon.ParameterJson(famDoc, newParam!, current, includeCategories: true);
+            result["sharedParameter"] = SharedParameterFileScope.DefinitionJson(null, definition, true);
+            result["parameter"] = FamilyManagerCommon.ParameterJson(famDoc, newParam!, current, true);
             result["note"] = "The shared parameter now exists in the FAMILY with no value on any type — set one with edit_family op set_parameter. It reaches a project via manage_families op load_into_project, and because it is shared it can then be scheduled and tagged there (a family-local parameter cannot).";
             scope.AttachWarnings(result);
             return result;

@@ -65,7 +65,7 @@ namespace ZallaNix.MCP.Tools
                 JObject resultJson = null;
                 List<long> unrequestedMembers = new List<long>();
                 McpWriteScope scope = null;
-                using (scope = new McpWriteScope(uiapp, minBubble: FailureSeverity.Warning))
+                using (scope = new McpWriteScope(uiapp, 1))
                 {
                     using var group = new TransactionGroup(doc, "Add to circuit");
                     group.Start();
@@ -99,7 +99,7 @@ namespace ZallaNix.MCP.Tools
                             // Serialized before commit while the circuit state is current;
                             // SeedRevitRatingFromDm runs after, so the JSON does not include its
                             // changes.
-                            resultJson = CircuitToolsShared.CircuitToJson(circuit, withDm: true);
+                            resultJson = CircuitToolsShared.CircuitToJson(circuit, true);
                             CircuitToolsShared.SeedRevitRatingFromDm(circuit);
                             scope.Commit(tx, "Add to circuit");
                         }

@@ -214,7 +214,7 @@ namespace ZallaNix.MCP.Tools
 
                         // Report the binding as it stands now by reading the model back.
                         var now = ProjectParameterCommon.All(document).FirstOrDefault(e => e.IsShared && e.Guid == defGuid);
-                        if (now != null) result["binding"] = ProjectParameterCommon.BoundJson(now, includeElementCount: true);
+                        if (now != null) result["binding"] = ProjectParameterCommon.BoundJson(now, true);
 
                         // Only removals are counted. Add mode never removes categories, so this
                         // count can be non-zero only in replace mode.

@@ -9,6 +9,7 @@ using ZallaNix.Utilities.Extensions;
 
 namespace ZallaNix.MCP.Tools
 {
+    using ConduitSize = Autodesk.Revit.DB.Electrical.ConduitSize;
     // --- Conduit tools -----------------------------------------------------------------------
     //
     // A ConduitType fixes its standard, and its size comes from that standard's conduit-size

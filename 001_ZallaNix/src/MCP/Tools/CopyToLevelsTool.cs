@@ -117,7 +117,8 @@ namespace ZallaNix.MCP.Tools
 
                 // The group lets every per-level transaction be assimilated as one undo step, or
                 // rolled back together.
-                using (var scope = new McpWriteScope(uiapp))
+                McpWriteScope scope = null;
+                using (scope = new McpWriteScope(uiapp))
                 using (var tg = new TransactionGroup(doc, "Copy to levels"))
                 {
                     tg.Start();

@@ -88,7 +88,7 @@ namespace ZallaNix.MCP.Tools
                 McpWriteScope scope = null;
                 // The scope is declared outside the using block so AttachWarnings can still read
                 // it after disposal.
-                using (scope = new McpWriteScope(uiapp, minBubble: FailureSeverity.Warning))
+                using (scope = new McpWriteScope(uiapp, 1))
                 {
                     using var group = new TransactionGroup(doc, "Create circuit");
                     group.Start();
@@ -149,7 +149,7 @@ namespace ZallaNix.MCP.Tools
                         // skipped.
                         if (panelId.HasValue)
                             CircuitToolsShared.RefreshDmAfterCircuitChange(doc, deviceIds, new[] { circuit });
-                        resultJson = CircuitToolsShared.CircuitToJson(circuit, withDm: true);
+                        resultJson = CircuitToolsShared.CircuitToJson(circuit, true);
                         if (panelId.HasValue) CircuitToolsShared.NoteNoRecalculateNeeded(resultJson);
                         CircuitToolsShared.NoteAllowedMerge(resultJson, unrequestedMembers);
                         // Assimilate merges the inner transaction into one undo step named by the

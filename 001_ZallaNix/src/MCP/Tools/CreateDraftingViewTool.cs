@@ -160,7 +160,7 @@ namespace ZallaNix.MCP.Tools
                     catch { }
                 }
 
-                var info = ViewContextShared.ViewInfo(view, target.ActiveView?.Id, full: false);
+                var info = ViewContextShared.ViewInfo(view, target.ActiveView?.Id, false);
                 info["created"] = true;
                 info["viewFamilyTypeId"] = draftingType.Id.GetIdValue();
                 info["viewFamilyTypeName"] = ViewToolsShared.NameOf(draftingType);

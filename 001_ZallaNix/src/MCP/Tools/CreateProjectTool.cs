@@ -63,7 +63,7 @@ namespace ZallaNix.MCP.Tools
 				Document document;
 				try
 				{
-					using (new SuppressRevitWarnings(application, suppressOpenDialogs: true))
+					using (new SuppressRevitWarnings(application, true))
 					{
 						using (new SuppressRevitDialogs(uiApplication, 1))
 						{
@@ -94,7 +94,7 @@ namespace ZallaNix.MCP.Tools
 						Directory.CreateDirectory(folder);
 					}
 
-					using (new SuppressRevitWarnings(application, suppressOpenDialogs: true))
+					using (new SuppressRevitWarnings(application, true))
 					{
 						using (new SuppressRevitDialogs(uiApplication, 1))
 						{
@@ -122,7 +122,7 @@ namespace ZallaNix.MCP.Tools
 						// The document is closed before reopening so the file is not open twice in
 						// one session.
 						document.Close(false);
-						using (new SuppressRevitWarnings(application, suppressOpenDialogs: true))
+						using (new SuppressRevitWarnings(application, true))
 						{
 							using (new SuppressRevitDialogs(uiApplication, 1))
 							{

@@ -9,6 +9,7 @@ using static ZallaNix.MCP.Tools.MepCurveShared;
 
 namespace ZallaNix.MCP.Tools
 {
+    using ConduitSize = Autodesk.Revit.DB.Electrical.ConduitSize;
     /// <summary>
     /// Shared core of the conduit / cable-tray type tools: JSON descriptions of conduit and
     /// cable tray types (sizes, shape, fittings), picking or duplicating the type an edit targets,

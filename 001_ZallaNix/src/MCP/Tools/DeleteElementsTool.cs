@@ -1,7 +1,6 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.UI;
-using ZallaNix.Services;
 using ZallaNix.Utilities.Extensions;
 using Newtonsoft.Json.Linq;
 using System;
@@ -78,7 +77,7 @@ namespace ZallaNix.MCP.Tools
 
                     // The group lets the load delete and the optional circuit delete roll back
                     // together, so a failure in the second step also undoes the first.
-                    using (scope = new McpWriteScope(uiapp, commits: 1))
+                    using (scope = new McpWriteScope(uiapp, 1))
                     using (var group = new TransactionGroup(doc, "Delete elements"))
                     {
                         group.Start();

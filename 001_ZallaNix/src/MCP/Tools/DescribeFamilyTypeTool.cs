@@ -52,7 +52,7 @@ namespace ZallaNix.MCP.Tools
             {
                 // At most one task dialog is suppressed, and any warnings are attached to the
                 // response body.
-                using (var revitDialogs = new SuppressRevitDialogs(uiapp, maxTaskDialogs: 1))
+                using (var revitDialogs = new SuppressRevitDialogs(uiapp, 1))
                 {
                 Document doc = Resolve(uiapp, args);
                 var collection = new McpDescribeCollection();

@@ -7,7 +7,7 @@ using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.UI;
 using ZallaNix.Utilities.Extensions;
 using Newtonsoft.Json.Linq;
-using DmUtil = ZallaNix.DMUtilities.Utility;
+using DmUtil = ZallaNix.DMUtil;
 using Item = ZallaNix.MCP.Tools.OneLineViewShared.Item;
 
 namespace ZallaNix.MCP.Tools
@@ -33,10 +33,10 @@ namespace ZallaNix.MCP.Tools
                 var uidoc = DocumentTarget.Resolve(uiapp, args);
                 DocumentTarget.EnsureDmConfigured(uidoc);
                 var doc = uidoc.Document;
-                var view = OneLineViewShared.ResolveView(doc, args, allowActive: true);
+                var view = OneLineViewShared.ResolveView(doc, args, true);
                 // Caches are scoped to this one call and released when Describe returns.
                 using (new OneLineDiagram.Caches())
-                using (new DistributionEquipment.Caches(forceAddinProviders: true))
+                using (new DistributionEquipment.Caches(true))
                 using (McpConnectionCache.Use(doc))
                     return Describe(doc, view, max, includeFeeders, includeOther, otherDetail, includeConnections);
             });

@@ -49,7 +49,7 @@ namespace ZallaNix.MCP.Tools
                         {
                             ["count"] = templates.Count,
                             ["templates"] = new JArray(templates.Select(t =>
-                                PanelScheduleTemplateShared.Summary(doc, t, viewCounts, drawn, withFormatting: false))),
+                                PanelScheduleTemplateShared.Summary(doc, t, viewCounts, drawn, false))),
                         };
                     }
                     var results = new JArray();
@@ -58,7 +58,7 @@ namespace ZallaNix.MCP.Tools
                         // Each id must resolve to a template; the first one that does not stops
                         // the whole request, so no partial list is returned.
                         var template = PanelScheduleTemplateShared.RequireTemplate(doc, rawId, "templateIds entry");
-                        var t = PanelScheduleTemplateShared.Summary(doc, template, viewCounts, drawn, withFormatting: true);
+                        var t = PanelScheduleTemplateShared.Summary(doc, template, viewCounts, drawn, true);
                         t["sections"] = PanelScheduleTemplateShared.Detail(doc, template, sections, borders, fields);
                         var neverWritten = PanelScheduleTemplateShared.NeverWrittenNotes(doc, t["sections"]);
                         // The key is added only when something is found, so its absence means

@@ -25,7 +25,7 @@ namespace ZallaNix.MCP.Tools
                 var uidoc = DocumentTarget.Resolve(uiapp, args);
                 var doc = uidoc.Document;
                 var views = viewIds.Count > 0
-                    ? viewIds.Select(id => ViewToolsShared.RequireView(doc, id, "viewIds entry", allowTemplate: true)).ToList()
+                    ? viewIds.Select(id => ViewToolsShared.RequireView(doc, id, "viewIds entry", allowViewTemplate: true)).ToList()
                     : new List<View> { uidoc.ActiveView ?? throw new McpException(-32003, "No active view; pass viewIds.", new JObject { ["kind"] = "NoActiveView" }) };
                 // Sheet placements are gathered once per call and shared across all described
                 // views.
@@ -44,7 +44,7 @@ namespace ZallaNix.MCP.Tools
         /// </summary>
         public static JObject Describe(Document doc, View v, ElementId activeId, Dictionary<ElementId, List<ViewToolsShared.Placement>> map, bool graphics)
         {
-            var o = ViewContextShared.ViewInfo(v, activeId, withOptions: false);
+            var o = ViewContextShared.ViewInfo(v, activeId, false);
             if (doc.GetElement(v.GetTypeId()) is ViewFamilyType vft)
             {
                 o["viewFamilyTypeId"] = DmExtensions.GetIdValue(vft.Id);

@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Newtonsoft.Json.Linq;
+using ZallaNix.Utilities.Extensions;
 
 namespace ZallaNix.MCP.Tools
 {

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.UI;
-using ZallaNix.Utilities.Electrical;
 using ZallaNix.Utilities.Extensions;
 using Newtonsoft.Json.Linq;
 

@@ -152,7 +152,7 @@ namespace ZallaNix.MCP.Tools
                         act = DocumentTarget.ActivateView(uiapp, doc, view, out actWhy);
                     // The check also confirms that the target document's active view is really
                     // this view, because a reported success alone is not relied on.
-                    if (act != DocumentTarget.ActivationResult.Activated || uidoc.ActiveView?.Id != view.Id)
+                    if (act != DocumentTarget.ActivationResult.Applied || uidoc.ActiveView?.Id != view.Id)
                         throw new McpException(JsonRpc.ServerError - 3,
                             $"Revit only draws circuit wiring in the ACTIVE view, and view '{view.Name}' could not be made active " +
                             $"({actWhy ?? act.ToString()}). Activate it with revit_ui op activate_view, then retry.",

@@ -11,6 +11,7 @@ using ZallaNix.MCP;
 
 namespace ZallaNix.MCP.Tools
 {
+    using ConduitSize = Autodesk.Revit.DB.Electrical.ConduitSize;
     // The conduit standard is the list a conduit reads its size options from, and
     // ConduitType.Standard names one. This tool creates a standard from an existing one,
     // adds and removes sizes in it, or deletes it.

@@ -6,7 +6,6 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using ZallaNix.Utilities.Extensions;
 using Newtonsoft.Json.Linq;
-using OneLine;
 
 namespace ZallaNix.MCP.Tools
 {
@@ -142,7 +141,7 @@ namespace ZallaNix.MCP.Tools
 
             // The location is set outside the first transaction, after the new symbol is
             // committed, so the family's location parameter exists when it is written.
-            OneLineDiagram.SetSymbolLocation(seg, dist);
+            OneLineDiagram.SetSymbolLocation(seg, dist, null);
 
             using (Transaction t2 = new(doc, "Feeder graphic"))
             {
@@ -319,7 +318,7 @@ namespace ZallaNix.MCP.Tools
             if (stay - half < -0.001 || stay + half > len + 0.001)
                 throw NoFit(what, $"it is {McpGeom.LenText(2 * half)} wide, centred {McpGeom.LenText(stay)} along a {McpGeom.LenText(len)} segment");
 
-            OneLineDiagram.SetSymbolLocation(f, stay);
+            OneLineDiagram.SetSymbolLocation(f, stay, null);
             double? got = f.LookupParameter("DME_SymbolLocation")?.AsDouble();
             if (got == null || Math.Abs(got.Value - stay) > 0.001)
                 throw NoFit(what, $"the graphic family would not take a location {McpGeom.LenText(stay)} along its {McpGeom.LenText(len)} segment");

@@ -36,7 +36,7 @@ namespace ZallaNix.MCP.Tools
 
             return RevitDispatcher.RunAsync<JToken>(uiapp =>
             {
-                DocumentTarget target = DocumentTarget.Resolve(uiapp, args);
+                var target = DocumentTarget.Resolve(uiapp, args);
                 Document doc = target.Document;
                 // Every action, including a read-only check of names, first requires the document
                 // to support global parameters.

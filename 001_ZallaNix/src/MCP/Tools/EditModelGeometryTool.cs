@@ -12,6 +12,7 @@ using Newtonsoft.Json.Linq;
 
 namespace ZallaNix.MCP.Tools
 {
+    using Options = Autodesk.Revit.DB.Options;
     /// <summary>
     /// Model geometry: DirectShape solids, floor pads, sleeves and openings.
     ///

@@ -104,7 +104,7 @@ namespace ZallaNix.MCP.Tools
             // and the editing itself is not blocked.
             try { defId = doc.GetDefaultElementTypeId(ElementTypeGroup.TextNoteType); } catch { }
             // There is no "before" row when creating, because the type does not exist yet.
-            JObject before = create ? null : ProjectSettingsShared.TextTypeRow(doc, t, defId);
+            JObject before = create ? null : ProjectSettingsShared.TextTypeRow(doc, t, defId, null);
             JObject after = null;
 
             // Everything below runs in one write scope, so a Duplicate, rename or parameter set
@@ -143,7 +143,7 @@ namespace ZallaNix.MCP.Tools
                 // it. If this read fails, it falls back to the earlier value.
                 ElementId defNow = defId;
                 try { defNow = doc.GetDefaultElementTypeId(ElementTypeGroup.TextNoteType); } catch { }
-                after = ProjectSettingsShared.TextTypeRow(doc, t, defNow);
+                after = ProjectSettingsShared.TextTypeRow(doc, t, defNow, null);
                 return new JObject();
             });
             done["created"] = create;

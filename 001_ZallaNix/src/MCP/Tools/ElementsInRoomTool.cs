@@ -18,7 +18,7 @@ namespace ZallaNix.MCP.Tools
             if (roomId == null) throw new McpException(McpErrors.InvalidParams, "roomId is required.");
             bool includeAll = args.Value<bool?>("includeAllElements") == true;
             var wantCats = ParseCategories(args["categories"]);
-            int maxResults = ArgParse.ReadMaxResults(args, defaultValue: 50);
+            int maxResults = ArgParse.ReadMaxResults(args, defaultMax: 50);
             long? linkInstanceId = args.Value<long?>("linkInstanceId");
             return RevitDispatcher.RunAsync(uiapp =>
             {

@@ -8,7 +8,7 @@ using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.DB.Plumbing;
 using Newtonsoft.Json.Linq;
 using ZallaNix.Utilities.Extensions;
-using static ZallaNix.MCP.McpUnits;
+using static ZallaNix.MCP.Tools.McpUnits;
 using static ZallaNix.MCP.Tools.MepConnectivity;
 using static ZallaNix.MCP.Tools.MepCurveShared;
 using static ZallaNix.MCP.Tools.FamilyManagerCommon;

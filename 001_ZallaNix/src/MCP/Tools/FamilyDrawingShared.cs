@@ -4,6 +4,7 @@ using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Newtonsoft.Json.Linq;
+using ZallaNix.Utilities.Extensions;
 
 namespace ZallaNix.MCP.Tools
 {

@@ -31,7 +31,7 @@ namespace ZallaNix.MCP.Tools
                 UIDocument uidoc = DocumentTarget.Resolve(uiapp, args);
                 DocumentTarget.EnsureDmConfigured(uidoc);
                 Document doc = uidoc.Document;
-                View view = OneLineViewShared.ResolveView(doc, args, oneLineOnly: true);
+                View view = OneLineViewShared.ResolveView(doc, args, true);
 
                 // The existing table's location must be read before the old table is removed.
                 List<ElementId> oldIds = FeederSchedule.FindSchedule(view, out XYZ existingLocation);

@@ -3,14 +3,13 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Autodesk.Revit.DB;
-using ZallaNix.MCP.Tools.Schema;
 using ZallaNix.Utilities.Extensions;
-using McpTools.Schema;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace ZallaNix.MCP.Tools
 {
+    using Options = Autodesk.Revit.DB.Options;
     /// <summary>
     /// find_clashes: compare set A against set B and report collisions. Two sets, each "categories and/or explicit elementIds", on the host project and/or on chosen link ids; candidates are bbox-prefiltered and ElementIntersectsSolidFilter-confirmed, with booleans for the reported pairs; default clearance 0; connected or hosted elements ignored by default. UNITS: inches / mm in, feet out. Modifies nothing.
     /// </summary>

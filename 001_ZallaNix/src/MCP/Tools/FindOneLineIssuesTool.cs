@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
-using ZallaNix.Utilities.Data;
 using ZallaNix.Utilities.Extensions;
 using Newtonsoft.Json.Linq;
 
@@ -23,7 +22,7 @@ namespace ZallaNix.MCP.Tools
                 var uidoc = DocumentTarget.Resolve(uiapp, args);
                 DocumentTarget.EnsureDmConfigured(uidoc);
                 var doc = uidoc.Document;
-                var view = OneLineViewShared.ResolveView(doc, args, supplyAllowed: false);
+                var view = OneLineViewShared.ResolveView(doc, args, false);
                 // panelId names the root of the diagram to check the view against: it is only
                 // meaningful alongside viewId.
                 if (panelId.HasValue && view == null)
@@ -33,7 +32,7 @@ namespace ZallaNix.MCP.Tools
                 }
                 var root = panelId.HasValue ? OneLineToolsShared.ResolvePanel(doc, panelId.Value) : null;
                 using (new OneLineDiagram.Caches())
-                using (new DistributionEquipment.Caches(ensureCircuits: true))
+                using (new DistributionEquipment.Caches(true))
                 {
                     return Find(doc, view, root, max);
                 }

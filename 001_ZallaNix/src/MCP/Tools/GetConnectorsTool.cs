@@ -73,7 +73,7 @@ namespace ZallaNix.MCP.Tools
                 // The transaction group is started and then rolled back. Anything Revit might
                 // touch while properties are read is discarded. Warnings and dialogs are
                 // suppressed so a read never blocks on UI.
-                using (new SuppressRevitWarnings(doc.Application, enableAfter: true))
+                using (new SuppressRevitWarnings(doc.Application, true))
                 using (new SuppressRevitDialogs(uiapp))
                 using (var group = new TransactionGroup(doc, "Get connectors (MCP, read-only)"))
                 {

@@ -56,7 +56,7 @@ namespace ZallaNix.MCP.Tools
 
                 // ComputeReferences must be true, otherwise Face.Reference is null for every face
                 // and nothing would be listed.
-                GeometryElement geom = el.get_Geometry(new Options { ComputeReferences = true, IncludeNonVisibleObjects = false, DetailLevel = ViewDetailLevel.Fine });
+                GeometryElement geom = el.get_Geometry(new Autodesk.Revit.DB.Options { ComputeReferences = true, IncludeNonVisibleObjects = false, DetailLevel = ViewDetailLevel.Fine });
                 if (geom == null) throw new McpException(-32003, $"Element {elementId} has no geometry (Options.ComputeReferences returned null).",
                     new JObject { ["kind"] = "NoGeometry" });
 

@@ -69,7 +69,7 @@ namespace ZallaNix.MCP.Tools
                 UIDocument uidoc = DocumentTarget.Resolve(uiapp, args);
                 DocumentTarget.EnsureDmConfigured(uidoc);
                 Document doc = uidoc.Document;
-                View view = OneLineViewShared.ResolveView(doc, args, oneLineOnly: true);
+                View view = OneLineViewShared.ResolveView(doc, args, true);
                 // The cast assumes a one-line view is a drafting view, which ResolveView with
                 // oneLineOnly is relied on to give.
                 OneLineToolsShared.EnforceScale((ViewDrafting)view, args.Value<bool?>("ignoreScaleWarning") == true);
@@ -148,7 +148,7 @@ namespace ZallaNix.MCP.Tools
 
                     FamilySymbol ocpSymbol = null, ocpInitSymbol = null;
                     if (!string.IsNullOrEmpty(ocpFile))
-                        OneLineDiagram.LoadFeederSegmentGraphic(ocpFile, ocpType, doc, out ocpSymbol, out ocpInitSymbol);
+                        OneLineDiagram.LoadFeederSegmentGraphic(ocpFile, ocpType, doc, out ocpSymbol, out ocpInitSymbol, false);
                     // The OCP may still be missing after loading; the first leg then falls back to
                     // the default segment graphic and no minimum length applies.
                     bool haveOcp = ocpSymbol != null && ocpSymbol.IsValidObject;

@@ -12,6 +12,7 @@ using Newtonsoft.Json.Linq;
 
 namespace ZallaNix.MCP.Tools
 {
+    using Options = Autodesk.Revit.DB.Options;
     /// <summary>Places a FamilySymbol at a point: on a level, a host element, a named face or a work plane.</summary>
     internal static class InsertFamilyInstanceTool
     {
@@ -118,7 +119,7 @@ namespace ZallaNix.MCP.Tools
             JObject normalSpec = args["workPlaneNormal"] as JObject;
             if (normalSpec != null)
             {
-                XYZ wn = ArgParse.ReadVector(normalSpec, "workPlaneNormal", nonzero: true);
+                XYZ wn = ArgParse.ReadVector(normalSpec, "workPlaneNormal", allowZero: false);
                 if (wn.GetLength() < 1e-9)
                     throw new McpException(InvalidParams, "workPlaneNormal must not be zero.");
                 wn = wn.Normalize();

@@ -141,7 +141,7 @@ namespace ZallaNix.MCP.Tools
                 // step by Assimilate; RollBack in the catch blocks undoes all of it.
                 using (new DMUtil.WorkeshareCaches())
                 using (var writeScope = new McpWriteScope(uiapp,
-                    expectedChanges: 1))
+                    1))
                 using (var tgr = new TransactionGroup(doc, "Insert panel schedules"))
                 {
                     tgr.Start();

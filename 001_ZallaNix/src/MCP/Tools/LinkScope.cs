@@ -32,7 +32,7 @@ namespace ZallaNix.MCP.Tools
         public XYZ PointFromHost(XYZ p) => IsLink ? ToHost.Inverse.OfPoint(p) : p;
 
         /// <summary>linkInstanceId absent → the host, exactly as before. Present → that link instance's linked document (must be a loaded RevitLinkInstance). A family document has no links, so it is refused here rather than found empty.</summary>
-        public static LinkScope Open(Document host, long? linkInstanceId)
+        public static LinkScope Open(Document host, long? linkInstanceId = null)
         {
             // Doc starts as the host, so an absent id returns a scope with no Instance, IsLink is
             // false and both point conversions pass points through.

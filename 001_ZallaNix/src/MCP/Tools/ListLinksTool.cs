@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using Autodesk.Revit.DB;
-using ZallaNix.Rooms;
 using ZallaNix.Utilities.Extensions;
 using Newtonsoft.Json.Linq;
 

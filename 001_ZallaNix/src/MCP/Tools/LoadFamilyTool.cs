@@ -233,7 +233,7 @@ namespace ZallaNix.MCP.Tools
                 {
                     if (d == null || !d.IsValidObject || !d.IsFamilyDocument) continue;
                     // Family documents opened from a project are never a reload source.
-                    if (ZallaNix.MCP.Tools.FamilyDocOrigin.IsFromProject(d)) continue;
+                    if (ZallaNix.MCP.FamilyDocOrigin.IsFromProject(d)) continue;
                     if (!string.IsNullOrEmpty(d.PathName)
                         && string.Equals(d.PathName, filePath, StringComparison.OrdinalIgnoreCase))
                     { famDoc = d; break; }

@@ -2,7 +2,7 @@ using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Events;
 using ZallaNix.Utilities.Extensions;
-using static OneLineDiagram;
+using static ZallaNix.OneLineDiagram;
 using System.Collections.Generic;
 using System.Linq;
 

@@ -313,7 +313,7 @@ namespace ZallaNix.MCP.Tools
         /// The open end of <paramref name="startEl"/> that lies nearest any open
         /// end of <paramref name="endEl"/>; null unless both elements are given.
         /// </summary>
-        public static XYZ PairedStartHint(Element startEl, Element endEl, MepCurveKind kind, MEPSystemType prefer)
+        public static XYZ PairedStartHint(Element startEl, Element endEl, MepCurveKind kind, MEPSystemType prefer = null)
         {
             if (startEl == null || endEl == null) return null;
             var starts = OpenConnectors(startEl, kind, "startElementId", prefer, out _);
@@ -1340,7 +1340,7 @@ namespace ZallaNix.MCP.Tools
             var ray = Line.CreateBound(from, from + dir * 1000.0);
             XYZ best = null;
             double bestT = double.MaxValue;
-            var opts = new Options { DetailLevel = ViewDetailLevel.Fine };
+            var opts = new Autodesk.Revit.DB.Options { DetailLevel = ViewDetailLevel.Fine };
             foreach (var solid in Solids(e.get_Geometry(opts)))
                 foreach (Face face in solid.Faces)
                 {

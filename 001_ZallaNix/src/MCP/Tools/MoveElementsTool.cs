@@ -1,6 +1,5 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using ZallaNix.Services;
 using ZallaNix.Utilities.Extensions;
 using Newtonsoft.Json.Linq;
 using System;
@@ -120,7 +119,7 @@ namespace ZallaNix.MCP.Tools
                 var requestedLines = moveIds.ToDictionary(id => id.GetIdValue(), id => TransformHelpers.ProbeLine(doc.GetElement(id)));
 
                 McpWriteScope scope = null;
-                using (scope = new McpWriteScope(uiapp, commits: 1))
+                using (scope = new McpWriteScope(uiapp, 1))
                 using (var group = new TransactionGroup(doc, "Move elements"))
                 {
                     group.Start();

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
-using ZallaNix.Services;
 using ZallaNix.Utilities.Extensions;
 using Newtonsoft.Json.Linq;
 using DB = Autodesk.Revit.DB;
@@ -247,7 +246,7 @@ namespace ZallaNix.MCP.Tools
                                 throw CircuitToolsShared.WireNetworkMergeError(doc, targetCircuit, unrequestedAdded, requestedElements, "edit_circuits op move_devices");
                             // Serialized after the second regenerate and before commit, so it
                             // shows the final membership, including any allowed merged members.
-                            serialized = CircuitToolsShared.CircuitToJson(targetCircuit, includeMemberIds: true);
+                            serialized = CircuitToolsShared.CircuitToJson(targetCircuit, true);
                             // Seed the target's Revit rating from DM's data.
                             CircuitToolsShared.SeedRevitRatingFromDm(targetCircuit);
                             scope.Commit(tx, "Move to circuit");

@@ -5,6 +5,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.Exceptions;
 using Autodesk.Revit.UI;
 using Newtonsoft.Json.Linq;
+using ZallaNix.Utilities.Extensions;
 
 namespace ZallaNix.MCP.Tools
 {
@@ -102,22 +103,22 @@ namespace ZallaNix.MCP.Tools
 						}
 						try
 						{
-							DocumentTarget.ActivationResult result;
+							DocumentTarget.ActivationResult activation;
 							string why;
 							// Dialogs are suppressed only for the activation call.
 							using (new SuppressRevitDialogs(uiApplication, 1001))
 							{
-								result = DocumentTarget.ActivateView(uiApplication, open, activationView, out why);
+								activation = DocumentTarget.ActivateView(uiApplication, open, activationView, out why);
 							}
 
 							// A pending activation is reported as such (activationPending), not as activated.
-							bool flipped = result == DocumentTarget.ActivationResult.Applied;
+							bool flipped = activation == DocumentTarget.ActivationResult.Applied;
 							described["activated"] = flipped;
-							described["activationPending"] = result == DocumentTarget.ActivationResult.Pending;
+							described["activationPending"] = activation == DocumentTarget.ActivationResult.Pending;
 							described["activationViewId"] = activationView.Id.GetIdValue();
 							described["note"] = flipped
 								? "Already open; brought to the front on view " + activationView.Id.GetIdValue() + " ('" + activationView.Name + "')."
-								: result == DocumentTarget.ActivationResult.Pending
+								: activation == DocumentTarget.ActivationResult.Pending
 									? why
 									: "Already open, but it could not be brought to the front. " + why;
 							// isActive is overwritten with the activation outcome, because the
@@ -151,7 +152,7 @@ namespace ZallaNix.MCP.Tools
 				try
 				{
 					// Warnings and dialogs raised while opening are suppressed so the open does not wait on the user.
-					using (new SuppressRevitWarnings(uiApplication.Application, suppressOpenDialogs: true))
+					using (new SuppressRevitWarnings(uiApplication.Application, true))
 					{
 						// Inside the suppression scope the open does not wait on the user to
 						// dismiss a dialog.

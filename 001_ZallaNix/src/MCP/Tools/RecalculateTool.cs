@@ -104,7 +104,7 @@ namespace ZallaNix.MCP.Tools
             JObject cost = null;
             // Everything needing the document runs in this one main-thread call; its results are
             // carried out through cost and isWorkshared.
-            JObject skipped = await RevitDispatcher.RunAsync(uiapp =>
+            JObject skipped = (JObject)await RevitDispatcher.RunAsync(uiapp =>
             {
                 var uidoc = DocumentTarget.Resolve(uiapp, Doc(document));
                 DocumentTarget.EnsureDmConfigured(uidoc);

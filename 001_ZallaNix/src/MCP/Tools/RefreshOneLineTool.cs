@@ -3,7 +3,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Autodesk.Revit.DB;
 using ZallaNix.Utilities.Extensions;
-using ZallaNix.Utilities.Other;
 using Newtonsoft.Json.Linq;
 
 namespace ZallaNix.MCP.Tools

@@ -74,7 +74,7 @@ namespace ZallaNix.MCP.Tools
 
                 JObject resultJson = null;
                 McpWriteScope scope = null;
-                using (scope = new McpWriteScope(uiapp, minBubble: FailureSeverity.Warning))
+                using (scope = new McpWriteScope(uiapp, 1))
                 {
                     using var group = new TransactionGroup(doc, "Remove from circuit");
                     group.Start();
@@ -96,7 +96,7 @@ namespace ZallaNix.MCP.Tools
 
                             // Removing everything leaves an invalid handle; otherwise re-read membership to surface the remainder.
                             if (circuit.IsValidObject)
-                                resultJson = CircuitToolsShared.CircuitToJson(circuit, withDm: true);
+                                resultJson = CircuitToolsShared.CircuitToJson(circuit, true);
                             scope.Commit(tx, "Remove from circuit");
                         }
 

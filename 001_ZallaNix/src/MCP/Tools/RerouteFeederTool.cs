@@ -62,7 +62,7 @@ namespace ZallaNix.MCP.Tools
                 UIDocument uidoc = DocumentTarget.Resolve(uiapp, args);
                 DocumentTarget.EnsureDmConfigured(uidoc);
                 Document doc = uidoc.Document;
-                View view = OneLineViewShared.ResolveView(doc, args, forEdit: true);
+                View view = OneLineViewShared.ResolveView(doc, args, true);
                 ElectricalSystem circuit = (doc.GetElement(circuitId.MakeElementId()) as ElectricalSystem)
                     ?? throw new McpException(-32002, $"circuitId {circuitId} is not a circuit.",
                         new JObject { ["kind"] = "NotFound" });

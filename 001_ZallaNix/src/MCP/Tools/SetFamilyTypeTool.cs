@@ -31,7 +31,7 @@ namespace ZallaNix.MCP.Tools {
             bool stopOnError = args.Value<bool?>("stopOnError") ?? false;
 
             return RevitDispatcher.RunAsync(uiapp => {
-                using (var scope = new McpWriteScope(uiapp, McpWriteScope.EditCategory.FamilyTypeParameters)) {
+                using (var scope = new McpWriteScope(uiapp, 1)) {
                     var doc = DocumentTarget.ResolveFamilyDocument(uiapp, args);
                     // The document is resolved inside the write scope, so a resolution failure
                     // also passes through the scope's disposal.

@@ -67,7 +67,7 @@ namespace ZallaNix.MCP.Tools
                     DocumentTarget.EnsureDmConfigured(uidoc);
                     var scoped = new[] { new McpFieldEdit(elementId, new JObject { [fieldKey] = value }) };
                     JObject panelResult = PanelEdit.PanelEditService.SetMany(uidoc, scoped, "panel",
-                        includeAssumedDefaults: false, format: "compact", force: false);
+                        false, "compact", false);
 
                     var panels = panelResult["panels"] as JArray;
                     var row = panels?.FirstOrDefault() as JObject;

@@ -155,7 +155,7 @@ namespace ZallaNix.MCP.Tools
             var faces = new List<PlanarFace>();
             // Including non-visible objects brings in solids that would otherwise be hidden;
             // references are computed so that FaceToward can keep only pickable faces.
-            GeometryElement geom = e.get_Geometry(new Options { ComputeReferences = true, IncludeNonVisibleObjects = true });
+            GeometryElement geom = e.get_Geometry(new Autodesk.Revit.DB.Options { ComputeReferences = true, IncludeNonVisibleObjects = true });
             if (geom == null) return faces;
             foreach (GeometryObject go in geom)
             {

@@ -1,6 +1,5 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Mechanical;
-using ZallaNix.MCP.TargetResolution;
 using ZallaNix.Utilities.Extensions;
 using Newtonsoft.Json.Linq;
 

@@ -140,7 +140,7 @@ namespace ZallaNix.MCP.Tools
 
             return RevitDispatcher.RunAsync(uiapp =>
             {
-                DocumentTarget target = DocumentTarget.Resolve(uiapp, args);
+                var target = DocumentTarget.Resolve(uiapp, args);
                 // a link has its own connector ids and systems, so read its document and map points back to host coordinates
                 LinkScope scope = LinkScope.Open(target.Document, linkInstanceId);
                 Document doc = scope.Doc;

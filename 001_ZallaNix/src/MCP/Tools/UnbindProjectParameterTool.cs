@@ -74,7 +74,7 @@ namespace ZallaNix.MCP.Tools
                 var categories = ProjectParameterCommon.CategoriesOf(binding);
                 // The snapshot is taken before Remove, because after removal the element count and
                 // the binding details can no longer be read.
-                var was = ProjectParameterCommon.BoundJson(entry, includeElementCount: true);
+                var was = ProjectParameterCommon.BoundJson(entry, true);
 
                 using (var write = new McpWriteScope(uiapp, 1))
                 {

@@ -88,7 +88,7 @@ namespace ZallaNix.MCP.Tools
 
                 using (new DMUtil.WorkeshareCaches())
                 using (var writeScope = new McpWriteScope(uiapp,
-                    expectedChanges: 1))
+                    1))
                 using (var tgr = new TransactionGroup(doc, "Update panel schedules"))
                 {
                     tgr.Start();

@@ -94,7 +94,7 @@ namespace ZallaNix.MCP.Tools
                         string name = namePrefix + ViewFilterShared.SafeName(group.Label);
 
                         var filter = ViewFilterShared.Upsert(doc, name, categories,
-                            ViewFilterShared.RuleFilter(gp, group, negate: false), out bool created);
+                            ViewFilterShared.RuleFilter(gp, group, false), out bool created);
                         ours.Add(filter.Id);
 
                         var ogs = ViewFilterShared.ColorOverride(colors[i], solidId, fill);
@@ -295,7 +295,7 @@ namespace ZallaNix.MCP.Tools
                         // The negated rule matches every element whose value is not this group's.
                         // Hiding that filter leaves only this value visible.
                         var hideFilter = ViewFilterShared.Upsert(doc, hideNot + ViewFilterShared.SafeName(group.Label),
-                            categories, ViewFilterShared.RuleFilter(gp, group, negate: true), out _);
+                            categories, ViewFilterShared.RuleFilter(gp, group, true), out _);
                         if (!view.IsFilterApplied(hideFilter.Id)) view.AddFilter(hideFilter.Id);
                         view.SetFilterVisibility(hideFilter.Id, false);
 
@@ -304,7 +304,7 @@ namespace ZallaNix.MCP.Tools
                         if (color)
                         {
                             var showFilter = ViewFilterShared.Upsert(doc, showEq + ViewFilterShared.SafeName(group.Label),
-                                categories, ViewFilterShared.RuleFilter(gp, group, negate: false), out _);
+                                categories, ViewFilterShared.RuleFilter(gp, group, false), out _);
                             if (!view.IsFilterApplied(showFilter.Id)) view.AddFilter(showFilter.Id);
                             // The fill takes effect only when solidId is a valid pattern.
                             view.SetFilterOverrides(showFilter.Id,

@@ -145,7 +145,7 @@ namespace ZallaNix.MCP.Tools {
                 // dispatcher passes.
                 UIView uv = FindOpen(uidoc, view.Id);
                 if (uv == null) throw new McpException(-32003,
-                    "View '" + DmExtensions.SafeName(view) + "' is not open (it was closed before it "
+                    "View '" + RoomToolsShared.SafeName(view) + "' is not open (it was closed before it "
                     + "could be zoomed).", new JObject { ["kind"] = "ViewNotOpen" });
 
                 string action;
@@ -154,13 +154,13 @@ namespace ZallaNix.MCP.Tools {
                     else if (factor.HasValue) { uv.Zoom(factor.Value); action = "zoomFactor"; }
                     else { uv.ZoomAndCenterRectangle(min, max); action = region != null ? "region" : "elementIds"; }
                 } catch (System.Exception ex) {
-                    throw new McpException(-32000, "Revit could not zoom view '" + DmExtensions.SafeName(view)
+                    throw new McpException(-32000, "Revit could not zoom view '" + RoomToolsShared.SafeName(view)
                         + "' (" + view.ViewType + "): " + ex.Message,
                         new JObject { ["kind"] = "RevitApiFailed" });
                 }
 
                 JObject o = new JObject {
-                    ["viewId"] = DmExtensions.GetIdValue(view.Id), ["viewName"] = DmExtensions.SafeName(view),
+                    ["viewId"] = DmExtensions.GetIdValue(view.Id), ["viewName"] = RoomToolsShared.SafeName(view),
                     ["action"] = action, ["opened"] = opened,
                     ["isActiveView"] = uidoc.ActiveView?.Id == view.Id
                 };

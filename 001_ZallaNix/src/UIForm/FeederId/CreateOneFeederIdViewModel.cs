@@ -1,5 +1,4 @@
 using Autodesk.Revit.DB;
-using PLUSManaged;
 using ZallaNix.UIForm.Custom;
 using System;
 using System.Collections.ObjectModel;

@@ -6,7 +6,7 @@ using Autodesk.Revit.DB;
 using ZallaNix.Utilities.Extensions;
 
 using BasicCollectorFilters;
-using OneLineDiagram;
+using static ZallaNix.OneLineDiagram;
 using System.Windows;
 
 namespace ZallaNix.UIForm.Quality_Control_Fields

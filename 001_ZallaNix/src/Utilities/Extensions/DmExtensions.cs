@@ -794,7 +794,7 @@ public static class DmExtensions
 
 	/// <summary>Constructs an ElementId from a 64-bit value.
 	/// Throws MCP -32602 if the value doesn't fit in 32 bits.</summary>
-	public static ElementId MakeElementId(long v)
+	public static ElementId MakeElementId(this long v)
 	{
 		if (v < int.MinValue || v > int.MaxValue)
 			throw new ZallaNix.MCP.McpException(-32602, $"ElementId value {v} is out of range for a 32-bit Revit ElementId.");

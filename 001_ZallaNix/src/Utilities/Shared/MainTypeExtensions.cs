@@ -1,6 +1,6 @@
 namespace ZallaNix.Utilities.Shared
 {
-    using DistributionEquipmentShared;
+    using static DistributionEquipmentShared;
 
     public static class MainTypeExtensions
     {

@@ -93,7 +93,7 @@ namespace ZallaNix.Utilities.Units
         /// Any type without an entry, including the area types, falls back to "N/A", the same text
         /// as CUSTOM.
         /// </summary>
-        public static string GetAbbreviation(DMUnitType unitType)
+        public static string GetAbbreviation(this DMUnitType unitType)
         {
             if (DisplayAbbreviations.TryGetValue(unitType, out string description))
             {
@@ -152,7 +152,7 @@ namespace ZallaNix.Utilities.Units
         /// Relies on the enum member names matching Revit's type catalog strings exactly; a unit
         /// with no matching member becomes CUSTOM rather than throwing.
         /// </summary>
-        public static DMUnitType ForgeTypeIdToDmUnitType(Autodesk.Revit.DB.ForgeTypeId unitTypeId)
+        public static DMUnitType ForgeTypeIdToDmUnitType(this Autodesk.Revit.DB.ForgeTypeId unitTypeId)
         {
             var typeId = Autodesk.Revit.DB.UnitUtils.GetTypeCatalogStringForUnit(unitTypeId);
             if (Enum.TryParse<DMUnitType>(typeId, out var dmUnitType))
@@ -335,7 +335,7 @@ namespace ZallaNix.Utilities.Units
         /// becomes 0.5 ft, then 0.1524 m, then 152.4 mm. Pairs it cannot classify return the value
         /// unchanged.
         /// </summary>
-        public static double ConvertUnit(double value, DMUnitType fromType, DMUnitType toType)
+        public static double ConvertUnit(this double value, DMUnitType fromType, DMUnitType toType)
         {
             var returnValue = value;
             if (fromType == toType)

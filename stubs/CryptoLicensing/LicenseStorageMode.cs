@@ -1,0 +1,8 @@
+// Stand-in for LogicNP.CryptoLicensing.LicenseStorageMode: where a licence would be kept.
+namespace LogicNP.CryptoLicensing
+{
+    public enum LicenseStorageMode
+    {
+        ToRegistry
+    }
+}

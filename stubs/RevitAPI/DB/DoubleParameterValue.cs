@@ -1,0 +1,17 @@
+// Stand-in for the Revit API (not the real Autodesk assembly): written from the calls in this repository only.
+namespace Autodesk.Revit.DB
+{
+    public class DoubleParameterValue : ParameterValue
+    {
+        public DoubleParameterValue()
+        {
+        }
+
+        public DoubleParameterValue(double value)
+        {
+            Value = value;
+        }
+
+        public double Value { get; set; }
+    }
+}

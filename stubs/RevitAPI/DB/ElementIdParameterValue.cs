@@ -1,0 +1,17 @@
+// Stand-in for the Revit API (not the real Autodesk assembly): written from the calls in this repository only.
+namespace Autodesk.Revit.DB
+{
+    public class ElementIdParameterValue : ParameterValue
+    {
+        public ElementIdParameterValue()
+        {
+        }
+
+        public ElementIdParameterValue(ElementId value)
+        {
+            Value = value;
+        }
+
+        public ElementId Value { get; set; }
+    }
+}

@@ -1,0 +1,33 @@
+// Stand-in for the Revit API (not the real Autodesk assembly): written from the calls in this repository only.
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Autodesk.Revit.DB
+{
+    /// <summary>Elements whose parameters pass every rule.</summary>
+    public class ElementParameterFilter : ElementFilter
+    {
+        private readonly List<FilterRule> rules;
+
+        public ElementParameterFilter(FilterRule rule) : this(new List<FilterRule> { rule }, false)
+        {
+        }
+
+        public ElementParameterFilter(FilterRule rule, bool inverted) : this(new List<FilterRule> { rule }, inverted)
+        {
+        }
+
+        public ElementParameterFilter(IList<FilterRule> rules) : this(rules, false)
+        {
+        }
+
+        public ElementParameterFilter(IList<FilterRule> rules, bool inverted) : base(inverted)
+        {
+            this.rules = rules.ToList();
+        }
+
+        public IList<FilterRule> GetRules() => rules.ToList();
+
+        internal override bool Test(Element element) => rules.All(r => r.Passes(element));
+    }
+}

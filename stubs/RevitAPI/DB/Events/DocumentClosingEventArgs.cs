@@ -1,0 +1,15 @@
+// Stand-in for the Revit API (not the real Autodesk assembly): written from the calls in this repository only.
+using System;
+
+namespace Autodesk.Revit.DB.Events
+{
+    public class DocumentClosingEventArgs : EventArgs
+    {
+        internal DocumentClosingEventArgs(Document document)
+        {
+            Document = document;
+        }
+
+        public Document Document { get; }
+    }
+}

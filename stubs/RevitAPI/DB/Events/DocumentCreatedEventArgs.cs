@@ -1,0 +1,18 @@
+// Stand-in for the Revit API (not the real Autodesk assembly): written from the calls in this repository only.
+using System;
+
+namespace Autodesk.Revit.DB.Events
+{
+    public class DocumentCreatedEventArgs : EventArgs
+    {
+        internal DocumentCreatedEventArgs(Document document, RevitAPIEventStatus status)
+        {
+            Document = document;
+            Status = status;
+        }
+
+        public Document Document { get; }
+
+        public RevitAPIEventStatus Status { get; }
+    }
+}

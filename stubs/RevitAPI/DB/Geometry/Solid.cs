@@ -1,0 +1,19 @@
+// Stand-in for the Revit API (not the real Autodesk assembly): written from the calls in this repository only.
+using System;
+
+namespace Autodesk.Revit.DB
+{
+    /// <summary>Solids come only from Revit's solid modeller, which the stand-in does not have.</summary>
+    public abstract class Solid : GeometryObject
+    {
+        public double Volume => throw new NotSupportedException("Solid.Volume");
+        public FaceArray Faces => throw new NotSupportedException("Solid.Faces");
+        public EdgeArray Edges => throw new NotSupportedException("Solid.Edges");
+
+        public GeometryObject GetGeometryObjectFromReference(Reference reference) =>
+            throw new NotSupportedException("Solid.GetGeometryObjectFromReference");
+
+        public SolidCurveIntersection IntersectWithCurve(Curve curve, SolidCurveIntersectionOptions options) =>
+            throw new NotSupportedException("Solid.IntersectWithCurve");
+    }
+}

@@ -1,0 +1,37 @@
+// Stand-in for the Revit API (not the real Autodesk assembly): written from the calls in this repository only.
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Autodesk.Revit.DB
+{
+    /// <summary>A line or arc drawn as an element: its curve is its location.</summary>
+    public abstract class CurveElement : Element
+    {
+        private ElementId lineStyleId = ElementId.InvalidElementId;
+
+        protected CurveElement(Document document, Curve curve) : base(document)
+        {
+            Location = new LocationCurve { Curve = curve };
+        }
+
+        public abstract CurveElementType CurveElementType { get; }
+
+        public Curve GeometryCurve => (Location as LocationCurve)?.Curve;
+
+        public void SetGeometryCurve(Curve curve, bool overrideJoins) => Location = new LocationCurve { Curve = curve };
+
+        public Element LineStyle
+        {
+            get => Document.GetElement(lineStyleId);
+            set => lineStyleId = value?.Id ?? ElementId.InvalidElementId;
+        }
+
+        /// <summary>The line styles: the projection styles of the subcategories of Lines.</summary>
+        public ICollection<ElementId> GetLineStyleIds() =>
+            Document.Elements.OfType<GraphicsStyle>()
+                .Where(g => g.GraphicsStyleType == GraphicsStyleType.Projection && g.GraphicsStyleCategory?.Parent?.Id.Value == (long)BuiltInCategory.OST_Lines)
+                .Select(g => g.Id).ToList();
+
+        public Reference GetEndPointReference(int index) => throw new System.NotSupportedException("CurveElement.GetEndPointReference");
+    }
+}

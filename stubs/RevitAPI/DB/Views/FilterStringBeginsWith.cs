@@ -1,0 +1,10 @@
+// Stand-in for the Revit API (not the real Autodesk assembly): written from the calls in this repository only.
+using System;
+
+namespace Autodesk.Revit.DB
+{
+    public class FilterStringBeginsWith : FilterStringRuleEvaluator
+    {
+        internal override bool Evaluate(string value, string ruleString, StringComparison comparison) => value.StartsWith(ruleString, comparison);
+    }
+}

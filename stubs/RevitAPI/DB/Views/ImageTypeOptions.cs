@@ -1,0 +1,17 @@
+// Stand-in for the Revit API (not the real Autodesk assembly): written from the calls in this repository only.
+namespace Autodesk.Revit.DB
+{
+    public class ImageTypeOptions
+    {
+        public ImageTypeOptions(string path, bool useRelativePath, ImageTypeSource sourceType)
+        {
+            Path = path;
+            UseRelativePath = useRelativePath;
+            SourceType = sourceType;
+        }
+
+        public string Path { get; set; }
+        public bool UseRelativePath { get; set; }
+        public ImageTypeSource SourceType { get; set; }
+    }
+}

@@ -1,0 +1,19 @@
+// Stand-in for the Revit API (not the real Autodesk assembly): written from the calls in this repository only.
+namespace Autodesk.Revit.DB
+{
+    public enum ScheduleFilterType
+    {
+        Equal,
+        NotEqual,
+        GreaterThan,
+        GreaterThanOrEqual,
+        LessThan,
+        LessThanOrEqual,
+        Contains,
+        NotContains,
+        BeginsWith,
+        NotBeginsWith,
+        EndsWith,
+        NotEndsWith
+    }
+}

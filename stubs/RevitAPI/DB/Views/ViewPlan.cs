@@ -1,0 +1,37 @@
+// Stand-in for the Revit API (not the real Autodesk assembly): written from the calls in this repository only.
+using System;
+
+namespace Autodesk.Revit.DB
+{
+    public class ViewPlan : View
+    {
+        private PlanViewRange viewRange = new PlanViewRange();
+
+        private ViewPlan(Document document, ViewType viewType) : base(document, viewType)
+        {
+        }
+
+        /// <summary>A floor or ceiling plan of the level, as the view family type names.</summary>
+        public static ViewPlan Create(Document document, ElementId viewFamilyTypeId, ElementId levelId)
+        {
+            var type = document.GetElement(viewFamilyTypeId) as ViewFamilyType
+                       ?? throw new ArgumentException("The id is not a view family type.", nameof(viewFamilyTypeId));
+            var viewType = type.ViewFamily switch
+            {
+                ViewFamily.FloorPlan => ViewType.FloorPlan,
+                ViewFamily.CeilingPlan => ViewType.CeilingPlan,
+                _ => throw new ArgumentException("The view family type is not a plan type.", nameof(viewFamilyTypeId))
+            };
+            var view = new ViewPlan(document, viewType) { GenLevel = document.GetElement(levelId) as Level };
+            view.SetTypeId(viewFamilyTypeId);
+            return view;
+        }
+
+        /// <summary>Nothing sets an underlay, so there is none.</summary>
+        public ElementId GetUnderlayBaseLevel() => ElementId.InvalidElementId;
+
+        public PlanViewRange GetViewRange() => new PlanViewRange(viewRange);
+
+        public void SetViewRange(PlanViewRange newViewRange) => viewRange = new PlanViewRange(newViewRange);
+    }
+}

@@ -1,0 +1,20 @@
+// Stand-in for the Revit API (not the real Autodesk assembly): written from the calls in this repository only.
+namespace Autodesk.Revit.DB
+{
+    public enum ViewType
+    {
+        AreaPlan,
+        CeilingPlan,
+        DraftingView,
+        DrawingSheet,
+        EngineeringPlan,
+        FloorPlan,
+        Legend,
+        PanelSchedule,
+        ProjectBrowser,
+        Schedule,
+        Section,
+        SystemBrowser,
+        ThreeD
+    }
+}

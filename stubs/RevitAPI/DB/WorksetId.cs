@@ -1,0 +1,29 @@
+// Stand-in for the Revit API (not the real Autodesk assembly): written from the calls in this repository only.
+using System;
+
+namespace Autodesk.Revit.DB
+{
+    public class WorksetId : IEquatable<WorksetId>
+    {
+        public WorksetId(int id)
+        {
+            IntegerValue = id;
+        }
+
+        public static WorksetId InvalidWorksetId { get; } = new WorksetId(-1);
+
+        public int IntegerValue { get; }
+
+        public bool Equals(WorksetId other) => other is not null && other.IntegerValue == IntegerValue;
+
+        public override bool Equals(object obj) => Equals(obj as WorksetId);
+
+        public override int GetHashCode() => IntegerValue;
+
+        public override string ToString() => IntegerValue.ToString();
+
+        public static bool operator ==(WorksetId a, WorksetId b) => a is null ? b is null : a.Equals(b);
+
+        public static bool operator !=(WorksetId a, WorksetId b) => !(a == b);
+    }
+}

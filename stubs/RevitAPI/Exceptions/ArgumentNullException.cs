@@ -1,0 +1,14 @@
+// Stand-in for the Revit API (not the real Autodesk assembly): written from the calls in this repository only.
+namespace Autodesk.Revit.Exceptions
+{
+    public class ArgumentNullException : ArgumentException
+    {
+        public ArgumentNullException()
+        {
+        }
+
+        public ArgumentNullException(string message) : base(message)
+        {
+        }
+    }
+}

@@ -1,0 +1,14 @@
+// Stand-in for the Revit API (not the real Autodesk assembly): written from the calls in this repository only.
+namespace Autodesk.Revit.Exceptions
+{
+    public class RevitServerInternalException : ApplicationException
+    {
+        public RevitServerInternalException()
+        {
+        }
+
+        public RevitServerInternalException(string message) : base(message)
+        {
+        }
+    }
+}

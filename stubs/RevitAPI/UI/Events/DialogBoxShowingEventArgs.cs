@@ -1,0 +1,23 @@
+// Stand-in for the Revit API (not the real Autodesk assembly): written from the calls in this repository only.
+using System;
+
+namespace Autodesk.Revit.UI.Events
+{
+    public class DialogBoxShowingEventArgs : EventArgs
+    {
+        public DialogBoxShowingEventArgs(string dialogId)
+        {
+            DialogId = dialogId;
+        }
+
+        public string DialogId { get; }
+
+        /// <summary>The result a handler chose instead of showing the dialog; null when none did.</summary>
+        public int? OverriddenResult { get; private set; }
+
+        public void OverrideResult(int resultCode)
+        {
+            OverriddenResult = resultCode;
+        }
+    }
+}

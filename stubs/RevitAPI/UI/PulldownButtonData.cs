@@ -1,0 +1,11 @@
+// Stand-in for the Revit API (not the real Autodesk assembly): written from the calls in this repository only.
+namespace Autodesk.Revit.UI
+{
+    public class PulldownButtonData : RibbonItemData
+    {
+        public PulldownButtonData(string name, string text)
+            : base(name, text)
+        {
+        }
+    }
+}

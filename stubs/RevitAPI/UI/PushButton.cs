@@ -1,0 +1,20 @@
+// Stand-in for the Revit API (not the real Autodesk assembly): written from the calls in this repository only.
+namespace Autodesk.Revit.UI
+{
+    public class PushButton : RibbonItem
+    {
+        internal PushButton(PushButtonData data)
+            : base(data)
+        {
+            AssemblyName = data.AssemblyName;
+            ClassName = data.ClassName;
+            AvailabilityClassName = data.AvailabilityClassName;
+        }
+
+        public string AssemblyName { get; }
+
+        public string ClassName { get; }
+
+        public string AvailabilityClassName { get; }
+    }
+}

@@ -1,0 +1,14 @@
+// Stand-in for Segment.Model.Options: what goes with a message besides its fields.
+namespace Segment.Model
+{
+    public class Options
+    {
+        public Context Context { get; private set; }
+
+        public Options SetContext(Context context)
+        {
+            Context = context;
+            return this;
+        }
+    }
+}
