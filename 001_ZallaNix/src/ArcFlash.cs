@@ -2340,7 +2340,7 @@ namespace ZallaNix
                 if (view.Name == sTitle)
                 {
                     // Show the schedule view and exit.
-                    uidoc.ActiveView = (View)view;
+                    uidoc.ActiveView = (Autodesk.Revit.DB.View)view;
                     return;
                 }
             }

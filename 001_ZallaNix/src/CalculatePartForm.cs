@@ -6,6 +6,7 @@ using System.Windows.Forms;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.UI;
+using ZallaNix.Utilities.Extensions;
 
 
 namespace ZallaNix
@@ -34,7 +35,7 @@ namespace ZallaNix
         /// </summary>
         private System.ComponentModel.IContainer components = null;
 
-        public CalculatePartForm(UIDocument _uidoc, Rectangle rectMainWindow) : base("CalculatePartForm")
+        public CalculatePartForm(UIDocument _uidoc, System.Drawing.Rectangle rectMainWindow) : base("CalculatePartForm")
         {
             InitializeComponent();
             Restore(rectMainWindow);
@@ -101,7 +102,7 @@ namespace ZallaNix
                 TreeNode nodeExpanded = AddPanelToTree(treePanel.Nodes, panel, null, iActivePanelId);
                 // The node just added is always the last root node, so this greys exactly the
                 // unused panel.
-                treePanel.Nodes[treePanel.Nodes.Count - 1].ForeColor = Color.DarkGray;
+                treePanel.Nodes[treePanel.Nodes.Count - 1].ForeColor = System.Drawing.Color.DarkGray;
                 if (nodeExpanded != null)
                 {
                     node = nodeExpanded;

@@ -2249,7 +2249,7 @@ namespace ZallaNix
             }
         }
 
-        public static string GetDeviceDescription(FamilyInstance device, ElectricalSystem es)
+        public static string GetDeviceDescription(FamilyInstance device, ElectricalSystem es = null)
         {
             string sReturn = "";
             if (device == null)

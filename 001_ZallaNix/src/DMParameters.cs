@@ -2954,7 +2954,7 @@ namespace ZallaNix
                 }
             }
 
-            TaskDialog td = new TaskDialog(programName);
+            Autodesk.Revit.UI.TaskDialog td = new Autodesk.Revit.UI.TaskDialog(programName);
             td.TitleAutoPrefix = false;
             if (doc.IsFamilyDocument)
             {

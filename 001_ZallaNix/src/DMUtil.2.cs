@@ -30,9 +30,9 @@ namespace ZallaNix
         }
 
         /// <summary>The whole number at the start of the text, as C's atoi; none or out of range gives 0.</summary>
-        public static int atoi(string s)
+        public static int atoi(object value)
         {
-            Match m = Regex.Match(s ?? "", @"^\s*[+-]?\d+");
+            Match m = Regex.Match(Convert.ToString(value, CultureInfo.InvariantCulture) ?? "", @"^\s*[+-]?\d+");
             return m.Success && int.TryParse(m.Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out int i) ? i : 0;
         }
 

@@ -160,7 +160,7 @@ namespace ZallaNix
         }
 
         /// <summary>Moves the element by the step from one point to another, without turning it.</summary>
-        public static void Move(this Element e, XYZ from, XYZ to, bool bRotate) => Move(e, to - from, bRotate);
+        public static void Move(this Element e, XYZ from, XYZ to, bool bRotate = false) => Move(e, to - from, bRotate);
 
         /// <summary>The element's box in the view (else in the model); a box at its location when it has none.</summary>
         public static BoundingBoxXYZ BoundingBoxNotNull(this Element e, View view)

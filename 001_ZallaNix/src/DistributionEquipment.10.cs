@@ -89,7 +89,7 @@ namespace ZallaNix
                     List<ElectricalSystem> ESs = FindFeeders(deviceDownstream);
                     if (ESs.Count == 2)
                     {
-                        List<Element> upstreamPanels = FindUpstreamPanels(deviceDownstream);
+                        List<FamilyInstance> upstreamPanels = FindUpstreamPanels(deviceDownstream);
                         // The dialog returns 1 or 2 for the two choices. Any other value is
                         // treated as a cancel, and null is returned with no change.
                         int iWhichConnector = DMUtil.DoTaskDialog("Distribution equipment already connected to two sources.", "Which source do you want to connect to?", 

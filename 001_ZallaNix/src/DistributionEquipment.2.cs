@@ -7,7 +7,6 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
 using ZallaNix.Electrical;
 using ZallaNix.PanelScheduleMakerNS;
-using ZallaNix.Utilities.SelectNone;
 using ZallaNix.Utilities.Extensions;
 
 namespace ZallaNix
@@ -427,7 +426,7 @@ namespace ZallaNix
                     foreach (ElectricalSystem es in model.GetAssignedElectricalSystems())
                     {
                         checkoutList.Add(es.Id);
-                        List<Element> circuits = Circuit.ElectricalSystem_Elements(es);
+                        ElementSet circuits = Circuit.ElectricalSystem_Elements(es);
                         foreach (Element ce in circuits)
                         {
                             checkoutList.Add(ce.Id);

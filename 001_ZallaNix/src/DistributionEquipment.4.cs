@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
@@ -495,6 +496,99 @@ namespace ZallaNix
         {
             bool bDisplayError = false;
             UpdatePanelParameters(panel, ref bDisplayError);
+        }
+
+        /// <summary>
+        /// Writes the panel's own parameters (voltages, system, main disconnect, sources) and,
+        /// for each feeder, its callout and sizes on the panel and on the feeder circuit.
+        /// Needs an open transaction.
+        /// </summary>
+        public static void UpdatePanelParameters(FamilyInstance panel, bool bDMCircuitDescriptions, ref bool bDisplayError,
+            FeederTagOptions tagOptions, DmBreakerOps breakerOps)
+        {
+            DMElementInfo infoPanel = ElementInfo.GetPanelInfo(panel);
+            if (tagOptions == null)
+                tagOptions = new FeederTagOptions(panel.Document);
+            double dLL = GetVoltageLineToLine(panel), dLN = GetVoltageLineToNeutral(panel);
+            DMUtil.SetParam(panel, DMP.DMEN_Panel_LineToLineVoltage, dLL);
+            DMUtil.SetParam(panel, DMP.DMET_Panel_LineToLineVoltage, Options.filter(panel, dLL.ToString("N0")), true);
+            DMUtil.SetParam(panel, DMP.DMEN_Panel_LineToNeutralVoltage, dLN);
+            DMUtil.SetParam(panel, DMP.DMET_Panel_LineToNeutralVoltage, Options.filter(panel, dLN.ToString("N0")), true);
+            DistributionSysType ds = GetVoltageSystem(panel);
+            DMUtil.SetParam(panel, DMP.DMET_Panel_Distribution_System, ds == null ? "" : ds.Name, true);
+
+            int iMainType = GetMainDisconnectType(infoPanel, panel);
+            DMUtil.SetParam(panel, DMP.DMEN_Panel_MainDisconnectType, iMainType);
+            DMUtil.SetParam(panel, DMP.DMET_Panel_MainDisconnectType, ConvertiMainDisconnectType(iMainType), true);
+            int iTrip = GetMainDisconnectTrip(infoPanel, panel, ref bDisplayError);
+            DMUtil.SetParam(panel, DMP.DMEN_Panel_MainDisconnectTripSize, iTrip);
+            DMUtil.SetParam(panel, DMP.DMET_Panel_MainDisconnectTripSize, iTrip > 0 ? iTrip.ToString() : "", true);
+            GetMainDisconnectFrame(infoPanel, panel, out int iSizeFrame, out string sxFrame, ref bDisplayError);
+            int iFrame = sxFrame == "" ? 0 : WireAmpacity.GetAmpacity(sxFrame, panel.Document, panel.Name, ref bDisplayError);
+            DMUtil.SetParam(panel, DMP.DMEN_Panel_MainDisconnectFrameSize, iFrame);
+            DMUtil.SetParam(panel, DMP.DMET_Panel_MainDisconnectFrameSize, iFrame > 0 ? iFrame.ToString() : "", true);
+
+            List<ElectricalSystem> feeders = FindFeeders(panel);
+            for (int n = 1; n <= 2; n++)
+                UpdateFeederParameters(panel, infoPanel, feeders.Count >= n ? feeders[n - 1] : null, n, bDMCircuitDescriptions, tagOptions, ref bDisplayError);
+        }
+
+        /// <summary>Source, callout and sizes of one feeder, on the panel and on the feeder circuit.</summary>
+        static void UpdateFeederParameters(FamilyInstance panel, DMElementInfo infoPanel, ElectricalSystem feeder, int n,
+            bool bDMCircuitDescriptions, FeederTagOptions tagOptions, ref bool bDisplayError)
+        {
+            bool b2 = n == 2;
+            DMUtil.SetParam(panel, b2 ? DMP.DMET_Panel_FedFrom2 : DMP.DMET_Panel_FedFrom, feeder?.BaseEquipment?.Name ?? "", true);
+            DMUtil.SetParam(panel, b2 ? DMP.DMET_Panel_FedFromCircuit2 : DMP.DMET_Panel_FedFromCircuit, feeder == null ? "" : Circuit.ConvertCircuitNumberToString(feeder), true);
+            DMUtil.SetParam(panel, b2 ? DMP.DMET_Panel_UpstreamDescription2 : DMP.DMET_Panel_UpstreamDescription, feeder == null ? "" : GetDescriptionInUpstreamPanel(panel, infoPanel, n), true);
+            if (feeder == null)
+                return;
+
+            GetFeederCalloutFromInfoComplete(infoPanel, panel, n, out string sFeeder, out string sCompact, out string sHR, tagOptions,
+                out int iAmpacity, out string sConduitFill, out double dConduitFill, out string sConduitSize, out string sxConduitSize,
+                out string sNeutral, out string sGround, out string sxGround, out bool bServiceGround, out bool bIG,
+                out double dConduitArea, out double dConductorArea, out double dNeutralArea, out int iNeutralCount, out double dGroundArea,
+                out int iParallelRuns, ref bDisplayError);
+            string sWireSize = "";
+            if (GetFeederConductor(infoPanel, panel, n, true, out string sxWire, out string sxAuto, ref bDisplayError) && sxWire != "")
+            {
+                DMTable table = new DMTable(ElectricalSchemas.GetWireAmpacitySchema(), ElementInfo.GetDocumentDataStorage(panel.Document));
+                if (table.FieldIntExists("sxWireAmpacity", sxWire, out int ixWire))
+                    sWireSize = table.GetFieldString("sxWireSize", ixWire);
+            }
+            int iTrip = GetFeederOCPTrip(infoPanel, panel, n, ref bDisplayError);
+
+            DMUtil.SetParam(panel, b2 ? DMP.DMET_Feeder2_WireAmpacity : DMP.DMET_Feeder_WireAmpacity, iAmpacity > 0 ? iAmpacity.ToString() : "", true);
+            DMUtil.SetParam(panel, b2 ? DMP.DMEN_Feeder2_WireAmpacity : DMP.DMEN_Feeder_WireAmpacity, iAmpacity);
+            DMUtil.SetParam(panel, b2 ? DMP.DMEN_Feeder2_NeutralWireCount : DMP.DMEN_Feeder_NeutralWireCount, iNeutralCount);
+            DMUtil.SetParam(panel, b2 ? DMP.DMET_Feeder2_ConductorWireSize : DMP.DMET_Feeder1_ConductorWireSize, Circuit.ParallelRunsString(panel, iParallelRuns) + sWireSize, true);
+            DMUtil.SetParam(panel, b2 ? DMP.DMET_Feeder2_ConductorWireSizeOnly : DMP.DMET_Feeder1_ConductorWireSizeOnly, sWireSize, true);
+            DMUtil.SetParam(panel, b2 ? DMP.DMET_Feeder2_ConductorWireArea : DMP.DMET_Feeder1_ConductorWireArea, Options.filter(panel, dConductorArea.ToString("N4")), true);
+            DMUtil.SetParam(panel, b2 ? DMP.DMET_Feeder2_ConduitSize : DMP.DMET_Feeder1_ConduitSize, sConduitSize, true);
+            DMUtil.SetParam(panel, b2 ? DMP.DMET_Feeder2_GroundWireSize : DMP.DMET_Feeder1_GroundWireSize, sGround, true);
+            DMUtil.SetParam(panel, b2 ? DMP.DMET_Feeder2_NeutralWireSize : DMP.DMET_Feeder1_NeutralWireSize, sNeutral, true);
+            if (b2)
+            {
+                DMUtil.SetParam(panel, DMP.DMET_Feeder2_WireCallout, sFeeder, true);
+                DMUtil.SetParam(panel, DMP.DMET_Feeder2_WireCalloutCompact, sCompact, true);
+                DMUtil.SetParam(panel, DMP.DMET_Feeder2_ConduitFill, sConduitFill, true);
+                DMUtil.SetParam(panel, DMP.DMET_Feeder2_ParallelRuns, Options.filter(panel, Circuit.ParallelRunsString(panel, iParallelRuns)), true);
+                DMUtil.SetParam(panel, DMP.DMET_Feeder2_TripSize, iTrip > 0 ? iTrip.ToString() : "", true);
+                DMUtil.SetParam(panel, DMP.DMEN_Feeder2_TripSize, iTrip);
+                DMUtil.SetParam(panel, DMP.DMEN_Feeder2_ConduitFill, dConduitFill);
+                DMUtil.SetParam(panel, DMP.DMEN_Feeder2_ParallelRuns, iParallelRuns);
+                DMUtil.SetParam(panel, DMP.DMEN_Feeder2_ConductorWireArea, DMUtil.sqIntoSqFt(dConductorArea));
+                DMUtil.SetParam(panel, DMP.DMEN_Feeder2_ConduitArea, DMUtil.sqIntoSqFt(dConduitArea));
+                DMUtil.SetParam(panel, DMP.DMEN_Feeder2_GroundWireArea, DMUtil.sqIntoSqFt(dGroundArea));
+                DMUtil.SetParam(panel, DMP.DMEN_Feeder2_NeutralWireArea, DMUtil.sqIntoSqFt(dNeutralArea));
+            }
+
+            DmFeederTags.QuickFind(panel, out string sFeederId, out int ixFeederTagGroup, b2 ? "2" : "");
+            double dVoltageDrop = DMUtil.GetParamDouble(panel, b2 ? DMP.DMEN_VoltageDrop_Feeder2 : DMP.DMEN_VoltageDrop_Feeder1);
+            SetCircuitParameters(feeder, sFeeder, sCompact, sHR, sFeederId, ixFeederTagGroup, iParallelRuns, sConduitFill, dConduitFill,
+                sWireSize, sWireSize, sGround, bIG, sNeutral, sConduitSize, dConductorArea, dGroundArea, dNeutralArea, dConduitArea,
+                dVoltageDrop, GetFeederLength(panel, infoPanel, feeder, n), panel.Name, bDMCircuitDescriptions,
+                DMUtil.GetParamDouble(panel, DMP.DMEN_VoltageDrop_Feeder), false);
         }
 
         public static void UpdatePanelParameters(FamilyInstance panel, ref bool bDisplayError,

@@ -525,7 +525,7 @@ namespace ZallaNix
         /// </summary>
         /// <param name="panel"></param>
         /// <returns></returns>
-        public static bool IsXFMR(FamilyInstance panel)
+        public static bool IsXFMR(this FamilyInstance panel)
         {
             if (panel != null)
             {
@@ -586,7 +586,7 @@ namespace ZallaNix
         /// <param name="feeder">The feeder</param>
         /// <param name="iFeederNumber">Feeder 1 or Feeder 2</param>
         /// <returns></returns>
-        public static double GetFeederLength(FamilyInstance panel, DMElementInfo infoPanel, ElectricalSystem feeder, int iFeederNumber)
+        public static double GetFeederLength(FamilyInstance panel, DMElementInfo infoPanel, ElectricalSystem feeder, int iFeederNumber = 1)
         {
             // -3 means the length is taken from the feeder's circuit-length parameter, -2 means a
             // manual length, -1 means inherit a default, 0 means straight-line distance and 1
@@ -912,7 +912,7 @@ namespace ZallaNix
     /// <param name="iFeederNumber"></param>
     /// <param name="sCustomFeederId"></param>
     /// <returns></returns>
-    public static bool GetCustomFeederId(DMElementInfo infoPanel, int iFeederNumber, out string sCustomFeederId)
+    public static bool GetCustomFeederId(this DMElementInfo infoPanel, int iFeederNumber, out string sCustomFeederId)
     {
         sCustomFeederId = "";
 

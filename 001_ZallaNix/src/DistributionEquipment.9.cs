@@ -1,7 +1,6 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
-using ZallaNix.Utilities.Membership;
 using Autodesk.Revit.DB.Electrical;
 using System;
 using System.Collections.Generic;
@@ -159,7 +158,7 @@ namespace ZallaNix
             }
         }
 
-        public static string PanelNameForTree(FamilyInstance panel, FamilyInstance upstreamPanel, ref List<ElectricalSystem> feeders, bool bDisplayCircuitNumber)
+        public static string PanelNameForTree(FamilyInstance panel, FamilyInstance upstreamPanel, ref List<ElectricalSystem> feeders, bool bDisplayCircuitNumber = true)
         {
 
             if (bDisplayCircuitNumber)

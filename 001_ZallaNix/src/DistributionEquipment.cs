@@ -605,7 +605,7 @@ namespace ZallaNix
             return returnList;
         }
         // Find panels or pass-through devices for a project
-        public static List<FamilyInstance> FindAllPanels(Document doc, bool bSort, bool bForDisplay = false, bool bFilterOneLine = false)
+        public static List<FamilyInstance> FindAllPanels(Document doc, bool bSort = false, bool bForDisplay = false, bool bFilterOneLine = false)
         {
             var fec = new FilteredElementCollector(doc);
             fec.OfCategory(BuiltInCategory.OST_ElectricalEquipment);

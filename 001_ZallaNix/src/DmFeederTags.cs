@@ -14,7 +14,7 @@ namespace ZallaNix
         /// <summary>
         /// Does nothing when doc is null.
         /// </summary>
-        public static void UpdateMap(Document doc, FeederTagList tagList)
+        public static void UpdateMap(Document doc, FeederTagList tagList = null)
         {
             var perDoc = doc == null ? null : PerDocumentData.GetData(doc);
             perDoc?.UpdateFeederIdMap(tagList);

@@ -78,8 +78,8 @@ namespace ZallaNix
 
     static readonly Type S = typeof(string), I = typeof(int), D = typeof(double), B = typeof(bool);
 
-    /// <summary>Builds a schema of map fields; each field is (name, key type, value type), and double
-    /// values take the given spec (area fields are stored in square inches).</summary>
+    /// <summary>Looks up or builds a schema; each field is (name, key type or null for a simple
+    /// field, value type). Doubles are unitless except dArea, stored as an area.</summary>
     static Schema Get(string sGuid, string sName, params (string name, Type key, Type value)[] fields)
     {
       Guid guid = new Guid(sGuid);

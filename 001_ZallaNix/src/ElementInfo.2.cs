@@ -4,7 +4,6 @@ using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.ExtensibleStorage;
 using ZallaNix.Utilities;
-using ZallaNix.GenerateNetCode.ConnectElements;
 
 namespace ZallaNix
 {

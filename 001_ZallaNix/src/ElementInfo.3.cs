@@ -7,7 +7,6 @@ using Autodesk.Revit.DB;
 using ZallaNix.Utilities.Extensions;
 using static Autodesk.Revit.DB.SpecTypeId;
 using ZallaNix.UIForm;
-using ZallaNix.Utilities.Global;
 using static ZallaNix.OneLineDiagram;
 using ZallaNix.Evolve;
 

@@ -743,7 +743,7 @@ namespace ZallaNix
 
         #region Namespace Functions
 
-        public static DMElementInfo GetFamilyInfo(FamilyInstance fi)
+        public static DMElementInfo GetFamilyInfo(this FamilyInstance fi)
         {
             // Gets the info from the family behind this instance's type, so all instances of one
             // family share the result; a null instance throws here.

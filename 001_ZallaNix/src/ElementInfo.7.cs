@@ -165,36 +165,36 @@ namespace ZallaNix
 
             private void FeederIdGraphicAndType(int ixFamilyType)
             {
-                infoFamily.SetInt(ixFamilyType, ElementInfo.OneLineDiagram.FeederIdFieldName.iFamily, ElementInfo.OneLineDiagram.FeederIdFieldValue.iDefault);
-                infoFamily.SetString(ixFamilyType, ElementInfo.OneLineDiagram.FeederIdFieldName.sFamily, ""); // Not needed
-                infoFamily.SetString(ixFamilyType, ElementInfo.OneLineDiagram.FeederIdFieldName.sType, ""); // Not needed
+                infoFamily.SetInt(ixFamilyType, OneLineDiagram.FeederIdFieldName.iFamily, OneLineDiagram.FeederIdFieldValue.iDefault);
+                infoFamily.SetString(ixFamilyType, OneLineDiagram.FeederIdFieldName.sFamily, ""); // Not needed
+                infoFamily.SetString(ixFamilyType, OneLineDiagram.FeederIdFieldName.sType, ""); // Not needed
             }
             private void OcpGraphicAndType(int ixFamilyType)
             {
-                infoFamily.SetInt(ixFamilyType, ElementInfo.OneLineDiagram.OCPFieldName.iFamily, ElementInfo.OneLineDiagram.OCPFieldValue.iDefault);
-                infoFamily.SetString(ixFamilyType, ElementInfo.OneLineDiagram.OCPFieldName.sFamily, ""); // Not needed
-                infoFamily.SetString(ixFamilyType, ElementInfo.OneLineDiagram.OCPFieldName.sType, ""); // Not needed
+                infoFamily.SetInt(ixFamilyType, OneLineDiagram.OCPFieldName.iFamily, OneLineDiagram.OCPFieldValue.iDefault);
+                infoFamily.SetString(ixFamilyType, OneLineDiagram.OCPFieldName.sFamily, ""); // Not needed
+                infoFamily.SetString(ixFamilyType, OneLineDiagram.OCPFieldName.sType, ""); // Not needed
             }
 
             private void DownstreamGraphicAndType(int ixFamilyType)
             {
-                infoFamily.SetInt(ixFamilyType, ElementInfo.OneLineDiagram.DownstreamOCPFieldName.iFamily, ElementInfo.OneLineDiagram.OCPFieldValue.iDefault);
-                infoFamily.SetString(ixFamilyType, ElementInfo.OneLineDiagram.DownstreamOCPFieldName.sFamily, ""); // Not needed
-                infoFamily.SetString(ixFamilyType, ElementInfo.OneLineDiagram.DownstreamOCPFieldName.sType, ""); // Not needed
+                infoFamily.SetInt(ixFamilyType, OneLineDiagram.DownstreamOCPFieldName.iFamily, OneLineDiagram.OCPFieldValue.iDefault);
+                infoFamily.SetString(ixFamilyType, OneLineDiagram.DownstreamOCPFieldName.sFamily, ""); // Not needed
+                infoFamily.SetString(ixFamilyType, OneLineDiagram.DownstreamOCPFieldName.sType, ""); // Not needed
             }
             private void SingleLineGraphicAndType(int ixFamilyType)
             {
-                infoFamily.SetInt(ixFamilyType, ElementInfo.OneLineDiagram.OneLineFieldName.iOneLineFamily0, ElementInfo.OneLineDiagram.OneLineFieldValue.iDefault);
-                infoFamily.SetString(ixFamilyType, ElementInfo.OneLineDiagram.OneLineFieldName.sOneLineFamily0, ""); // Not needed
-                infoFamily.SetString(ixFamilyType, ElementInfo.OneLineDiagram.OneLineFieldName.sOneLineType0, ""); // Not needed
+                infoFamily.SetInt(ixFamilyType, OneLineDiagram.OneLineFieldName.iOneLineFamily0, OneLineDiagram.OneLineFieldValue.iDefault);
+                infoFamily.SetString(ixFamilyType, OneLineDiagram.OneLineFieldName.sOneLineFamily0, ""); // Not needed
+                infoFamily.SetString(ixFamilyType, OneLineDiagram.OneLineFieldName.sOneLineType0, ""); // Not needed
             }
             private void SingleLineGraphicAndType2(int ixFamilyType)
             {
-                infoFamily.SetInt(ixFamilyType, ElementInfo.OneLineDiagram.OneLineFieldName.iOneLineFamily2, ElementInfo.OneLineDiagram.OneLineFieldValue.iDefault);
+                infoFamily.SetInt(ixFamilyType, OneLineDiagram.OneLineFieldName.iOneLineFamily2, OneLineDiagram.OneLineFieldValue.iDefault);
                 // Unlike side 0, side 2 keeps the family-level family and type names instead of
                 // clearing them, so they carry over onto each type.
-                infoFamily.SetString(ixFamilyType, ElementInfo.OneLineDiagram.OneLineFieldName.sOneLineFamily2, infoFamily.GetString(ElementInfo.OneLineDiagram.OneLineFieldName.sOneLineFamily2));
-                infoFamily.SetString(ixFamilyType, ElementInfo.OneLineDiagram.OneLineFieldName.sOneLineType2, infoFamily.GetString(ElementInfo.OneLineDiagram.OneLineFieldName.sOneLineType2));
+                infoFamily.SetString(ixFamilyType, OneLineDiagram.OneLineFieldName.sOneLineFamily2, infoFamily.GetString(OneLineDiagram.OneLineFieldName.sOneLineFamily2));
+                infoFamily.SetString(ixFamilyType, OneLineDiagram.OneLineFieldName.sOneLineType2, infoFamily.GetString(OneLineDiagram.OneLineFieldName.sOneLineType2));
             }
             private void ShowOnOneLine(int ixFamilyType)
             {
@@ -272,13 +272,13 @@ namespace ZallaNix
             {
                 foreach (int ixFamilyType in ixFamilyTypeList)
                 {
-                    infoFamily.SetInt(ixFamilyType, ElementInfo.OneLineDiagram.OneLineFieldName.iOneLineFamily1, infoFamily.GetInt(ixFamilyType, ElementInfo.OneLineDiagram.OneLineFieldName.iOneLineFamily0));
-                    infoFamily.SetString(ixFamilyType, ElementInfo.OneLineDiagram.OneLineFieldName.sOneLineFamily1, infoFamily.GetString(ixFamilyType, ElementInfo.OneLineDiagram.OneLineFieldName.sOneLineFamily0));
-                    infoFamily.SetString(ixFamilyType, ElementInfo.OneLineDiagram.OneLineFieldName.sOneLineType1, infoFamily.GetString(ixFamilyType, ElementInfo.OneLineDiagram.OneLineFieldName.sOneLineType0));
+                    infoFamily.SetInt(ixFamilyType, OneLineDiagram.OneLineFieldName.iOneLineFamily1, infoFamily.GetInt(ixFamilyType, OneLineDiagram.OneLineFieldName.iOneLineFamily0));
+                    infoFamily.SetString(ixFamilyType, OneLineDiagram.OneLineFieldName.sOneLineFamily1, infoFamily.GetString(ixFamilyType, OneLineDiagram.OneLineFieldName.sOneLineFamily0));
+                    infoFamily.SetString(ixFamilyType, OneLineDiagram.OneLineFieldName.sOneLineType1, infoFamily.GetString(ixFamilyType, OneLineDiagram.OneLineFieldName.sOneLineType0));
 
-                    infoFamily.SetInt(ixFamilyType, ElementInfo.OneLineDiagram.OneLineFieldName.iRiserFamily1, infoFamily.GetInt(ixFamilyType, ElementInfo.OneLineDiagram.OneLineFieldName.iRiserFamily0));
-                    infoFamily.SetString(ixFamilyType, ElementInfo.OneLineDiagram.OneLineFieldName.sRiserFamily1, infoFamily.GetString(ixFamilyType, ElementInfo.OneLineDiagram.OneLineFieldName.sRiserFamily0));
-                    infoFamily.SetString(ixFamilyType, ElementInfo.OneLineDiagram.OneLineFieldName.sRiserType1, infoFamily.GetString(ixFamilyType, ElementInfo.OneLineDiagram.OneLineFieldName.sRiserType0));
+                    infoFamily.SetInt(ixFamilyType, OneLineDiagram.OneLineFieldName.iRiserFamily1, infoFamily.GetInt(ixFamilyType, OneLineDiagram.OneLineFieldName.iRiserFamily0));
+                    infoFamily.SetString(ixFamilyType, OneLineDiagram.OneLineFieldName.sRiserFamily1, infoFamily.GetString(ixFamilyType, OneLineDiagram.OneLineFieldName.sRiserFamily0));
+                    infoFamily.SetString(ixFamilyType, OneLineDiagram.OneLineFieldName.sRiserType1, infoFamily.GetString(ixFamilyType, OneLineDiagram.OneLineFieldName.sRiserType0));
                 }
             }
             /// <summary>
@@ -289,38 +289,38 @@ namespace ZallaNix
             {
                 foreach (int ixFamilyType in ixFamilyTypeList)
                 {
-                    int iOneLineFamily0 = infoFamily.GetInt(ixFamilyType, ElementInfo.OneLineDiagram.OneLineFieldName.iOneLineFamily0);
+                    int iOneLineFamily0 = infoFamily.GetInt(ixFamilyType, OneLineDiagram.OneLineFieldName.iOneLineFamily0);
                     // With the project option, the values come from the family-level fields rather
                     // than from this type's own fields.
-                    if (iOneLineFamily0 == ElementInfo.OneLineDiagram.OneLineFieldValue.iProject)
+                    if (iOneLineFamily0 == OneLineDiagram.OneLineFieldValue.iProject)
                     {
-                        infoFamily.SetInt(ixFamilyType, ElementInfo.OneLineDiagram.OneLineFieldName.iRiserFamily0, infoFamily.GetInt(ElementInfo.OneLineDiagram.OneLineFieldName.iOneLineFamily0));
-                        infoFamily.SetString(ixFamilyType, ElementInfo.OneLineDiagram.OneLineFieldName.sRiserFamily0, infoFamily.GetString(ElementInfo.OneLineDiagram.OneLineFieldName.sOneLineFamily0));
-                        infoFamily.SetString(ixFamilyType, ElementInfo.OneLineDiagram.OneLineFieldName.sRiserType0, infoFamily.GetString(ElementInfo.OneLineDiagram.OneLineFieldName.sOneLineType0));
+                        infoFamily.SetInt(ixFamilyType, OneLineDiagram.OneLineFieldName.iRiserFamily0, infoFamily.GetInt(OneLineDiagram.OneLineFieldName.iOneLineFamily0));
+                        infoFamily.SetString(ixFamilyType, OneLineDiagram.OneLineFieldName.sRiserFamily0, infoFamily.GetString(OneLineDiagram.OneLineFieldName.sOneLineFamily0));
+                        infoFamily.SetString(ixFamilyType, OneLineDiagram.OneLineFieldName.sRiserType0, infoFamily.GetString(OneLineDiagram.OneLineFieldName.sOneLineType0));
                     }
                     else
                     {
-                        infoFamily.SetInt(ixFamilyType, ElementInfo.OneLineDiagram.OneLineFieldName.iRiserFamily0, infoFamily.GetInt(ixFamilyType, ElementInfo.OneLineDiagram.OneLineFieldName.iOneLineFamily0));
-                        infoFamily.SetString(ixFamilyType, ElementInfo.OneLineDiagram.OneLineFieldName.sRiserFamily0, infoFamily.GetString(ixFamilyType, ElementInfo.OneLineDiagram.OneLineFieldName.sOneLineFamily0));
-                        infoFamily.SetString(ixFamilyType, ElementInfo.OneLineDiagram.OneLineFieldName.sRiserType0, infoFamily.GetString(ixFamilyType, ElementInfo.OneLineDiagram.OneLineFieldName.sOneLineType0));
+                        infoFamily.SetInt(ixFamilyType, OneLineDiagram.OneLineFieldName.iRiserFamily0, infoFamily.GetInt(ixFamilyType, OneLineDiagram.OneLineFieldName.iOneLineFamily0));
+                        infoFamily.SetString(ixFamilyType, OneLineDiagram.OneLineFieldName.sRiserFamily0, infoFamily.GetString(ixFamilyType, OneLineDiagram.OneLineFieldName.sOneLineFamily0));
+                        infoFamily.SetString(ixFamilyType, OneLineDiagram.OneLineFieldName.sRiserType0, infoFamily.GetString(ixFamilyType, OneLineDiagram.OneLineFieldName.sOneLineType0));
                     }
 
                     // Only custom graphics are remapped; default and project settings keep the
                     // plain copy made above.
-                    if (iOneLineFamily0 == ElementInfo.OneLineDiagram.OneLineFieldValue.iCustom)
+                    if (iOneLineFamily0 == OneLineDiagram.OneLineFieldValue.iCustom)
                     {
-                        string sOneLineFamily0 = infoFamily.GetString(ixFamilyType, ElementInfo.OneLineDiagram.OneLineFieldName.sOneLineFamily0);
+                        string sOneLineFamily0 = infoFamily.GetString(ixFamilyType, OneLineDiagram.OneLineFieldName.sOneLineFamily0);
                         // All four switchboard variants map to the single vertical top riser
                         // family.
                         if (sOneLineFamily0 == "DME-EQU-Switchboard-Top" || sOneLineFamily0 == "DME-EQU-Switchboard-Bottom" ||
                             sOneLineFamily0 == "DME-EQU-Switchboard-Tab-Top" || sOneLineFamily0 == "DME-EQU-Switchboard-Tab-Bottom")
                         {
-                            infoFamily.SetString(ixFamilyType, ElementInfo.OneLineDiagram.OneLineFieldName.sRiserFamily0, "DME-EQU-Switchboard-Vertical-Top");
+                            infoFamily.SetString(ixFamilyType, OneLineDiagram.OneLineFieldName.sRiserFamily0, "DME-EQU-Switchboard-Vertical-Top");
                         }
 
                         if (sOneLineFamily0 == "DME-EQU-Transfer Switch-Top" || sOneLineFamily0 == "DME-EQU-Transfer Switch-Bottom")
                         {
-                            infoFamily.SetString(ixFamilyType, ElementInfo.OneLineDiagram.OneLineFieldName.sRiserFamily0, "DME-EQU-Transfer Switch-Left");
+                            infoFamily.SetString(ixFamilyType, OneLineDiagram.OneLineFieldName.sRiserFamily0, "DME-EQU-Transfer Switch-Left");
                         }
 
                         // Transformer families keep their own name with the orientation suffix
@@ -334,44 +334,44 @@ namespace ZallaNix
                             // the name also becomes "-Left", not only the suffix.
                             string sRiserFamily0 = sOneLineFamily0.Replace("-Top", "-Left");
                             sRiserFamily0 = sRiserFamily0.Replace("-Bottom", "-Left");
-                            infoFamily.SetString(ixFamilyType, ElementInfo.OneLineDiagram.OneLineFieldName.sRiserFamily0, sRiserFamily0);
+                            infoFamily.SetString(ixFamilyType, OneLineDiagram.OneLineFieldName.sRiserFamily0, sRiserFamily0);
                         }
                         // The riser type is re-derived from whatever riser family resulted, so it
                         // must run after every name remapping above; an unmatched custom name
                         // keeps the copied single-line family.
-                        string sRiserType0 = ElementInfo.OneLineDiagram.GetDefaultTypeFromFamily(infoFamily.GetString(ixFamilyType, ElementInfo.OneLineDiagram.OneLineFieldName.sRiserFamily0), f.Document);
-                        infoFamily.SetString(ixFamilyType, ElementInfo.OneLineDiagram.OneLineFieldName.sRiserType0, sRiserType0);
+                        string sRiserType0 = OneLineDiagram.GetDefaultTypeFromFamily(infoFamily.GetString(ixFamilyType, OneLineDiagram.OneLineFieldName.sRiserFamily0), f.Document);
+                        infoFamily.SetString(ixFamilyType, OneLineDiagram.OneLineFieldName.sRiserType0, sRiserType0);
                     }
 
                     // Side 2
-                    int iOneLineFamily2 = infoFamily.GetInt(ixFamilyType, ElementInfo.OneLineDiagram.OneLineFieldName.iOneLineFamily2);
+                    int iOneLineFamily2 = infoFamily.GetInt(ixFamilyType, OneLineDiagram.OneLineFieldName.iOneLineFamily2);
                     // Side 2 repeats the side 0 rules with the side 2 fields; both blocks must be
                     // kept in step.
-                    if (iOneLineFamily2 == ElementInfo.OneLineDiagram.OneLineFieldValue.iProject)
+                    if (iOneLineFamily2 == OneLineDiagram.OneLineFieldValue.iProject)
                     {
-                        infoFamily.SetInt(ixFamilyType, ElementInfo.OneLineDiagram.OneLineFieldName.iRiserFamily2, infoFamily.GetInt(ElementInfo.OneLineDiagram.OneLineFieldName.iOneLineFamily2));
-                        infoFamily.SetString(ixFamilyType, ElementInfo.OneLineDiagram.OneLineFieldName.sRiserFamily2, infoFamily.GetString(ElementInfo.OneLineDiagram.OneLineFieldName.sOneLineFamily2));
-                        infoFamily.SetString(ixFamilyType, ElementInfo.OneLineDiagram.OneLineFieldName.sRiserType2, infoFamily.GetString(ElementInfo.OneLineDiagram.OneLineFieldName.sOneLineType2));
+                        infoFamily.SetInt(ixFamilyType, OneLineDiagram.OneLineFieldName.iRiserFamily2, infoFamily.GetInt(OneLineDiagram.OneLineFieldName.iOneLineFamily2));
+                        infoFamily.SetString(ixFamilyType, OneLineDiagram.OneLineFieldName.sRiserFamily2, infoFamily.GetString(OneLineDiagram.OneLineFieldName.sOneLineFamily2));
+                        infoFamily.SetString(ixFamilyType, OneLineDiagram.OneLineFieldName.sRiserType2, infoFamily.GetString(OneLineDiagram.OneLineFieldName.sOneLineType2));
                     }
                     else
                     {
-                        infoFamily.SetInt(ixFamilyType, ElementInfo.OneLineDiagram.OneLineFieldName.iRiserFamily2, infoFamily.GetInt(ixFamilyType, ElementInfo.OneLineDiagram.OneLineFieldName.iOneLineFamily2));
-                        infoFamily.SetString(ixFamilyType, ElementInfo.OneLineDiagram.OneLineFieldName.sRiserFamily2, infoFamily.GetString(ixFamilyType, ElementInfo.OneLineDiagram.OneLineFieldName.sOneLineFamily2));
-                        infoFamily.SetString(ixFamilyType, ElementInfo.OneLineDiagram.OneLineFieldName.sRiserType2, infoFamily.GetString(ixFamilyType, ElementInfo.OneLineDiagram.OneLineFieldName.sOneLineType2));
+                        infoFamily.SetInt(ixFamilyType, OneLineDiagram.OneLineFieldName.iRiserFamily2, infoFamily.GetInt(ixFamilyType, OneLineDiagram.OneLineFieldName.iOneLineFamily2));
+                        infoFamily.SetString(ixFamilyType, OneLineDiagram.OneLineFieldName.sRiserFamily2, infoFamily.GetString(ixFamilyType, OneLineDiagram.OneLineFieldName.sOneLineFamily2));
+                        infoFamily.SetString(ixFamilyType, OneLineDiagram.OneLineFieldName.sRiserType2, infoFamily.GetString(ixFamilyType, OneLineDiagram.OneLineFieldName.sOneLineType2));
                     }
 
-                    if (iOneLineFamily2 == ElementInfo.OneLineDiagram.OneLineFieldValue.iCustom)
+                    if (iOneLineFamily2 == OneLineDiagram.OneLineFieldValue.iCustom)
                     {
-                        string sOneLineFamily2 = infoFamily.GetString(ixFamilyType, ElementInfo.OneLineDiagram.OneLineFieldName.sOneLineFamily2);
+                        string sOneLineFamily2 = infoFamily.GetString(ixFamilyType, OneLineDiagram.OneLineFieldName.sOneLineFamily2);
                         if (sOneLineFamily2 == "DME-EQU-Switchboard-Top" || sOneLineFamily2 == "DME-EQU-Switchboard-Bottom" ||
                             sOneLineFamily2 == "DME-EQU-Switchboard-Tab-Top" || sOneLineFamily2 == "DME-EQU-Switchboard-Tab-Bottom")
                         {
-                            infoFamily.SetString(ixFamilyType, ElementInfo.OneLineDiagram.OneLineFieldName.sRiserFamily2, "DME-EQU-Switchboard-Vertical-Top");
+                            infoFamily.SetString(ixFamilyType, OneLineDiagram.OneLineFieldName.sRiserFamily2, "DME-EQU-Switchboard-Vertical-Top");
                         }
 
                         if (sOneLineFamily2 == "DME-EQU-Transfer Switch-Top" || sOneLineFamily2 == "DME-EQU-Transfer Switch-Bottom")
                         {
-                            infoFamily.SetString(ixFamilyType, ElementInfo.OneLineDiagram.OneLineFieldName.sRiserFamily2, "DME-EQU-Transfer Switch-Left");
+                            infoFamily.SetString(ixFamilyType, OneLineDiagram.OneLineFieldName.sRiserFamily2, "DME-EQU-Transfer Switch-Left");
                         }
 
                         bool startsWithTransformer = sOneLineFamily2.StartsWith("DME-EQU-Transformer");
@@ -380,11 +380,11 @@ namespace ZallaNix
                         {
                             string sRiserFamily2 = sOneLineFamily2.Replace("-Top", "-Left");
                             sRiserFamily2 = sRiserFamily2.Replace("-Bottom", "-Left");
-                            infoFamily.SetString(ixFamilyType, ElementInfo.OneLineDiagram.OneLineFieldName.sRiserFamily2, sRiserFamily2);
+                            infoFamily.SetString(ixFamilyType, OneLineDiagram.OneLineFieldName.sRiserFamily2, sRiserFamily2);
                         }
 
-                        string sRiserType2 = ElementInfo.OneLineDiagram.GetDefaultTypeFromFamily(infoFamily.GetString(ixFamilyType, ElementInfo.OneLineDiagram.OneLineFieldName.sRiserFamily2), f.Document);
-                        infoFamily.SetString(ixFamilyType, ElementInfo.OneLineDiagram.OneLineFieldName.sRiserType2, sRiserType2);
+                        string sRiserType2 = OneLineDiagram.GetDefaultTypeFromFamily(infoFamily.GetString(ixFamilyType, OneLineDiagram.OneLineFieldName.sRiserFamily2), f.Document);
+                        infoFamily.SetString(ixFamilyType, OneLineDiagram.OneLineFieldName.sRiserType2, sRiserType2);
                     }
                 }
 

@@ -57,7 +57,7 @@ namespace ZallaNix
             }
         }
 
-        public static DMElementInfo GetDocumentInfo(Element e)
+        public static DMElementInfo GetDocumentInfo(this Element e)
         {
             return GetDocumentInfo(e.Document);
         }

@@ -28,7 +28,7 @@ namespace ZallaNix
             // straight to the file picker instead of this dialog.
             if (sExportFolder != "")
             {
-                TaskDialog dlg = new TaskDialog("ElectroBIM");
+                Autodesk.Revit.UI.TaskDialog dlg = new Autodesk.Revit.UI.TaskDialog("ElectroBIM");
                 dlg.TitleAutoPrefix = false;
                 dlg.MainInstruction = "Export single-line diagram information to AutoCAD";
                 dlg.MainContent = "Export location:\n" + sExportFolder;
@@ -166,7 +166,7 @@ namespace ZallaNix
         /// Returns an empty string when the parameter is absent or has no value; doubles are
         /// returned in Revit internal units, formatted with the current culture.
         /// </summary>
-        public static string GetParameter(FamilyInstance e, BuiltInParameter pName, bool bIsString)
+        public static string GetParameter(FamilyInstance e, BuiltInParameter pName, bool bIsString = false)
         {
             Parameter parm = e.get_Parameter(pName);
             if (parm != null)

@@ -73,6 +73,20 @@ namespace ZallaNix
         public const int iDisplayOneLine_SharedParameter = iShowOnOneLine_SharedParameter;
         #endregion
 
+        #region Size codes
+        // Stored size codes of the OCP, conductor, frame, neutral and conduit pulldowns.
+        public const int AUTOMATIC = 0, NONE = 1, WIRE_AMPACITY = 2, CUSTOM = 3, DOUBLE = 1;
+        public const int DEFAULT = 3, AUTOMATIC_SharedParameter = 4;
+
+        public static class IntegerIndex
+        {
+            public const int FamilyDefault = 0, Use = 1, SharedParameter = iDisplayOneLine_SharedParameter;
+        }
+
+        public enum DisconnectTypeOption { Fusible_TO = 3 }
+        public enum DisconnectTripOption { OtherAmpacity = 2 }
+        #endregion
+
         /// <summary>
         /// The order must match sDevice, because GetDeviceType looks up the index of a code in one
         /// array and returns the string at that index. An unknown code gives the "other branch

@@ -1,6 +1,7 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.ExtensibleStorage;
 using Autodesk.Revit.UI;
+using ZallaNix.Utilities.Extensions;
 using System.Collections.Generic;
 using System.Linq;
 

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Windows.Threading;
 using System.IO;
 using ZallaNix.Customization;
+using ZallaNix.UIForm.Custom;
 using Autodesk.Revit.DB;
 
 namespace ZallaNix
@@ -1212,6 +1213,17 @@ namespace ZallaNix
         public bool ListsEqual(FeederTagList tempList)
         {
             return ListsEqual(tempList.TagGroups.ToArray(), tempList.Tags.ToArray());
+        }
+
+        /// <summary>
+        /// True when the groups and tags hold the same records as this list: same keys, names,
+        /// graphics, ids and groups, in any order.
+        /// </summary>
+        public bool ListsEqual(FeederTagGroupModel[] groups, FeederTagModel[] tags)
+        {
+            return groups.Length == TagGroups.Count && tags.Length == Tags.Count &&
+                groups.All(g => TagGroups.Any(a => a.Name == g.Name && a.FeederIdGraphic == g.FeederIdGraphic && a.FeederIdType == g.FeederIdType)) &&
+                tags.All(t => Tags.Any(a => a.Equals(t) && a.FeederId == t.FeederId && a.IxFeederTagGroup == t.IxFeederTagGroup));
         }
 
         /// <summary>

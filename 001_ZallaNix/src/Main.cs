@@ -11,7 +11,6 @@ using Autodesk.Revit.DB.Events;
 using Autodesk.Revit.Attributes;
 using System.Reflection;
 using System.IO;
-using ZallaNix.Utilities.Helpers;
 using ZallaNix.Utilities.Shared;
 using ZallaNix.Utilities.Extensions;
 using RevitApplication = Autodesk.Revit.UI.UIControlledApplication;
@@ -1525,7 +1524,7 @@ namespace ZallaNix
         using (Transaction trans = new Transaction(doc))
         {
           trans.Start("trans");
-          ElementInfo info = ElementInfo.GetDocumentInfo(doc);
+          DMElementInfo info = ElementInfo.GetDocumentInfo(doc);
           trans.Commit();
         }
 

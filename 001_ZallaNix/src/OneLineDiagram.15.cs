@@ -11,6 +11,7 @@ using Autodesk.Revit.Exceptions;
 using System.Windows;
 using System.IO;
 using Autodesk.Revit.UI.Selection;
+using ZallaNix.Utilities.Extensions;
 #endregion
 
 
@@ -147,7 +148,7 @@ namespace ZallaNix
             return feederModels;
         }
 
-        public static List<FamilyInstance> FeederFromCircuit(ElectricalSystem esCircuit, ElementId idViewToCheckOn)
+        public static List<FamilyInstance> FeederFromCircuit(ElectricalSystem esCircuit, ElementId idViewToCheckOn = null)
         {
             List<FamilyInstance> feederModels = new List<FamilyInstance>();
 

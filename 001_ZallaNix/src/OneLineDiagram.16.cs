@@ -419,7 +419,7 @@ namespace ZallaNix
         /// <param name="connectedDevice">The device the feeder should be connected to.</param>
         /// <param name="idCircuit">The ID of the Circuit that the device should be a part of.</param>
         /// <returns>The first feeder or null if one can't be located.</returns>
-        public static FamilyInstance FindFirstFeeder(List<FamilyInstance> feederSegmentList, FamilyInstance connectedDevice, ElementId idCircuit)
+        public static FamilyInstance FindFirstFeeder(List<FamilyInstance> feederSegmentList, FamilyInstance connectedDevice, ElementId idCircuit = null)
         {
             return FindEndFeeder(feederSegmentList, connectedDevice, idCircuit, true);
         }
@@ -431,7 +431,7 @@ namespace ZallaNix
         /// <param name="connectedDevice">The device the feeder should be connected to.</param>
         /// <param name="idCircuit">The ID of the Circuit that the device should be a part of.</param>
         /// <returns>The last feeder or null if one can't be located.</returns>
-        public static FamilyInstance FindLastFeeder(List<FamilyInstance> feederSegmentList, FamilyInstance connectedDevice, ElementId idCircuit)
+        public static FamilyInstance FindLastFeeder(List<FamilyInstance> feederSegmentList, FamilyInstance connectedDevice, ElementId idCircuit = null)
         {
             return FindEndFeeder(feederSegmentList, connectedDevice, idCircuit, false);
         }

@@ -29,7 +29,7 @@ namespace ZallaNix
 		/// as a fan and returns only the result for feederCircuit. With feederIdInfoList null the
 		/// feeder ID is added at once; otherwise its info is queued in that list for the caller.
 		/// </summary>
-		public static InsertFeederReturn InsertFeeder(FamilyInstance panelUpstream, FamilyInstance panelDownstream, bool panelDownstreamFixed, ElectricalSystem feederCircuit, XYZ pStart, FamilySymbol fsLine, bool bRiser, bool favorToAbove, bool favorToRight, View viewOneLine, List<BoundingBoxXYZ> obstructionBoxes, List<InsertFeederIdSegmentInfo> feederIdInfoList, List<Tuple<List<FamilyInstance>, FamilyInstance, ElementId>> siblingFeederSegments = null, bool bForceSideConnection = false, List<XYZ> pListOverride = null)
+		public static InsertFeederReturn InsertFeeder(FamilyInstance panelUpstream, FamilyInstance panelDownstream, bool panelDownstreamFixed, ElectricalSystem feederCircuit, XYZ pStart, FamilySymbol fsLine, bool bRiser, bool favorToAbove, bool favorToRight, Autodesk.Revit.DB.View viewOneLine, List<BoundingBoxXYZ> obstructionBoxes, List<InsertFeederIdSegmentInfo> feederIdInfoList = null, List<Tuple<List<FamilyInstance>, FamilyInstance, ElementId>> siblingFeederSegments = null, bool bForceSideConnection = false, List<XYZ> pListOverride = null)
 		{
 			var result = new OneLineDiagram.InsertFeederReturn
 			{

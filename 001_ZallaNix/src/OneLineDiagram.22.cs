@@ -184,7 +184,7 @@ namespace ZallaNix
             }
             Document doc = pair.upstream.Document;
             if (fsLine == null || !fsLine.IsValidObject) {
-                fsLine = LoadDefaultFeederSegmentGraphic(circuit, bTempMode: true);
+                fsLine = LoadDefaultFeederSegmentGraphic(circuit, bDisplayWarning: true);
             }
             if (fsLine == null || !fsLine.IsValidObject)
             {
@@ -558,7 +558,7 @@ namespace ZallaNix
         /// <summary>
         /// P1 and P2 are assumed to be 'start' elements already accounting for offset.
         /// </summary>
-        public static List<XYZ> FindClearPath(XYZ p1, XYZ p2, List<BoundingBoxXYZ> boxes, double dFeederOffset, bool startVertical, EndSecondaryDirection startDirection, bool endVertical, EndSecondaryDirection endDirection, bool bForceEnd, int depth)
+        public static List<XYZ> FindClearPath(XYZ p1, XYZ p2, List<BoundingBoxXYZ> boxes, double dFeederOffset, bool startVertical, EndSecondaryDirection startDirection, bool endVertical, EndSecondaryDirection endDirection, bool bForceEnd, int depth = 0)
         {
             XYZ pEnd;
             return FindClearPath(p1, p2, boxes, dFeederOffset, startVertical, startDirection, endVertical, endDirection, bForceEnd, out pEnd, depth);

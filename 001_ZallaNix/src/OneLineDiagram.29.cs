@@ -485,7 +485,7 @@ namespace ZallaNix
             return bGraphicWasReloaded;
         }
 
-        internal static IndependentTag CreateTag(Document doc, ElementId idViewOneLine, Element eToTag, ElementId idTag, XYZ pLocation, IndependentTag settingsToTransfer)
+        internal static IndependentTag CreateTag(Document doc, ElementId idViewOneLine, Element eToTag, ElementId idTag, XYZ pLocation, IndependentTag settingsToTransfer = null)
         {
             if (eToTag == null || !eToTag.IsValidObject)
             {

@@ -9,7 +9,6 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
 using System.Collections.ObjectModel;
 using ZallaNix.Utilities.Extensions;
-using ZallaNix.Utilities.Views;
 using System.Security.Policy;
 using System.Windows.Media.Animation;
 

@@ -5,10 +5,8 @@ using System.Linq;
 using System.Text;
 using ZallaNix.Utilities.Extensions;
 using System.IO;
-using ZallaNix.Utilities.DataManagement;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.DB.Electrical;
-using ZallaNix.DMElectrical.WireSize;
 
 namespace ZallaNix
 {
@@ -776,6 +774,7 @@ namespace ZallaNix
             public int row;
             public bool toFromAbove;
             public bool toFromBelow;
+            public List<XYZ> path;
 
             public BranchCircuitSegmentReturn()
             {

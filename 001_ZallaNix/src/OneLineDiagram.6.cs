@@ -4,7 +4,6 @@ using Autodesk.Revit.Attributes;
 using Autodesk.Revit.UI;
 using ZallaNix.Utilities;
 using ZallaNix.Utilities.Extensions;
-using ZallaNix.Utilities.Database;
 using ZallaNix.UIForm;
 
 namespace ZallaNix

@@ -8,6 +8,7 @@ using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.UI;
 using ZallaNix.Utilities.Extensions;
 using Application = Autodesk.Revit.ApplicationServices.Application;
+using View = Autodesk.Revit.DB.View;
 using ZallaNix.Utilities;
 
 namespace ZallaNix

@@ -36,7 +36,7 @@ namespace ZallaNix
 
       using (new Caches())
       {
-        using (var cache3 = new DistributionEquipment.Caches(useNoneGeneratorCache: true))
+        using (var cache3 = new DistributionEquipment.Caches(cachePanelInfo: true))
         using (var cache4 = new ElementInfo.FamilyInfoCache())
         {
           GenerateOneLineStartingEquipmentViewModel vm = new GenerateOneLineStartingEquipmentViewModel(model, doc);

@@ -223,7 +223,7 @@ namespace ZallaNix
             RemoveGraphicSegmentImpl(uidoc, commandName);
         }
 
-        internal static void SetIsDefaultSegment(FamilyInstance fi, bool isDefault, string File, int FileID)
+        internal static void SetIsDefaultSegment(this FamilyInstance fi, bool isDefault, string File = "", int FileID = 0)
         {
             DMElementInfo info = ElementInfo.GetOneLineInstanceElectricalSystemInfo(fi);
             info.SetBool("IsDefaultSegment", isDefault);
@@ -300,7 +300,7 @@ namespace ZallaNix
 
         public static InsertFeederReturn InsertFeeder(FamilyInstance panelUpstream, FamilyInstance panelDownstream
           , bool panelDownstreamFixed, ElectricalSystem feederCircuit, bool bRiser, bool favorToAbove, bool favorToRight, View viewOneLine,
-          List<BoundingBoxXYZ> overlapBoxes, List<InsertFeederIdSegmentInfo> feederIdInfoList)
+          List<BoundingBoxXYZ> overlapBoxes = null, List<InsertFeederIdSegmentInfo> feederIdInfoList = null)
         {
             return InsertFeeder(panelUpstream, panelDownstream, panelDownstreamFixed, feederCircuit,
                 bRiser, favorToAbove, favorToRight, viewOneLine, overlapBoxes, feederIdInfoList,

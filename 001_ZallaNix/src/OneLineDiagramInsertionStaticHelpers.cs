@@ -564,7 +564,7 @@ namespace ZallaNix
         /// <param name="bDisplayWarning"></param>
         /// <param name="bUseCustomizationPath"></param>
         /// <returns></returns>
-        public static FamilySymbol LoadFamily(Document doc, string sFamilyName, string sWarning, bool bDisplayWarning)
+        public static FamilySymbol LoadFamily(Document doc, string sFamilyName, string sWarning = "", bool bDisplayWarning = false)
         {
             return LoadFamily(doc, sFamilyName, sWarning, bDisplayWarning, true);
         }

@@ -20,6 +20,7 @@ namespace ZallaNix
             OCP1 = 0,
             OCP2 = 1,
             Main = 2,
+            Breaker = 3,
         }
 
         public enum EquipmentType
@@ -27,6 +28,7 @@ namespace ZallaNix
             Panel = 0,
             Equipment = 1,
             Custom = 2,
+            Utility = 3,
         }
     }
 }

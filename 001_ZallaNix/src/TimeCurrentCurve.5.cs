@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using ZallaNix.Utilities.Extensions;
 using Autodesk.Revit.DB;
-using ZallaNix.Utilities.SystemEx;
 using System.Linq;
 
 namespace ZallaNix

@@ -48,7 +48,7 @@ namespace ZallaNix
 						sr.ReadLine();
 						String sName = sr.ReadLine();
 
-						TaskDialog showTab = new TaskDialog("ElectroBIM");
+						Autodesk.Revit.UI.TaskDialog showTab = new Autodesk.Revit.UI.TaskDialog("ElectroBIM");
 						showTab.TitleAutoPrefix = false;
 						showTab.MainInstruction = "A newer version of ElectroBIM is available.";
 						showTab.MainContent = "Current Version: " + Name + " (Build " + Build +

@@ -1,9 +1,9 @@
 using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Electrical;
 
 using ZallaNix.Utilities;
 using ZallaNix.Utilities.Extensions;
 using ZallaNix.Utilities.Files;
-using ZallaNix.Utilities.LicenseManager;
 
 using System;
 using System.Collections.Generic;
@@ -418,13 +418,13 @@ namespace ZallaNix.Evolve
                     sFileDir = UseProjectPathString;
                 }
 
-                DmRegistryHelper.SetValue(EvolveConduitRun.ExportPathFieldName, sFileDir + "\\");
+                DMUtil.RegPut(EvolveConduitRun.ExportPathFieldName, sFileDir + "\\");
             }
         }
 
         private static string GetRegExportPath(string projectPath)
         {
-            string exportPath = DmRegistryHelper.GetValue<string>(EvolveConduitRun.ExportPathFieldName, null);
+            string exportPath = DMUtil.RegGetStr(EvolveConduitRun.ExportPathFieldName, null);
             if (!string.IsNullOrEmpty(exportPath))
             {
                 // The token is expanded only for a non-empty project path, so an unsaved project

@@ -81,8 +81,8 @@ namespace ZallaNix.MCP.Tools
 
         // ---- call scope ----------------------------------------------------------
 
-        /// <summary>The unit state of the calling flow, handed to a request built on it.</summary>
-        public static CallState CaptureCall() => State ?? (_flow.Value = new CallState());
+        /// <summary>The unit state of the calling flow (a new one when it has none), handed to a request built on it.</summary>
+        public static CallState CaptureCall() => State ?? new CallState();
 
         /// <summary>Makes <paramref name="call"/> current on Revit's thread until disposed. A call with
         /// no bound document reads in the active document's units.</summary>
@@ -120,10 +120,11 @@ namespace ZallaNix.MCP.Tools
                 if (s.Used.Count > 0) o["unitsApplied"] = JObject.FromObject(s.Used);
         }
 
+        // Off Revit's thread (arguments read before the request is made) the note goes to the calling flow.
         private static void Note(ReportUnit u)
         {
-            CallState s = State;
-            if (s == null || u?.Key == null) return;
+            if (u?.Key == null) return;
+            CallState s = State ?? (_flow.Value = new CallState());
             lock (s.Used) s.Used[u.Key] = u.Symbol;
         }
 
@@ -324,8 +325,8 @@ namespace ZallaNix.MCP.Tools
             return m.Success && double.TryParse(m.Value, NumberStyles.Number, CultureInfo.CurrentCulture, out double v) ? v : (double?)null;
         }
 
-        /// <summary>A number as the product's dialogs write and read it.</summary>
-        public static string DmNumberText(double v) => v.ToString(CultureInfo.CurrentCulture);
+        /// <summary>A number as the product's dialogs read it back (DMUtil.atof).</summary>
+        public static string DmNumberText(double v) => v.ToString(CultureInfo.InvariantCulture);
 
         /// <summary>The dialog input for a length given in the document's length unit.</summary>
         public static string DocLengthInput(double v, Document doc)

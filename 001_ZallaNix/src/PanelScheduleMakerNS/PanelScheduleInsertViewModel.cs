@@ -198,7 +198,7 @@ namespace ZallaNix.PanelScheduleMakerNS
         protected override bool MarkUnusedPanels => true;
 
         public PanelScheduleInsertViewModel(Document doc)
-            : base(doc, null)
+            : base(doc)
         {
             LoadScheduleViews(doc);
             LoadTemplates(doc);

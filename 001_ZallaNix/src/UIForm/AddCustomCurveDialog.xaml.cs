@@ -1,5 +1,4 @@
 using ZallaNix.Utilities.Extensions;
-using ZallaNix.Utilities.OBDC;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.UI;

@@ -4,8 +4,6 @@ using System.ComponentModel;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
 
-using ZallaNix.RevitWork;
-using ZallaNix.RevitWork.Create;
 
 namespace ZallaNix.UIForm
 {

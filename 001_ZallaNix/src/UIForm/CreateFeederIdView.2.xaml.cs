@@ -177,7 +177,7 @@ namespace ZallaNix.UIForm
                 {
                     startTags = _tagList.Tags.Count;
                 }
-                FeederTagOptions options = new UIForm.FeederTagOptions(Doc);
+                FeederTagOptions options = new FeederTagOptions(Doc);
                 options.TagList = _tagList;
                 // Tags are created without saving the document, and missing tags are forced to be
                 // created even if auto-create is off.

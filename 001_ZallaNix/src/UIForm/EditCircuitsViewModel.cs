@@ -1,7 +1,6 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.Exceptions;
-using ZallaNix.UIForm.EditTemplateNamespace;
 using ZallaNix.Utilities.Extensions;
 using ZallaNix.Utilities.Units;
 using System;
@@ -32,7 +31,7 @@ namespace ZallaNix.UIForm
         /// </summary>
         void EditCircuitsCommonConstructor(EditCircuitsModel _model, bool allPanelsLoaded)
         {
-            LoadPanelsButton = new RelayCommand(LoadPanels);
+            LoadPanelsButton = new RelayCommand((Action<object>)LoadPanels);
             model = _model;
             selectedCircuits = new List<PanelListItem>();
             feederCalloutCache = new Dictionary<ElectricalSystem, FeederCalloutCacheClass>();

@@ -106,7 +106,7 @@ namespace ZallaNix.UIForm
                     // the whole type.
                     if (familyTemplate == "**DEFAULT**") continue;
                     if (families.Contains(familyTemplate)) continue;
-                    OneLineDiagram.OneLineDiagram.LoadFamilySymbolList(familyTemplate, doc);
+                    OneLineDiagram.LoadFamilySymbolList(familyTemplate, doc);
                     families.Add(familyTemplate);
                 }
 
@@ -116,7 +116,7 @@ namespace ZallaNix.UIForm
                     string familyTemplate = twi.GetString(rowId, OneLineFieldName.sOneLineFamily2);
                     if (familyTemplate == "**DEFAULT**") continue;
                     if (families.Contains(familyTemplate)) continue;
-                    OneLineDiagram.OneLineDiagram.LoadFamilySymbolList(familyTemplate, doc);
+                    OneLineDiagram.LoadFamilySymbolList(familyTemplate, doc);
                     families.Add(familyTemplate);
                 }
 
@@ -126,7 +126,7 @@ namespace ZallaNix.UIForm
                     string familyTemplate = twi.GetString(rowId, DownstreamOCPFieldName.sFamily);
                     if (familyTemplate == "**DEFAULT**") continue;
                     if (families.Contains(familyTemplate)) continue;
-                    OneLineDiagram.OneLineDiagram.LoadFamilySymbolList(familyTemplate, doc);
+                    OneLineDiagram.LoadFamilySymbolList(familyTemplate, doc);
                     families.Add(familyTemplate);
                 }
 
@@ -136,7 +136,7 @@ namespace ZallaNix.UIForm
                     string familyTemplate = twi.GetString(rowId, FeederIdFieldName.sFamily);
                     if (familyTemplate == "**DEFAULT**") continue;
                     if (families.Contains(familyTemplate)) continue;
-                    OneLineDiagram.OneLineDiagram.LoadFamilySymbolList(familyTemplate, doc);
+                    OneLineDiagram.LoadFamilySymbolList(familyTemplate, doc);
                     families.Add(familyTemplate);
                 }
 
@@ -146,7 +146,7 @@ namespace ZallaNix.UIForm
                     string familyTemplate = twi.GetString(rowId, OCPFieldName.sFamily);
                     if (familyTemplate == "**DEFAULT**") continue;
                     if (families.Contains(familyTemplate)) continue;
-                    OneLineDiagram.OneLineDiagram.LoadFamilySymbolList(familyTemplate, doc);
+                    OneLineDiagram.LoadFamilySymbolList(familyTemplate, doc);
                     families.Add(familyTemplate);
                 }
             }

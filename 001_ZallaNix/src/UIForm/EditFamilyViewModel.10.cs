@@ -6,7 +6,6 @@ using System.Windows.Controls.Primitives;
 using static ZallaNix.OneLineDiagram;
 using System.IO;
 using Autodesk.Revit.DB;
-using ZallaNix.ManageDevices;
 
 namespace ZallaNix.UIForm
 {

@@ -7,12 +7,10 @@ namespace ZallaNix.UIForm
 
     using static ZallaNix.OneLineDiagram;
     using static ZallaNix.OneLineDiagram.EquipmentGraphics;
-    using _FamilyOptions = OneLineDiagram.EquipmentGraphics.FamilyOptions;
+    using _FamilyOptions = ZallaNix.FamilyOptions;
 
     using static ZallaNix.OneLineDiagram.FeederGraphics;
 
-    using EditFamilyModelSpace;
-    using ZallaNix.UIForm.EditFamilyModelSpace;
 
     using System.Windows.Controls;
     using System.Windows.Input;
@@ -45,17 +43,17 @@ namespace ZallaNix.UIForm
             // If the FamilyTypes are different for this attribute, display "-- Varies --"
             if (!SelectedFamilyTypes.All(x => GetOneLineGroupFromInstance(x, iFamilyAtt, sFamilyAtt) == selectedItem))
             {
-                riserGroup2SelectedItem = OneLineDiagram.EquipmentGraphics.EditMultiUtil.Varies;
+                riserGroup2SelectedItem = EditMultiUtil.Varies;
                 RaisePropertyChanged("RiserGroup2SelectedItem");
 
                 // Graphic and type are locked to "Varies" and disabled while the group differs
                 // across types, so no graphic can be picked for a mixed selection.
-                SetRiserGraphic2State(new List<string> { OneLineDiagram.EquipmentGraphics.EditMultiUtil.Varies }, OneLineDiagram.EquipmentGraphics.EditMultiUtil.Varies, false, true);
-                SetRiserType2State(new List<string> { OneLineDiagram.EquipmentGraphics.EditMultiUtil.Varies }, OneLineDiagram.EquipmentGraphics.EditMultiUtil.Varies, false, true);
+                SetRiserGraphic2State(new List<string> { EditMultiUtil.Varies }, EditMultiUtil.Varies, false, true);
+                SetRiserType2State(new List<string> { EditMultiUtil.Varies }, EditMultiUtil.Varies, false, true);
 
                 IgnoreSave_UpdatingField = false;
                 // Insert "Varies" to the group listing
-                result.Insert(0, OneLineDiagram.EquipmentGraphics.EditMultiUtil.Varies);
+                result.Insert(0, EditMultiUtil.Varies);
 
                 return result;
             }
@@ -128,11 +126,11 @@ namespace ZallaNix.UIForm
             RaisePropertyChanged("RiserGroup2SelectedItem");
 
             // If -- Varies -- was selected
-            if (value == OneLineDiagram.EquipmentGraphics.EditMultiUtil.Varies)
+            if (value == EditMultiUtil.Varies)
             {
                 SaveField(RiserGraphic2Save, value);
-                SetRiserGraphic2State(new List<string> { OneLineDiagram.EquipmentGraphics.EditMultiUtil.Varies }, OneLineDiagram.EquipmentGraphics.EditMultiUtil.Varies, false, true);
-                SetRiserType2State(new List<string> { OneLineDiagram.EquipmentGraphics.EditMultiUtil.Varies }, OneLineDiagram.EquipmentGraphics.EditMultiUtil.Varies, false, true);
+                SetRiserGraphic2State(new List<string> { EditMultiUtil.Varies }, EditMultiUtil.Varies, false, true);
+                SetRiserType2State(new List<string> { EditMultiUtil.Varies }, EditMultiUtil.Varies, false, true);
             }
             else if (value == sUseProjectOneLineGraphic)
             {
@@ -252,13 +250,13 @@ namespace ZallaNix.UIForm
 
             IgnoreSave_UpdatingField = true;
 
-            if (riserGroup2SelectedItem == OneLineDiagram.EquipmentGraphics.EditMultiUtil.Varies)
+            if (riserGroup2SelectedItem == EditMultiUtil.Varies)
             {
-                SetRiserGraphic2State(new List<string> { OneLineDiagram.EquipmentGraphics.EditMultiUtil.Varies }, OneLineDiagram.EquipmentGraphics.EditMultiUtil.Varies, false, true);
-                SetRiserType2State(new List<string> { OneLineDiagram.EquipmentGraphics.EditMultiUtil.Varies }, OneLineDiagram.EquipmentGraphics.EditMultiUtil.Varies, false, true);
+                SetRiserGraphic2State(new List<string> { EditMultiUtil.Varies }, EditMultiUtil.Varies, false, true);
+                SetRiserType2State(new List<string> { EditMultiUtil.Varies }, EditMultiUtil.Varies, false, true);
 
                 IgnoreSave_UpdatingField = false;
-                return new List<string> { OneLineDiagram.EquipmentGraphics.EditMultiUtil.Varies };
+                return new List<string> { EditMultiUtil.Varies };
             }
             else if (riserGroup2SelectedItem == sUseProjectOneLineGraphic)
             {
@@ -294,19 +292,19 @@ namespace ZallaNix.UIForm
                 // If the FamilyTypes are different for this attribute, display "-- Varies --"
                 if (!SelectedFamilyTypes.All(x => GetOneLineGraphicFromInfo(x, iFamilyAtt, sFamilyAtt) == selectedItem))
                 {
-                    selectedItem = OneLineDiagram.EquipmentGraphics.EditMultiUtil.Varies;
-                    result.Insert(0, OneLineDiagram.EquipmentGraphics.EditMultiUtil.Varies);
+                    selectedItem = EditMultiUtil.Varies;
+                    result.Insert(0, EditMultiUtil.Varies);
                 }
 
                 // If the selected group was a Label, is the selected item a valid Label?
-                if (selectedItem != OneLineDiagram.EquipmentGraphics.EditMultiUtil.Varies && result.Count == 0 && !result.Contains(selectedItem))
+                if (selectedItem != EditMultiUtil.Varies && result.Count == 0 && !result.Contains(selectedItem))
                 {
                     // It is not a valid label
                     result.Add(selectedItem);
                 }
 
                 // If the selected group was s Graphic Control, is the selected item a valid Label?
-                if (selectedItem != OneLineDiagram.EquipmentGraphics.EditMultiUtil.Varies && result.Count > 0 && !result.Contains(selectedItem))
+                if (selectedItem != EditMultiUtil.Varies && result.Count > 0 && !result.Contains(selectedItem))
                 {
                     // It is not a valid graphic
                     selectedItem = sUseProjectOneLineGraphic;
@@ -463,14 +461,14 @@ namespace ZallaNix.UIForm
                 IgnoreSave_UpdatingField = false;
                 return new List<string> { sUseProjectOneLineGraphic };
             }
-            else if (riserGraphic2SelectedItem == OneLineDiagram.EquipmentGraphics.EditMultiUtil.Varies)
+            else if (riserGraphic2SelectedItem == EditMultiUtil.Varies)
             {
-                SetRiserType2State(new List<string> { OneLineDiagram.EquipmentGraphics.EditMultiUtil.Varies }, OneLineDiagram.EquipmentGraphics.EditMultiUtil.Varies, false, true);
+                SetRiserType2State(new List<string> { EditMultiUtil.Varies }, EditMultiUtil.Varies, false, true);
 
                 result.Add(EditMultiUtil.Varies);
 
                 IgnoreSave_UpdatingField = false;
-                return new List<string> { OneLineDiagram.EquipmentGraphics.EditMultiUtil.Varies };
+                return new List<string> { EditMultiUtil.Varies };
             }
             else
             {
@@ -501,8 +499,8 @@ namespace ZallaNix.UIForm
                 string selectedItem = GetOneLineTypeFromInfo(FirstSelectedPanelListItem, OneLineFieldName.sRiserType2);
                 if (!SelectedFamilyTypes.All(x => GetOneLineTypeFromInfo(x, OneLineFieldName.sRiserType2) == selectedItem))
                 {
-                    selectedItem = OneLineDiagram.EquipmentGraphics.EditMultiUtil.Varies;
-                    result.Insert(0, OneLineDiagram.EquipmentGraphics.EditMultiUtil.Varies);
+                    selectedItem = EditMultiUtil.Varies;
+                    result.Insert(0, EditMultiUtil.Varies);
                 }
 
                 // When no type list is found, the stored type is the only entry so the combo is
@@ -621,8 +619,8 @@ namespace ZallaNix.UIForm
                 string selectedItem = GetIgConductorFromInfo(FirstSelectedPanelListItem);
                 if (SelectedFamilyTypes.Any(x => GetIgConductorFromInfo(x) != selectedItem))
                 {
-                    selectedItem = OneLineDiagram.EquipmentGraphics.EditMultiUtil.Varies;
-                    result.Insert(0, OneLineDiagram.EquipmentGraphics.EditMultiUtil.Varies);
+                    selectedItem = EditMultiUtil.Varies;
+                    result.Insert(0, EditMultiUtil.Varies);
                 }
 
                 // This assigns through the setter, which calls SaveField. The flag set above is
@@ -649,7 +647,7 @@ namespace ZallaNix.UIForm
                     else
                     {
                         DMSharedParameterClass dmsp = new DMSharedParameterClass();
-                        dmsp.Name = OneLineDiagram.EquipmentGraphics.EditMultiUtil.Varies;
+                        dmsp.Name = EditMultiUtil.Varies;
                         dmsp.SetValueToVaries();
                         igConductorSharedParameterClassObject = dmsp;
                         RaisePropertyChanged("IgConductorSharedParameterText");

@@ -1,5 +1,4 @@
 using Autodesk.Revit.DB;
-using ZallaNix.ElementClass;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -7,11 +7,8 @@ using System.Windows.Forms;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.DB;
 
-using Utility = ZallaNix.Utility;
-using Data = ZallaNix.Data;
 using static ZallaNix.OneLineDiagram;
 
-using LookupValue = ZallaNix.Excel.Lookup.LookupValue;
 
 
 namespace ZallaNix.UIForm

@@ -5,7 +5,6 @@ using System.Text;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using static ZallaNix.ECADSelectFamilyTypes;
 
 namespace ZallaNix.UIForm
 {

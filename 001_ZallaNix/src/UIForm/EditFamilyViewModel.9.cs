@@ -1,9 +1,5 @@
 using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.UI.Selection;
-using ZallaNix.CollectorUtility;
-using ZallaNix.Model;
-using ZallaNix.Utility;
-using ZallaNix.UtilWPF;
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -1,6 +1,5 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using ZallaNix.DMRevit;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,14 +1,11 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
 using ZallaNix;
-using PanelScheduleClasses;
-using RelayCommandSpace;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using static ZallaNix.OneLineDiagram.CheckFamilyExistsClass;
 using static ZallaNix.OneLineDiagram.EquipmentGraphics;
-using static ZallaNix.OneLineDiagram.ObjectTypeClass_UPDATE;
 namespace ZallaNix.UIForm
 {
     public partial class EditInstanceViewModel : ViewModelBase

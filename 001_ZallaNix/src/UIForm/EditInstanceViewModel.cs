@@ -1,6 +1,6 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
-using ZallaNix.UIForm.Quality_Control_Fields.Instance_Fields;
+using static ZallaNix.UIForm.Quality_Control_Fields.Instance_Fields;
 using ZallaNix.Utilities.Extensions;
 using System;
 using System.Collections.Generic;

@@ -1,6 +1,3 @@
-using ZallaNix.Core;
-using ZallaNix.FormGenerator;
-using ZallaNix.FormGenerator.Fields;
 using ZallaNix.UIForm.Custom;
 using System;
 using System.Linq;

@@ -6,8 +6,6 @@ using System.Windows.Threading;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
 using static ZallaNix.OneLineDiagram;
-using ZallaNix.RevitClasses;
-using ZallaNix.UIForm.Common;
 using ZallaNix.Utilities.Extensions;
 using ListBox = System.Windows.Controls.ListBox;
 using Path = System.IO.Path;

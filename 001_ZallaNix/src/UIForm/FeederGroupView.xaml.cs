@@ -41,7 +41,7 @@ namespace ZallaNix.UIForm
     /// Edits copies of the feeder tag groups. Deletions and edits reach the tag list only when OK
     /// is pressed.
     /// </summary>
-    public class FeederGroupViewModel : UIForm.Custom.IDataErrorInfoBase
+    public class FeederGroupViewModel : UIForm.Custom.NotifyDataErrorInfoBase
     {
         private Autodesk.Revit.DB.Document doc = null;
         /// <summary>

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Windows.Input;
+using Group = ZallaNix.OneLineDiagram.FeederGraphics.Group;
 using static ZallaNix.OneLineDiagram.FeederGraphics.Group;
 using System.IO;
 using Autodesk.Revit.DB;

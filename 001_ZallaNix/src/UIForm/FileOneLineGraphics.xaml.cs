@@ -1,4 +1,3 @@
-using ZallaNix.UIForm.ViewModel;
 using System;
 using System.ComponentModel;
 using System.Windows;

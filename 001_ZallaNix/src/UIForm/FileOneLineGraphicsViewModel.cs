@@ -9,6 +9,7 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Windows.Input;
+using Group = ZallaNix.OneLineDiagram.EquipmentGraphics.Group;
 
 namespace ZallaNix.UIForm
 {

@@ -6,7 +6,6 @@ using System;
 using System.Windows;
 using System.Windows.Input;
 
-using WPFConverter;
 
 using Application = Autodesk.Revit.ApplicationServices.Application;
 using ZallaNix;

@@ -1,7 +1,5 @@
 using Autodesk.Revit.DB;
 
-using ZallaNix.RevitWork;
-using ZallaNix.RevitWork.Create;
 
 using System;
 using System.Collections.Generic;

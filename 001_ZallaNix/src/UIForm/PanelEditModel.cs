@@ -4,8 +4,6 @@ using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.ExtensibleStorage;
 using Autodesk.Revit.UI;
-using ZallaNix.Enums;
-using ElecDBReader;
 using static ZallaNix.GenerateSingleLine.GenerateSettings;
 using static ZallaNix.OneLineDiagram;
 using static ZallaNix.UIForm.XfmrSize.XfmrSizeList;

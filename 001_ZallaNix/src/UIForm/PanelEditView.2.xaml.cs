@@ -7,7 +7,6 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
 using ZallaNix.UIForm;
 using ZallaNix.Electrical;
-using DMElectricalLib;
 
 namespace ZallaNix.UIForm
 {

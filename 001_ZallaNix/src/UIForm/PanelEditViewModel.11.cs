@@ -409,13 +409,13 @@ namespace ZallaNix.UIForm
                 // receiving the literal string.
                 if (XFMRImpedanceText == EditMultiUtil.Varies) text = pli.InfoPanelClassObject.GetDouble("dXFMRImpedance").ToString("0.#####");
                 var fi = pli.fi;
-                fi.SetParam(DMP.DMET_Transformer_Z, Electrical.ReportCalc.file.Options.filter(fi, text), true);
-                fi.SetOldParam(DMP.old_DMET_Fault_Transformer_Z, Electrical.ReportCalc.file.Options.filter(fi, text));
+                fi.SetParam(DMP.DMET_Transformer_Z, Options.filter(fi, text), true);
+                fi.SetOldParam(DMP.old_DMET_Fault_Transformer_Z, Options.filter(fi, text));
                 fi.SetOldParam(DMP.old_DMET_Fault_Transformer_Z2, text);
                 fi.SetParam(DMP.DMEN_Transformer_Z, text.atof());
                 fi.SetOldParam(DMP.old_DMEN_Fault_Transformer_Z, text.atof());
-                fi.SetParam(DMP.DMET_Transformer_Z, Electrical.ReportCalc.file.Options.filter(fi, text), true);
-                fi.SetOldParam(DMP.old_DMET_Fault_Transformer_Z, Electrical.ReportCalc.file.Options.filter(fi, text));
+                fi.SetParam(DMP.DMET_Transformer_Z, Options.filter(fi, text), true);
+                fi.SetOldParam(DMP.old_DMET_Fault_Transformer_Z, Options.filter(fi, text));
                 fi.SetOldParam(DMP.old_DMET_Fault_Transformer_Z2, text);
                 fi.SetParam(DMP.DMEN_Transformer_Z, text.atof());
                 fi.SetOldParam(DMP.old_DMEN_Fault_Transformer_Z, text.atof());
@@ -448,13 +448,13 @@ namespace ZallaNix.UIForm
                 // A minus sign is removed so a negative impedance is never stored.
                 value = DMUtil.StripNegativeSign(value);
                 var fi = pli.fi;
-                fi.SetParam(DMP.DMET_Transformer_Z, Electrical.ReportCalc.file.Options.filter(fi, value), true);
-                fi.SetOldParam(DMP.old_DMET_Fault_Transformer_Z, Electrical.ReportCalc.file.Options.filter(fi, value));
+                fi.SetParam(DMP.DMET_Transformer_Z, Options.filter(fi, value), true);
+                fi.SetOldParam(DMP.old_DMET_Fault_Transformer_Z, Options.filter(fi, value));
                 fi.SetOldParam(DMP.old_DMET_Fault_Transformer_Z2, value);
                 fi.SetParam(DMP.DMEN_Transformer_Z, value.atof());
                 fi.SetOldParam(DMP.old_DMEN_Fault_Transformer_Z, value.atof());
-                fi.SetParam(DMP.DMET_Transformer_Z, Electrical.ReportCalc.file.Options.filter(fi, value), true);
-                fi.SetOldParam(DMP.old_DMET_Fault_Transformer_Z, Electrical.ReportCalc.file.Options.filter(fi, value));
+                fi.SetParam(DMP.DMET_Transformer_Z, Options.filter(fi, value), true);
+                fi.SetOldParam(DMP.old_DMET_Fault_Transformer_Z, Options.filter(fi, value));
                 fi.SetOldParam(DMP.old_DMET_Fault_Transformer_Z2, value);
                 fi.SetParam(DMP.DMEN_Transformer_Z, value.atof());
                 fi.SetOldParam(DMP.old_DMEN_Fault_Transformer_Z, value.atof());

@@ -4,8 +4,6 @@ using System.Linq;
 using System.Xml.Serialization;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
-using ZallaNix.Util;
-using ZallaNix.Util.Tree;
 
 namespace ZallaNix.UIForm
 {

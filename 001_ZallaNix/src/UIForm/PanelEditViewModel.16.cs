@@ -26,13 +26,6 @@ namespace ZallaNix.UIForm
 
         #region upstream OCP first feeder graphic group abstraction
 
-        class GraphicGroupSet
-        {
-            public List<string> GroupNames;
-            public Func<string, string> GroupNameForFamily;
-            public Func<string, List<OneLineDiagram.FeederGraphics.OneLine>> GraphicsInGroup;
-        }
-
         /// <summary>
         /// The entry order is the mixed-value marker (only when values differ), the default,
         /// "none", the known groups, and then the custom group if it is not already present.

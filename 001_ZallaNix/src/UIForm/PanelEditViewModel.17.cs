@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 
 using Autodesk.Revit.DB;
-using ZallaNix.UI;
-using ZallaNix.Utility;
 
 namespace ZallaNix.UIForm
 {

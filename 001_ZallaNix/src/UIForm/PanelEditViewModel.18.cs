@@ -1,6 +1,5 @@
 using Autodesk.Revit.DB;
 using Newtonsoft.Json.Linq;
-using RevitUtil;
 using System;
 using System.Collections.Generic;
 using System.Linq;

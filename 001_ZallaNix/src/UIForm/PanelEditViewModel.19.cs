@@ -2,7 +2,6 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.DB.Mechanical;
 using DorleRa;
-using DorleRa.UIForm;
 using static ZallaNix.OneLineDiagram;
 using System;
 using System.Collections.Generic;

@@ -2,7 +2,6 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using System.Collections.Generic;
 using System.Linq;
-using DorleRaElectrical.UIForm;
 
 namespace ZallaNix.UIForm
 {
@@ -18,8 +17,8 @@ namespace ZallaNix.UIForm
         private string GetMainDisconnectFrameFamilyValueAsString(PanelListItem pli)
         {
             int index = pli.InfoFamilyClassObject.Info.GetInt(DMFamily.TypeName(pli.fi.Symbol.Name));
-            int iMainDisconnectFrame = pli.InfoFamilyClassObject.Info.GetInt(index, FamilyFields.iPanel_DisconnectFrameSetting);
-            int iMainDisconnectFrameAmpacity = pli.InfoFamilyClassObject.Info.GetInt(index, FamilyFields.iPanel_DisconnectFrameAmpacity);
+            int iMainDisconnectFrame = pli.InfoFamilyClassObject.Info.GetInt(index, ElementInfo.FamilyFields.iPanel_DisconnectFrameSetting);
+            int iMainDisconnectFrameAmpacity = pli.InfoFamilyClassObject.Info.GetInt(index, ElementInfo.FamilyFields.iPanel_DisconnectFrameAmpacity);
             int iMainDisconnectFrame_SharedParameter = pli.InfoFamilyClassObject.Info.GetInt(index, ElementInfo.FamilyFields.iPanel_DisconnectFrame_SharedParameter);
             string sMainDisconnectFrame_SharedParameter = pli.InfoFamilyClassObject.Info.GetString(index, ElementInfo.FamilyFields.sPanel_DisconnectFrame_SharedParameter);
             if (iMainDisconnectFrame_SharedParameter == FamilyOptions.iSharedParameter_UseParameter)

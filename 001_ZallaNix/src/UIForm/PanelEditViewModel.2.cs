@@ -1,13 +1,7 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.Exceptions;
 using Autodesk.Revit.UI;
-using DorleRaElectrical;
 using ZallaNix.Electrical;
-using ZallaNix.UIForm.AdvertisingStrings;
-using ZallaNix.UIForm.Panels.Feeders;
-using ZallaNix.UIForm.SideBarViewUtilities;
-using ZallaNix.Utilities.Docs;
-using ZallaNix.Utilities.Exceptions;
 using ZallaNix.Utilities.Extensions;
 using Newtonsoft.Json;
 using System;

@@ -12,27 +12,15 @@ using ZallaNix.Utilities;
 using Autodesk.Revit.UI;
 using System.Text;
 
-using ZallaNix.LogicNPItems;
-using CustomControlLibrary.CustomDataControls;
 
-using CustomControlLibrary.CustomFamilyType;
 using Autodesk.Revit.DB.Electrical;
-using ZallaNix.DistributionSystemItems;
 using Autodesk.Revit.UI.Selection;
-using ZallaNix.HelperCode;
 using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.ApplicationServices;
-using DM_UI_WPF.UICustomControls.WPFListBox;
-using ZallaNix.HelperForms;
-using CustomControlLibrary.CustomFamilyTypeDialog;
-using CustomControlLibrary.CustomGeneral;
 using System.Windows.Documents;
 using System.Resources;
 using System.Windows.Threading;
 using Autodesk.Revit.UI.Events;
-using ZallaNix.Utilities.Debug;
-using ZallaNix.Utilities.Construction;
-using Autodesk.Revit.UI.Selection.DmSelection;
 using ZallaNix.Utilities.Extensions;
 using ZallaNix.Utilities.Units;
 

@@ -3,7 +3,6 @@ using Autodesk.Revit.UI;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Input;
-using DorleRaElectrical.UIForm;
 
 namespace ZallaNix.UIForm
 {
@@ -51,8 +50,8 @@ namespace ZallaNix.UIForm
         {
             // The family type name picks the row that every following family lookup reads.
             int index = pli.InfoFamilyClassObject.Info.GetInt(DMFamily.TypeName(pli.fi.Symbol.Name));
-            int iMainDisconnectTrip = pli.InfoFamilyClassObject.Info.GetInt(index, FamilyFields.iPanel_DisconnectTripSetting);
-            int iMainDisconnectTripAmpacity = pli.InfoFamilyClassObject.Info.GetInt(index, FamilyFields.iPanel_DisconnectTripAmpacity);
+            int iMainDisconnectTrip = pli.InfoFamilyClassObject.Info.GetInt(index, ElementInfo.FamilyFields.iPanel_DisconnectTripSetting);
+            int iMainDisconnectTripAmpacity = pli.InfoFamilyClassObject.Info.GetInt(index, ElementInfo.FamilyFields.iPanel_DisconnectTripAmpacity);
             int iMainDisconnectTrip_SharedParameter = pli.InfoFamilyClassObject.Info.GetInt(index, ElementInfo.FamilyFields.iPanel_DisconnectTrip_SharedParameter);
             string sMainDisconnectTrip_SharedParameter = pli.InfoFamilyClassObject.Info.GetString(index, ElementInfo.FamilyFields.sPanel_DisconnectTrip_SharedParameter);
             if (iMainDisconnectTrip_SharedParameter == FamilyOptions.iSharedParameter_UseParameter)
@@ -302,8 +301,8 @@ namespace ZallaNix.UIForm
                 if (DMFamily.IsFamilyDefault(value))
                 {
                     var index = pli.InfoFamilyClassObject.GetInt(DMFamily.TypeName(pli.fi.Symbol.Name));
-                    var iPanel_DisconnectTripSetting = pli.InfoFamilyClassObject.Info.GetInt(index, FamilyFields.iPanel_DisconnectTripSetting);
-                    var iPanel_DisconnectTripAmpacity = pli.InfoFamilyClassObject.Info.GetInt(index, FamilyFields.iPanel_DisconnectTripAmpacity);
+                    var iPanel_DisconnectTripSetting = pli.InfoFamilyClassObject.Info.GetInt(index, ElementInfo.FamilyFields.iPanel_DisconnectTripSetting);
+                    var iPanel_DisconnectTripAmpacity = pli.InfoFamilyClassObject.Info.GetInt(index, ElementInfo.FamilyFields.iPanel_DisconnectTripAmpacity);
                     pli.InfoPanelClassObject.SetInt(FK.iSizeMainBreakerTrip, 1);
                     // For family default, the family's trip setting is turned into an exact-match
                     // wire ampacity key.

@@ -1,34 +1,17 @@
 using Autodesk.Revit.DB;
 using ZallaNix.Utilities;
-using DeviceEdit;
-using DialogF_MIS;
-using EquipmentF_MIS.ModelView;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using static ZallaNix.Electrical.DmStyle;
-using static ElementInfo;
+using static ZallaNix.ElementInfo;
 using System.Windows.Input;
-using static DistributionEquipment;
-using DMStore;
+using static ZallaNix.DistributionEquipment;
 using ZallaNix.UIForm;
-using BusService.ViewModel;
 using ZallaNix.Utilities.Extensions;
-using BusService.Model;
-using BusService.View;
-using ZallaNix.AutoLoadFamily;
 using ZallaNix;
-using FeedersF_Select.ViewModel;
-using ZallaNix.Collections;
-using DorleRaSchedule;
-using EquipmentDialog;
-using DMDictionary;
 using ZallaNix.Electrical;
-using ZallaNix.Modules.ElectricalDesign;
-using DMSchedule;
-using ZallaNix.InternalSchedule;
 
 namespace ZallaNix.UIForm
 {

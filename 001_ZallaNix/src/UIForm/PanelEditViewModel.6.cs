@@ -7,10 +7,7 @@ using System.Windows.Input;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
 
-using ZallaNix.ADialog;
-using ZallaNix.CircuitBreakerDB;
 using ZallaNix.Electrical;
-using ZallaNix.TVSS;
 using ZallaNix.UIForm;
 using ZallaNix.Utilities;
 

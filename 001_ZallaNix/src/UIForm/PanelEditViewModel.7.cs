@@ -1,11 +1,6 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.UI;
-using ZallaNix.DistributionEquipmentLib;
-using ZallaNix.DistributionEquipmentLib.InfoStuff;
-using ZallaNix.Lighting;
-using ZallaNix.Properties;
-using ZallaNix.This;
 using ZallaNix.Utilities;
 using ZallaNix.Utilities.Extensions;
 using Newtonsoft.Json;
@@ -14,7 +9,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Xml.Serialization;
-using static ZallaNix.DistributionEquipmentLib.DistributionEquipment;
 
 namespace ZallaNix.UIForm
 {

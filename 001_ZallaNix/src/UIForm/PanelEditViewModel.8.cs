@@ -15,7 +15,7 @@ namespace ZallaNix.UIForm
 			string value = pli.InfoPanelClassObject.GetString("sxCustomConduitSize");
 			// The value read here is registered with its save action so that later edits can be
 			// compared against or restored to it.
-			base.InitPanelState_Add(pli.fi, new Action<PanelListItem, string>(CustomConduitSizeSave), value);
+			InitPanelState_Add(pli.fi, new Action<PanelListItem, string>(CustomConduitSizeSave), value);
 		}
 
 		private void CustomConduitSizeSave(PanelListItem pli, string value)
@@ -56,7 +56,7 @@ namespace ZallaNix.UIForm
 
 		private void CustomParallelRunsTextInitValue(PanelListItem pli)
 		{
-			base.InitPanelState_Add(pli.fi, new Action<PanelListItem, string>(CustomParallelRunsTextSave), pli.InfoPanelClassObject.GetInt("iCustomParallelRuns").ToString());
+			InitPanelState_Add(pli.fi, new Action<PanelListItem, string>(CustomParallelRunsTextSave), pli.InfoPanelClassObject.GetInt("iCustomParallelRuns").ToString());
 		}
 
 		private void CustomParallelRunsTextSave(PanelListItem pli, string iCustomParallelRuns)
@@ -95,7 +95,7 @@ namespace ZallaNix.UIForm
 
 		private void CustomFeederIdTextInitValue(PanelListItem pli)
 		{
-			base.InitPanelState_Add(pli.fi, new Action<PanelListItem, string>(CustomFeederIdTextSave), pli.InfoPanelClassObject.GetString("sCustomFeederId"));
+			InitPanelState_Add(pli.fi, new Action<PanelListItem, string>(CustomFeederIdTextSave), pli.InfoPanelClassObject.GetString("sCustomFeederId"));
 		}
 
 		private void CustomFeederIdTextSave(PanelListItem pli, string sCustomFeederId)
@@ -120,7 +120,7 @@ namespace ZallaNix.UIForm
                 // ignore-save flag stops this getter from writing values back into the panels
                 // while it only computes the display. Every return path must turn the flag off
                 // again.
-                bool _recursive_loop_lock2 = base.TurnOn_IgnoreSave_UpdatingField();
+                bool _recursive_loop_lock2 = TurnOn_IgnoreSave_UpdatingField();
 
                 List<string> result = (from x in Model.WireSizesAll
                                        select x.sName).ToList();
@@ -132,7 +132,7 @@ namespace ZallaNix.UIForm
                     SizeNeutralSelectedItem = PanelEditViewModel.Display_Strings.sNeutralNone;
                     SizeNeutralIsEnabled = false;
                     RaisePropertyChanged("SizeNeutralIsEnabled");
-                    base.TurnOff_IgnoreSave_UpdatingField(_recursive_loop_lock2);
+                    TurnOff_IgnoreSave_UpdatingField(_recursive_loop_lock2);
                     return result;
                 }
                 // A mix of panels with and without a neutral, or a mix of custom and standard
@@ -143,7 +143,7 @@ namespace ZallaNix.UIForm
                     SizeNeutralSelectedItem = EditMultiUtil.Varies;
                     SizeNeutralIsEnabled = false;
                     RaisePropertyChanged("SizeNeutralIsEnabled");
-                    base.TurnOff_IgnoreSave_UpdatingField(_recursive_loop_lock2);
+                    TurnOff_IgnoreSave_UpdatingField(_recursive_loop_lock2);
                     return result;
                 }
                 SizeNeutralIsEnabled = true;
@@ -243,7 +243,7 @@ namespace ZallaNix.UIForm
                     result.Insert(0, EditMultiUtil.Varies);
                     SizeNeutralSelectedItem = EditMultiUtil.Varies;
                 }
-                base.TurnOff_IgnoreSave_UpdatingField(_recursive_loop_lock2);
+                TurnOff_IgnoreSave_UpdatingField(_recursive_loop_lock2);
                 return result;
             }
         }
@@ -308,7 +308,7 @@ namespace ZallaNix.UIForm
 				initValue = sxWireSizeNeutral_instance2;
 			}
 			// Code 2 has no branch here, so for it the initial value stays the empty string.
-			base.InitPanelState_Add(pli.fi, new Action<PanelListItem, string>(SizeNeutralSave), initValue);
+			InitPanelState_Add(pli.fi, new Action<PanelListItem, string>(SizeNeutralSave), initValue);
 		}
 
 		private void SizeNeutralSave(PanelListItem pli, string value)
@@ -391,7 +391,7 @@ namespace ZallaNix.UIForm
         {
             get
             {
-                bool _recursive_loop_lock2 = base.TurnOn_IgnoreSave_UpdatingField();
+                bool _recursive_loop_lock2 = TurnOn_IgnoreSave_UpdatingField();
 
                 // A mix of custom and standard feeders locks the ground list to "varies".
                 if (SelectedPanelsHaveMixedCustomFeeder)
@@ -400,7 +400,7 @@ namespace ZallaNix.UIForm
                     SizeGroundSelectedItem = EditMultiUtil.Varies;
                     SizeGroundIsEnabled = false;
                     RaisePropertyChanged("SizeGroundIsEnabled");
-                    base.TurnOff_IgnoreSave_UpdatingField(_recursive_loop_lock2);
+                    TurnOff_IgnoreSave_UpdatingField(_recursive_loop_lock2);
                     return list;
                 }
                 SizeGroundIsEnabled = true;
@@ -416,7 +416,7 @@ namespace ZallaNix.UIForm
                 // With nothing selected, the plain list is returned and no selection is set.
                 if (FirstSelectedPanelListItem == null)
                 {
-                    base.TurnOff_IgnoreSave_UpdatingField(_recursive_loop_lock2);
+                    TurnOff_IgnoreSave_UpdatingField(_recursive_loop_lock2);
                     return result;
                 }
                 int iDeviceType = FirstSelectedPanelListItem.InfoFamilyClassObject.GetInt("iDeviceType");
@@ -478,7 +478,7 @@ namespace ZallaNix.UIForm
                     result.Insert(0, EditMultiUtil.Varies);
                     SizeGroundSelectedItem = EditMultiUtil.Varies;
                 }
-                base.TurnOff_IgnoreSave_UpdatingField(_recursive_loop_lock2);
+                TurnOff_IgnoreSave_UpdatingField(_recursive_loop_lock2);
                 return result;
             }
         }
@@ -551,7 +551,7 @@ namespace ZallaNix.UIForm
                 initValue = sxWireSizeGround_instance2;
             }
             // Codes outside 0 to 9 leave the initial value empty.
-            base.InitPanelState_Add(pli.fi, new Action<PanelListItem, string>(SizeGroundSave), initValue);
+            InitPanelState_Add(pli.fi, new Action<PanelListItem, string>(SizeGroundSave), initValue);
         }
 
         private void SizeGroundSave(PanelListItem pli, string value)

@@ -1,4 +1,3 @@
-using ZallaNix.UIForm.Breaker;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -7,12 +6,9 @@ using System.Windows;
 using System.Windows.Input;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
-using ZallaNix.Data;
 using ZallaNix.Electrical;
-using ZallaNix.UIForm.Panel;
 using ZallaNix.Utilities;
 using ZallaNix.Utilities.Units;
-using static ZallaNix.Utilities.ExceptionErrors;
 
 namespace ZallaNix.UIForm
 {

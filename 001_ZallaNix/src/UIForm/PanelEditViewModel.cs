@@ -19,7 +19,7 @@ using Autodesk.Revit.UI;
 using System.Windows.Forms;
 using WinInterop = System.Windows.Interop;       //winforms vs wpf
 
-using DistributionEquipment = ZallaNix.Calculate.DistributionEquipment;
+using DistributionEquipment = ZallaNix.DistributionEquipment;
 
 
 namespace ZallaNix.UIForm
@@ -147,7 +147,7 @@ namespace ZallaNix.UIForm
 			BreakerOps = new Electrical.DmBreakerOps();
 			CustomFeederTextFocused = false;
 			CustomFeeder2TextFocused = false;
-			LoadPanels_Click = new RelayCommand(LoadPanels);
+			LoadPanels_Click = new RelayCommand((Action<object>)LoadPanels);
 			CalculateWholeProject_Click = new RelayCommand(CalculateWholeProject);
 			SwapFeeders_Click = new RelayCommand(SwapFeeders);
 			CalculatePartProject_Click = new RelayCommand(CalculatePartProject);

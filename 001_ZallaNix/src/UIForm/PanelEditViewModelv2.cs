@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Input;
-using ZallaNix.Business.Family;
 using ZallaNix.Electrical;
 
 namespace ZallaNix.UIForm
@@ -404,8 +403,8 @@ namespace ZallaNix.UIForm
             // parameter settings are then read per type.
             int family_type_id = pli.InfoFamilyClassObject.Info.GetInt(DMFamily.TypeName(pli.fi.Symbol.Name));
             int family_default_value = pli.InfoFamilyClassObject.Info.GetInt(family_type_id, "iPanel_DisconnectType");
-            var family_shared_param = pli.InfoFamilyClassObject.Info.GetInt(family_type_id, FamilyFields.iPanel_DisconnectType_SharedParameter);
-            var family_shard_param_name = pli.InfoFamilyClassObject.Info.GetString(family_type_id, FamilyFields.sPanel_DisconnectType_SharedParameter);
+            var family_shared_param = pli.InfoFamilyClassObject.Info.GetInt(family_type_id, ElementInfo.FamilyFields.iPanel_DisconnectType_SharedParameter);
+            var family_shard_param_name = pli.InfoFamilyClassObject.Info.GetString(family_type_id, ElementInfo.FamilyFields.sPanel_DisconnectType_SharedParameter);
             var MainDisconnectTypeSelectedItem = DistributionEquipment.ConvertiMainDisconnectType(family_default_value);
             if (family_shared_param == FamilyOptions.iSharedParameter_UseParameter)
             {

@@ -104,6 +104,59 @@ namespace ZallaNix.UIForm
         public static string iBusAmps_SharedParameter = "iBusAmps_SharedParameter";
         public static string sBusAmps_SharedParameter = "sBusAmps_SharedParameter";
 
+        public static string bCustomOCPFamily = "bCustomOCPFamily";
+        public static string bCustomOneLineFamily = "bCustomOneLineFamily";
+        public static string bCustomUpstreamOCPFamily = "bCustomUpstreamOCPFamily";
+        public static string bCustomUpstreamOCPFamily2 = "bCustomUpstreamOCPFamily2";
+        public static string bFault = "bFault";
+        public static string bUpstreamDescription = "bUpstreamDescription";
+        public static string bUpstreamDescription2 = "bUpstreamDescription2";
+        public static string dAmbientTemp = "dAmbientTemp";
+        public static string dAmbientTemp2 = "dAmbientTemp2";
+        public static string dCircuitMakeup = "dCircuitMakeup";
+        public static string dFault = "dFault";
+        public static string dFeederLength = "dFeederLength";
+        public static string dFeederLength2 = "dFeederLength2";
+        public static string dFeederMakeup = "dFeederMakeup";
+        public static string dFeederMakeup2 = "dFeederMakeup2";
+        public static string iAmbientTemp = "iAmbientTemp";
+        public static string iAmbientTemp2 = "iAmbientTemp2";
+        public static string iCircuitDistanceMethod = "iCircuitDistanceMethod";
+        public static string iCircuitMakeup = "iCircuitMakeup";
+        public static string iCircuitMakeupEachDevice = "iCircuitMakeupEachDevice";
+        public static string iFeederDistanceMethod = "iFeederDistanceMethod";
+        public static string iFeederLengthBasis = "iFeederLengthBasis";
+        public static string iFeederLengthBasis2 = "iFeederLengthBasis2";
+        public static string iFeederMakeup = "iFeederMakeup";
+        public static string iFeederMakeup2 = "iFeederMakeup2";
+        public static string iIG = "iIG";
+        public static string iIG2 = "iIG2";
+        public static string iSizeConductor = "iSizeConductor";
+        public static string iSizeConductor2 = "iSizeConductor2";
+        public static string iSizeConductorOption = "iSizeConductorOption";
+        public static string iSizeConductorOption2 = "iSizeConductorOption2";
+        public static string iSizeConduit = "iSizeConduit";
+        public static string iSizeConduit2 = "iSizeConduit2";
+        public static string iSizeGround = "iSizeGround";
+        public static string iSizeGround2 = "iSizeGround2";
+        public static string iSizeNeutral = "iSizeNeutral";
+        public static string iSizeNeutral2 = "iSizeNeutral2";
+        public static string sComment_iSizeConductor = "sComment_iSizeConductor";
+        public static string sCustomOCPFamily = "sCustomOCPFamily";
+        public static string sCustomOCPType = "sCustomOCPType";
+        public static string sCustomOneLineFamily = "sCustomOneLineFamily";
+        public static string sCustomOneLineType = "sCustomOneLineType";
+        public static string sCustomUpstreamOCPFamily = "sCustomUpstreamOCPFamily";
+        public static string sCustomUpstreamOCPFamily2 = "sCustomUpstreamOCPFamily2";
+        public static string sCustomUpstreamOCPType = "sCustomUpstreamOCPType";
+        public static string sCustomUpstreamOCPType2 = "sCustomUpstreamOCPType2";
+        public static string sUpstreamDescription = "sUpstreamDescription";
+        public static string sUpstreamDescription2 = "sUpstreamDescription2";
+        public static string sxConduitSize = "sxConduitSize";
+        public static string sxConduitSize2 = "sxConduitSize2";
+        public static string sxWireAmpacityConductor = "sxWireAmpacityConductor";
+        public static string sxWireAmpacityConductor2 = "sxWireAmpacityConductor2";
+
 
 
         #endregion

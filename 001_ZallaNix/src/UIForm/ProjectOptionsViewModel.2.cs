@@ -24,13 +24,13 @@ namespace ZallaNix.UIForm
         private readonly Autodesk.Revit.DB.Document _doc;
 
         // loaded once per dialog.
-        private DMStellarData.DMElementInfo _infoDoc;
+        private DMElementInfo _infoDoc;
         /// <summary>
         /// Read on first use and kept for the life of the dialog, so every row loads from and saves
         /// to the same info object.
         /// </summary>
-        public DMStellarData.DMElementInfo InfoDoc => _infoDoc
-            ?? (_infoDoc = _doc != null ? DMStellarData.ElementInfo.GetDocumentInfo(_doc) : null);
+        public DMElementInfo InfoDoc => _infoDoc
+            ?? (_infoDoc = _doc != null ? ElementInfo.GetDocumentInfo(_doc) : null);
 
 	 	private bool? _dialogResult = null;
 
@@ -681,7 +681,7 @@ namespace ZallaNix.UIForm
                                       .ToDictionary(r => r, r => r.ValueText);
         }
 
-        private OptionsRowModel CreateRow(Options.OptionsRow row, DMStellarData.DMElementInfo infoDoc)
+        private OptionsRowModel CreateRow(Options.OptionsRow row, DMElementInfo infoDoc)
         {
             if (row.IsHeader)
             {
@@ -837,7 +837,7 @@ namespace ZallaNix.UIForm
             return null;
         }
 
-        private OptionsRowModel CreateComboIntRow(Options.OptionsRow row, DMStellarData.DMElementInfo infoDoc)
+        private OptionsRowModel CreateComboIntRow(Options.OptionsRow row, DMElementInfo infoDoc)
         {
             var keyValues = new List<KeyValuePair<object, string>>();
             // Keys and values are paired by position; extra entries in the longer array are
@@ -864,7 +864,7 @@ namespace ZallaNix.UIForm
             return model;
         }
 
-        private OptionsRowModel CreateComboStringKeyRow(Options.OptionsRow row, DMStellarData.DMElementInfo infoDoc)
+        private OptionsRowModel CreateComboStringKeyRow(Options.OptionsRow row, DMElementInfo infoDoc)
         {
             var keyValues = new List<KeyValuePair<object, string>>();
             int n = Math.Min(row.StringKeysList.Length, row.ValuesList.Length);

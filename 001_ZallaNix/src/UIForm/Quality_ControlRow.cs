@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.Windows.Controls;
 using System;
 using System.Windows.Media.Animation;
-using ZallaNix.Features.PowerLoads;
 using static ZallaNix.UIForm.Quality_Control_Fields.Panel_Fields;
 using ZallaNix.UIForm.Quality_Control_Fields;
 

@@ -191,7 +191,7 @@ namespace ZallaNix.UIForm
                 int iDeviceType = info.GetInt("iDeviceType");
                 // Load summary panels are stored as the Panel type so the edit commands treat them
                 // as panels.
-                if (iDeviceType == (int)DMTypes.eGenericDeviceType.LoadSummaryPanel)
+                if (iDeviceType == DMDeviceType.iPanel)
                 {   // When OCP is included, load summary panels always come through here.
                     TimeCurrentCurveInfo.eType = TCCInfo.EquipmentType.Panel;
                 }

@@ -1,5 +1,4 @@
 using Autodesk.Revit.DB;
-using ZallaNix.Settings;
 using System.ComponentModel;
 
 namespace ZallaNix.UIForm

@@ -7,7 +7,6 @@ using Autodesk.Revit.DB;
 using System.CodeDom;
 using System.CodeDom.Compiler;
 using System.ComponentModel;
-using ZallaNix.Settings;
 using ZallaNix.Utilities.Extensions;
 
 namespace ZallaNix.UIForm

@@ -1,6 +1,4 @@
 using Autodesk.Revit.DB.Electrical;
-using ZallaNix.Settings;
-using ZallaNix.StartupRevit;
 using ZallaNix.Utilities.Extensions;
 using System;
 using System.Windows.Input;

@@ -1,5 +1,4 @@
 using Autodesk.Revit.DB;
-using ZallaNix.Settings;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;

@@ -7,7 +7,7 @@ namespace ZallaNix.UIForm
     {
         public event PropertyChangedEventHandler PropertyChanged;
 
-        public void RaisePropertyChanged(string property)
+        public void RaisePropertyChanged([CallerMemberName] string property = null)
         {
             var handler = PropertyChanged;
             if (handler != null)

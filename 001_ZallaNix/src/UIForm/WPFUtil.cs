@@ -202,7 +202,7 @@ namespace ZallaNix.UIForm
         //
         // Method for loading a window with the last placement (before it was closed).
         //
-        public static void LoadPlacement(this Window window, string sExtraName = "", bool bCloak = true)
+        public static void LoadPlacement(this Window window, string sExtraName = "", bool bCloak = true, bool forceVisible = false)
         {
             // The window handle must already exist, so call this from SourceInitialized or later.
             if (bCloak)
@@ -215,6 +215,13 @@ namespace ZallaNix.UIForm
             // keeps two uses of the same window type apart.
             string registryValue = DMUtil.RegGetStr("WindowPlacement:" + window.GetType().Name + sExtraName);
             SetPlacement(new WindowInteropHelper(window).Handle, registryValue);
+            // forceVisible brings back a window last left on a display that is no longer there.
+            if (forceVisible && !new Rect(SystemParameters.VirtualScreenLeft, SystemParameters.VirtualScreenTop,
+                SystemParameters.VirtualScreenWidth, SystemParameters.VirtualScreenHeight).Contains(window.Left, window.Top))
+            {
+                window.Left = SystemParameters.WorkArea.Left;
+                window.Top = SystemParameters.WorkArea.Top;
+            }
 
             if (window.SizeToContent == SizeToContent.Height)
             {

@@ -1,8 +1,3 @@
-using ZallaNix.Core;
-using ZallaNix.FormGenerator;
-using ZallaNix.FormGenerator.Fields;
-using ZallaNix.PromptForm;
-using ZallaNix.UIForm.CatalogXfmr;
 using ZallaNix.UIForm.Custom;
 using Microsoft.Win32;
 using Newtonsoft.Json;

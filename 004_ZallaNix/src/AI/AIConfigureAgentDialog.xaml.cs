@@ -416,9 +416,9 @@ namespace ZallaNix.AI
         private void Window_SourceInitialized(object sender, EventArgs e)
         {
             // Restore rather than snap-center: the user placed this where it was useful to
-            // them. showItIfOffScreen keeps a window last left on a display that is no longer
+            // them. forceVisible keeps a window last left on a display that is no longer
             // connected from coming back unreachable.
-            WPFUtil.LoadPlacement(this, showItIfOffScreen: true);
+            WPFUtil.LoadPlacement(this, forceVisible: true);
             // Focus starts on the first host button.
             btnClaudeDesktop.Focus();
         }

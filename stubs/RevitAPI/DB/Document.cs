@@ -99,6 +99,8 @@ namespace Autodesk.Revit.DB
 
         internal IEnumerable<Element> Elements => elements.Values;
 
+        internal bool InSetup => setup;
+
         internal ElementId NewId() => new ElementId(nextId++);
 
         internal void AddElement(Element element)
@@ -149,6 +151,9 @@ namespace Autodesk.Revit.DB
         public WorksetTable GetWorksetTable() => worksetTable;
 
         public ModelPath GetWorksharingCentralModelPath() => throw new NotSupportedException("Document.GetWorksharingCentralModelPath (not workshared)");
+
+        public void SynchronizeWithCentral(TransactWithCentralOptions transactOptions, SynchronizeWithCentralOptions syncOptions) =>
+            throw new NotSupportedException("Document.SynchronizeWithCentral (needs a central model)");
 
         public ICollection<ElementId> CheckoutElements(ICollection<ElementId> elementIds) => WorksharingUtils.CheckoutElements(this, elementIds);
 
@@ -244,21 +249,21 @@ namespace Autodesk.Revit.DB
 
         // ---------- families ----------
 
-        /// <summary>Loads a family document held in memory into <paramref name="document"/>; its types become FamilySymbols.</summary>
+        /// <summary>
+        /// Loads a family document held in memory into <paramref name="document"/> (in a transaction of
+        /// its own when none is open there); its types become FamilySymbols.
+        /// </summary>
         public Family LoadFamily(Document document, IFamilyLoadOptions familyLoadOptions)
         {
             if (!IsFamilyDocument) throw new Exceptions.InvalidOperationException("This document is not a family document.");
-            document.CheckModifiable("Document.LoadFamily");
+            using var own = document.IsModifiable ? null : new Transaction(document, "Load Family");
+            own?.Start();
             var family = document.Elements.OfType<Family>().FirstOrDefault(f => f.Name == Title);
-            if (family != null)
-            {
-                bool overwrite = false;
-                if (familyLoadOptions != null && !familyLoadOptions.OnFamilyFound(true, out overwrite)) return family;
-                family.Load(this, overwrite);
-                return family;
-            }
-            family = new Family(document) { Name = Title };
-            family.Load(this, true);
+            bool overwrite = true;
+            if (family != null && familyLoadOptions != null && !familyLoadOptions.OnFamilyFound(true, out overwrite)) return family;
+            family ??= new Family(document) { Name = Title };
+            family.Load(this, overwrite);
+            own?.Commit();
             return family;
         }
 

@@ -34,6 +34,7 @@ namespace Autodesk.Revit.DB
             get => name;
             set
             {
+                if (Document != null && !Document.InSetup) Document.CheckModifiable("Element.Name");
                 var old = name;
                 Document?.Record(() => name = old, this);
                 name = value ?? "";

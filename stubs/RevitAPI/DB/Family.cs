@@ -10,8 +10,6 @@ namespace Autodesk.Revit.DB
     /// </summary>
     public class Family : Element
     {
-        private Category familyCategory;
-
         internal Family(Document document) : base(document)
         {
         }
@@ -22,17 +20,10 @@ namespace Autodesk.Revit.DB
         /// <summary>The instance parameters every placed instance carries.</summary>
         internal List<FamilyParameter> InstanceParameters { get; } = new List<FamilyParameter>();
 
-        public Category FamilyCategory
-        {
-            get => familyCategory;
-            set
-            {
-                familyCategory = value;
-                Category = value;
-            }
-        }
+        /// <summary>The category its types and instances are in (the family element itself is in none).</summary>
+        public Category FamilyCategory { get; set; }
 
-        public ElementId FamilyCategoryId => familyCategory?.Id ?? ElementId.InvalidElementId;
+        public ElementId FamilyCategoryId => FamilyCategory?.Id ?? ElementId.InvalidElementId;
 
         public FamilyPlacementType FamilyPlacementType { get; internal set; } = FamilyPlacementType.OneLevelBased;
 

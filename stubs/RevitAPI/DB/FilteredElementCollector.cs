@@ -8,7 +8,7 @@ namespace Autodesk.Revit.DB
 {
     /// <summary>
     /// A query over a document's element table (or over given ids, or over what a view shows:
-    /// the elements it owns and the model elements). Each call narrows it and returns it.
+    /// the elements it owns and the model elements it does not hide). Each call narrows it and returns it.
     /// </summary>
     public class FilteredElementCollector : IEnumerable<Element>
     {
@@ -27,7 +27,9 @@ namespace Autodesk.Revit.DB
 
         public FilteredElementCollector(Document document, ElementId viewId)
         {
-            query = document.Elements.Where(e => e.OwnerViewId == viewId || (!e.ViewSpecific && !(e is ElementType) && !(e is View)));
+            var view = document.GetElement(viewId) as View ?? throw new Exceptions.ArgumentException("The id is not a view's.", nameof(viewId));
+            query = document.Elements.Where(e => (e.OwnerViewId == viewId || (!e.ViewSpecific && !(e is ElementType) && !(e is View)))
+                && !view.IsElementHidden(e.Id) && !(e.Category != null && view.GetCategoryHidden(e.Category.Id)));
         }
 
         private FilteredElementCollector Where(Func<Element, bool> test)

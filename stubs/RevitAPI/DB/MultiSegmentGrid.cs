@@ -1,9 +1,13 @@
 // Stand-in for the Revit API (not the real Autodesk assembly): written from the calls in this repository only.
 namespace Autodesk.Revit.DB
 {
-    public static class MultiSegmentGrid
+    /// <summary>Grid segments joined under one name; the stand-in makes single-segment grids only.</summary>
+    public class MultiSegmentGrid : Element
     {
-        /// <summary>The stand-in makes single-segment grids only, so a grid belongs to none.</summary>
+        private MultiSegmentGrid(Document document) : base(document)
+        {
+        }
+
         public static ElementId GetMultiSegementGridId(Grid gridSegment) => ElementId.InvalidElementId;
     }
 }

@@ -34,6 +34,11 @@ namespace Autodesk.Revit.UI
 
         public TaskDialogIcon MainIcon { get; set; }
 
+        public string ExtraCheckBoxText { get; set; }
+
+        /// <summary>No one ticks the box.</summary>
+        public bool WasExtraCheckBoxChecked() => false;
+
         public void AddCommandLink(TaskDialogCommandLinkId id, string mainContent, string supportingContent = null)
         {
             _commandLinks.Add(id + ": " + mainContent + (supportingContent == null ? "" : " (" + supportingContent + ")"));
@@ -42,7 +47,7 @@ namespace Autodesk.Revit.UI
         public TaskDialogResult Show()
         {
             Console.WriteLine("[TaskDialog] " + Title);
-            foreach (var text in new[] { MainInstruction, MainContent, ExpandedContent }.Concat(_commandLinks))
+            foreach (var text in new[] { MainInstruction, MainContent, ExpandedContent }.Concat(_commandLinks).Append(ExtraCheckBoxText))
             {
                 if (!string.IsNullOrEmpty(text))
                     Console.WriteLine(text);

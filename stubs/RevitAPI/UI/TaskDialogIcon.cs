@@ -4,6 +4,7 @@ namespace Autodesk.Revit.UI
     public enum TaskDialogIcon
     {
         TaskDialogIconNone,
-        TaskDialogIconWarning
+        TaskDialogIconWarning,
+        TaskDialogIconError
     }
 }

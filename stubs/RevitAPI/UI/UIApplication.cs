@@ -45,7 +45,7 @@ namespace Autodesk.Revit.UI
 
         /// <summary>A document already open from that path is made active again; other files are opened.</summary>
         public UIDocument OpenAndActivateDocument(string fileName) =>
-            Activate(Application.Documents.FirstOrDefault(d => d.PathName == fileName)
+            Activate(Application.Documents.FirstOrDefault(d => d.PathName != "" && d.PathName == fileName)
                 ?? Application.OpenDocumentFile(fileName));
 
         public UIDocument OpenAndActivateDocument(ModelPath modelPath, OpenOptions openOptions, bool detachAndPrompt) =>

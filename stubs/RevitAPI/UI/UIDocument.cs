@@ -1,33 +1,39 @@
 // Stand-in for the Revit API (not the real Autodesk assembly): written from the calls in this repository only.
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using Autodesk.Revit.DB;
 
 namespace Autodesk.Revit.UI
 {
     /// <summary>
-    /// A document as the user interface shows it: its selection, its active view (the document's)
-    /// and its open view windows. Nothing is drawn, so showing and refreshing do nothing.
+    /// A document as the user interface shows it: its selection, its active view and its open
+    /// view windows, all kept per document, so every UIDocument of a document sees the same.
+    /// Nothing is drawn, so showing and refreshing do nothing.
     /// </summary>
     public class UIDocument
     {
-        private readonly List<UIView> _openViews = new List<UIView>();
+        private static readonly ConditionalWeakTable<Document, List<UIView>> OpenViews = new ConditionalWeakTable<Document, List<UIView>>();
+        private static readonly ConditionalWeakTable<Document, Selection.Selection> Selections = new ConditionalWeakTable<Document, Selection.Selection>();
+        private readonly List<UIView> _openViews;
         private UIApplication _application;
 
         public UIDocument(Document document)
         {
             Document = document;
+            _openViews = OpenViews.GetOrCreateValue(document);
+            Selection = Selections.GetOrCreateValue(document);
         }
 
         public Document Document { get; }
 
         public UIApplication Application
         {
-            get => _application ??= new UIApplication(Document.Application) { ActiveUIDocument = this };
+            get => _application ??= new UIApplication(Document.Application);
             internal set => _application = value;
         }
 
-        public Selection.Selection Selection { get; } = new Selection.Selection();
+        public Selection.Selection Selection { get; }
 
         public View ActiveView
         {
@@ -44,17 +50,22 @@ namespace Autodesk.Revit.UI
         {
             var active = Document.ActiveView;
             if (active != null && !_openViews.Any(v => v.ViewId.Equals(active.Id)))
-                _openViews.Add(new UIView(this, active.Id));
+                _openViews.Add(new UIView(Document, active.Id));
             return _openViews.ToList();
         }
 
         /// <summary>Closing the active view's window makes the last other open window active.</summary>
-        internal void CloseView(UIView view)
+        internal static void CloseView(Document document, UIView view)
         {
-            _openViews.Remove(view);
-            if (view.ViewId.Equals(Document.ActiveView?.Id))
-                Document.ActiveView = _openViews.Select(v => Document.GetElement(v.ViewId) as View).LastOrDefault();
+            var openViews = OpenViews.GetOrCreateValue(document);
+            openViews.Remove(view);
+            if (view.ViewId.Equals(document.ActiveView?.Id))
+                document.ActiveView = openViews.Select(v => document.GetElement(v.ViewId) as View).LastOrDefault();
         }
+
+        /// <summary>No one is there to place it: ends as a cancelled placement does.</summary>
+        public void PromptForFamilyInstancePlacement(FamilySymbol familySymbol) =>
+            throw UI.Selection.Selection.Cancelled("Place " + familySymbol.Name);
 
         public void RefreshActiveView()
         {

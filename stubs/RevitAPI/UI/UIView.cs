@@ -8,9 +8,9 @@ namespace Autodesk.Revit.UI
     /// <summary>An open view window. Nothing is drawn, so zooming does nothing and its corners are unknown.</summary>
     public class UIView
     {
-        private readonly UIDocument _document;
+        private readonly Document _document;
 
-        internal UIView(UIDocument document, ElementId viewId)
+        internal UIView(Document document, ElementId viewId)
         {
             _document = document;
             ViewId = viewId;
@@ -18,7 +18,7 @@ namespace Autodesk.Revit.UI
 
         public ElementId ViewId { get; }
 
-        public void Close() => _document.CloseView(this);
+        public void Close() => UIDocument.CloseView(_document, this);
 
         public IList<XYZ> GetZoomCorners() => throw new NotSupportedException("UIView.GetZoomCorners");
 

@@ -223,7 +223,7 @@ internal static class CreateDimensionTool
 				try {
 					// A type with no value, or whose read throws, maps to null. The diff reports
 					// it as null rather than as zero.
-					dictionary[text] = (type.HasValue(fp) ? new double?(type.AsDouble(fp)) : null);
+					dictionary[text] = (type.HasValue(fp) ? type.AsDouble(fp) : null);
 				}
 				catch {
 					dictionary[text] = null;

@@ -1,7 +1,6 @@
 using Autodesk.Revit.DB;
 using System;
 using System.Windows;
-using ZallaNix.UIForm.WPFExtensions;
 
 namespace ZallaNix.UIForm.FeederId
 {

@@ -1,9 +1,7 @@
 using Autodesk.Revit.DB.Electrical;
 
-using ZallaNix.UI;
 using ZallaNix.UIForm;
 using ZallaNix.Utilities.Extensions;
-using ZallaNix.UIForm.Sheet_List;
 using Autodesk.Revit.DB.Mechanical;
 using Autodesk.Revit.DB.Architecture;
 using System;

@@ -5,7 +5,6 @@ using Autodesk.Revit.DB;
 
 using ZallaNix.Utilities.Extensions;
 
-using BasicCollectorFilters;
 using static ZallaNix.OneLineDiagram;
 using System.Windows;
 

@@ -27,6 +27,16 @@ namespace ZallaNix.Utilities.Shared
 
         public List<LoadModel> PerTypeLoads { get; set; } = new List<LoadModel>();
 
+        /// <summary>Field names of a stored load, the last part of its key (see DMInstanceLoad).</summary>
+        public static class Field
+        {
+            public const string Standby = "Standby";
+            public const string Alarm = "Alarm";
+            public const string Load = "Load";
+            public const string Quantity = "Quantity";
+            public const string Order = "Order";
+        }
+
         /// <summary>
         /// Unit the Standby/Alarm/Load *Display properties read and
         /// write in.

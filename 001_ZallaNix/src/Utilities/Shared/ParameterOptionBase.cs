@@ -10,7 +10,7 @@ namespace ZallaNix.Utilities.Shared
         private string _sParameter;
         private double? _dValue;
 
-        public ParameterOptionBase(PulldownValues iParameterOptionSetting, string sLoadParameter, double dLoadValue)
+        public ParameterOptionBase(PulldownValues iParameterOptionSetting, string sLoadParameter, double dLoadValue = 0)
         {
             _iSetting = iParameterOptionSetting;
             _sParameter = sLoadParameter;

@@ -38,7 +38,7 @@ namespace Autodesk.Revit.DB
         public static Arc Create(XYZ end0, XYZ end1, XYZ pointOnArc)
         {
             XYZ a = pointOnArc - end0, b = end1 - end0, n = a.CrossProduct(end1 - pointOnArc);
-            if (n.IsZeroLength()) throw new ArgumentException("Arc.Create: the three points are collinear.");
+            if (n.IsZeroLength()) throw new Exceptions.ArgumentException("Arc.Create: the three points are collinear.");
             XYZ axb = a.CrossProduct(b);
             XYZ center = end0 + (b.CrossProduct(axb) * a.DotProduct(a) + axb.CrossProduct(a) * b.DotProduct(b)) / (2 * axb.DotProduct(axb));
             XYZ x = (end0 - center).Normalize(), y = n.Normalize().CrossProduct(x);

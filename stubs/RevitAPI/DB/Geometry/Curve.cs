@@ -28,7 +28,7 @@ namespace Autodesk.Revit.DB
 
         public XYZ GetEndPoint(int index)
         {
-            if (!bound) throw new InvalidOperationException("Curve.GetEndPoint: the curve is unbound.");
+            if (!bound) throw new Exceptions.InvalidOperationException("Curve.GetEndPoint: the curve is unbound.");
             return Point(index == 0 ? Start : End);
         }
 

@@ -67,7 +67,7 @@ namespace Autodesk.Revit.DB
         }
 
         private static Element Element(Document document, ElementId id) =>
-            document.GetElement(id) ?? throw new ArgumentException("The element " + id + " is not in the document.");
+            document.GetElement(id) ?? throw new Exceptions.ArgumentException("The element " + id + " is not in the document.");
 
         private static void Apply(Document document, ICollection<ElementId> ids, Transform t)
         {

@@ -4,6 +4,8 @@ namespace Autodesk.Revit.DB
     /// <summary>Made only by ReferenceIntersector.Find, which the stand-in does not support.</summary>
     public abstract class ReferenceWithContext
     {
+        public abstract double Proximity { get; }
+
         public abstract Reference GetReference();
     }
 }

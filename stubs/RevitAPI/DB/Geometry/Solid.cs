@@ -9,6 +9,11 @@ namespace Autodesk.Revit.DB
         public double Volume => throw new NotSupportedException("Solid.Volume");
         public FaceArray Faces => throw new NotSupportedException("Solid.Faces");
         public EdgeArray Edges => throw new NotSupportedException("Solid.Edges");
+        public ElementId GraphicsStyleId => throw new NotSupportedException("Solid.GraphicsStyleId");
+
+        public BoundingBoxXYZ GetBoundingBox() => throw new NotSupportedException("Solid.GetBoundingBox");
+
+        public XYZ ComputeCentroid() => throw new NotSupportedException("Solid.ComputeCentroid");
 
         public GeometryObject GetGeometryObjectFromReference(Reference reference) =>
             throw new NotSupportedException("Solid.GetGeometryObjectFromReference");

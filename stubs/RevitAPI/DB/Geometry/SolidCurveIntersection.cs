@@ -4,5 +4,8 @@ namespace Autodesk.Revit.DB
     /// <summary>Made only by Solid.IntersectWithCurve, which the stand-in does not support.</summary>
     public abstract class SolidCurveIntersection
     {
+        public abstract int SegmentCount { get; }
+
+        public abstract Curve GetCurveSegment(int index);
     }
 }

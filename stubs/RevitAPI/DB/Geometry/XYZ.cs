@@ -5,6 +5,7 @@ namespace Autodesk.Revit.DB
 {
     public class XYZ
     {
+        /// <summary>The default tolerance of IsAlmostEqualTo and IsZeroLength.</summary>
         internal const double Tolerance = 1e-9;
 
         public XYZ() { }
@@ -25,6 +26,7 @@ namespace Autodesk.Revit.DB
         public static XYZ BasisY => new XYZ(0, 1, 0);
         public static XYZ BasisZ => new XYZ(0, 0, 1);
 
+        /// <summary>Revit's own limit on model size is not known here; only a point with a non-finite coordinate is out of limits.</summary>
         public static bool IsWithinLengthLimits(XYZ point) =>
             point != null && double.IsFinite(point.X) && double.IsFinite(point.Y) && double.IsFinite(point.Z);
 

@@ -4,7 +4,7 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    /// <summary>A line or arc drawn as an element: its curve is its location.</summary>
+    /// <summary>A line or arc drawn as an element: its curve is its location, its category that of its line style (Lines until one is set).</summary>
     public abstract class CurveElement : Element
     {
         private ElementId lineStyleId = ElementId.InvalidElementId;
@@ -12,6 +12,7 @@ namespace Autodesk.Revit.DB
         protected CurveElement(Document document, Curve curve) : base(document)
         {
             Location = new LocationCurve { Curve = curve };
+            Category = document.Settings.Categories.get_Item(BuiltInCategory.OST_Lines);
         }
 
         public abstract CurveElementType CurveElementType { get; }
@@ -23,7 +24,11 @@ namespace Autodesk.Revit.DB
         public Element LineStyle
         {
             get => Document.GetElement(lineStyleId);
-            set => lineStyleId = value?.Id ?? ElementId.InvalidElementId;
+            set
+            {
+                lineStyleId = value?.Id ?? ElementId.InvalidElementId;
+                Category = (value as GraphicsStyle)?.GraphicsStyleCategory ?? Document.Settings.Categories.get_Item(BuiltInCategory.OST_Lines);
+            }
         }
 
         /// <summary>The line styles: the projection styles of the subcategories of Lines.</summary>

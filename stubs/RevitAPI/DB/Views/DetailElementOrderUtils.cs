@@ -14,7 +14,7 @@ namespace Autodesk.Revit.DB
 
         private static void Check(Document document, View view, ElementId elementId)
         {
-            if (!IsDetailElement(document, view, elementId)) throw new ArgumentException("The element is not a detail element of the view.", nameof(elementId));
+            if (!IsDetailElement(document, view, elementId)) throw new Exceptions.ArgumentException("The element is not a detail element of the view.", nameof(elementId));
         }
 
         public static void BringToFront(Document document, View view, ElementId elementId) => Check(document, view, elementId);

@@ -6,7 +6,12 @@ namespace Autodesk.Revit.DB
     /// <summary>A dimension between references; what it measures comes from their geometry, which is Revit's to find.</summary>
     public class Dimension : Element
     {
-        internal Dimension(Document document, View view, Line line, ReferenceArray references) : base(document)
+        private protected Dimension(Document document) : base(document)
+        {
+            Category = document.Settings.Categories.get_Item(BuiltInCategory.OST_Dimensions);
+        }
+
+        internal Dimension(Document document, View view, Line line, ReferenceArray references) : this(document)
         {
             Curve = line;
             References = references;

@@ -19,7 +19,7 @@ namespace Autodesk.Revit.DB
         public static FilledRegion Create(Document document, ElementId typeId, ElementId viewId, IList<CurveLoop> boundaries)
         {
             if (!(document.GetElement(typeId) is FilledRegionType))
-                throw new ArgumentException("The id is not a filled region type.", nameof(typeId));
+                throw new Exceptions.ArgumentException("The id is not a filled region type.", nameof(typeId));
             var region = new FilledRegion(document) { boundaries = boundaries.ToList() };
             region.OwnerViewId = viewId;
             region.SetTypeId(typeId);

@@ -28,7 +28,7 @@ namespace Autodesk.Revit.DB
             TagMode tagMode, TagOrientation tagOrientation, XYZ pnt)
         {
             if (!(document.GetElement(ownerDBViewId) is View))
-                throw new ArgumentException("The id is not a view.", nameof(ownerDBViewId));
+                throw new Exceptions.ArgumentException("The id is not a view.", nameof(ownerDBViewId));
             var tag = new IndependentTag(document) { HasLeader = addLeader, TagOrientation = tagOrientation, TagHeadPosition = pnt };
             tag.references.Add(referenceToTag);
             tag.OwnerViewId = ownerDBViewId;
@@ -55,7 +55,7 @@ namespace Autodesk.Revit.DB
         public bool HasLeaderElbow(Reference referenceTagged) => elbows.ContainsKey(referenceTagged.ElementId);
 
         public XYZ GetLeaderElbow(Reference referenceTagged) =>
-            elbows.TryGetValue(referenceTagged.ElementId, out var p) ? p : throw new InvalidOperationException("The leader has no elbow.");
+            elbows.TryGetValue(referenceTagged.ElementId, out var p) ? p : throw new Exceptions.InvalidOperationException("The leader has no elbow.");
 
         public void SetLeaderElbow(Reference referenceTagged, XYZ elbowPosition) =>
             elbows = new Dictionary<ElementId, XYZ>(elbows) { [referenceTagged.ElementId] = elbowPosition };

@@ -22,7 +22,7 @@ namespace Autodesk.Revit.DB
         public static ParameterFilterElement Create(Document document, string name, ICollection<ElementId> categories, ElementFilter elementFilter)
         {
             if (string.IsNullOrWhiteSpace(name) || document.Elements.OfType<FilterElement>().Any(f => f.Name == name))
-                throw new Autodesk.Revit.Exceptions.ArgumentException("The name '" + name + "' is empty or already used by a filter.");
+                throw new Exceptions.ArgumentException("The name '" + name + "' is empty or already used by a filter.");
             var filter = new ParameterFilterElement(document) { Name = name };
             filter.SetCategories(categories);
             filter.elementFilter = elementFilter;
@@ -40,5 +40,7 @@ namespace Autodesk.Revit.DB
         public ElementFilter GetElementFilter() => elementFilter;
 
         public void SetElementFilter(ElementFilter elementFilter) => this.elementFilter = elementFilter;
+
+        public void ClearRules() => elementFilter = null;
     }
 }

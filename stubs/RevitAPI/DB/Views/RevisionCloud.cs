@@ -20,8 +20,8 @@ namespace Autodesk.Revit.DB
         /// <summary>A cloud in the view along the curves; an issued revision takes no new clouds.</summary>
         public static RevisionCloud Create(Document document, View view, ElementId revisionId, IList<Curve> curves)
         {
-            var revision = document.GetElement(revisionId) as Revision ?? throw new ArgumentException("The id is not a revision.", nameof(revisionId));
-            if (revision.Issued) throw new ArgumentException("The revision is issued.", nameof(revisionId));
+            var revision = document.GetElement(revisionId) as Revision ?? throw new Exceptions.ArgumentException("The id is not a revision.", nameof(revisionId));
+            if (revision.Issued) throw new Exceptions.ArgumentException("The revision is issued.", nameof(revisionId));
             var cloud = new RevisionCloud(document) { RevisionId = revisionId, curves = curves.ToList() };
             cloud.OwnerViewId = view.Id;
             return cloud;

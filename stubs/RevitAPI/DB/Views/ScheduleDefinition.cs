@@ -52,7 +52,7 @@ namespace Autodesk.Revit.DB
         public ScheduleField GetField(int index) => fields[index];
 
         public ScheduleField GetField(ScheduleFieldId fieldId) =>
-            fields.FirstOrDefault(f => f.FieldId == fieldId) ?? throw new ArgumentException("No field has this id.", nameof(fieldId));
+            fields.FirstOrDefault(f => f.FieldId == fieldId) ?? throw new Exceptions.ArgumentException("No field has this id.", nameof(fieldId));
 
         public IList<ScheduleFieldId> GetFieldOrder() => fields.Select(f => f.FieldId).ToList();
 

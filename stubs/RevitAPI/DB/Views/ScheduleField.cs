@@ -25,5 +25,7 @@ namespace Autodesk.Revit.DB
 
         /// <summary>Which fields can total depends on Revit's knowledge of the parameter.</summary>
         public bool CanTotal() => throw new System.NotSupportedException("ScheduleField.CanTotal");
+
+        public ForgeTypeId GetSpecTypeId() => throw new System.NotSupportedException("ScheduleField.GetSpecTypeId");
     }
 }

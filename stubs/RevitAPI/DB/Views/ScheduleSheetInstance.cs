@@ -1,6 +1,7 @@
 // Stand-in for the Revit API (not the real Autodesk assembly): written from the calls in this repository only.
 namespace Autodesk.Revit.DB
 {
+    /// <summary>A schedule placed on a sheet; where its table lands depends on drawing it, which is Revit's work.</summary>
     public class ScheduleSheetInstance : Element
     {
         private ScheduleSheetInstance(Document document) : base(document)
@@ -8,13 +9,12 @@ namespace Autodesk.Revit.DB
         }
 
         public ElementId ScheduleId { get; private set; }
-        public XYZ Point { get; set; }
         public ViewportRotation Rotation { get; set; }
         public bool IsTitleblockRevisionSchedule => false;
 
         public static ScheduleSheetInstance Create(Document document, ElementId viewSheetId, ElementId scheduleId, XYZ origin)
         {
-            var instance = new ScheduleSheetInstance(document) { ScheduleId = scheduleId, Point = origin };
+            var instance = new ScheduleSheetInstance(document) { ScheduleId = scheduleId };
             instance.OwnerViewId = viewSheetId;
             return instance;
         }

@@ -32,7 +32,7 @@ namespace Autodesk.Revit.DB
         private Cell At(int row, int column)
         {
             if (row < 0 || row >= rows.Count || column < 0 || column >= columnWidths.Count)
-                throw new ArgumentOutOfRangeException(nameof(row), "The cell (" + row + ", " + column + ") is outside the section.");
+                throw new Exceptions.ArgumentException("The cell (" + row + ", " + column + ") is outside the section.", nameof(row));
             return rows[row][column];
         }
 
@@ -57,7 +57,7 @@ namespace Autodesk.Revit.DB
 
         public void InsertRow(int row)
         {
-            if (!CanInsertRow(row)) throw new ArgumentOutOfRangeException(nameof(row));
+            if (!CanInsertRow(row)) throw new Exceptions.ArgumentException("No row " + row + " here.", nameof(row));
             rows.Insert(row, columnWidths.Select(_ => new Cell()).ToList());
             rowHeights.Insert(row, 0);
             Shift(row, 1, true);
@@ -65,7 +65,7 @@ namespace Autodesk.Revit.DB
 
         public void InsertColumn(int column)
         {
-            if (!CanInsertColumn(column)) throw new ArgumentOutOfRangeException(nameof(column));
+            if (!CanInsertColumn(column)) throw new Exceptions.ArgumentException("No column " + column + " here.", nameof(column));
             foreach (var r in rows) r.Insert(column, new Cell());
             columnWidths.Insert(column, 0);
             Shift(column, 1, false);
@@ -73,7 +73,7 @@ namespace Autodesk.Revit.DB
 
         public void RemoveRow(int row)
         {
-            if (!CanRemoveRow(row)) throw new ArgumentOutOfRangeException(nameof(row));
+            if (!CanRemoveRow(row)) throw new Exceptions.ArgumentException("No row " + row + " here.", nameof(row));
             rows.RemoveAt(row);
             rowHeights.RemoveAt(row);
             Shift(row, -1, true);
@@ -81,7 +81,7 @@ namespace Autodesk.Revit.DB
 
         public void RemoveColumn(int column)
         {
-            if (!CanRemoveColumn(column)) throw new ArgumentOutOfRangeException(nameof(column));
+            if (!CanRemoveColumn(column)) throw new Exceptions.ArgumentException("No column " + column + " here.", nameof(column));
             foreach (var r in rows) r.RemoveAt(column);
             columnWidths.RemoveAt(column);
             Shift(column, -1, false);

@@ -16,7 +16,7 @@ namespace Autodesk.Revit.DB
         public static TextNote Create(Document document, ElementId viewId, XYZ position, string text, TextNoteOptions options)
         {
             if (!(document.GetElement(options.TypeId) is TextNoteType))
-                throw new ArgumentException("The type id is not a text note type.", nameof(options));
+                throw new Exceptions.ArgumentException("The type id is not a text note type.", nameof(options));
             var note = new TextNote(document)
             {
                 Coord = position,

@@ -62,7 +62,7 @@ namespace Autodesk.Revit.DB
         /// </summary>
         public ElementId Duplicate(ViewDuplicateOption duplicateOption)
         {
-            if (!CanViewBeDuplicated(duplicateOption)) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The view cannot be duplicated this way.");
+            if (!CanViewBeDuplicated(duplicateOption)) throw new Exceptions.InvalidOperationException("The view cannot be duplicated this way.");
             var copy = Copy(false);
             if (duplicateOption == ViewDuplicateOption.AsDependent) copy.primaryViewId = Id;
             if (duplicateOption == ViewDuplicateOption.WithDetailing)
@@ -191,7 +191,7 @@ namespace Autodesk.Revit.DB
 
         private (bool Visible, bool Enabled, OverrideGraphicSettings Overrides) Use(ElementId filterElementId) =>
             filterUse.TryGetValue(filterElementId, out var use) ? use
-                : throw new ArgumentException("The filter is not applied to the view.", nameof(filterElementId));
+                : throw new Exceptions.ArgumentException("The filter is not applied to the view.", nameof(filterElementId));
 
         public bool GetFilterVisibility(ElementId filterElementId) => Use(filterElementId).Visible;
 

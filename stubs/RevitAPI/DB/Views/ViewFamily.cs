@@ -4,8 +4,12 @@ namespace Autodesk.Revit.DB
     public enum ViewFamily
     {
         CeilingPlan,
+        Detail,
         Drafting,
+        Elevation,
         FloorPlan,
+        Section,
+        StructuralPlan,
         ThreeDimensional
     }
 }

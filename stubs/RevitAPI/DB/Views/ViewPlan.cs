@@ -11,24 +11,28 @@ namespace Autodesk.Revit.DB
         {
         }
 
-        /// <summary>A floor or ceiling plan of the level, as the view family type names.</summary>
+        /// <summary>A floor, ceiling or structural plan of the level, as the view family type names.</summary>
         public static ViewPlan Create(Document document, ElementId viewFamilyTypeId, ElementId levelId)
         {
             var type = document.GetElement(viewFamilyTypeId) as ViewFamilyType
-                       ?? throw new ArgumentException("The id is not a view family type.", nameof(viewFamilyTypeId));
+                       ?? throw new Exceptions.ArgumentException("The id is not a view family type.", nameof(viewFamilyTypeId));
             var viewType = type.ViewFamily switch
             {
                 ViewFamily.FloorPlan => ViewType.FloorPlan,
                 ViewFamily.CeilingPlan => ViewType.CeilingPlan,
-                _ => throw new ArgumentException("The view family type is not a plan type.", nameof(viewFamilyTypeId))
+                ViewFamily.StructuralPlan => ViewType.EngineeringPlan,
+                _ => throw new Exceptions.ArgumentException("The view family type is not a plan type.", nameof(viewFamilyTypeId))
             };
             var view = new ViewPlan(document, viewType) { GenLevel = document.GetElement(levelId) as Level };
             view.SetTypeId(viewFamilyTypeId);
             return view;
         }
 
-        /// <summary>Nothing sets an underlay, so there is none.</summary>
-        public ElementId GetUnderlayBaseLevel() => ElementId.InvalidElementId;
+        private ElementId underlayBaseLevel = ElementId.InvalidElementId;
+
+        public ElementId GetUnderlayBaseLevel() => underlayBaseLevel;
+
+        public void SetUnderlayBaseLevel(ElementId levelId) => underlayBaseLevel = levelId;
 
         public PlanViewRange GetViewRange() => new PlanViewRange(viewRange);
 

@@ -5,8 +5,10 @@ namespace Autodesk.Revit.DB
     {
         AreaPlan,
         CeilingPlan,
+        Detail,
         DraftingView,
         DrawingSheet,
+        Elevation,
         EngineeringPlan,
         FloorPlan,
         Legend,

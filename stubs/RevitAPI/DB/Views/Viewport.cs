@@ -25,7 +25,7 @@ namespace Autodesk.Revit.DB
         public static Viewport Create(Document document, ElementId viewSheetId, ElementId viewId, XYZ point)
         {
             if (!CanAddViewToSheet(document, viewSheetId, viewId))
-                throw new ArgumentException("The view cannot be added to the sheet.", nameof(viewId));
+                throw new Exceptions.ArgumentException("The view cannot be added to the sheet.", nameof(viewId));
             var viewport = new Viewport(document) { SheetId = viewSheetId, ViewId = viewId, boxCenter = point };
             viewport.OwnerViewId = viewSheetId;
             return viewport;

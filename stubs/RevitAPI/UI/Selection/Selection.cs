@@ -23,7 +23,9 @@ namespace Autodesk.Revit.UI.Selection
 
         public XYZ PickPoint(string statusPrompt) => throw Cancelled(statusPrompt);
 
-        private static OperationCanceledException Cancelled(string statusPrompt) =>
+        public XYZ PickPoint(ObjectSnapTypes snapSettings, string statusPrompt) => throw Cancelled(statusPrompt);
+
+        internal static OperationCanceledException Cancelled(string statusPrompt) =>
             new OperationCanceledException("No one picked: " + statusPrompt);
     }
 }

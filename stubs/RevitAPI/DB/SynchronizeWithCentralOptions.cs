@@ -1,0 +1,10 @@
+// Stand-in for the Revit API (not the real Autodesk assembly): written from the calls in this repository only.
+namespace Autodesk.Revit.DB
+{
+    public class SynchronizeWithCentralOptions
+    {
+        internal RelinquishOptions RelinquishOptions { get; private set; }
+
+        public void SetRelinquishOptions(RelinquishOptions relinquishOptions) => RelinquishOptions = relinquishOptions;
+    }
+}

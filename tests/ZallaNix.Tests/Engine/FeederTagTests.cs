@@ -1,0 +1,61 @@
+using System;
+using System.IO;
+using Xunit;
+
+namespace ZallaNix.Tests.Engine
+{
+    /// <summary>Feeder ID text in the short and long formats, and the tag key.</summary>
+    public class FeederTagTests
+    {
+        static FeederTagCreator Tag(bool neutralSeparate, int phases, string neutral, int neutralWires, string ground, bool service, bool iso) =>
+            new FeederTagCreator(100, neutral, ground, phases, neutralSeparate, iso, neutralWires, service, "J");
+
+        [Fact]
+        public void ShortCountsNeutralsIntoTheWires()
+        {
+            Assert.Equal("100/4", Tag(false, 3, "#2", 1, "#6", false, false).Short());
+            Assert.Equal("100/5U", Tag(false, 3, "#2", 2, "", false, false).Short());
+            Assert.Equal("100/4JI", Tag(false, 3, "#2", 1, "#6", true, true).Short());
+        }
+
+        [Fact]
+        public void ShortWithSeparateNeutralMarksMissingNeutral()
+        {
+            Assert.Equal("100/2D", Tag(true, 2, "", 1, "#8", false, false).Short());
+            Assert.Equal("100NN", Tag(true, 3, "#2", 2, "#8", false, false).Short());
+        }
+
+        [Fact]
+        public void LongSpellsOutGroundAndIsolatedGround()
+        {
+            Assert.Equal("100/4GIG", Tag(false, 3, "#2", 1, "#6", false, true).Long());
+            Assert.Equal("100/3NNJ", Tag(true, 3, "#2", 2, "#6", true, false).Long());
+        }
+
+        [Fact]
+        public void CustomizationFileLoadsBackTheSameIds()
+        {
+            string path = Path.Combine(Path.GetTempPath(), "feederids-" + Guid.NewGuid().ToString("N") + ".txt");
+            var list = new FeederTagList(null, false, true);
+            FeederTagGroupModel group = list.AddGroup("Lighting", "DME-ID", "Round");
+            list.Tags.Add(new FeederTagModel { IxFeederTag = 1, IxFeederTagGroup = group.IxFeederTagGroup, FeederDescription = "4 #2", FeederId = "A1", Ampacity = 100 });
+            try
+            {
+                list.WriteFile(path);
+                var loaded = new FeederTagList(null, false, true);
+                Assert.True(loaded.LoadFile(path));
+                Assert.True(loaded.ListsEqual(list));
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
+
+        [Fact]
+        public void KeyIgnoresSpacesInTheDescription()
+        {
+            Assert.Equal("100|4#2|True", FeederTagModel.GetSx(100, "4 #2", true));
+        }
+    }
+}

@@ -1,0 +1,52 @@
+using Xunit;
+
+namespace ZallaNix.Tests.Engine
+{
+    /// <summary>Wire ampacity rows, the ambient temperature rule and conduit trade sizes.</summary>
+    public class WireAndConduitSizingTests
+    {
+        [Fact]
+        public void AmpacityKeyJoinsAmpsAndDescription()
+        {
+            Assert.Equal("225 Main", WireAmpacity.sxWireAmpacity(225, "Main"));
+            Assert.Equal("225", WireAmpacity.sxWireAmpacity(225, ""));
+        }
+
+        [Fact]
+        public void AmpacityRowsSortByAmpsThenSortOrder()
+        {
+            var a = new WireAmpacity { iAmpacity = 100, iSortOrder = 2 };
+            var b = new WireAmpacity { iAmpacity = 100, iSortOrder = 1 };
+            var c = new WireAmpacity { iAmpacity = 60, iSortOrder = 9 };
+            Assert.Equal(1, WireAmpacity.Compare(a, b));
+            Assert.Equal(1, WireAmpacity.Compare(a, c));
+            Assert.Equal(-1, WireAmpacity.Compare(c, b));
+        }
+
+        [Fact]
+        public void ThirtyDegreesWithoutDoubleNeutralNeedsNoCorrection()
+        {
+            int ix = 7;
+            var options = new Circuit.WireAmpacityConvertOptions { iAmbientTemp = 1, dAmbientTemp = 30, iPoles = 3 };
+            Assert.True(Circuit.getAmbientTempWireSize(null, 100, options, ref ix));
+            Assert.Equal(7, ix);
+        }
+
+        [Fact]
+        public void ConductorAreaComesFromTheSizeName()
+        {
+            Assert.Equal(6530, ElectricalSchemas.UpdateSchema21_getWireAreaConductor("#12 AL", 0.0181));
+            Assert.Equal(250000, ElectricalSchemas.UpdateSchema21_getWireAreaConductor("250kcmil", 0.397));
+            Assert.Equal(0, ElectricalSchemas.UpdateSchema21_getWireAreaConductor("custom", 1));
+        }
+
+        [Fact]
+        public void ConduitTradeSizeRoundsTheAreaDiameterToAQuarterInch()
+        {
+            // diameter = 2·sqrt(0.44/π) = 0.7485, nearest quarter inch 0.75
+            Assert.Equal(0.75, ConduitSize.EstimateTradeSizeFromArea(0.44));
+            Assert.Equal(2.0, ConduitSize.EstimateTradeSizeFromArea(System.Math.PI));
+            Assert.Equal(0.5625, ConduitSize.GetAreaFromNominal(0.75));
+        }
+    }
+}
