@@ -399,7 +399,6 @@ namespace ZallaNix
             this.Controls.Add(this.buttonCancel);
             this.Controls.Add(this.buttonCalculate);
             this.Controls.Add(this.treePanel);
-            this.Icon = ((System.Drawing.Icon)(resources.GetObject("$this.Icon")));
             this.Margin = new System.Windows.Forms.Padding(4, 3, 4, 3);
             this.MinimumSize = new System.Drawing.Size(491, 721);
             this.Name = "CalculatePartForm";

@@ -103,6 +103,11 @@ namespace ZallaNix.MCP
                 ("between_devices", DrawWiresBetweenDevicesTool.ExecuteAsync),
                 ("homerun", DrawHomerunTool.ExecuteAsync),
                 ("circuits", DrawWiresOnCircuitTool.ExecuteAsync)),
+            ["edit_coordination_graphs"] = Ops(
+                ("insert", InsertCoordinationGraphTool.ExecuteAsync),
+                ("edit", EditCoordinationGraphTool.ExecuteAsync),
+                ("delete", DeleteCoordinationGraphTool.ExecuteAsync),
+                ("redraw", RedrawCoordinationGraphsTool.ExecuteAsync)),
             ["edit_panel_schedules"] = Ops(
                 ("insert", InsertPanelSchedulesTool.ExecuteAsync),
                 ("update", UpdatePanelSchedulesTool.ExecuteAsync)),
@@ -279,10 +284,6 @@ namespace ZallaNix.MCP
             ["find_one_line_issues"] = FindOneLineIssuesTool.ExecuteAsync,
             ["list_feeder_graphics"] = ListFeederGraphicsTool.ExecuteAsync,
             ["list_coordination_graphs"] = ListCoordinationGraphsTool.ExecuteAsync,
-            ["insert_coordination_graph"] = InsertCoordinationGraphTool.ExecuteAsync,
-            ["edit_coordination_graph"] = EditCoordinationGraphTool.ExecuteAsync,
-            ["delete_coordination_graph"] = DeleteCoordinationGraphTool.ExecuteAsync,
-            ["redraw_coordination_graphs"] = RedrawCoordinationGraphsTool.ExecuteAsync,
         });
 
         private static Dictionary<string, Handler> WithOpTools(Dictionary<string, Handler> handlers)

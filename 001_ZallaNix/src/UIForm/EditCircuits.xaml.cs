@@ -433,7 +433,7 @@ namespace ZallaNix.UIForm
 
             private void BuildList()
             {
-                var panelIds = DistributionEquipment.GetSelectedPanel(uidoc, out var _);
+                var panelIds = DistributionEquipment.GetSelectedPanel(uidoc, out List<int> _);
                 // A selection that resolves to devices or feeder circuits wins; only when
                 // PickObject returns false is a positive first id from GetSelectedPanel used as
                 // the panel list.

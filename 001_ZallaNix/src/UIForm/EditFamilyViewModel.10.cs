@@ -30,7 +30,7 @@ namespace ZallaNix.UIForm
                 // family check; varies and the project option skip this.
                 if (IsUserSelectedGraphic(this.riserGraphic0SelectedItem) && GetOneLines(riserGroup0SelectedItem).Any(x => x.Name == value))
                 {
-                    OneLine sl = GetOneLines(riserGroup0SelectedItem).First(x => x.Name == value);
+                    EquipmentGraphics.OneLine sl = GetOneLines(riserGroup0SelectedItem).First(x => x.Name == value);
                     // Assigning through the property also saves this default type to every
                     // selected family type.
                     this.RiserType0SelectedItem = GetDefaultTypeFromFamily(sl.File, model.doc);

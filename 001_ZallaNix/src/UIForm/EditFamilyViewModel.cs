@@ -540,7 +540,7 @@ namespace ZallaNix.UIForm
             DMSharedParameterClass sharedParameterClassObject = new DMSharedParameterClass(parameterClassObject);
             // Throws before any property or stored value is changed, so a bad name leaves the
             // family untouched.
-            if (string.IsNullOrEmpty(sharedParameterClassObject.Name)) throw new ArgumentException(
+            if (string.IsNullOrEmpty(sharedParameterClassObject.Name)) throw new System.ArgumentException(
                 "No shared or family parameter named '" + name + "' exists in this family document. Add the parameter to the family first (Revit: Family Types), then bind the field to it.");
 
             // For each field the mode is set to Use Parameter first, then the resolved parameter
@@ -651,7 +651,7 @@ namespace ZallaNix.UIForm
                 // An unknown key throws, but only after the name has been resolved; nothing is
                 // saved.
                 default:
-                    throw new ArgumentException("Unknown shared-parameter field '" + fieldKey + "'.");
+                    throw new System.ArgumentException("Unknown shared-parameter field '" + fieldKey + "'.");
             }
         }
         // Returns the currently-assigned shared parameter value for a given fieldKey, or "" if none. fieldKey is one of:

@@ -176,7 +176,7 @@ namespace ZallaNix.UIForm
 
                 string FeederIdGraphic = feederTagGroupModel.FeederIdGraphic;
 
-                DMElementInfo elementInfo = ZallaNix.DMRevit.ElementInfo.GetPanelInfo(pli.fi);
+                DMElementInfo elementInfo = ElementInfo.GetPanelInfo(pli.fi);
                 int FeederId_iFamily = elementInfo.GetInt("iFeederIdFamily");
                 string FeederId_sFamily = elementInfo.GetString("sFeederIdFamily");
 
@@ -189,7 +189,7 @@ namespace ZallaNix.UIForm
                 }
                 else
                 {
-                    DMElementInfo familyInfo = ZallaNix.DMRevit.ElementInfo.GetFamilyInfo(pli.fi);
+                    DMElementInfo familyInfo = ElementInfo.GetFamilyInfo(pli.fi);
 
                     // The family type index is looked up by family name here.
                     // GetOneLineGraphicsDefault looks it up by symbol name.
@@ -596,7 +596,7 @@ namespace ZallaNix.UIForm
 
         private string GetOneLineGraphicsDefault(PanelListItem pli)
         {
-            DMElementInfo infoFamily = ZallaNix.DMRevit.ElementInfo.GetElementInfoReadOnly(pli.fi.Symbol.Family); // family
+            DMElementInfo infoFamily = ElementInfo.GetElementInfoReadOnly(pli.fi.Symbol.Family); // family
             // A family with iVersion 0 or less has no per-type settings, so it falls back to the
             // project options text.
             bool bVersionGreaterThanZero = infoFamily.GetInt("iVersion") > 0;

@@ -328,7 +328,7 @@ namespace ZallaNix.UIForm
             }
 
             // Panels hold neutral and ground sizes for two sets, so four fields are checked.
-            FilteredElementCollector panels = DistributionEquipment.FindAllPanels(doc);
+            List<FamilyInstance> panels = DistributionEquipment.FindAllPanels(doc);
             foreach (FamilyInstance panel in panels)
             {
                 DMElementInfo info = ElementInfo.GetPanelInfo(panel);
@@ -667,7 +667,7 @@ namespace ZallaNix.UIForm
                 }
             }
 
-            FilteredElementCollector panels = DistributionEquipment.FindAllPanels(doc);
+            List<FamilyInstance> panels = DistributionEquipment.FindAllPanels(doc);
             foreach (FamilyInstance panel in panels)
             {
                 DMElementInfo info = ElementInfo.GetPanelInfo(panel);

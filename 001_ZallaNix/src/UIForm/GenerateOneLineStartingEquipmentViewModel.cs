@@ -21,11 +21,8 @@ namespace ZallaNix.UIForm
         private RelayCommand m_panelEditCommand;
         private RelayCommand m_selectCommand;
 
-        /// <summary>
-        /// Only panels that appear on one-line diagrams are loaded for this dialog.
-        /// </summary>
         public GenerateOneLineStartingEquipmentViewModel(GenerateOneLineStartingEquipmentModel _m, Document _doc) : 
-            base(_doc, loadAllOneLinePanelsOnly: true)
+            base(_doc)
         {
             #region To Be Removed
             Model = _m;

@@ -170,7 +170,7 @@ namespace ZallaNix.UIForm
 								if (sch_info.GetInt("iDMCircuitDescriptions") == 1)
 								{
 									DMElementInfo circuit_info = ElementInfo.GetCircuitInfo(es);
-									rec.Description = Circuit.GetDescription(es, circuit_info);
+									rec.Description = Circuit.GetDescription(es, circuit_info, sch_info.GetBool("bRoomNameInCircuit"), false);
 								}
 								else
 								{

@@ -46,4 +46,10 @@ namespace ZallaNix.UIForm
     {
         Default = FamilyOptions.iEqu_wireSize_auto_familyDefault
     }
+
+    /// <summary>Masks of a family's iDeviceType bits (FamilyOptions.iDevice_*).</summary>
+    public enum DeviceType
+    {
+        bitPanelOrLoad = FamilyOptions.iDevice_distributionEquipment
+    }
 }

@@ -87,7 +87,7 @@ namespace ZallaNix.UIForm
 
         private void Window_SourceInitialized(object sender, EventArgs e)
         {
-            WPFUtil.LoadPlacement(this, true);
+            WPFUtil.LoadPlacement(this, "", true);
             panelList.Focus();
         }
 

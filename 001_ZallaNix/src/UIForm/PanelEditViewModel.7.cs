@@ -9,6 +9,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Xml.Serialization;
+using static ZallaNix.DistributionEquipment;
 
 namespace ZallaNix.UIForm
 {
@@ -27,7 +28,7 @@ namespace ZallaNix.UIForm
                 if (fi == null || !fi.IsEditable())
                     continue;
 
-                if (FindFeeders(fi).Count == 0)
+                if (DistributionEquipment.FindFeeders(fi).Count == 0)
                 {
                     continue;
                 }

@@ -280,7 +280,7 @@ namespace ZallaNix.UIForm
                     // In parameter mode the built-in bus amps parameter gets the current value of
                     // the chosen model parameter, read from this panel's own instance. Each panel
                     // can therefore receive a different number.
-                    SaveParameterValue(pli.fi, DMUtil.GetParamReturnString(pli.fi, busAmpsSharedParameterClassObject.SaveString), BusAmpsBuiltInParameter);
+                    SaveParameterValue(pli.fi, DMUtil.GetParamReturnString(pli.fi, busAmpsSharedParameterClassObject.SaveString), BusAmpsBuiltInParameter, false);
 
                     var dminfo = pli.InfoPanelClassObject.Info;
                     // The mode flag is kept in the panel info and saved in the same transaction,
@@ -290,7 +290,7 @@ namespace ZallaNix.UIForm
                 }
                 else
                 {
-                    SaveParameterValue(pli.fi, DMUtil.StripNegativeSign(value.ToString()), BusAmpsBuiltInParameter);
+                    SaveParameterValue(pli.fi, DMUtil.StripNegativeSign(value.ToString()), BusAmpsBuiltInParameter, false);
                     var dminfo = pli.InfoPanelClassObject.Info;
                     pli.InfoPanelClassObject.SetInt(PanelFields.iBusAmps_SharedParameter, FamilyOptions.iSharedParameter_StandardInput);
                     dminfo.SaveDuringTransaction();
@@ -384,7 +384,7 @@ namespace ZallaNix.UIForm
             pli.InfoPanelClassObject.SetString(PanelFields.sBusAmps_SharedParameter, busAmpsSharedParameterClassObject.SaveString);
             dminfo.SaveDuringTransaction();
 
-            SaveParameterValue(pli.fi, DMUtil.GetParamReturnString(pli.fi, busAmpsSharedParameterClassObject.SaveString), BusAmpsBuiltInParameter);
+            SaveParameterValue(pli.fi, DMUtil.GetParamReturnString(pli.fi, busAmpsSharedParameterClassObject.SaveString), BusAmpsBuiltInParameter, false);
         }
 
 

@@ -142,6 +142,8 @@ namespace ZallaNix.UIForm
         public static string iSizeNeutral = "iSizeNeutral";
         public static string iSizeNeutral2 = "iSizeNeutral2";
         public static string sComment_iSizeConductor = "sComment_iSizeConductor";
+        public static string sCustomFeeder = "sCustomFeeder";
+        public static string sCustomFeeder2 = "sCustomFeeder2";
         public static string sCustomOCPFamily = "sCustomOCPFamily";
         public static string sCustomOCPType = "sCustomOCPType";
         public static string sCustomOneLineFamily = "sCustomOneLineFamily";

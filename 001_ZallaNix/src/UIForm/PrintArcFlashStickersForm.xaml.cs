@@ -205,7 +205,7 @@ namespace ZallaNix.UIForm
 				Panels.Add(new PrintArcFlashStickersModel(panel, sIndent + panel.Name) { IsUnusedPanel = bUnusedPanel });
 			}
 
-			foreach (FamilyInstance fi in DistributionEquipment.FindDownstreamPanels(panel, DistributionEquipment.SortOrder.equipmentName))
+			foreach (FamilyInstance fi in DistributionEquipment.FindDownstreamPanels(panel, DistributionEquipment.SortOrder.equipmentName, false))
 			{
 				AddPanelToList(fi, sIndent + "  ");
 			}

@@ -75,7 +75,7 @@ namespace ZallaNix.UIForm
                 using (Autodesk.Revit.DB.Transaction transaction = new Autodesk.Revit.DB.Transaction(Doc, "Saving Default Drafting View"))
                 {
                     transaction.Start();
-                    Settings.DMElementInfo docInfo = Settings.ElementInfo.GetDocumentInfo(Doc);
+                    DMElementInfo docInfo = ElementInfo.GetDocumentInfo(Doc);
                     docInfo.SetString("OLD_drafting_view", curView.ToString());
                     docInfo.SaveDuringTransaction();
                     transaction.Commit();

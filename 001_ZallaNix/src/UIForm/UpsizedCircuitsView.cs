@@ -285,7 +285,7 @@ namespace ZallaNix.UIForm
                 // and only the "off" overlay texts are set below.
                 if (_canUpsizeFeederCircuits || _canUpsizeBranchCircuits)
                 {
-                    ConductorOptions options = new ConductorOptions(doc, readOnly: true);
+                    ConductorOptions options = new ConductorOptions(doc);
                     bool locationsInNames = _infoDoc.GetBool("bRoomNameInCircuit");
                     bool ignored = false;
                     // Rows are added in the order OrderPanels returns the panels, so both grids

@@ -39,9 +39,9 @@ namespace ZallaNix.UIForm
                 // the cell shows what was typed until RefreshDisplay runs.
                 if (_kva == value) return;
                 _kva = DMUtil.StripNegativeSign(value);
-                // Only a kVA edit asks the owner to update the kVA; OCP edits commit the same row
-                // with updateKva false.
-                owner.CommitRow(this, updateKva: true);
+                // Only a kVA edit asks the owner to reload the grid; OCP edits commit the same row
+                // with bReloadGrid false.
+                owner.CommitRow(this, bReloadGrid: true);
             }
         }
 
@@ -53,7 +53,7 @@ namespace ZallaNix.UIForm
             {
                 if (_ocpOne == value) return;
                 _ocpOne = NormalizeOcp(value);
-                owner.CommitRow(this, updateKva: false);
+                owner.CommitRow(this, bReloadGrid: false);
             }
         }
 
@@ -71,7 +71,7 @@ namespace ZallaNix.UIForm
             {
                 if (_ocpThree == value) return;
                 _ocpThree = NormalizeOcp(value);
-                owner.CommitRow(this, updateKva: false);
+                owner.CommitRow(this, bReloadGrid: false);
             }
         }
 

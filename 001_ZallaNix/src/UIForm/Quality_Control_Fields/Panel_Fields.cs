@@ -443,7 +443,7 @@ namespace ZallaNix.UIForm.Quality_Control_Fields
             {
                 // A value of 3 shows the custom feeder text directly and skips the conductor
                 // option lookup.
-                if (Panel.InfoPanel.GetInt(Field) == 3) return Panel.InfoPanel.GetString(DistributionEquipment.sCustomFeeder);
+                if (Panel.InfoPanel.GetInt(Field) == 3) return Panel.InfoPanel.GetString(PanelFields.sCustomFeeder);
 
                 int iLugs = Panel.InfoPanel.GetInt(PanelFields.iSizeConductor);
                 int iOption = Panel.InfoPanel.GetInt(PanelFields.iSizeConductorOption);
@@ -494,7 +494,7 @@ namespace ZallaNix.UIForm.Quality_Control_Fields
 
             public string GetValue()
             {
-                if (Panel.InfoPanel.GetInt(Field) == 3) return Panel.InfoPanel.GetString(DistributionEquipment.sCustomFeeder2);
+                if (Panel.InfoPanel.GetInt(Field) == 3) return Panel.InfoPanel.GetString(PanelFields.sCustomFeeder2);
 
                 int iLugs = Panel.InfoPanel.GetInt(PanelFields.iSizeConductor2);
                 int iOption = Panel.InfoPanel.GetInt(PanelFields.iSizeConductorOption2);
@@ -1975,7 +1975,7 @@ namespace ZallaNix.UIForm.Quality_Control_Fields
             {
                 // When circuit descriptions are turned off for the whole document, this row is
                 // never reported, whatever the panel flag says.
-                if (Panel.Project.InfoDoc.GetInt(DocStrings.iDMCircuitDescriptions) == 0) return false;
+                if (Panel.Project.InfoDoc.GetInt(Options.iDMCircuitDescriptions) == 0) return false;
 
                 return Panel.InfoPanel.GetBool(PanelFields.bUpstreamDescription);
             }
@@ -2010,7 +2010,7 @@ namespace ZallaNix.UIForm.Quality_Control_Fields
                 if (!Panel.IsSecondFeederConnected) return false;
                 // The second feeder is checked before the document setting. Both must pass before
                 // the panel flag is read.
-                if (Panel.Project.InfoDoc.GetInt(DocStrings.iDMCircuitDescriptions) == 0) return false;
+                if (Panel.Project.InfoDoc.GetInt(Options.iDMCircuitDescriptions) == 0) return false;
 
                 return Panel.InfoPanel.GetBool(PanelFields.bUpstreamDescription2);
             }

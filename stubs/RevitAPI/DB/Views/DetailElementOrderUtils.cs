@@ -1,5 +1,6 @@
 // Stand-in for the Revit API (not the real Autodesk assembly): written from the calls in this repository only.
 using System;
+using System.Collections.Generic;
 
 namespace Autodesk.Revit.DB
 {
@@ -17,9 +18,15 @@ namespace Autodesk.Revit.DB
             if (!IsDetailElement(document, view, elementId)) throw new Exceptions.ArgumentException("The element is not a detail element of the view.", nameof(elementId));
         }
 
-        public static void BringToFront(Document document, View view, ElementId elementId) => Check(document, view, elementId);
+        private static void Check(Document document, View view, ICollection<ElementId> elementIds)
+        {
+            foreach (var id in elementIds) Check(document, view, id);
+        }
+
         public static void SendToBack(Document document, View view, ElementId elementId) => Check(document, view, elementId);
-        public static void BringForward(Document document, View view, ElementId elementId) => Check(document, view, elementId);
-        public static void SendBackward(Document document, View view, ElementId elementId) => Check(document, view, elementId);
+        public static void BringToFront(Document document, View view, ICollection<ElementId> elementIds) => Check(document, view, elementIds);
+        public static void SendToBack(Document document, View view, ICollection<ElementId> elementIds) => Check(document, view, elementIds);
+        public static void BringForward(Document document, View view, ICollection<ElementId> elementIds) => Check(document, view, elementIds);
+        public static void SendBackward(Document document, View view, ICollection<ElementId> elementIds) => Check(document, view, elementIds);
     }
 }

@@ -3,6 +3,8 @@ namespace Autodesk.Revit.DB
 {
     public enum HorizontalAlignmentStyle
     {
-        Left
+        Left,
+        Center,
+        Right
     }
 }

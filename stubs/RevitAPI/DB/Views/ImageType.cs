@@ -14,6 +14,8 @@ namespace Autodesk.Revit.DB
         public int WidthInPixels => throw new NotSupportedException("ImageType.WidthInPixels");
         public int HeightInPixels => throw new NotSupportedException("ImageType.HeightInPixels");
 
+        public System.Drawing.Bitmap GetImage() => throw new NotSupportedException("ImageType.GetImage");
+
         public void Reload() => throw new NotSupportedException("ImageType.Reload");
 
         public static ImageType Create(Document document, ImageTypeOptions options) => throw new NotSupportedException("ImageType.Create");

@@ -3,6 +3,8 @@ namespace Autodesk.Revit.DB
 {
     public enum VerticalAlignmentStyle
     {
-        Middle
+        Top,
+        Middle,
+        Bottom
     }
 }

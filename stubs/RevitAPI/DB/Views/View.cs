@@ -122,7 +122,7 @@ namespace Autodesk.Revit.DB
 
         public void UnhideElements(ICollection<ElementId> elementIds) => hiddenElements.ExceptWith(elementIds);
 
-        public bool CanCategoryBeHidden(ElementId categoryId) => Document.Settings.Categories.Cast<Category>().Any(c => c.Id == categoryId);
+        public bool CanCategoryBeHidden(ElementId categoryId) => Document.Settings.Categories.Any(c => c.Id == categoryId);
 
         public bool GetCategoryHidden(ElementId categoryId) => hiddenCategories.Contains(categoryId);
 

@@ -3,7 +3,7 @@ using System;
 
 namespace Autodesk.Revit.DB
 {
-    /// <summary>A schedule's definition is stored; its rows are computed by Revit from the model.</summary>
+    /// <summary>A schedule's definition is stored; its rows are Revit's to compute.</summary>
     public class ViewSchedule : TableView
     {
         private ViewSchedule(Document document) : base(document, ViewType.Schedule)
@@ -31,10 +31,6 @@ namespace Autodesk.Revit.DB
             base.CopyState();
             Definition = Definition.Copy();
         }
-
-        public TableData GetTableData() => throw new NotSupportedException("ViewSchedule.GetTableData");
-
-        public string GetCellText(SectionType sectionType, int row, int column) => throw new NotSupportedException("ViewSchedule.GetCellText");
 
         public bool CanGroupHeaders(int top, int left, int bottom, int right) => throw new NotSupportedException("ViewSchedule.CanGroupHeaders");
 
