@@ -80,6 +80,10 @@ namespace ZallaNix
 					new EventHandler<Autodesk.Revit.UI.Events.ViewActivatedEventArgs>(
 						application_ViewActivated);
 
+				// Rename updaters, registered per family document as it opens
+				ConnectorRenameUpdater.Initialize(application.ActiveAddInId);
+				FamilyTypeRenameUpdater.Initialize(application.ActiveAddInId);
+
 				// Event handlers - manage documents
 				application.ControlledApplication.DocumentCreating +=
 					new EventHandler<Autodesk.Revit.DB.Events.DocumentCreatingEventArgs>(DocumentCreating);
@@ -1185,6 +1189,8 @@ namespace ZallaNix
 					else if (dtBeingCreated == DocumentType.Family)
 					{
 						Main.ConfigureFamilyDuringCreation(args.Document);
+						ConnectorRenameUpdater.Register(args.Document);
+						FamilyTypeRenameUpdater.Register(args.Document);
 					}
 				}
 			}
@@ -1271,6 +1277,9 @@ namespace ZallaNix
 
 				// Remove schemas checked list
 				ElectricalSchemas.hashSchemasChecked.Remove(args.Document);
+
+				ConnectorRenameUpdater.Unregister(args.Document);
+				FamilyTypeRenameUpdater.Unregister(args.Document);
 			}
 			catch (Exception e)
 			{

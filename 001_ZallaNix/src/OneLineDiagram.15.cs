@@ -555,12 +555,12 @@ namespace ZallaNix
                         else
                         {
                             // The count check keeps iGroupId inside GroupList. A -1 id, an added
-                            // graphic or a non-Normal group all lead to centering. For example, a
+                            // graphic or a non-SEGMENT group all lead to centering. For example, a
                             // length of 4 puts the symbol at 2.
                             bool bIsNormalGroup = !bWasDefaultSegment
                                 && iGroupId != -1
                                 && FeederGraphics.GroupList.Count >= iGroupId + 1
-                                && FeederGraphics.GroupList[iGroupId].Type == OneLineGraphicsGroupItem.OneLineGraphicsGroupItemType.Normal;
+                                && FeederGraphics.GroupList[iGroupId].Type == FeederGraphics.Group.GroupType.SEGMENT;
 
                             if (!bIsNormalGroup)
                             {

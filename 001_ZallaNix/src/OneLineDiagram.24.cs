@@ -583,6 +583,25 @@ namespace ZallaNix
                 return label;
             }
         }
+
+        /// <summary>
+        /// Paper height of the tallest label text in a tag family, read from the text types in a
+        /// family copy that is closed unsaved. The project document must be outside a transaction.
+        /// </summary>
+        public static double TagTextHeight(this FamilySymbol fsTag)
+        {
+            Document famDoc = fsTag.Document.EditFamily(fsTag.Family);
+            try
+            {
+                return new FilteredElementCollector(famDoc).OfClass(typeof(TextElement)).Cast<TextElement>()
+                    .Select(te => famDoc.GetElement(te.GetTypeId())?.get_Parameter(BuiltInParameter.TEXT_SIZE)?.AsDouble() ?? 0)
+                    .DefaultIfEmpty(0).Max();
+            }
+            finally
+            {
+                famDoc.Close(false);
+            }
+        }
         #endregion
 
         /// <summary>

@@ -44,7 +44,7 @@ namespace ZallaNix.MCP
 
         /// <summary>The error's kind: an McpException's data.kind, else the exception type name.</summary>
         public static string ErrorKindOf(Exception ex) =>
-            (string)((ex as McpException)?.ErrorData as JObject)?["kind"] ?? ex?.GetType().Name;
+            (string)((ex as McpException)?.ErrorData as JObject)?["kind"] ?? ex.GetType().Name;
 
         /// <summary>The active document as the last request saw it; kept for get_running_revit_instances.</summary>
         public static JToken CaptureActiveDocSnapshot(UIApplication uiapp)
@@ -92,6 +92,7 @@ namespace ZallaNix.MCP
         public static void Start()
         {
             if (_pipe != null) return;
+            _problem = null;
             try
             {
                 RevitDispatcher.Initialize();

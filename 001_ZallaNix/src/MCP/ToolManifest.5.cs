@@ -52,7 +52,7 @@ namespace ZallaNix.MCP
         private static void AddToolsAtoD(List<JObject> list)
         {
             list.Add(Entry("add_panel_slot",
-                "Put a SPARE or a SPACE on a panel's schedule at a given slot number (the panel-schedule slot, resolved through the schedule view and checked against the cell before and after). A spare may get its OCP trip in the same call. Errors: NotAPanel, slot occupied or out of range.",
+                "Put a SPARE or a SPACE on a panel's schedule at a given slot number (the panel-schedule slot, resolved through the schedule view and checked against the cell before and after). A spare may get its OCP trip in the same call. Error kinds: NotAPanel, SlotNotFound, SlotOccupied, CreateFailed.",
                 false, false, Args(new JObject
                 {
                     ["document"] = Doc(),
@@ -277,14 +277,14 @@ namespace ZallaNix.MCP
                 {
                     ["document"] = Doc(),
                     ["revisionId"] = Int("Default revision for every cloud. Default: the latest unissued revision."),
-                    ["clouds"] = ArrObj(NamedLength(new JObject
+                    ["clouds"] = ArrObj(Schema(NamedLength(new JObject
                     {
                         ["viewId"] = Int("The view (or sheet) to draw in. Default: the active view."),
                         ["revisionId"] = Int("This cloud's revision."),
                         ["region"] = BoundingBoxSchema("Two opposite corners of a rectangle."),
                         ["points"] = Points("Polygon outline, at least 3 points."),
                         ["aroundElementIds"] = Arr("integer", "Draw around these elements' extents in the view.")
-                    }, "margin", "aroundElementIds only: space around the elements."), "The clouds: each needs exactly one of region, points, aroundElementIds.")
+                    }, "margin", "aroundElementIds only: space around the elements.")), "The clouds: each needs exactly one of region, points, aroundElementIds.")
                 }, "clouds")));
 
             list.Add(Entry("create_schedule",

@@ -84,7 +84,7 @@ namespace ZallaNix.MCP
 
             list.Add(OpEntry("edit_coordination_graphs",
                 "Selective-coordination graphs: breaker time-current curves drawn on a drafting view. A curve is a panel's main / feeder OCP ({panelId, position?}) or a device's own breaker ({instanceId}); select the breakers with set_breaker_curve. Graph ids change on every redraw (list_coordination_graphs lists them).",
-                false, false, new JObject { ["document"] = Doc() },
+                false, true, new JObject { ["document"] = Doc() },
                 Op("insert", "Draw a new graph on a drafting view (viewId, or the active view when it is a drafting view).",
                     OpSchema(DocShared, new JObject
                     {
@@ -114,7 +114,7 @@ namespace ZallaNix.MCP
 
             list.Add(OpEntry("edit_family",
                 "Edit the parameters and types of an open family document (FamilyManager), each op one undo entry. New and renamed things reach a project with manage_families op load_into_project.",
-                false, false, new JObject { ["familyDocument"] = Str(FamilyDocDesc) },
+                false, true, new JObject { ["familyDocument"] = Str(FamilyDocDesc) },
                 Op("set_parameter", "Set a family parameter's value on family types — familyType (default the current type), familyTypes (same value), edits (a value per type) or applyToAllTypes — or set / clear its formula. Values are read in the unit get_family_parameter reports (or with their unit); a formula-driven parameter refuses a value until the formula is cleared.",
                     OpSchema(FamShared, new JObject
                     {
@@ -253,7 +253,7 @@ namespace ZallaNix.MCP
 
             list.Add(OpEntry("edit_feeder_graphics",
                 "Edit the graphics that draw a feeder on a one-line, addressed by one of its segments (describe_one_line_view feeders[].segments[].segmentId). Distances run from the feeder's upstream end. The model-driven graphics (OCP device, feeder ID) are set_single_line_graphics's: replacing, removing or swapping them here is refused; moving and flipping them works.",
-                false, false, new JObject { ["document"] = Doc(), ["segmentId"] = Int("A segment of the feeder.") },
+                false, true, new JObject { ["document"] = Doc(), ["segmentId"] = Int("A segment of the feeder.") },
                 Op("add", "Put a graphic (list_feeder_graphics) on the feeder at a distance; on a segment that already carries one, mode says whether to replace it or add beside it.",
                     OpSchema(new[] { "document", "segmentId" }, new JObject
                     {
@@ -297,7 +297,7 @@ namespace ZallaNix.MCP
             var settingAction = StrEnum("What to do.", new[] { "create", "edit", "delete" });
             list.Add(OpEntry("edit_mep_settings",
                 "Change the project's electrical and conduit / cable tray settings (Revit's Electrical Settings and MEP type settings). The create/edit/delete ops find their item by id or by name; describe_electrical_settings and list_conduit_types / list_cable_tray_types show the current values. Each reports before and after.",
-                false, false, new JObject { ["document"] = Doc() },
+                false, true, new JObject { ["document"] = Doc() },
                 Op("electrical_general", "General electrical settings: phase names, default circuit rating, circuit path offset, circuit sequence, load calculation method, default circuit naming scheme.",
                     OpSchema(DocShared, new JObject
                     {
@@ -458,13 +458,11 @@ namespace ZallaNix.MCP
                         ["clearanceMm"] = Num("Gap in millimetres.")
                     })))));
 
-            var ol = new[] { "document" };
-            var olView = new[] { "document", "viewId" };
             list.Add(OpEntry("edit_one_line",
                 "Edit a one-line diagram drawn on a drafting view: its symbols (symbolId), feeders (any segmentId, or circuitId) and labels — describe_one_line_view gives the ids. Each op is one undo entry.",
-                false, false, new JObject { ["document"] = Doc(), ["viewId"] = Int("The one-line drafting view.") },
+                false, true, new JObject { ["document"] = Doc() },
                 Op("swap_graphic", "Switch an equipment symbol's graphic (family and/or type) in place; the model element's data moves onto it. Feeders are redrawn only with redrawFeeders.",
-                    OpSchema(ol, new JObject
+                    OpSchema(DocShared, new JObject
                     {
                         ["symbolId"] = Int("The symbol."),
                         ["graphic"] = Str("The new graphic (list_single_line_graphics)."),
@@ -472,25 +470,26 @@ namespace ZallaNix.MCP
                         ["redrawFeeders"] = Bool("Redraw its feeders. Default false.")
                     }, "symbolId")),
                 Op("redraw_feeders", "Re-route a symbol's feeders from a clean drawing: its segments are deleted and the model element's circuits and feeders inserted again. Custom segment graphics, moved labels and manual routing are not kept (reroute_feeder keeps them).",
-                    OpSchema(ol, new JObject { ["symbolId"] = Int("The symbol.") }, "symbolId")),
+                    OpSchema(DocShared, new JObject { ["symbolId"] = Int("The symbol.") }, "symbolId")),
                 Op("refresh", "Recompute the symbols drawn from an element's one-line data: a panel with (by default) its connected devices and downstream panels, or a single device.",
-                    OpSchema(ol, new JObject
+                    OpSchema(DocShared, new JObject
                     {
                         ["panelId"] = Int("A panel."),
                         ["instanceId"] = Int("A device."),
                         ["includeDownstream"] = Bool("Panels: also its devices and downstream panels. Default true.")
                     })),
                 Op("match_labels", "Copy the label set of one symbol or segment (sourceId) onto others of the same kind on the same view.",
-                    OpSchema(ol, new JObject
+                    OpSchema(DocShared, new JObject
                     {
                         ["sourceId"] = Int("The item whose labels are copied."),
                         ["targetIds"] = Arr("integer", "The items that get them.")
                     }, "sourceId", "targetIds")),
                 Op("insert_feeder_schedule", "Draw or rebuild the view's feeder schedule table from current data, at location or where the old table was.",
-                    OpSchema(olView, new JObject { ["location"] = WithDesc(XyzSchema(), "Where the table goes. Default: the old table's place.") }, "viewId")),
+                    OpSchema(DocShared, new JObject { ["viewId"] = Int("The one-line drafting view."), ["location"] = WithDesc(XyzSchema(), "Where the table goes. Default: the old table's place.") }, "viewId")),
                 Op("insert_circuit", "Draw a circuit's OCP and feeder along points (the first leg carries the OCP): a model circuit (circuitId, its graphics come from set_single_line_graphics) or a drafted one with ocpGraphic + feederIdGraphic (list_feeder_graphics, or \"None\").",
-                    OpSchema(olView, new JObject
+                    OpSchema(DocShared, new JObject
                     {
+                        ["viewId"] = Int("The one-line drafting view."),
                         ["circuitId"] = Int("The model circuit."),
                         ["points"] = Points("At least 2 {x,y} points from the start of the circuit."),
                         ["ocpGraphic"] = Str("Drafted circuit: the OCP graphic."),
@@ -500,30 +499,31 @@ namespace ZallaNix.MCP
                         ["ignoreScaleWarning"] = Bool(ScaleOverrideDesc)
                     }, "viewId", "points")),
                 Op("change_link", "Point a symbol at a different model element (panelId or instanceId): the old link is cleared, upstream feeder segments move to the new element's feeder circuits and are redrawn, downstream ones are detached.",
-                    OpSchema(ol, new JObject
+                    OpSchema(DocShared, new JObject
                     {
                         ["symbolId"] = Int("The symbol."),
                         ["panelId"] = Int("The panel it should represent."),
                         ["instanceId"] = Int("The device it should represent.")
                     }, "symbolId")),
                 Op("remove_feeder", "Delete a one-line feeder, given any of its segments. Only the drawing goes; the model circuits stay assigned.",
-                    OpSchema(ol, new JObject { ["segmentId"] = Int("A segment of the feeder.") }, "segmentId")),
+                    OpSchema(DocShared, new JObject { ["segmentId"] = Int("A segment of the feeder.") }, "segmentId")),
                 Op("remove_symbol", "Erase a symbol from its view and the model element's link to it (the element is kept). Its feeder segments are deleted unless keepFeeders, which only clears their links.",
-                    OpSchema(ol, new JObject
+                    OpSchema(DocShared, new JObject
                     {
                         ["symbolId"] = Int("The symbol."),
                         ["keepFeeders"] = Bool("Keep the attached feeder segments. Default false.")
                     }, "symbolId")),
                 Op("move_equipment", "Move an equipment symbol with its feeders, by offset or to a new location (in plan).",
-                    OpSchema(ol, new JObject
+                    OpSchema(DocShared, new JObject
                     {
                         ["symbolId"] = Int("The symbol."),
                         ["offset"] = WithDesc(XyzSchema(), "A translation {x,y}."),
                         ["location"] = WithDesc(XyzSchema(), "The new insertion point {x,y}.")
                     }, "symbolId")),
                 Op("reroute_feeder", "Change how a drawn feeder runs without losing what is on it: path 'auto' (keep the ends, new route) or an explicit centerline ending at the downstream symbol's connection. Its graphics (at their distances) and labels are put back on the new route unless keepGraphics / keepLabels are false; one that no longer fits rolls everything back.",
-                    OpSchema(olView, new JObject
+                    OpSchema(DocShared, new JObject
                     {
+                        ["viewId"] = Int("The one-line drafting view."),
                         ["circuitId"] = Int("The feeder's circuit (describe_one_line_view feeders[].circuitId)."),
                         ["connectionNumber"] = Int("1, or 2 for the second feed of double-fed equipment. Default 1."),
                         ["path"] = new JObject { ["type"] = new JArray("array", "string"), ["description"] = "\"auto\", or {x,y} points from the upstream connection to the downstream one.", ["items"] = XyzSchema() },
@@ -531,14 +531,14 @@ namespace ZallaNix.MCP
                         ["keepLabels"] = Bool("Put its labels back. Default true.")
                     }, "circuitId", "viewId", "path")),
                 Op("move_label", "Move a label (a tag on a symbol or segment) by offset or to a new head location; elbows and free leader ends move with it.",
-                    OpSchema(ol, new JObject
+                    OpSchema(DocShared, new JObject
                     {
                         ["labelId"] = Int("The label."),
                         ["offset"] = WithDesc(XyzSchema(), "A translation."),
                         ["location"] = WithDesc(XyzSchema(), "The new head position.")
                     }, "labelId")),
                 Op("add_label", "Add a label to a symbol or segment, of a tag type (tagTypeId) or authored like an existing label (copyFromLabelId), at location.",
-                    OpSchema(ol, new JObject
+                    OpSchema(DocShared, new JObject
                     {
                         ["hostId"] = Int("The symbolId or segmentId to label."),
                         ["tagTypeId"] = Int("The tag type."),
@@ -639,7 +639,7 @@ namespace ZallaNix.MCP
                 }, lineStyles ? "name" : "category");
             list.Add(OpEntry("edit_project_settings",
                 "Change project-wide settings: Project Information, units formatting, object styles and line styles, line patterns, text types and global parameters. describe_project_settings shows them.",
-                false, false, new JObject { ["document"] = Doc() },
+                false, true, new JObject { ["document"] = Doc() },
                 Op("project_info", "Set Project Information parameters by name. Read-only parameters and the ones the product computes are refused; every problem is reported together and nothing is written.",
                     OpSchema(DocShared, new JObject { ["values"] = Dict("{parameter name: value}, e.g. {\"Project Name\": \"Main Street Clinic\"}.") }, "values"),
                     "{\"op\":\"project_info\",\"values\":{\"Project Number\":\"2024-017\"}}"),
@@ -758,7 +758,7 @@ namespace ZallaNix.MCP
             var box = WithDesc(Schema(new JObject { ["min"] = XyzSchema(), ["max"] = XyzSchema() }, "min", "max"), "A box {min, max} in model coordinates.");
             list.Add(OpEntry("edit_views",
                 "Create, duplicate and change views: their settings, graphics (visibility and overrides), view filters and temporary hide/isolate. Settings a view template controls change only on the template (pass its id) or after removing the template.",
-                false, false, new JObject { ["document"] = Doc() },
+                false, false, new JObject { ["document"] = Doc(), ["familyDocument"] = Str("op hide_isolate only: " + FamilyDocOnGenericDesc) },
                 Op("edit", "Change settings on views (at most 200, one transaction; a failing setting skips only that view). Opt-in: only the keys given change.",
                     OpSchema(DocShared, NamedLength(new JObject
                     {
@@ -822,7 +822,7 @@ namespace ZallaNix.MCP
                         }), "The filter definitions.")
                     }, "filters")),
                 Op("hide_isolate", "The view's temporary hide / isolate mode: isolate or hide elements or categories (categories, and / or those of elementIds), reset it, or apply it permanently.",
-                    OpSchema(DocShared, new JObject
+                    OpSchema(new[] { "document", "familyDocument" }, new JObject
                     {
                         ["mode"] = StrEnum("The action.", new[] { "isolateElements", "hideElements", "isolateCategories", "hideCategories", "reset", "applyPermanently" }),
                         ["viewId"] = Int("The view. Default: the active view."),
@@ -862,7 +862,7 @@ namespace ZallaNix.MCP
 
             list.Add(OpEntry("edit_wire_settings",
                 "Edit the product's wire sizing tables in the project: wire ampacities (the breaker-to-wire rows and which row is the standard per breaker trip, per sizing option), sizing options, wire sizes, conduit sizes and transformer OCP sizes. Names other tables and elements use are renamed everywhere; rows in use are not deleted. list_wire_ampacities / list_wire_sizes / list_conduit_sizes / list_transformer_ocp_sizes show them.",
-                false, false, new JObject { ["document"] = Doc() },
+                false, true, new JObject { ["document"] = Doc() },
                 Op("ampacity_standard", "Set a wire ampacity row's standard ticks (branchCircuit / equipment / feeder) for a sizing option (default the active one); a tick set true clears it on the other rows of the same breaker trip.",
                     OpSchema(DocShared, new JObject
                     {

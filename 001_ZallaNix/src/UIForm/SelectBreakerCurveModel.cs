@@ -701,7 +701,7 @@ namespace ZallaNix.UIForm
                         // kept. A ranged row with choices is kept only if a choice row exists for
                         // exactly Trip amps.
                         if (!(iMinAmps != iMaxAmps && bChoices != false)
-                            || checkSQLReturn("select ixBreakerTripChoice from tblBreakeChoice where iAmps = " + this.Trip.ToString()))
+                            || checkSQLReturn("select ixBreakerTripChoice from tblBreakerTripChoice where iAmps = " + this.Trip.ToString()))
                         { //doesn't matter what value it returns, we just want to know if there is a value
                         
                          

@@ -20,6 +20,9 @@ namespace Autodesk.Revit.UI
 
         public ControlledApplication ControlledApplication { get; }
 
+        /// <summary>The add-in being started, as its manifest names it; the host sets it.</summary>
+        public Autodesk.Revit.DB.AddInId ActiveAddInId { get; set; }
+
         public IList<string> RibbonTabs { get; } = new List<string>();
 
         public IList<RibbonPanel> RibbonPanels { get; } = new List<RibbonPanel>();

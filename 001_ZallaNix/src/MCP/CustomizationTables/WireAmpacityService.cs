@@ -5,6 +5,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.UI;
 using Newtonsoft.Json.Linq;
+using ZallaNix.UIForm;
 
 namespace ZallaNix.MCP.CustomizationTables
 {

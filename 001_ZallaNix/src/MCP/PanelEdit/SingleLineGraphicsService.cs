@@ -62,13 +62,13 @@ namespace ZallaNix.MCP.PanelEdit
 
                     // Transformers and panels draw from different group lists, so the same file
                     // can fall under a different group name depending on IsXFMR.
-                    var groups = IsXFMR(fi) ? model.oneLineGroupsTransformer : model.oneLineGroupsPanel;
+                    var groups = DistributionEquipment.IsXFMR(fi) ? model.oneLineGroupsTransformer : model.oneLineGroupsPanel;
                     string group = groups.FirstOrDefault(g => g.Id == match.GroupId)?.Name ?? "Default";
                     return (group, match.Name, file, string.IsNullOrEmpty(type) ? "Default" : type);
                 },
                 Graphics = (model, fi) =>
                 {
-                    var groups = IsXFMR(fi) ? model.oneLineGroupsTransformer : model.oneLineGroupsPanel;
+                    var groups = DistributionEquipment.IsXFMR(fi) ? model.oneLineGroupsTransformer : model.oneLineGroupsPanel;
                     // ToDictionary throws if two groups share an Id. That exception propagates
                     // from Graphics and Resolve, while DescribeAll turns it into a Default entry.
                     var groupsById = groups.ToDictionary(g => g.Id, g => g.Name);
@@ -78,7 +78,7 @@ namespace ZallaNix.MCP.PanelEdit
                 },
                 Resolve = (model, fi, gref) =>
                 {
-                    var groups = IsXFMR(fi) ? model.oneLineGroupsTransformer : model.oneLineGroupsPanel;
+                    var groups = DistributionEquipment.IsXFMR(fi) ? model.oneLineGroupsTransformer : model.oneLineGroupsPanel;
                     var groupsById = groups.ToDictionary(g => g.Id, g => g.Name);
                     // Graphics whose GroupId is not in the panel or transformer group set are left
                     // out, so they can never be resolved for this panel type.

@@ -292,7 +292,7 @@ namespace ZallaNix.MCP.Tools
             if (AsyncJob.IsRunning)
                 return Task.FromResult<JToken>(BuildResult(processId, McpServerHost.ActiveDocSnapshotJson()));
 
-            return RevitDispatcher.RunAsync(uiapp =>
+            return RevitDispatcher.RunAsync<JToken>(uiapp =>
                 BuildResult(processId, McpServerHost.CaptureActiveDocSnapshot(uiapp)));
         }
 

@@ -1,0 +1,8 @@
+// Stand-in for the Revit API (not the real Autodesk assembly): written from the calls in this repository only.
+namespace Autodesk.Revit.DB
+{
+    public enum PipeFlowConfigurationType
+    {
+        Calculated, Preset, System, Demand
+    }
+}
