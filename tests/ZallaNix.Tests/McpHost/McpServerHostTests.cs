@@ -14,33 +14,11 @@ using ZallaNix.MCP;
 
 namespace ZallaNix.Tests.McpHost
 {
-    /// <summary>Revit as the tests play it: one open project, and the idle loop that runs raised ExternalEvents.</summary>
-    internal sealed class RevitSession : IDisposable
-    {
-        private readonly CancellationTokenSource _stop = new CancellationTokenSource();
-
-        public RevitSession()
-        {
-            var app = new Application("2026");
-            var uiapp = new UIApplication(app) { ActiveUIDocument = new UIDocument(new Document(app, "Tower")) };
-            Task.Run(async () =>
-            {
-                while (!_stop.IsCancellationRequested)
-                {
-                    ExternalEvent.RunPending(uiapp);
-                    await Task.Delay(5);
-                }
-            });
-        }
-
-        public void Dispose() => _stop.Cancel();
-    }
-
     /// <summary>McpServerHost's request path, from a pipe request to the tool's answer, and the whole chain through the bridge.</summary>
+    [Collection("Revit")]
     public class McpServerHostTests
     {
-        private static Task<JObject> Ask(string method, string args = null) =>
-            McpServerHost.AnswerAsync(new JObject { ["id"] = 7, ["method"] = method, ["args"] = args == null ? null : JObject.Parse(args) });
+        private static Task<JObject> Ask(string method, string args = null) => RevitSession.Ask(method, args);
 
         [Fact]
         public async Task TheManifestListsEveryHandledToolOnceWithASchemaAndNoInternalMarkers()
