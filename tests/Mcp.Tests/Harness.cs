@@ -20,11 +20,13 @@ sealed class TestEnv : IDisposable
 
     public string McpDir => Path.Combine(_root, "DorleRa Software", "MCP");
 
-    /// <summary>Starts a copy of sleep named Revit: the shim keeps only bridges whose revitPid is a live "Revit".</summary>
+    /// <summary>Starts sleep under the name Revit: the shim keeps only bridges whose revitPid is a live "Revit".</summary>
     public Process StartRevit()
     {
         var exe = Path.Combine(_root, "Revit");
-        if (!File.Exists(exe)) File.Copy("/bin/sleep", exe);
+        // A link, not a copy: a copy just written cannot be started ("Text file busy") while a
+        // process forked meanwhile by a parallel test still holds its write handle.
+        if (!File.Exists(exe)) File.CreateSymbolicLink(exe, "/bin/sleep");
         var p = Track(Process.Start(exe, "600"));
         Assert.Equal("Revit", p.ProcessName);
         return p;

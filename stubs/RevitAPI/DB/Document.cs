@@ -273,9 +273,17 @@ namespace Autodesk.Revit.DB
         public bool LoadFamily(string filename, IFamilyLoadOptions familyLoadOptions, out Family family) =>
             throw new NotSupportedException("Document.LoadFamily (reading a family file)");
 
-        /// <summary>The family document a family was loaded from in this session.</summary>
-        public Document EditFamily(Family loadedFamily) =>
-            loadedFamily.Source ?? throw new NotSupportedException("Document.EditFamily (a family not loaded from a document in memory)");
+        /// <summary>The family document a family was loaded from in this session, opened again if it was closed.</summary>
+        public Document EditFamily(Family loadedFamily)
+        {
+            var source = loadedFamily.Source ?? throw new NotSupportedException("Document.EditFamily (a family not loaded from a document in memory)");
+            if (!source.IsValidObject)
+            {
+                source.IsValidObject = true;
+                source.Application?.Documents.Insert(source);
+            }
+            return source;
+        }
 
         // ---------- files ----------
 

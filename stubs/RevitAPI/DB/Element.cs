@@ -59,7 +59,18 @@ namespace Autodesk.Revit.DB
 
         public WorksetId WorksetId { get; internal set; } = WorksetId.InvalidWorksetId;
 
-        public Location Location { get; internal set; }
+        private Location location;
+
+        public Location Location
+        {
+            get => location;
+            internal set
+            {
+                var old = location;
+                Document?.Record(() => location = old, this);
+                location = value;
+            }
+        }
 
         public bool Pinned { get; set; }
 

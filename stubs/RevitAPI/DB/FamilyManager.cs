@@ -28,6 +28,8 @@ namespace Autodesk.Revit.DB
             set
             {
                 if (!types.Contains(value)) throw new Exceptions.ArgumentException("The type is not a type of this family.", nameof(value));
+                var old = current;
+                document.Record(() => current = old);
                 current = value;
             }
         }

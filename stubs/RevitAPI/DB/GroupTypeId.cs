@@ -7,6 +7,7 @@ namespace Autodesk.Revit.DB
         internal static ForgeTypeId Id(string name) => new ForgeTypeId("group:" + char.ToLowerInvariant(name[0]) + name.Substring(1) + "-1.0.0");
 
         public static ForgeTypeId ElectricalLoads => Id(nameof(ElectricalLoads));
+        public static ForgeTypeId General => Id(nameof(General));
         public static ForgeTypeId Geometry => Id(nameof(Geometry));
         public static ForgeTypeId Graphics => Id(nameof(Graphics));
         public static ForgeTypeId MechanicalAirflow => Id(nameof(MechanicalAirflow));

@@ -4,14 +4,19 @@ using System.Collections.Generic;
 
 namespace Autodesk.Revit.DB
 {
-    /// <summary>A room, area or space: its number and point are stored; its boundary and area are Revit's geometry work.</summary>
+    /// <summary>A room, area or space: its number (a parameter) and point are stored; its boundary and area are Revit's geometry work.</summary>
     public abstract class SpatialElement : Element
     {
         protected SpatialElement(Document document) : base(document)
         {
         }
 
-        public string Number { get; set; } = "";
+        /// <summary>The value of its Number parameter.</summary>
+        public string Number
+        {
+            get => get_Parameter(BuiltInParameter.ROOM_NUMBER).AsString() ?? "";
+            set => get_Parameter(BuiltInParameter.ROOM_NUMBER).Set(value ?? "");
+        }
 
         public double Area => throw new NotSupportedException("SpatialElement.Area");
 

@@ -125,7 +125,7 @@ namespace ZallaNix.MCP.Tools
                     // made is assigned inside the write callback and read only after Write
                     // returns.
                     JObject r = McpWriteScope.Write(uiapp, doc, "Create voltage", () =>
-                    { made = es.AddVoltageType(name, volts.Value, mn, mx); return new JObject(); });
+                    { made = es.AddVoltageType(name, ToV(volts.Value), ToV(mn), ToV(mx)); return new JObject(); });
                     r["created"] = true;
                     r["voltage"] = ElectricalSettingsShared.VoltageRow(made);
                     return r;
@@ -163,7 +163,7 @@ namespace ZallaNix.MCP.Tools
                     if (!string.IsNullOrEmpty(newName) && newName != v.Name) v.Name = newName;
                     // SetVoltageValue always writes all three values, so it is skipped when none
                     // of them was supplied.
-                    if (volts != null || min != null || max != null) v.SetVoltageValue(value, lo, hi);
+                    if (volts != null || min != null || max != null) v.SetVoltageValue(ToV(value), ToV(lo), ToV(hi));
                     return new JObject();
                 });
                 edited["before"] = before;
@@ -171,6 +171,8 @@ namespace ZallaNix.MCP.Tools
                 return edited;
             });
         }
+
+        private static double ToV(double volts) => UnitUtils.ConvertToInternalUnits(volts, UnitTypeId.Volts);
 
         /// <summary>
         /// Requires volts &gt; 0 and min ≤ volts ≤ max. Failing input throws with kind

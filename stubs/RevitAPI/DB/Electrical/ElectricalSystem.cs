@@ -45,7 +45,8 @@ namespace Autodesk.Revit.DB.Electrical
         /// <summary>Spares and spaces come from panel schedules, which Revit lays out; what the stand-in creates is a circuit.</summary>
         public CircuitType CircuitType => CircuitType.Circuit;
 
-        public string PanelName => BaseEquipment?.Name ?? "";
+        /// <summary>The Panel Name of its panel.</summary>
+        public string PanelName => BaseEquipment?.get_Parameter(BuiltInParameter.RBS_ELEC_PANEL_NAME).AsString() ?? "";
 
         public void SelectPanel(FamilyInstance panel)
         {

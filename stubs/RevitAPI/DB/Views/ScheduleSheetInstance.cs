@@ -1,7 +1,7 @@
 // Stand-in for the Revit API (not the real Autodesk assembly): written from the calls in this repository only.
 namespace Autodesk.Revit.DB
 {
-    /// <summary>A schedule placed on a sheet; where its table lands depends on drawing it, which is Revit's work.</summary>
+    /// <summary>A schedule placed on a sheet at a point; where its table's edges land depends on drawing it, which is Revit's work.</summary>
     public class ScheduleSheetInstance : Element
     {
         private ScheduleSheetInstance(Document document) : base(document)
@@ -14,7 +14,7 @@ namespace Autodesk.Revit.DB
 
         public static ScheduleSheetInstance Create(Document document, ElementId viewSheetId, ElementId scheduleId, XYZ origin)
         {
-            var instance = new ScheduleSheetInstance(document) { ScheduleId = scheduleId };
+            var instance = new ScheduleSheetInstance(document) { ScheduleId = scheduleId, Location = new LocationPoint { Point = origin } };
             instance.OwnerViewId = viewSheetId;
             return instance;
         }

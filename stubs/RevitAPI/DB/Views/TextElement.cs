@@ -13,14 +13,31 @@ namespace Autodesk.Revit.DB
         {
         }
 
-        public XYZ Coord { get; set; }
+        private XYZ coord;
+
+        public XYZ Coord
+        {
+            get => coord;
+            set
+            {
+                var old = coord;
+                Document?.Record(() => coord = old, this);
+                coord = value;
+            }
+        }
+
         public HorizontalTextAlignment HorizontalAlignment { get; set; }
         public VerticalTextAlignment VerticalAlignment { get; set; }
 
         public string Text
         {
             get => text;
-            set => text = value ?? "";
+            set
+            {
+                var old = text;
+                Document?.Record(() => text = old, this);
+                text = value ?? "";
+            }
         }
 
         /// <summary>The wrapping width, when one was given.</summary>
@@ -36,6 +53,6 @@ namespace Autodesk.Revit.DB
 
         public FormattedText GetFormattedText() => new FormattedText(text);
 
-        public void SetFormattedText(FormattedText formattedText) => text = formattedText.GetPlainText();
+        public void SetFormattedText(FormattedText formattedText) => Text = formattedText.GetPlainText();
     }
 }

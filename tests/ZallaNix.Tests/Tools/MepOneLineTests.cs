@@ -1,0 +1,95 @@
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using Autodesk.Revit.DB;
+using Xunit;
+using ZallaNix.Customization;
+using ZallaNix.Tests.McpHost;
+using static ZallaNix.Tests.Tools.MepKit;
+
+namespace ZallaNix.Tests.Tools
+{
+    /// <summary>
+    /// The one-line tools as far as they run here: most reach DistributionEquipment, whose static
+    /// state names a WindowsBase type that does not exist at run time on this platform.
+    /// </summary>
+    [Collection("Revit")]
+    public class MepOneLineTests
+    {
+        /// <summary>A set-up project with a 1:12 drafting view.</summary>
+        private static ViewDrafting Diagram(RevitSession s) => s.Fill(doc =>
+        {
+            ElectricalSchemas.SetIsDMERTProject(doc, true);
+            var view = ViewDrafting.Create(doc, new ViewFamilyType(doc, ViewFamily.Drafting).Id);
+            view.Name = "One-Line";
+            view.Scale = 12;
+            return view;
+        });
+
+        [Fact]
+        public async Task ListFeederGraphicsReadsTheCatalogInTheCustomizationFolder()
+        {
+            using var s = new RevitSession("Mep feeder catalog");
+            Diagram(s);
+            string path = Path.Combine(UserOptions.CustomizationPath(), OneLineDiagram.FeedersFileName);
+            byte[] kept = File.Exists(path) ? File.ReadAllBytes(path) : null;
+            File.WriteAllText(path, "*META\tfeeders\nVERSION\t1\nTYPE\t1\tBreakers\tOCP\nGRAPHIC\tBreaker\tOCP-Breaker.rfa\t1\n"
+                + "TYPE\t2\tTags\tID\nGRAPHIC\tHex Tag\tID-Hex.rfa\t2\n");
+            try
+            {
+                var list = await Ok("list_feeder_graphics", "{\"graphic\":\"hex tag\"}");
+                Assert.Equal(new[] { "ocp", "feederId" }, list["groups"].Select(g => (string)g["kind"]));
+                Assert.Equal("OCP-Breaker.rfa", (string)list["groups"][0]["graphics"].Single()["file"]);
+                Assert.Equal("ID-Hex.rfa", (string)list["graphic"]["file"]);
+                Assert.Equal("GraphicNotFound", Kind(await Fail("list_feeder_graphics", "{\"graphic\":\"Fuse\"}")));
+            }
+            finally
+            {
+                if (kept == null) File.Delete(path);
+                else File.WriteAllBytes(path, kept);
+            }
+        }
+
+        [Fact]
+        public async Task EditFeederGraphicsRefusesToEditTheGraphicOfAPlainLine()
+        {
+            using var s = new RevitSession("Mep feeder segment");
+            var view = Diagram(s);
+            var segment = s.Fill(doc =>
+            {
+                var fi = doc.Create.NewFamilyInstance(XYZ.Zero, Symbol(doc, "Feeder Line", BuiltInCategory.OST_DetailComponents, OneLineDiagram.SegmentLength), view);
+                fi.LookupParameter(OneLineDiagram.SegmentLength).Set(2.0);
+                var info = ElementInfo.GetOneLineInstanceElectricalSystemInfo(fi);
+                info.SetBool("bOneLineFeeder", true);
+                info.SaveDuringTransaction();
+                return fi;
+            });
+
+            foreach (string op in new[] { "remove\"", "flip\"", "move\",\"distance\":1" })
+                Assert.Equal("NoGraphic", Kind(await Fail("edit_feeder_graphics", "{\"op\":\"" + op + ",\"segmentId\":" + segment.Id.Value + "}")));
+            Assert.True(segment.IsValidObject);
+        }
+
+        [Fact]
+        public async Task EditOneLineRefusesAFeederScheduleForAViewWithoutFeederIds()
+        {
+            using var s = new RevitSession("Mep feeder schedule");
+            var view = Diagram(s);
+
+            var refused = await Fail("edit_one_line", "{\"op\":\"insert_feeder_schedule\",\"viewId\":" + view.Id.Value + ",\"location\":{\"x\":0,\"y\":0}}");
+            Assert.Equal("NoFeederIds", Kind(refused));
+        }
+
+        [Fact]
+        public async Task DiagramToolsRefuseElementsOfTheWrongKind()
+        {
+            using var s = new RevitSession("Mep wrong kinds");
+            var view = Diagram(s);
+            var level = s.Fill(doc => Level.Create(doc, 0));
+
+            Assert.Equal("NotAPanel", Kind(await Fail("generate_one_line", "{\"panelId\":" + level.Id.Value + ",\"viewId\":" + view.Id.Value + "}")));
+            Assert.Equal("NotADraftingView", Kind(await Fail("describe_one_line_view", "{\"viewId\":" + level.Id.Value + "}")));
+            Assert.Equal("NotAGraph", Kind(await Fail("edit_coordination_graphs", "{\"op\":\"delete\",\"graphId\":" + view.Id.Value + "}")));
+        }
+    }
+}
