@@ -279,8 +279,16 @@ namespace ZallaNix
             return path;
         }
 
-        /// <summary>Creates (if needed) and returns the default customization folder in Documents.</summary>
-        public static string CreateCustomizationFolder(string product) => Folder(Environment.SpecialFolder.MyDocuments, "DorleRa Software", product, "Customization");
+        /// <summary>Creates (if needed) and returns the default customization folder in Documents, adding the shipped default files it lacks.</summary>
+        public static string CreateCustomizationFolder(string product)
+        {
+            string path = Folder(Environment.SpecialFolder.MyDocuments, "DorleRa Software", product, "Customization");
+            string shipped = InstallFilePath("Customization");
+            if (Directory.Exists(shipped))
+                foreach (string file in Directory.GetFiles(shipped).Where(f => !File.Exists(Path.Combine(path, Path.GetFileName(f)))))
+                    File.Copy(file, Path.Combine(path, Path.GetFileName(file)));
+            return path;
+        }
 
         /// <summary>The folder of the document's file, or Documents for a file never saved.</summary>
         public static string GetDirectoryPath(Document doc)

@@ -40,17 +40,15 @@ namespace Autodesk.Revit.ApplicationServices
 
         /// <summary>
         /// The shared-parameter file named by SharedParametersFilename, or null when there is none.
-        /// Its groups and definitions live in memory; an empty file opens empty, and reading one
-        /// with content needs Revit.
+        /// It is read once; groups and definitions created later live in memory with it. A
+        /// backslash separates folders as it does for Revit on Windows.
         /// </summary>
         public DefinitionFile OpenSharedParameterFile()
         {
-            var path = SharedParametersFilename;
+            var path = SharedParametersFilename?.Replace('\\', System.IO.Path.DirectorySeparatorChar);
             if (string.IsNullOrEmpty(path) || !System.IO.File.Exists(path)) return null;
             if (parameterFiles.TryGetValue(path, out var file)) return file;
-            if (new System.IO.FileInfo(path).Length > 0)
-                throw new NotSupportedException("Application.OpenSharedParameterFile (reading a shared-parameter file)");
-            return parameterFiles[path] = new DefinitionFile(path);
+            return parameterFiles[path] = DefinitionFile.Read(path);
         }
 
         public Document OpenDocumentFile(string fileName) => throw new NotSupportedException("Application.OpenDocumentFile");

@@ -40,7 +40,7 @@ namespace Autodesk.Revit.DB
         public Binding get_Item(Definition key)
         {
             int i = IndexOf(key);
-            return i < 0 ? null : entries[i].Value;
+            return i < 0 ? null : Copy(entries[i].Value);
         }
 
         [System.Runtime.CompilerServices.IndexerName("Indexer")]
@@ -66,7 +66,7 @@ namespace Autodesk.Revit.DB
             int i = IndexOf(definition);
             var before = entries.ToList();
             document.Record(() => { entries.Clear(); entries.AddRange(before); });
-            var entry = new KeyValuePair<Definition, Binding>(definition, item);
+            var entry = new KeyValuePair<Definition, Binding>(definition, Copy(item));
             if (i < 0) entries.Add(entry);
             else entries[i] = entry;
             return true;
@@ -90,9 +90,18 @@ namespace Autodesk.Revit.DB
             return true;
         }
 
-        public DefinitionBindingMapIterator ForwardIterator() => new DefinitionBindingMapIterator(entries.ToList());
+        /// <summary>The map keeps its own copy of a binding and hands out copies: a changed category set counts once reinserted.</summary>
+        private static Binding Copy(Binding binding)
+        {
+            var categories = new CategorySet();
+            foreach (var category in ((ElementBinding)binding).Categories) categories.Insert(category);
+            return binding is TypeBinding ? new TypeBinding(categories) : new InstanceBinding(categories);
+        }
 
-        public IEnumerator GetEnumerator() => entries.Select(e => e.Value).GetEnumerator();
+        public DefinitionBindingMapIterator ForwardIterator() =>
+            new DefinitionBindingMapIterator(entries.Select(e => new KeyValuePair<Definition, Binding>(e.Key, Copy(e.Value))).ToList());
+
+        public IEnumerator GetEnumerator() => entries.Select(e => Copy(e.Value)).GetEnumerator();
 
         /// <summary>Gives an element the bound parameters it lacks.</summary>
         internal void AddBoundParameters(Element element)

@@ -105,7 +105,7 @@ namespace Autodesk.Revit.DB
         /// <summary>True when the element hangs on <paramref name="id"/> (a family's type, a hosted instance...).</summary>
         internal virtual bool DependsOn(ElementId id) => false;
 
-        /// <summary>A copy of this element (same class, parameters and entities) added to <paramref name="target"/>.</summary>
+        /// <summary>A copy of this element (same class, parameters, stored values and entities) added to <paramref name="target"/>.</summary>
         internal Element CopyTo(Document target)
         {
             var copy = (Element)MemberwiseClone();
@@ -113,6 +113,7 @@ namespace Autodesk.Revit.DB
             copy.parameters = new List<Parameter>();
             foreach (var p in parameters) copy.parameters.Add(p.CopyFor(copy));
             copy.entities = entities.ToDictionary(kv => kv.Key, kv => new Entity(kv.Value));
+            StoredValues.Copy(this, copy);
             target.AddElement(copy);
             return copy;
         }

@@ -43,6 +43,15 @@ namespace Autodesk.Revit.DB
             ["ElectricalPower"] = new[] { "Watts" },
         };
 
+        // the discipline each measurable spec is listed under
+        private static readonly Dictionary<string, string[]> DisciplineSpecs = new Dictionary<string, string[]>
+        {
+            ["Common"] = new[] { "Length", "Distance", "Area", "Volume" },
+            ["Electrical"] = new[] { "Current", "ElectricalPotential", "ApparentPower", "ElectricalPower", "ConduitSize", "CableTraySize" },
+            ["Hvac"] = new[] { "AirFlow", "DuctSize" },
+            ["Piping"] = new[] { "Flow", "PipeSize" },
+        };
+
         internal static string NameOf(ForgeTypeId id)
         {
             var m = Regex.Match(id?.TypeId ?? "", @":(\w+)-");
@@ -83,6 +92,8 @@ namespace Autodesk.Revit.DB
             return Regex.Replace(name, "(?<=[a-z0-9])(?=[A-Z])", "_").ToUpperInvariant();
         }
 
-        public static ForgeTypeId GetDiscipline(ForgeTypeId specTypeId) => throw new NotSupportedException("UnitUtils.GetDiscipline");
+        public static ForgeTypeId GetDiscipline(ForgeTypeId specTypeId) =>
+            new ForgeTypeId("discipline:" + (DisciplineSpecs.FirstOrDefault(kv => kv.Value.Contains(NameOf(specTypeId))).Key?.ToLowerInvariant()
+                ?? throw new Exceptions.ArgumentException("Not a measurable spec.", nameof(specTypeId))) + "-1.0.0");
     }
 }

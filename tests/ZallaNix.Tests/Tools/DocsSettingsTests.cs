@@ -82,6 +82,16 @@ namespace ZallaNix.Tests.Tools
         }
 
         [Fact]
+        public async Task DescribeProjectSettingsListsTheCommonUnitsByDefault()
+        {
+            using var revit = new RevitSession();
+            var units = (await Ok("describe_project_settings"))["units"];
+            Assert.Contains("Electrical", units["disciplines"].Values<string>());
+            Assert.Equal(new[] { "Area", "Distance", "Length", "Volume" }, units["specs"].Select(s => (string)s["spec"]).OrderBy(s => s));
+            Assert.Equal("Feet", (string)units["specs"].Single(s => (string)s["spec"] == "Length")["unit"]);
+        }
+
+        [Fact]
         public async Task ProjectInfoSetsTheNamedParameters()
         {
             using var revit = new RevitSession();

@@ -15,6 +15,16 @@ namespace ZallaNix.Tests.Tools
     {
         private static Task<JObject> Ask(string method, string args) => RevitSession.Ask(method, args);
 
+        /// <summary>A branch template with its circuit table set (a new one's is Revit's to supply).</summary>
+        private static PanelScheduleTemplate Template(Document doc, string name, PanelConfiguration configuration)
+        {
+            var t = PanelScheduleTemplate.Create(doc, PanelScheduleType.Branch, configuration, name);
+            var data = t.GetTableData();
+            data.UpdateCircuitTableForTemplate(default, 42, false);
+            t.SetTableData(data);
+            return t;
+        }
+
         [Fact]
         public async Task ListPanelSchedulesReadsTheSchedulesDrawnOnViews()
         {
@@ -43,6 +53,29 @@ namespace ZallaNix.Tests.Tools
             Assert.Equal((template, "Branch A"), ((long)s["templateId"], (string)s["templateName"]));
             Assert.Equal((2d, 3d), ((double)s["origin"]["x"], (double)s["origin"]["y"]));
             Assert.Empty((await Ask("list_panel_schedules", $$"""{"viewId":{{m.Plan}}}"""))["result"]["schedules"]);
+        }
+
+        [Fact]
+        public async Task DescribePanelScheduleTemplatesSummarisesEachTemplate()
+        {
+            using var revit = new RevitSession("Templates " + Guid.NewGuid());
+            var tpl = revit.Fill(doc => Template(doc, "Branch A", PanelConfiguration.TwoColumnsCircuitsAcross).Id.Value);
+
+            var t = (await Ask("describe_panel_schedule_templates", "{}"))["result"]["templates"].Single();
+            Assert.Equal((tpl, "Branch A", false), ((long)t["templateId"], (string)t["name"], (bool)t["isDefault"]));
+            Assert.Equal(("twoColumnsCircuitsAcross", 42), ((string)t["configuration"], (int)t["slots"]));
+        }
+
+        [Fact]
+        public async Task EditPanelScheduleTemplateRenamesAndRefusesATakenName()
+        {
+            using var revit = new RevitSession("Template edit " + Guid.NewGuid());
+            var (a, _) = revit.Fill(doc => (Template(doc, "Branch A", PanelConfiguration.OneColumn), Template(doc, "Branch B", PanelConfiguration.OneColumn)));
+
+            var renamed = (await Ask("edit_panel_schedule_template", $$"""{"templateId":{{a.Id.Value}},"operations":[{"op":"rename","name":"Lighting"}]}"""))["result"];
+            Assert.Equal(("Lighting", "Lighting"), (a.Name, (string)renamed["name"]));
+            var taken = (await Ask("edit_panel_schedule_template", $$"""{"templateId":{{a.Id.Value}},"operations":[{"op":"rename","name":"branch b"}]}"""))["error"];
+            Assert.Equal(("DuplicateName", "Lighting"), ((string)taken["data"]["kind"], a.Name));
         }
 
         [Fact]

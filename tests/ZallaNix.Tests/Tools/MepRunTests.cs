@@ -183,7 +183,9 @@ namespace ZallaNix.Tests.Tools
             using var s = new RevitSession();
             var (c1, c2, _, _, _) = Network(s);
 
-            var connectors = (await Ok("get_connectors", "{\"elementIds\":[" + c1.Id.Value + "]}"))["results"].Single()["connectors"];
+            var result = (await Ok("get_connectors", "{\"elementIds\":[" + c1.Id.Value + "]}"))["results"].Single();
+            Assert.Equal("EMT", (string)result["name"]);
+            var connectors = result["connectors"];
             Assert.False((bool)connectors[0]["isConnected"]);
             Assert.Equal(c2.Id.Value, (long)connectors[1]["connectedTo"].Single()["elementId"]);
             Assert.Equal(10.0, (double)connectors[1]["origin"]["x"]);

@@ -132,10 +132,11 @@ namespace ZallaNix.Tests.Tools
         public async Task CableTrayTypeDuplicatesAType()
         {
             using var s = new RevitSession();
-            var ladder = s.Fill(doc => NewType<CableTrayType>(doc, "Ladder"));
+            var ladder = s.Fill(doc => { var t = NewType<CableTrayType>(doc, "Ladder"); t.BendMultiplier = 1.5; return t; });
 
             var made = await Ok("edit_mep_settings", "{\"op\":\"cable_tray_type\",\"duplicateFromTypeId\":" + ladder.Id.Value + ",\"name\":\"Ladder 2\"}");
             Assert.Equal(Single<CableTrayType>(s.Document, "Ladder 2").Id.Value, (long)made["cableTrayTypeId"]);
+            Assert.Equal(1.5, (double)made["after"]["bendRadiusMultiplier"]);
         }
 
         [Fact]

@@ -50,5 +50,15 @@ namespace ZallaNix.Tests.Tools
             Assert.Equal("101", (string)(await Ok("describe_spaces", """{"nameFilter":"10"}"""))["spaces"].Single()["number"]);
             Assert.Equal("NotASpace", (await Fail("describe_spaces", $$"""{"spaceIds":[{{ground.Id.Value}}]}""")).Kind());
         }
+
+        [Fact]
+        public async Task CreateSpacesNeedsAPhaseAndRoomsToCopy()
+        {
+            using var revit = new RevitSession();
+            Assert.Equal("NoPhase", (await Fail("create_spaces", "{}")).Kind());
+
+            revit.Fill(doc => DocsKit.Made<Phase>(doc, "New Construction"));
+            Assert.Equal("NoRooms", (await Fail("create_spaces", "{}")).Kind());
+        }
     }
 }

@@ -23,7 +23,7 @@ namespace Autodesk.Revit.DB.Electrical
         public static bool IsValidPanelConfiguration(PanelScheduleType panelScheduleType, PanelConfiguration panelConfiguration) =>
             throw new NotSupportedException("PanelScheduleTemplate.IsValidPanelConfiguration");
 
-        public bool IsDefault => throw new NotSupportedException("PanelScheduleTemplate.IsDefault");
+        public bool IsDefault { get; internal set; }
 
         public PanelScheduleType GetPanelScheduleType() => type;
 

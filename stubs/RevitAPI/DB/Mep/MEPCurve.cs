@@ -30,6 +30,9 @@ namespace Autodesk.Revit.DB
         /// <summary>A run on a location curve has its connectors on the curve's ends.</summary>
         internal virtual XYZ EndPoint(int end) => null;
 
+        /// <summary>A run goes by its type's name.</summary>
+        public override string Name { get => (Document?.GetElement(GetTypeId()) as ElementType)?.Name ?? base.Name; set => base.Name = value; }
+
         public Level ReferenceLevel => Document.GetElement(LevelId) as Level;
 
         /// <summary>The system a run carries is found by Revit's system analysis.</summary>

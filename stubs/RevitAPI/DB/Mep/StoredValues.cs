@@ -14,6 +14,11 @@ namespace Autodesk.Revit.DB
             all.TryGetValue(owner, out var values) && values.TryGetValue(member, out var v) ? (T)v
                 : throw new NotSupportedException(owner.GetType().Name + "." + member);
 
+        internal static void Copy(object from, object to)
+        {
+            if (all.TryGetValue(from, out var values)) all.AddOrUpdate(to, new Dictionary<string, object>(values));
+        }
+
         internal static void Set(Document document, object owner, object value, [CallerMemberName] string member = null)
         {
             document.CheckModifiable(owner.GetType().Name + "." + member);
