@@ -260,7 +260,7 @@ namespace ZallaNix
 
         private static string Folder(Environment.SpecialFolder root, params string[] parts)
         {
-            string path = Path.Combine(new[] { Environment.GetFolderPath(root) }.Concat(parts).ToArray());
+            string path = Path.Combine(new[] { Environment.GetFolderPath(root, Environment.SpecialFolderOption.Create) }.Concat(parts).ToArray());
             Directory.CreateDirectory(path);
             return path;
         }

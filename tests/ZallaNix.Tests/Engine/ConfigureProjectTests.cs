@@ -6,9 +6,10 @@ using ZallaNix.Tests.Tools;
 namespace ZallaNix.Tests.Engine
 {
     /// <summary>
-    /// Configuring a project binds the shared parameters of the file laid beside the add-in. (Main.ConfigureDocument
-    /// goes on to load the single-line customization files, whose missing-file path opens a WPF window.)
+    /// Configuring a project marks it and binds the shared parameters of the file laid beside the add-in; it also loads
+    /// the single-line customization files, seeded into the user's customization folder (process-wide, hence the collection).
     /// </summary>
+    [Collection("Revit")]
     public class ConfigureProjectTests
     {
         [Fact]
@@ -26,7 +27,9 @@ namespace ZallaNix.Tests.Engine
                 t.Commit();
             }
 
-            Assert.Equal("", DMParameters.AddProjectSharedParameters(doc));
+            Assert.True(Main.ConfigureDocument(doc));
+
+            Assert.True(ElectricalSchemas.CheckIfIsDMERTProject(doc));
 
             Assert.Equal("user.txt", doc.Application.SharedParametersFilename);
             Assert.Equal(StorageType.String, panel.get_Parameter(DMP.DMET_Fault_Display).StorageType);

@@ -20,13 +20,14 @@ namespace ZallaNix.Tests.McpHost
     internal sealed class RevitSession : IDisposable
     {
         private readonly CancellationTokenSource _stop = new CancellationTokenSource();
+        private readonly Task _idle;
 
         public RevitSession(string title = "Tower")
         {
             var app = new Application("2026");
             Document = new Document(app, title);
             UIApplication = new UIApplication(app) { ActiveUIDocument = new UIDocument(Document) };
-            Task.Run(async () =>
+            _idle = Task.Run(async () =>
             {
                 while (!_stop.IsCancellationRequested)
                 {
@@ -54,6 +55,11 @@ namespace ZallaNix.Tests.McpHost
         public static Task<JObject> Ask(string method, string args = null) =>
             McpServerHost.AnswerAsync(new JObject { ["id"] = 7, ["method"] = method, ["args"] = args == null ? null : JObject.Parse(args) });
 
-        public void Dispose() => _stop.Cancel();
+        /// <summary>Stops the idle loop and waits for it, so no later session's event runs against this UIApplication.</summary>
+        public void Dispose()
+        {
+            _stop.Cancel();
+            _idle.Wait();
+        }
     }
 }

@@ -30,56 +30,68 @@ namespace ZallaNix.Tests.Tools
             return error;
         }
 
-        /// <summary>A set-up project with wire size #12 (group Copper), conduit group EMT and sizing option 1, active.</summary>
+        /// <summary>A project configured by its first product call, so it holds the product's default tables
+        /// (wire size #12, conduit group EMT, three sizing options with the first active, no 65 A row).</summary>
         private static async Task<RevitSession> Tables()
         {
             var revit = new RevitSession("Tables " + Guid.NewGuid());
-            revit.Fill(doc => ElectricalSchemas.SetIsDMERTProject(doc, true));
-            await Edit("""{"op":"wire_sizes","action":"addGroup","group":"Copper"}""");
-            await Edit("""{"op":"wire_sizes","action":"addSize","group":"Copper","name":"#12","areaSquareInches":0.0133,"conductorAreaCircularMils":6530}""");
-            await Edit("""{"op":"conduit_sizes","action":"addGroup","group":"EMT"}""");
-            await Edit("""{"op":"sizing_options","action":"add","name":"NEC 75C"}""");
-            await Edit("""{"op":"sizing_options","action":"setActive","sizingOptionId":1}""");
-            return revit;
+            try
+            {
+                revit.Fill(doc => ElectricalSchemas.SetIsDMERTProject(doc, true));
+                await Ok("list_wire_sizes", "{}");
+                return revit;
+            }
+            catch
+            {
+                revit.Dispose();
+                throw;
+            }
         }
 
-        private static Task<JToken> AddAmpacity(int amps, string description) =>
-            Edit($$"""{"op":"add_ampacity","breakerAmps":{{amps}},"wireSize":"#12","description":"{{description}}","conduitSizeGroup":"EMT"}""");
+        private static async Task<int> AddAmpacity(string description) =>
+            (int)(await Edit($$"""{"op":"add_ampacity","breakerAmps":65,"wireSize":"#12","description":"{{description}}","conduitSizeGroup":"EMT"}"""))["applied"]["ampacityId"];
 
         private static async Task<JToken> Row(int ampacityId) =>
-            (await Ok("list_wire_ampacities", """{"detail":"complete"}"""))["ampacities"].Single(a => (int)a["ampacityId"] == ampacityId);
+            (await Ok("list_wire_ampacities", "{}"))["ampacities"].Single(a => (int)a["ampacityId"] == ampacityId);
+
+        private static async Task<JToken> Group(string tool, string name) =>
+            (await Ok(tool, "{}"))["groups"].Single(g => (string)g["name"] == name);
 
         [Fact]
         public async Task WireSizesOpAddsSizesThatListWireSizesReads()
         {
             using var revit = await Tables();
-            await Edit("""{"op":"wire_sizes","action":"editSize","wireSizeId":1,"areaSquareInches":0.02}""");
+            await Edit("""{"op":"wire_sizes","action":"addGroup","group":"Copper"}""");
+            var added = await Edit("""{"op":"wire_sizes","action":"addSize","group":"Copper","name":"#14","areaSquareInches":0.0097,"conductorAreaCircularMils":4110}""");
+            await Edit($$"""{"op":"wire_sizes","action":"editSize","wireSizeId":{{added["applied"]["wireSizeId"]}},"areaSquareInches":0.02}""");
 
-            var group = (await Ok("list_wire_sizes", "{}"))["groups"].Single();
-            Assert.Equal("Copper", (string)group["name"]);
-            var size = group["wireSizes"].Single();
-            Assert.Equal(("#12", 0.02, 6530d), ((string)size["name"], (double)size["areaSquareInches"], (double)size["conductorAreaCircularMils"]));
+            var size = (await Group("list_wire_sizes", "Copper"))["wireSizes"].Single();
+            Assert.Equal(("#14", 0.02, 4110d), ((string)size["name"], (double)size["areaSquareInches"], (double)size["conductorAreaCircularMils"]));
         }
 
         [Fact]
-        public async Task WireSizesOpRefusesTheReservedNameAndADuplicateGroup()
+        public async Task WireSizesOpRefusesTheReservedNameADuplicateSizeAndADuplicateGroup()
         {
             using var revit = await Tables();
+            await Edit("""{"op":"wire_sizes","action":"addGroup","group":"Copper"}""");
 
             var reserved = await Refused("""{"op":"wire_sizes","action":"addSize","group":"Copper","name":"None","areaSquareInches":1,"conductorAreaCircularMils":1}""");
             Assert.Equal("ReservedWireSizeName", (string)reserved["data"]["kind"]);
+            var size = await Refused("""{"op":"wire_sizes","action":"addSize","group":"Copper","name":"#12","areaSquareInches":1,"conductorAreaCircularMils":1}""");
+            Assert.Equal("DuplicateWireSizeName", (string)size["data"]["kind"]);
             var duplicate = await Refused("""{"op":"wire_sizes","action":"addGroup","group":"copper"}""");
             Assert.Equal("DuplicateGroupName", (string)duplicate["data"]["kind"]);
-            Assert.Single((await Ok("list_wire_sizes", "{}"))["groups"].Single()["wireSizes"]);
+            Assert.Empty((await Group("list_wire_sizes", "Copper"))["wireSizes"]);
         }
 
         [Fact]
         public async Task ConduitSizesOpAddsASizeToItsGroup()
         {
             using var revit = await Tables();
-            await Edit("""{"op":"conduit_sizes","action":"addSize","group":"EMT","name":"3/4\"","areaSquareInches":0.533}""");
+            await Edit("""{"op":"conduit_sizes","action":"addGroup","group":"Flex"}""");
+            await Edit("""{"op":"conduit_sizes","action":"addSize","group":"Flex","name":"3/4\"","areaSquareInches":0.533}""");
 
-            var size = (await Ok("list_conduit_sizes", "{}"))["groups"].Single()["conduitSizes"].Single();
+            var size = (await Group("list_conduit_sizes", "Flex"))["conduitSizes"].Single();
             Assert.Equal(("3/4\"", 0.533, true), ((string)size["name"], (double)size["areaSquareInches"], (bool)size["isStandard"]));
         }
 
@@ -87,28 +99,27 @@ namespace ZallaNix.Tests.Tools
         public async Task SizingOptionsOpRenamesAndActivatesAnOption()
         {
             using var revit = await Tables();
-            await Edit("""{"op":"sizing_options","action":"add","name":"NEC 60C"}""");
-            await Edit("""{"op":"sizing_options","action":"rename","sizingOptionId":2,"newName":"NEC 90C"}""");
-            await Edit("""{"op":"sizing_options","action":"setActive","sizingOptionId":2}""");
+            int id = (int)(await Edit("""{"op":"sizing_options","action":"add","name":"NEC 60C"}"""))["applied"]["sizingOptionId"];
+            await Edit($$"""{"op":"sizing_options","action":"rename","sizingOptionId":{{id}},"newName":"NEC 90C"}""");
+            await Edit($$"""{"op":"sizing_options","action":"setActive","sizingOptionId":{{id}}}""");
 
             var listed = await Ok("list_wire_ampacities", "{}");
-            Assert.Equal(2, (int)listed["activeSizingOptionId"]);
-            Assert.Equal(new[] { "NEC 75C", "NEC 90C" }, listed["sizingOptions"].Select(o => (string)o["name"]));
+            Assert.Equal(id, (int)listed["activeSizingOptionId"]);
+            Assert.Equal("NEC 90C", (string)listed["sizingOptions"].Single(o => (int)o["sizingOptionId"] == id)["name"]);
         }
 
         [Fact]
         public async Task AddAmpacityAddsAKeyedRowWithNoStandardTicks()
         {
             using var revit = await Tables();
-            await AddAmpacity(20, "Cu");
+            var row = await Row(await AddAmpacity("Cu"));
 
-            var row = await Row(1);
-            Assert.Equal(("20 Cu", "#12", "EMT", 20), ((string)row["key"], (string)row["wireSize"], (string)row["conduitSizeGroup"], (int)row["wireAmpacityAmps"]));
+            Assert.Equal(("65 Cu", "#12", "EMT", 65), ((string)row["key"], (string)row["wireSize"], (string)row["conduitSizeGroup"], (int)row["wireAmpacityAmps"]));
             var standard = row["standards"].Single();
-            Assert.Equal(1, (int)standard["sizingOptionId"]);
+            Assert.Equal(0, (int)standard["sizingOptionId"]);
             Assert.False((bool)standard["branchCircuit"] || (bool)standard["equipment"] || (bool)standard["feeder"]);
 
-            var duplicate = await Refused("""{"op":"add_ampacity","breakerAmps":20,"wireSize":"#12","description":"cu","conduitSizeGroup":"EMT"}""");
+            var duplicate = await Refused("""{"op":"add_ampacity","breakerAmps":65,"wireSize":"#12","description":"cu","conduitSizeGroup":"EMT"}""");
             Assert.Equal("DuplicateWireAmpacity", (string)duplicate["data"]["kind"]);
         }
 
@@ -116,25 +127,24 @@ namespace ZallaNix.Tests.Tools
         public async Task EditAmpacityMovesOnlyTheGivenFields()
         {
             using var revit = await Tables();
-            await AddAmpacity(20, "Cu");
-            await Edit("""{"op":"edit_ampacity","ampacityId":1,"wireAmpacityAmps":25,"tempRatingC":90}""");
+            int id = await AddAmpacity("Cu");
+            await Edit($$"""{"op":"edit_ampacity","ampacityId":{{id}},"wireAmpacityAmps":70,"tempRatingC":90}""");
 
-            var row = await Row(1);
-            Assert.Equal((25, 90, 20, "#12"), ((int)row["wireAmpacityAmps"], (int)row["tempRatingC"], (int)row["breakerAmps"], (string)row["wireSize"]));
+            var row = await Row(id);
+            Assert.Equal((70, 90, 65, "#12"), ((int)row["wireAmpacityAmps"], (int)row["tempRatingC"], (int)row["breakerAmps"], (string)row["wireSize"]));
         }
 
         [Fact]
         public async Task MoveAmpacitySwapsRowsOfOneBreakerTripOnly()
         {
             using var revit = await Tables();
-            await AddAmpacity(20, "Cu");
-            await AddAmpacity(20, "Al");
-            await AddAmpacity(30, "Cu");
-            await Edit("""{"op":"move_ampacity","ampacityId":2,"direction":"up"}""");
+            await AddAmpacity("Cu");
+            int al = await AddAmpacity("Al");
+            await Edit($$"""{"op":"move_ampacity","ampacityId":{{al}},"direction":"up"}""");
 
-            var order = (await Ok("list_wire_ampacities", "{}"))["ampacities"].Select(a => (string)a["key"]);
-            Assert.Equal(new[] { "20 Al", "20 Cu", "30 Cu" }, order);
-            var crossing = await Refused("""{"op":"move_ampacity","ampacityId":3,"direction":"up"}""");
+            var order = (await Ok("list_wire_ampacities", """{"breakerAmps":65}"""))["ampacities"].Select(a => (string)a["key"]);
+            Assert.Equal(new[] { "65 Al", "65 Cu" }, order);
+            var crossing = await Refused($$"""{"op":"move_ampacity","ampacityId":{{al}},"direction":"up"}""");
             Assert.Equal("MoveCrossesBreakerTrip", (string)crossing["data"]["kind"]);
         }
 
@@ -142,13 +152,12 @@ namespace ZallaNix.Tests.Tools
         public async Task AmpacityStandardTickMovesOffTheTripsOtherRow()
         {
             using var revit = await Tables();
-            await AddAmpacity(20, "Cu");
-            await AddAmpacity(20, "Al");
-            await Edit("""{"op":"ampacity_standard","ampacityId":1,"branchCircuit":true,"feeder":true}""");
-            await Edit("""{"op":"ampacity_standard","ampacityId":2,"branchCircuit":true}""");
+            int cu = await AddAmpacity("Cu"), al = await AddAmpacity("Al");
+            await Edit($$"""{"op":"ampacity_standard","ampacityId":{{cu}},"branchCircuit":true,"feeder":true}""");
+            await Edit($$"""{"op":"ampacity_standard","ampacityId":{{al}},"branchCircuit":true}""");
 
-            var first = (await Row(1))["standards"].Single();
-            var second = (await Row(2))["standards"].Single();
+            var first = (await Row(cu))["standards"].Single();
+            var second = (await Row(al))["standards"].Single();
             Assert.Equal((false, true), ((bool)first["branchCircuit"], (bool)first["feeder"]));
             Assert.Equal((true, false), ((bool)second["branchCircuit"], (bool)second["feeder"]));
         }
@@ -156,10 +165,9 @@ namespace ZallaNix.Tests.Tools
         [Fact]
         public async Task ListTransformerOcpSizesReadsTheStoredTable()
         {
-            using var revit = new RevitSession("Tables " + Guid.NewGuid());
+            using var revit = await Tables();
             revit.Fill(doc =>
             {
-                ElectricalSchemas.SetIsDMERTProject(doc, true);
                 Schema groups = ElectricalSchemas.GetXfmrSizeGroupSchema(), sizes = ElectricalSchemas.GetXfmrSizeSchema();
                 var group = new Entity(groups);
                 group.Set("sxXfmrSizeGroup", (IDictionary<string, int>)new Dictionary<string, int> { ["480"] = 0 });

@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using System.Threading.Tasks;
 using Autodesk.Revit.DB;
@@ -80,15 +81,15 @@ namespace ZallaNix.Tests.Tools
         [Fact]
         public async Task ListConduitSizesAnswersTheProjectsConduitSizeTableByGroup()
         {
-            using var s = new RevitSession();
+            using var s = new RevitSession("Conduit sizes " + Guid.NewGuid());
             s.Fill(doc => ElectricalSchemas.SetIsDMERTProject(doc, true));
-            await Ok("edit_wire_settings", "{\"op\":\"conduit_sizes\",\"action\":\"addGroup\",\"group\":\"EMT\"}");
-            await Ok("edit_wire_settings", "{\"op\":\"conduit_sizes\",\"action\":\"addSize\",\"group\":\"EMT\",\"name\":\"3/4\\\"\",\"areaSquareInches\":0.533,\"revitTradeSizeFeet\":0.0625}");
+            await Ok("edit_wire_settings", "{\"op\":\"conduit_sizes\",\"action\":\"addGroup\",\"group\":\"Flex\"}");
+            await Ok("edit_wire_settings", "{\"op\":\"conduit_sizes\",\"action\":\"addSize\",\"group\":\"Flex\",\"name\":\"3/4\\\"\",\"areaSquareInches\":0.533,\"revitTradeSizeFeet\":0.0625}");
 
-            var group = (await Ok("list_conduit_sizes", "{\"group\":\"emt\"}"))["groups"].Single();
-            Assert.Equal("EMT", (string)group["name"]);
+            var group = (await Ok("list_conduit_sizes", "{\"group\":\"flex\"}"))["groups"].Single();
+            Assert.Equal("Flex", (string)group["name"]);
             Assert.Equal(0.533, (double)group["conduitSizes"].Single()["areaSquareInches"]);
-            Assert.Equal("GroupNotFound", Kind(await Fail("list_conduit_sizes", "{\"group\":\"PVC\"}")));
+            Assert.Equal("GroupNotFound", Kind(await Fail("list_conduit_sizes", "{\"group\":\"Rigid\"}")));
         }
 
         [Fact]
