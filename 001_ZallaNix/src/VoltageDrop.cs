@@ -6,7 +6,6 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.UI;
 
-using ZallaNix.Utilities.Extensions;
 
 namespace ZallaNix {
     /// <summary>

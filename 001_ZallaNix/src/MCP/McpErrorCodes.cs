@@ -6,7 +6,7 @@ namespace ZallaNix.MCP
     /// </summary>
     internal class McpErrorCodes
     {
-        public const int InvalidParams = -32602, INVALID_PARAMS = InvalidParams, ERR_INVALID_PARAMS = InvalidParams, ErrInvalidParams = InvalidParams,
+        public const int InvalidParams = -32602, INVALID_PARAMS = InvalidParams, ERR_INVALID_PARAMS = InvalidParams,
             // A lookup failed: the id names nothing, or an element of the wrong kind.
             NotFound = -32002, ElementNotFound = NotFound, ResourceNotFound = NotFound, ViewNotFound = NotFound,
             PhaseNotFound = NotFound, InvalidElementType = NotFound,

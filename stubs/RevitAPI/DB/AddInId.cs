@@ -11,7 +11,5 @@ namespace Autodesk.Revit.DB
         }
 
         internal Guid Guid { get; }
-
-        public Guid GetGUID() => Guid;
     }
 }

@@ -19,8 +19,6 @@ namespace Autodesk.Revit.DB
             this.document = document;
         }
 
-        public int Size => entries.Count;
-
         /// <summary>A shared definition from a file stands for the document's definition with the same GUID.</summary>
         private Definition Key(Definition definition)
         {

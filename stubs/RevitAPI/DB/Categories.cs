@@ -19,18 +19,12 @@ namespace Autodesk.Revit.DB
                 .ToDictionary(c => c, c => new Category(document, c));
         }
 
-        public int Size => categories.Count;
-
         public Category get_Item(BuiltInCategory categoryId) =>
             categories.TryGetValue(categoryId, out var c) ? c : null;
-
-        public Category get_Item(string name) => categories.Values.FirstOrDefault(c => c.Name == name);
 
         [System.Runtime.CompilerServices.IndexerName("Indexer")]
 
         public Category this[BuiltInCategory categoryId] => get_Item(categoryId);
-
-        public bool Contains(string name) => get_Item(name) != null;
 
         public Category NewSubcategory(Category parentCategory, string name)
         {

@@ -14,8 +14,6 @@ namespace Autodesk.Revit.DB
 
         internal void Remove(Category category) => categories.Remove(category);
 
-        public int Size => categories.Count;
-
         public bool Contains(string name) => categories.Any(c => c.Name == name);
 
         public Category get_Item(string name) => categories.FirstOrDefault(c => c.Name == name);

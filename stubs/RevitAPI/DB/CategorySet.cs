@@ -9,10 +9,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<Category> categories = new List<Category>();
 
-        public int Size => categories.Count;
-
-        public bool IsEmpty => categories.Count == 0;
-
         public bool Contains(Category category) => category != null && categories.Any(c => c.Id == category.Id);
 
         public bool Insert(Category category)

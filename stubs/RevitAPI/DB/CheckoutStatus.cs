@@ -4,7 +4,6 @@ namespace Autodesk.Revit.DB
     public enum CheckoutStatus
     {
         NotOwned,
-        OwnedByCurrentUser,
         OwnedByOtherUser
     }
 }

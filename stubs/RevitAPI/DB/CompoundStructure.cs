@@ -4,18 +4,12 @@ namespace Autodesk.Revit.DB
     /// <summary>The layers of a floor, wall or roof type.</summary>
     public class CompoundStructure
     {
-        private CompoundStructure(MaterialFunctionAssignment function, double width, ElementId materialId)
+        private CompoundStructure(double width)
         {
-            Function = function;
             Width = width;
-            MaterialId = materialId;
         }
 
-        internal MaterialFunctionAssignment Function { get; }
-
         internal double Width { get; }
-
-        internal ElementId MaterialId { get; }
 
         public EndCapCondition EndCap { get; set; }
 
@@ -24,6 +18,6 @@ namespace Autodesk.Revit.DB
         public double GetWidth() => Width;
 
         public static CompoundStructure CreateSingleLayerCompoundStructure(MaterialFunctionAssignment layerFunction, double width, ElementId materialId) =>
-            new CompoundStructure(layerFunction, width, materialId);
+            new CompoundStructure(width);
     }
 }

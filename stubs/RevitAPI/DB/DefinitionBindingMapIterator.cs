@@ -15,8 +15,6 @@ namespace Autodesk.Revit.DB
 
         public bool MoveNext() => ++index < entries.Count;
 
-        public void Reset() => index = -1;
-
         public Definition Key => entries[index].Key;
 
         public object Current => entries[index].Value;

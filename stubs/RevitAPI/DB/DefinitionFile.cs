@@ -25,13 +25,10 @@ namespace Autodesk.Revit.DB
             ["ELECTRICAL_DEMAND_FACTOR"] = SpecTypeId.DemandFactor,
         };
 
-        internal DefinitionFile(string filename)
+        internal DefinitionFile()
         {
-            Filename = filename;
             Groups = new DefinitionGroups();
         }
-
-        public string Filename { get; }
 
         public DefinitionGroups Groups { get; }
 
@@ -43,7 +40,7 @@ namespace Autodesk.Revit.DB
         /// </summary>
         internal static DefinitionFile Read(string path)
         {
-            var file = new DefinitionFile(path);
+            var file = new DefinitionFile();
             var groups = new Dictionary<string, DefinitionGroup>();
             string[] groupHead = null, paramHead = null;
             foreach (var line in System.IO.File.ReadAllLines(path))

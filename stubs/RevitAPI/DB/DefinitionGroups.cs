@@ -1,5 +1,4 @@
 // Stand-in for the Revit API (not the real Autodesk assembly): written from the calls in this repository only.
-using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
@@ -13,8 +12,6 @@ namespace Autodesk.Revit.DB
         internal DefinitionGroups()
         {
         }
-
-        public int Size => groups.Count;
 
         [System.Runtime.CompilerServices.IndexerName("Indexer")]
         public DefinitionGroup this[string name] => get_Item(name);

@@ -1,5 +1,4 @@
 // Stand-in for the Revit API (not the real Autodesk assembly): written from the calls in this repository only.
-using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
@@ -15,8 +14,6 @@ namespace Autodesk.Revit.DB
         {
             this.group = group;
         }
-
-        public int Size => definitions.Count;
 
         [System.Runtime.CompilerServices.IndexerName("Indexer")]
         public Definition this[string name] => get_Item(name);

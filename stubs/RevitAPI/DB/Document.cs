@@ -42,7 +42,7 @@ namespace Autodesk.Revit.DB
             }
             setup = false;
             application?.Documents.Insert(this);
-            application?.OnDocumentCreated(new Events.DocumentCreatedEventArgs(this, Events.RevitAPIEventStatus.Succeeded));
+            application?.OnDocumentCreated(new Events.DocumentCreatedEventArgs(this));
         }
 
         public Application Application { get; }
@@ -237,8 +237,8 @@ namespace Autodesk.Revit.DB
             else if (scope is Transaction && changes.Count > mark.Changes)
             {
                 IsModified = true;
-                var (added, modified, deleted) = ChangesSince(mark.Changes);
-                Application?.OnDocumentChanged(new Events.DocumentChangedEventArgs(this, added, modified, deleted));
+                var (_, modified, deleted) = ChangesSince(mark.Changes);
+                Application?.OnDocumentChanged(new Events.DocumentChangedEventArgs(this, modified, deleted));
             }
             if (scopes.Count == 0)
             {
@@ -295,7 +295,7 @@ namespace Autodesk.Revit.DB
             Application?.OnDocumentClosing(new Events.DocumentClosingEventArgs(this));
             IsValidObject = false;
             Application?.Documents.Erase(this);
-            Application?.OnDocumentClosed(new Events.DocumentClosedEventArgs(Events.RevitAPIEventStatus.Succeeded));
+            Application?.OnDocumentClosed(new Events.DocumentClosedEventArgs());
             return true;
         }
 

@@ -9,12 +9,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<Document> documents = new List<Document>();
 
-        public int Size => documents.Count;
-
-        public bool IsEmpty => documents.Count == 0;
-
-        public bool Contains(Document document) => documents.Contains(document);
-
         public bool Insert(Document document)
         {
             if (documents.Contains(document)) return false;

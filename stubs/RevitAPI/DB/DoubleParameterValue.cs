@@ -3,10 +3,6 @@ namespace Autodesk.Revit.DB
 {
     public class DoubleParameterValue : ParameterValue
     {
-        public DoubleParameterValue()
-        {
-        }
-
         public DoubleParameterValue(double value)
         {
             Value = value;

@@ -14,7 +14,5 @@ namespace Autodesk.Revit.DB
         internal bool Passes(Element element) => Test(element) != Inverted;
 
         internal abstract bool Test(Element element);
-
-        public bool PassesFilter(Element element) => Passes(element);
     }
 }

@@ -3,10 +3,6 @@ namespace Autodesk.Revit.DB
 {
     public class ElementIdParameterValue : ParameterValue
     {
-        public ElementIdParameterValue()
-        {
-        }
-
         public ElementIdParameterValue(ElementId value)
         {
             Value = value;

@@ -26,8 +26,6 @@ namespace Autodesk.Revit.DB
             categories = new HashSet<ElementId>(categoryIds);
         }
 
-        public ICollection<ElementId> GetCategoryIds() => categories.ToList();
-
         internal override bool Test(Element element) => element.Category != null && categories.Contains(element.Category.Id);
     }
 }

@@ -13,14 +13,6 @@ namespace Autodesk.Revit.DB
         {
         }
 
-        public ElementParameterFilter(FilterRule rule, bool inverted) : this(new List<FilterRule> { rule }, inverted)
-        {
-        }
-
-        public ElementParameterFilter(IList<FilterRule> rules) : this(rules, false)
-        {
-        }
-
         public ElementParameterFilter(IList<FilterRule> rules, bool inverted) : base(inverted)
         {
             this.rules = rules.ToList();

@@ -10,20 +10,12 @@ namespace Autodesk.Revit.DB
 
         public int Size => elements.Count;
 
-        public bool IsEmpty => elements.Count == 0;
-
-        public bool Contains(Element element) => elements.Contains(element);
-
         public bool Insert(Element element)
         {
             if (element == null || elements.Contains(element)) return false;
             elements.Add(element);
             return true;
         }
-
-        public int Erase(Element element) => elements.Remove(element) ? 1 : 0;
-
-        public void Clear() => elements.Clear();
 
         public IEnumerator<Element> GetEnumerator() => elements.GetEnumerator();
 

@@ -6,10 +6,7 @@ namespace Autodesk.Revit.DB
     {
         public FamilyElementVisibility(FamilyElementVisibilityType type)
         {
-            VisibilityType = type;
         }
-
-        public FamilyElementVisibilityType VisibilityType { get; }
 
         public bool IsShownInCoarse { get; set; } = true;
 

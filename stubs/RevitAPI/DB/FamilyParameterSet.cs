@@ -13,8 +13,6 @@ namespace Autodesk.Revit.DB
             this.parameters = new List<FamilyParameter>(parameters);
         }
 
-        public int Size => parameters.Count;
-
         public IEnumerator<FamilyParameter> GetEnumerator() => parameters.GetEnumerator();
 
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

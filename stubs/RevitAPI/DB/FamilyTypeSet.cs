@@ -13,10 +13,6 @@ namespace Autodesk.Revit.DB
             this.types = new List<FamilyType>(types);
         }
 
-        public int Size => types.Count;
-
-        public bool IsEmpty => types.Count == 0;
-
         public IEnumerator<FamilyType> GetEnumerator() => types.GetEnumerator();
 
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

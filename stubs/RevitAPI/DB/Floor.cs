@@ -1,6 +1,5 @@
 // Stand-in for the Revit API (not the real Autodesk assembly): written from the calls in this repository only.
 using System.Collections.Generic;
-using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
@@ -12,11 +11,9 @@ namespace Autodesk.Revit.DB
             Category = document.Settings.Categories.get_Item(BuiltInCategory.OST_Floors);
         }
 
-        internal IList<CurveLoop> Profile { get; private set; }
-
         public static Floor Create(Document document, IList<CurveLoop> profile, ElementId floorTypeId, ElementId levelId)
         {
-            var floor = new Floor(document) { Profile = profile.ToList(), LevelId = levelId };
+            var floor = new Floor(document) { LevelId = levelId };
             floor.SetTypeId(floorTypeId);
             return floor;
         }

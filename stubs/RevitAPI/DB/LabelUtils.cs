@@ -1,5 +1,4 @@
 // Stand-in for the Revit API (not the real Autodesk assembly): written from the calls in this repository only.
-using System;
 using System.Text.RegularExpressions;
 
 namespace Autodesk.Revit.DB

@@ -8,10 +8,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<ElementFilter> filters;
 
-        public LogicalAndFilter(ElementFilter filter1, ElementFilter filter2) : this(new List<ElementFilter> { filter1, filter2 })
-        {
-        }
-
         public LogicalAndFilter(IList<ElementFilter> filters) : base(false)
         {
             this.filters = filters.ToList();

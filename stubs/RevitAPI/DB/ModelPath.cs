@@ -10,7 +10,5 @@ namespace Autodesk.Revit.DB
         }
 
         internal string Path { get; }
-
-        public bool Empty => string.IsNullOrEmpty(Path);
     }
 }

@@ -15,8 +15,6 @@ namespace Autodesk.Revit.DB
             this.parameters = new List<Parameter>(parameters);
         }
 
-        public int Size => parameters.Count;
-
         public bool Contains(string key) => parameters.Any(p => p.Definition.Name == key);
 
         public Parameter get_Item(string key) => parameters.FirstOrDefault(p => p.Definition.Name == key);

@@ -15,8 +15,6 @@ namespace Autodesk.Revit.DB
 
         public int Size => parameters.Count;
 
-        public bool IsEmpty => parameters.Count == 0;
-
         public IEnumerator<Parameter> GetEnumerator() => parameters.GetEnumerator();
 
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

@@ -5,9 +5,6 @@ namespace Autodesk.Revit.DB
     {
         public RelinquishOptions(bool relinquishEverything)
         {
-            RelinquishEverything = relinquishEverything;
         }
-
-        internal bool RelinquishEverything { get; }
     }
 }

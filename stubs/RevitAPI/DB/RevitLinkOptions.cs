@@ -5,9 +5,6 @@ namespace Autodesk.Revit.DB
     {
         public RevitLinkOptions(bool relative)
         {
-            IsRelative = relative;
         }
-
-        public bool IsRelative { get; }
     }
 }

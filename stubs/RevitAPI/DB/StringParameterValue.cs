@@ -3,10 +3,6 @@ namespace Autodesk.Revit.DB
 {
     public class StringParameterValue : ParameterValue
     {
-        public StringParameterValue()
-        {
-        }
-
         public StringParameterValue(string value)
         {
             Value = value;

@@ -3,8 +3,6 @@ namespace Autodesk.Revit.DB
 {
     public class SynchronizeWithCentralOptions
     {
-        internal RelinquishOptions RelinquishOptions { get; private set; }
-
-        public void SetRelinquishOptions(RelinquishOptions relinquishOptions) => RelinquishOptions = relinquishOptions;
+        public void SetRelinquishOptions(RelinquishOptions relinquishOptions) { }
     }
 }

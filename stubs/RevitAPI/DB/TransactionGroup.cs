@@ -8,7 +8,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly Document document;
         private (int, int) mark;
-        private string name;
         private TransactionStatus status = TransactionStatus.Uninitialized;
 
         public TransactionGroup(Document document) : this(document, null)
@@ -18,12 +17,7 @@ namespace Autodesk.Revit.DB
         public TransactionGroup(Document document, string name)
         {
             this.document = document;
-            this.name = name;
         }
-
-        public string GetName() => name;
-
-        public void SetName(string name) => this.name = name;
 
         public TransactionStatus GetStatus() => status;
 
@@ -33,7 +27,6 @@ namespace Autodesk.Revit.DB
 
         public TransactionStatus Start(string name)
         {
-            this.name = name;
             return Start();
         }
 
@@ -46,8 +39,6 @@ namespace Autodesk.Revit.DB
         }
 
         public TransactionStatus Assimilate() => End(false, TransactionStatus.Committed);
-
-        public TransactionStatus Commit() => End(false, TransactionStatus.Committed);
 
         public TransactionStatus RollBack() => End(true, TransactionStatus.RolledBack);
 

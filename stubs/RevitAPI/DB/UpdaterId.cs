@@ -15,8 +15,6 @@ namespace Autodesk.Revit.DB
 
         internal Guid Guid { get; }
 
-        public Guid GetGUID() => Guid;
-
         public bool Equals(UpdaterId other) => other is not null && other.Guid == Guid && other.AddInId.Guid == AddInId.Guid;
 
         public override bool Equals(object obj) => Equals(obj as UpdaterId);

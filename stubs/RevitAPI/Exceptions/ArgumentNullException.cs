@@ -3,12 +3,5 @@ namespace Autodesk.Revit.Exceptions
 {
     public class ArgumentNullException : ArgumentException
     {
-        public ArgumentNullException()
-        {
-        }
-
-        public ArgumentNullException(string message) : base(message)
-        {
-        }
     }
 }

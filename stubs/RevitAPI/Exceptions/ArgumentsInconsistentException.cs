@@ -3,12 +3,5 @@ namespace Autodesk.Revit.Exceptions
 {
     public class ArgumentsInconsistentException : ArgumentException
     {
-        public ArgumentsInconsistentException()
-        {
-        }
-
-        public ArgumentsInconsistentException(string message) : base(message)
-        {
-        }
     }
 }

@@ -3,12 +3,5 @@ namespace Autodesk.Revit.Exceptions
 {
     public class CentralFileCommunicationException : ApplicationException
     {
-        public CentralFileCommunicationException()
-        {
-        }
-
-        public CentralFileCommunicationException(string message) : base(message)
-        {
-        }
     }
 }

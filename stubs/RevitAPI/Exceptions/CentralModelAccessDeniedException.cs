@@ -3,12 +3,5 @@ namespace Autodesk.Revit.Exceptions
 {
     public class CentralModelAccessDeniedException : ApplicationException
     {
-        public CentralModelAccessDeniedException()
-        {
-        }
-
-        public CentralModelAccessDeniedException(string message) : base(message)
-        {
-        }
     }
 }

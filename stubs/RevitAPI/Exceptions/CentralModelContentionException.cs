@@ -3,12 +3,5 @@ namespace Autodesk.Revit.Exceptions
 {
     public class CentralModelContentionException : ApplicationException
     {
-        public CentralModelContentionException()
-        {
-        }
-
-        public CentralModelContentionException(string message) : base(message)
-        {
-        }
     }
 }

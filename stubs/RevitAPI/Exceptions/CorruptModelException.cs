@@ -3,12 +3,5 @@ namespace Autodesk.Revit.Exceptions
 {
     public class CorruptModelException : ApplicationException
     {
-        public CorruptModelException()
-        {
-        }
-
-        public CorruptModelException(string message) : base(message)
-        {
-        }
     }
 }

@@ -3,12 +3,5 @@ namespace Autodesk.Revit.Exceptions
 {
     public class FileNotFoundException : ApplicationException
     {
-        public FileNotFoundException()
-        {
-        }
-
-        public FileNotFoundException(string message) : base(message)
-        {
-        }
     }
 }

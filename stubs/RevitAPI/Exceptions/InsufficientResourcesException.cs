@@ -3,12 +3,5 @@ namespace Autodesk.Revit.Exceptions
 {
     public class InsufficientResourcesException : ApplicationException
     {
-        public InsufficientResourcesException()
-        {
-        }
-
-        public InsufficientResourcesException(string message) : base(message)
-        {
-        }
     }
 }

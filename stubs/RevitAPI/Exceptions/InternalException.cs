@@ -3,12 +3,5 @@ namespace Autodesk.Revit.Exceptions
 {
     public class InternalException : ApplicationException
     {
-        public InternalException()
-        {
-        }
-
-        public InternalException(string message) : base(message)
-        {
-        }
     }
 }

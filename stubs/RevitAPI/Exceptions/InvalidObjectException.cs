@@ -3,12 +3,5 @@ namespace Autodesk.Revit.Exceptions
 {
     public class InvalidObjectException : InvalidOperationException
     {
-        public InvalidObjectException()
-        {
-        }
-
-        public InvalidObjectException(string message) : base(message)
-        {
-        }
     }
 }

@@ -3,10 +3,6 @@ namespace Autodesk.Revit.Exceptions
 {
     public class ModificationOutsideTransactionException : InvalidOperationException
     {
-        public ModificationOutsideTransactionException()
-        {
-        }
-
         public ModificationOutsideTransactionException(string message) : base(message)
         {
         }

@@ -3,10 +3,6 @@ namespace Autodesk.Revit.Exceptions
 {
     public class OperationCanceledException : ApplicationException
     {
-        public OperationCanceledException()
-        {
-        }
-
         public OperationCanceledException(string message) : base(message)
         {
         }

@@ -3,12 +3,5 @@ namespace Autodesk.Revit.Exceptions
 {
     public class RevitServerCommunicationException : ApplicationException
     {
-        public RevitServerCommunicationException()
-        {
-        }
-
-        public RevitServerCommunicationException(string message) : base(message)
-        {
-        }
     }
 }

@@ -3,12 +3,5 @@ namespace Autodesk.Revit.Exceptions
 {
     public class RevitServerInternalException : ApplicationException
     {
-        public RevitServerInternalException()
-        {
-        }
-
-        public RevitServerInternalException(string message) : base(message)
-        {
-        }
     }
 }

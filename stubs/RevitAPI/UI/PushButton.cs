@@ -6,15 +6,9 @@ namespace Autodesk.Revit.UI
         internal PushButton(PushButtonData data)
             : base(data)
         {
-            AssemblyName = data.AssemblyName;
             ClassName = data.ClassName;
-            AvailabilityClassName = data.AvailabilityClassName;
         }
 
-        public string AssemblyName { get; }
-
         public string ClassName { get; }
-
-        public string AvailabilityClassName { get; }
     }
 }

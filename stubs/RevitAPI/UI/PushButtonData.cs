@@ -6,11 +6,8 @@ namespace Autodesk.Revit.UI
         public PushButtonData(string name, string text, string assemblyName, string className)
             : base(name, text)
         {
-            AssemblyName = assemblyName;
             ClassName = className;
         }
-
-        public string AssemblyName { get; }
 
         public string ClassName { get; }
 

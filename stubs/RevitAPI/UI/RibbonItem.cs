@@ -8,17 +8,11 @@ namespace Autodesk.Revit.UI
         {
             Name = data.Name;
             ItemText = data.Text;
-            ToolTip = data.ToolTip;
-            ContextualHelp = data.ContextualHelp;
         }
 
         public string Name { get; }
 
         public string ItemText { get; set; }
-
-        public string ToolTip { get; set; }
-
-        public ContextualHelp ContextualHelp { get; }
 
         public bool Visible { get; set; } = true;
 

@@ -16,11 +16,8 @@ namespace Autodesk.Revit.UI
 
         public string ToolTip { get; set; }
 
-        public ContextualHelp ContextualHelp { get; private set; }
-
         public void SetContextualHelp(ContextualHelp contextualHelp)
         {
-            ContextualHelp = contextualHelp;
         }
     }
 }

@@ -11,7 +11,6 @@ namespace Autodesk.Revit.UI
         Yes = 2,
         No = 4,
         Cancel = 8,
-        Retry = 16,
         Close = 32
     }
 }

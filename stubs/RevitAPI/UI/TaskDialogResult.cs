@@ -6,7 +6,6 @@ namespace Autodesk.Revit.UI
         None,
         Ok,
         Cancel,
-        Retry,
         Yes,
         No,
         Close,

@@ -55,7 +55,5 @@ namespace Autodesk.Revit.UI
             ActiveUIDocument = ActiveUIDocument?.Document == document ? ActiveUIDocument : new UIDocument(document);
 
         public void PostCommand(RevitCommandId commandId) => PostedCommands.Enqueue(commandId);
-
-        public void RaiseDialogBoxShowing(DialogBoxShowingEventArgs e) => DialogBoxShowing?.Invoke(this, e);
     }
 }

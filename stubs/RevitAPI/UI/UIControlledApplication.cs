@@ -46,7 +46,5 @@ namespace Autodesk.Revit.UI
         }
 
         public void RaiseIdling(UIApplication sender) => Idling?.Invoke(sender, new IdlingEventArgs());
-
-        public void RaiseViewActivated(UIApplication sender, ViewActivatedEventArgs e) => ViewActivated?.Invoke(sender, e);
     }
 }

@@ -4,11 +4,5 @@ namespace Segment.Model
     public class Options
     {
         public Context Context { get; private set; }
-
-        public Options SetContext(Context context)
-        {
-            Context = context;
-            return this;
-        }
     }
 }

@@ -3,7 +3,6 @@ using System.IO;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using Xunit;
-using ZallaNix.Customization;
 
 namespace ZallaNix.Tests.Engine
 {

@@ -84,7 +84,7 @@ namespace ZallaNix.Tests.Tools
             Assert.True((bool)opened["alreadyOpen"] && (bool)opened["activated"]);
             Assert.Same(annex, revit.UIApplication.ActiveUIDocument.Document);
             Assert.Equal("Notes", revit.UIApplication.ActiveUIDocument.ActiveView.Name);
-            Assert.Equal(2, revit.UIApplication.Application.Documents.Size);
+            Assert.Equal(2, revit.UIApplication.Application.Documents.Count());
         }
 
         [Fact]
@@ -93,7 +93,7 @@ namespace ZallaNix.Tests.Tools
             using var revit = new RevitSession();
             var refused = await Fail("create_project", new JObject { ["savePath"] = RvtFile(), ["template"] = "Electrical.rte" }.ToString());
             Assert.Equal("FileExists", Kind(refused));
-            Assert.Equal(1, revit.UIApplication.Application.Documents.Size);
+            Assert.Single(revit.UIApplication.Application.Documents);
         }
 
         [Fact]

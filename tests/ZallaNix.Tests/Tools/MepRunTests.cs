@@ -3,7 +3,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
-using Newtonsoft.Json.Linq;
 using Xunit;
 using ZallaNix.Tests.McpHost;
 using static ZallaNix.Tests.Tools.MepKit;

@@ -1,7 +1,6 @@
 using System.Linq;
 using System.Threading.Tasks;
 using Autodesk.Revit.DB;
-using Newtonsoft.Json.Linq;
 using Xunit;
 using ZallaNix.Tests.McpHost;
 using static ZallaNix.Tests.Tools.ModelKit;

@@ -103,7 +103,7 @@ namespace ZallaNix.Tests.Tools
             await Manage("""{"op":"bind","sharedParameterName":"Circuit Note","bindingType":"Instance","categories":["OST_GenericModel"]}""");
 
             Assert.True((bool)(await Manage("""{"op":"unbind","parameter":"circuit note"}"""))["removed"]);
-            Assert.Equal(0, revit.Document.ParameterBindings.Size);
+            Assert.Empty(revit.Document.ParameterBindings);
             Assert.Equal("ProjectParameterNotFound", (await Fail("manage_parameters", """{"op":"unbind","parameter":"Circuit Note"}""")).Kind());
         }
     }

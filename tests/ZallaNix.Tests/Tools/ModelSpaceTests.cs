@@ -2,7 +2,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Mechanical;
-using Newtonsoft.Json.Linq;
 using Xunit;
 using ZallaNix.Tests.McpHost;
 using static ZallaNix.Tests.Tools.ModelKit;

@@ -9,7 +9,6 @@ using Newtonsoft.Json.Linq;
 using ZallaNix.Electrical;
 using ZallaNix.MCP.CoordinationGraph;
 using ZallaNix.MCP.Tools;
-using ZallaNix.UIForm;
 using ZallaNix.Utilities.Extensions;
 using Model = ZallaNix.UIForm.SelectBreakerCurveModel;
 

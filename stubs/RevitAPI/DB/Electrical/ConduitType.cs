@@ -8,7 +8,5 @@ namespace Autodesk.Revit.DB.Electrical
         }
 
         public bool IsWithFitting => StoredValues.Get<bool>(this);
-
-        public double BendMultiplier => StoredValues.Get<double>(this);
     }
 }

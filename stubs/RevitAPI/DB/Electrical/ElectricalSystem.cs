@@ -91,8 +91,6 @@ namespace Autodesk.Revit.DB.Electrical
 
         public double Voltage => MepParameters.Double(this, BuiltInParameter.RBS_ELEC_VOLTAGE);
 
-        public double Length => MepParameters.Double(this, BuiltInParameter.RBS_ELEC_CIRCUIT_LENGTH_PARAM);
-
         public double PowerFactor => MepParameters.Double(this, BuiltInParameter.RBS_ELEC_POWER_FACTOR);
 
         public double ApparentLoad => MepParameters.Double(this, BuiltInParameter.RBS_ELEC_APPARENT_LOAD);

@@ -9,19 +9,16 @@ namespace Autodesk.Revit.DB.Events
     public class DocumentChangedEventArgs : EventArgs
     {
         private readonly Document document;
-        private readonly ICollection<ElementId> added, modified, deleted;
+        private readonly ICollection<ElementId> modified, deleted;
 
-        internal DocumentChangedEventArgs(Document document, ICollection<ElementId> added, ICollection<ElementId> modified, ICollection<ElementId> deleted)
+        internal DocumentChangedEventArgs(Document document, ICollection<ElementId> modified, ICollection<ElementId> deleted)
         {
             this.document = document;
-            this.added = added;
             this.modified = modified;
             this.deleted = deleted;
         }
 
         public Document GetDocument() => document;
-
-        public ICollection<ElementId> GetAddedElementIds() => added.ToList();
 
         public ICollection<ElementId> GetModifiedElementIds() => modified.ToList();
 

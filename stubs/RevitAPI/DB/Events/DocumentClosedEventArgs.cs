@@ -5,11 +5,8 @@ namespace Autodesk.Revit.DB.Events
 {
     public class DocumentClosedEventArgs : EventArgs
     {
-        internal DocumentClosedEventArgs(RevitAPIEventStatus status)
+        internal DocumentClosedEventArgs()
         {
-            Status = status;
         }
-
-        public RevitAPIEventStatus Status { get; }
     }
 }

@@ -5,14 +5,11 @@ namespace Autodesk.Revit.DB.Events
 {
     public class DocumentCreatedEventArgs : EventArgs
     {
-        internal DocumentCreatedEventArgs(Document document, RevitAPIEventStatus status)
+        internal DocumentCreatedEventArgs(Document document)
         {
             Document = document;
-            Status = status;
         }
 
         public Document Document { get; }
-
-        public RevitAPIEventStatus Status { get; }
     }
 }

@@ -12,10 +12,8 @@ namespace Autodesk.Revit.DB.Events
             this.accessor = accessor;
         }
 
-        public FailureProcessingResult ProcessingResult { get; private set; } = FailureProcessingResult.Continue;
-
         public FailuresAccessor GetFailuresAccessor() => accessor;
 
-        public void SetProcessingResult(FailureProcessingResult result) => ProcessingResult = result;
+        public void SetProcessingResult(FailureProcessingResult result) { }
     }
 }

@@ -88,8 +88,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
 
         public T Get<T>(Field field, ForgeTypeId unitTypeId) => Read<T>(field, unitTypeId);
 
-        public T Get<T>(string fieldName, ForgeTypeId unitTypeId) => Read<T>(Named(fieldName), unitTypeId);
-
         public void Set<T>(Field field, T value) => Write(field, value, null);
 
         public void Set<T>(string fieldName, T value) => Write(Named(fieldName), value, null);

@@ -6,15 +6,12 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
     /// <summary>A field of a schema: a simple value, or a map when KeyType is set.</summary>
     public class Field
     {
-        private readonly ForgeTypeId spec;
-
         internal Field(Schema schema, FieldBuilder builder)
         {
             Schema = schema;
             FieldName = builder.Name;
             KeyType = builder.KeyType;
             ValueType = builder.ValueType;
-            spec = builder.Spec;
         }
 
         public Schema Schema { get; }
@@ -24,7 +21,5 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         public Type KeyType { get; }
 
         public Type ValueType { get; }
-
-        public ForgeTypeId GetSpecTypeId() => spec;
     }
 }

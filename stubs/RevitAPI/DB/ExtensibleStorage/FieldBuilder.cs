@@ -15,11 +15,9 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         internal string Name { get; }
         internal Type KeyType { get; }
         internal Type ValueType { get; }
-        internal ForgeTypeId Spec { get; private set; } = new ForgeTypeId();
 
         public FieldBuilder SetSpec(ForgeTypeId specTypeId)
         {
-            Spec = specTypeId;
             return this;
         }
     }

@@ -15,10 +15,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         {
             GUID = builder.Guid;
             SchemaName = builder.Name;
-            VendorId = builder.Vendor;
-            ApplicationGUID = builder.ApplicationGuid;
-            ReadAccessLevel = builder.ReadAccess;
-            WriteAccessLevel = builder.WriteAccess;
             fields = builder.Fields.Select(f => new Field(this, f)).ToList();
         }
 
@@ -40,18 +36,8 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
 
         public string SchemaName { get; }
 
-        public string VendorId { get; }
-
-        public Guid ApplicationGUID { get; }
-
-        public AccessLevel ReadAccessLevel { get; }
-
-        public AccessLevel WriteAccessLevel { get; }
-
         public bool IsValidObject => true;
 
         public Field GetField(string fieldName) => fields.FirstOrDefault(f => f.FieldName == fieldName);
-
-        public IList<Field> ListFields() => fields.ToList();
     }
 }

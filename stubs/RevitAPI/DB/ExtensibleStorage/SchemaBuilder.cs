@@ -13,10 +13,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
 
         internal Guid Guid { get; }
         internal string Name { get; private set; }
-        internal string Vendor { get; private set; }
-        internal Guid ApplicationGuid { get; private set; }
-        internal AccessLevel ReadAccess { get; private set; }
-        internal AccessLevel WriteAccess { get; private set; }
         internal List<FieldBuilder> Fields { get; } = new List<FieldBuilder>();
 
         public SchemaBuilder SetSchemaName(string schemaName)
@@ -27,25 +23,21 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
 
         public SchemaBuilder SetVendorId(string vendorId)
         {
-            Vendor = vendorId;
             return this;
         }
 
         public SchemaBuilder SetApplicationGUID(Guid applicationGUID)
         {
-            ApplicationGuid = applicationGUID;
             return this;
         }
 
         public SchemaBuilder SetReadAccessLevel(AccessLevel readAccessLevel)
         {
-            ReadAccess = readAccessLevel;
             return this;
         }
 
         public SchemaBuilder SetWriteAccessLevel(AccessLevel writeAccessLevel)
         {
-            WriteAccess = writeAccessLevel;
             return this;
         }
 

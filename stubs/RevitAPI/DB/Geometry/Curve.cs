@@ -45,7 +45,7 @@ namespace Autodesk.Revit.DB
             double t = Nearest(point);
             if (bound) t = Math.Clamp(t, Math.Min(Start, End), Math.Max(Start, End));
             XYZ q = Point(t);
-            return new IntersectionResult { XYZPoint = q, Parameter = t, Distance = q.DistanceTo(point) };
+            return new IntersectionResult { XYZPoint = q, Distance = q.DistanceTo(point) };
         }
 
         public double Distance(XYZ point) => Project(point).Distance;

@@ -15,9 +15,6 @@ namespace Autodesk.Revit.DB
 
         public XYZ ComputeCentroid() => throw new NotSupportedException("Solid.ComputeCentroid");
 
-        public GeometryObject GetGeometryObjectFromReference(Reference reference) =>
-            throw new NotSupportedException("Solid.GetGeometryObjectFromReference");
-
         public SolidCurveIntersection IntersectWithCurve(Curve curve, SolidCurveIntersectionOptions options) =>
             throw new NotSupportedException("Solid.IntersectWithCurve");
     }

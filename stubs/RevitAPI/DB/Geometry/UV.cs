@@ -3,8 +3,6 @@ namespace Autodesk.Revit.DB
 {
     public class UV
     {
-        public UV() { }
-
         public UV(double u, double v)
         {
             U = u;

@@ -36,7 +36,5 @@ namespace Autodesk.Revit.DB
             Document.Elements.OfType<GraphicsStyle>()
                 .Where(g => g.GraphicsStyleType == GraphicsStyleType.Projection && g.GraphicsStyleCategory?.Parent?.Id.Value == (long)BuiltInCategory.OST_Lines)
                 .Select(g => g.Id).ToList();
-
-        public Reference GetEndPointReference(int index) => throw new System.NotSupportedException("CurveElement.GetEndPointReference");
     }
 }

@@ -1,5 +1,4 @@
 // Stand-in for the Revit API (not the real Autodesk assembly): written from the calls in this repository only.
-using System;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -8,7 +7,6 @@ namespace Autodesk.Revit.DB
     public class FilledRegion : Element
     {
         private IList<CurveLoop> boundaries;
-        private ElementId lineStyleId = ElementId.InvalidElementId;
 
         private FilledRegion(Document document) : base(document)
         {
@@ -36,6 +34,6 @@ namespace Autodesk.Revit.DB
 
         internal void SetBoundaries(IList<CurveLoop> loops) => boundaries = loops;
 
-        public void SetLineStyleId(ElementId lineStyleId) => this.lineStyleId = lineStyleId;
+        public void SetLineStyleId(ElementId lineStyleId) { }
     }
 }

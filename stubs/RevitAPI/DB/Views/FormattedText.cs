@@ -13,8 +13,6 @@ namespace Autodesk.Revit.DB
 
         public string GetPlainText() => text;
 
-        public void SetPlainText(string plainText) => text = plainText ?? "";
-
         public void SetPlainText(TextRange range, string plainText) =>
             text = text.Substring(0, range.Start) + (plainText ?? "") + text.Substring(range.Start + range.Length);
 

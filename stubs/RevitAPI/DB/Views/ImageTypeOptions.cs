@@ -5,13 +5,6 @@ namespace Autodesk.Revit.DB
     {
         public ImageTypeOptions(string path, bool useRelativePath, ImageTypeSource sourceType)
         {
-            Path = path;
-            UseRelativePath = useRelativePath;
-            SourceType = sourceType;
         }
-
-        public string Path { get; set; }
-        public bool UseRelativePath { get; set; }
-        public ImageTypeSource SourceType { get; set; }
     }
 }

@@ -14,15 +14,13 @@ namespace Autodesk.Revit.DB
         private List<ScheduleSortGroupField> sortGroupFields = new List<ScheduleSortGroupField>();
         private int nextFieldId;
 
-        internal ScheduleDefinition(Document document, ElementId categoryId, ElementId areaSchemeId)
+        internal ScheduleDefinition(Document document, ElementId categoryId)
         {
             this.document = document;
             CategoryId = categoryId;
-            AreaSchemeId = areaSchemeId;
         }
 
         public ElementId CategoryId { get; }
-        public ElementId AreaSchemeId { get; }
         public bool IsItemized { get; set; } = true;
         public bool ShowGrandTotal { get; set; }
         public bool ShowGrandTotalTitle { get; set; }

@@ -3,20 +3,16 @@ namespace Autodesk.Revit.DB
 {
     public class ScheduleFilter
     {
-        private ScheduleFilter(ScheduleFieldId fieldId, ScheduleFilterType filterType, object value)
+        private ScheduleFilter(ScheduleFieldId fieldId)
         {
             FieldId = fieldId;
-            FilterType = filterType;
-            Value = value;
         }
 
-        public ScheduleFilter(ScheduleFieldId fieldId, ScheduleFilterType filterType, string value) : this(fieldId, filterType, (object)value) { }
-        public ScheduleFilter(ScheduleFieldId fieldId, ScheduleFilterType filterType, int value) : this(fieldId, filterType, (object)value) { }
-        public ScheduleFilter(ScheduleFieldId fieldId, ScheduleFilterType filterType, double value) : this(fieldId, filterType, (object)value) { }
-        public ScheduleFilter(ScheduleFieldId fieldId, ScheduleFilterType filterType, ElementId value) : this(fieldId, filterType, (object)value) { }
+        public ScheduleFilter(ScheduleFieldId fieldId, ScheduleFilterType filterType, string value) : this(fieldId) { }
+        public ScheduleFilter(ScheduleFieldId fieldId, ScheduleFilterType filterType, int value) : this(fieldId) { }
+        public ScheduleFilter(ScheduleFieldId fieldId, ScheduleFilterType filterType, double value) : this(fieldId) { }
+        public ScheduleFilter(ScheduleFieldId fieldId, ScheduleFilterType filterType, ElementId value) : this(fieldId) { }
 
         public ScheduleFieldId FieldId { get; }
-        public ScheduleFilterType FilterType { get; }
-        internal object Value { get; }
     }
 }

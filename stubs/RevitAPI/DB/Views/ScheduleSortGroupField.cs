@@ -10,10 +10,8 @@ namespace Autodesk.Revit.DB
         public ScheduleSortGroupField(ScheduleFieldId fieldId, ScheduleSortOrder sortOrder)
         {
             FieldId = fieldId;
-            SortOrder = sortOrder;
         }
 
         public ScheduleFieldId FieldId { get; }
-        public ScheduleSortOrder SortOrder { get; }
     }
 }

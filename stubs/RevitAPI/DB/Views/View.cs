@@ -99,9 +99,6 @@ namespace Autodesk.Revit.DB
             temporaryElements = temporaryCategories = null;
         }
 
-        /// <summary>A template fits views of the type it was made from.</summary>
-        public bool IsValidViewTemplate(ElementId templateId) => Document.GetElement(templateId) is View t && t.IsTemplate && t.ViewType == ViewType;
-
         /// <summary>Which view parameters a template covers is Revit's knowledge.</summary>
         public ICollection<ElementId> GetNonControlledTemplateParameterIds() =>
             throw new NotSupportedException("View.GetNonControlledTemplateParameterIds");

@@ -22,7 +22,7 @@ namespace Autodesk.Revit.DB
         public static ViewSchedule CreateSchedule(Document document, ElementId categoryId, ElementId areaSchemeId)
         {
             var schedule = new ViewSchedule(document);
-            schedule.Definition = new ScheduleDefinition(document, categoryId, areaSchemeId);
+            schedule.Definition = new ScheduleDefinition(document, categoryId);
             return schedule;
         }
 

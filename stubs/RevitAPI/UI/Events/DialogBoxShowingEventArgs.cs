@@ -12,12 +12,8 @@ namespace Autodesk.Revit.UI.Events
 
         public string DialogId { get; }
 
-        /// <summary>The result a handler chose instead of showing the dialog; null when none did.</summary>
-        public int? OverriddenResult { get; private set; }
-
         public void OverrideResult(int resultCode)
         {
-            OverriddenResult = resultCode;
         }
     }
 }

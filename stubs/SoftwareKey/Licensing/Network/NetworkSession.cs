@@ -1,6 +1,5 @@
 // Stand-in for com.softwarekey.Client.Licensing.Network.NetworkSession, a floating-licence seat:
 // it always refuses.
-using System;
 using System.Collections.Generic;
 using com.softwarekey.Client.WebService.XmlNetworkFloatingService;
 
