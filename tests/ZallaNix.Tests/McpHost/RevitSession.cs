@@ -55,6 +55,24 @@ namespace ZallaNix.Tests.McpHost
         public static Task<JObject> Ask(string method, string args = null) =>
             McpServerHost.AnswerAsync(new JObject { ["id"] = 7, ["method"] = method, ["args"] = args == null ? null : JObject.Parse(args) });
 
+        /// <summary>Asks a tool and returns its result, failing the test on an error answer.</summary>
+        public static async Task<JToken> Ok(string tool, string args = "{}")
+        {
+            var answer = await Ask(tool, args);
+            Assert.True(answer["error"] == null, answer["error"]?.ToString());
+            return answer["result"];
+        }
+
+        /// <summary>Asks a tool and returns its error, failing the test on a result.</summary>
+        public static async Task<JToken> Fail(string tool, string args)
+        {
+            var answer = await Ask(tool, args);
+            Assert.True(answer["error"] != null, answer["result"]?.ToString());
+            return answer["error"];
+        }
+
+        public static string Kind(JToken error) => (string)error["data"]?["kind"];
+
         /// <summary>Stops the idle loop and waits for it, so no later session's event runs against this UIApplication.</summary>
         public void Dispose()
         {

@@ -8,25 +8,9 @@ using ZallaNix.Tests.McpHost;
 
 namespace ZallaNix.Tests.Tools
 {
-    /// <summary>Asking a Docs tool, and the project content Revit makes that the stand-in gives no public way to make.</summary>
+    /// <summary>The project content Revit makes that the stand-in gives no public way to make.</summary>
     internal static class DocsKit
     {
-        public static async Task<JToken> Ok(string tool, string args = "{}")
-        {
-            var answer = await RevitSession.Ask(tool, args);
-            Assert.True(answer["error"] == null, answer["error"]?.ToString());
-            return answer["result"];
-        }
-
-        public static async Task<JToken> Fail(string tool, string args)
-        {
-            var answer = await RevitSession.Ask(tool, args);
-            Assert.True(answer["error"] != null, answer["result"]?.ToString());
-            return answer["error"];
-        }
-
-        public static string Kind(JToken error) => (string)error["data"]?["kind"];
-
         /// <summary>An element Revit itself makes (a phase, a link...): built through its non-public constructor.</summary>
         public static T Made<T>(params object[] args) =>
             (T)Activator.CreateInstance(typeof(T), BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public, null, args, null);

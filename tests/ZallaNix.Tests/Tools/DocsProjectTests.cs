@@ -8,6 +8,7 @@ using Newtonsoft.Json.Linq;
 using Xunit;
 using ZallaNix.MCP;
 using ZallaNix.Tests.McpHost;
+using static ZallaNix.Tests.McpHost.RevitSession;
 using static ZallaNix.Tests.Tools.DocsKit;
 
 namespace ZallaNix.Tests.Tools

@@ -7,6 +7,7 @@ using Autodesk.Revit.DB.ExtensibleStorage;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using ZallaNix.Tests.McpHost;
+using static ZallaNix.Tests.McpHost.RevitSession;
 
 namespace ZallaNix.Tests.Tools
 {
@@ -14,13 +15,6 @@ namespace ZallaNix.Tests.Tools
     [Collection("Revit")]
     public class ElectricalWireTableTests
     {
-        private static async Task<JToken> Ok(string method, string args)
-        {
-            var answer = await RevitSession.Ask(method, args);
-            Assert.True(answer["error"] == null, answer.ToString());
-            return answer["result"];
-        }
-
         private static Task<JToken> Edit(string args) => Ok("edit_wire_settings", args);
 
         private static async Task<JToken> Refused(string args)

@@ -35,20 +35,6 @@ namespace ZallaNix.Tests.Tools
         public static FamilyType Type(Document fam, string name) => fam.FamilyManager.Types.Cast<FamilyType>().SingleOrDefault(t => t.Name == name);
 
         public static double? Rating(Document fam, string type) => Type(fam, type).AsDouble(fam.FamilyManager.get_Parameter("Rating"));
-
-        public static async Task<JToken> Ok(string tool, string args)
-        {
-            var answer = await RevitSession.Ask(tool, args);
-            Assert.Null(answer["error"]);
-            return answer["result"];
-        }
-
-        public static async Task<JToken> Refused(string tool, string args)
-        {
-            var answer = await RevitSession.Ask(tool, args);
-            Assert.Null(answer["result"]);
-            return answer["error"];
-        }
     }
 
     /// <summary>edit_family's ops and the family reads, against the family document's FamilyManager.</summary>
@@ -61,13 +47,13 @@ namespace ZallaNix.Tests.Tools
             using var revit = new RevitSession();
             var fam = FamilyDocs.Open(revit, "Receptacle");
 
-            var applied = await FamilyDocs.Ok("edit_family", """{"op":"set_parameter","parameter":"Rating","edits":[{"familyType":"A","value":21},{"familyType":"b","value":31}]}""");
+            var applied = await RevitSession.Ok("edit_family", """{"op":"set_parameter","parameter":"Rating","edits":[{"familyType":"A","value":21},{"familyType":"b","value":31}]}""");
             Assert.Equal(2, (int)applied["appliedToTypeCount"]);
             Assert.Equal(21d, FamilyDocs.Rating(fam, "A"));
             Assert.Equal(31d, FamilyDocs.Rating(fam, "B"));
             Assert.Equal("B", fam.FamilyManager.CurrentType.Name);
 
-            await FamilyDocs.Ok("edit_family", """{"op":"set_parameter","parameter":"Rating","value":5,"familyType":"A"}""");
+            await RevitSession.Ok("edit_family", """{"op":"set_parameter","parameter":"Rating","value":5,"familyType":"A"}""");
             Assert.Equal(5d, FamilyDocs.Rating(fam, "A"));
             Assert.Equal(31d, FamilyDocs.Rating(fam, "B"));
         }
@@ -79,15 +65,15 @@ namespace ZallaNix.Tests.Tools
             var fam = FamilyDocs.Open(revit, "Receptacle");
             var rating = fam.FamilyManager.get_Parameter("Rating");
 
-            await FamilyDocs.Ok("edit_family", """{"op":"set_parameter","parameter":"Rating","formula":"Width * 2"}""");
+            await RevitSession.Ok("edit_family", """{"op":"set_parameter","parameter":"Rating","formula":"Width * 2"}""");
             Assert.Equal("Width * 2", rating.Formula);
-            var refused = await FamilyDocs.Refused("edit_family", """{"op":"set_parameter","parameter":"Rating","value":7}""");
+            var refused = await RevitSession.Fail("edit_family", """{"op":"set_parameter","parameter":"Rating","value":7}""");
             Assert.Equal("DeterminedByFormula", (string)refused["data"]["kind"]);
             Assert.Equal(30d, FamilyDocs.Rating(fam, "B"));
 
-            await FamilyDocs.Ok("edit_family", """{"op":"set_parameter","parameter":"Rating","formula":null}""");
+            await RevitSession.Ok("edit_family", """{"op":"set_parameter","parameter":"Rating","formula":null}""");
             Assert.False(rating.IsDeterminedByFormula);
-            await FamilyDocs.Ok("edit_family", """{"op":"set_parameter","parameter":"Rating","value":7}""");
+            await RevitSession.Ok("edit_family", """{"op":"set_parameter","parameter":"Rating","value":7}""");
             Assert.Equal(7d, FamilyDocs.Rating(fam, "B"));
         }
 
@@ -98,21 +84,21 @@ namespace ZallaNix.Tests.Tools
             var fam = FamilyDocs.Open(revit, "Receptacle");
             var fm = fam.FamilyManager;
 
-            var added = await FamilyDocs.Ok("edit_family", """{"op":"add_parameter","name":"Poles","parameterType":"Integer","isInstance":true}""");
+            var added = await RevitSession.Ok("edit_family", """{"op":"add_parameter","name":"Poles","parameterType":"Integer","isInstance":true}""");
             var poles = fm.get_Parameter("Poles");
             Assert.Equal(StorageType.Integer, poles.StorageType);
             Assert.True(poles.IsInstance);
             // No group given: the parameter goes under General.
             Assert.Equal(GroupTypeId.General, poles.Definition.GetGroupTypeId());
             Assert.Equal("General", (string)added["parameter"]["group"]);
-            var duplicate = await FamilyDocs.Refused("edit_family", """{"op":"add_parameter","name":"Rating","parameterType":"Number"}""");
+            var duplicate = await RevitSession.Fail("edit_family", """{"op":"add_parameter","name":"Rating","parameterType":"Number"}""");
             Assert.Equal("FamilyParameterExists", (string)duplicate["data"]["kind"]);
 
-            await FamilyDocs.Ok("edit_family", """{"op":"rename_parameter","parameter":"Poles","newName":"Pole Count"}""");
+            await RevitSession.Ok("edit_family", """{"op":"rename_parameter","parameter":"Poles","newName":"Pole Count"}""");
             Assert.Null(fm.get_Parameter("Poles"));
             Assert.Same(poles, fm.get_Parameter("Pole Count"));
 
-            await FamilyDocs.Ok("edit_family", """{"op":"delete_parameter","parameter":"Pole Count"}""");
+            await RevitSession.Ok("edit_family", """{"op":"delete_parameter","parameter":"Pole Count"}""");
             Assert.Null(fm.get_Parameter("Pole Count"));
         }
 
@@ -134,11 +120,11 @@ namespace ZallaNix.Tests.Tools
             lamp.Close(false);
             long id = nestedNote.Element.Id.Value;
 
-            var linked = await FamilyDocs.Ok("edit_family", $$"""{"op":"associate_parameter","familyDocument":"Receptacle","elementId":{{id}},"elementParameter":"Note","familyParameter":"Note"}""");
+            var linked = await RevitSession.Ok("edit_family", $$"""{"op":"associate_parameter","familyDocument":"Receptacle","elementId":{{id}},"elementParameter":"Note","familyParameter":"Note"}""");
             Assert.True((bool)linked["changed"]);
             Assert.Same(fam.FamilyManager.get_Parameter("Note"), fam.FamilyManager.GetAssociatedFamilyParameter(nestedNote));
 
-            await FamilyDocs.Ok("edit_family", $$"""{"op":"associate_parameter","familyDocument":"Receptacle","elementId":{{id}},"elementParameter":"Note","unlink":true}""");
+            await RevitSession.Ok("edit_family", $$"""{"op":"associate_parameter","familyDocument":"Receptacle","elementId":{{id}},"elementParameter":"Note","unlink":true}""");
             Assert.Null(fam.FamilyManager.GetAssociatedFamilyParameter(nestedNote));
         }
 
@@ -149,17 +135,17 @@ namespace ZallaNix.Tests.Tools
             var fam = FamilyDocs.Open(revit, "Receptacle");
 
             // The new type takes copyFrom's values, not the current type's.
-            await FamilyDocs.Ok("edit_family", """{"op":"create_type","name":"C","copyFrom":"A"}""");
+            await RevitSession.Ok("edit_family", """{"op":"create_type","name":"C","copyFrom":"A"}""");
             Assert.Equal(20d, FamilyDocs.Rating(fam, "C"));
 
-            await FamilyDocs.Ok("edit_family", """{"op":"rename_type","familyType":"C","newName":"D"}""");
+            await RevitSession.Ok("edit_family", """{"op":"rename_type","familyType":"C","newName":"D"}""");
             Assert.Null(FamilyDocs.Type(fam, "C"));
             Assert.Equal(20d, FamilyDocs.Rating(fam, "D"));
 
-            await FamilyDocs.Ok("edit_family", """{"op":"delete_type","familyType":"D"}""");
-            await FamilyDocs.Ok("edit_family", """{"op":"delete_type","familyType":"A"}""");
+            await RevitSession.Ok("edit_family", """{"op":"delete_type","familyType":"D"}""");
+            await RevitSession.Ok("edit_family", """{"op":"delete_type","familyType":"A"}""");
             Assert.Equal(new[] { "B" }, fam.FamilyManager.Types.Cast<FamilyType>().Select(t => t.Name));
-            var last = await FamilyDocs.Refused("edit_family", """{"op":"delete_type","familyType":"B"}""");
+            var last = await RevitSession.Fail("edit_family", """{"op":"delete_type","familyType":"B"}""");
             Assert.Equal("LastFamilyType", (string)last["data"]["kind"]);
         }
 
@@ -169,7 +155,7 @@ namespace ZallaNix.Tests.Tools
             using var revit = new RevitSession();
             FamilyDocs.Open(revit, "Receptacle");
 
-            var read = await FamilyDocs.Ok("get_family_parameter", """{"parameter":"rating","familyType":"A"}""");
+            var read = await RevitSession.Ok("get_family_parameter", """{"parameter":"rating","familyType":"A"}""");
             Assert.Equal("Rating", (string)read["parameter"]["name"]);
             Assert.Equal(20d, (double)read["parameter"]["current"]["value"]);
             Assert.Equal(new[] { "A:20", "B:30" }, read["valuesByType"].Select(v => (string)v["familyType"] + ":" + (double)v["value"]));
@@ -181,7 +167,7 @@ namespace ZallaNix.Tests.Tools
             using var revit = new RevitSession();
             FamilyDocs.Open(revit, "Receptacle");
 
-            var described = await FamilyDocs.Ok("describe_family_type", """{"familyTypes":["A","B","Z"],"includeDorleRa":false}""");
+            var described = await RevitSession.Ok("describe_family_type", """{"familyTypes":["A","B","Z"],"includeDorleRa":false}""");
             var types = described["types"];
             Assert.Equal(new[] { "A", "B" }, types.Select(t => (string)t["familyType"]));
             double Rating(JToken type) => (double)type["revitParameters"]["parameters"].Single(p => (string)p["name"] == "Rating")["current"]["value"];

@@ -33,7 +33,7 @@ namespace ZallaNix.Tests.Tools
             using var revit = new RevitSession();
             Graphic(revit);
 
-            var check = await FamilyDocs.Ok("check_graphic_family", "{}");
+            var check = await RevitSession.Ok("check_graphic_family", "{}");
             Assert.Equal("device", (string)check["kind"]);
             Assert.True((bool)check["origin"]["found"]);
             Assert.Equal("0,2", (double)check["origin"]["point"]["x"] + "," + (double)check["origin"]["point"]["y"]);
@@ -41,7 +41,7 @@ namespace ZallaNix.Tests.Tools
             Assert.Contains(check["issues"], i => (string)i["code"] == "OriginOffset");
 
             FamilyDocs.Open(revit, "Receptacle");
-            var notDetail = await FamilyDocs.Ok("check_graphic_family", """{"familyDocument":"Receptacle"}""");
+            var notDetail = await RevitSession.Ok("check_graphic_family", """{"familyDocument":"Receptacle"}""");
             Assert.Contains(notDetail["issues"], i => (string)i["code"] == "NotADetailItem" && (string)i["severity"] == "error");
         }
 
@@ -51,11 +51,11 @@ namespace ZallaNix.Tests.Tools
             using var revit = new RevitSession();
             var fm = Graphic(revit).FamilyManager;
 
-            var dry = await FamilyDocs.Ok("fix_graphic_family", """{"dryRun":true,"fixes":["parameters"]}""");
+            var dry = await RevitSession.Ok("fix_graphic_family", """{"dryRun":true,"fixes":["parameters"]}""");
             Assert.Equal(2, (int)dry["appliedCount"]);
             Assert.Null(fm.get_Parameter("DME_Existing"));
 
-            await FamilyDocs.Ok("fix_graphic_family", """{"fixes":["parameters"]}""");
+            await RevitSession.Ok("fix_graphic_family", """{"fixes":["parameters"]}""");
             var existing = fm.get_Parameter("DME_Existing");
             Assert.True(existing.IsInstance);
             Assert.Equal(SpecTypeId.Boolean.YesNo, existing.Definition.GetDataType());
@@ -83,7 +83,7 @@ namespace ZallaNix.Tests.Tools
                 t.Commit();
             }
 
-            var flexed = await FamilyDocs.Ok("flex_family", """{"cycleVertical":false}""");
+            var flexed = await RevitSession.Ok("flex_family", """{"cycleVertical":false}""");
             Assert.Equal(4, (int)flexed["combinationCount"]);
             Assert.Equal(new[] { "Large/False:0", "Large/True:1", "Std/False:0", "Std/True:1" },
                 flexed["combinations"].Select(c => (string)c["familyType"] + "/" + (bool)c["existing"] + ":" + (int)c["visibleElementCount"]).OrderBy(s => s, System.StringComparer.Ordinal));
@@ -97,7 +97,7 @@ namespace ZallaNix.Tests.Tools
             using var revit = new RevitSession();
             Graphic(revit);
 
-            var graphics = await FamilyDocs.Ok("describe_family_graphics", """{"include":["planes"]}""");
+            var graphics = await RevitSession.Ok("describe_family_graphics", """{"include":["planes"]}""");
             Assert.Null(graphics["lines"]);
             var planes = graphics["planes"];
             Assert.Equal(new[] { "vertical", "horizontal" }, planes.Select(p => (string)p["orientation"]));
@@ -112,7 +112,7 @@ namespace ZallaNix.Tests.Tools
             using var revit = new RevitSession();
             FamilyDocs.Open(revit, "Receptacle");
 
-            var listed = await FamilyDocs.Ok("list_family_connectors", "{}");
+            var listed = await RevitSession.Ok("list_family_connectors", "{}");
             Assert.Equal(0, (int)listed["connectorCount"]);
             Assert.Equal("B", (string)listed["familyType"]);
             Assert.Contains("no connectors", (string)listed["note"]);

@@ -27,13 +27,13 @@ namespace ZallaNix.Tests.Tools
             var (fam, loaded, _) = Loaded(revit);
             fam.Close(false);
 
-            var opened = await FamilyDocs.Ok("manage_families", $$"""{"op":"open_from_project","symbolId":{{Symbol(loaded, "B").Id.Value}}}""");
+            var opened = await RevitSession.Ok("manage_families", $$"""{"op":"open_from_project","symbolId":{{Symbol(loaded, "B").Id.Value}}}""");
             Assert.Equal("Receptacle", (string)opened["familyDocument"]);
             Assert.Equal("project", (string)opened["openedFrom"]);
             Assert.Equal(new[] { "A", "B" }, opened["familyTypes"].Select(t => (string)t["name"]));
             Assert.True(FamilyDocOrigin.IsFromProject(fam));
             // Open again: the family tools reach it.
-            Assert.Equal(20d, (double)(await FamilyDocs.Ok("get_family_parameter", """{"parameter":"Rating","familyType":"A"}"""))["parameter"]["current"]["value"]);
+            Assert.Equal(20d, (double)(await RevitSession.Ok("get_family_parameter", """{"parameter":"Rating","familyType":"A"}"""))["parameter"]["current"]["value"]);
         }
 
         [Fact]
@@ -51,13 +51,13 @@ namespace ZallaNix.Tests.Tools
             }
             double Rating(string type) => Symbol(loaded, type).LookupParameter("Rating").AsDouble();
 
-            var result = await FamilyDocs.Ok("manage_families", """{"op":"load_into_project","familyDocument":"Receptacle"}""");
+            var result = await RevitSession.Ok("manage_families", """{"op":"load_into_project","familyDocument":"Receptacle"}""");
             Assert.Equal(loaded.Id.Value, (long)result["familyId"]);
             Assert.Equal(new[] { "A", "B", "C" }, result["symbols"].Select(s => (string)s["name"]));
             Assert.Equal(20d, Rating("A"));
             Assert.Equal(99d, Rating("C"));
 
-            await FamilyDocs.Ok("manage_families", """{"op":"load_into_project","overwriteParameterValues":true}""");
+            await RevitSession.Ok("manage_families", """{"op":"load_into_project","overwriteParameterValues":true}""");
             Assert.Equal(99d, Rating("A"));
         }
 
@@ -66,13 +66,13 @@ namespace ZallaNix.Tests.Tools
         {
             using var revit = new RevitSession();
             var (fam, loaded, _) = Loaded(revit);
-            await FamilyDocs.Ok("manage_families", $$"""{"op":"open_from_project","familyId":{{loaded.Id.Value}}}""");
+            await RevitSession.Ok("manage_families", $$"""{"op":"open_from_project","familyId":{{loaded.Id.Value}}}""");
 
-            var refused = await FamilyDocs.Refused("manage_families", """{"op":"close","save":true}""");
+            var refused = await RevitSession.Fail("manage_families", """{"op":"close","save":true}""");
             Assert.Equal("FamilyHasNoPath", (string)refused["data"]["kind"]);
             Assert.True(fam.IsValidObject);
 
-            var closed = await FamilyDocs.Ok("manage_families", """{"op":"close","familyDocument":"Receptacle"}""");
+            var closed = await RevitSession.Ok("manage_families", """{"op":"close","familyDocument":"Receptacle"}""");
             Assert.False((bool)closed["saved"]);
             Assert.False(fam.IsValidObject);
             Assert.DoesNotContain(fam, revit.Document.Application.Documents.Cast<Document>());
@@ -85,10 +85,10 @@ namespace ZallaNix.Tests.Tools
             var (_, loaded, _) = Loaded(revit);
             revit.Fill(doc => FamilyDocs.Open(revit, "Socket").LoadFamily(doc, null));
 
-            var renamed = await FamilyDocs.Ok("manage_families", $$"""{"op":"rename","familyId":{{Symbol(loaded, "A").Id.Value}},"newName":"Outlet"}""");
+            var renamed = await RevitSession.Ok("manage_families", $$"""{"op":"rename","familyId":{{Symbol(loaded, "A").Id.Value}},"newName":"Outlet"}""");
             Assert.Equal("Receptacle", (string)renamed["previousName"]);
             Assert.Equal("Outlet", loaded.Name);
-            var taken = await FamilyDocs.Refused("manage_families", """{"op":"rename","familyName":"Outlet","newName":"socket"}""");
+            var taken = await RevitSession.Fail("manage_families", """{"op":"rename","familyName":"Outlet","newName":"socket"}""");
             Assert.Equal("FamilyNameExists", (string)taken["data"]["kind"]);
             Assert.Equal("Outlet", loaded.Name);
         }
@@ -100,11 +100,11 @@ namespace ZallaNix.Tests.Tools
             var (_, loaded, _) = Loaded(revit);
             revit.Fill(doc => FamilyDocs.Open(revit, "Lamp", BuiltInCategory.OST_LightingFixtures).LoadFamily(doc, null));
 
-            var symbols = await FamilyDocs.Ok("list_family_symbols", """{"category":"OST_ElectricalFixtures"}""");
+            var symbols = await RevitSession.Ok("list_family_symbols", """{"category":"OST_ElectricalFixtures"}""");
             Assert.Equal(loaded.GetFamilySymbolIds().Select(id => id.Value).OrderBy(v => v), symbols["symbols"].Select(s => (long)s["symbolId"]));
             Assert.All(symbols["symbols"], s => Assert.Equal("Receptacle", (string)s["familyName"]));
 
-            var families = await FamilyDocs.Ok("list_family_symbols", """{"detail":"families"}""");
+            var families = await RevitSession.Ok("list_family_symbols", """{"detail":"families"}""");
             Assert.Equal(new[] { "Lamp:2", "Receptacle:2" }, families["families"].Select(f => (string)f["familyName"] + ":" + (int)f["typeCount"]));
         }
 
@@ -115,7 +115,7 @@ namespace ZallaNix.Tests.Tools
             var (_, loaded, level) = Loaded(revit);
             var symbol = Symbol(loaded, "B");
 
-            var placed = await FamilyDocs.Ok("insert_family_instance", "{\"request\":{\"symbolId\":" + symbol.Id.Value + ",\"levelId\":" + level.Id.Value + ",\"location\":{\"x\":5,\"y\":6,\"z\":0}}}");
+            var placed = await RevitSession.Ok("insert_family_instance", "{\"request\":{\"symbolId\":" + symbol.Id.Value + ",\"levelId\":" + level.Id.Value + ",\"location\":{\"x\":5,\"y\":6,\"z\":0}}}");
             var instance = (FamilyInstance)revit.Document.GetElement(new ElementId((long)placed["elementId"]));
             Assert.Equal(symbol.Id, instance.Symbol.Id);
             Assert.Equal(level.Id, instance.LevelId);
@@ -131,11 +131,11 @@ namespace ZallaNix.Tests.Tools
             string requests = "[" + Request(Symbol(loaded, "A").Id.Value, 1) + "," + Request(99999, 2) + "]";
             int Placed() => new FilteredElementCollector(revit.Document).OfClass(typeof(FamilyInstance)).GetElementCount();
 
-            var all = await FamilyDocs.Ok("insert_family_instances_batch", "{\"requests\":" + requests + "}");
+            var all = await RevitSession.Ok("insert_family_instances_batch", "{\"requests\":" + requests + "}");
             Assert.True((bool)all["rolledBack"]);
             Assert.Equal(0, Placed());
 
-            var kept = await FamilyDocs.Ok("insert_family_instances_batch", "{\"stopOnError\":false,\"requests\":" + requests + "}");
+            var kept = await RevitSession.Ok("insert_family_instances_batch", "{\"stopOnError\":false,\"requests\":" + requests + "}");
             Assert.Equal(1, (int)kept["insertedCount"]);
             Assert.Equal(1, (int)kept["failedCount"]);
             Assert.Equal(1, Placed());

@@ -10,26 +10,10 @@ using ZallaNix.Tests.McpHost;
 
 namespace ZallaNix.Tests.Tools
 {
-    /// <summary>Asking an MEP tool, and the MEP content a Revit template brings that the stand-in gives no public way to make.</summary>
+    /// <summary>The MEP content a Revit template brings that the stand-in gives no public way to make.</summary>
     internal static class MepKit
     {
         public const double Inch = 1.0 / 12;
-
-        public static async Task<JToken> Ok(string tool, string args = "{}")
-        {
-            var answer = await RevitSession.Ask(tool, args);
-            Assert.True(answer["error"] == null, answer["error"]?.ToString());
-            return answer["result"];
-        }
-
-        public static async Task<JToken> Fail(string tool, string args)
-        {
-            var answer = await RevitSession.Ask(tool, args);
-            Assert.True(answer["error"] != null, answer["result"]?.ToString());
-            return answer["error"];
-        }
-
-        public static string Kind(JToken error) => (string)error["data"]?["kind"];
 
         /// <summary>A conduit or cable tray type, as a template brings it (Revit makes them; the stand-in's constructor is not public).</summary>
         public static T NewType<T>(Document doc, string name) where T : ElementType

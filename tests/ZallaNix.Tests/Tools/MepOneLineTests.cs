@@ -5,6 +5,7 @@ using Autodesk.Revit.DB;
 using Xunit;
 using ZallaNix.Customization;
 using ZallaNix.Tests.McpHost;
+using static ZallaNix.Tests.McpHost.RevitSession;
 using static ZallaNix.Tests.Tools.MepKit;
 
 namespace ZallaNix.Tests.Tools

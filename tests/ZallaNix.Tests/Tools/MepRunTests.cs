@@ -5,6 +5,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
 using Xunit;
 using ZallaNix.Tests.McpHost;
+using static ZallaNix.Tests.McpHost.RevitSession;
 using static ZallaNix.Tests.Tools.MepKit;
 
 namespace ZallaNix.Tests.Tools

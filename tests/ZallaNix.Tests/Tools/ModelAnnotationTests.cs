@@ -3,6 +3,7 @@ using System.Threading.Tasks;
 using Autodesk.Revit.DB;
 using Xunit;
 using ZallaNix.Tests.McpHost;
+using static ZallaNix.Tests.McpHost.RevitSession;
 using static ZallaNix.Tests.Tools.ModelKit;
 
 namespace ZallaNix.Tests.Tools

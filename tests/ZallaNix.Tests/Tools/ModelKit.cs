@@ -8,24 +8,10 @@ using ZallaNix.Tests.McpHost;
 
 namespace ZallaNix.Tests.Tools
 {
-    /// <summary>Asking a Model tool and reading its answer or its refusal.</summary>
+    /// <summary>Reading a Model tool's refusal, and the families and content the Model tests set up.</summary>
     internal static class ModelKit
     {
-        public static async Task<JToken> Ok(string tool, string args)
-        {
-            var answer = await RevitSession.Ask(tool, args);
-            Assert.True(answer["error"] == null, answer["error"]?.ToString());
-            return answer["result"];
-        }
-
-        public static async Task<JToken> Fail(string tool, string args)
-        {
-            var answer = await RevitSession.Ask(tool, args);
-            Assert.True(answer["error"] != null, answer["result"]?.ToString());
-            return answer["error"];
-        }
-
-        public static string Kind(this JToken error) => (string)error["data"]?["kind"];
+        public static string Kind(this JToken error) => RevitSession.Kind(error);
 
         /// <summary>A family of the category, loaded with the given types (active), each instance carrying a length parameter "Mount Height".</summary>
         public static FamilySymbol[] Family(RevitSession revit, string name, BuiltInCategory category, params string[] types)

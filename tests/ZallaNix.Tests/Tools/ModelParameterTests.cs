@@ -7,6 +7,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using ZallaNix.Tests.McpHost;
+using static ZallaNix.Tests.McpHost.RevitSession;
 using static ZallaNix.Tests.Tools.ModelKit;
 
 namespace ZallaNix.Tests.Tools

@@ -5,6 +5,7 @@ using Autodesk.Revit.DB;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using ZallaNix.Tests.McpHost;
+using static ZallaNix.Tests.McpHost.RevitSession;
 using static ZallaNix.Tests.Tools.ModelKit;
 
 namespace ZallaNix.Tests.Tools
