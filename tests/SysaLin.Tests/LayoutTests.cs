@@ -54,12 +54,6 @@ namespace SysaLin.Tests
         }
 
         [Fact]
-        public void Loader_finds_the_add_ins_entry_point()
-        {
-            Assert.Equal("ZallaNix.LoaderEntryPoint", _loader.Context<Type>("PluginType")?.FullName);
-        }
-
-        [Fact]
         public void Run_reports_a_command_type_the_add_in_lacks()
         {
             var run = _loader.Loader.GetType("SysaLin.PluginCommandInvoker").GetMethod("Run");

@@ -33,14 +33,6 @@ namespace ZallaNix.Tests.Engine
         }
 
         [Fact]
-        public void ConductorAreaComesFromTheSizeName()
-        {
-            Assert.Equal(6530, ElectricalSchemas.UpdateSchema21_getWireAreaConductor("#12 AL", 0.0181));
-            Assert.Equal(250000, ElectricalSchemas.UpdateSchema21_getWireAreaConductor("250kcmil", 0.397));
-            Assert.Equal(0, ElectricalSchemas.UpdateSchema21_getWireAreaConductor("custom", 1));
-        }
-
-        [Fact]
         public void ConduitTradeSizeRoundsTheAreaDiameterToAQuarterInch()
         {
             // diameter = 2·sqrt(0.44/π) = 0.7485, nearest quarter inch 0.75

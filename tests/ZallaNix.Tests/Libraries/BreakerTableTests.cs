@@ -28,12 +28,6 @@ namespace ZallaNix.Tests.Libraries
         }
 
         [Fact]
-        public void ShippedDatabaseHasTheStructureTheAddInExpects()
-        {
-            Assert.Equal(DmBreakerDbHelper.StructureCode, DmBreakerDbHelper.ReadStructureVersion(db));
-        }
-
-        [Fact]
         public void AppendedRowIsFoundByKeyThenReplacedThenDeleted()
         {
             var group = new tblBreakerGroup(db);

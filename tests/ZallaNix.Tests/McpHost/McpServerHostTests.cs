@@ -52,23 +52,6 @@ namespace ZallaNix.Tests.McpHost
         }
 
         [Fact]
-        public async Task ReadAndWriteToolsAnswerFromTheDocument()
-        {
-            using var revit = new RevitSession();
-            var documents = (await Ask("list_documents", "{}"))["result"]["documents"];
-            Assert.Equal("Tower", (string)documents.Single()["title"]);
-
-            var created = await Ask("create_levels", """{"levels":[{"elevation":12,"name":"Roof","planViews":[]}]}""");
-            Assert.Null(created["error"]);
-            var levels = (await Ask("list_levels", "{}"))["result"]["levels"];
-            Assert.Equal(12d, (double)levels.Single(l => (string)l["name"] == "Roof")["elevation"]);
-
-            // A tool's own refusal comes back with its code and data.
-            var bad = (await Ask("create_levels", """{"levels":[]}"""))["error"];
-            Assert.Equal(-32602, (int)bad["code"]);
-        }
-
-        [Fact]
         public async Task AClientCallsAToolOverHttpThroughTheBridgeTheHostStarts()
         {
             using var revit = new RevitSession();

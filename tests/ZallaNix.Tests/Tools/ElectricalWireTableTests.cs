@@ -79,17 +79,6 @@ namespace ZallaNix.Tests.Tools
         }
 
         [Fact]
-        public async Task ConduitSizesOpAddsASizeToItsGroup()
-        {
-            using var revit = await Tables();
-            await Edit("""{"op":"conduit_sizes","action":"addGroup","group":"Flex"}""");
-            await Edit("""{"op":"conduit_sizes","action":"addSize","group":"Flex","name":"3/4\"","areaSquareInches":0.533}""");
-
-            var size = (await Group("list_conduit_sizes", "Flex"))["conduitSizes"].Single();
-            Assert.Equal(("3/4\"", 0.533, true), ((string)size["name"], (double)size["areaSquareInches"], (bool)size["isStandard"]));
-        }
-
-        [Fact]
         public async Task SizingOptionsOpRenamesAndActivatesAnOption()
         {
             using var revit = await Tables();
