@@ -203,12 +203,13 @@ namespace ZallaNix
         public static string CleanExceptionStackTrace(string trace) => Regex.Replace(trace ?? "", @" in [^\r\n]*:line (\d+)", " line $1");
 
         // The product's values live under HKCU\Software\DorleRa Software\<product>. Where there is
-        // no registry, reads give the default and writes do nothing.
+        // no registry, they live in this process only, stored as the registry stores them.
         private static string RegKey => @"Software\DorleRa Software\" + MCP.McpServerHost.Product;
+        private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, object> NoRegistry = new System.Collections.Concurrent.ConcurrentDictionary<string, object>();
 
         private static object RegGet(string name, bool bMachine = false)
         {
-            if (!OperatingSystem.IsWindows()) return null;
+            if (!OperatingSystem.IsWindows()) return bMachine ? null : NoRegistry.TryGetValue(name, out object v) ? v : null;
             using RegistryKey key = (bMachine ? Registry.LocalMachine : Registry.CurrentUser).OpenSubKey(RegKey);
             return key?.GetValue(name);
         }
@@ -240,7 +241,7 @@ namespace ZallaNix
         /// <summary>Stores yes/no and int as DWORD, long as QWORD and anything else as text.</summary>
         public static void RegPut(string name, object value)
         {
-            if (!OperatingSystem.IsWindows()) return;
+            if (!OperatingSystem.IsWindows()) { NoRegistry[name] = value is bool b ? (b ? 1 : 0) : value is int || value is long ? value : Convert.ToString(value, CultureInfo.InvariantCulture) ?? ""; return; }
             using RegistryKey key = Registry.CurrentUser.CreateSubKey(RegKey);
             switch (value)
             {

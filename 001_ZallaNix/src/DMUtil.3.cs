@@ -49,7 +49,7 @@ namespace ZallaNix
         public static double RotateBelow(double angle)
         {
             double below = angle - Math.PI / 2;
-            if (Math.Sin(below) > 1e-9) below += Math.PI;
+            if (Math.Sin(below) > 1e-9 || Math.Sin(below) > -1e-9 && Math.Cos(below) < 0) below += Math.PI;
             return Normalize(below);
         }
 

@@ -528,9 +528,13 @@ namespace ZallaNix
             DMUtil.SetParam(panel, DMP.DMEN_Panel_MainDisconnectFrameSize, iFrame);
             DMUtil.SetParam(panel, DMP.DMET_Panel_MainDisconnectFrameSize, iFrame > 0 ? iFrame.ToString() : "", true);
 
+            breakerOps?.UpdateEquipmentParameters(panel, infoPanel, false, 1);
             List<ElectricalSystem> feeders = FindFeeders(panel);
             for (int n = 1; n <= 2; n++)
+            {
                 UpdateFeederParameters(panel, infoPanel, feeders.Count >= n ? feeders[n - 1] : null, n, bDMCircuitDescriptions, tagOptions, ref bDisplayError);
+                breakerOps?.UpdateEquipmentParameters(panel, infoPanel, true, n);
+            }
         }
 
         /// <summary>Source, callout and sizes of one feeder, on the panel and on the feeder circuit.</summary>
@@ -567,21 +571,18 @@ namespace ZallaNix
             DMUtil.SetParam(panel, b2 ? DMP.DMET_Feeder2_ConduitSize : DMP.DMET_Feeder1_ConduitSize, sConduitSize, true);
             DMUtil.SetParam(panel, b2 ? DMP.DMET_Feeder2_GroundWireSize : DMP.DMET_Feeder1_GroundWireSize, sGround, true);
             DMUtil.SetParam(panel, b2 ? DMP.DMET_Feeder2_NeutralWireSize : DMP.DMET_Feeder1_NeutralWireSize, sNeutral, true);
-            if (b2)
-            {
-                DMUtil.SetParam(panel, DMP.DMET_Feeder2_WireCallout, sFeeder, true);
-                DMUtil.SetParam(panel, DMP.DMET_Feeder2_WireCalloutCompact, sCompact, true);
-                DMUtil.SetParam(panel, DMP.DMET_Feeder2_ConduitFill, sConduitFill, true);
-                DMUtil.SetParam(panel, DMP.DMET_Feeder2_ParallelRuns, Options.filter(panel, Circuit.ParallelRunsString(panel, iParallelRuns)), true);
-                DMUtil.SetParam(panel, DMP.DMET_Feeder2_TripSize, iTrip > 0 ? iTrip.ToString() : "", true);
-                DMUtil.SetParam(panel, DMP.DMEN_Feeder2_TripSize, iTrip);
-                DMUtil.SetParam(panel, DMP.DMEN_Feeder2_ConduitFill, dConduitFill);
-                DMUtil.SetParam(panel, DMP.DMEN_Feeder2_ParallelRuns, iParallelRuns);
-                DMUtil.SetParam(panel, DMP.DMEN_Feeder2_ConductorWireArea, DMUtil.sqIntoSqFt(dConductorArea));
-                DMUtil.SetParam(panel, DMP.DMEN_Feeder2_ConduitArea, DMUtil.sqIntoSqFt(dConduitArea));
-                DMUtil.SetParam(panel, DMP.DMEN_Feeder2_GroundWireArea, DMUtil.sqIntoSqFt(dGroundArea));
-                DMUtil.SetParam(panel, DMP.DMEN_Feeder2_NeutralWireArea, DMUtil.sqIntoSqFt(dNeutralArea));
-            }
+            DMUtil.SetParam(panel, b2 ? DMP.DMET_Feeder2_WireCallout : DMP.DMET_Feeder_WireCallout, sFeeder, true);
+            DMUtil.SetParam(panel, b2 ? DMP.DMET_Feeder2_WireCalloutCompact : DMP.DMET_Feeder_WireCalloutCompact, sCompact, true);
+            DMUtil.SetParam(panel, b2 ? DMP.DMET_Feeder2_ConduitFill : DMP.DMET_Feeder_ConduitFill, sConduitFill, true);
+            DMUtil.SetParam(panel, b2 ? DMP.DMET_Feeder2_ParallelRuns : DMP.DMET_Feeder_ParallelRuns, Options.filter(panel, Circuit.ParallelRunsString(panel, iParallelRuns)), true);
+            DMUtil.SetParam(panel, b2 ? DMP.DMET_Feeder2_TripSize : DMP.DMET_Feeder_TripSize, iTrip > 0 ? iTrip.ToString() : "", true);
+            DMUtil.SetParam(panel, b2 ? DMP.DMEN_Feeder2_TripSize : DMP.DMEN_Feeder_TripSize, iTrip);
+            DMUtil.SetParam(panel, b2 ? DMP.DMEN_Feeder2_ConduitFill : DMP.DMEN_Feeder_ConduitFill, dConduitFill);
+            DMUtil.SetParam(panel, b2 ? DMP.DMEN_Feeder2_ParallelRuns : DMP.DMEN_Feeder_ParallelRuns, iParallelRuns);
+            DMUtil.SetParam(panel, b2 ? DMP.DMEN_Feeder2_ConductorWireArea : DMP.DMEN_Feeder_ConductorWireArea, DMUtil.sqIntoSqFt(dConductorArea));
+            DMUtil.SetParam(panel, b2 ? DMP.DMEN_Feeder2_ConduitArea : DMP.DMEN_Feeder_ConduitArea, DMUtil.sqIntoSqFt(dConduitArea));
+            DMUtil.SetParam(panel, b2 ? DMP.DMEN_Feeder2_GroundWireArea : DMP.DMEN_Feeder_GroundWireArea, DMUtil.sqIntoSqFt(dGroundArea));
+            DMUtil.SetParam(panel, b2 ? DMP.DMEN_Feeder2_NeutralWireArea : DMP.DMEN_Feeder_NeutralWireArea, DMUtil.sqIntoSqFt(dNeutralArea));
 
             DmFeederTags.QuickFind(panel, out string sFeederId, out int ixFeederTagGroup, b2 ? "2" : "");
             double dVoltageDrop = DMUtil.GetParamDouble(panel, b2 ? DMP.DMEN_VoltageDrop_Feeder2 : DMP.DMEN_VoltageDrop_Feeder1);

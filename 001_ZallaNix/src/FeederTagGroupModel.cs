@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
 using ZallaNix.UIForm.Custom;
@@ -11,6 +12,9 @@ namespace ZallaNix
     /// </summary>
     public class FeederTagGroupModel : IDataErrorInfoTsv, IEquatable<FeederTagGroupModel>
     {
+        private const string ERROR_FIELD_BLANK = "This field cannot be blank.";
+        private const string ERROR_NAME_DUPLICATE = "That group already exists.";
+
         public FeederTagGroupModel(TsvRowMap rowMap) : base(rowMap)
         {
         }
@@ -31,14 +35,50 @@ namespace ZallaNix
         public string Name
         {
             get { return _name; }
-            set { if (_name != value) { _name = value; RaisePropertyChanged("Name"); } }
+            set
+            {
+                if (_name != value)
+                {
+                    _name = value;
+                    ValidateName();
+                    RaisePropertyChanged("Name");
+                }
+            }
         }
 
-        [TsvColumnName("sFeederIdGraphic")]
-        public string FeederIdGraphic { get; set; } = "";
+        /// <summary>
+        /// The other names are those of the list the group is in (its Parent). Names are compared
+        /// exactly, as FeederTagList finds groups by name.
+        /// </summary>
+        private void ValidateName()
+        {
+            ClearErrors("Name");
+            if (string.IsNullOrEmpty(Name))
+            {
+                AddError("Name", ERROR_FIELD_BLANK);
+            }
+            else if (Parent is IEnumerable<FeederTagGroupModel> groups && groups.Any(a => !ReferenceEquals(a, this) && a.Name == Name))
+            {
+                AddError("Name", ERROR_NAME_DUPLICATE);
+            }
+        }
 
+        // Both raise a change so the group grid shows a graphic picked with Edit.
+        private string _feederIdGraphic = "";
+        [TsvColumnName("sFeederIdGraphic")]
+        public string FeederIdGraphic
+        {
+            get { return _feederIdGraphic; }
+            set { if (_feederIdGraphic != value) { _feederIdGraphic = value; RaisePropertyChanged("FeederIdGraphic"); } }
+        }
+
+        private string _feederIdType = "";
         [TsvColumnName("sFeederIdType")]
-        public string FeederIdType { get; set; } = "";
+        public string FeederIdType
+        {
+            get { return _feederIdType; }
+            set { if (_feederIdType != value) { _feederIdType = value; RaisePropertyChanged("FeederIdType"); } }
+        }
 
         /// <summary>Takes the first feeder ID graphic and its default type, as the document
         /// defaults of the other one-line graphics are taken.</summary>
@@ -53,8 +93,13 @@ namespace ZallaNix
             }
         }
 
-        /// <summary>A copy to edit without touching this group.</summary>
-        public FeederTagGroupModel DeepCopy() => (FeederTagGroupModel)MemberwiseClone();
+        /// <summary>A copy to edit without touching this group: a new record, so it shares neither
+        /// the errors nor the change listeners of this one.</summary>
+        public FeederTagGroupModel DeepCopy() => new FeederTagGroupModel
+        {
+            IsCreated = IsCreated, IxFeederTagGroup = IxFeederTagGroup, SxFeederTagGroup = SxFeederTagGroup,
+            Name = Name, FeederIdGraphic = FeederIdGraphic, FeederIdType = FeederIdType
+        };
 
         public override string ToString() => Name;
 

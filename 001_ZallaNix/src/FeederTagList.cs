@@ -1217,13 +1217,14 @@ namespace ZallaNix
 
         /// <summary>
         /// True when the groups and tags hold the same records as this list: same keys, names,
-        /// graphics, ids and groups, in any order.
+        /// graphics, ids and tag group names, in any order.
         /// </summary>
         public bool ListsEqual(FeederTagGroupModel[] groups, FeederTagModel[] tags)
         {
             return groups.Length == TagGroups.Count && tags.Length == Tags.Count &&
                 groups.All(g => TagGroups.Any(a => a.Name == g.Name && a.FeederIdGraphic == g.FeederIdGraphic && a.FeederIdType == g.FeederIdType)) &&
-                tags.All(t => Tags.Any(a => a.Equals(t) && a.FeederId == t.FeederId && a.IxFeederTagGroup == t.IxFeederTagGroup));
+                tags.All(t => Tags.Any(a => a.Equals(t) && a.FeederId == t.FeederId &&
+                    TagGroups.FirstOrDefault(g => g.IxFeederTagGroup == a.IxFeederTagGroup)?.Name == groups.FirstOrDefault(g => g.IxFeederTagGroup == t.IxFeederTagGroup)?.Name));
         }
 
         /// <summary>

@@ -54,7 +54,7 @@ namespace ZallaNix {
             out double dEffectiveZ, ref bool bDisplayError) {
             dEffectiveZ = DistributionEquipment.GetFeederEffectiveZ(infoPanel, panel, iFeederNumber, ref bDisplayError);
             double dLength = DistributionEquipment.GetFeederLength(panel, infoPanel, feeder, iFeederNumber);
-            return Percent(Amps(feeder, "bVoltageDrop80Feeder"), dEffectiveZ, dLength,
+            return Percent(Amps(feeder, Options.bVoltageDrop80Feeder), dEffectiveZ, dLength,
                 DistributionEquipment.GetVoltageVoltageDrop(panel, feeder), feeder.PolesNumber == 3);
         }
 
@@ -106,8 +106,9 @@ namespace ZallaNix {
         }
 
         /// <summary>
-        /// Calculates and writes the panel's feeder, transformer, worst branch circuit and total
-        /// drops. The branch circuits must have been calculated first. Needs an open transaction.
+        /// Calculates and writes the panel's feeder (also on each feeder circuit), transformer, worst
+        /// branch circuit and total drops, and keeps the running feeder drops in the panel's info.
+        /// The branch circuits must have been calculated first. Needs an open transaction.
         /// </summary>
         public static void Calculate(FamilyInstance panel, ref bool bDisplayError) {
             if (panel == null)
@@ -122,7 +123,16 @@ namespace ZallaNix {
                 Running up = FromSource(feeders[i].BaseEquipment);
                 dFeeder[i] = FeederPercent(panel, info, feeders[i], i + 1, out dZ[i], ref bDisplayError);
                 running[i] = new Running { Ignore = up.Ignore + dFeeder[i], Include = up.Include + dFeeder[i], Reset = up.Reset + dFeeder[i] };
+                feeders[i].SetParam(DMP.DMEN_Circuit_VoltageDrop, dFeeder[i]);
+                feeders[i].SetParam(DMP.DMET_Circuit_VoltageDrop, Options.filter(feeders[i], dFeeder[i].ToString("P2")), true);
             }
+            info.SetDouble("dVoltageDropIgnore", running[0].Ignore);
+            info.SetDouble("dVoltageDropInclude", running[0].Include);
+            info.SetDouble("dVoltageDropReset", running[0].Reset);
+            info.SetDouble("dVoltageDropIgnore2", running[1].Ignore);
+            info.SetDouble("dVoltageDropInclude2", running[1].Include);
+            info.SetDouble("dVoltageDropReset2", running[1].Reset);
+            info.SaveDuringTransaction();
             panel.SetParam(DMP.DMEN_VoltageDrop_Feeder1, dFeeder[0]);
             panel.SetParam(DMP.DMET_VoltageDrop_Feeder1, Options.filter(panel, dFeeder[0].ToString("P2")), true);
             panel.SetParam(DMP.DMEN_VoltageDrop_Feeder2, dFeeder[1]);

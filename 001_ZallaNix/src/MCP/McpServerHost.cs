@@ -211,7 +211,7 @@ namespace ZallaNix.MCP
             if (ToolManifest.IsDangerousTool(method) && !ToolManifest.AreDangerousToolsEnabled())
                 throw new McpException(-32012, method + " is disabled: it needs " + Product + "'s dangerous-tools setting, which only a human can turn on (Customization > User Options).",
                     new JObject { ["kind"] = "DangerousToolsDisabled" });
-            bool readOnly = ToolManifest.IsReadOnlyTool(method);
+            bool help = OpTool.IsHelpCall(method, args), readOnly = help || ToolManifest.IsReadOnlyTool(method);
             if (!readOnly && McpReadOnly.IsReadOnly())
                 throw new McpException(-32011, Product + " MCP is in READ-ONLY mode, so " + method + " (a model-modifying tool) is blocked. Only a human can change it, in Customization > User Options.",
                     new JObject { ["kind"] = "ReadOnly" });
@@ -221,6 +221,9 @@ namespace ZallaNix.MCP
             JToken result;
             try
             {
+                // The call's units are bound to its target document on Revit's thread before the tool reads its arguments.
+                if (!help && !AsyncJob.IsRunning)
+                    await RevitDispatcher.RunAsync(uiapp => { try { DocumentTarget.ResolveAny(uiapp, args); } catch { } }).WaitAsync(TimeSpan.FromSeconds(seconds)).ConfigureAwait(false);
                 result = await handler(args ?? new JObject()).WaitAsync(TimeSpan.FromSeconds(seconds)).ConfigureAwait(false);
             }
             catch (TimeoutException)

@@ -80,8 +80,8 @@ namespace ZallaNix.MCP.Tools
 
         // ---- call scope ----------------------------------------------------------
 
-        /// <summary>The unit state of the calling flow (a new one when it has none), handed to a request built on it.</summary>
-        public static CallState CaptureCall() => State ?? new CallState();
+        /// <summary>The unit state of the calling flow (a new one, kept on the flow, when it has none), handed to a request built on it.</summary>
+        public static CallState CaptureCall() => State ?? (_flow.Value = new CallState());
 
         /// <summary>Makes <paramref name="call"/> current on Revit's thread until disposed. A call with
         /// no bound document reads in the active document's units.</summary>

@@ -13,10 +13,11 @@ namespace ZallaNix.UIForm
 
             LicenseActivateViewModel vm = new LicenseActivateViewModel(doc);
             // The view model asks for focus and closing through events, so it never holds a
-            // reference to the window or its controls.
+            // reference to the window or its controls. It closes only once a licence is installed
+            // or a maintenance word has run, so closing accepts the dialog.
             vm.FocusLicenseCodeRequested += (s, e) => this.FocusAndSelect(this.textLicenseCode);
             vm.FocusPasswordRequested += (s, e) => this.FocusAndSelect(this.textPassword);
-            vm.CloseRequested += (s, e) => this.Close();
+            vm.CloseRequested += (s, e) => this.DialogResult = true;
 
             this.DataContext = vm;
             WPFUtil.SetRevitAsOwner(this);

@@ -389,6 +389,14 @@ namespace ZallaNix.UIForm
         #endregion
 
         #region DialogOwner
+        /// <summary>
+        /// Bound to a view model's DialogResult, closes the dialog with that result once it is set.
+        /// </summary>
+        public static readonly DependencyProperty DialogResultProperty = DependencyProperty.RegisterAttached("DialogResult", typeof(bool?), typeof(WPFUtil),
+            new PropertyMetadata(null, (d, e) => { if (d is Window window && e.NewValue != null) window.DialogResult = (bool?)e.NewValue; }));
+        public static void SetDialogResult(Window window, bool? value) => window.SetValue(DialogResultProperty, value);
+        public static bool? GetDialogResult(Window window) => (bool?)window.GetValue(DialogResultProperty);
+
         public static void SetRevitAsOwner(this Window window)
         {
             WindowInteropHelper helper = new WindowInteropHelper(window);

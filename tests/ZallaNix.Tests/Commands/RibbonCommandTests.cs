@@ -10,6 +10,7 @@ namespace ZallaNix.Tests.Commands
     /// clearing DMThread.currentForm names a WinForms type, and the licence check names the WPF
     /// activation window. What remains is the test of the document kind that comes first.
     /// </summary>
+    [Collection("Revit")]
     public class RibbonCommandTests
     {
         private static Result Run(IExternalCommand command, Document doc)

@@ -4,6 +4,7 @@ using Xunit;
 namespace ZallaNix.Tests.Engine
 {
     /// <summary>Arc flash inputs: electrode gap and working distance, and the energy units.</summary>
+    [Collection("Revit")]
     public class ArcFlashTests
     {
         static DMElementInfo NewPanelInfo()

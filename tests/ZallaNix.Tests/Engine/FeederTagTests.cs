@@ -53,6 +53,24 @@ namespace ZallaNix.Tests.Engine
         }
 
         [Fact]
+        public void ListsNumberingTheSameGroupsApartAreEqual()
+        {
+            FeederTagList List(params string[] groups)
+            {
+                var list = new FeederTagList(null, false, true);
+                foreach (string name in groups)
+                    list.AddGroup(name, "DME-ID", "Round");
+                list.FindGroup("Power", out FeederTagGroupModel power);
+                list.Tags.Add(new FeederTagModel { IxFeederTag = 1, IxFeederTagGroup = power.IxFeederTagGroup, FeederDescription = "4 #2", FeederId = "A1", Ampacity = 100 });
+                return list;
+            }
+            FeederTagList doc = List("Lighting", "Power"), master = List("Power", "Lighting");
+            Assert.True(doc.ListsEqual(master));
+            master.Tags[0].IxFeederTagGroup = 2;
+            Assert.False(doc.ListsEqual(master));
+        }
+
+        [Fact]
         public void KeyIgnoresSpacesInTheDescription()
         {
             Assert.Equal("100|4#2|True", FeederTagModel.GetSx(100, "4 #2", true));

@@ -4,9 +4,12 @@ using System.Linq;
 using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
+using Autodesk.Revit.DB;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using ZallaNix.Customization;
 using ZallaNix.MCP;
+using static ZallaNix.Tests.Tools.ModelKit;
 
 namespace ZallaNix.Tests.McpHost
 {
@@ -49,6 +52,34 @@ namespace ZallaNix.Tests.McpHost
             var refused = (await Ask(gated, "{}"))["error"];
             Assert.Equal(-32012, (int)refused["code"]);
             Assert.Equal("DangerousToolsDisabled", (string)refused["data"]["kind"]);
+        }
+
+        [Fact]
+        public async Task AFirstCallReadsItsLengthsInItsDocumentsUnits()
+        {
+            using var revit = new RevitSession();
+            var box = Place(revit, Family(revit, "Box", BuiltInCategory.OST_GenericModel, "A")[0], XYZ.Zero);
+            await RevitSession.Ok("edit_project_settings", """{"op":"units","specs":[{"spec":"Length","unit":"Meters"}]}""");
+
+            await RevitSession.Ok("transform_elements", $$"""{"op":"move","elementIds":[{{box.Id.Value}}],"translation":{"x":1,"y":0} }""");
+            Assert.Equal(1 / 0.3048, ((LocationPoint)box.Location).Point.X, 6);
+        }
+
+        [Fact]
+        public async Task ReadOnlyModeAnswersOpHelpAndRefusesTheOtherOps()
+        {
+            bool was = UserOptions.McpReadOnly;
+            UserOptions.McpReadOnly = true;
+            try
+            {
+                Assert.True(McpReadOnly.IsReadOnly(), "read-only mode did not switch on");
+                Assert.NotEmpty((await RevitSession.Ok("edit_circuits", """{"op":"help"}"""))["ops"]);
+                Assert.Equal("ReadOnly", RevitSession.Kind(await RevitSession.Fail("edit_circuits", """{"op":"create"}""")));
+            }
+            finally
+            {
+                UserOptions.McpReadOnly = was;
+            }
         }
 
         [Fact]

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -12,7 +13,8 @@ namespace ZallaNix.Tests.Tools
 {
     /// <summary>
     /// The one-line tools as far as they run here: most reach DistributionEquipment, whose static
-    /// state names a WindowsBase type that does not exist at run time on this platform.
+    /// state names a WindowsBase type that does not exist at run time on this platform. The
+    /// single-line graphic reads of a family document do not.
     /// </summary>
     [Collection("Revit")]
     public class MepOneLineTests
@@ -27,28 +29,78 @@ namespace ZallaNix.Tests.Tools
             return view;
         });
 
-        [Fact]
-        public async Task ListFeederGraphicsReadsTheCatalogInTheCustomizationFolder()
+        /// <summary>Runs <paramref name="body"/> with a feeder catalog of two groups in the customization folder, then puts back what was there.</summary>
+        private static async Task WithFeeders(Func<Task> body)
         {
-            using var s = new RevitSession("Mep feeder catalog");
-            Diagram(s);
             string path = Path.Combine(UserOptions.CustomizationPath(), OneLineDiagram.FeedersFileName);
             byte[] kept = File.Exists(path) ? File.ReadAllBytes(path) : null;
-            File.WriteAllText(path, "*META\tfeeders\nVERSION\t1\nTYPE\t1\tBreakers\tOCP\nGRAPHIC\tBreaker\tOCP-Breaker.rfa\t1\n"
-                + "TYPE\t2\tTags\tID\nGRAPHIC\tHex Tag\tID-Hex.rfa\t2\n");
+            File.WriteAllText(path, "*META\tfeeders\nVERSION\t1\nTYPE\t1\tBreakers\tOCP\nGRAPHIC\tBreaker\tOCP-Breaker\t1\n"
+                + "TYPE\t2\tTags\tID\nGRAPHIC\tHex Tag\tID-Hex\t2\n");
             try
             {
-                var list = await Ok("list_feeder_graphics", "{\"graphic\":\"hex tag\"}");
-                Assert.Equal(new[] { "ocp", "feederId" }, list["groups"].Select(g => (string)g["kind"]));
-                Assert.Equal("OCP-Breaker.rfa", (string)list["groups"][0]["graphics"].Single()["file"]);
-                Assert.Equal("ID-Hex.rfa", (string)list["graphic"]["file"]);
-                Assert.Equal("GraphicNotFound", Kind(await Fail("list_feeder_graphics", "{\"graphic\":\"Fuse\"}")));
+                await body();
             }
             finally
             {
                 if (kept == null) File.Delete(path);
                 else File.WriteAllBytes(path, kept);
             }
+        }
+
+        /// <summary>An open equipment family whose type Standard the product has numbered, with the detail family OCP-Breaker loaded in it.</summary>
+        private static void PanelFamily(RevitSession s)
+        {
+            var fam = new Document(s.Document.Application, "Panelboard", true);
+            using var t = new Transaction(fam, "family");
+            t.Start();
+            fam.OwnerFamily.FamilyCategory = fam.Settings.Categories.get_Item(BuiltInCategory.OST_ElectricalEquipment);
+            fam.FamilyManager.NewType("Standard");
+            var info = ElementInfo.GetFamilyInfo(fam.OwnerFamily);
+            info.SetInt(DMFamily.TypeName("Standard"), 1);
+            info.SaveDuringTransaction();
+            Symbol(fam, "OCP-Breaker", BuiltInCategory.OST_DetailComponents);
+            t.Commit();
+        }
+
+        [Fact]
+        public async Task ListFeederGraphicsReadsTheCatalogInTheCustomizationFolder()
+        {
+            using var s = new RevitSession("Mep feeder catalog");
+            Diagram(s);
+            await WithFeeders(async () =>
+            {
+                var list = await Ok("list_feeder_graphics", "{\"graphic\":\"hex tag\"}");
+                Assert.Equal(new[] { "ocp", "feederId" }, list["groups"].Select(g => (string)g["kind"]));
+                Assert.Equal("OCP-Breaker", (string)list["groups"][0]["graphics"].Single()["file"]);
+                Assert.Equal("ID-Hex", (string)list["graphic"]["file"]);
+                Assert.Equal("GraphicNotFound", Kind(await Fail("list_feeder_graphics", "{\"graphic\":\"Fuse\"}")));
+            });
+        }
+
+        [Fact]
+        public async Task ListSingleLineGraphicsListsAFamilySlotsGraphicsAfterNone()
+        {
+            using var s = new RevitSession("Mep family graphics");
+            PanelFamily(s);
+            await WithFeeders(async () =>
+            {
+                var graphics = (await Ok("list_single_line_graphics", "{\"slot\":\"ocp\"}"))["graphics"];
+                Assert.Equal(new[] { "None", "Breaker" }, graphics.Select(g => (string)g["graphic"]));
+                Assert.Equal(("Breakers", "OCP-Breaker"), ((string)graphics[1]["group"], (string)graphics[1]["file"]));
+            });
+        }
+
+        [Fact]
+        public async Task ListSingleLineTypesListsTheTypesOfTheGraphicsFamily()
+        {
+            using var s = new RevitSession("Mep family graphic types");
+            PanelFamily(s);
+            await WithFeeders(async () =>
+            {
+                var types = await Ok("list_single_line_types", "{\"slot\":\"ocp\",\"graphic\":\"Breaker\"}");
+                Assert.Equal("OCP-Breaker", (string)types["file"]);
+                Assert.Equal("Standard", (string)types["types"].Single());
+            });
         }
 
         [Fact]

@@ -7,6 +7,7 @@ using ZallaNix.UIForm;
 namespace ZallaNix.Tests.UI
 {
     /// <summary>A row of the override review: its export columns and its comment.</summary>
+    [Collection("Revit")]
     public class QualityControlRowTests
     {
         class FakeRow : IQuality_ControlRow

@@ -7,6 +7,7 @@ using XfmrSizeList = ZallaNix.UIForm.XfmrSize.XfmrSizeList;
 namespace ZallaNix.Tests.UI
 {
     /// <summary>The transformer size editor: sizes per voltage, unique kVA, and the next size offered.</summary>
+    [Collection("Revit")]
     public class SizeEditTests
     {
         static EditXfmrSizeModel NewModel()

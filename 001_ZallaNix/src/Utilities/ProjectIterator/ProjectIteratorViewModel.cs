@@ -43,12 +43,13 @@ namespace ZallaNix.Utilities.ProjectIterator
         public ICommand RunCommand =>
             _runCommand ?? (_runCommand = new RelayCommand(p => Run(), p => SelectedExecutable != null && Directory.Exists(Folder)));
 
-        /// <summary>The .rfa and .rvt files under Folder, subfolders included.</summary>
+        /// <summary>The .rfa and .rvt files under Folder, subfolders included, without Revit's backups (name.0001.rvt).</summary>
         private List<string> Files()
         {
             return Directory.EnumerateFiles(Folder, "*", SearchOption.AllDirectories)
                 .Where(f => Path.GetExtension(f).Equals(".rfa", StringComparison.OrdinalIgnoreCase)
                          || Path.GetExtension(f).Equals(".rvt", StringComparison.OrdinalIgnoreCase))
+                .Where(f => !System.Text.RegularExpressions.Regex.IsMatch(Path.GetFileNameWithoutExtension(f), @"\.\d{4}$"))
                 .OrderBy(f => f)
                 .ToList();
         }
