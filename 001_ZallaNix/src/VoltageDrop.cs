@@ -106,7 +106,7 @@ namespace ZallaNix {
         }
 
         /// <summary>
-        /// Calculates and writes the panel's feeder (also on each feeder circuit), transformer, worst
+        /// Calculates and writes the panel's feeder (also on each feeder circuit, with the total), transformer, worst
         /// branch circuit and total drops, and keeps the running feeder drops in the panel's info.
         /// The branch circuits must have been calculated first. Needs an open transaction.
         /// </summary>
@@ -145,6 +145,11 @@ namespace ZallaNix {
             double dMaxCircuit = SetMaxCircuit(panel);
             DistributionEquipment.SetVoltageDrop(panel, running[0].Ignore, running[0].Include, running[0].Reset, feeders.Count > 1,
                 running[1].Ignore, running[1].Include, running[1].Reset, dMaxCircuit, dZ[0], dZ[1]);
+            double dTotal = DMUtil.GetParamDouble(panel, DMP.DMEN_VoltageDrop_Feeder);
+            foreach (ElectricalSystem feeder in feeders.Take(2)) {
+                feeder.SetParam(DMP.DMEN_Circuit_VoltageDrop_Total, dTotal);
+                feeder.SetParam(DMP.DMET_Circuit_VoltageDrop_Total, Options.filter(feeder, dTotal.ToString("P2")), true);
+            }
         }
 
         /// <summary>Writes the panel's branch circuit with the largest drop and returns that drop.</summary>
