@@ -425,7 +425,7 @@ namespace ZallaNix.UIForm
         }
 
         // FEEDER2
-        public bool AmbientTemp2IsVisible => SelectedPanelsHaveCustomFeeder == false;
+        public bool AmbientTemp2IsVisible => SelectedPanelsHaveCustomFeeder2 == false;
 
         public List<string> AmbientTemp2ItemSource
         {
