@@ -994,13 +994,13 @@ namespace ZallaNix
             {
                 // Lee Method or voltage out of range
                 double L = tcc.TripTime(panel, Bolted, true) * 1000; // in ms
-                // The Lee formula: E = 2.142e6 × V(kV) × Ibf(kA) × t(ms) / D(mm)². Working
+                // The Lee formula: E = 2.142e6 × V(kV) × Ibf(kA) × t(s) / D(mm)². Working
                 // distance D is squared, so halving D quadruples E.
-                double E = 2.142E6 * Voc * Bolted * (L / (D * D));
+                double E = 2.142E6 * Voc * Bolted * (L / 1000.0 / (D * D));
                 // Dprime is the distance at which the same formula gives an energy of 5: D =
                 // √(2.142e6 × V × I × t / 5).
                 double Dprime = Math.Sqrt(2.142E6 * Voc * Bolted
-                    * (L / 5.0));
+                    * (L / 1000.0 / 5.0));
                 double TripTimeAtMaximumCurrent = L / 1000.0;
                 double TripTimeAtReducedCurrent = L / 1000.0;
                 // L is reused from here on as a time in seconds, matching the IEEE branch, which
