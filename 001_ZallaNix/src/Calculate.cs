@@ -784,8 +784,8 @@ namespace ZallaNix
                             def.GetField(fieldPlace).ColumnHeading = "FILTER";
                             def.GetField(fieldPlace).IsHidden = true;
                             // Only rows whose filter value is not 1 are listed.
-                            // CompareBreakerSizes writes 1 for a circuit whose values changed and
-                            // 0 otherwise.
+                            // CompareBreakerSizes writes 0 for a circuit whose values changed and
+                            // 1 otherwise.
                             def.AddFilter(new ScheduleFilter(def.GetField(fieldPlace).FieldId, ScheduleFilterType.NotEqual, 1));
                         }
                     }
@@ -856,16 +856,16 @@ namespace ZallaNix
                         {
                             return;
                         }
-                        // A filter of 1 marks the circuit as changed. A circuit with no stored
-                        // rating keeps 0.
-                        double iFilter = 0;
+                        // A filter of 0 marks the circuit as changed. A circuit with no stored
+                        // rating keeps 1.
+                        double iFilter = 1;
 
                         if (pTest.HasValue)
                         {
                             //if rating value and parameter don't match
                             if (electricalSystem.Rating != pTest.AsDouble())
                             {
-                                iFilter = 1;
+                                iFilter = 0;
                             }
 
                             else
@@ -880,7 +880,7 @@ namespace ZallaNix
                                     //if load name value and parameter don't match
                                     if (pTest2.AsString() != electricalSystem.LoadName)
                                     {
-                                        iFilter = 1;
+                                        iFilter = 0;
                                     }
                                 }
                             }
