@@ -85,7 +85,7 @@ namespace ZallaNix {
           // The field is restored and PropertyChanged raised anyway so bound editors redisplay the
           // old name instead of the rejected text.
           _name = prev;
-          ClearErrors(nameof(Name));
+          ValidateName();
           RaisePropertyChanged(nameof(Name));
           OnNameReverted?.Invoke();
         } else {
