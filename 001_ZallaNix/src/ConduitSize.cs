@@ -62,7 +62,7 @@ namespace ZallaNix
                 dmSize.RevitTradeSize,
                 dmSize.RevitTradeSize,
                 dmSize.RevitTradeSize,
-                GuessMinimumBendRadius(dmSize.RevitTradeSize),
+                DmUnitUtils.InchesToFeet(GuessMinimumBendRadius(DmUnitUtils.FeetToInches(dmSize.RevitTradeSize))),
                 true,
                 true);
         }
@@ -77,7 +77,7 @@ namespace ZallaNix
                 nominalValue,
                 nominalValue,
                 nominalValue,
-                GuessMinimumBendRadius(nominalValue),
+                DmUnitUtils.InchesToFeet(GuessMinimumBendRadius(DmUnitUtils.FeetToInches(nominalValue))),
                 true,
                 true);
         }
@@ -226,8 +226,8 @@ namespace ZallaNix
 
         public static Double GuessMinimumBendRadius(Double nominal)
         {
-            // The units are whatever the caller passes. ConvertToRevit passes feet, so the 2.5
-            // constant is added to a feet value as is. For example, 0.0625 ft gives 2.75.
+            // The units are whatever the caller passes. ConvertToRevit passes inches and converts
+            // the result back to feet. For example, 0.75 in gives 5.5 in.
             return (4 * nominal) + 2.5;
         }
 

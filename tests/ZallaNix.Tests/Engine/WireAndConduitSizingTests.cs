@@ -40,5 +40,12 @@ namespace ZallaNix.Tests.Engine
             Assert.Equal(2.0, ConduitSize.EstimateTradeSizeFromArea(System.Math.PI));
             Assert.Equal(0.5625, ConduitSize.GetAreaFromNominal(0.75));
         }
+
+        [Fact]
+        public void BendRadiusOfAThreeQuarterInchConduitIsInches()
+        {
+            // 4·0.75 in + 2.5 in = 5.5 in, stored in feet
+            Assert.Equal(5.5 / 12, ConduitSize.ConvertToRevit(0.75 / 12).BendRadius, 9);
+        }
     }
 }
