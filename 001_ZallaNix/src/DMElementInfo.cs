@@ -118,6 +118,9 @@ namespace ZallaNix
                     }
                 }
 
+                bDirty = false;
+                bDirtyIds = false;
+
                 element.SetModifiedTimeStamp();                
             }
         }
@@ -339,7 +342,8 @@ namespace ZallaNix
         }
 
         /// <summary>
-        /// Empties all four value maps, and the id map too when it exists. Only bDirty is set.
+        /// Empties all four value maps, and the id map too when it exists. bDirty is set, and
+        /// bDirtyIds too when the id map exists.
         /// </summary>
         public void Clear()
         {
@@ -365,6 +369,7 @@ namespace ZallaNix
                 IDictionary<string, ElementId> dictIds = table2.Get<IDictionary<string, ElementId>>(fieldIds);
                 dictIds.Clear();
                 table2.Set<IDictionary<string, ElementId>>(fieldIds, dictIds);
+                bDirtyIds = true;
             }
 
             bDirty = true;
