@@ -65,7 +65,8 @@ namespace ZallaNix
             base.OnClosing(e);
             SaveWindow();
 
-            DMThread.currentForm = formPrevious;
+            if (!e.Cancel)
+                DMThread.currentForm = formPrevious;
         }
 
         /// <summary>
