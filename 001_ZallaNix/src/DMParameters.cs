@@ -884,6 +884,7 @@ namespace ZallaNix
                     DefinitionFile df = doc.Application.OpenSharedParameterFile();
                     if (df == null)
                     {
+                        worker.JobCompleted();
                         return;
                     }
 
@@ -913,6 +914,7 @@ namespace ZallaNix
                         // message.
                         if (group_fault == null || group_arc == null || group_panel == null || group_vd == null || group_rd == null)
                         {
+                            worker.JobCompleted();
                             return;
                         }
 
