@@ -886,8 +886,8 @@ namespace ZallaNix
         public void SetField(String sFieldName, double value, ForgeTypeId dut)
         {
             Field f = schema.GetField(sFieldName);
-            // The stored value is read without dut here while the write uses dut.
-            if (table.Get<double>(f) != value)
+            // The stored value is read in dut, the same unit the write uses.
+            if (table.Get<double>(f, dut) != value)
             {
                 bDirty = true;
                 table.Set<double>(f, value, dut);
