@@ -101,9 +101,9 @@ namespace ZallaNix
                             ConnectorSet connSet = new ConnectorSet();
                             // This finds which connector belongs to the chosen feeder. Feeder
                             // order from FindFeeders does not have to match connector order.
-                            if (conn1.MEPSystem == ESs[0])
+                            if (conn1.MEPSystem?.Id == ESs[0].Id)
                                 connSet.Insert(conn1);
-                            else if (conn2.MEPSystem == ESs[0])
+                            else if (conn2.MEPSystem?.Id == ESs[0].Id)
                                 connSet.Insert(conn2);
                             else
                             {
@@ -124,9 +124,9 @@ namespace ZallaNix
                         else if (iWhichConnector == 2)
                         {
                             ConnectorSet connSet = new ConnectorSet();
-                            if (conn1.MEPSystem == ESs[1])
+                            if (conn1.MEPSystem?.Id == ESs[1].Id)
                                 connSet.Insert(conn1);
-                            else if (conn2.MEPSystem == ESs[1])
+                            else if (conn2.MEPSystem?.Id == ESs[1].Id)
                                 connSet.Insert(conn2);
                             else
                             {
@@ -334,7 +334,7 @@ namespace ZallaNix
 
             string panelName = panel.Name;
             // Without circuit numbers, the second appearance of a twice-fed panel is left out
-            // entirely, and the null goes into the parent's Items.
+            // entirely, and the parent skips the null.
             if (bDisplayCircuitNumber)
                 panelName = PanelNameForTree(panel, upstreamPanel, ref feeders);
             else if (isFed2Places)
@@ -361,7 +361,8 @@ namespace ZallaNix
                 {
                     DistributionEquipmentTreeItem treeItem = CreateDistributionEquipmentItem(fi, panel, idActivePanel, bDisplayCircuitNumber, ref detiActivePanel);
 
-                    equipmentTreeViewItem.Items.Add(treeItem);
+                    if (treeItem != null)
+                        equipmentTreeViewItem.Items.Add(treeItem);
                 }
             }
 
