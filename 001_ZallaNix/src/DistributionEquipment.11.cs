@@ -582,7 +582,7 @@ namespace ZallaNix
                 if (sMessage != "") sMessage += ", ";
                 // Names each circuit as panel name plus circuit name, for example "LP1-3", joined
                 // by commas.
-                sMessage += es.BaseEquipment.Name + "-" + es.Name;
+                sMessage += es.BaseEquipment != null ? es.BaseEquipment.Name + "-" + es.Name : es.Name;
             }
             string sIsOrAre = "is";
             if (esCircuitList.Count > 1)
