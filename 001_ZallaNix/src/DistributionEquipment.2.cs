@@ -773,10 +773,10 @@ namespace ZallaNix
             string sOld = DMUtil.GetParamString(panel, DMP.DMET_PanelTree_Label);
             if (sOld != "") // Retain spaces at front of old tree label in the label.
             {
-                // Assumes the first character is the zero-width space written by CreatePanelTree;
-                // the whitespace after it is the indent to keep.
-                string sZWS = sOld.Substring(0, 1);
-                sOld = sOld.Substring(1);
+                // A leading zero-width space written by CreatePanelTree is kept; the whitespace
+                // after it is the indent to keep.
+                string sZWS = sOld[0] == '\u200B' ? "\u200B" : "";
+                sOld = sOld.Substring(sZWS.Length);
                 // IndexOf looks up the first non-whitespace character by value, so it finds where
                 // the name begins. For an all-whitespace label FirstOrDefault returns '\0',
                 // IndexOf gives -1 and no indent is kept.
