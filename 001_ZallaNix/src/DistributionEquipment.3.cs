@@ -449,9 +449,8 @@ namespace ZallaNix
 
                 double R = 0, X = 0;
                 Circuit.GetCircuitImpedance(es, infoCircuit, out R, out X, ref bDisplayError);
-                // Unlike the feeder code above, this Vector puts R first and X second, while the
-                // other Vectors here use X first.
-                impedance += new Vector((R * length / 1000.0), (X * length / 1000.0));
+                // Like the other Vectors here, this one puts X first and R second.
+                impedance += new Vector((X * length / 1000.0), (R * length / 1000.0));
             }
             else
             {
@@ -496,8 +495,8 @@ namespace ZallaNix
 
             if (feeders.Count > 0)
             {
-                // The feeder-2 branch below writes vdTotalFeeder1, the feeder-1 value. The panel's
-                // Feeder1/Feeder2 voltage-drop values read into vdFeeder1_A are never written.
+                // The feeder-2 branch below writes the panel's Feeder2 voltage-drop value read into
+                // vdFeeder1_A. The Feeder1 value read into vdFeeder1_A is not written.
                 string sxWireOriginal = DMUtil.GetParamString(panel, DMP.DMET_Feeder1_ConductorWireSize);
                 double vdFeeder1 = DMUtil.GetParamDouble(panel, DMP.DMEN_VoltageDrop_Feeder);
                 double vdFeeder1_A = DMUtil.GetParamDouble(panel, DMP.DMEN_VoltageDrop_Feeder1);
@@ -517,8 +516,8 @@ namespace ZallaNix
 
                     feeder = feeders[1];
                     DMUtil.SetParam(feeder, DMP.DMET_Circuit_ConductorWireSize_Original, sxWireOriginal, true);
-                    DMUtil.SetParam(feeder, DMP.DMET_Circuit_VoltageDrop_Original, vdTotalFeeder1, true);
-                    DMUtil.SetParam(feeder, DMP.DMET_Circuit_VoltageDrop_Total_Original, vdTotalFeeder1, true);
+                    DMUtil.SetParam(feeder, DMP.DMET_Circuit_VoltageDrop_Original, vdTotalFeeder1_A, true);
+                    DMUtil.SetParam(feeder, DMP.DMET_Circuit_VoltageDrop_Total_Original, vdTotalFeeder1_A, true);
                 }
             }
         }
