@@ -208,7 +208,7 @@ namespace ZallaNix
                                                 // circuit itself ConductorWireSize is the bare
                                                 // sWireSize.
                                                 DMUtil.SetParam(wire, DMP.DMET_Circuit_ConductorWireSize, Options.filter(wire, Circuit.ParallelRunsString(wire, iParallelRuns) + sWireSize), true);
-                                                DMUtil.SetParam(wire, DMP.DMET_Circuit_ConductorWireSizeOnly, sWireSize, true);
+                                                DMUtil.SetParam(wire, DMP.DMET_Circuit_ConductorWireSizeOnly, sWireSizeOnly, true);
                                                 DMUtil.SetParam(wire, DMP.DMET_Circuit_ParallelRuns, Options.filter(wire, Circuit.ParallelRunsString(wire, iParallelRuns)), true);
                                                 DMUtil.SetParam(wire, DMP.DMET_Circuit_ConduitFill, sConduitFill, true);
                                                 DMUtil.SetParam(wire, DMP.DMET_Circuit_GroundWireSize, sGround, true);
