@@ -250,10 +250,10 @@ namespace ZallaNix {
             var infoFamily = ElementInfo.GetFamilyInfo(fi);
             var iDeviceType = infoFamily.GetInt("iDeviceType");
             var ixFamilyType = infoFamily.GetInt(DMFamily.TypeName(fi.Symbol.Name));
-            // This flag is read without the family type index, unlike the per-type fields below,
-            // so it decides the path for the whole family. Returns true when the family supplies
+            // This flag is read with the family type index, like the per-type fields below,
+            // so it decides the path for this family type. Returns true when the family supplies
             // the value and false when the instance does.
-            if (iDeviceType == DMDeviceType.iXFMR && infoFamily.GetInt(ElementInfo.FamilyFields.iXFMR_impedance) != FamilyOptions.iFamilySetInInstance_Yes) {
+            if (iDeviceType == DMDeviceType.iXFMR && infoFamily.GetInt(ixFamilyType, ElementInfo.FamilyFields.iXFMR_impedance) != FamilyOptions.iFamilySetInInstance_Yes) {
                 var iXFMR_impedance = infoFamily.GetInt(ixFamilyType, ElementInfo.FamilyFields.iXFMR_impedance);
                 var iXFMR_impedance_SharedParameter = infoFamily.GetInt(ixFamilyType, ElementInfo.FamilyFields.iXFMR_impedance_SharedParameter);
                 var sXFMR_impedance_SharedParameter = infoFamily.GetString(ixFamilyType, ElementInfo.FamilyFields.sXFMR_impedance_SharedParameter);
