@@ -334,9 +334,9 @@ namespace ZallaNix
             string sFeederCustomIdPanel;
             if (GetCustomFeederId(infoPanel, iFeederNumber, out sFeederCustomIdPanel))
             {
-                // tag.Tag is dereferenced here without a check. GetFeederCalloutFromInfoComplete
+                // The feeder id is set only when tag.Tag exists. GetFeederCalloutFromInfoComplete
                 // sets Tag to null before it calls this method.
-                if (tag!=null)
+                if (tag!=null && tag.Tag!=null)
                 {
                     tag.Tag.FeederId = sFeederCustomIdPanel;
                 }
@@ -523,7 +523,7 @@ namespace ZallaNix
 
             // The export reader expects four lines here either way: four "UTILITY" markers stand
             // in for line-to-line voltage, line-to-neutral voltage, phases and wires.
-            if (IsXFMR(distributionEquipment) && FindUpstreamPanels(distributionEquipment) == null)
+            if (IsXFMR(distributionEquipment) && FindUpstreamPanels(distributionEquipment).Count == 0)
             {
                 //SINGLE FEED
                 fExport.WriteLine("UTILITY");
