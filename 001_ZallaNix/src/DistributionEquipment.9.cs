@@ -121,7 +121,7 @@ namespace ZallaNix
                     fExport.WriteLine(feeders[1].StartSlot);
                 }
             }
-            else
+            else if (feeders.Count == 1)
             {
                 fExport.WriteLine("<PANELLINK>");
                 fExport.WriteLine("2");
