@@ -562,9 +562,9 @@ namespace ZallaNix
 								if (fiCheck != null)
 								{
 									DMElementInfo da = ElementInfo.GetOneLineInstanceDeviceInfo(fiCheck);
-									// Chooses the first one-line feeder in OL_Circuit that ends at
-									// the same downstream device.
-									if (di.idDownstreamDevice == da.GetId("idDeviceDownstream") && da.GetBool("bOneLineFeeder"))
+									// Chooses the first one-line feeder in OL_Circuit, in this view
+									// and circuit, that ends at the same downstream device.
+									if (di.idDownstreamDevice == da.GetId("idDeviceDownstream") && da.GetBool("bOneLineFeeder") && fiCheck.OwnerViewId == vId && da.GetId("idCircuit") == di.idCircuit)
 									{
 										fiFeeder = fiCheck;
 										break;
