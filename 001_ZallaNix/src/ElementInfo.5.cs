@@ -79,6 +79,7 @@ namespace ZallaNix
             if (version == 0)
             {
                 infoFamily.SetInt("iVersion", latestVersion);
+                version = latestVersion;
                 infoFamily.SetString("sCircuitDescription", "");
                 infoFamily.SetBool("bFamilyTypesConfigured", false);
                 infoFamily.SetInt("device_iIG", 2);
@@ -142,8 +143,8 @@ namespace ZallaNix
                 }
             }
 
-            // A family that was just initialised above now reports the latest version, but the
-            // local variable still holds 0, so it is sent down the migration branch below.
+            // A family that was just initialised above now reports the latest version, and the
+            // local variable holds it too, so it skips the migration branch below.
             if (version >= latestVersion)
             {
                 NewFamilyTypeCheck.CheckForNewTypes(f, infoFamily);

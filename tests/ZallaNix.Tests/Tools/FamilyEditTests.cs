@@ -177,5 +177,14 @@ namespace ZallaNix.Tests.Tools
             Assert.Equal("2 ft", (double)width["value"] + " " + (string)width["unit"]);
             Assert.Equal("B", (string)described["availableFamilyTypes"].Single(t => (bool)t["isCurrent"])["name"]);
         }
+
+        [Fact]
+        public void AFamilyReadForTheFirstTimeGetsTheLatestDefaultsOnly()
+        {
+            using var revit = new RevitSession();
+            var info = ElementInfo.GetFamilyInfo(FamilyDocs.Open(revit, "Receptacle").OwnerFamily);
+            Assert.Equal(Utilities.DMFamilyVersion.Latest.UpdateNumber, info.GetInt("iVersion"));
+            Assert.Equal("", info.GetString("sxEqu_customBreakerSize"));
+        }
     }
 }
