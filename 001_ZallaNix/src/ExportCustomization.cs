@@ -251,7 +251,7 @@ namespace ZallaNix
             {
                 entConduitSizeGroup = new Entity(schConduitSizeGroup);
             }
-            IDictionary<int, string> sName = entConduitSizeGroup.Get<IDictionary<int, string>>(schConduitSizeGroup.GetField("sName"), UnitTypeId.SquareInches);
+            IDictionary<int, string> sName = entConduitSizeGroup.Get<IDictionary<int, string>>(schConduitSizeGroup.GetField("sName"));
             IDictionary<string, int> xConduitSizeGroup = entConduitSizeGroup.Get<IDictionary<string, int>>(schConduitSizeGroup.GetField("sxConduitSizeGroup"));
 
             // Each group name is written with its number from the reverse name-to-int map. A name
@@ -305,7 +305,7 @@ namespace ZallaNix
             {
                 entWireSizeGroup = new Entity(schWireSizeGroup);
             }
-            IDictionary<int, string> xName = entWireSizeGroup.Get<IDictionary<int, string>>(schWireSizeGroup.GetField("sName"), UnitTypeId.SquareInches);
+            IDictionary<int, string> xName = entWireSizeGroup.Get<IDictionary<int, string>>(schWireSizeGroup.GetField("sName"));
             IDictionary<string, int> xWireSizeGroup = entWireSizeGroup.Get<IDictionary<string, int>>(schWireSizeGroup.GetField("sxWireSizeGroup"));
 
             // Each group name is paired with its number from the reverse map, the same as for
