@@ -252,8 +252,10 @@ namespace ZallaNix {
                             dFaultXRRatioWithMotor = dcalcXRWO2;
                         }
                     } else {
-                        // In forced mode only the with-motor values change. dFault and
-                        // dFaultXRRatio stay at zero as set at the top of CalculateValues.
+                        // In forced mode the saved dFault and dFaultXRRatio are used as the
+                        // no-motor result, and only the with-motor values are calculated.
+                        dFault = dFaultNoFault;
+                        dFaultXRRatio = dFaultXRRatioNoFault;
                         Vector dUpstream = new Vector(Fault.CalcX(dFaultNoFault, dVoltageFault, dFaultXRRatioNoFault),
                                                                 Fault.CalcR(dFaultNoFault, dVoltageFault, dFaultXRRatioNoFault));
                         Vector dDownstream = DMUtil.AddImpedances(dUpstream, vectorMotorUpstreamImpedance);
@@ -381,6 +383,8 @@ namespace ZallaNix {
                         }
                     } else {
                         //If we're forcing a fault through a transformer with unknown characteristics then this is much easier
+                        dFault = dFaultNoFault;
+                        dFaultXRRatio = dFaultXRRatioNoFault;
                         Vector vXFMRImpedance = new Vector(CalcX(dFaultNoFault, dXFMRHighSideVoltage, dFaultXRRatioNoFault),
                                                                      CalcR(dFaultNoFault, dXFMRHighSideVoltage, dFaultXRRatioNoFault));
                         Vector vectorMotorDownstreamImpedance = DMUtil.AddImpedances(vXFMRImpedance, vectorMotorUpstreamImpedance);
