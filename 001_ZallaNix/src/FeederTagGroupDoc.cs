@@ -83,8 +83,8 @@ namespace ZallaNix
 
           // set remaining model
           Model.Name = sName;
-          // Here the group key is the index as text, while Load sets it to the stored key string.
-          Model.SxFeederTagGroup = ixFeederTagGroup.ToString();
+          // The group key is the stored key string, as Load sets it.
+          Model.SxFeederTagGroup = sName;
           Model.IxFeederTagGroup = ixFeederTagGroup;
 
           return true;
@@ -131,8 +131,8 @@ namespace ZallaNix
       {
         if (TblFeederTagGroup.KeyStrExists(fieldSx, sName, out int ixFeederTagGroup))
         {
-          // Unlike the index overload, this removes the key with the string method by row index.
-          TblFeederTagGroup.RemoveFieldString(fieldSx, ixFeederTagGroup);
+          // Like the index overload, this removes the key by its key string.
+          TblFeederTagGroup.RemoveFieldSx(fieldSx, sName);
           TblFeederTagGroup.RemoveFieldString(fieldName, ixFeederTagGroup);
           TblFeederTagGroup.RemoveFieldString(fieldfeederIdGraphic, ixFeederTagGroup);
           TblFeederTagGroup.RemoveFieldString(fieldfeederIdType, ixFeederTagGroup);
