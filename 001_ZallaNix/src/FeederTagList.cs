@@ -895,6 +895,7 @@ namespace ZallaNix
 
                     // delete feeder tag groups
                     TblFeederTagGroup.TrySaveTransaction(Doc, "Removing feeder tag groups");
+                    TagGroupsRemoved.Clear();
                 }
 
                 if (saveGroups != null && saveGroups.Count() > 0)
@@ -921,10 +922,20 @@ namespace ZallaNix
                 }
                 #endregion
 
-                // resetMap clears the per-document id map only after the groups are written. The
-                // dirty tags written below add their entries back.
+                // resetMap clears the per-document id map only after the groups are written. Clean
+                // tags are added back here, and the dirty tags written below add theirs.
                 if (resetMap)
+                {
                     dDocData.ClearFeederIds();
+
+                    if (Tags != null)
+                    {
+                        foreach (var cleanTag in Tags.Where(a => !a.IsDirty).ToArray())
+                        {
+                            dDocData.AddFeederId(cleanTag.ToString(), cleanTag.FeederId, cleanTag.IxFeederTagGroup);
+                        }
+                    }
+                }
 
                 #region tags
                 // Tag deletions are written before the saves, so a tag that was removed and then
@@ -938,6 +949,7 @@ namespace ZallaNix
 
                     // delete feeder tags
                     TblFeederTag.TrySaveTransaction(Doc, "Removing feeder tags");
+                    TagsRemoved.Clear();
                 }
 
                 if (saveTags != null && saveTags.Count() > 0)

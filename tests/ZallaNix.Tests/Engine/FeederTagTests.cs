@@ -5,6 +5,7 @@ using Xunit;
 namespace ZallaNix.Tests.Engine
 {
     /// <summary>Feeder ID text in the short and long formats, and the tag key.</summary>
+    [Collection("Revit")]
     public class FeederTagTests
     {
         static FeederTagCreator Tag(bool neutralSeparate, int phases, string neutral, int neutralWires, string ground, bool service, bool iso) =>
@@ -74,6 +75,30 @@ namespace ZallaNix.Tests.Engine
         public void KeyIgnoresSpacesInTheDescription()
         {
             Assert.Equal("100|4#2|True", FeederTagModel.GetSx(100, "4 #2", true));
+        }
+
+        [Fact]
+        public void ATagReusingADeletedTagsIndexSurvivesALaterSave()
+        {
+            var doc = new Autodesk.Revit.DB.Document(new Autodesk.Revit.ApplicationServices.Application("2026"), "Tags");
+            using (var t = new Autodesk.Revit.DB.Transaction(doc, "Project data"))
+            {
+                t.Start();
+                ElementInfo.GetDocumentDataStorage(doc);
+                t.Commit();
+            }
+            var list = new FeederTagList(doc, false, true);
+            int group = list.AddGroup("Power", "DME-ID", "Round").IxFeederTagGroup;
+            var removed = new FeederTagModel { IxFeederTag = 1, IxFeederTagGroup = group, FeederDescription = "4 #2", FeederId = "A1", Ampacity = 100 };
+            list.Tags.Add(removed);
+            list.WriteDoc();
+            list.DeleteTags(new[] { removed });
+            list.WriteDoc();
+            list.Tags.Add(new FeederTagModel { IxFeederTag = 1, IxFeederTagGroup = group, FeederDescription = "4 #6", FeederId = "A2", Ampacity = 60 });
+            list.WriteDoc();
+            list.WriteDoc();
+            var stored = new DMTable(ElectricalSchemas.GetFeederTagSchema(), ElementInfo.GetDocumentDataStorage(doc));
+            Assert.Equal("A2", stored.GetFieldString(FeederTagField.fieldFeederId, 1));
         }
     }
 }
