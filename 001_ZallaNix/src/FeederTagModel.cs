@@ -15,7 +15,6 @@ namespace ZallaNix
     private const string AMPACITY_ERROR = "Ampacity must be greater than zero.";
     private const string SX_ERROR = "A feeder with that ampacity and callout already exists.";
     private const string ERROR_FIELD_BLANK = "This field cannot be blank.";
-    private const string ERROR_DESCRIPTION_DUPLICATE = "That feeder already exists.";
     private const string ERROR_FEEDERID_DUPLICATE = "That ID already exists.";
 
     public FeederTagModel(TsvRowMap rowMap) : base(rowMap)
@@ -68,7 +67,10 @@ namespace ZallaNix
         if (_feederDescription == value) return;
         IsDirty = true;
         _feederDescription = value;
+        ValidateFeederDescription();
+        if (Ampacity > 0) ValidateAmpacityStr();
         RaisePropertyChanged("FeederDescription");
+        RaisePropertyChanged("AmpacityStr");
       }
     }
 
@@ -280,35 +282,6 @@ namespace ZallaNix
       {
         AddError("FeederDescription", ERROR_FIELD_BLANK);
       }
-      else
-        if (FeederDescriptionExists())
-      {
-        AddError("FeederDescription", ERROR_DESCRIPTION_DUPLICATE);
-      }
-    }
-
-    /// <summary>
-    /// Compares descriptions ignoring spaces and case.
-    /// </summary>
-    private bool FeederDescriptionExists()
-    {
-      string newDescription = FeederDescription.Replace(" ", string.Empty);
-
-      if (TagList != null && TagList.Count > 0)
-      {
-        foreach (FeederTagModel tag in TagList)
-        {
-          if (tag.IxFeederTag != IxFeederTag)
-          {
-            if (string.Equals(tag.FeederDescription.Replace(" ", string.Empty), newDescription, StringComparison.OrdinalIgnoreCase))
-            {
-              return true;
-            }
-          }
-        }
-      }
-
-      return false;
     }
 
     private void ValidateFeederId()
@@ -355,9 +328,8 @@ namespace ZallaNix
 
     public override int GetHashCode()
     {
-      // The hash ignores case but Equals does not, so two keys that differ only in case are equal
-      // yet may hash apart.
-      return ToString().GetHashCode();
+      // The hash ignores case as Equals does, so two keys that differ only in case hash alike.
+      return StringComparer.OrdinalIgnoreCase.GetHashCode(ToString());
     }
 
     public bool Equals(FeederTagModel other)
