@@ -947,8 +947,8 @@ namespace ZallaNix
                         infoOneLine.Save();
                         foreach (BranchCircuitPair bcp in circuitSegments)
                         {
-                            //Skip pairs whose upstream device belongs to another circuit
-                            if (bcp.upstreamRow == -1) continue;
+                            //Skip pairs whose downstream device belongs to another circuit
+                            if (bcp.downstreamRow == -1) continue;
                             infoOneLine = ElementInfo.GetOneLineInstanceDeviceInfo(bcp.downstream);
                             infoOneLine.SetBool("LastCircuitRow", true);
                             infoOneLine.Save();
