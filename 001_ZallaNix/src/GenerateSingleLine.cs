@@ -567,7 +567,7 @@ namespace ZallaNix {
             if (alreadyInserted) {
                 DevicesAlreadyInserted.Remove(fiOneLine.Id.GetIntValue());
             }
-            else {
+            else if (fiOneLine != null) {
                 // The order of insertion is recorded so AdjustPanelBusAfterMovingOCPs can shift
                 // every later panel when one grows wider.
                 PanelInsertionOrder.Add(fiOneLine);
@@ -2584,8 +2584,8 @@ namespace ZallaNix {
                                 curSegmentList.RemoveAt(2);
                                 curSegmentList.RemoveAt(2);
                                 OneLineDiagram.SetSegmentEnd(curSegmentList[1], intersect, trans);
-                                curSegmentList[2].Move(p3, intersect, false);
-                                OneLineDiagram.SetSegmentEnd(curSegmentList[2], intersect, trans);
+                                curSegmentList[2].Move(p4, intersect, false);
+                                OneLineDiagram.SetSegmentEnd(curSegmentList[2], p5, trans);
                                 trans.Commit();
                             }
                         }
