@@ -103,9 +103,8 @@ namespace ZallaNix {
 
 		/// <summary>
 		/// Runs the whole import inside one transaction. Cancelling the dialog, an empty path, a
-		/// folder or a missing file rolls it back. Once reading starts, the transaction is
-		/// committed even if an exception was caught, so any tables already written stay in the
-		/// document.
+		/// folder or a missing file rolls it back. Once reading starts, a caught exception also
+		/// rolls it back, so no table is left partly written in the document.
 		/// </summary>
 		public static void DoImport(UIDocument uidoc) {
 			
@@ -255,6 +254,8 @@ namespace ZallaNix {
 					message += ex.ToString();
 
 					DMCommand.HandleExceptionMessage("Failed to import customization file:\n" + filepath, "Import Customization", "Import Customization", ex);
+					t.RollBack();
+					return;
 				}
 
 				t.Commit();
