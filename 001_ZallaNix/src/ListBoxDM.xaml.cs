@@ -86,7 +86,7 @@ namespace ZallaNix
             // reselected. Setting SelectedIndex raises this handler again.
             if (e.AddedItems.Count == 0)
             {
-                if (SelectFirstItem)
+                if (SelectFirstItem && lb.SelectedItems.Count == 0)
                 {
                     lb.SelectedIndex = 0;
                 }
