@@ -16,11 +16,12 @@ namespace ZallaNix
         }
 
         /// <summary>
-        /// Mirrors the selection into the string collection. base.OnSelectionChanged is not called,
+        /// Mirrors the selection into the string collection. base.OnSelectionChanged is called first,
         /// and items that are not strings make Cast throw.
         /// </summary>
         protected override void OnSelectionChanged(SelectionChangedEventArgs e)
         {
+            base.OnSelectionChanged(e);
             if (SelectedItems != null)
             {
                 SelectedItems.Clear();
