@@ -44,7 +44,7 @@ namespace ZallaNix.MCP.CircuitEdit
             var collection = new McpDescribeCollection();
 
             // Resolve first: exact ElectricalSystem →
-            // feeder rejection → survivors.
+            // feeder and unassigned rejection → survivors.
             var resolved = new List<ElectricalSystem>();
             foreach (long rawId in circuitIds)
             {
@@ -61,6 +61,11 @@ namespace ZallaNix.MCP.CircuitEdit
                         ["downstreamPanelId"] = downstream.Id.GetIdValue(),
                         ["downstreamPanelName"] = FieldEngine.SafeStr(() => downstream.Name),
                     }, McpServerHost.Product + " edits feeders through the downstream panel, not the circuit — use describe_electrical_panel / set_electrical_panel on the panel named here.");
+                    continue;
+                }
+                if (!IsSpareOrSpace(es) && es.BaseEquipment == null)
+                {
+                    collection.Reject("unassignedCircuitIds", rawId, "Not connected to a panel, so it has nothing to describe. Assign it to a panel first.");
                     continue;
                 }
                 resolved.Add(es);
