@@ -385,6 +385,7 @@
         // transaction.
         string sNameOption = tableOption.GetFieldString("sName", ixOption);
         tableOption.RemoveFieldString("sName", ixOption);
+        tableOption.RemoveFieldSx("sxSizingOption", sNameOption);
 
         // Remove all associated rows from standard wire ampacity domain table (DST_WIRE_SIZING_OPTION).
         var mapStandard = tableStandard.GetMapInt("ixWireSizingOption");

@@ -462,6 +462,7 @@ namespace ZallaNix.MCP.CustomizationTables
 
             // The option's own standard rows go with it.
             tblSizingOption.RemoveFieldString("sName", id);
+            tblSizingOption.RemoveFieldSx("sxSizingOption", name);
             int removedStandards = 0;
             // The map is enumerated while its rows are removed. This assumes GetMapInt returns a
             // snapshot and not a live view.
