@@ -175,5 +175,27 @@ namespace ZallaNix.Tests.Tools
             var missing = (await RevitSession.Ask("list_transformer_ocp_sizes", """{"voltageVolts":208}"""))["error"];
             Assert.Equal("TransformerVoltageNotFound", (string)missing["data"]["kind"]);
         }
+
+        [Fact]
+        public async Task EditSizeOfASizeWhoseGroupIsGoneListsEveryGroup()
+        {
+            using var revit = await Tables();
+            await Edit("""{"op":"wire_sizes","action":"addGroup","group":"Copper"}""");
+            int id = (int)(await Edit("""{"op":"wire_sizes","action":"addSize","group":"Copper","name":"#14","areaSquareInches":0.0097,"conductorAreaCircularMils":4110}"""))["applied"]["wireSizeId"];
+            revit.Fill(doc =>
+            {
+                Schema sizes = ElectricalSchemas.GetWireSizeSchema();
+                var storage = ElementInfo.GetDocumentDataStorage(doc);
+                var entity = storage.GetEntity(sizes);
+                var groups = entity.Get<IDictionary<int, string>>(sizes.GetField("sxWireSizeGroup"));
+                groups[id] = "Gone";
+                entity.Set("sxWireSizeGroup", groups);
+                storage.SetEntity(entity);
+                return 0;
+            });
+
+            var result = await Edit($$"""{"op":"wire_sizes","action":"editSize","wireSizeId":{{id}},"areaSquareInches":0.02}""");
+            Assert.Equal(0.02, (double)result["orphanedWireSizes"].Single()["areaSquareInches"]);
+        }
     }
 }

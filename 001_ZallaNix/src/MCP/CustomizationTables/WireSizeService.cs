@@ -150,9 +150,12 @@ namespace ZallaNix.MCP.CustomizationTables
                     tg.Assimilate();
                     string scopedGroup = applied.Value<string>("group");
                     // After deleteGroup the group is gone, and Describe would throw GroupNotFound
-                    // for it. The result lists every group instead.
+                    // for it; the same holds for a size whose group does not exist. The result
+                    // lists every group instead.
                     if (string.Equals(applied.Value<string>("action"), "deleteGroup",
-                            StringComparison.Ordinal))
+                            StringComparison.Ordinal)
+                        || (scopedGroup != null && !CustomizationCommon.GroupExists(doc,
+                            ElectricalSchemas.GetWireSizeGroupSchema(), scopedGroup)))
                         scopedGroup = null;
                     JObject result = (JObject)Describe(doc, scopedGroup);
                     if (scopedGroup != null) result["scopedToGroup"] = scopedGroup;
