@@ -80,7 +80,8 @@ namespace ZallaNix.MCP.Tools
                             tx.Start();
                             try
                             {
-                                circuit.AddToCircuit(toAdd);
+                                if (!circuit.AddToCircuit(toAdd))
+                                    throw new System.InvalidOperationException("AddToCircuit returned false");
                             }
                             catch (System.Exception ex)
                             {

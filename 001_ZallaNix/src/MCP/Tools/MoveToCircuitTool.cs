@@ -200,7 +200,7 @@ namespace ZallaNix.MCP.Tools
                                 // the circuit is still serialized and refreshed.
                                 if (requestedElements.Count > 0)
                                 {
-                                    try { targetCircuit.AddToCircuit(requestedElementSet); }
+                                    try { if (!targetCircuit.AddToCircuit(requestedElementSet)) throw new InvalidOperationException("AddToCircuit returned false"); }
                                     catch (Exception ex)
                                     {
                                         throw CircuitToolsShared.Fail(-32000, "AddFailed",

@@ -54,10 +54,11 @@ namespace Autodesk.Revit.DB.Electrical
             SetBaseEquipment(panel ?? throw new ArgumentNullException(nameof(panel)));
         }
 
-        public void AddToCircuit(ElementSet components)
+        public bool AddToCircuit(ElementSet components)
         {
             Document.CheckModifiable("ElectricalSystem.AddToCircuit");
             foreach (Element e in components) Join(e, FreeConnector(e));
+            return true;
         }
 
         public void RemoveFromCircuit(ElementSet components)
