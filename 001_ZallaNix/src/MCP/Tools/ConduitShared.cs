@@ -426,10 +426,11 @@ namespace ZallaNix.MCP.Tools
                         ["fittings"]         = fittings,
                         ["connections"]      = connections,
                     };
-                    // The sweep runs after the report object is built. The conduit entries in o
-                    // therefore hold the pre-sweep geometry, while the fittings array is updated
-                    // in place by ApplySweep.
+                    // The sweep runs after the report object is built. The conduit entries are
+                    // re-read afterwards because the sweep moves their endpoints, while the
+                    // fittings array is updated in place by ApplySweep.
                     ConduitShared.ApplySweep(doc, type, bendRadius, fittings);
+                    o["conduits"] = new JArray(made.Select(c => (JToken)ConduitShared.ConduitJson((Conduit)c)));
                     return o;
                 });
             });
