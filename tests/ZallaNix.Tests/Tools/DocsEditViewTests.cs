@@ -114,5 +114,15 @@ namespace ZallaNix.Tests.Tools
             Assert.Equal("Power - North", copy.Name);
             Assert.Equal(plan.Id, copy.GetPrimaryViewId());
         }
+
+        [Fact]
+        public async Task CreateNamesAPlanAfterALevelWhoseNameHoldsTheToken()
+        {
+            using var revit = new RevitSession();
+            var level = revit.Fill(doc => { var l = Plan(doc, "Power").GenLevel; l.Name = "{Level} 2"; return l; });
+
+            var made = await Edit("create", new JObject { ["kind"] = "floorPlan", ["levelId"] = level.Id.Value, ["name"] = "E-{level}" });
+            Assert.Equal("E-{Level} 2", (string)made["views"].Single()["name"]);
+        }
     }
 }

@@ -19,14 +19,17 @@ namespace ZallaNix.MCP.Tools
         private const int MaxViews = 100;
 
         /// <summary>
-        /// Replaces every occurrence of token, ignoring case, and rescans from the start after each
-        /// swap, so a value that itself contains the token never ends the loop.
+        /// Replaces every occurrence of token, ignoring case, and resumes scanning after each
+        /// inserted value, so a value that itself contains the token is not scanned again.
         /// </summary>
         private static string ReplaceToken(string s, string token, string value)
         {
-            int i;
-            while ((i = s.IndexOf(token, StringComparison.OrdinalIgnoreCase)) >= 0)
+            int i = 0;
+            while ((i = s.IndexOf(token, i, StringComparison.OrdinalIgnoreCase)) >= 0)
+            {
                 s = s.Substring(0, i) + value + s.Substring(i + token.Length);
+                i += value.Length;
+            }
             return s;
         }
 
