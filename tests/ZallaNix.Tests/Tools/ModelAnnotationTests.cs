@@ -141,5 +141,16 @@ namespace ZallaNix.Tests.Tools
             var refused = await Fail("create_revision_clouds", $$"""{"clouds":[{"revisionId":{{issued.Id.Value}},"points":[{"x":0,"y":0},{"x":1,"y":0},{"x":0,"y":1}]}]}""");
             Assert.Equal("RevisionIssued", refused.Kind());
         }
+
+        [Fact]
+        public async Task EditLinesMovesTheEndOfAnArcInAVerticalPlane()
+        {
+            using var revit = new RevitSession();
+            var plan = ActivePlan(revit);
+            var arc = revit.Fill(doc => doc.Create.NewDetailCurve(plan, Arc.Create(XYZ.Zero, 5, 0, System.Math.PI, XYZ.BasisX, XYZ.BasisZ)));
+
+            await Ok("edit_lines", $$"""{"edits":[{"lineId":{{arc.Id.Value}},"end":{"x":-10,"y":0,"z":0} }]}""");
+            Assert.True(arc.GeometryCurve.Evaluate(0.5, true).IsAlmostEqualTo(new XYZ(-2.5, 0, 7.5)));
+        }
     }
 }

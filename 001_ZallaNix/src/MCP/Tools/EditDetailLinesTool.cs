@@ -159,12 +159,11 @@ namespace ZallaNix.MCP.Tools
                         // same side.
                         var oldChord = arc.GetEndPoint(1) - ends;
                         var chordMiddle = (ends + arc.GetEndPoint(1)) / 2;
-                        // The perpendicular is taken in XY, which assumes the arc lies in a
-                        // horizontal plane.
-                        var oldUnit = new XYZ(-oldChord.Y, oldChord.X, 0).Normalize();
+                        // The perpendicular is taken in the arc's own plane, about its normal.
+                        var oldUnit = arc.Normal.CrossProduct(oldChord).Normalize();
                         var sagitta = (through - chordMiddle).DotProduct(oldUnit) / oldChord.GetLength();
                         var newChord = newEnd - newStart;
-                        var newUnit = new XYZ(-newChord.Y, newChord.X, 0).Normalize();
+                        var newUnit = arc.Normal.CrossProduct(newChord).Normalize();
                         return (newStart + newEnd) / 2 + newUnit * (sagitta * newChord.GetLength());
                     }
 

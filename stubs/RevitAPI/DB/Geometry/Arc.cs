@@ -23,6 +23,7 @@ namespace Autodesk.Revit.DB
         public double Radius { get; }
         public XYZ XDirection { get; }
         public XYZ YDirection { get; }
+        public XYZ Normal => XDirection.CrossProduct(YDirection);
 
         public static Arc Create(XYZ center, double radius, double startAngle, double endAngle, XYZ xAxis, XYZ yAxis) =>
             new Arc(center, radius, startAngle, endAngle, xAxis, yAxis);
