@@ -79,7 +79,7 @@ namespace ZallaNix.Tests.Tools
                 }
                 fm.CurrentType = fm.Types.Cast<FamilyType>().First();
                 var line = fam.FamilyCreate.NewDetailCurve(ViewDrafting.Create(fam, ElementId.InvalidElementId), Line.CreateBound(XYZ.Zero, new XYZ(1, 0, 0)));
-                fm.AssociateElementParameterToFamilyParameter(line.get_Parameter(BuiltInParameter.GEOM_VISIBILITY_PARAM), existing);
+                fm.AssociateElementParameterToFamilyParameter(line.get_Parameter(BuiltInParameter.IS_VISIBLE_PARAM), existing);
                 t.Commit();
             }
 
@@ -116,6 +116,22 @@ namespace ZallaNix.Tests.Tools
             Assert.Equal(0, (int)listed["connectorCount"]);
             Assert.Equal("B", (string)listed["familyType"]);
             Assert.Contains("no connectors", (string)listed["note"]);
+        }
+
+        [Fact]
+        public async Task CreateDetailLinesBindsTheVisibleParameterInAFamily()
+        {
+            using var revit = new RevitSession();
+            var fam = Graphic(revit);
+            using var t = new Transaction(fam, "switch");
+            t.Start();
+            var existing = fam.FamilyManager.AddParameter("DME_Existing", GroupTypeId.Graphics, SpecTypeId.Boolean.YesNo, true);
+            var view = ViewDrafting.Create(fam, ElementId.InvalidElementId);
+            t.Commit();
+
+            var made = await RevitSession.Ok("create_detail_lines", $$"""{"familyDocument":"Graphic","viewId":{{view.Id.Value}},"visibleParameter":"DME_Existing","shapes":[{"points":[{"x":0,"y":0},{"x":1,"y":0}]}]}""");
+            var line = fam.GetElement(new ElementId((long)made["shapes"][0]["ids"][0]));
+            Assert.Equal(existing, fam.FamilyManager.GetAssociatedFamilyParameter(line.get_Parameter(BuiltInParameter.IS_VISIBLE_PARAM)));
         }
     }
 }

@@ -89,7 +89,7 @@ namespace ZallaNix.MCP.Tools
                 throw new McpException(ErrorCodes.InvalidParams,
                     $"visibleParameter '{familyParameter}' is not a Yes/No parameter.",
                     new JObject { ["kind"] = "WrongParameterType" });
-            var vis = e.get_Parameter(BuiltInParameter.DATUM_VISIBILITY_PARAM);
+            var vis = e.get_Parameter(BuiltInParameter.IS_VISIBLE_PARAM);
             if (vis == null)
                 throw new McpException(ErrorCodes.ElementOperationFailed,
                     $"Element {e.Id.GetIdValue()} has no Visible parameter.",

@@ -140,7 +140,7 @@ namespace ZallaNix.MCP.Tools
         internal static bool IsVisible(Document doc, Element e)
         {
             Parameter visP = null;
-            try { visP = e.get_Parameter(BuiltInParameter.GEOM_VISIBILITY_PARAM); } catch { }
+            try { visP = e.get_Parameter(BuiltInParameter.IS_VISIBLE_PARAM); } catch { }
             if (visP == null)
                 return true;
             try
