@@ -264,9 +264,9 @@ namespace ZallaNix.MCP.Tools
             {
                 if (!s.StartsWith(name, StringComparison.OrdinalIgnoreCase))
                     continue;
-                string rest = s.Substring(name.Length);
-                // The empty separator always matches, so "C4" splits with no separator, and " "
-                // matches before trimming, so "C - 4" is also read.
+                string rest = s.Substring(name.Length).TrimStart();
+                // The empty separator always matches, so "C4" splits with no separator, and spaces
+                // before the separator are trimmed, so "C - 4" is also read.
                 foreach (string sep in Separators)
                 {
                     if (!rest.StartsWith(sep, StringComparison.Ordinal))
