@@ -51,7 +51,7 @@ namespace ZallaNix.MCP.Tools
                         "A family cannot host Revit links; target a project document.",
                         new JObject { ["kind"] = "NotSupportedInFamily" });
                 // An unsaved document has an empty PathName and skips the self-link check.
-                if (!string.IsNullOrEmpty(doc.PathName)
+                if (!string.IsNullOrEmpty(doc.PathName) && !doc.IsModelInCloud
                     && string.Equals(System.IO.Path.GetFullPath(doc.PathName), filePath,
                         StringComparison.OrdinalIgnoreCase))
                     throw new McpException(McpErrorCodes.InvalidParams,
