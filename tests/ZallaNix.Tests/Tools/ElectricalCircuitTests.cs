@@ -69,5 +69,17 @@ namespace ZallaNix.Tests.Tools
             Assert.Equal("NoConnector", (string)error["data"]["kind"]);
             Assert.Single(new FilteredElementCollector(revit.Document).OfClass(typeof(ElectricalSystem)));
         }
+
+        [Fact]
+        public async Task ListWiresOfCircuitIdsThatNameNothingListsNoWire()
+        {
+            using var revit = new RevitSession("Wires " + Guid.NewGuid());
+            var m = ElectricalModel.Build(revit);
+            revit.Fill(doc => Wire.Create(doc, ElementId.InvalidElementId, new ElementId(m.Plan), WiringType.Arc,
+                new[] { new XYZ(10, 0, 0), new XYZ(15, 3, 0), new XYZ(20, 0, 0) }, null, null));
+
+            var r = (await Ask("list_wires", """{"circuitIds":[9999]}"""))["result"];
+            Assert.Equal(0, (int)r["wireCount"]);
+        }
     }
 }

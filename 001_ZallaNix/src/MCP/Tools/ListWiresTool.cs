@@ -114,7 +114,7 @@ namespace ZallaNix.MCP.Tools
                     // which reports a null circuitId.
                     if (circuitIdsForWire.Count == 0) circuitIdsForWire.Add(long.MinValue);
                     // When the caller named circuits, only those among this wire's circuits are kept.
-                    if (requested.Count > 0) circuitIdsForWire = circuitIdsForWire.Where(requested.ContainsKey).ToList();
+                    if (circuitIds.Count > 0) circuitIdsForWire = circuitIdsForWire.Where(requested.ContainsKey).ToList();
                     // A wire whose circuits were all filtered out is neither grouped nor counted
                     // in totalPlaced.
                     if (circuitIdsForWire.Count == 0) continue;
