@@ -41,8 +41,9 @@ namespace ZallaNix.MCP.Tools
             if (!_byDoc.TryGetValue(Key(doc), out var store))
                 _byDoc[Key(doc)] = store = new Dictionary<int, PanelConnectionFamilyExtract>();
 
-            // Entries from this document's store overwrite same-id entries already in the shared
-            // static, but ids the store lacks are kept as they are.
+            // The shared static is emptied and then filled from this document's store only, so
+            // entries left by another document or from unpruned changes are not carried over.
+            live.Clear();
             foreach (var entry in store) live[entry.Key] = entry.Value;
             _scopeKey = Key(doc);
             return new Scope(live, store);
