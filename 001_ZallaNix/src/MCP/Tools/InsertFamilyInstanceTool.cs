@@ -155,7 +155,7 @@ namespace ZallaNix.MCP.Tools
             // heightAboveLevel, when given, overrides the Z of location and is measured from the
             // level's elevation. For example, a level at 10 with heightAboveLevel 4 gives Z = 14.
             double placedElevation = heightAboveLevel.HasValue
-                ? level.Elevation + heightAboveLevel.Value
+                ? level.ProjectElevation + heightAboveLevel.Value
                 : point.Z;
             XYZ insertPoint = new XYZ(point.X, point.Y, placedElevation);
 

@@ -445,10 +445,10 @@ namespace ZallaNix.MCP.Tools
                 {
                     Level lvl = ResolveLevel(hostDoc, wantLevel);
                     if (lvl == null) throw new McpException(-32602, "No level matches '" + wantLevel + "'. Call list_levels to see them.");
-                    // The level is resolved in the host document. ProjectElevation is used when
-                    // querying a link, and the 1 ft offset lifts the point off the floor so it
+                    // The level is resolved in the host document. ProjectElevation is used so the
+                    // Z is in internal coordinates, and the 1 ft offset lifts the point off the floor so it
                     // lands inside the room volume.
-                    pt = new XYZ(pt.X, pt.Y, (scope.IsLink ? lvl.ProjectElevation : lvl.Elevation) + 1.0);
+                    pt = new XYZ(pt.X, pt.Y, lvl.ProjectElevation + 1.0);
                 }
 
                 // A phaseId must name a Phase in the linked document when a link is targeted. A
