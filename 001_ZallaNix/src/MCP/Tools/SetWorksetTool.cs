@@ -49,6 +49,10 @@ namespace ZallaNix.MCP.Tools
                 Workset activateTarget = wantsActive
                     ? WorksharingShared.ResolveWorkset(doc, args, "activeWorksetId", "activeWorksetName")
                     : null;
+                if (activateTarget != null && !activateTarget.IsOpen)
+                    throw new McpException(-32003,
+                        $"Workset '{activateTarget.Name}' is closed in this local file; it cannot be made active.",
+                        new JObject { ["kind"] = "WorksetClosed" });
 
                 if (target != null)
                 {
@@ -117,11 +121,6 @@ namespace ZallaNix.MCP.Tools
                 // the active workset is left as it was.
                 if (activateTarget != null)
                 {
-                    if (!activateTarget.IsOpen)
-                        throw new McpException(-32003,
-                            $"Workset '{activateTarget.Name}' is closed in this local file; it cannot be made active.",
-                            new JObject { ["kind"] = "WorksetClosed" });
-
                     WorksetTable wsTable = doc.GetWorksetTable();
                     // If the active id does not resolve, previous is reported as null.
                     Workset prev = wsTable.GetWorkset(wsTable.GetActiveWorksetId());
