@@ -319,7 +319,7 @@ namespace ZallaNix
 								text2 = streamReader.ReadLine();
 								// A name that spans several lines is joined with single spaces
 								// until </NAME> is reached.
-								while (text2 != "</NAME>")
+								while (text2 != "</NAME>" && text2 != null)
 								{
 									text3 = text3 + " " + text2;
 									text2 = streamReader.ReadLine();
@@ -338,7 +338,7 @@ namespace ZallaNix
 										{
 											if (Circuit.IsPower(assignedElectricalSystem))
 											{
-												circuits.Add(assignedElectricalSystem.CircuitNumber, assignedElectricalSystem);
+												circuits.Add(assignedElectricalSystem.StartSlot.ToString(), assignedElectricalSystem);
 											}
 										}
 									}
