@@ -446,10 +446,11 @@ namespace ZallaNix
             if (esDeviceCircuit?.BaseEquipment != null) {
               farEquipUp = DeviceFromModel(esDeviceCircuit.BaseEquipment, vw.Id);
             }
-            FamilyInstance farEquip;
-            ElementId idNewFeeder;
-            int iConnectionNumber;
-            FindDownstreamDeviceOnCircuit(esDeviceCircuit, out iConnectionNumber, out farEquip, out idNewFeeder);
+            FamilyInstance farEquip = null;
+            ElementId idNewFeeder = null;
+            int iConnectionNumber = 1;
+            if (esDeviceCircuit != null)
+              FindDownstreamDeviceOnCircuit(esDeviceCircuit, out iConnectionNumber, out farEquip, out idNewFeeder);
 
             var lstNewFeeders = new List<FamilyInstance>();
 
