@@ -608,7 +608,7 @@ namespace ZallaNix
                                         dbApp.Delete(upFeederId);
                                 }
                             }
-                            if (fiOld1 != null)
+                            if (originalFiOld1 != null)
                             {
                                 // Feeder 2 is inserted only when a second supply circuit exists;
                                 // eqSelAll[1] would otherwise be out of range.
