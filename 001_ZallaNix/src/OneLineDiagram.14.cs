@@ -508,10 +508,10 @@ namespace ZallaNix
                         if (fiDeviceModel != null)
                         {
                             DMElementInfo dmElementInfo3 = ElementInfo.GetPanelOrFamilyInstanceInfo(fiDeviceModel);
+                            dcOneLine.Delete(dmElementInfo3.GetIdList("OL_Circuit").Where(id => dcOneLine.GetElement(id) != null).ToList());
+                            dcOneLine.Delete(dmElementInfo3.GetIdList("OL_Device").Where(id => dcOneLine.GetElement(id) != null).ToList());
+                            dcOneLine.Delete(dmElementInfo3.GetIdList("OL_Feeder").Where(id => dcOneLine.GetElement(id) != null).ToList());
                             dcOneLine.Delete(fiDeviceModel.Id);
-                            dcOneLine.Delete(dmInstanceInfo.GetIdList("OL_Circuit"));
-                            dcOneLine.Delete(dmInstanceInfo.GetIdList("OL_Device"));
-                            dcOneLine.Delete(dmInstanceInfo.GetIdList("OL_Feeder"));
                         }
                         t2.Commit();
                     }
@@ -538,6 +538,7 @@ namespace ZallaNix
                             // the circuit. Other diagram views that show the same circuit lose
                             // their segments too.
                             dcOneLine.Delete(dmCircuitInfo.GetIdList("OL_Feeder"));
+                            dcOneLine.Delete(dmCircuitInfo.GetIdList("OL_BranchCircuit").Where(id => dcOneLine.GetElement(id) != null).ToList());
                             dcOneLine.Delete(fiCircuit.Id);
                         }
                         t2.Commit();
@@ -605,7 +606,7 @@ namespace ZallaNix
                             List<FamilyInstance> elements = new List<FamilyInstance>();
                             foreach (FamilyInstance f in Circuit.ElectricalSystem_Elements(circuit))
                                 elements.Add(f);
-                            DMUtil.HighlightDevice(uidoc, elements, circuit.BaseEquipment.Name + "-" + circuit.Name + " is highlighted in the model.");
+                            DMUtil.HighlightDevice(uidoc, elements, (circuit.BaseEquipment != null ? circuit.BaseEquipment.Name + "-" : "") + circuit.Name + " is highlighted in the model.");
                         }
                     }
                 }
@@ -664,7 +665,7 @@ namespace ZallaNix
                             if (e4 != null)
                             {
                                 View view = dc.GetElement(e4.OwnerViewId) as View;
-                                if (view != null)
+                                if (view != null && !views.ContainsKey(view.Name))
                                 {
                                     viewNames.Add(view.Name);
                                     views.Add(view.Name, id);
