@@ -40,6 +40,10 @@ namespace ZallaNix
             {
                 DMUtil.Move(fiSegment, offset, false);
             }
+            else
+            {
+                return 0;
+            }
 
             // The move is committed and the transaction restarted before the neighbours are read,
             // so FeederFromFeederSegment and GetFeederPoints work from the committed state.
@@ -265,10 +269,8 @@ namespace ZallaNix
         /// <returns>The next feeder or NULL if one does not exist.</returns>
         public static FamilyInstance FindNextFeederNotParallel(List<FamilyInstance> feederSegmentList, XYZ pCheck, XYZ p2, List<ElementId> idIgnore)
         {
-            // Only the first id in idIgnore is passed to FindNextFeeder. The ids added later are
-            // checked afterwards, so if the first match is one of them the search stops with null
-            // rather than looking further.
-            FamilyInstance fi = FindNextFeeder(feederSegmentList, pCheck, idIgnore.First());
+            // Every id in idIgnore, including the ids added later, is skipped by the search.
+            FamilyInstance fi = FindNextFeeder(feederSegmentList.Where(f => f != null && f.IsValidObject && !idIgnore.Contains(f.Id)).ToList(), pCheck, idIgnore.First());
             if (null == fi)
             {
                 return null;
