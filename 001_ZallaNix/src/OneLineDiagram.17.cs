@@ -710,7 +710,7 @@ namespace ZallaNix
         private static PanelConnectionFamilyExtract GetOrBuildPanelConnectionFamilyExtract(
             FamilyInstance fiPanel)
         {
-            int iCacheKey = fiPanel.Symbol.Family.Id.GetIntValue();
+            int iCacheKey = fiPanel.Id.GetIntValue();
 
             if (PanelConnectionFamilyExtractCache != null &&
                 PanelConnectionFamilyExtractCache.TryGetValue(iCacheKey, out PanelConnectionFamilyExtract cachedExtract))
