@@ -19,7 +19,7 @@ namespace ZallaNix
     {
       sUpstreamOutName = Connection_ToRightDown;
       XYZ pReturnPoint = null;
-      Document doc = panelUpstream.Document;
+      Document doc = panelUpstream != null ? panelUpstream.Document : viewOneLine.Document;
       if (es != null)
       {
         // 沿既有段軸側插入端點（距 pEnd 最近者）
