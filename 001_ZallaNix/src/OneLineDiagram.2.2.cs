@@ -420,14 +420,14 @@ namespace ZallaNix
                         "Delete from " + ViewLabelNameTitle + " diagram", "Leave on " + ViewLabelNameTitle + " diagram",
                         2);
 
-                    // 1 is the "Delete" button. Every item passed in is deleted, including those
-                    // skipped above as invalid or unnamed.
+                    // 1 is the "Delete" button. Every valid item passed in is deleted, including those
+                    // skipped above as unnamed.
                     if (iReturn == 1)
                     {
                         using (Transaction trans = new Transaction(doc, "trans"))
                         {
                             trans.Start();
-                            doc.Delete((from x in unlinkedItems select x.Id).ToList());
+                            doc.Delete((from x in unlinkedItems where x != null && x.IsValidObject select x.Id).ToList());
                             trans.Commit();
                         }
                     }
