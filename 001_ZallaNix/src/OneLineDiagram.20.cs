@@ -556,11 +556,11 @@ namespace ZallaNix
                     var resTask = DMUtil.DoTaskDialog("Which feeder do you want to remove?", "",
                         "Feeder 1 (From " + lstCircuits[0].BaseEquipment.Name + "-" + lstCircuits[0].CircuitNumber + ")",
                         "Feeder 2 (From " + lstCircuits[1].BaseEquipment.Name + "-" + lstCircuits[1].CircuitNumber + ")", 1, true);
-                    // A result of 0 means the dialog was cancelled. Choice 2 maps to index 1 and
-                    // anything else maps to index 0.
+                    // A result of 0 means the dialog was cancelled. Choice 2 maps to connection 2
+                    // and anything else maps to connection 1.
                     if (resTask == 0) return;
                     if (resTask == 2) i = 2;
-                    lstFs = FeederFromDeviceModel(fiDeviceModel, i - 1, viewOneLine.Id);
+                    lstFs = FeederFromDeviceModel(fiDeviceModel, i, viewOneLine.Id);
                 }
             }
             else if (fiSegment != null)
