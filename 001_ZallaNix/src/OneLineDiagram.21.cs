@@ -779,7 +779,7 @@ namespace ZallaNix
 					{
 						if (Math.Abs(pfUpstream.X - downstreamEnd.X) < standardSpacing)
 						{
-							pfUpstream = new XYZ(otSecondary.X + standardSpacing, pfUpstream.Y, 0.0);
+							pfUpstream = new XYZ(otSecondary.X + standardSpacing * direction, pfUpstream.Y, 0.0);
 						}
 						
 						polylinePoints = OneLineDiagram.FindClearPath(pfUpstream, otSecondary, obstructionBoxes, standardSpacing, true, eDirUpstreamSec, false, eWireExitDir, true);
