@@ -242,6 +242,8 @@ namespace ZallaNix
                         // Upstream's reference point is reset to its current position, so the
                         // remaining logic works only from the downstream displacement relative to
                         // the already-shifted segments.
+                        XYZ upstreamShift = DMUtil.InsertionPoint(pair.upstream) - pair.originalInsertionUpstream;
+                        pair.originalInsertionDownstream = pair.originalInsertionDownstream + upstreamShift;
                         pair.originalInsertionUpstream = DMUtil.InsertionPoint(pair.upstream);
                     }
                     // bFlip is true when the horizontal order of the devices no longer matches the
@@ -254,6 +256,7 @@ namespace ZallaNix
                         t.Start();
                         MoveFeederWithEquipment(pair.upstream, fromInfo, DMUtil.InsertionPoint(pair.upstream) - pair.originalInsertionUpstream, viewOneLine, t);
                         t.Commit();
+                        ret.segments = pair.circuitSegments;
                         return ret;
                     }
                     else if (!bFlip && pair.DownstreamDeviceMoved()) {
@@ -266,6 +269,7 @@ namespace ZallaNix
                             t.Start();
                             MoveFeederWithEquipment(pair.downstream, toInfo, DMUtil.InsertionPoint(pair.downstream) - pair.originalInsertionDownstream, viewOneLine, t);
                             t.Commit();
+                            ret.segments = pair.circuitSegments;
                             return ret;
                         }
                     }
