@@ -613,11 +613,21 @@ namespace ZallaNix
                         dsBetween1_Above = FindDevicesInTheWay(boxes, p1, p1d);
                         if (dsBetween1_Above.GetOverlap(false, true) == null)
                         {
-                            // This call has no out argument, so its stopping point is not used,
-                            // and p2 is appended straight after the result.
-                            List<XYZ> lMid = FindClearPath(p1d, p2d, boxes, dFeederOffset, false, OneLineDiagram.EndSecondaryDirection.None, false, OneLineDiagram.EndSecondaryDirection.None, false, depth + 1);
+                            // If the crossing stops short, the remainder is routed from where it
+                            // stopped.
+                            XYZ pMid;
+                            List<XYZ> lMid = FindClearPath(p1d, p2d, boxes, dFeederOffset, false, OneLineDiagram.EndSecondaryDirection.None, false, OneLineDiagram.EndSecondaryDirection.None, false, out pMid, depth + 1);
                             path.AddRange(lMid);
-                            path.Add(p2);
+
+                            if (DMUtil.Eq(p2d, pMid))
+                            {
+                                path.Add(p2);
+                            }
+                            else
+                            {
+                                lMid = FindClearPath(pMid, p2, boxes, dFeederOffset, false, OneLineDiagram.EndSecondaryDirection.None, true, OneLineDiagram.EndSecondaryDirection.None, true, depth + 1);
+                                path.AddRange(lMid);
+                            }
                         }
                         else
                         {
@@ -862,11 +872,21 @@ namespace ZallaNix
                         dsBetween1_Above = FindDevicesInTheWay(boxes, p1, p1d);
                         if (dsBetween1_Above.GetOverlap(false, true) == null)
                         {
-                            // As with the vertical Z, there is no out argument here, so p2 is
-                            // appended right after this result.
-                            List<XYZ> lMid = FindClearPath(p1d, p2d, boxes, dFeederOffset, true, OneLineDiagram.EndSecondaryDirection.None, true, OneLineDiagram.EndSecondaryDirection.None, false, depth + 1);
+                            // As with the vertical Z, a short stop is continued from where the
+                            // crossing ended.
+                            XYZ pMid;
+                            List<XYZ> lMid = FindClearPath(p1d, p2d, boxes, dFeederOffset, true, OneLineDiagram.EndSecondaryDirection.None, true, OneLineDiagram.EndSecondaryDirection.None, false, out pMid, depth + 1);
                             path.AddRange(lMid);
-                            path.Add(p2);
+
+                            if (DMUtil.Eq(p2d, pMid))
+                            {
+                                path.Add(p2);
+                            }
+                            else
+                            {
+                                lMid = FindClearPath(pMid, p2, boxes, dFeederOffset, true, OneLineDiagram.EndSecondaryDirection.None, false, OneLineDiagram.EndSecondaryDirection.None, true, depth + 1);
+                                path.AddRange(lMid);
+                            }
                         }
                         else
                         {
