@@ -33,7 +33,7 @@ namespace ZallaNix
                         }
                         else if (pm.StorageType == StorageType.Double)
                         {
-                            pm.Set(0);
+                            pm.Set(0.0);
                         }
                         else if (pm.StorageType == StorageType.String)
                         {
@@ -44,7 +44,7 @@ namespace ZallaNix
                                 pmD.Name == "DMER_Circuit_Number" ||
                                 pmD.Name == "DMET_Instance_CircuitDescription")
                             {
-                                string sBadText = pm.AsString();
+                                string sBadText = pm.AsString() ?? "";
                                 // A value is wrapped unless it already starts and ends with '?',
                                 // so running this again does not pile up markers. For example,
                                 // "LP-1" becomes "? LP-1 ?", and "? LP-1 ?" stays as it is. An
