@@ -296,11 +296,10 @@ namespace ZallaNix
                         {
                             bool wasNotInTransaction = t.StartIfModifiable(doc);
 
-                            // Tags are created in the active view, not in viewToCreateOn. When the
-                            // instance was placed on a different view, the tag target lies outside
-                            // the tag's view.
+                            // Tags are created in the instance's owner view, falling back to the
+                            // active view when the instance has no owner view.
                             CreateTag(doc,
-                                viewActive.Id,
+                                (fiOneLine.OwnerViewId != Autodesk.Revit.DB.ElementId.InvalidElementId) ? fiOneLine.OwnerViewId : viewActive.Id,
                                 fiOneLine,
                                 cacheEntry.familySymbolTag.Id,
                                 pInsertThis + cacheEntry.tagOffsetFromGraphic,
