@@ -257,6 +257,7 @@ namespace ZallaNix {
                         if (sSplit.Count() < 4) { sLine = sr.ReadLine(); continue; }
                         Group type = new Group();
                         type.Id = DMUtil.atoi(sSplit[1]);
+                        if (groupsById.ContainsKey(type.Id)) { sLine = sr.ReadLine(); continue; }
                         type.Name = sSplit[2];
                         if (sSplit[3] == "OCP") {
                             type.Type = Group.GroupType.OCP;
@@ -276,8 +277,8 @@ namespace ZallaNix {
 
                         GroupList.Add(type);
 
-                        // Dictionary.Add throws on a repeated Id, and nothing here catches it.
-                        // GroupList and the typed list already hold the new group by then.
+                        // A TYPE line with an Id already seen is skipped above, so the first
+                        // group with each Id is kept and Add does not meet a repeated key.
                         groupsById.Add(type.Id, type);
                     }
                     else if (sSplit[0] == "GRAPHIC") {

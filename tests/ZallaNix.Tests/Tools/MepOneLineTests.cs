@@ -30,12 +30,12 @@ namespace ZallaNix.Tests.Tools
         });
 
         /// <summary>Runs <paramref name="body"/> with a feeder catalog of two groups in the customization folder, then puts back what was there.</summary>
-        private static async Task WithFeeders(Func<Task> body)
+        private static async Task WithFeeders(Func<Task> body, string moreLines = "")
         {
             string path = Path.Combine(UserOptions.CustomizationPath(), OneLineDiagram.FeedersFileName);
             byte[] kept = File.Exists(path) ? File.ReadAllBytes(path) : null;
             File.WriteAllText(path, "*META\tfeeders\nVERSION\t1\nTYPE\t1\tBreakers\tOCP\nGRAPHIC\tBreaker\tOCP-Breaker\t1\n"
-                + "TYPE\t2\tTags\tID\nGRAPHIC\tHex Tag\tID-Hex\t2\n");
+                + "TYPE\t2\tTags\tID\nGRAPHIC\tHex Tag\tID-Hex\t2\n" + moreLines);
             try
             {
                 await body();
@@ -143,6 +143,16 @@ namespace ZallaNix.Tests.Tools
             Assert.Equal("NotAPanel", Kind(await Fail("generate_one_line", "{\"panelId\":" + level.Id.Value + ",\"viewId\":" + view.Id.Value + "}")));
             Assert.Equal("NotADraftingView", Kind(await Fail("describe_one_line_view", "{\"viewId\":" + level.Id.Value + "}")));
             Assert.Equal("NotAGraph", Kind(await Fail("edit_coordination_graphs", "{\"op\":\"delete\",\"graphId\":" + view.Id.Value + "}")));
+        }
+
+        [Fact]
+        public async Task ListFeederGraphicsKeepsTheFirstGroupOfARepeatedTypeId()
+        {
+            using var s = new RevitSession("Mep feeder catalog repeated id");
+            Diagram(s);
+            await WithFeeders(async () =>
+                Assert.Equal(new[] { "ocp", "feederId" }, (await Ok("list_feeder_graphics", "{}"))["groups"].Select(g => (string)g["kind"])),
+                "TYPE\t2\tMore tags\tID\n");
         }
     }
 }
