@@ -540,9 +540,9 @@ namespace ZallaNix
                     sb.AppendLine("\n\nThe following graphic family type" + plural + " could not be found. Devices and feeders using the missing type" + plural + " were bypassed or replaced as noted below:");
                     foreach (KeyValuePair<Tuple<Family, string>, FamilySymbol> item in _familyTypeCache)
                     {
-                        // Unlike IssueList, this reads item.Value.Name without a null or validity
+                        // Unlike IssueList, this reads item.Value.Name without a validity
                         // check.
-                        sb.AppendLine("\n   " + item.Key.Item1.Name + ": " + item.Key.Item2 + " --> " + item.Value.Name);
+                        sb.AppendLine("\n   " + item.Key.Item1.Name + ": " + item.Key.Item2 + " --> " + (item.Value != null ? item.Value.Name : ""));
                     }
                 }
 
