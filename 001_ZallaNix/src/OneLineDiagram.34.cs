@@ -143,16 +143,14 @@ namespace ZallaNix
 
                 FilteredElementCollector collector = new FilteredElementCollector(document);
                 collector.OfClass(typeof(Level));
-                // Takes the first level the collector returns whose elevation is above this one,
-                // then stops. If no level is higher, zMax stays equal to zMin and is set 100 above
-                // below.
+                // Takes the lowest level above this one. If no level is higher, zMax stays equal
+                // to zMin and is set 100 above below.
                 foreach(Element element in collector.ToElements())
                 {
                     Level l = (Level)element;
-                    if(l.Elevation > zMin)
+                    if(l.Elevation > zMin && (zMax == zMin || l.Elevation < zMax))
                     {
-                        zMax = Math.Min(zMax, l.Elevation);
-                        break;
+                        zMax = l.Elevation;
                     }
 
                     if(progressBar.Cancel)
