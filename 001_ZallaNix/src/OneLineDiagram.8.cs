@@ -372,9 +372,9 @@ namespace ZallaNix
                                     DMUtil.SetParam(SegmentPlace, SegmentLength, insulation);
 
                                     Parameter parafromgraphic = SegmentPlace.LookupParameter(SymbolLocation);
-                                    if (parafromgraphic == null)
+                                    if (parafromgraphic != null)
                                     {
-                                        // Only when the probe lacks that parameter is the location
+                                        // Only when the probe has that parameter is the location
                                         // centred, for example a length of 4 gives a location of
                                         // 2.
                                         InitSymbolLocation(feeder, insulation * 0.5, trans);
