@@ -500,6 +500,7 @@ namespace ZallaNix
                     // point rolls back the whole group, so a single point never leaves a segment.
                     if (!DMUtil.GetSecondPoint(uidoc, p1, out p2, "Specify next point of circuit:", true, true))
                     {
+                        trans.RollBack();
                         tg.RollBack();
                         return;
                     } // segment
