@@ -293,8 +293,8 @@ namespace ZallaNix
                                                     else
                                                     {
                                                         var pDummy = (r0 + r1) * 0.5 + tr;
-                                                        SetSegmentPoints(seg, r0, pDummy, trn);
-                                                        SetSegmentPoints(neighbor1, pDummy, r1, trn);
+                                                        SetSegmentPoints(seg, r0 + tr, pDummy, trn);
+                                                        SetSegmentPoints(neighbor1, pDummy, r1 + tr, trn);
                                                     }
                                                 }
                                                 else SetSegmentStart(neighbor1, s0_1, trn);
@@ -330,7 +330,7 @@ namespace ZallaNix
                                     {
                                         // s1 is oriented so s1_0 is the end that touched
                                         // neighbour1 at r1.
-                                        if (DMUtil.Eq(s1_0, r0)) { var swap = s1_0; s1_0 = s1_1; s1_1 = swap; }
+                                        if (DMUtil.Eq(s1_1, r1)) { var swap = s1_0; s1_0 = s1_1; s1_1 = swap; }
                                         if (DMUtil.Inters(q0, q1, s1_0, s1_1, out XYZ pX))
                                         {
                                             SetSegmentPoints(s1, pX, s1_1, trn);
@@ -350,9 +350,10 @@ namespace ZallaNix
                                                 }
                                             }
                                             else SetSegmentPoints(neighbor0, q0, pX, trn);
-                                            // neighbour0 now reaches pX and covers neighbour1's
-                                            // span, so neighbour1's labels are moved onto it.
-                                            CopySegmentLabels(neighbor1, neighbor0, activeView.Id);
+                                            // neighbour0, or seg where it replaced neighbour0, now
+                                            // reaches pX and covers neighbour1's span, so
+                                            // neighbour1's labels are moved onto it.
+                                            CopySegmentLabels(neighbor1, neighbor0.IsValidObject ? neighbor0 : seg, activeView.Id);
                                             doc.Delete(neighbor1.Id);
                                         }
                                         else
@@ -365,7 +366,7 @@ namespace ZallaNix
                                                 // The perpendicular of neighbour0 is used, so
                                                 // neighbour0 slides sideways onto s1's line.
                                                 var p1tr = DMUtil.Polar(q0, DMUtil.Angle(q0, q1) + Math.PI / 2, 1) - q0;
-                                                var tr = p1tr * p1tr.DotProduct(s1_0 - r1);
+                                                var tr = p1tr * p1tr.DotProduct(s1_0 - q1);
                                                 FeederOffset(neighbor0, q0, q1, tr, activeView, true, trn);
                                                 if (clearGraphic)
                                                 {
@@ -378,8 +379,8 @@ namespace ZallaNix
                                                     else
                                                     {
                                                         var pDummy = (q0 + q1) * 0.5 + tr;
-                                                        SetSegmentPoints(neighbor0, q0, pDummy, trn);
-                                                        SetSegmentPoints(seg, pDummy, q1, trn);
+                                                        SetSegmentPoints(neighbor0, q0 + tr, pDummy, trn);
+                                                        SetSegmentPoints(seg, pDummy, q1 + tr, trn);
                                                     }
                                                 }
                                                 else SetSegmentEnd(neighbor0, s1_0, trn);
@@ -478,7 +479,7 @@ namespace ZallaNix
                                     {
                                         if (GetFeederPoints(s1, out XYZ s1_0, out XYZ s1_1))
                                         {
-                                            if (DMUtil.Eq(s1_0, r0)) { var swap = s1_0; s1_0 = s1_1; s1_1 = swap; }
+                                            if (DMUtil.Eq(s1_1, r1)) { var swap = s1_0; s1_0 = s1_1; s1_1 = swap; }
                                             if (DMUtil.Inters(q0, q1, s1_0, s1_1, out XYZ pX))
                                             {
                                                 if (clearGraphic)
@@ -546,7 +547,7 @@ namespace ZallaNix
                                         }
                                         else if (s1 != null && GetFeederPoints(s1, out XYZ s1_0, out XYZ s1_1))
                                         {
-                                            if (DMUtil.Eq(s1_0, r0)) { var swap = s1_0; s1_0 = s1_1; s1_1 = swap; }
+                                            if (DMUtil.Eq(s1_1, r1)) { var swap = s1_0; s1_0 = s1_1; s1_1 = swap; }
                                             if (DMUtil.Inters(q0, q1, s1_0, s1_1, out XYZ pX))
                                             {
                                                 // pY is the midpoint of q0 and pX. neighbour1 takes
@@ -571,11 +572,11 @@ namespace ZallaNix
                                             {
                                                 if (clearGraphic)
                                                 {
-                                                    var pDummy = (p1 + r1) * 0.5;
-                                                    SetSegmentPoints(seg, p1, pDummy, trn);
+                                                    var pDummy = (p0 + r1) * 0.5;
+                                                    SetSegmentPoints(seg, p0, pDummy, trn);
                                                     SetSegmentPoints(neighbor1, pDummy, r1, trn);
                                                 }
-                                                else SetSegmentPoints(neighbor1, p1, r1, trn);
+                                                else SetSegmentPoints(neighbor1, p0, r1, trn);
                                             }
                                         }
                                         else
