@@ -534,7 +534,7 @@ namespace ZallaNix
             int iFamRef22 = upstreamFamilyInfo.GetInt(ixFamilyType2, DownstreamOCPFieldName.iFamily);
             if (iFamRef22 == DownstreamOCPFieldValue.iCustom)
             {
-              if (upstreamFamilyInfo.GetString(ixFamilyType2, DownstreamOCPFieldName.sFamily) == "")
+              if (upstreamFamilyInfo.GetString(ixFamilyType2, DownstreamOCPFieldName.sType) == "")
                 return true;
             }
             else if (DistributionEquipment.IsXFMR(fiUpstreamModel))
