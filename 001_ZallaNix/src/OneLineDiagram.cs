@@ -638,6 +638,7 @@ namespace ZallaNix
                                         {
                                             newSegment = newFeederSplit;
                                             newFeeder.Add(newSegment);
+                                            iNew = newFeeder.Count - 1;
                                         }
                                     }
                                 }
@@ -668,8 +669,8 @@ namespace ZallaNix
                                 if (OCPFlipSymbol(ref newSegment))
                                 {
                                     // iNew is the index found by the pick loop. After a split the
-                                    // segment was appended instead and iNew points at the pick,
-                                    // not at the split-off half.
+                                    // segment was appended instead and iNew points at the
+                                    // split-off half.
                                     newFeeder.RemoveAt(iNew); // Remove so that this segment doesn't query dependent objects because of duplicated tags
                                     newFeeder.Add(newSegment);
                                 }
