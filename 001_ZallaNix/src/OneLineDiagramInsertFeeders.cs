@@ -148,7 +148,12 @@ namespace ZallaNix
             if (swapLabels)
             {
                 // Move and anchor the OCP labels to the proper segment.
-                foreach (ElementId eid in fiSegment1.GetDependentElements(new ElementClassFilter(typeof(IndependentTag))))
+                ElementClassFilter tagFilter = new ElementClassFilter(typeof(IndependentTag));
+                var labelMoves = new[] {
+                    Tuple.Create(fiSegment1, fiSegment2, fiSegment1.GetDependentElements(tagFilter)),
+                    Tuple.Create(fiSegment2, fiSegment1, fiSegment2.GetDependentElements(tagFilter)) };
+                foreach (var labelMove in labelMoves)
+                foreach (ElementId eid in labelMove.Item3)
                 {
                     IndependentTag newTag = Doc.GetElement(eid) as IndependentTag;
                     if (newTag != null)
@@ -157,19 +162,19 @@ namespace ZallaNix
                         if (info.GetBool("bOCPLabel"))
                         {
                             XYZ posNewTag = newTag.TagHeadPosition;
-                            XYZ p1 = DMUtil.InsertionPoint(fiSegment1);
-                            XYZ p2 = DMUtil.InsertionPoint(fiSegment2);
+                            XYZ p1 = DMUtil.InsertionPoint(labelMove.Item1);
+                            XYZ p2 = DMUtil.InsertionPoint(labelMove.Item2);
 
-                            double rot1 = DMUtil.GetRotation(fiSegment1);
+                            double rot1 = DMUtil.GetRotation(labelMove.Item1);
                             double rotOCP = DMUtil.Angle(p1, newTag.TagHeadPosition);
-                            double rotLabel2 = DMUtil.GetRotation(fiSegment2);
+                            double rotLabel2 = DMUtil.GetRotation(labelMove.Item2);
                             double distOCP = p1.DistanceTo(newTag.TagHeadPosition);
 
                             // Rotate the tag offset by the difference between the two segment
                             // rotations. This keeps the label in the same position relative to the
                             // new segment's direction.
                             posNewTag = DMUtil.Polar(p2, rotLabel2 + (rotOCP - rot1), distOCP);
-                            IndependentTag newTag2 = CreateTag(Doc, commandView.Id, fiSegment2, newTag.GetTypeId(), posNewTag, newTag);
+                            IndependentTag newTag2 = CreateTag(Doc, commandView.Id, labelMove.Item2, newTag.GetTypeId(), posNewTag, newTag);
                             if (newTag2 != null)
                             {
                                 newTag2.ChangeTypeId(newTag.GetTypeId());
