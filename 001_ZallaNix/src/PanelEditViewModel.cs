@@ -289,7 +289,8 @@ namespace UIForm
         private void CircuitBuildingAngleSave(PanelListItem pli, string value)
         {
             DMElementInfo dmP = pli.InfoPanelClassObject.Info;
-            pli.InfoPanelClassObject.SetDouble("dCircuitBuildingAngle", Convert.ToDouble(value));
+            if (!double.TryParse(value, out double dCircuitBuildingAngle)) return;
+            pli.InfoPanelClassObject.SetDouble("dCircuitBuildingAngle", dCircuitBuildingAngle);
             dmP.SaveDuringTransaction();
         }
         #endregion
@@ -783,10 +784,10 @@ namespace UIForm
 
             DMElementInfo dmP = pli.InfoPanelClassObject.Info;
 
-            // FaultText is read from the property rather than the value parameter. Both hold the
-            // stripped text once the setter has run, and the value is always forced positive.
-            double dFault = Math.Abs(DMUtil.atof(FaultText)); // positive           
-            double dFaultWithMotor = Math.Abs(DMUtil.atof(FaultText));  // positive       
+            // The value parameter is read, so a restore writes each panel's own text, and the
+            // value is always forced positive.
+            double dFault = Math.Abs(DMUtil.atof(value)); // positive           
+            double dFaultWithMotor = Math.Abs(DMUtil.atof(value));  // positive       
 
             // calculator before
             double dFaultXRRatio = pli.InfoPanelClassObject.GetDouble("dFaultXRRatio");
