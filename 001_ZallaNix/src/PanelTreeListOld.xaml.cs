@@ -279,11 +279,11 @@ namespace ZallaNix
                 }
                 foreach (var panel in unused)
                 {
+                    int rootIndex = panelTree.Count;
                     addPanelToTreeList(panel, null, 0);
                     // Only the root row of an unused panel is marked; the downstream rows that
-                    // addPanelToTreeList adds after it are not, so Last() would pick the deepest
-                    // child when one exists.
-                    panelTree.Last().IsUnusedPanel = true;
+                    // addPanelToTreeList adds after it are not, so the row at rootIndex is used.
+                    panelTree[rootIndex].IsUnusedPanel = true;
                 }
                 if (bSetFirstPanel)
                 {
