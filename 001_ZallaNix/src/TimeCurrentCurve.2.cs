@@ -209,7 +209,7 @@ namespace ZallaNix
                         // if there is a single voltage that occurs more than any other and is the first, use it
 
                         iAmpsAtThisVoltage = iFirstVoltage;
-                        if ((iAmpsAtThisVoltage < dVoltages.Count) && dVoltages.ContainsKey(iAmpsAtThisVoltage))
+                        if (dVoltages.ContainsKey(iAmpsAtThisVoltage))
                         {
                             iMostCommonVoltageCount = dVoltages[iAmpsAtThisVoltage];
                         }
@@ -266,8 +266,8 @@ namespace ZallaNix
                             sTCCText = panel.Name;
                             
                             // The inner test takes the OCP1 branch only when cType is OCP1. A
-                            // Breaker type therefore reads the bypass ("2") settings.
-                            if (tccInfo.cType == TCCInfo.ConnectionType.Breaker || tccInfo.cType == TCCInfo.ConnectionType.OCP2)
+                            // OCP2 type therefore reads the bypass ("2") settings.
+                            if (tccInfo.cType == TCCInfo.ConnectionType.OCP1 || tccInfo.cType == TCCInfo.ConnectionType.OCP2)
                             {
                                 // if main breaker or bypass feeder breaker
                                 
@@ -805,11 +805,11 @@ namespace ZallaNix
                         if (labels.Item4.Count > 0)
                         {
                             // With no crossing and no dashed tail, the first segment is dropped
-                            // and the leader ends at the middle of the rightmost vertical stretch
+                            // when others remain, and the leader ends at the middle of the rightmost vertical stretch
                             // of the curve. The removal changes the list stored in curveLabels.
                             if (!labels.Item3)
                             {
-                                labels.Item4.RemoveAt(0);
+                                if (labels.Item4.Count > 1) labels.Item4.RemoveAt(0);
 
                                 double? dMax = null;
                                 double dMinY = 0;
