@@ -91,7 +91,8 @@ namespace ZallaNix
 
                 // The settings storage gets its own wording because its element name would mean
                 // nothing to the user.
-                if(e.Id == ElementInfo.GetDocumentDataStorage(doc).Id)
+                Element esSettings = ElementInfo.GetDocumentDataStorage(doc);
+                if(esSettings != null && e.Id == esSettings.Id)
                 {
                     DMUtil.MessageBox(
                         String.Format("The project's DorleRa settings are owned by another user."),

@@ -150,9 +150,9 @@ namespace ZallaNix.UIForm
         void ReportNotSaved()
         {
             string owner = "";
-            if (doc.IsWorkshared)
+            if (doc.IsWorkshared && ElementInfo.GetDocumentDataStorage(doc) is DataStorage esSettings)
             {
-                WorksharingUtils.GetCheckoutStatus(doc, ElementInfo.GetDocumentDataStorage(doc).Id, out owner);
+                WorksharingUtils.GetCheckoutStatus(doc, esSettings.Id, out owner);
             }
             if (string.IsNullOrEmpty(owner) || owner == doc.Application.Username)
             {
