@@ -359,7 +359,7 @@ namespace ZallaNix
                 // the min side, keeps p2 and the closing lines defined.
                 if (maxllist.Count == 0)
                 {
-                    maxllist.Add(GetPoint(dFault, minllist.Last().Y));
+                    maxllist.Add(new XYZ(GetPoint(dFault, 2).X, minllist.Last().Y, 0));
                 }
 
                 if (!bBreak1 && maxllist.Count > 1)
@@ -860,8 +860,9 @@ namespace ZallaNix
                         }
                         else if (max.X >= llist[ix].X)
                         {
+                            points.Insert(0, llist[ix]);
                             XYZ pt;
-                            if (DMUtil.Inters(llist[ix], llist[ix + 1], max, GetPoint(dFault, dMaxTime), out pt))
+                            if (DMUtil.Inters(llist[ix], llist[ix + 1], max, GetPoint(dFault, dMaxTime), out pt) && !DMUtil.Eq(llist[ix], pt))
                             {
                                 points.Insert(0, pt);
                             }
