@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using ZallaNix.Utilities.Extensions;
 using Autodesk.Revit.DB;
 using System.Linq;
+using System.Globalization;
 
 namespace ZallaNix
 {
@@ -539,7 +540,7 @@ namespace ZallaNix
                 dAphaseSlopeMin = dSTDelay - tblSTDelayGroup.dSTDelayWidth;
                 // The tolerance query returns alternating column names and values. Each name is
                 // matched and the value after it is read.
-                if (dbBreakers.SQL("select * from tblSTDelayTolerance where dMinTime <= " + dSTDelay + " and dMaxTime >= " + dSTDelay + " and ixSTDelayGroup = " + tblBreakerAdjustable.ixSTDelayGroup, out var scalar))
+                if (dbBreakers.SQL("select * from tblSTDelayTolerance where dMinTime <= " + dSTDelay.ToString(CultureInfo.InvariantCulture) + " and dMaxTime >= " + dSTDelay.ToString(CultureInfo.InvariantCulture) + " and ixSTDelayGroup = " + tblBreakerAdjustable.ixSTDelayGroup, out var scalar))
                 {
                     if (scalar is object[] arr && arr.Length > 0)
                     {
@@ -720,12 +721,12 @@ namespace ZallaNix
                         var curvePoints = new List<XYZ>()
                         {
                             GetPoint(GetCurrent(-100, iBreakerAmps, dVoltageMultiplier), LogLogLine_Y(dGFSlope2, dAphaseMin2, 100)),
-                            GetPoint(GetCurrent(-10000, iBreakerAmps, dVoltageMultiplier), LogLogLine_Y(dGFSlope2, dAphaseMin2, dMaxTime))
+                            GetPoint(GetCurrent(-10000, iBreakerAmps, dVoltageMultiplier), LogLogLine_Y(dGFSlope2, dAphaseMin2, 10000))
                         };
                         var curvePoints2 = new List<XYZ>()
                         {
                             GetPoint(GetCurrent(-100, iBreakerAmps, dVoltageMultiplier), LogLogLine_Y(dGFSlope2, dAphaseMax2, 100)),
-                            GetPoint(GetCurrent(-10000, iBreakerAmps, dVoltageMultiplier), LogLogLine_Y(dGFSlope2, dAphaseMax2, dMaxTime)),
+                            GetPoint(GetCurrent(-10000, iBreakerAmps, dVoltageMultiplier), LogLogLine_Y(dGFSlope2, dAphaseMax2, 10000)),
                         };
 
 
