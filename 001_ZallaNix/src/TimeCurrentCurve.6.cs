@@ -195,7 +195,10 @@ namespace ZallaNix
 					if (DMUtil.Inters(previous, current, pLeft, new XYZ(pLeft.X, pLeft.Y + 10000.0, 0.0), out intersection))
 					{
 						if (curveList.Count > 0)
+						{
+							curveList.Insert(0, current);
 							curveList.Insert(0, intersection);
+						}
 						else
 						{
 							curveList.Add(intersection);
