@@ -561,6 +561,8 @@ namespace ZallaNix
                     catch (Exception)
                     {
                     }
+                    if (dbVersion.IsOpen())
+                        dbVersion.Close();
                     DMUtil.MessageBox("Breaker database has been updated." + "\n\n" + appdataDmfolder + "\n\n" + versionString);
                     return;
                 }
