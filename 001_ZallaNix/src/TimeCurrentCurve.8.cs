@@ -267,18 +267,19 @@ namespace ZallaNix
                 }
                 else
                 {
-                    double dLastGoodTime = points.Last().Y;
+                    double dLastGoodTime = GetOriginalPoint(points.Last()).Y;
                     // Drops leading segments until the current falls inside segment 0. If no
-                    // intersection is found, the loop keeps running without removing a point.
+                    // intersection is found, the loop stops and the last good time is returned.
                     while (points.Count > 1)
                     {
                         if (x < points.ElementAt(1).X)
                         {
                             XYZ pYtsolu;
-                            if (DMUtil.Inters(points.ElementAt(0), points.ElementAt(1), GetPoint(dArcingCurrent, 10), GetPoint(dArcingCurrent, dMaxTime), out pYtsolu))
+                            if (DMUtil.Inters(points.ElementAt(0), points.ElementAt(1), GetPoint(dArcingCurrent, dMinTime), GetPoint(dArcingCurrent, dMaxTime), out pYtsolu))
                             {
                                 return GetOriginalPoint(pYtsolu).Y;
                             }
+                            break;
                         }
                         else
                         {
