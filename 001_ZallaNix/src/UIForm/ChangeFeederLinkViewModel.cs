@@ -27,8 +27,8 @@ namespace ZallaNix.UIForm
             CircuitModel = _circuitModel;
 
             ElectricalSystem es = CircuitModel.Circuit;
-            // cachedCircuits was just set to null, so the early return below always runs and
-            // ActiveCircuit is not set from the current circuit here.
+            // cachedCircuits is reset here; setting ActivePanel rebuilds it, and the circuit read
+            // above is then restored as ActiveCircuit.
             cachedCircuits = null;
             if (CircuitModel.Panel == null)
             {
@@ -39,7 +39,6 @@ namespace ZallaNix.UIForm
                 cachedPanel = Doc.GetElement(CircuitModel.Panel.Id) as FamilyInstance;
                 ActivePanel = CircuitModel.Panel.Id.GetIntValue();
             }
-            es = CircuitModel.Circuit;
             if (es == null) return;
             if (cachedCircuits == null) return;
             if (cachedCircuits.Any(x => x.esId == es.Id)) 
@@ -68,9 +67,9 @@ namespace ZallaNix.UIForm
                     FamilyInstance pnl = Doc.GetElement(PanelModel.ID) as FamilyInstance;
                     if (pnl == null) return;
                     // Keeps the same panel without rebuilding or resetting the selected circuit
-                    // when the list is already loaded; this line assumes CircuitModel.Panel is not
-                    // null.
-                    if (CircuitModel.Panel.Id.GetIntValue() == value && Circuits != null && Circuits.Count > 0)
+                    // when the list is already loaded; a missing CircuitModel.Panel counts as a
+                    // different panel.
+                    if (CircuitModel.Panel != null && CircuitModel.Panel.Id.GetIntValue() == value && Circuits != null && Circuits.Count > 0)
                     {
                         return;
                     }
