@@ -75,7 +75,7 @@ namespace ZallaNix.UIForm
             set
             {
                 _level = value;
-                this.RaisePropertyChanged("Level");
+                this.RaisePropertyChanged("InsertLevel");
             }
         }
         public List<DistributionSysType> DistributionSystemChoices
@@ -191,7 +191,7 @@ namespace ZallaNix.UIForm
             {
 
                 FamilySymbol fs = ModelFamilySymbol(doc);
-                Document familyDoc = DMUtil.EditFamilyWithoutWarnings(doc, f);
+                Document familyDoc = fs == null ? null : DMUtil.EditFamilyWithoutWarnings(doc, f);
                 if (familyDoc != null)
                 {
                     try
