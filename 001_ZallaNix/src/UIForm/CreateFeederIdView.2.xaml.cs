@@ -265,7 +265,7 @@ namespace ZallaNix.UIForm
                 }
                 // The reported count is the change in the tag list size, so duplicates that
                 // already existed aren't counted as created.
-                _tagsCreated = endTags > startTags;
+                _tagsCreated = _tagsCreated || endTags > startTags;
                 DMUtil.MessageBox($"{endTags - startTags} feeder tags created.");
             }
         }
