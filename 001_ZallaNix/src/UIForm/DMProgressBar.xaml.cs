@@ -68,20 +68,34 @@ namespace ZallaNix.UIForm
             progress.IsIndeterminate = true;
             // Code after the await runs back on the UI thread, so touching the bar and calling
             // Close is allowed there.
-            await Task.Run(() =>
+            try
             {
-                doWork(this);
-            });
+                await Task.Run(() =>
+                {
+                    doWork(this);
+                });
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message);
+            }
             progress.IsIndeterminate = false;
             Close();
         }
         private async void PerformWorkInBackground(DoWorkDelegateWithObject doWork)
         {
             progress.IsIndeterminate = true;
-            await Task.Run(() =>
+            try
             {
-                doWork(this, ObjForDelegate);
-            });
+                await Task.Run(() =>
+                {
+                    doWork(this, ObjForDelegate);
+                });
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message);
+            }
             progress.IsIndeterminate = false;
             Close();
         }
