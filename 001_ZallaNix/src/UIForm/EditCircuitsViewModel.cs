@@ -2362,7 +2362,7 @@ namespace ZallaNix.UIForm
         /// <summary>
         /// Writes the breaker frame to Revit. Frame setting None, or "same as trip" with no trip
         /// breaker, gives a frame of 0. Otherwise the frame is the stored trip ampacity key
-        /// converted to a number.
+        /// ("same as trip") or the stored frame ampacity key, converted to a number.
         /// </summary>
         private void UpdateCircuitOcpFrame(CircuitRow cr)
         {
@@ -2389,7 +2389,7 @@ namespace ZallaNix.UIForm
                     return;
                 }
 
-                string sxAmpacity = info.GetString(CircuitFields.sxWireAmpacityBreaker);
+                string sxAmpacity = info.GetString(iSizeBreaker == 0 ? CircuitFields.sxWireAmpacityBreaker : CircuitFields.sxWireAmpacityBreakerFrame);
                 cr.electricalSystem.Frame = DMUtil.atof(sxAmpacity);
 
 
@@ -2569,9 +2569,19 @@ namespace ZallaNix.UIForm
                 // existing text.
                 if (selected_conductor != "Custom" && !IgnoreSave_UpdatingField)
                 {
-                    foreach (PanelListItem pli in selectedCircuits)
+                    List<PanelListItem> allSelected = selectedCircuits;
+                    try
                     {
-                        SaveField(CustomCalloutSave, GetFeeder(pli));
+                        foreach (PanelListItem pli in allSelected)
+                        {
+                            string feeder = GetFeeder(pli);
+                            selectedCircuits = new List<PanelListItem>() { pli };
+                            SaveField(CustomCalloutSave, feeder);
+                        }
+                    }
+                    finally
+                    {
+                        selectedCircuits = allSelected;
                     }
                 }
                 return wirecallout;
