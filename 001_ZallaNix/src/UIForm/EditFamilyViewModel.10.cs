@@ -399,7 +399,7 @@ namespace ZallaNix.UIForm
                 if (sl != null)
                 {
                     this.SaveField((pli, val) => RiserGraphic1Save(pli, val), sl.Name);
-                    var tp = EquipmentGraphics.TypeList(sl.Name, model.doc);
+                    var tp = EquipmentGraphics.TypeList(sl.File, model.doc);
                     if (tp.Count > 0)
                     {
                         this.SaveField((pli, val) => RiserType1Save(pli, val), tp.First());
@@ -409,7 +409,7 @@ namespace ZallaNix.UIForm
                 // next read.
                 this.SetRiserGraphic1State(null, "", true, true);
                 this.SetRiserType1State(null, "", true, true);
-                this.RiserGraphic1SelectedItem = this.riserGraphic1ItemSource == null ? "" : this.riserGraphic1ItemSource.FirstOrDefault();
+                this.RiserGraphic1SelectedItem = this.RiserGraphic1ItemSource == null ? "" : this.RiserGraphic1ItemSource.FirstOrDefault();
             }
         }
 
