@@ -149,7 +149,7 @@ namespace ZallaNix.UIForm
                     SaveField(RiserGraphic2Save, oneLineGraphic.Name);
 
                     // Select the first item
-                    List<string> oneLineTypeList = OneLineDiagram.EquipmentGraphics.TypeList(oneLineGraphic.Name, model.doc);
+                    List<string> oneLineTypeList = OneLineDiagram.EquipmentGraphics.TypeList(oneLineGraphic.File, model.doc);
                     if (oneLineTypeList.Count > 0)
                     {
                         SaveField(RiserType2Save, oneLineTypeList.First());
@@ -160,9 +160,9 @@ namespace ZallaNix.UIForm
                 SetRiserGraphic2State(null, "", true, true);
                 SetRiserType2State(null, "", true, true);
                 // This assigns through the property so the save and default-type logic runs. The
-                // source was just cleared, so the value is blank until the list getter rebuilds
-                // it.
-                RiserGraphic2SelectedItem = riserGraphic2ItemSource == null ? "" : riserGraphic2ItemSource.FirstOrDefault();
+                // source was just cleared, so the list getter rebuilds it before the first entry
+                // is read.
+                RiserGraphic2SelectedItem = RiserGraphic2ItemSource == null ? "" : RiserGraphic2ItemSource.FirstOrDefault();
             }
         }
 
