@@ -120,9 +120,8 @@ namespace ZallaNix.UIForm
                 {
                     value
                 };
-                // The event raised here names the graphic list although it is the type list that
-                // changed.
-                RaisePropertyChanged("DownstreamOcpGraphicItemSource");
+                // The event raised here names the type list, which is the list that changed.
+                RaisePropertyChanged("DownstreamOcpTypeItemSource");
                 downstreamOcpTypeSelectedItem = value;
                 RaisePropertyChanged("DownstreamOcpTypeSelectedItem");
                 DownstreamOcpTypeIsEnabled = false; // not editable for Varies, None, Use Project OneLine Graphics
