@@ -282,7 +282,7 @@ namespace ZallaNix.UIForm
         }
         private void BtnCancel()
         {
-            DialogResult = true;
+            DialogResult = false;
         }
     }
 }
