@@ -374,7 +374,7 @@ namespace ZallaNix.UIForm
                 if (line != null)
                 {
                     SaveField(OneLineGraphic1Save, line.Name);
-                    var list1 = EquipmentGraphics.TypeList(line.Name, model.doc);
+                    var list1 = EquipmentGraphics.TypeList(line.File, model.doc);
                     if (list1.Count > 0)
                     {
                         SaveField(OneLineType1Save, list1.First());

@@ -414,7 +414,7 @@ namespace ZallaNix.UIForm
             {
                 SaveField(OneLineGraphic0Save, graphic0Line.Name);
 
-                var typeList0 = OneLineDiagram.EquipmentGraphics.TypeList(graphic0Line.Name, model.doc);
+                var typeList0 = OneLineDiagram.EquipmentGraphics.TypeList(graphic0Line.File, model.doc);
                 if (typeList0.Count > 0)
                 {
                     SaveField(OneLineType0Save, typeList0.First());
