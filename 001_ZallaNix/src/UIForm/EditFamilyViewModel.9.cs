@@ -123,11 +123,9 @@ namespace ZallaNix.UIForm
                 if (oneline != null)
                 {
                     SaveField(OneLineGraphic2Save, oneline.Name);
-                    // TypeList is called here with the graphic's Name, while
-                    // GetOneLineType2ItemSource and SetOneLineGraphic2SelectedItem work from
-                    // oneline.File, so the type list found here follows whatever TypeList returns
-                    // for a name.
-                    List<string> type_list = OneLineDiagram.EquipmentGraphics.TypeList(oneline.Name, model.doc);
+                    // TypeList is called here with the graphic's File, as GetOneLineType2ItemSource
+                    // and SetOneLineGraphic2SelectedItem also work from oneline.File.
+                    List<string> type_list = OneLineDiagram.EquipmentGraphics.TypeList(oneline.File, model.doc);
                     // A graphic with no types still saves its graphic; the type field keeps its
                     // previous stored value.
                     if (type_list.Count > 0)
@@ -139,10 +137,9 @@ namespace ZallaNix.UIForm
                 // OneLineType2ItemSource rebuild both lists from the new group.
                 SetOneLineGraphic2State(null, "", true, true);
                 SetOneLineType2State(null, "", true, true);
-                // This reads the backing field, which was just set to null, so the right-hand side
-                // gives "" here; the list is rebuilt only when the view next reads the public
-                // property.
-                OneLineGraphic2SelectedItem = oneLineGraphic2ItemSource == null ? "" : oneLineGraphic2ItemSource.FirstOrDefault();
+                // This reads the public property, which rebuilds the list from the new group, so
+                // the first graphic of that list is selected.
+                OneLineGraphic2SelectedItem = OneLineGraphic2ItemSource == null ? "" : OneLineGraphic2ItemSource.FirstOrDefault();
             }
         }
         private bool oneLineGraphic2IsEnabled { get; set; } = true;
@@ -626,8 +623,8 @@ namespace ZallaNix.UIForm
                 if (oneline != null)
                 {
                     SaveField(RiserGraphic0Save, oneline.Name);
-                    // TypeList is called here with the graphic's Name.
-                    List<string> type_list = OneLineDiagram.EquipmentGraphics.TypeList(oneline.Name, model.doc);
+                    // TypeList is called here with the graphic's File.
+                    List<string> type_list = OneLineDiagram.EquipmentGraphics.TypeList(oneline.File, model.doc);
                     if (type_list.Count > 0)
                     {
                         SaveField(RiserType0Save, type_list.First());
@@ -637,8 +634,8 @@ namespace ZallaNix.UIForm
                 // group.
                 SetRiserGraphic0State(null, "", true, true);
                 SetRiserType0State(null, "", true, true);
-                // The backing field was just set to null, so the right-hand side gives "" here.
-                RiserGraphic0SelectedItem = riserGraphic0ItemSource == null ? "" : riserGraphic0ItemSource.FirstOrDefault();
+                // This reads the public property, which rebuilds the list from the new group.
+                RiserGraphic0SelectedItem = RiserGraphic0ItemSource == null ? "" : RiserGraphic0ItemSource.FirstOrDefault();
             }
         }
         private bool riserGraphic0IsEnabled { get; set; } = true;
