@@ -191,9 +191,9 @@ namespace ZallaNix.UIForm
                 {
                     DMElementInfo familyInfo = ElementInfo.GetFamilyInfo(pli.fi);
 
-                    // The family type index is looked up by family name here.
-                    // GetOneLineGraphicsDefault looks it up by symbol name.
-                    int FamilyType = familyInfo.GetInt(DMFamily.TypeName(pli.fi.Symbol.Family.Name));
+                    // The family type index is looked up by symbol name here, as in
+                    // GetOneLineGraphicsDefault.
+                    int FamilyType = familyInfo.GetInt(DMFamily.TypeName(pli.fi.Symbol.Name));
                     int iFamily = familyInfo.GetInt(FamilyType, OneLineDiagram.FeederIdFieldName.iFamily);
 
                     if (iFamily == OneLineDiagram.FeederIdFieldValue.iCustom)
@@ -577,7 +577,7 @@ namespace ZallaNix.UIForm
                 if (oneLine != null)
                 {
                     SaveField(OneLineGraphicsSave, oneLine.Name);
-                    List<string> typeList = OneLineDiagram.EquipmentGraphics.TypeList(oneLine.Name, model.Doc);
+                    List<string> typeList = OneLineDiagram.EquipmentGraphics.TypeList(oneLine.File, model.Doc);
                     if (typeList.Count > 0)
                     {
                         SaveField(OneLineTypeSave, typeList.First());
@@ -585,10 +585,9 @@ namespace ZallaNix.UIForm
                 }
 
                 SetOneLineGraphicAndTypeState(null);
-                // oneLineGraphicsItemSource is assumed non-null here:
-                // SetOneLineGraphicAndTypeState(null) left it null, and the property setter's
-                // chain rebuilds it.
-                OneLineGraphicsSelectedItem = oneLineGraphicsItemSource.FirstOrDefault();
+                // SetOneLineGraphicAndTypeState(null) left oneLineGraphicsItemSource null, so the
+                // public getter rebuilds it here.
+                OneLineGraphicsSelectedItem = OneLineGraphicsItemSource.FirstOrDefault();
                 UpdateOneLine();
             }
         }
@@ -761,10 +760,10 @@ namespace ZallaNix.UIForm
             }
 
             SetOneLineTypeState(null);
-            // The type source was just set to null, so OneLineTypeSelectedItem is expected to
-            // rebuild it before FirstOrDefault runs. Varies returns early above, so a mixed
-            // graphic never overwrites the types.
-            OneLineTypeSelectedItem = oneLineTypeItemSource.FirstOrDefault();
+            // The type source was just set to null, so the public getter rebuilds it before
+            // FirstOrDefault runs. Varies returns early above, so a mixed graphic never overwrites
+            // the types.
+            OneLineTypeSelectedItem = OneLineTypeItemSource.FirstOrDefault();
             UpdateOneLine();
             OneLineDiagram.EquipmentGraphics.OneLine oneLineGraphic = GetOneLineFromName(oneLineGroupSelectedItem, value);
             if (oneLineGraphic != null)
