@@ -524,7 +524,7 @@ namespace ZallaNix.UIForm
                 if (firstOneLine != null)
                 {
                     SaveField(RiserGraphicsSave, firstOneLine.Name);
-                    List<string> typeList = OneLineDiagram.EquipmentGraphics.TypeList(firstOneLine.Name, model.Doc);
+                    List<string> typeList = OneLineDiagram.EquipmentGraphics.TypeList(firstOneLine.File, model.Doc);
                     if (typeList.Count > 0)
                     {
                         SaveField(RiserTypeSave, typeList.First());
@@ -535,9 +535,9 @@ namespace ZallaNix.UIForm
                 // list for the newly chosen group, so the current graphic may not be in it; when
                 // it is missing the first graphic of the group is selected through the public
                 // setter, which also saves it and updates the Riser Type box.
-                if (!riserGraphicsItemSource.Contains(riserGraphicsSelectedItem))
+                if (!RiserGraphicsItemSource.Contains(riserGraphicsSelectedItem))
                 {
-                    RiserGraphicsSelectedItem = riserGraphicsItemSource.FirstOrDefault();
+                    RiserGraphicsSelectedItem = RiserGraphicsItemSource.FirstOrDefault();
                     UpdateOneLine();
                 }
             }
@@ -723,9 +723,9 @@ namespace ZallaNix.UIForm
                 // Unlocking the type box forces its list to rebuild for the new graphic. A
                 // previous type that is not valid for it is replaced by the first available type,
                 // saved through the public setter.
-                if (!riserTypeItemSource.Contains(riserTypeSelectedItem))
+                if (!RiserTypeItemSource.Contains(riserTypeSelectedItem))
                 {
-                    RiserTypeSelectedItem = riserTypeItemSource.FirstOrDefault();
+                    RiserTypeSelectedItem = RiserTypeItemSource.FirstOrDefault();
                 }
                 UpdateOneLine();
                 // The graphic's family file is looked up so its family can be checked and loaded
