@@ -407,11 +407,12 @@ namespace ZallaNix.UIForm
       }
       else
       {
-        // The type list is cleared before choosing a type, so the check here always yields an
-        // empty type, which is saved; the list rebuilds on the next read.
+        // The type list is cleared and rebuilt for the new graphic, and its first real type is
+        // saved, or an empty string when the list has none.
         this.ocpTypeItemSource = (List<string>) null;
         this.RaisePropertyChanged("OcpTypeItemSource");
-        this.OcpTypeSelectedItem = this.ocpTypeItemSource == null ? "" : this.ocpTypeItemSource[0];
+        List<string> ocpTypes = this.OcpTypeItemSource;
+        this.OcpTypeSelectedItem = ocpTypes == null ? "" : (ocpTypes.FirstOrDefault<string>((Func<string, bool>) (x => !this.IsVaries(x))) ?? "");
         this.UpdateOneLine();
         // An unknown label is registered before lookup so the indexer below does not throw.
         if (!this.model.ocpFamilyLabelToFamily.ContainsKey(value))
