@@ -929,7 +929,7 @@
       }
 
       /// <summary>
-      /// Inserts a new wire ampacity row immediately after the currently selected row,
+      /// Inserts a new wire ampacity row after the last row with the selected row's ampacity,
       /// at the position required to keep the collection sorted by ampacity.
       /// If ampacity is higher than currently existing values, add to the end; otherwise
       /// insert directly after the last associated value.
@@ -942,9 +942,9 @@
         int ixSelected = WireAmpacityItemsSource.IndexOf(row);
         int iAmpacity = row.wire.iAmpacity;
 
-        int ixInsert = ixSelected + 1;
+        int ixInsert = WireAmpacityItemsSource.Count;
         // Finds the first row with a larger ampacity after the selection. If there is none,
-        // insertion happens just after the selected row.
+        // insertion happens at the end.
         for (int i = ixSelected; i < WireAmpacityItemsSource.Count; i++)
         {
           if (WireAmpacityItemsSource[i].wire.iAmpacity > iAmpacity)
@@ -968,12 +968,13 @@
         var data = new WireAmpacity();
         data.doc = doc;
         // The next free iSortOrder key is used as the record index. The sort order value itself is
-        // the parent's plus one, which can equal a later sibling's sort order.
+        // one more than the largest sort order in the same ampacity group.
         data.ixWireAmpacity = tableAmpacity.GetNextIndexInt("iSortOrder");
         data.iAmpacity = iAmpacity;
         data.iWireAmpacity = row.wire.iWireAmpacity;
         data.iTempRating = row.wire.iTempRating;
-        data.iSortOrder = tableAmpacity.GetFieldInt("iSortOrder", ixParent) + 1;
+        data.iSortOrder = WireAmpacityItemsSource.Where(r => r.wire.iAmpacity == iAmpacity)
+          .Max(r => tableAmpacity.GetFieldInt("iSortOrder", r.wire.ixWireAmpacity)) + 1;
         data.sxWireSize = tableAmpacity.GetFieldString("sxWireSize", ixParent);
         data.sxWireSizeSvcGround = tableAmpacity.GetFieldString("sxWireSizeSvcGround", ixParent);
         data.sxWireSizeEquGround = tableAmpacity.GetFieldString("sxWireSizeEquGround", ixParent);
