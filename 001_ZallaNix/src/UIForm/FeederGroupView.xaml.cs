@@ -45,8 +45,8 @@ namespace ZallaNix.UIForm
     {
         private Autodesk.Revit.DB.Document doc = null;
         /// <summary>
-        /// This constructor leaves TagList null, so OK would throw and the tag check before
-        /// deletion always finds no tags.
+        /// This constructor leaves TagList null, so OK only closes the dialog and the tag check
+        /// before deletion always finds no tags.
         /// </summary>
         public FeederGroupViewModel(System.Collections.Generic.IList<FeederTagGroupModel> groupList, Autodesk.Revit.DB.Document _doc)
         {
@@ -187,10 +187,13 @@ namespace ZallaNix.UIForm
         void DoOkCommand()
         {
             //Remove Deleted groups. Add Or Update groups
-            TagList.DeleteGroups(RemovedGroups, false);
-            foreach (var g in GroupCollection)
+            if (TagList != null)
             {
-                TagList.AddOrUpdateGroup(g);
+                TagList.DeleteGroups(RemovedGroups, false);
+                foreach (var g in GroupCollection)
+                {
+                    TagList.AddOrUpdateGroup(g);
+                }
             }
             DialogResult = true;
         }
