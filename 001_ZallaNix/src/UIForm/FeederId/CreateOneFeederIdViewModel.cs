@@ -30,7 +30,7 @@ namespace ZallaNix.UIForm.FeederId
             TagOptions = tagOptions;
             _tagList = tagOptions.TagList;
             FeederTag = tagOptions.Tag;
-            FeederTag.TagList = _tagList.Tags;
+            if (FeederTag != null && _tagList != null) FeederTag.TagList = _tagList.Tags;
             _doc = tagOptions.Doc;
             AutoCreate = new CheckBoxModel("Automatically create feeder IDs in the future", false) { IsChecked = false };
             Load();
