@@ -192,7 +192,7 @@ namespace ZallaNix.UIForm
             {
                 // Guard keeps a repeated assignment from rebuilding the tag grid and losing the
                 // tag selection.
-                if (_selectedTagGroup == value) return;
+                if (_selectedTagGroup == value && FeederTags.Count > 0) return;
                 _selectedTagGroup = value;
                 LoadTags();
                 RaisePropertyChanged("SelectedTagGroup");
