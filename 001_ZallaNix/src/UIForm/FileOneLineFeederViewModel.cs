@@ -23,6 +23,8 @@ namespace ZallaNix.UIForm
 
         private readonly string _loadedText;
 
+        private readonly bool _loadFailed;
+
         #endregion
 
         #region Dictionaries
@@ -33,7 +35,7 @@ namespace ZallaNix.UIForm
         public FileOneLineFeederViewModel(Document doc)
         {
             Doc = doc;
-            ReadFeederTextFile();
+            _loadFailed = !ReadFeederTextFile() && File.Exists(FilePath);
             SetSelectedGroup();
             // Snapshot is taken from the re-serialized model, not the raw file, so blank,
             // malformed or duplicate lines dropped while reading do not count as changes. Only
@@ -187,14 +189,16 @@ namespace ZallaNix.UIForm
 
         private bool CanOKClick()
         {
-            return !HasErrors;
+            return !HasErrors && !_loadFailed;
         }
 
         private void OkClick()
         {
-            // DialogResult is set before writing, and the write result is not consulted here.
-            DialogResult = true;
-            WriteFeederTextFile();
+            // DialogResult is set only when the write succeeds.
+            if (WriteFeederTextFile())
+            {
+                DialogResult = true;
+            }
         }
         #endregion
 

@@ -22,11 +22,12 @@ namespace ZallaNix.UIForm
         public string FilePath { get; private set; } = Path.Combine(UserOptions.CustomizationPath(), "dme-equipment.txt");
         public Dictionary<int, ObservableCollection<OneLineGraphicsModel>> GroupGraphicsDictionary { get; private set; } = new Dictionary<int, ObservableCollection<OneLineGraphicsModel>>();
         private readonly string _loadedText;
+        private readonly bool _loadFailed;
 
         public FileOneLineGraphicsViewModel(Autodesk.Revit.DB.Document doc)
         {
             Doc = doc;
-            ReadEquipmentTextFile();
+            _loadFailed = !ReadEquipmentTextFile() && File.Exists(FilePath);
             SetSelectedGroup();
             // The snapshot is taken after loading and selecting, so a dialog opened and closed
             // without edits reports no changes.
@@ -201,7 +202,7 @@ namespace ZallaNix.UIForm
         }
         private bool CanOkClick()
         {
-            return !HasErrors;
+            return !HasErrors && !_loadFailed;
         }
 
         public ICommand AddGroupCommand
