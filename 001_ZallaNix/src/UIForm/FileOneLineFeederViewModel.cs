@@ -682,13 +682,16 @@ namespace ZallaNix.UIForm
 
         private int GetNextGroupId()
         {
+            // Graphics whose group id has no TYPE row keep their id in the dictionary, so it is
+            // counted too.
+            int maxId = GroupGraphicsDictionary.Count == 0 ? 0 : GroupGraphicsDictionary.Keys.Max();
             if(GroupList == null || GroupList.Count == 0)
             {
-                return 1;
+                return maxId + 1;
             }
             // Ids are max plus one, so an id freed by deleting a middle group is not reused. With
             // ids 1, 2 and 5 the next id is 6.
-            return GroupList.Max(g => g.Id) + 1;
+            return Math.Max(GroupList.Max(g => g.Id), maxId) + 1;
         }
 
         private void SetSelectedGroup(OneLineFeederGraphicsGroupModel groupModel = null)

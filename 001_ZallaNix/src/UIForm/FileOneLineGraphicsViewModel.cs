@@ -195,10 +195,12 @@ namespace ZallaNix.UIForm
         }
         private void OkClick()
         {
-            DialogResult = true;
-            // The result is set before the write, and a failed write returns false with no
-            // message, so the dialog still closes as accepted.
-            WriteEquipmentTextFile();
+            // The result is set only after a successful write, so a failed write leaves the
+            // dialog open.
+            if (WriteEquipmentTextFile())
+            {
+                DialogResult = true;
+            }
         }
         private bool CanOkClick()
         {
@@ -629,14 +631,12 @@ namespace ZallaNix.UIForm
 
         private int GetNextGroupId()
         {
-            if (GroupList == null || GroupList.Count == 0)
+            int maxId = (GroupList == null || GroupList.Count == 0) ? 0 : GroupList.Max(g => g.Id);
+            if (GroupGraphicsDictionary != null && GroupGraphicsDictionary.Count > 0)
             {
-                return 1;
+                maxId = Math.Max(maxId, GroupGraphicsDictionary.Keys.Max());
             }
-            else
-            {
-                return GroupList.Max(g => g.Id) + 1;
-            }
+            return maxId + 1;
         }
         #endregion
 
@@ -755,9 +755,12 @@ namespace ZallaNix.UIForm
 
             string path = Path.Combine(UserOptions.CustomizationPath(), "dme-equipment.txt");
 
-            // When the file is missing, GroupList stays null; the group commands then dereference
-            // it, and only HasErrors checks for null.
-            if (!File.Exists(path)) return false;
+            // When the file is missing, GroupList starts empty, so the dialog opens with no groups.
+            if (!File.Exists(path))
+            {
+                GroupList = new ObservableCollection<OneLineGraphicsGroupModel>();
+                return false;
+            }
 
             try
             {
