@@ -367,12 +367,13 @@ namespace ZallaNix.UIForm
             if (SelectedBreaker != null)
             {
                 // Remove uses value equality, so the first entry equal to the selection is the one
-                // removed. If the list becomes empty, the selection is left pointing at the
-                // removed item.
+                // removed. If the list becomes empty, the selection is cleared.
                 BreakerList.Remove(SelectedBreaker);
                 RaisePropertyChanged("BreakerList");
                 if (BreakerList.Count > 0)
                     SelectedBreaker = BreakerList[0];
+                else
+                    SelectedBreaker = null;
             }
         }
 
