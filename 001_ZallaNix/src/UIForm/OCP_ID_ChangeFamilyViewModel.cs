@@ -187,6 +187,8 @@ namespace ZallaNix.UIForm
                 // its new items before its selection.
                 RaisePropertyChanged("OCPGraphics");
                 RaisePropertyChanged("ActiveOCPGraphic");
+                RaisePropertyChanged("OCPTypes");
+                RaisePropertyChanged("ActiveOCPType");
             }
         }
 
@@ -210,6 +212,7 @@ namespace ZallaNix.UIForm
                 RaisePropertyChanged("ActiveFeederIdGroup");
                 RaisePropertyChanged("FeederIdGraphics");
                 RaisePropertyChanged("ActiveFeederIdGraphic");
+                RaisePropertyChanged("FeederIdTypes");
                 RaisePropertyChanged("ActiveFeederIdType");
             }
         }
