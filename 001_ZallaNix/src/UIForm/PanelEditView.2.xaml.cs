@@ -115,9 +115,9 @@ namespace ZallaNix.UIForm
         {
             DMElementInfo info = pli.InfoPanelClassObject.Info;
             double temp = 0;
-            // The parameter name is read from the stored field before that field is overwritten
-            // below. With a new selection, this read uses the previous parameter.
-            temp = DMUtil.GetParamReturnDouble(pli.fi, pli.InfoPanelClassObject.GetString(PanelFields.sXFMRkVA_SharedParameter), true, false);
+            // The size is read from the newly chosen parameter, which is then stored in the
+            // field below.
+            temp = DMUtil.GetParamReturnDouble(pli.fi, xfmrkVASharedParameterClassObject.SaveString, true, false);
 
             temp = Math.Abs(temp);
             pli.InfoPanelClassObject.SetDouble("dXFMRkVA", temp);
@@ -205,7 +205,7 @@ namespace ZallaNix.UIForm
                 }
                 else if (info.GetInt(typeID, ElementInfo.FamilyFields.iXFMR_kFactor_SharedParameter) == FamilyOptions.iSharedParameter_UseParameter)
                 {
-                    DMSharedParameterClass Class = new DMSharedParameterClass(pli.fi, info.GetString(ElementInfo.FamilyFields.sXFMR_kFactor_SharedParameter));
+                    DMSharedParameterClass Class = new DMSharedParameterClass(pli.fi, info.GetString(typeID, ElementInfo.FamilyFields.sXFMR_kFactor_SharedParameter));
                     return Class.DialogDisplay;
                 }
                 // The isFixedString output is "Yes" or "No". The item-source getter compares it
@@ -294,7 +294,7 @@ namespace ZallaNix.UIForm
                 }
 
                 // This assignment runs while the ignore-save flag is on. The selected-item setter
-                // still saves it, because it briefly clears the flag around SaveField.
+                // does not save it, so the panels keep their stored values.
                 XFMRkFactorSelectedItem = temp0;
 
                 // Both "Yes" and "varies" lock the combo and hide the custom text box and the
@@ -373,19 +373,9 @@ namespace ZallaNix.UIForm
             set
             {
                 _XFMRkFactorSelectedItem = value;
-                // While the item source is rebuilding, the ignore flag is cleared for this save
-                // only and then restored. The list refresh still stores the resolved selection on
-                // each panel.
-                if (IgnoreSave_UpdatingField)
-                {
-                    IgnoreSave_UpdatingField = false;
-                    SaveField(XFMRkFactorSave, value);
-                    IgnoreSave_UpdatingField = true;
-                }
-                else
-                {
-                    SaveField(XFMRkFactorSave, value);
-                }
+                // While the item source is rebuilding, nothing is saved. The list refresh only
+                // shows the stored selection.
+                SaveField(XFMRkFactorSave, value);
 
                 RaisePropertyChanged(nameof(XFMRkFactorSelectedItem));
 
@@ -473,18 +463,9 @@ namespace ZallaNix.UIForm
                 value = DMUtil.StripToPositiveNumber(value);
                 xFMRkFactorCustomText = value;
                 RaisePropertyChanged(nameof(XFMRkFactorCustomText));
-                // This uses the same save-around-ignore pattern as the selected item. A value set
-                // during a list refresh is still written to every panel.
-                if (IgnoreSave_UpdatingField)
-                {
-                    IgnoreSave_UpdatingField = false;
-                    SaveField(XFMRkFactorCustomTextSave, value);
-                    IgnoreSave_UpdatingField = true;
-                }
-                else
-                {
-                    SaveField(XFMRkFactorCustomTextSave, value);
-                }
+                // This follows the selected item. A value set during a list refresh is only
+                // shown and is not written to the panels.
+                SaveField(XFMRkFactorCustomTextSave, value);
                 UpdateOneLine();
             }
         }
