@@ -271,7 +271,7 @@ namespace ZallaNix.UIForm
 			{
 				iFeederLengthBasis = -2;
 				double d;
-				if (!ConduitSize.TryParseLength(doc, GetFeederLength( pli, 1), out d)) d = Convert.ToDouble(GetFeederLength( pli, 1));
+				if (!ConduitSize.TryParseLength(doc, GetFeederLength( pli, 1), out d)) d = DMUtil.atof(GetFeederLength( pli, 1));
 				pli.InfoPanelClassObject.SetDouble("dFeederLength", Convert.ToDouble(d));
 			}
 			else if (value == "Right angles") iFeederLengthBasis = 1;
@@ -404,7 +404,8 @@ namespace ZallaNix.UIForm
 		void BuildingAngleSave(PanelListItem pli, string value)
 		{
 			DMElementInfo ei = pli.InfoPanelClassObject.Info;
-			pli.InfoPanelClassObject.SetDouble("dBuildingAngle", Convert.ToDouble(value));
+			if (!double.TryParse(value, out double dBuildingAngle)) return;
+			pli.InfoPanelClassObject.SetDouble("dBuildingAngle", dBuildingAngle);
 
 			ei.SaveDuringTransaction();
 		}
@@ -749,9 +750,9 @@ namespace ZallaNix.UIForm
 			// A note that fits but has several lines shows only its first line plus "...".
 			if (size.Width <= sizeOfTextBox) return text.Split(new[] { Environment.NewLine }, StringSplitOptions.None)[0] + "...";
 
-			// Width per character is an integer average. Example: 800 wide over 100 chars gives 8,
+			// Width per character is an average. Example: 800 wide over 100 chars gives 8,
 			// and a 400 box keeps 400/8-3 = 47 chars plus "...".
-			double averageWidthOfChar = size.Width / text.Length;
+			double averageWidthOfChar = (double)size.Width / text.Length;
 
 			int iNumChars = (int)(sizeOfTextBox / averageWidthOfChar) - 3;
 			string sNewText = text.Substring(0, iNumChars) + "...";

@@ -876,7 +876,7 @@ namespace ZallaNix.UIForm
             {
                 if (!ConduitSize.TryParseLength(doc, GetFeederLength(pli, 2), out double dLength))
                 {
-                    dLength = Convert.ToDouble(GetFeederLength(pli, 2));
+                    dLength = DMUtil.atof(GetFeederLength(pli, 2));
                 }
                 iFeederLengthBasis = -2;
                 pli.InfoPanelClassObject.SetDouble("dFeederLength2", dLength);

@@ -95,7 +95,8 @@ namespace ZallaNix.UIForm
         void BuildingAngle2Save(PanelListItem pli, string value)
         {
             var info = pli.InfoPanelClassObject.Info;
-            pli.InfoPanelClassObject.SetDouble("dBuildingAngle2", Convert.ToDouble(value));
+            if (!double.TryParse(value, out double dBuildingAngle2)) return;
+            pli.InfoPanelClassObject.SetDouble("dBuildingAngle2", dBuildingAngle2);
             info.SaveDuringTransaction();
         }
         #endregion
