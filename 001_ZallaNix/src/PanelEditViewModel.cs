@@ -662,7 +662,7 @@ namespace UIForm
                 // Non-numeric and minus characters are stripped before save. Saving then refreshes
                 // the motor fault text and rebuilds the TCC and arc flash views, which depend on
                 // it.
-                value = DMUtil.StripToPositiveNumber(value);
+                if (value != EditMultiUtil.Varies) value = DMUtil.StripToPositiveNumber(value);
                 _faultText = value;
                 RaisePropertyChanged("FaultText");
                 SaveField(FaultTextSave, value);
@@ -729,7 +729,7 @@ namespace UIForm
                 string sFaultText = FaultText;
                 // With several panels and differing values, the text shows Varies. Each panel then
                 // keeps its own stored dFault instead of parsing "Varies".
-                if (sFaultText == EditMultiUtil.Varies) sFaultText = pli.InfoPanelClassObject.GetDouble("dFault").ToString("#");
+                if (sFaultText == EditMultiUtil.Varies) sFaultText = pli.InfoPanelClassObject.GetDouble("dFault").ToString("0.#####");
 
                 // Both values start from the same text, so a fixed entry sets the fault with and
                 // without motor to the same number. Unlike FaultTextSave, no Math.Abs is taken
@@ -773,7 +773,7 @@ namespace UIForm
         }
         private void FaultTextInitValue(PanelListItem pli)
         {
-            InitPanelState_Add(pli.fi, FaultTextSave, pli.InfoPanelClassObject.GetDouble("dFault").ToString("#"));
+            InitPanelState_Add(pli.fi, FaultTextSave, pli.InfoPanelClassObject.GetDouble("dFault").ToString("0.#####"));
         }
         private void FaultTextSave(PanelListItem pli, string value)
         {

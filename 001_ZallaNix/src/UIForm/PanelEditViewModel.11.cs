@@ -310,7 +310,7 @@ namespace ZallaNix.UIForm
             }
             set
             {
-                value = DMUtil.StripToPositiveNumber(value);
+                if (value != EditMultiUtil.Varies) value = DMUtil.StripToPositiveNumber(value);
                 _xFMRImpedanceText = value;
                 RaisePropertyChanged("XFMRImpedanceText");
                 SaveField(XFMRImpedanceTextSave, value);
@@ -424,13 +424,13 @@ namespace ZallaNix.UIForm
             }
         }
         /// <summary>
-        /// The "#" format rounds to a whole number, so 5.75 is recorded as "6". A stored zero is
-        /// recorded as an empty string.
+        /// The stored impedance is recorded to five decimals, so 5.75 is recorded as "5.75" and a
+        /// stored zero as "0".
         /// </summary>
         void XFMRImpedanceTextInitValue(PanelListItem pli)
         {
             InitPanelState_Add(pli.fi, XFMRImpedanceTextSave,
-                                pli.InfoPanelClassObject.GetDouble("dXFMRImpedance").ToString("#"));
+                                pli.InfoPanelClassObject.GetDouble("dXFMRImpedance").ToString("0.#####"));
         }
 
         /// <summary>

@@ -144,7 +144,7 @@ namespace ZallaNix.UIForm
             set
             {
 				//If XFMRXRRatioSelectedItem is Calc then this doesn't matter
-                value = DMUtil.StripToPositiveNumber(value);
+                if (value != EditMultiUtil.Varies) value = DMUtil.StripToPositiveNumber(value);
                 _xFMRXRRatioText = value;
                 RaisePropertyChanged(nameof(XFMRXRRatioText));
                 SaveField(XFMRXRRatioTextSave, value);
@@ -436,7 +436,7 @@ namespace ZallaNix.UIForm
 			get => _aICRatingText;
 			set
 			{
-                value = DMUtil.StripToPositiveNumber(value);
+                if (value != EditMultiUtil.Varies) value = DMUtil.StripToPositiveNumber(value);
                 _aICRatingText = value;
 				RaisePropertyChanged(nameof(AICRatingText));
 				SaveField(AICRatingSave, value);
