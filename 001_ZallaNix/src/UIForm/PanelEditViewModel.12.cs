@@ -767,9 +767,14 @@ namespace ZallaNix.UIForm
 			{
 				savedValue = 4;
 			}
-			else //value == "Horizontal conductors or electrodes in open air"
+			else if(value == "Horizontal conductors or electrodes in open air")
 			{
 				savedValue = 5;
+			}
+			else
+			{
+				// Varies or an unknown starting value keeps each panel's stored configuration.
+				return;
 			}
 
 			pli.InfoPanelClassObject.SetInt("iArcElectrodeConfiguration", savedValue);
