@@ -691,7 +691,7 @@ namespace ZallaNix.UIForm
                 {
                     // Family's FeederIdFamily
                     DMElementInfo fiFamily = ElementInfo.GetFamilyInfo(pli.fi);
-                    int iTypeIndex = fiFamily.GetInt(DMFamily.TypeName(pli.fi.Symbol.Family.Name));
+                    int iTypeIndex = fiFamily.GetInt(DMFamily.TypeName(pli.fi.Symbol.Name));
                     int iFeederIdFamilyFamily = fiFamily.GetInt(iTypeIndex, OneLineDiagram.FeederIdFieldName.iFamily);
 
                     if (iFeederIdFamilyFamily == OneLineDiagram.FeederIdFieldValue.iCustom)
