@@ -243,7 +243,7 @@ namespace ZallaNix.UIForm
             {
                 SaveField(OneLineFamilySave, tempOne.Name);
 
-                List<string> typeList = OneLineDiagram.EquipmentGraphics.TypeList(tempOne.Name, doc);
+                List<string> typeList = OneLineDiagram.EquipmentGraphics.TypeList(tempOne.File, doc);
                 if (typeList.Count > 0)
                 {
                     SaveField(OneLineTypeSave, typeList.First());
@@ -251,7 +251,7 @@ namespace ZallaNix.UIForm
             }
 
             SetOneLineFamilyAndTypeState(null);
-            OneLineFamilySelectedItem = oneLineFamilyItemSource.FirstOrDefault();
+            OneLineFamilySelectedItem = OneLineFamilyItemSource.FirstOrDefault();
 
             UpdateOneLine();
         }
@@ -546,6 +546,13 @@ namespace ZallaNix.UIForm
                 names.Insert(0, EditMultiUtil.Varies);
                 SetOneLineFamilyState(names, EditMultiUtil.Varies, true);
                 SetOneLineTypeState(new List<string>() { EditMultiUtil.Varies });
+
+                // this must be false to properly reset the family item sources
+                IgnoreSave_UpdatingField = false;
+
+                TurnOff_IgnoreSave_UpdatingField(old_IgnoreSave_UpdatingField);
+
+                return names;
             }
 
             SetOneLineFamilyState(names, GetOneLineName(sCustomOneLineFamily), true);
@@ -637,7 +644,7 @@ namespace ZallaNix.UIForm
             else
             {
                 SetOneLineTypeState(null);
-                OneLineTypeSelectedItem = oneLineTypeItemSource.FirstOrDefault();
+                OneLineTypeSelectedItem = OneLineTypeItemSource.FirstOrDefault();
 
                 // update family (pop-up message if not present)
                 OneLineDiagram.CheckFamilyExistsClass.CheckFamilyExists(Model.Doc, GetOneLineFile(value),OneLineDiagram.CheckFamilyExistsClass.CallFromEnum.GENERAL);
