@@ -739,7 +739,7 @@ namespace ZallaNix.UIForm
                 string sCustomUpstreamOCPType =
                     FirstSelectedPanelListItem.InfoPanelClassObject.GetString("sCustomUpstreamOCPType");
                 // The stored type is kept only if it is in the family's type list. Otherwise the
-                // first type is used, and an empty list would throw here. When the stored types
+                // first type is used, or an empty string for an empty list. When the stored types
                 // differ across panels, the mixed-value marker is put first in the list.
                 if ((SinglePanel) || (SelectedPanels.All(x =>
                     x.InfoPanelClassObject.GetString("sCustomUpstreamOCPType") == sCustomUpstreamOCPType)))
@@ -753,7 +753,7 @@ namespace ZallaNix.UIForm
                     }
                     else
                     {
-                        UpstreamOcpTypeSelectedItem = upstreamOcpTypeItemSource.First();
+                        UpstreamOcpTypeSelectedItem = upstreamOcpTypeItemSource.FirstOrDefault() ?? "";
                     }
                 }
                 else

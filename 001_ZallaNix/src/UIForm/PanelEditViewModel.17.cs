@@ -335,8 +335,7 @@ namespace ZallaNix.UIForm
 
                 // The type is compared only against the first panel's stored value. The default
                 // type is assigned first and then always overwritten below: by the stored type if
-                // it is listed, otherwise by the list's first entry. An empty TypeList would throw
-                // at First().
+                // it is listed, otherwise by the list's first entry, or "" for an empty TypeList.
                 string sCustomUpstreamOCPType2 = FirstSelectedPanelListItem.InfoPanelClassObject.GetString("sCustomUpstreamOCPType2");
 
                 if (SinglePanel || SelectedPanels.All(x => x.InfoPanelClassObject.GetString("sCustomUpstreamOCPType2") == sCustomUpstreamOCPType2))
@@ -349,7 +348,7 @@ namespace ZallaNix.UIForm
                     }
                     else 
                     {
-                        UpstreamOcpTypeSelectedItem2 = upstreamOcpTypeItemSource2.First();
+                        UpstreamOcpTypeSelectedItem2 = upstreamOcpTypeItemSource2.FirstOrDefault() ?? "";
                     }
                 }
                 else
@@ -839,8 +838,8 @@ namespace ZallaNix.UIForm
                 ocpTypeItemSource = OneLineDiagram.FeederGraphics.TypeList(currFamily, doc);
 
                 // If the stored types differ across panels, Varies is placed at the top and
-                // selected. Otherwise the stored type is used when listed, or else the first type.
-                // An empty type list would throw.
+                // selected. Otherwise the stored type is used when listed, or else the first type,
+                // or "" for an empty type list.
                 string sCustomOCPType = FirstSelectedPanelListItem.InfoPanelClassObject.GetString("sCustomOCPType");
 
                 if (SinglePanel || SelectedPanels.All(x => x.InfoPanelClassObject.GetString("sCustomOCPType") == sCustomOCPType))
@@ -853,7 +852,7 @@ namespace ZallaNix.UIForm
                     }
                     else
                     {
-                        OcpTypeSelectedItem = ocpTypeItemSource.First();
+                        OcpTypeSelectedItem = ocpTypeItemSource.FirstOrDefault() ?? "";
                     }
                 }
                 else

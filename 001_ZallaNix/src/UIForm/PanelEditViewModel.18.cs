@@ -370,7 +370,7 @@ namespace ZallaNix.UIForm
                     }
                     else
                     {
-                        FeederIdTypeSelectedItem = feederIdTypeItemSource.First();
+                        FeederIdTypeSelectedItem = feederIdTypeItemSource.FirstOrDefault() ?? "";
                     }
                 }
                 else

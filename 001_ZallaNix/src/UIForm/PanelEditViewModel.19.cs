@@ -93,7 +93,7 @@ namespace ZallaNix.UIForm
                         FeederIdTypeSelectedItem2 = sFeederIdType2;
                     }
                     else
-                        FeederIdTypeSelectedItem2 = feederIdTypeItemSource2.First();
+                        FeederIdTypeSelectedItem2 = feederIdTypeItemSource2.FirstOrDefault() ?? "";
                 }
                 else
                 {
