@@ -465,8 +465,8 @@ namespace ZallaNix.UIForm
                     ));
 
                 // The list shows the mixed-value entry only when several panels are selected and
-                // both the custom flag and the stored custom graphic differ across them.
-                bool bVaries = (!SinglePanel) && bCustomUpstreamOCPFamilyVaries && sCustomUpstreamOCPFamilyVaries;
+                // the custom flag or the stored custom graphic differs across them.
+                bool bVaries = (!SinglePanel) && (bCustomUpstreamOCPFamilyVaries || sCustomUpstreamOCPFamilyVaries);
 
                 // A stored custom graphic that belongs to no known group still needs an entry in
                 // the group list. Without one, the saved value could not be shown as selected. The

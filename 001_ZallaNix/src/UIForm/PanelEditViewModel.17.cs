@@ -59,10 +59,10 @@ namespace ZallaNix.UIForm
                 bool bHasSameFamilyAsPanelOne = SelectedPanels.All(x => x.InfoPanelClassObject.GetString("sCustomUpstreamOCPFamily2") == sCustomUpstreamOCPFamily2);
 
 
-                // Selections count as mixed only when they differ in both the custom flag and the
-                // custom family. If either matches the first panel for all panels, the group is
-                // still resolved from the first panel's values. A single panel is never mixed.
-                bool bMixedOldGraphicValues = !SinglePanel && !(bHasSameBoolAsPanelOne || bHasSameFamilyAsPanelOne);
+                // Selections count as mixed when they differ in the custom flag or the custom
+                // family. Only if both match the first panel for all panels is the group resolved
+                // from the first panel's values. A single panel is never mixed.
+                bool bMixedOldGraphicValues = !SinglePanel && !(bHasSameBoolAsPanelOne && bHasSameFamilyAsPanelOne);
 
                 string customCreateNewFamilyGroup = null;
                 // The custom group entry is added only for a real custom family that belongs to no
@@ -588,9 +588,9 @@ namespace ZallaNix.UIForm
                 bool bHasSameFamilyAsPanelOne = SelectedPanels.All(x => x.InfoPanelClassObject.GetString("sCustomOCPFamily") == sCustomOCPFamily);
 
 
-                // Mixed only when panels differ in both the flag and the family; a single panel is
-                // never mixed.
-                bool bMixedOldGraphicValues = !SinglePanel && !(bHasSameBoolAsPanelOne || bHasSameFamilyAsPanelOne);
+                // Mixed when panels differ in the flag or the family; a single panel is never
+                // mixed.
+                bool bMixedOldGraphicValues = !SinglePanel && !(bHasSameBoolAsPanelOne && bHasSameFamilyAsPanelOne);
 
                 string customCreateNewFamilyGroup = null;
                 if (!bMixedOldGraphicValues && bCustomOCPFamily && sCustomOCPFamily != OneLineDiagram.FeederGraphics.NoneFile 

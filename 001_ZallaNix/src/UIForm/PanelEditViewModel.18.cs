@@ -153,10 +153,10 @@ namespace ZallaNix.UIForm
                 }
                 bool allIFeederIdFamilySame = SelectedPanels.All(x => x.InfoPanelClassObject.GetInt("iFeederIdFamily") == iFeederIdFamily);
                 bool allSFeederIdFamilySame = SelectedPanels.All(x => x.InfoPanelClassObject.GetString("sFeederIdFamily") == sFeederIdFamily);
-                // Varies is offered only for a multi-selection where neither the stored flag nor
-                // the stored family name agree across all panels. If either one agrees, the first
-                // panel's values stand for the whole selection.
-                bool addVaries = !SinglePanel && !allIFeederIdFamilySame && !allSFeederIdFamilySame;
+                // Varies is offered only for a multi-selection where the stored flag or the stored
+                // family name differs across the panels. If both agree, the first panel's values
+                // stand for the whole selection.
+                bool addVaries = !SinglePanel && (!allIFeederIdFamilySame || !allSFeederIdFamilySame);
                 bool customFeederIdFamily = iFeederIdFamily == OneLineDiagram.FeederIdFieldValue.iCustom;
                 string customGroup = null;
                 // A custom family that belongs to no known group, and is not the none file, gets
@@ -478,7 +478,7 @@ namespace ZallaNix.UIForm
                 bool allSFeederIdFamily2Same = SelectedPanels.All(x => x.InfoPanelClassObject.GetString("sFeederIdFamily2") == sFeederIdFamily2);
                 // Varies appears under the same rule as for the main feeder, applied to the second
                 // feeder's flag and name.
-                bool addVaries = !SinglePanel && !allIFeederIdFamily2Same && !allSFeederIdFamily2Same;
+                bool addVaries = !SinglePanel && (!allIFeederIdFamily2Same || !allSFeederIdFamily2Same);
                 bool customFeederIdFamily2 = iFeederIdFamily2 == OneLineDiagram.FeederIdFieldValue.iCustom;
                 string customGroup = null;
                 if (!addVaries && customFeederIdFamily2 && sFeederIdFamily2 != OneLineDiagram.FeederGraphics.NoneFile && Model.FeederIdGroupNameForFamily(sFeederIdFamily2) == null)
