@@ -89,7 +89,7 @@ namespace ZallaNix.UIForm
                 //disable button when multiple families selected
                 if (SelectedPanels.Count == 1) return true;
                 //if true, enable button, else, disable button
-                if (SelectedPanels.All(x => x.fi.Symbol == FirstSelectedFamilyInstance.Symbol)) return true;
+                if (SelectedPanels.All(x => x.fi.Symbol.Id.Equals(FirstSelectedFamilyInstance.Symbol.Id))) return true;
                 return false;
             }
         }
@@ -508,7 +508,7 @@ namespace ZallaNix.UIForm
                 //disable button when multiple families selected
                 if (SelectedPanels.Count == 1) return true;
                 //if true, enable button, else, disable button
-                if (SelectedPanels.All(x => x.fi.Symbol == FirstSelectedFamilyInstance.Symbol)) return true;
+                if (SelectedPanels.All(x => x.fi.Symbol.Id.Equals(FirstSelectedFamilyInstance.Symbol.Id))) return true;
 
                 return false;
             }

@@ -321,7 +321,7 @@ namespace ZallaNix.UIForm
         /// </summary>
         public bool XFMRXRRatioSharedParameterIsEnabled
             => SelectedPanels.Count == 1 ? true
-            : SelectedPanels.All(x => x.fi.Symbol == FirstSelectedFamilyInstance.Symbol) ? true
+            : SelectedPanels.All(x => x.fi.Symbol.Id.Equals(FirstSelectedFamilyInstance.Symbol.Id)) ? true
             : false;
 
         public ICommand XFMRXRRatioSharedParameter_Click { get; set; }

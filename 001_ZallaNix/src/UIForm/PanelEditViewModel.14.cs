@@ -618,7 +618,7 @@ namespace ZallaNix.UIForm
                 // share the first panel's type, because the picker lists that one instance's
                 // parameters.
                 if (SelectedPanels.Count == 1) { return true; }
-                else if (SelectedPanels.All(x => x.fi.Symbol == FirstSelectedFamilyInstance.Symbol)) { return true; }
+                else if (SelectedPanels.All(x => x.fi.Symbol.Id.Equals(FirstSelectedFamilyInstance.Symbol.Id))) { return true; }
                 else { return false; }
             }
         }

@@ -553,7 +553,7 @@ namespace ZallaNix.UIForm
                 // With more than one panel the picker is enabled only when all share the first
                 // panel's type, since the parameter list comes from that instance.
                 if (SelectedPanels.Count() == 1) return true;
-                else if (SelectedPanels.All(x => x.fi.Symbol == FirstSelectedFamilyInstance.Symbol)) return true;
+                else if (SelectedPanels.All(x => x.fi.Symbol.Id.Equals(FirstSelectedFamilyInstance.Symbol.Id))) return true;
                 else return false;
             }
         }

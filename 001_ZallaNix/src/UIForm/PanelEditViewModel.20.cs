@@ -152,7 +152,7 @@ namespace ZallaNix.UIForm
                 // The picker is built from the first selected instance. It is only offered when
                 // every selected panel shares that instance's type.
                 if (SelectedPanels.Count == 1) return true;
-                if (SelectedPanels.All(x => x.fi.Symbol == FirstSelectedFamilyInstance.Symbol)) return true;
+                if (SelectedPanels.All(x => x.fi.Symbol.Id.Equals(FirstSelectedFamilyInstance.Symbol.Id))) return true;
                 return false;
             }
         }

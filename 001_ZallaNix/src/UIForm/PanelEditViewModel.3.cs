@@ -387,7 +387,7 @@ namespace ZallaNix.UIForm
             get
             {
                 if (SelectedPanels.Count == 1) return true;
-                else if (SelectedPanels.All(x => x.fi.Symbol == FirstSelectedFamilyInstance.Symbol)) return true;
+                else if (SelectedPanels.All(x => x.fi.Symbol.Id.Equals(FirstSelectedFamilyInstance.Symbol.Id))) return true;
                 else return false;
             }
         }

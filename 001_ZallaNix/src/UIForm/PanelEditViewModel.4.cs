@@ -132,7 +132,7 @@ namespace ZallaNix.UIForm
                 // share the first panel's family type, because that type is where the parameter
                 // comes from.
                 if (SelectedPanels.Count == 1) return true;
-                if (SelectedPanels.All(x => x.fi.Symbol == FirstSelectedFamilyInstance.Symbol)) return true;
+                if (SelectedPanels.All(x => x.fi.Symbol.Id.Equals(FirstSelectedFamilyInstance.Symbol.Id))) return true;
                 return false;
             }
         }

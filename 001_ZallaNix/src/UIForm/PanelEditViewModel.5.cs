@@ -465,7 +465,7 @@ namespace ZallaNix.UIForm
                     return true;
 
                 // if all selected Panels are the same type
-                if (SelectedPanels.All(x => x.fi.Symbol == FirstSelectedFamilyInstance.Symbol))
+                if (SelectedPanels.All(x => x.fi.Symbol.Id.Equals(FirstSelectedFamilyInstance.Symbol.Id)))
                     return true;
 
                 return false;
@@ -771,7 +771,7 @@ namespace ZallaNix.UIForm
                     return true;
 
                 // if all selected Panels are the same type
-                if (SelectedPanels.All(x => x.fi.Symbol == FirstSelectedFamilyInstance.Symbol))
+                if (SelectedPanels.All(x => x.fi.Symbol.Id.Equals(FirstSelectedFamilyInstance.Symbol.Id)))
                     return true;
 
                 return false;

@@ -308,7 +308,7 @@ namespace ZallaNix.UIForm
                 // A shared parameter can be picked for a multi-selection only when all items use
                 // the same family type, because the picker lists parameters of the first instance.
                 if (SelectedPanels.Count == 1) return true;
-                if (SelectedPanels.All(x => x.fi.Symbol == FirstSelectedFamilyInstance.Symbol))
+                if (SelectedPanels.All(x => x.fi.Symbol.Id.Equals(FirstSelectedFamilyInstance.Symbol.Id)))
                     return true;
                 return false;
             }
@@ -586,7 +586,7 @@ namespace ZallaNix.UIForm
             get
             {
                 if (SelectedPanels.Count == 1) return true;
-                if (SelectedPanels.All(x => x.fi.Symbol == FirstSelectedFamilyInstance.Symbol))
+                if (SelectedPanels.All(x => x.fi.Symbol.Id.Equals(FirstSelectedFamilyInstance.Symbol.Id)))
                     return true;
                 return false;
             }

@@ -336,7 +336,7 @@ namespace ZallaNix.UIForm
             get
             {
                 if (SelectedPanels.Count == 1) return true;
-                if (SelectedPanels.All(x => x.fi.Symbol == FirstSelectedFamilyInstance.Symbol)) return true;
+                if (SelectedPanels.All(x => x.fi.Symbol.Id.Equals(FirstSelectedFamilyInstance.Symbol.Id))) return true;
                 return false;
             }
         }

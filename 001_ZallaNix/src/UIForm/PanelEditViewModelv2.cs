@@ -346,7 +346,7 @@ namespace ZallaNix.UIForm
                 // panels only when they all share one family type.
                 if (SelectedPanels.Count == 1) return true;
 
-                if (SelectedPanels.All(x => x.fi.Symbol == FirstSelectedFamilyInstance.Symbol)) return true;
+                if (SelectedPanels.All(x => x.fi.Symbol.Id.Equals(FirstSelectedFamilyInstance.Symbol.Id))) return true;
 
                 return false;
             }
@@ -741,7 +741,7 @@ namespace ZallaNix.UIForm
             {
                 if (SelectedPanels.Count == 1) return true;
 
-                if (SelectedPanels.All(x => x.fi.Symbol == FirstSelectedFamilyInstance.Symbol)) return true;
+                if (SelectedPanels.All(x => x.fi.Symbol.Id.Equals(FirstSelectedFamilyInstance.Symbol.Id))) return true;
 
                 return false;
             }
