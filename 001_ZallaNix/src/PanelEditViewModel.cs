@@ -468,9 +468,9 @@ namespace UIForm
         private void CircuitMakeupCustomInitValue(PanelListItem pli)
         {
             double dValue = pli.InfoPanelClassObject.GetDouble("dCircuitMakeup");
-            // The initial value is the raw internal double as text. On restore it goes back
-            // through TryParseLength or atof.
-            InitPanelState_Add(pli.fi, CircuitMakeupCustomSave, dValue.ToString());
+            // The initial value is the length in display units, as the text box shows it. On
+            // restore it goes back through TryParseLength or atof.
+            InitPanelState_Add(pli.fi, CircuitMakeupCustomSave, ConduitSize.GetLengthAsRevitString(doc, dValue));
         }
         private void CircuitMakeupCustomSave(PanelListItem pli, string value)
         {

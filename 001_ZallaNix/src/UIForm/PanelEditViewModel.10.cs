@@ -626,7 +626,7 @@ namespace ZallaNix.UIForm
 		void FeederMakeupCustomInitValue(PanelListItem pli)
 		{
 			double d = pli.InfoPanelClassObject.GetDouble("dFeederMakeup");
-			InitPanelState_Add( pli.fi, FeederMakeupCustomSave, d.ToString());
+			InitPanelState_Add( pli.fi, FeederMakeupCustomSave, ConduitSize.GetLengthAsRevitString(doc, d));
 		}
 
 		void FeederMakeupCustomSave(PanelListItem pli, string value)

@@ -344,7 +344,7 @@ namespace ZallaNix.UIForm
         void FeederMakeup2CustomInitValue(PanelListItem pli)
         {
             var dFeederMakeup2 = pli.InfoPanelClassObject.GetDouble("dFeederMakeup2");
-            InitPanelState_Add(pli.fi, FeederMakeup2CustomSave, dFeederMakeup2.ToString());
+            InitPanelState_Add(pli.fi, FeederMakeup2CustomSave, ConduitSize.GetLengthAsRevitString(doc, dFeederMakeup2));
         }
 
         void FeederMakeup2CustomSave(PanelListItem pli, string value)
