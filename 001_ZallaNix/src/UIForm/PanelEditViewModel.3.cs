@@ -301,12 +301,11 @@ namespace ZallaNix.UIForm
                 if (DMFamily.IsFamilyDefault(value))
                 {
                     var index = pli.InfoFamilyClassObject.GetInt(DMFamily.TypeName(pli.fi.Symbol.Name));
-                    var iPanel_DisconnectTripSetting = pli.InfoFamilyClassObject.Info.GetInt(index, ElementInfo.FamilyFields.iPanel_DisconnectTripSetting);
                     var iPanel_DisconnectTripAmpacity = pli.InfoFamilyClassObject.Info.GetInt(index, ElementInfo.FamilyFields.iPanel_DisconnectTripAmpacity);
                     pli.InfoPanelClassObject.SetInt(FK.iSizeMainBreakerTrip, 1);
-                    // For family default, the family's trip setting is turned into an exact-match
+                    // For family default, the family's trip ampacity is turned into an exact-match
                     // wire ampacity key.
-                    pli.InfoPanelClassObject.SetString(FK.sxWireAmpacityMainBreakerTrip, WireAmpacity.GetSxWireAmpacityFromAmpsExactMatch(iPanel_DisconnectTripSetting, pli.fi.Document, true, false, false, GetConductorSizingOption(1, pli.fi), pli.fi.Name, ref bDisplayError));
+                    pli.InfoPanelClassObject.SetString(FK.sxWireAmpacityMainBreakerTrip, WireAmpacity.GetSxWireAmpacityFromAmpsExactMatch(iPanel_DisconnectTripAmpacity, pli.fi.Document, true, false, false, GetConductorSizingOption(1, pli.fi), pli.fi.Name, ref bDisplayError));
                     pli.InfoPanelClassObject.SetInt(PanelFields.iSizeMainBreakerTrip_SharedParameter, FamilyOptions.iSharedParameter_StandardInput);
                     pli.InfoPanelClassObject.SetString(PanelFields.sSizeMainBreakerTrip_SharedParameter, "");
                     elementInfoPanel.SaveDuringTransaction();
