@@ -124,8 +124,7 @@ namespace ZallaNix.UIForm
         }
         /// <summary>
         /// Mirror of GetUpstreamOCP for the second feeder. It reads OCPTrip2SelectedItem and the
-        /// "2" fields, but the shared-parameter branch reads from the first selected instance
-        /// rather than from the panel passed in.
+        /// "2" fields, and the shared-parameter branch reads from the panel passed in.
         /// </summary>
         private void GetUpstreamOCP2(FamilyInstance panel, out int iSizeOCP, out int iOCPRating)
         {
@@ -152,7 +151,7 @@ namespace ZallaNix.UIForm
             else if (OCPTrip2SelectedItem == FamilyOptions.sSharedParameter_UseParameter)
             {
                 iSizeOCP = 2;
-                iOCPRating = DMUtil.GetParamReturnInt(FirstSelectedFamilyInstance, FirstSelectedPanelInfo.GetString(PanelFields.sSizeOCP_SharedParameter2));
+                iOCPRating = DMUtil.GetParamReturnInt(panel, ElementInfo.GetPanelInfo(panel).GetString(PanelFields.sSizeOCP_SharedParameter2));
             }
             else if (OCPTrip2SelectedItem == EditMultiUtil.Varies)
             {
@@ -340,9 +339,9 @@ namespace ZallaNix.UIForm
 
             string value = "";
 
-            // This branch tests for StandardInput, while the list builder tests for UseParameter
-            // before showing Use Parameter.
-            if (iSizeOCP_SharedParameter == FamilyOptions.iSharedParameter_StandardInput)
+            // This branch tests for UseParameter, as the list builder does before showing Use
+            // Parameter.
+            if (iSizeOCP_SharedParameter == FamilyOptions.iSharedParameter_UseParameter)
             {
                 value = FamilyOptions.sSharedParameter_UseParameter;
             }
@@ -640,9 +639,8 @@ namespace ZallaNix.UIForm
 
             string value = "";
 
-            // Like the trip init, this tests for StandardInput where the list builder tests for
-            // UseParameter.
-            if (iSizeFrame_SharedParameter == FamilyOptions.iSharedParameter_StandardInput)
+            // Like the trip init, this tests for UseParameter as the list builder does.
+            if (iSizeFrame_SharedParameter == FamilyOptions.iSharedParameter_UseParameter)
             {
                 value = FamilyOptions.sSharedParameter_UseParameter;
             }
