@@ -55,7 +55,7 @@ namespace ZallaNix.UIForm
             String sxWireAmpacityOCP2 = pli.InfoPanelClassObject.GetString("sxWireAmpacityOCP2");
 
             String sValue = "";
-            if (iSizeOCP_SharedParameter2 == FamilyOptions.iSharedParameter_StandardInput)
+            if (iSizeOCP_SharedParameter2 == FamilyOptions.iSharedParameter_UseParameter)
             {
                 sValue = FamilyOptions.sSharedParameter_UseParameter;
             }
@@ -381,7 +381,7 @@ namespace ZallaNix.UIForm
             Int32 iSizeFrame_SharedParameter2 = pli.InfoPanelClassObject.GetInt("iSizeFrame_SharedParameter2");
 
             String sValue = "";
-            if (iSizeFrame_SharedParameter2 == FamilyOptions.iSharedParameter_StandardInput)
+            if (iSizeFrame_SharedParameter2 == FamilyOptions.iSharedParameter_UseParameter)
             {
                 sValue = FamilyOptions.sSharedParameter_UseParameter;
             }
