@@ -233,7 +233,7 @@ namespace ZallaNix.UIForm
                     }
                     else if (iSizeNeutral_instance == 3 || iSizeNeutral_instance == 7)
                     {
-                        SizeNeutralSelectedItem = sxNeutralMultiplier_family;
+                        SizeNeutralSelectedItem = sxWireSizeNeutral_instance;
                     }
                 }
                 else
@@ -470,7 +470,7 @@ namespace ZallaNix.UIForm
                     }
                     else if (iSizeGround_instance == 3 || iSizeGround_instance == 9)
                     {
-                        SizeGroundSelectedItem = sxGroundMultiplier_family;
+                        SizeGroundSelectedItem = sxWireSizeGround_instance;
                     }
                 }
                 else
