@@ -582,9 +582,10 @@ namespace ZallaNix.UIForm
         private void AmbientTemp2CustomSave(PanelListItem pli, string value)
         {
             if (value == "") return;
+            if (!double.TryParse(value, out double dValue)) return;
             DMElementInfo info = pli.InfoPanelClassObject.Info;
             pli.InfoPanelClassObject.SetInt("iAmbientTemp2", 1);
-            pli.InfoPanelClassObject.SetDouble("dAmbientTemp2", Convert.ToDouble(value));
+            pli.InfoPanelClassObject.SetDouble("dAmbientTemp2", dValue);
             info.SaveDuringTransaction();
         }
         #endregion

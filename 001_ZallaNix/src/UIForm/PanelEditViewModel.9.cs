@@ -770,9 +770,10 @@ namespace ZallaNix.UIForm
         void AmbientTempCustomSave(PanelListItem pli, string value)
         {
             if (value == "") return;
+            if (!double.TryParse(value, out double dValue)) return;
             DMElementInfo info_panel = pli.InfoPanelClassObject.Info;
             pli.InfoPanelClassObject.SetInt("iAmbientTemp", 1);
-            pli.InfoPanelClassObject.SetDouble("dAmbientTemp", Convert.ToDouble(value));
+            pli.InfoPanelClassObject.SetDouble("dAmbientTemp", dValue);
             info_panel.SaveDuringTransaction();
         }
 
