@@ -427,7 +427,7 @@ namespace ZallaNix.UIForm
                 dictPanelKeyList["bXFMRImpedance"] = typeof(bool);
                 dictPanelKeyList["dXFMRImpedance"] = typeof(double);
                 dictPanelKeyList["bXFMRXRRatio"] = typeof(bool);
-                dictPanelKeyList["dXFMRXRRatio"] = typeof(bool);
+                dictPanelKeyList["dXFMRXRRatio"] = typeof(double);
                 dictPanelKeyList["bArcCalcFault"] = typeof(bool);
                 dictPanelKeyList["iArcElectrodeConfiguration"] = typeof(int);
                 dictPanelKeyList["iArcEnclosureSize"] = typeof(int);
