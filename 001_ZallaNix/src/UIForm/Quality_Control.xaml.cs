@@ -59,7 +59,7 @@ namespace ZallaNix.UIForm
                     ElectricalSystem circuit = Doc.GetElement(ViewModel.Selected_Row.eId) as ElectricalSystem;
                     // The window closes before highlighting so the selection is made in the model
                     // and not behind a modal dialog.
-                    DialogResult = true;
+                    if (!IsModeless) { DialogResult = true; }
                     Close();
                     HighlightClass highlight = new HighlightClass(circuit);
                     highlight.Highlight();
@@ -67,7 +67,7 @@ namespace ZallaNix.UIForm
                 else
                 {
                     FamilyInstance instance = Doc.GetElement(ViewModel.Selected_Row.eId) as FamilyInstance;
-                    DialogResult = true;
+                    if (!IsModeless) { DialogResult = true; }
                     Close();
                     HighlightClass highlight = new HighlightClass(instance);
                     highlight.Highlight();
