@@ -47,10 +47,11 @@ namespace ZallaNix.UIForm
             set
             {
                 // When workshare status is not OK, the grid is told to re-read Comment so the edit
-                // shown can be refreshed from the stored value; the transaction below still runs.
+                // shown can be refreshed from the stored value, and nothing is written.
                 if (!_qc_row.Is_Workshare_Status_Ok())
                 {
                     this.RaisePropertyChanged("Comment");
+                    return;
                 }
                 // SetComment changes the model, so it must run inside an open transaction or the
                 // Revit API rejects it.

@@ -42,7 +42,7 @@ namespace ZallaNix.Tests.UI
         [Theory]
         [InlineData(true, false)]
         [InlineData(false, true)]
-        public void CommentIsSavedInATransactionAndRereadWhenTheElementIsNotEditable(bool workshareOk, bool reread)
+        public void CommentIsSavedInATransactionOrOnlyRereadWhenTheElementIsNotEditable(bool workshareOk, bool reread)
         {
             Document doc = NewDoc();
             var fake = new FakeRow { WorkshareOk = workshareOk, Doc = doc };
@@ -52,8 +52,8 @@ namespace ZallaNix.Tests.UI
 
             row.Comment = "new";
 
-            Assert.Equal("new", fake.Comment);
-            Assert.True(fake.CommentSetInTransaction);
+            Assert.Equal(workshareOk ? "new" : "checked \"twice\"", fake.Comment);
+            Assert.Equal(workshareOk, fake.CommentSetInTransaction);
             Assert.Equal(reread, raised.Contains("Comment"));
         }
     }
