@@ -121,10 +121,13 @@ namespace ZallaNix.UIForm
             }
             try
             {
-                // Write errors such as a locked file are ignored, so the user gets no message.
+                // Write errors such as a locked file are reported to the user in a message.
                 System.IO.File.WriteAllText(filename, sb.ToString());
             }
-            catch { }
+            catch (Exception ex)
+            {
+                TaskDialog.Show("Export", "The file could not be written: " + ex.Message);
+            }
         }
         private void Export_To_File_Excel(string filename) 
         {
