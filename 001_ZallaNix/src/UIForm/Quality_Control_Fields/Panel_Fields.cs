@@ -307,7 +307,7 @@ namespace ZallaNix.UIForm.Quality_Control_Fields
                 if (Panel.InfoPanel.GetInt(Field) == 1) return "Lugs or N/A";
 
                 bool bFound = false;
-                string sxWireAmpacity = Panel.InfoPanel.GetString("sxWireAmpacityOCP");
+                string sxWireAmpacity = Panel.InfoPanel.GetString("sxWireAmpacityOCP2");
                 int ixWireAmpacity = Panel.Project.tblWireAmpacity.GetFieldInt(tblWireAmpacity.Fields.sxWireAmpacity, sxWireAmpacity, "", ref bFound);
                 int iAmpacity = Panel.Project.tblWireAmpacity.GetFieldInt(tblWireAmpacity.Fields.iAmpacity, ixWireAmpacity);
                 return iAmpacity.ToString();
