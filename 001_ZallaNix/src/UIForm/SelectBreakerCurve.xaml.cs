@@ -17,7 +17,7 @@ public partial class SelectBreakerCurve : Window
         InitializeComponent();
         WPFUtil.SetRevitAsOwner(this);
         vm = _vm;
-        if (vm == null) { this.Close(); }
+        if (vm == null) { this.Close(); return; }
         this.DataContext = vm;
         if (vm.CloseAction == null)
         {
