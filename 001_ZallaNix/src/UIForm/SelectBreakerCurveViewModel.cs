@@ -49,15 +49,10 @@ namespace ZallaNix.UIForm
             IsEnabledOK = true;
             BreakerGroup2 = new ObservableCollection<SelectBreakerCurveViewModelTreeItem>();
             BreakerLeafList = new ObservableCollection<SelectBreakerCurveModel.BreakerLeaf>();
-            // The handler is static and shared by every dialog instance, so it is attached only
-            // when none is registered. SaveAndClose clears it on a successful save. The lambda
-            // captures this instance, so a later dialog would update this one until the handler is
-            // cleared.
-            if (SelectBreakerCurveViewModelTreeItem.BreakerGroup2TreeSelectionChanged == null)
-            {
-                SelectBreakerCurveViewModelTreeItem.BreakerGroup2TreeSelectionChanged += () =>
-                    SelectedBreakerGroup2 = SelectBreakerCurveViewModelTreeItem.SelectedBreakerGroup.InfoBreakerGroup;
-            }
+            // The handler is static and shared by every dialog instance, so each new dialog
+            // replaces it with one bound to itself. SaveAndClose clears it on a successful save.
+            SelectBreakerCurveViewModelTreeItem.BreakerGroup2TreeSelectionChanged = () =>
+                SelectedBreakerGroup2 = SelectBreakerCurveViewModelTreeItem.SelectedBreakerGroup.InfoBreakerGroup;
             EquipmentFamilyInstance = fiList.First();
             Boolean bIsPanel = DistributionEquipment.IsPanel(EquipmentFamilyInstance);
             DMElementInfo info = ElementInfo.GetElementInfoReadOnly(EquipmentFamilyInstance);
@@ -426,11 +421,8 @@ namespace ZallaNix.UIForm
             IsEnabledOK = true;
             BreakerGroup2 = new ObservableCollection<SelectBreakerCurveViewModelTreeItem>();
             BreakerLeafList = new ObservableCollection<SelectBreakerCurveModel.BreakerLeaf>();
-            if (SelectBreakerCurveViewModelTreeItem.BreakerGroup2TreeSelectionChanged == null)
-            {
-                SelectBreakerCurveViewModelTreeItem.BreakerGroup2TreeSelectionChanged += () =>
-                    SelectedBreakerGroup2 = SelectBreakerCurveViewModelTreeItem.SelectedBreakerGroup.InfoBreakerGroup;
-            }
+            SelectBreakerCurveViewModelTreeItem.BreakerGroup2TreeSelectionChanged = () =>
+                SelectedBreakerGroup2 = SelectBreakerCurveViewModelTreeItem.SelectedBreakerGroup.InfoBreakerGroup;
             Boolean bIsPanel = DistributionEquipment.IsPanel(EquipmentFamilyInstance);
             DMElementInfo info = ElementInfo.GetElementInfoReadOnly(EquipmentFamilyInstance);
             iVoltage = bIsPanel
@@ -920,6 +912,7 @@ namespace ZallaNix.UIForm
                         {
                             newItem
                         };
+                        IgnoreChanges = false;
                         SelectedBreakerGroup2 = newGroup;
                         RaisePropertyChanged("BreakerGroup2");
                         RaisePropertyChanged("SelectedBreakerGroup2");
@@ -1411,7 +1404,8 @@ namespace ZallaNix.UIForm
                 }
                 else
                 {
-                    curveSelection.LTDelay = BreakerSettingValue.FromList(SelectedLTDelay.ixLTDelay);
+                    if (SelectedLTDelay.ixLTDelay != SelectBreakerCurveModel.VariesIndex)
+                        curveSelection.LTDelay = BreakerSettingValue.FromList(SelectedLTDelay.ixLTDelay);
                 }
                 if (IsSTPickupIncremental)
                 {
@@ -1420,7 +1414,8 @@ namespace ZallaNix.UIForm
                 }
                 else
                 {
-                    curveSelection.STPickup = BreakerSettingValue.FromList(SelectedSTPickup.ixSTPickup);
+                    if (SelectedSTPickup.ixSTPickup != SelectBreakerCurveModel.VariesIndex)
+                        curveSelection.STPickup = BreakerSettingValue.FromList(SelectedSTPickup.ixSTPickup);
                 }
 
                 if (IsSTDelayIncremental)
@@ -1430,7 +1425,8 @@ namespace ZallaNix.UIForm
                 }
                 else
                 {
-                    curveSelection.STDelay = BreakerSettingValue.FromList(SelectedSTDelay.ixSTDelay);
+                    if (SelectedSTDelay.ixSTDelay != SelectBreakerCurveModel.VariesIndex)
+                        curveSelection.STDelay = BreakerSettingValue.FromList(SelectedSTDelay.ixSTDelay);
                 }
                 curveSelection.IxT = SelectedIxT.Index;
             }
@@ -1484,7 +1480,16 @@ namespace ZallaNix.UIForm
                         EquipmentInfoDict = new Dictionary<FamilyInstance, DMElementInfo>();
                         EquipmentInfoDict[EquipmentFamilyInstance] = EquipmentInfo;
                     }
-                    BreakerCurveSelection selection = BuildSelection();
+                    BreakerCurveSelection selection;
+                    try
+                    {
+                        selection = BuildSelection();
+                    }
+                    catch (FormatException)
+                    {
+                        DMUtil.MessageBox("Each setting value must be a number.");
+                        return;
+                    }
                     // All items are written in one transaction, so the changes are committed
                     // together.
                     using (Transaction trans = new Transaction(Doc, "Breaker Curve Information"))
@@ -1495,7 +1500,10 @@ namespace ZallaNix.UIForm
                             DMElementInfo thisInfo = kvp.Value;
                             thisInfo.SaveDuringTransaction();
                             // The same selection and suffix are written to every item, then its
-                            // model parameters are updated from that info.
+                            // model parameters are updated from that info. A "Varies" I²t row keeps
+                            // each item's own stored row.
+                            if (selection.Adjustable && SelectedIxT.Index == SelectBreakerCurveModel.VariesIndex)
+                                selection.IxT = thisInfo.GetInt("iIxT" + AttSuffix);
                             selection.WriteTo(thisInfo, AttSuffix);
                             thisInfo.SaveDuringTransaction();
                             DmBreakerOps bo = new DmBreakerOps();
