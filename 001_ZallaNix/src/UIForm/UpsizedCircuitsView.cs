@@ -334,9 +334,9 @@ namespace ZallaNix.UIForm
                                 }
                                 if (DistributionEquipment.IsConductorUpsized(eqInfo, "2"))
                                 {
-                                    // This indexes feeders[1] even when FindFeeders returned only
-                                    // one circuit; Count is only checked to be above zero.
-                                    ElectricalSystem circuit = feeders[1];
+                                    // feeders[1] is taken only when FindFeeders returned a second
+                                    // circuit; otherwise the description reports an error.
+                                    ElectricalSystem circuit = feeders.Count > 1 ? feeders[1] : null;
                                     ConductorOption cond = null;
                                     int originalAmpacity = 0;
                                     string origSizeStr, calcSizeStr;
