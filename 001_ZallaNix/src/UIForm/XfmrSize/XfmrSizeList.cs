@@ -46,6 +46,8 @@ namespace ZallaNix.UIForm.XfmrSize
       set
       {
         _doc = value;
+        _tblXfmrSizeGroup = null;
+        _tblXfmrSize = null;
         // Assigning Doc always reloads both lists, dropping any unsaved edits held in Groups and
         // Sizes.
         LoadDoc();
