@@ -417,7 +417,14 @@ namespace ZallaNix
                 LoadDoc(_initPanel?.Document);
             }
 
-            LoadBranch(_initPanel);
+            if (IsDocLoaded)
+            {
+                LoadBranch(_initPanel);
+            }
+            else
+            {
+                ClearLists();
+            }
         }
 
         bool IsFiltered(FamilyInstance panel)
