@@ -42,6 +42,16 @@ namespace ZallaNix.Tests.Engine
         }
 
         [Fact]
+        public void ConduitTradeSizeReadsANameWithItsUnitOrADotInACommaCulture()
+        {
+            Assert.Equal(0.5 / 12, ConduitSize.EstimateTradeSize("1/2 in", 0), 9);
+            var culture = System.Globalization.CultureInfo.CurrentCulture;
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try { Assert.Equal(2.5 / 12, ConduitSize.EstimateTradeSize("2.5\"", 0), 9); }
+            finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
+        }
+
+        [Fact]
         public void BendRadiusOfAThreeQuarterInchConduitIsInches()
         {
             // 4·0.75 in + 2.5 in = 5.5 in, stored in feet

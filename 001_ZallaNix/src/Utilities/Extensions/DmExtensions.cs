@@ -252,9 +252,9 @@ public static class DmExtensions
 		var m = Regex.Match(sFraction, @"(\d+[\/\d. ]*|\d)");
 		if (m.Success)
 		{
-			sFraction = m.Value;
+			sFraction = m.Value.Trim();
 			// Plain decimals such as "2.5" are accepted before fraction parsing is tried.
-			if (double.TryParse(sFraction, out result))
+			if (double.TryParse(sFraction, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out result))
 				return true;
 			//then try component parsing like "1/4" or "1 2/3"
 			var split = sFraction.Split(' ', '/');
@@ -293,7 +293,7 @@ public static class DmExtensions
 				var m = Regex.Match(sToParse, @"(\d+(\.\d+)?)|(\.\d+)");
 				if (m.Success)
 				{
-					result = Convert.ToDouble(m.Value);
+					result = Convert.ToDouble(m.Value, System.Globalization.CultureInfo.InvariantCulture);
 					return true;
 				}
 			}
