@@ -916,9 +916,8 @@ namespace ZallaNix.Utilities.Shared
             Parameter param = connector.LookupParameter(DMPShared.DMBIMN_ElementId.Name);
             if (param != null && param.StorageType == StorageType.Integer)
             {
-                // The ID is written only to an integer parameter; GetConnectorIdFromParameter
-                // reads only a text parameter of the same name, so the two match on different
-                // storage types.
+                // The ID is written to an integer parameter; GetConnectorIdFromParameter
+                // reads both integer and text parameters of the same name.
                 param.Set(connector.Id.GetIntValue());
             }
         }
@@ -931,6 +930,10 @@ namespace ZallaNix.Utilities.Shared
             if (connector == null) return null;
 
             Parameter param = connector.LookupParameter(DMPShared.DMBIMN_ElementId.Name);
+            if (param != null && param.StorageType == StorageType.Integer)
+            {
+                return param.AsInteger();
+            }
             if (param != null && param.StorageType == StorageType.String)
             {
                 string str = param.AsString();
