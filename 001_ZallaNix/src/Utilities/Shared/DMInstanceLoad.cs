@@ -419,9 +419,10 @@ namespace ZallaNix.Utilities.Shared
             HashSet<string> orphans = new HashSet<string>(StringComparer.Ordinal);
             foreach (KeyValuePair<string, int> kvp in storedFire)
             {
-                // Collects every stored description, including numeric load indexes. Any stored
+                // Collects every stored description, skipping numeric load indexes. Any stored
                 // segment with no matching live connector description is then removed.
-                if (TryParseDescription(kvp.Key, out string sDescription, out string _))
+                if (TryParseDescription(kvp.Key, out string sDescription, out string _)
+                    && !int.TryParse(sDescription, out int _))
                 {
                     orphans.Add(sDescription);
                 }
@@ -438,11 +439,11 @@ namespace ZallaNix.Utilities.Shared
                 bool bStarted = t.StartIfModifiable(instance.Document);
                 foreach (string sDescription in toRemove)
                 {
-                    // Removing by the "InstanceLoad:Fire:desc" prefix also matches longer
-                    // descriptions that start with the same text.
-                    infoPanel.RemoveDoublesWithPrefix(GetFireKey(sDescription));
-                    infoPanel.RemoveIntsWithPrefix(GetFireKey(sDescription));
-                    infoPanel.RemoveStringsWithPrefix(GetFireKey(sDescription));
+                    // Removing by the "InstanceLoad:Fire:desc:" prefix matches only this
+                    // description's field keys.
+                    infoPanel.RemoveDoublesWithPrefix(GetFireKey(sDescription) + sSplit);
+                    infoPanel.RemoveIntsWithPrefix(GetFireKey(sDescription) + sSplit);
+                    infoPanel.RemoveStringsWithPrefix(GetFireKey(sDescription) + sSplit);
                     // Saves after each description, so every removal is persisted inside the
                     // transaction.
                     infoPanel.SaveDuringTransaction();
@@ -491,7 +492,8 @@ namespace ZallaNix.Utilities.Shared
             HashSet<string> orphans = new HashSet<string>(StringComparer.Ordinal);
             foreach (KeyValuePair<string, int> kvp in storedData)
             {
-                if (TryParseDescription(kvp.Key, out string sDescription, out string _))
+                if (TryParseDescription(kvp.Key, out string sDescription, out string _)
+                    && !int.TryParse(sDescription, out int _))
                 {
                     orphans.Add(sDescription);
                 }
@@ -505,9 +507,9 @@ namespace ZallaNix.Utilities.Shared
                 bool bStarted = t.StartIfModifiable(instance.Document);
                 foreach (string sDescription in toRemove)
                 {
-                    infoPanel.RemoveDoublesWithPrefix(GetDataKey(sDescription));
-                    infoPanel.RemoveIntsWithPrefix(GetDataKey(sDescription));
-                    infoPanel.RemoveStringsWithPrefix(GetDataKey(sDescription));
+                    infoPanel.RemoveDoublesWithPrefix(GetDataKey(sDescription) + sSplit);
+                    infoPanel.RemoveIntsWithPrefix(GetDataKey(sDescription) + sSplit);
+                    infoPanel.RemoveStringsWithPrefix(GetDataKey(sDescription) + sSplit);
                     infoPanel.SaveDuringTransaction();
                 }
                 if (bStarted)
