@@ -320,8 +320,10 @@ namespace ZallaNix.Utilities.Shared
 
             // Reconciles the per-document name to index map with the family's own map, which is
             // treated as the authority.
+            HashSet<string> seenTypeNames = new HashSet<string>();
             foreach (FamilyType famType in doc.FamilyManager.Types) {
                 int i = infoFamily.GetInt(DMFamily.TypeName(famType.Name));
+                bool firstSeen = seenTypeNames.Add(famType.Name);
 
                 if (!docData.FamilyTypes.ContainsKey(famType.Name)) {
                     // Type was not in there, safe to just add it
@@ -355,6 +357,8 @@ namespace ZallaNix.Utilities.Shared
                     // than the other way round.
                     docData.FamilyTypes[famType.Name] = i;
                     // The save at the end of this method persists it.
+                } else if (firstSeen) {
+                    // Already consistent, nothing to do
                 } else if (SuppressDuplicateTypeDialog) {
                     // Programmatic callers (e.g. creating a new type) must not disturb the document, log instead
                     DesktopLog.Log($"EditFamilyShared: Two instances of type \"{famType.Name}\" were found in '{doc.Title}'.");
