@@ -347,9 +347,9 @@ namespace ZallaNix.Utilities.Shared
             get => _quantity;
             set
             {
-                // Null is stored as 0, not as null. After setting QuantityDisplay to "Varies",
-                // Quantity therefore reads 0 and the display shows "0".
-                _quantity = value.HasValue ? Math.Abs(value.Value) : 0;
+                // Null is kept as null. After setting QuantityDisplay to "Varies",
+                // Quantity therefore reads null and the display shows "Varies".
+                _quantity = value.HasValue ? Math.Abs(value.Value) : (int?)null;
                 RaisePropertyChanged();
             }
         }
