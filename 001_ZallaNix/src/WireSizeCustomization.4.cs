@@ -144,7 +144,7 @@ namespace ZallaNix {
 		public XfmrSize() { }
 		/// <summary>
 		/// This constructor leaves sxXfmrSize and sxXfmrSizeGroup null. Equals and GetHashCode
-		/// depend on those fields, so set them before putting the object in a hashed collection.
+		/// depend on sxXfmrSizeGroup and DkVA, so set the group before putting the object in a hashed collection.
 		/// </summary>
 		public XfmrSize(int _ixSize, double _dkVA, int _iOcpOne, int _iOcpThree, string _voltage) {
 			Index = _ixSize;
@@ -180,7 +180,7 @@ namespace ZallaNix {
 
 		/// <summary>
 		/// Rows missing any of the kVA, group or OCP values are skipped. The list is read back
-		/// without setting Voltage or sxXfmrSize, so GetIndexKey and GetHashCode are not usable on
+		/// without setting Voltage or sxXfmrSize, so GetIndexKey is not usable on
 		/// these objects as loaded.
 		/// </summary>
 		public static List<XfmrSize> GetList(Document doc) {
@@ -234,7 +234,7 @@ namespace ZallaNix {
 		}
 
 		public override int GetHashCode() {
-			return this.sxXfmrSize.GetHashCode();
+			return (this.sxXfmrSizeGroup ?? string.Empty).GetHashCode() ^ this.DkVA.GetHashCode();
 		}
 
 		public static bool operator ==(XfmrSize info1, XfmrSize info2) {
@@ -262,8 +262,8 @@ namespace ZallaNix {
 		}
 
 		/// <summary>
-		/// Only the index and voltage are filled in; sxXfmrSizeGroup stays null. Equals treats any
-		/// two loaded groups as equal, and GetHashCode throws on them.
+		/// The index, group key and voltage are filled in. Equals and GetHashCode go by the
+		/// group key.
 		/// </summary>
 		public static List<XfmrSizeGroup> GetList(Document doc) {
 			DMTable dt = new DMTable(ElectricalSchemas.GetXfmrSizeGroupSchema(), ElementInfo.GetDocumentDataStorage(doc));
@@ -275,6 +275,7 @@ namespace ZallaNix {
 				var xfmrsize = new XfmrSizeGroup();
 				int ix = kvp.Value;
 				xfmrsize.ixXfmrSizeGroup = ix;
+				xfmrsize.sxXfmrSizeGroup = kvp.Key;
 				if (!mapVoltage.ContainsKey(ix)) {
 					continue;
 				}
@@ -351,6 +352,7 @@ namespace ZallaNix {
 			// through this setter, so the constructor reloads them as well.
 			set {
 				_doc = value;
+				_revitSizeSettings = null;
 
 				if (_doc != null && _autoLoad) {
 					LoadDmSizes();
@@ -487,7 +489,7 @@ namespace ZallaNix {
 		}
 
 		/// <summary>
-		/// Creates the standard if it is missing. If the trade size is already present in any host
+		/// Creates the standard if it is missing. If the trade size is already present in that host
 		/// standard, the method returns true and adds nothing. Any exception is swallowed and the
 		/// method returns false.
 		/// </summary>
@@ -496,7 +498,7 @@ namespace ZallaNix {
 			if (RevitGroupExistsDoc(groupName) || CreateRevitGroup(groupName)) {
 				// this is to check if the revit size already exists...shouldn't get to this point
 				ConduitSize revitTableSize;
-				// GetRevitSize searches every host standard, not only groupName.
+				// GetRevitSize searches only the host standard named groupName.
 				if (GetRevitSize(groupName, dmSize.RevitTradeSize, out revitTableSize)) {
 					return true;
 				}
@@ -528,22 +530,26 @@ namespace ZallaNix {
 			var success = false;
 			if (RevitGroupExistsDoc(groupName) || CreateRevitGroup(groupName)) {
 				try {
+					var addedSizes = new List<ConduitSize>();
 					// add the new size
 					using (Transaction t = new Transaction(Doc, "Add conduit size")) {
 						t.Start();
 						foreach (ConduitSize dmSize in dmSizeList) {
 							// this is to check if the revit size already exists...shouldn't get to this point
-							ConduitSize revitTableSize = GetRevitSizeFromList(groupName, dmSize.RevitTradeSize);
+							ConduitSize revitTableSize = GetRevitSizeFromList(groupName, dmSize.RevitTradeSize) ?? addedSizes.FirstOrDefault(a => a.RevitTradeSize.Eq(dmSize.RevitTradeSize, 0.0001));
 							if (revitTableSize == null) {
 								Autodesk.Revit.DB.Electrical.ConduitSize revitNewSize = dmSize.ConvertToRevit();
 								RevitSizeSettings.AddSize(groupName, revitNewSize);
-								// add the size to the Dm List
+								// keep the size for the Dm List
 
-								AddRevitConduitToList(groupName, dmSize);
+								addedSizes.Add(dmSize);
 							}
 						}
 						t.Commit();
 						success = true;
+					}
+					foreach (ConduitSize addedSize in addedSizes) {
+						AddRevitConduitToList(groupName, addedSize);
 					}
 				} catch (Exception) {
 				}
@@ -616,8 +622,8 @@ namespace ZallaNix {
 		}
 
 		/// <summary>
-		/// Matches NominalDiameter within 0.0001 across all host standards. The size found is
-		/// tagged with the requested group, even when it came from another standard.
+		/// Matches NominalDiameter within 0.0001 in the host standard named by group. The size found is
+		/// tagged with that group.
 		/// </summary>
 		public bool GetRevitSize(string group, double nominal, out ConduitSize size) {
 			size = null;
@@ -626,6 +632,9 @@ namespace ZallaNix {
 					foreach (KeyValuePair<string, ConduitSizes> item in RevitSizeSettings) {
 						string key = item.Key;
 						ConduitSizes value = item.Value;
+						if (key != group) {
+							continue;
+						}
 						foreach (Autodesk.Revit.DB.Electrical.ConduitSize revitsize in value) {
 							if (revitsize.NominalDiameter.Eq(nominal, 0.0001)) {
 								size = ConduitSize.ConvertToDm(group, revitsize);
@@ -716,6 +725,7 @@ namespace ZallaNix {
 						}
 						t.Commit();
 					}
+					RemoveRevitGroupFromList(groupName);
 					AddRevitConduitToList(groupName, defaultSize);
 
 					return true;

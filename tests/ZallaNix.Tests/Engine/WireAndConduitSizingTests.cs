@@ -57,5 +57,21 @@ namespace ZallaNix.Tests.Engine
             // 4·0.75 in + 2.5 in = 5.5 in, stored in feet
             Assert.Equal(5.5 / 12, ConduitSize.ConvertToRevit(0.75 / 12).BendRadius, 9);
         }
+
+        [Fact]
+        public void ASizeOnlyAnotherStandardHasIsAddedToTheTargetStandard()
+        {
+            var doc = new Autodesk.Revit.DB.Document(new Autodesk.Revit.ApplicationServices.Application("2026"), "Conduits");
+            var settings = Autodesk.Revit.DB.Electrical.ConduitSizeSettings.GetConduitSizeSettings(doc);
+            using (var t = new Autodesk.Revit.DB.Transaction(doc, "Standards"))
+            {
+                t.Start();
+                settings.AddSize("EMT", ConduitSize.ConvertToRevit(0.5 / 12));
+                settings.AddSize("PVC", ConduitSize.ConvertToRevit(1.0 / 12));
+                t.Commit();
+            }
+            Assert.True(new ConduitGroupsAndSizes(doc, false).AddSizeToRevit("PVC", new ConduitSize { Name = "1/2", RevitTradeSize = 0.5 / 12 }));
+            Assert.Contains(settings, kvp => kvp.Key == "PVC" && System.Linq.Enumerable.Count(kvp.Value) == 2);
+        }
     }
 }
