@@ -501,8 +501,8 @@ namespace ZallaNix
             }
             set
             {
-                // Assigning a value does not clear the nil flag, but Update sends nil when that
-                // flag is set; call Seek, or let a write reload the row, to clear it.
+                // Assigning a value to a nullable field clears its nil flag, so Update sends the
+                // assigned value.
                 m_ixBreakerAdjustable = value;
                 m_ixBreakerAdjustableSet = true;
             }
@@ -536,6 +536,7 @@ namespace ZallaNix
             set
             {
                 m_ixLTPickupGroup = value;
+                m_ixLTPickupGroupNil = false;
                 m_ixLTPickupGroupSet = true;
             }
         }
@@ -554,6 +555,7 @@ namespace ZallaNix
             set
             {
                 m_ixLTDelayGroup = value;
+                m_ixLTDelayGroupNil = false;
                 m_ixLTDelayGroupSet = true;
             }
         }
@@ -572,6 +574,7 @@ namespace ZallaNix
             set
             {
                 m_ixSTPickupGroup = value;
+                m_ixSTPickupGroupNil = false;
                 m_ixSTPickupGroupSet = true;
             }
         }
@@ -590,6 +593,7 @@ namespace ZallaNix
             set
             {
                 m_ixIxTGroup = value;
+                m_ixIxTGroupNil = false;
                 m_ixIxTGroupSet = true;
             }
         }
@@ -608,6 +612,7 @@ namespace ZallaNix
             set
             {
                 m_ixSTDelayGroup = value;
+                m_ixSTDelayGroupNil = false;
                 m_ixSTDelayGroupSet = true;
             }
         }
