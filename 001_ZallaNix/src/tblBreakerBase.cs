@@ -437,6 +437,7 @@ namespace ZallaNix
             set
             {
                 m_iFrame = value;
+                m_iFrameNil = false;
                 m_iFrameSet = true;
             }
         }
@@ -480,9 +481,9 @@ namespace ZallaNix
             }
             set
             {
-                // Setting a value leaves the nil flag as it was; a field marked nil earlier is
-                // still written as null.
+                // Setting a value clears the nil flag, so the value is written.
                 m_iPolesBits = value;
+                m_iPolesBitsNil = false;
                 m_iPolesBitsSet = true;
             }
         }
@@ -501,6 +502,7 @@ namespace ZallaNix
             set
             {
                 m_sFileReference = value;
+                m_sFileReferenceNil = false;
                 m_sFileReferenceSet = true;
             }
         }
