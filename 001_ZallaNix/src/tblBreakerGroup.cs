@@ -361,9 +361,9 @@ namespace ZallaNix
             }
             set
             {
-                // Does not clear the nil flag; once marked nil, the field is still written as null
-                // until a row is read again.
+                // Clears the nil flag, so the new value is written and read back.
                 m_ixBreakerGroupAbove = value;
+                m_ixBreakerGroupAboveNil = false;
                 m_ixBreakerGroupAboveSet = true;
             }
         }
