@@ -681,17 +681,17 @@ namespace ZallaNix
           return 0;
         }
       }
-      // Assigning a value does not clear the Nil flag. After _SetNil, Update still writes null
-      // until a row load resets the flag.
+      // Assigning a value clears the Nil flag, so Update writes the assigned value.
       set {
         m_ixBreakerThermalCurve = value;
+        m_ixBreakerThermalCurveNil = false;
         m_ixBreakerThermalCurveSet = true;
       }
     }
     
     /// <summary>
-    /// Marks the column for writing as empty on the next AddNew or Edit. Getters return 0 from then
-    /// on.
+    /// Marks the column for writing as empty on the next AddNew or Edit. Getters return 0 until a
+    /// value is assigned.
     /// </summary>
     public void ixBreakerThermalCurve_SetNil()
     {
@@ -714,6 +714,7 @@ namespace ZallaNix
       }
       set {
         m_dMinInstCurrent = value;
+        m_dMinInstCurrentNil = false;
         m_dMinInstCurrentSet = true;
       }
     }
@@ -739,6 +740,7 @@ namespace ZallaNix
       }
       set {
         m_dMaxInstCurrent = value;
+        m_dMaxInstCurrentNil = false;
         m_dMaxInstCurrentSet = true;
       }
     }
@@ -764,6 +766,7 @@ namespace ZallaNix
       }
       set {
         m_dMaxInstTime = value;
+        m_dMaxInstTimeNil = false;
         m_dMaxInstTimeSet = true;
       }
     }
@@ -789,6 +792,7 @@ namespace ZallaNix
       }
       set {
         m_dFilletCurrent1 = value;
+        m_dFilletCurrent1Nil = false;
         m_dFilletCurrent1Set = true;
       }
     }
@@ -814,6 +818,7 @@ namespace ZallaNix
       }
       set {
         m_dFilletTime1 = value;
+        m_dFilletTime1Nil = false;
         m_dFilletTime1Set = true;
       }
     }
@@ -839,6 +844,7 @@ namespace ZallaNix
       }
       set {
         m_dFilletCurrent2 = value;
+        m_dFilletCurrent2Nil = false;
         m_dFilletCurrent2Set = true;
       }
     }
@@ -864,6 +870,7 @@ namespace ZallaNix
       }
       set {
         m_dFilletTime2 = value;
+        m_dFilletTime2Nil = false;
         m_dFilletTime2Set = true;
       }
     }
@@ -889,6 +896,7 @@ namespace ZallaNix
       }
       set {
         m_dFilletCurrent3 = value;
+        m_dFilletCurrent3Nil = false;
         m_dFilletCurrent3Set = true;
       }
     }
@@ -914,6 +922,7 @@ namespace ZallaNix
       }
       set {
         m_dFilletTime3 = value;
+        m_dFilletTime3Nil = false;
         m_dFilletTime3Set = true;
       }
     }
@@ -939,6 +948,7 @@ namespace ZallaNix
       }
       set {
         m_dFilletCurrent4 = value;
+        m_dFilletCurrent4Nil = false;
         m_dFilletCurrent4Set = true;
       }
     }
@@ -964,6 +974,7 @@ namespace ZallaNix
       }
       set {
         m_dFilletTime4 = value;
+        m_dFilletTime4Nil = false;
         m_dFilletTime4Set = true;
       }
     }
@@ -989,6 +1000,7 @@ namespace ZallaNix
       }
       set {
         m_dEndCurrent = value;
+        m_dEndCurrentNil = false;
         m_dEndCurrentSet = true;
       }
     }
@@ -1014,6 +1026,7 @@ namespace ZallaNix
       }
       set {
         m_dEndTime = value;
+        m_dEndTimeNil = false;
         m_dEndTimeSet = true;
       }
     }

@@ -608,10 +608,10 @@ namespace ZallaNix {
 				}
 			}
 			set {
-				// Assigning a value does not clear m_iVoltageMinNil, so after a Null read or
-				// iVoltageMin_SetNil the column is still written as Null and reads as 0. The same
-				// holds for every nullable setter below.
+				// Assigning a value clears m_iVoltageMinNil, so the value is written and read back.
+				// The same holds for every nullable setter below.
 				m_iVoltageMin = value;
+				m_iVoltageMinNil = false;
 				m_iVoltageMinSet = true;
 			}
 		}
@@ -633,6 +633,7 @@ namespace ZallaNix {
 			}
 			set {
 				m_iVoltageMax = value;
+				m_iVoltageMaxNil = false;
 				m_iVoltageMaxSet = true;
 			}
 		}
@@ -654,6 +655,7 @@ namespace ZallaNix {
 			}
 			set {
 				m_iInstType = value;
+				m_iInstTypeNil = false;
 				m_iInstTypeSet = true;
 			}
 		}
@@ -675,6 +677,7 @@ namespace ZallaNix {
 			}
 			set {
 				m_dInstMin = value;
+				m_dInstMinNil = false;
 				m_dInstMinSet = true;
 			}
 		}
@@ -696,6 +699,7 @@ namespace ZallaNix {
 			}
 			set {
 				m_dInstMax = value;
+				m_dInstMaxNil = false;
 				m_dInstMaxSet = true;
 			}
 		}
@@ -717,6 +721,7 @@ namespace ZallaNix {
 			}
 			set {
 				m_dInstIncrement = value;
+				m_dInstIncrementNil = false;
 				m_dInstIncrementSet = true;
 			}
 		}
@@ -738,6 +743,7 @@ namespace ZallaNix {
 			}
 			set {
 				m_dInstWidth = value;
+				m_dInstWidthNil = false;
 				m_dInstWidthSet = true;
 			}
 		}

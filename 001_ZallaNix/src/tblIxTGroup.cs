@@ -483,6 +483,7 @@ namespace ZallaNix
                         set
                         {
                                 this.m_iIxTType = value;
+                                this.m_iIxTTypeNil = false;
                                 this.m_iIxTTypeSet = true;
                         }
                 }
@@ -537,6 +538,7 @@ namespace ZallaNix
                         set
                         {
                                 this.m_dIxTValue1 = value;
+                                this.m_dIxTValue1Nil = false;
                                 this.m_dIxTValue1Set = true;
                         }
                 }
@@ -559,6 +561,7 @@ namespace ZallaNix
                         set
                         {
                                 this.m_dIxTValue2 = value;
+                                this.m_dIxTValue2Nil = false;
                                 this.m_dIxTValue2Set = true;
                         }
                 }
@@ -581,6 +584,7 @@ namespace ZallaNix
                         set
                         {
                                 this.m_dIxTValue3 = value;
+                                this.m_dIxTValue3Nil = false;
                                 this.m_dIxTValue3Set = true;
                         }
                 }
@@ -605,6 +609,7 @@ namespace ZallaNix
                         set
                         {
                                 this.m_ixBreakerThermalCurve = value;
+                                this.m_ixBreakerThermalCurveNil = false;
                                 this.m_ixBreakerThermalCurveSet = true;
                         }
                 }

@@ -373,6 +373,7 @@ namespace ZallaNix
                         set
                         {
                                 this.m_ixBreakerThermalCurve = value;
+                                this.m_ixBreakerThermalCurveNil = false;
                                 this.m_ixBreakerThermalCurveSet = true;
                         }
                 }

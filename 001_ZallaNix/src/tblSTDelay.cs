@@ -56,6 +56,7 @@ namespace ZallaNix
             set
             {
                 m_sName = value;
+                m_sNameNil = false;
                 m_sNameSet = true;
             }
 
@@ -71,8 +72,6 @@ namespace ZallaNix
                 return this.m_dTimeMin;
             }
 
-            // This setter does not reset the cleared flag. If sName_SetNil was called earlier, a
-            // later value is still written as null until a read from the database resets the flag.
             set
             {
                 m_dTimeMin = value;
@@ -92,6 +91,7 @@ namespace ZallaNix
             set
             {
                 m_dTimeMax = value;
+                m_dTimeMaxNil = false;
                 m_dTimeMaxSet = true;
             }
 
@@ -108,6 +108,7 @@ namespace ZallaNix
             set
             {
                 m_dCurrentMin = value;
+                m_dCurrentMinNil = false;
                 m_dCurrentMinSet = true;
             }
 
@@ -124,6 +125,7 @@ namespace ZallaNix
             set
             {
                 m_dCurrentMax = value;
+                m_dCurrentMaxNil = false;
                 m_dCurrentMaxSet = true;
             }
 
@@ -140,6 +142,7 @@ namespace ZallaNix
             set
             {
                 m_dSlopeMin = value;
+                m_dSlopeMinNil = false;
                 m_dSlopeMinSet = true;
             }
 
@@ -156,6 +159,7 @@ namespace ZallaNix
             set
             {
                 m_dSlopeMax = value;
+                m_dSlopeMaxNil = false;
                 m_dSlopeMaxSet = true;
             }
 
@@ -605,8 +609,8 @@ namespace ZallaNix
         }
 
         /// <summary>
-        /// Marks the name to be written as null on the next AddNew or Edit, and from then on the
-        /// getter returns an empty string.
+        /// Marks the name to be written as null on the next AddNew or Edit, and until a name is
+        /// assigned the getter returns an empty string.
         /// </summary>
         public void sName_SetNil()
         {

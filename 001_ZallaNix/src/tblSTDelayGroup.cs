@@ -37,11 +37,11 @@ namespace ZallaNix
                 return 0;
             }
 
-            // The cleared flag is not reset here. After iSTDelayType_SetNil, a value set through
-            // this property is still written as null until a record is read again.
+            // The cleared flag is reset here, so a value set after iSTDelayType_SetNil is written.
             set
             {
                 m_iSTDelayType = value;
+                m_iSTDelayTypeNil = false;
                 m_iSTDelayTypeSet = true;
             }
 
@@ -58,6 +58,7 @@ namespace ZallaNix
             set
             {
                 m_dSTDelayMin = value;
+                m_dSTDelayMinNil = false;
                 m_dSTDelayMinSet = true;
             }
 
@@ -74,6 +75,7 @@ namespace ZallaNix
             set
             {
                 m_dSTDelayMax = value;
+                m_dSTDelayMaxNil = false;
                 m_dSTDelayMaxSet = true;
             }
 
@@ -90,6 +92,7 @@ namespace ZallaNix
             set
             {
                 m_dSTDelayIncrement = value;
+                m_dSTDelayIncrementNil = false;
                 m_dSTDelayIncrementSet = true;
             }
 
@@ -106,6 +109,7 @@ namespace ZallaNix
             set
             {
                 m_dSTDelayWidth = value;
+                m_dSTDelayWidthNil = false;
                 m_dSTDelayWidthSet = true;
             }
 
@@ -122,6 +126,7 @@ namespace ZallaNix
             set
             {
                 m_dSTDelayWidthNeg = value;
+                m_dSTDelayWidthNegNil = false;
                 m_dSTDelayWidthNegSet = true;
             }
 
@@ -138,6 +143,7 @@ namespace ZallaNix
             set
             {
                 m_dSTDelayWidthNegMin = value;
+                m_dSTDelayWidthNegMinNil = false;
                 m_dSTDelayWidthNegMinSet = true;
             }
 
@@ -154,6 +160,7 @@ namespace ZallaNix
             set
             {
                 m_dSTDelayWidthPos = value;
+                m_dSTDelayWidthPosNil = false;
                 m_dSTDelayWidthPosSet = true;
             }
 
@@ -170,6 +177,7 @@ namespace ZallaNix
             set
             {
                 m_dSTDelayWidthPosMin = value;
+                m_dSTDelayWidthPosMinNil = false;
                 m_dSTDelayWidthPosMinSet = true;
             }
 
@@ -186,6 +194,7 @@ namespace ZallaNix
             set
             {
                 m_dSTDelayTime = value;
+                m_dSTDelayTimeNil = false;
                 m_dSTDelayTimeSet = true;
             }
 
@@ -720,8 +729,8 @@ namespace ZallaNix
         }
 
         /// <summary>
-        /// Marks the type to be written as null on the next write. Until a record is read again,
-        /// the getter returns zero.
+        /// Marks the type to be written as null on the next write. Until a value is assigned or a
+        /// record is read again, the getter returns zero.
         /// </summary>
         public void iSTDelayType_SetNil()
         {

@@ -390,11 +390,12 @@ namespace ZallaNix
 				}
 				return result;
 			}
-			// The nil flag is not cleared here. After a load of a null, or after SetNil, a set
-			// value is still written as null until a non-null value is loaded.
+			// The nil flag is cleared here, so a value set after a load of a null, or after
+			// SetNil, is written.
 			set
 			{
                 this.m_ixSTDelayGroup = value;
+                this.m_ixSTDelayGroupNil = false;
                 this.m_ixSTDelayGroupSet = true;
 			}
 		}

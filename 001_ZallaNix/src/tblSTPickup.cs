@@ -138,8 +138,7 @@ namespace ZallaNix
 				{
 					list.Add("sName");
                     bool sNameNil = this.m_sNameNil;
-					// The nil flag takes precedence over m_sName, so after a nil load or after
-					// SetNil, an assigned name is still written as null.
+					// The nil flag takes precedence over m_sName; assigning a name clears it.
 					if (sNameNil)
 					{
 						list.Add(null);
@@ -160,8 +159,7 @@ namespace ZallaNix
 				{
 					list.Add("dCurrentMax");
                     bool dCurrentMaxNil = this.m_dCurrentMaxNil;
-					// The same precedence applies here: the nil flag outranks any value set
-					// through the property.
+					// The same precedence applies here.
 					if (dCurrentMaxNil)
 					{
 						list.Add(null);
@@ -366,7 +364,7 @@ namespace ZallaNix
 			}
 		}
         /// <summary>
-        /// Returns the starting value while nil. The setter does not clear the nil flag.
+        /// Returns the starting value while nil. The setter clears the nil flag.
         /// </summary>
         public string sName
 		{
@@ -387,6 +385,7 @@ namespace ZallaNix
 			set
 			{
                 this.m_sName = value;
+                this.m_sNameNil = false;
                 this.m_sNameSet = true;
 			}
 		}
@@ -403,8 +402,7 @@ namespace ZallaNix
             }
         }
 		/// <summary>
-		/// Returns 0.0 while nil. Assigning a value does not clear the nil flag, so the value is
-		/// still written as null.
+		/// Returns 0.0 while nil. Assigning a value clears the nil flag, so the value is written.
 		/// </summary>
 		public double dCurrentMax
 		{
@@ -425,6 +423,7 @@ namespace ZallaNix
 			set
 			{
 				this.m_dCurrentMax = value;
+                this.m_dCurrentMaxNil = false;
                 this.m_dCurrentMaxSet = true;
 			}
 		}

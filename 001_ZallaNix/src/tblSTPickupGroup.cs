@@ -148,8 +148,8 @@ namespace ZallaNix
 				{
 					list.Add("iSTPickupType");
 					bool iSTPickupTypeNil = this.m_iSTPickupTypeNil;
-					// A nil flag left over from a load or from SetNil outranks a value assigned
-					// through the setter, so the column is written as null.
+					// A nil flag from a load or from SetNil, with no value assigned since, writes
+					// the column as null.
 					if (iSTPickupTypeNil)
 					{
 						list.Add(null);
@@ -443,7 +443,7 @@ namespace ZallaNix
 		}
 		/// <summary>
 		/// Returns 0 while nil. Use iSTPickupType_IsNil to distinguish this from a stored 0. The
-		/// setter does not clear the nil flag.
+		/// setter clears the nil flag.
 		/// </summary>
 		public int iSTPickupType
 		{
@@ -464,6 +464,7 @@ namespace ZallaNix
 			set
 			{
 				this.m_iSTPickupType = value;
+                this.m_iSTPickupTypeNil = false;
                 this.m_iSTPickupTypeSet = true;
 			}
 		}
@@ -490,6 +491,7 @@ namespace ZallaNix
 			set
 			{
 				this.m_dSTPickupMin = value;
+                this.m_dSTPickupMinNil = false;
                 this.m_dSTPickupMinSet = true;
 			}
 		}
@@ -512,6 +514,7 @@ namespace ZallaNix
 			set
 			{
 				this.m_dSTPickupMax = value;
+                this.m_dSTPickupMaxNil = false;
                 this.m_dSTPickupMaxSet = true;
 			}
 		}
@@ -534,6 +537,7 @@ namespace ZallaNix
 			set
 			{
 				this.m_dSTPickupIncrement = value;
+                this.m_dSTPickupIncrementNil = false;
                 this.m_dSTPickupIncrementSet = true;
 			}
 		}
@@ -556,6 +560,7 @@ namespace ZallaNix
 			set
 			{
 				this.m_dSTPickupWidth = value;
+                this.m_dSTPickupWidthNil = false;
                 this.m_dSTPickupWidthSet = true;
 			}
 		}

@@ -120,5 +120,20 @@ namespace ZallaNix.Tests.Libraries
             Assert.Equal(first.ixBreakerTrip, found.ixBreakerTrip);
             Assert.False(found.SeekLeafInst(leaf.ixBreakerLeaf + 1, inst.ixBreakerInst));
         }
+
+        [Fact]
+        public void ValueAssignedToAnEmptyColumnIsWritten()
+        {
+            var inst = new tblBreakerInst(db);
+            inst.sName = "A";
+            inst.AddNew();
+            Assert.True(inst.dMaxInstCurrent_IsNil());
+            inst.dMaxInstCurrent = 4;
+            inst.Edit();
+
+            var read = new tblBreakerInst(db);
+            Assert.True(read.Seek(inst.ixBreakerInst));
+            Assert.Equal(4, read.dMaxInstCurrent);
+        }
     }
 }
