@@ -235,10 +235,10 @@ namespace ZallaNix
           return 0;
         }
       }
-      // Setting a value leaves m_iGroupNil unchanged, so a column marked empty earlier stays empty
-      // on write.
+      // Setting a value clears m_iGroupNil, so the value is written even if the column was empty.
       set {
         m_iGroup = value;
+        m_iGroupNil = false;
         m_iGroupSet = true;
       }
     }
