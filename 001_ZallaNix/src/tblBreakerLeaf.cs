@@ -370,10 +370,10 @@ namespace ZallaNix {
 				}
 			}
 			set {
-				// Assigning a value does not clear the Nil flag, so after sDisplayName_SetNil or a
-				// Null read the column is still written as Null and the getter still returns an
-				// empty string.
+				// Assigning a value clears the Nil flag, so the new text is written and returned
+				// by the getter.
 				m_sDisplayName = value;
+				m_sDisplayNameNil = false;
 				m_sDisplayNameSet = true;
 			}
 		}
