@@ -685,7 +685,7 @@ namespace ZallaNix
                 List<string> ret = null;
                 if (_typeList.TryGetValue(sGraphic, out ret))
                 {
-                    return ret;
+                    return new List<string>(ret);
                 }
                 else
                 {

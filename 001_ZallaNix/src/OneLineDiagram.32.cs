@@ -356,15 +356,15 @@ namespace ZallaNix {
             }
 
             /// <summary>
-            /// On a cache hit the cached list itself is returned, so a caller that changes it
-            /// changes later results too. A miss returns a copy.
+            /// The result is cached per graphic, and every call returns a new copy so callers
+            /// cannot change the cached list.
             /// </summary>
             public static List<string> TypeList(string sGraphic, Autodesk.Revit.DB.Document doc) {
                 List<string> list1 = null;
 
                 // First try pulling it out of a static dictionary.
                 if (_typeList.TryGetValue(sGraphic, out list1)) {
-                    return list1;
+                    return new List<string>(list1);
                 }
 
                 // Otherwise, calculate it...
