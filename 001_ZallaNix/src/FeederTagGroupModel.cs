@@ -101,7 +101,9 @@ namespace ZallaNix
             Name = Name, FeederIdGraphic = FeederIdGraphic, FeederIdType = FeederIdType
         };
 
-        public override string ToString() => Name;
+        /// <summary>The group's key in the document's group table: its index as text, which
+        /// FeederTagList writes, deletes by and checks when it loads.</summary>
+        public override string ToString() => IxFeederTagGroup.ToString();
 
         public override bool Equals(object obj) => Equals(obj as FeederTagGroupModel);
 

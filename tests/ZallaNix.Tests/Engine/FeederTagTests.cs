@@ -97,8 +97,7 @@ namespace ZallaNix.Tests.Engine
             list.Tags.Add(new FeederTagModel { IxFeederTag = 1, IxFeederTagGroup = group, FeederDescription = "4 #6", FeederId = "A2", Ampacity = 60 });
             list.WriteDoc();
             list.WriteDoc();
-            var stored = new DMTable(ElectricalSchemas.GetFeederTagSchema(), ElementInfo.GetDocumentDataStorage(doc));
-            Assert.Equal("A2", stored.GetFieldString(FeederTagField.fieldFeederId, 1));
+            Assert.Equal("A2", Assert.Single(new FeederTagList(doc).Tags).FeederId);
         }
     }
 }
