@@ -98,8 +98,8 @@ namespace ZallaNix
         {
             m_bAddNew = false;
             m_bEdit = true;
-            // The row is located by the index that was last loaded, while a newly set ixLTDelay
-            // goes into the written record. This lets Edit change the key column itself.
+            // Uses the current key; assigning ixLTDelay before Edit moves the target to the row
+            // with the new key.
             m_ixLTDelayToEdit = m_ixLTDelay;
             Update();
         }
@@ -335,7 +335,7 @@ namespace ZallaNix
             // Returns 0 while the column is empty. Use ixBreakerThermalCurve_IsNil to tell this
             // apart from a stored 0.
             get { if (m_ixBreakerThermalCurveNil == false) { return m_ixBreakerThermalCurve; } else { return 0; } }
-            set { m_ixBreakerThermalCurve = value; m_ixBreakerThermalCurveSet = true; }
+            set { m_ixBreakerThermalCurve = value; m_ixBreakerThermalCurveNil = false; m_ixBreakerThermalCurveSet = true; }
         }
 
         /// <summary>
