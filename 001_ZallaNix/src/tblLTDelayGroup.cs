@@ -114,8 +114,8 @@ namespace ZallaNix
         {
             m_bAddNew = false;
             m_bEdit = true;
-            // The row is located by the index that was last loaded, while a newly set
-            // ixLTDelayGroup goes into the written record. This lets Edit change the key column.
+            // Uses the current key; assigning ixLTDelayGroup before Edit moves the target to the
+            // row with the new key.
             m_ixLTDelayGroupToEdit = m_ixLTDelayGroup;
             Update();
         }
