@@ -298,7 +298,8 @@ namespace ZallaNix
                                         }
                                 }
                                 // Runs whether or not a write happened. The Nil flags are left
-                                // alone here and change only through TransferData or SetNil.
+                                // alone here and change only through TransferData, SetNil or
+                                // assignment.
                                 this.m_bAddNew = false;
                                 this.m_bEdit = false;
                                 clearAllFields();
@@ -646,7 +647,7 @@ namespace ZallaNix
                 }
 
                 /// <summary>
-                /// Reflects the last row read or the last SetNil, whichever came later.
+                /// Reflects the last row read, SetNil or assignment, whichever came later.
                 /// </summary>
                 public bool iIxTType_IsNil()
                 {

@@ -223,7 +223,7 @@ namespace ZallaNix
                                         }
                                 }
                                 // Runs whether or not a write happened. The Nil flag is changed
-                                // only by TransferData or SetNil.
+                                // only by TransferData, SetNil or the ixBreakerThermalCurve setter.
                                 this.m_bAddNew = false;
                                 this.m_bEdit = false;
                                 clearAllFields();
@@ -389,7 +389,7 @@ namespace ZallaNix
                 }
 
                 /// <summary>
-                /// Reflects the last row read or the last SetNil, whichever came later.
+                /// Reflects the last row read, the last SetNil or the last assignment, whichever came later.
                 /// </summary>
                 public bool ixBreakerThermalCurve_IsNil()
                 {

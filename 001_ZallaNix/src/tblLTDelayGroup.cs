@@ -340,8 +340,8 @@ namespace ZallaNix
                         else if (fieldName == "iLTDelayType")
                         {
                             // For each nullable column, DBNull sets the empty flag and zeroes the
-                            // value, and a typed value clears the flag. This is the only place
-                            // where the empty flags are cleared.
+                            // value, and a typed value clears the flag. Assigning a value through
+                            // the setter also clears it.
                             if (row[index + 1] == System.DBNull.Value)
                             {
                                 m_iLTDelayTypeNil = true;
@@ -469,49 +469,49 @@ namespace ZallaNix
             // Returns 0 while the column is empty. The matching _IsNil method tells this apart
             // from a stored 0. The getters below follow the same rule.
             get { if (m_iLTDelayTypeNil == false) { return m_iLTDelayType; } else { return 0; } }
-            set { m_iLTDelayType = value; m_iLTDelayTypeSet = true; }
+            set { m_iLTDelayType = value; m_iLTDelayTypeNil = false; m_iLTDelayTypeSet = true; }
         }
 
         public double dLTDelaySlope
         {
             get { if (m_dLTDelaySlopeNil == false) { return m_dLTDelaySlope; } else { return 0; } }
-            set { m_dLTDelaySlope = value; m_dLTDelaySlopeSet = true; }
+            set { m_dLTDelaySlope = value; m_dLTDelaySlopeNil = false; m_dLTDelaySlopeSet = true; }
         }
 
         public double dLTDelayMin
         {
             get { if (m_dLTDelayMinNil == false) { return m_dLTDelayMin; } else { return 0; } }
-            set { m_dLTDelayMin = value; m_dLTDelayMinSet = true; }
+            set { m_dLTDelayMin = value; m_dLTDelayMinNil = false; m_dLTDelayMinSet = true; }
         }
 
         public double dLTDelayMax
         {
             get { if (m_dLTDelayMaxNil == false) { return m_dLTDelayMax; } else { return 0; } }
-            set { m_dLTDelayMax = value; m_dLTDelayMaxSet = true; }
+            set { m_dLTDelayMax = value; m_dLTDelayMaxNil = false; m_dLTDelayMaxSet = true; }
         }
 
         public double dLTDelayIncrement
         {
             get { if (m_dLTDelayIncrementNil == false) { return m_dLTDelayIncrement; } else { return 0; } }
-            set { m_dLTDelayIncrement = value; m_dLTDelayIncrementSet = true; }
+            set { m_dLTDelayIncrement = value; m_dLTDelayIncrementNil = false; m_dLTDelayIncrementSet = true; }
         }
 
         public double dLTDelayWidth1
         {
             get { if (m_dLTDelayWidth1Nil == false) { return m_dLTDelayWidth1; } else { return 0; } }
-            set { m_dLTDelayWidth1 = value; m_dLTDelayWidth1Set = true; }
+            set { m_dLTDelayWidth1 = value; m_dLTDelayWidth1Nil = false; m_dLTDelayWidth1Set = true; }
         }
 
         public double dLTDelayWidth2
         {
             get { if (m_dLTDelayWidth2Nil == false) { return m_dLTDelayWidth2; } else { return 0; } }
-            set { m_dLTDelayWidth2 = value; m_dLTDelayWidth2Set = true; }
+            set { m_dLTDelayWidth2 = value; m_dLTDelayWidth2Nil = false; m_dLTDelayWidth2Set = true; }
         }
 
         public double dLTDelayCurrent
         {
             get { if (m_dLTDelayCurrentNil == false) { return m_dLTDelayCurrent; } else { return 0; } }
-            set { m_dLTDelayCurrent = value; m_dLTDelayCurrentSet = true; }
+            set { m_dLTDelayCurrent = value; m_dLTDelayCurrentNil = false; m_dLTDelayCurrentSet = true; }
         }
 
         /// <summary>
@@ -567,8 +567,8 @@ namespace ZallaNix
         }
 
         /// <summary>
-        /// Each _IsNil method reports the empty state last read from the table or requested through
-        /// _SetNil.
+        /// Each _IsNil method reports the empty state last read from the table, requested through
+        /// _SetNil or cleared by assigning a value, whichever came later.
         /// </summary>
         public Boolean iLTDelayType_IsNil()
         {

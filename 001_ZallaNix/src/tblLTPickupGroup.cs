@@ -94,8 +94,8 @@ namespace ZallaNix
         {
             m_bAddNew = false;
             m_bEdit = true;
-            // Keeps the key last loaded for locating the row, so a newly set ixLTPickupGroup can
-            // be written as the new key.
+            // Uses the current key; assigning ixLTPickupGroup before Edit moves the target to the
+            // row with the new key.
             m_ixLTPickupGroupToEdit = m_ixLTPickupGroup;
             Update();
         }
@@ -249,7 +249,7 @@ namespace ZallaNix
                         else if (fieldName == "dLTPickupMultiplier")
                         {
                             // DBNull sets the empty flag and zeroes the value, and a typed value
-                            // clears the flag. Reading a row is the only way the flag is cleared.
+                            // clears the flag. Assigning a value through the setter also clears it.
                             if (row[index + 1] == System.DBNull.Value)
                             {
                                 m_dLTPickupMultiplierNil = true;
@@ -307,19 +307,19 @@ namespace ZallaNix
             // Returns 0 while the column is empty. Use dLTPickupMultiplier_IsNil to tell this
             // apart from a stored 0.
             get { if (m_dLTPickupMultiplierNil == false) { return m_dLTPickupMultiplier; } else { return 0; } }
-            set { m_dLTPickupMultiplier = value; m_dLTPickupMultiplierSet = true; }
+            set { m_dLTPickupMultiplier = value; m_dLTPickupMultiplierNil = false; m_dLTPickupMultiplierSet = true; }
         }
 
         public int iLTPickupAlignment
         {
             get { if (m_iLTPickupAlignmentNil == false) { return m_iLTPickupAlignment; } else { return 0; } }
-            set { m_iLTPickupAlignment = value; m_iLTPickupAlignmentSet = true; }
+            set { m_iLTPickupAlignment = value; m_iLTPickupAlignmentNil = false; m_iLTPickupAlignmentSet = true; }
         }
 
         public double dLTPickupWidth
         {
             get { if (m_dLTPickupWidthNil == false) { return m_dLTPickupWidth; } else { return 0; } }
-            set { m_dLTPickupWidth = value; m_dLTPickupWidthSet = true; }
+            set { m_dLTPickupWidth = value; m_dLTPickupWidthNil = false; m_dLTPickupWidthSet = true; }
         }
 
         /// <summary>
