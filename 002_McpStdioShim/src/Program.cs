@@ -445,12 +445,13 @@ internal static class Program
             {
                 var c = File.ReadAllText(_toolsCachePath).Trim();
                 using var d = JsonDocument.Parse(c);
-                if (d.RootElement.ValueKind == JsonValueKind.Object) cache = c;
+                if (d.RootElement.ValueKind == JsonValueKind.Object) cache = JsonSerializer.Serialize(d.RootElement);
                 else Log("tools/list: cache is not a JSON object; serving empty list");
             }
         }
         catch (Exception ex) { Log("tools/list: cache unreadable (" + ex.Message + "); serving empty list"); }
-        // The cached text is a raw "result" object (as stored from result), spliced in verbatim.
+        // The cached text is a raw "result" object (as stored from result), re-serialized onto one
+        // line so an indented file cannot break the one-message-per-line framing.
         WriteLineOut($"{{\"jsonrpc\":\"2.0\",\"id\":{idRaw},\"result\":{cache}}}");
     }
 

@@ -46,6 +46,16 @@ public class ShimTests
     }
 
     [Fact]
+    public void WithoutABridgeAnIndentedToolsCacheIsServedOnOneLine()
+    {
+        using var env = new TestEnv();
+        Directory.CreateDirectory(env.McpDir);
+        File.WriteAllText(Path.Combine(env.McpDir, "toolscache-ElectroBIM.json"), "{\n  \"tools\": [\n    { \"name\": \"echo\" }\n  ]\n}\n");
+        var tools = env.StartShim().Request("tools/list")["result"]!["tools"]!.AsArray();
+        Assert.Equal("echo", (string)tools[0]!["name"]!);
+    }
+
+    [Fact]
     public async Task TwoInstancesNeedAnIdAndTheInventoryMergesBoth()
     {
         using var env = new TestEnv();
