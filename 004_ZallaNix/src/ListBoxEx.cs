@@ -15,7 +15,7 @@ namespace ZallaNix
         }
 
         /// <summary>
-        /// The base handler is not called, so the SelectionChanged event is not raised for this
+        /// The base handler is called, so the SelectionChanged event is raised for this
         /// control.
         /// </summary>
         protected override void OnSelectionChanged(SelectionChangedEventArgs e)
@@ -27,6 +27,7 @@ namespace ZallaNix
                 // string or the cast will throw.
                 base.SelectedItems.Cast<string>().ToList().ForEach(new System.Action<string>(SelectedItems.Add));
             }
+            base.OnSelectionChanged(e);
         }
 
         private static readonly DependencyProperty SelectedItemsProperty = DependencyProperty.Register("SelectedItems", typeof(ObservableCollection<string>), typeof(ListBoxEx));
