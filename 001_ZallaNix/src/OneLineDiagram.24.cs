@@ -705,7 +705,7 @@ namespace ZallaNix
                 {
                     if (current.StorageType == StorageType.Double)
                     {
-                        current.Set(0);
+                        current.Set(0.0);
                     }
                     else if (current.StorageType == StorageType.Integer)
                     {

@@ -31,7 +31,7 @@ namespace ZallaNix
                     }
                     else if (param.StorageType == StorageType.Double)
                     {
-                        param.Set(0);
+                        param.Set(0.0);
                     }
                     else if (param.StorageType == StorageType.String)
                     {
