@@ -18,7 +18,7 @@ namespace ZallaNix
         public static readonly DependencyProperty ItemsSourceProperty =
             DependencyProperty.Register("ItemsSource", typeof (IList), typeof (PopupListCustom));
         public static readonly DependencyProperty SelectedItemProperty =
-            DependencyProperty.Register("SelectedItem", typeof(object), typeof(PopupListCustom), new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault));
+            DependencyProperty.Register("SelectedItem", typeof(object), typeof(PopupListCustom), new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, SelectedItem_PropertyChanged));
               
         /// <summary>
         /// Two-way so a value chosen in the ComboBox flows back to whatever Text is bound to.
