@@ -292,8 +292,7 @@ namespace ZallaNix
                     double dResult = pointList.Last().Y;
                     // Drops points from the front until the first two bracket the arcing current,
                     // then intersects that segment with a vertical line at the arcing current. If
-                    // the intersection fails, the loop keeps testing the same pair without
-                    // removing it.
+                    // the intersection fails, the first point is dropped and the loop moves on.
                     while (pointList.Count > 1)
                     {
                         if (dValue < pointList.ElementAt(1).X)
@@ -304,6 +303,7 @@ namespace ZallaNix
                             {
                                 return GetOriginalPoint(pIntersection).Y;
                             }
+                            pointList.RemoveAt(0);
                         }
                         else
                         {
