@@ -28,8 +28,8 @@ namespace ZallaNix.UIForm
             PanelModel = _panelModel;
             CircuitModel = _circuitModel;
             ElectricalSystem _es = CircuitModel.Circuit;
-            // The cache is cleared just above, so the lookup below never runs here; the active
-            // circuit is instead resolved when Circuits is first read.
+            // cachedCircuits is reset here; setting ActivePanel rebuilds it, and the circuit read
+            // above is then restored as ActiveCircuit.
             cachedCircuits = null;
             if (CircuitModel.Panel == null)
             {
@@ -41,7 +41,7 @@ namespace ZallaNix.UIForm
                 // Assigning ActivePanel writes the panel ID into PanelModel and may select the
                 // first circuit of the panel.
                 ActivePanel = CircuitModel.Panel.Id.GetIntValue();
-                _es = CircuitModel.Circuit;
+                _es = _es ?? CircuitModel.Circuit;
                 if (_es != null)
                 {
                     if (cachedCircuits != null)
