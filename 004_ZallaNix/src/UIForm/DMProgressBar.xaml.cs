@@ -50,17 +50,24 @@ namespace ZallaNix.UIForm
 
         /// <summary>
         /// The window closes itself once the work returns, so doWork must not call Close, and an
-        /// exception from the work surfaces here in an async void method.
+        /// exception from the work is reported here and the window still closes.
         /// </summary>
         private async void PerformWorkInBackground(DoWorkDelegate doWork)
         {
             progress.IsIndeterminate = true;
-            await Task.Run(() =>
+            try
             {
-                // Runs on a pool thread; doWork may touch the window only through UpdateStatus,
-                // UpdatePercent or its Dispatcher.
-                doWork(this);
-            });
+                await Task.Run(() =>
+                {
+                    // Runs on a pool thread; doWork may touch the window only through UpdateStatus,
+                    // UpdatePercent or its Dispatcher.
+                    doWork(this);
+                });
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message);
+            }
             progress.IsIndeterminate = false;
             base.Close();
         }
@@ -68,10 +75,17 @@ namespace ZallaNix.UIForm
         private async void PerformWorkInBackground(DoWorkDelegateWithObject doWork)
         {
             progress.IsIndeterminate = true;
-            await Task.Run(() =>
+            try
             {
-                doWork(this, ObjForDelegate);
-            });
+                await Task.Run(() =>
+                {
+                    doWork(this, ObjForDelegate);
+                });
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message);
+            }
             progress.IsIndeterminate = false;
             base.Close();
         }
