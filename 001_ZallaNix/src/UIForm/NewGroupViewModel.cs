@@ -29,7 +29,7 @@ namespace ZallaNix.UIForm
         {
             _names = names;
             this.title = title;
-            groupName = initName;
+            GroupName = initName;
             GroupNameIsFocused = true;
         }
 

@@ -114,7 +114,7 @@ namespace ZallaNix.UIForm
         {
             this._names = names;
             this.title = title;
-            this.groupName = initName;
+            this.GroupName = initName;
             this.GroupNameIsFocused = true;
         }
     }
