@@ -81,7 +81,7 @@ namespace ZallaNix.UIForm
 
 		/// <summary>
 		/// Closes the window before highlighting, so the highlight runs with the dialog already
-		/// gone and DialogResult true.
+		/// gone and, when modal, DialogResult true.
 		/// </summary>
 		private void HighlightDevice()
 		{
@@ -97,7 +97,7 @@ namespace ZallaNix.UIForm
 				if (ViewModel.Selected_Row.DeviceType == Branch_Circuit_Fields.CircuitDeviceType)
 				{
 					ElectricalSystem ele = Doc.GetElement(ViewModel.Selected_Row.eId) as ElectricalSystem;
-					DialogResult = true;
+					if (!IsModeless) DialogResult = true;
 					this.Close();
 					HighlightClass hc = new HighlightClass(ele);
 					hc.Highlight();
@@ -105,7 +105,7 @@ namespace ZallaNix.UIForm
 				else
 				{
 					FamilyInstance fi = Doc.GetElement(ViewModel.Selected_Row.eId) as FamilyInstance;
-					DialogResult = true;
+					if (!IsModeless) DialogResult = true;
 					this.Close();
 					HighlightClass hc = new HighlightClass(fi);
 					hc.Highlight();
@@ -342,9 +342,9 @@ namespace ZallaNix.UIForm
 				System.IO.File.WriteAllText(filename, sb.ToString());
 				
 			}
-			catch
+			catch (Exception ex)
 			{
-
+				DMUtil.MessageBox("Unable to write the export file: " + ex.Message);
 			}
 
 		}
