@@ -59,8 +59,10 @@ namespace ZallaNix.UIForm
             if (ViewModel.IsDefault)
             {
                 // The as-cast yields null when the active item is not a ViewWrapper or nothing is
-                // selected, and ToString on it would then throw.
+                // selected, and nothing is saved then.
                 ViewWrapper vw = ViewModel.ActiveItem as ViewWrapper;
+                if (vw == null)
+                    return;
                 using (Autodesk.Revit.DB.Transaction trans = new Autodesk.Revit.DB.Transaction(this.Doc, "Saving Default Drafting View"))
                 {
                     trans.Start();
