@@ -77,9 +77,9 @@ namespace ZallaNix.UIForm
                                 selectModel = new SelectBreakerCurveViewModel(doc, familyInstance, tcc, ocpTrip, adjhide, feeder);
                             }
 
-                            // Custom entries leave selectModel null, so this dereference depends
-                            // on the eType checks above.
-                            if (selectModel.CurveModel.IsReady)
+                            // Custom entries leave selectModel null, so the dialog is skipped
+                            // for them.
+                            if (selectModel != null && selectModel.CurveModel.IsReady)
                             {
                                 SelectBreakerCurve selectDialog = new SelectBreakerCurve(selectModel);
                                 selectDialog.ShowDialog();
