@@ -181,7 +181,7 @@ namespace ZallaNix
 						}
 						transaction.Commit();
 					}
-					doc2.Close();
+					doc2.Close(false);
 				}
 				finally
 				{
@@ -336,7 +336,7 @@ namespace ZallaNix
 									{
 										foreach (ElectricalSystem assignedElectricalSystem in panel2.GetAssignedElectricalSystems())
 										{
-											if (Circuit.IsPower(assignedElectricalSystem))
+											if (Circuit.IsPower(assignedElectricalSystem) && !circuits.ContainsKey(assignedElectricalSystem.StartSlot.ToString()))
 											{
 												circuits.Add(assignedElectricalSystem.StartSlot.ToString(), assignedElectricalSystem);
 											}

@@ -329,7 +329,7 @@ namespace ZallaNix
                 }
                 // A normal close here invalidates the document. The finally block then skips its
                 // own close.
-                recovery_source.Close();
+                recovery_source.Close(false);
             }
             finally
             {
@@ -394,7 +394,7 @@ namespace ZallaNix
                         {
                             f.WriteLine("<CIRCUIT>");
                             // Import looks up this line as the circuit key among the target
-                            // panel's circuit numbers.
+                            // panel's circuit start slots.
                             f.WriteLine((string)circuit.StartSlot.ToString());
                             DMElementInfo cdmei = ElementInfo.GetCircuitInfo(circuit);
                             cdmei.ExportData(f);
@@ -478,9 +478,8 @@ namespace ZallaNix
                             panel_name = f.ReadLine();
                             s = f.ReadLine();
                             // A multi-line panel name is joined with single spaces. A missing
-                            // </NAME> makes this loop run on after the end of the file with a null
-                            // line.
-                            while (s != "</NAME>")
+                            // </NAME> ends the loop at the end of the file.
+                            while (s != "</NAME>" && (s != null))
                             {
                                 panel_name += " " + s;
                                 s = f.ReadLine();
@@ -502,7 +501,11 @@ namespace ZallaNix
                                     {
                                         if (Circuit.IsPower(circuit))
                                         {
-                                            circuits.Add(circuit.CircuitNumber, circuit);
+                                            string key = circuit.StartSlot.ToString();
+                                            if (!(circuits.ContainsKey(key)))
+                                            {
+                                                circuits.Add(key, circuit);
+                                            }
                                         }
                                     }
                                 }
