@@ -614,18 +614,18 @@ public static class DmExtensions
 		// Tries the checkout rather than only querying it, so a success leaves the element owned
 		// by this user.
 		var checkedOut = WorksharingUtils.CheckoutElements(e.Document, ids);
-		var returnness = checkedOut.Contains(e.Id);
+		var wasCheckedOut = checkedOut.Contains(e.Id);
 		if (DMUtil.cache_elementCheckedout != null)
 		{
-			DMUtil.cache_elementCheckedout.Replace(e.Id.GetIntValue(), returnness);
+			DMUtil.cache_elementCheckedout.Replace(e.Id.GetIntValue(), wasCheckedOut);
 		}
 
-		if (addElementToList && !returnness)
+		if (addElementToList && !wasCheckedOut)
 		{
 			NotModifiableSingleton.Instance.AddElement(e);
 		}
 
-		return returnness;
+		return wasCheckedOut;
 	}
 
 	public static bool IsModelUpdatesStatusOk(this Element e, bool addElementToList = true)
