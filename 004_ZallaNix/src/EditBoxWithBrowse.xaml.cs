@@ -72,7 +72,7 @@ namespace ZallaNix
         {
             get
             {
-                return (object)GetValue(LabelProperty);
+                return GetValue(LabelProperty);
             }
             set
             {
@@ -84,7 +84,7 @@ namespace ZallaNix
         {
             get
             {
-                return (string)(object)GetValue(TextProperty);
+                return (string)GetValue(TextProperty);
             }
             set
             {
@@ -101,7 +101,7 @@ namespace ZallaNix
         {
             get
             {
-                var value = (string)(object)GetValue(FilePathProperty);
+                var value = (string)GetValue(FilePathProperty);
 
                 if (string.IsNullOrEmpty(value))
                     return UserOptions.CustomizationPath();
@@ -139,7 +139,7 @@ namespace ZallaNix
         {
             get
             {
-                return (bool)(object)GetValue(TextBoxEnabledProperty);
+                return (bool)GetValue(TextBoxEnabledProperty);
             }
             set
             {
@@ -153,7 +153,7 @@ namespace ZallaNix
         {
             get
             {
-                return (bool)(object)GetValue(TextBoxFocusedProperty);
+                return (bool)GetValue(TextBoxFocusedProperty);
             }
             set
             {
@@ -163,7 +163,7 @@ namespace ZallaNix
 
         public static void ChangeOn_TextIsFocused(DependencyObject obj, DependencyPropertyChangedEventArgs e)
         {
-            if ((bool)(object)e.NewValue)
+            if ((bool)e.NewValue)
             {
                 var tb = (EditBoxWithBrowse)obj;
                 tb.SetFocusOn();
