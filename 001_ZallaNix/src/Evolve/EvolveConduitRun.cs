@@ -373,8 +373,7 @@ namespace ZallaNix.Evolve
             // Process input if the user clicked OK.
             if (userClickedOK == DialogResult.OK)
             {
-                string sFilepath = openFileDialog1.FileName;
-                return sFilepath;
+                return openFileDialog1.FileName;
             }
             return null;
         }
