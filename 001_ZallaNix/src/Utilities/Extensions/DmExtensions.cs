@@ -797,7 +797,7 @@ public static class DmExtensions
 	public static ElementId MakeElementId(this long v)
 	{
 		if (v < int.MinValue || v > int.MaxValue)
-			throw new ZallaNix.MCP.McpException(-32602, $"ElementId value {v} is out of range for a 32-bit Revit ElementId.");
+			throw new ZallaNix.MCP.McpException(ZallaNix.MCP.McpException.InvalidParams, $"ElementId value {v} is out of range for a 32-bit Revit ElementId.");
 		return new ElementId((int)v);
 	}
 
