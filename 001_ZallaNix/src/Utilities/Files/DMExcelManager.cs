@@ -146,13 +146,13 @@ namespace ZallaNix.Utilities.Files
             int count = HeadersAndRowValues.First().Value.Count;
             for (int i = 0; i < count; i++)
             {
-                Dictionary<string, string> foo = new Dictionary<string, string>();
+                Dictionary<string, string> row = new Dictionary<string, string>();
                 foreach (string s in HeadersAndRowValues.Keys)
                 {
-                    foo.Add(s, HeadersAndRowValues[s][i]);
+                    row.Add(s, HeadersAndRowValues[s][i]);
                 }
 
-                _rows.Add(foo);
+                _rows.Add(row);
             }
 
             return _rows;
