@@ -10,11 +10,11 @@ namespace ZallaNix.Utilities.Shared
     public class ExternalEventWrapper : IExternalEventHandler
     {
         private string _name;
-        private Action<UIApplication> _app;
+        private Action<UIApplication> _action;
 
-        public void Initialize(Action<UIApplication> app, string name)
+        public void Initialize(Action<UIApplication> action, string name)
         {
-            _app = app;
+            _action = action;
             _name = name;
         }
 
@@ -24,7 +24,7 @@ namespace ZallaNix.Utilities.Shared
         {
             try
             {
-                _app?.Invoke(app);
+                _action?.Invoke(app);
             }
             catch (Exception ex)
             {
