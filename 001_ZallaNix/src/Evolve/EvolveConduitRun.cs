@@ -703,7 +703,7 @@ namespace ZallaNix.Evolve
                                 // Conductor sizing mode 3 takes the parallel run count and, when
                                 // set, the conduit size from the custom fields instead of the
                                 // callout values.
-                                if (panelInfo.GetInt("iSizeConductor" + s2Panel) == 3)
+                                if (panelInfo.GetInt("iSizeConductor" + s2Panel) == Circuit.iSizeConductorCustom)
                                 {
                                     runsCalloutCustom = panelInfo.GetInt("iCustomParallelRuns" + s2Panel);
                                     string s2 = panelInfo.GetString("sxCustomConduitSize" + s2Panel);
