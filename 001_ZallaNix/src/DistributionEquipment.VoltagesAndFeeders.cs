@@ -137,8 +137,7 @@ namespace ZallaNix
             ElementId idSystem = parameter.AsElementId();
 
             // return the distribution system type
-            DistributionSysType output = (DistributionSysType)panel.Document.GetElement(idSystem);
-            return output;
+            return (DistributionSysType)panel.Document.GetElement(idSystem);
         }
 
         // ==================================================
@@ -162,8 +161,7 @@ namespace ZallaNix
             ElementId idSystem = parameter.AsElementId();
 
             // return the distribution system type
-            DistributionSysType output = (DistributionSysType)panel.Document.GetElement(idSystem);
-            return output;
+            return (DistributionSysType)panel.Document.GetElement(idSystem);
         }
 
         // ==================================================
@@ -738,8 +736,7 @@ namespace ZallaNix
             else if (iFeederLengthBasis == -2)
             {
                 // This reads only the feeder-1 manual length and adds no makeup length.
-                double dLength= infoPanel.GetDouble("dFeederLength");
-                return dLength;
+                return infoPanel.GetDouble("dFeederLength");
             }
 
             // Basis is wire length stored as a parameter

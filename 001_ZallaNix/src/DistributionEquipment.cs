@@ -119,8 +119,7 @@ namespace ZallaNix
                 }
                 else
                 {
-                    var result = DMUtil.StringCompare(panel1.Name, panel2.Name);
-                    return result;
+                    return DMUtil.StringCompare(panel1.Name, panel2.Name);
                 }
             }
             else
@@ -218,8 +217,7 @@ namespace ZallaNix
             }
             else
             {
-                var result = DMUtil.StringCompare(panel1.Name, panel2.Name);
-                return result;
+                return DMUtil.StringCompare(panel1.Name, panel2.Name);
             }
         }
         // Number of circuits on a panel (also known as number of max slots used by any given circuit)
