@@ -163,8 +163,7 @@ namespace ZallaNix
                 get
                 {
 					DMElementInfo ei = ElementInfo.GetOneLineInstanceElectricalSystemInfo(Feeder);
-					ElectricalSystem esCheck = Feeder.Document.GetElement(ei.GetId("idCircuit")) as ElectricalSystem;
-					return esCheck;
+					return Feeder.Document.GetElement(ei.GetId("idCircuit")) as ElectricalSystem;
 				}
             }
 
