@@ -139,7 +139,7 @@ namespace ZallaNix
         /// </summary>
         public static Double Actual(VoltageType vt)       // return actual voltage
         {
-            Parameter p = ((Element)vt).get_Parameter(BuiltInParameter.RBS_VOLTAGETYPE_VOLTAGE_PARAM);
+            Parameter p = vt.get_Parameter(BuiltInParameter.RBS_VOLTAGETYPE_VOLTAGE_PARAM);
             if (p != null && p.HasValue)
             {
                 return DMUtil.RevitGetVoltsConversion(p.AsDouble());
