@@ -67,7 +67,7 @@ namespace ZallaNix
                     // Device type 8 reads the trip setting and amps from the family's per-type
                     // row, found by the symbol name. Other device types fall back to the panel's
                     // own wire ampacity key.
-                    if (iDeviceType == 8)
+                    if (iDeviceType == DMDeviceType.iPanel)
                         {
                         // The family info maps a type name to a row index, and that index selects
                         // the row for every per-type field read below.
@@ -155,7 +155,7 @@ namespace ZallaNix
                 {
                 DMElementInfo family = ElementInfo.GetFamilyInfo(panel);
                 int iDeviceType = family.GetInt("iDeviceType");
-                if (iDeviceType == 8)
+                if (iDeviceType == DMDeviceType.iPanel)
                     {
                     int index = family.GetInt(DMFamily.TypeName(panel.Symbol.Name));
                     iSizeMainBreakerFrame = family.GetInt(index, "iPanel_DisconnectFrameSetting");
