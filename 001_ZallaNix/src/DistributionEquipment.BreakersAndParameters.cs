@@ -361,7 +361,7 @@ namespace ZallaNix
 
             // The main breaker trip is used only for these disconnect types combined with this
             // trip-size selection. Every other panel falls through to bus amps.
-            if ((iMainDisconnectType == 5 || iMainDisconnectType == 6) && iSizeMainBreakerTrip == 4)
+            if ((iMainDisconnectType == iMainBreaker || iMainDisconnectType == iMainFuse) && iSizeMainBreakerTrip == iMainTripValue)
             {
                 return iMainBreakerTrip;
             }

@@ -653,13 +653,13 @@ namespace ZallaNix {
                 // Shared parameter value 1 maps to 5, 2 maps to 6, and anything else maps to 4,
                 // matching GetMainDisconnectType.
                 if (iMainDisconnectType_ == 1) {
-                    iMainDisconnectType_ = 5;
+                    iMainDisconnectType_ = iMainBreaker;
                 }
                 else if (iMainDisconnectType_ == 2) {
-                    iMainDisconnectType_ = 6;
+                    iMainDisconnectType_ = iMainFuse;
                 }
                 else {
-                    iMainDisconnectType_ = 4;
+                    iMainDisconnectType_ = iMainMLO;
                 }
             }
             return iMainDisconnectType_;
@@ -672,13 +672,13 @@ namespace ZallaNix {
                 string sMainDisconnectType_SharedParameter = infoPanel.GetString(PanelFields.sMainDisconnectType_SharedParameter);
                 iMainDisconnectType_ = DMUtil.GetParamReturnInt(panel, sMainDisconnectType_SharedParameter, false);
                 if (iMainDisconnectType_ == 1) {
-                    iMainDisconnectType_ = 5;
+                    iMainDisconnectType_ = iMainBreaker;
                 }
                 else if (iMainDisconnectType_ == 2) {
-                    iMainDisconnectType_ = 6;
+                    iMainDisconnectType_ = iMainFuse;
                 }
                 else {
-                    iMainDisconnectType_ = 4;
+                    iMainDisconnectType_ = iMainMLO;
                 }
             }
             else {
@@ -686,7 +686,7 @@ namespace ZallaNix {
                 // setting replaces the code, and the remap below then turns 1, 2 and 3 into 4, 5
                 // and 6. A non-panel device with code 1 to 3 is remapped directly without a family
                 // read.
-                if (iMainDisconnectType_ == 1 || iMainDisconnectType_ == 2 || iMainDisconnectType_ == 3) {
+                if (iMainDisconnectType_ == iMainDefaultMLO || iMainDisconnectType_ == iMainDefaultBreaker || iMainDisconnectType_ == iMainDefaultFuse) {
                     var infoFamily = ElementInfo.GetFamilyInfo(panel);
                     var iDeviceType = infoFamily.GetInt("iDeviceType");
                     if (iDeviceType == DMDeviceType.iPanel) {
@@ -700,12 +700,12 @@ namespace ZallaNix {
                             var iMainDisconnectType = DMUtil.GetParamReturnInt(panel, sPanel_DisconnectType_SharedParameter, false);
                             // Default is 4 when the shared parameter holds anything other than 1
                             // or 2, including 0 when the parameter is missing or empty.
-                            iMainDisconnectType_ = 4;
+                            iMainDisconnectType_ = iMainMLO;
                             if (iMainDisconnectType == 1) {
-                                iMainDisconnectType_ = 5;
+                                iMainDisconnectType_ = iMainBreaker;
                             }
                             if (iMainDisconnectType == 2) {
-                                iMainDisconnectType_ = 6;
+                                iMainDisconnectType_ = iMainFuse;
                             }
                         }
                         else {
@@ -715,14 +715,14 @@ namespace ZallaNix {
                     // This remap runs after the family value is read, so a family value of 1, 2 or
                     // 3 is shifted too. The checks are separate ifs, not else-if, but each result
                     // (4, 5, 6) is outside 1 to 3, so no value is shifted twice.
-                    if (iMainDisconnectType_ == 1) {
-                        iMainDisconnectType_ = 4;
+                    if (iMainDisconnectType_ == iMainDefaultMLO) {
+                        iMainDisconnectType_ = iMainMLO;
                     }
-                    if (iMainDisconnectType_ == 2) {
-                        iMainDisconnectType_ = 5;
+                    if (iMainDisconnectType_ == iMainDefaultBreaker) {
+                        iMainDisconnectType_ = iMainBreaker;
                     }
-                    if (iMainDisconnectType_ == 3) {
-                        iMainDisconnectType_ = 6;
+                    if (iMainDisconnectType_ == iMainDefaultFuse) {
+                        iMainDisconnectType_ = iMainFuse;
                     }
                 }
             }

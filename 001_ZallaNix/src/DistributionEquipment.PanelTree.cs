@@ -660,11 +660,11 @@ namespace ZallaNix
         /// </summary>
         public static string ConvertiMainDisconnectType(int iMainDisconnectType)
         {
-            if (iMainDisconnectType == 1 || iMainDisconnectType == 4)
+            if (iMainDisconnectType == iMainDefaultMLO || iMainDisconnectType == iMainMLO)
                 return sMainMLO;
-            else if (iMainDisconnectType == 2 || iMainDisconnectType == 5)
+            else if (iMainDisconnectType == iMainDefaultBreaker || iMainDisconnectType == iMainBreaker)
                 return sMainBreaker;
-            else if (iMainDisconnectType == 3 || iMainDisconnectType == 6)
+            else if (iMainDisconnectType == iMainDefaultFuse || iMainDisconnectType == iMainFuse)
                 return sMainFuse;
             else
                 return sMainMLO;
@@ -678,19 +678,19 @@ namespace ZallaNix
         public static int ConvertsMainDisconnectType(string sMainDisconnectType)
         {
             if (sMainDisconnectType == sMainMLO)
-                return 4;
+                return iMainMLO;
             else if (sMainDisconnectType == sMainBreaker)
-                return 5;
+                return iMainBreaker;
             else if (sMainDisconnectType == sMainFuse)
-                return 6;
+                return iMainFuse;
             else if (sMainDisconnectType == DMFamily.FamilyDefault(sMainMLO))
-                return 1;
+                return iMainDefaultMLO;
             else if (sMainDisconnectType == DMFamily.FamilyDefault(sMainBreaker))
-                return 2;
+                return iMainDefaultBreaker;
             else if (sMainDisconnectType == DMFamily.FamilyDefault(sMainFuse))
-                return 3;
+                return iMainDefaultFuse;
             else
-                return 1;
+                return iMainDefaultMLO;
         }
         #endregion Main Disconnect
 
