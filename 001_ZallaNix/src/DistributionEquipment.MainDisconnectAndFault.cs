@@ -21,7 +21,7 @@ namespace ZallaNix
             // Selector values 3 and 1 make the result fall back to the panel's bus amps in place
             // of the looked-up trip. With 3, GetMainDisconnectTrip has already mapped a stored 1
             // to 3.
-            if (iSizeMainBreakerTrip == 3 || iSizeMainBreakerTrip == 1)
+            if (iSizeMainBreakerTrip == iMainTripAutomatic || iSizeMainBreakerTrip == iMainTripDefaultAutomatic)
                 {
                 iMainBreakerTrip = GetBusAmps(panel);
                 }
@@ -35,7 +35,7 @@ namespace ZallaNix
             // because that method remaps 1 and 2.
             if (infoPanel.GetInt(PanelFields.iSizeMainBreakerTrip_SharedParameter) == FamilyOptions.iSharedParameter_UseParameter)
                 {
-                iTrueSizeMainBreakerTrip = 4;
+                iTrueSizeMainBreakerTrip = iMainTripValue;
                 }
             else
                 {
@@ -53,14 +53,14 @@ namespace ZallaNix
                 //param
                 string sxWireAmpacityMainBreakerTrip = infoPanel.GetString(PanelFields.sSizeMainBreakerTrip_SharedParameter);
                 iMainBreakerTrip = Math.Abs(DMUtil.GetParamReturnInt(panel, sxWireAmpacityMainBreakerTrip, false));
-                iSizeMainBreakerTrip = 4;
+                iSizeMainBreakerTrip = iMainTripValue;
                 }
             else
                 {
                 // Values 1 and 2 defer to the panel's family. After the lookup they are remapped
                 // to 3 and 4 below, so callers never see 1 or 2 from this path.
-                if (iSizeMainBreakerTrip == 1 ||
-                    iSizeMainBreakerTrip == 2)
+                if (iSizeMainBreakerTrip == iMainTripDefaultAutomatic ||
+                    iSizeMainBreakerTrip == iMainTripDefaultValue)
                     {
                     DMElementInfo family = ElementInfo.GetFamilyInfo(panel);
                     int iDeviceType = family.GetInt("iDeviceType");
@@ -82,7 +82,7 @@ namespace ZallaNix
                             // Math.Abs keeps a negative parameter value from turning into a
                             // negative trip.
                             iMainBreakerTrip = Math.Abs(DMUtil.GetParamReturnInt(panel, sSharedParam, false));
-                            iSizeMainBreakerTrip = 4;
+                            iSizeMainBreakerTrip = iMainTripValue;
                             }
                         }
                     else
@@ -99,13 +99,13 @@ namespace ZallaNix
                             }
                         }
                     //set the true values
-                    if (iSizeMainBreakerTrip == 2)
+                    if (iSizeMainBreakerTrip == iMainTripDefaultValue)
                         {
-                        iSizeMainBreakerTrip = 4;
+                        iSizeMainBreakerTrip = iMainTripValue;
                         }
-                    else if (iSizeMainBreakerTrip == 1)
+                    else if (iSizeMainBreakerTrip == iMainTripDefaultAutomatic)
                         {
-                        iSizeMainBreakerTrip = 3;
+                        iSizeMainBreakerTrip = iMainTripAutomatic;
                         }
                     }
                 else
@@ -129,7 +129,7 @@ namespace ZallaNix
             // 5, not 4.
             if (infoPanel.GetInt(PanelFields.iSizeMainBreakerFrame_SharedParameter) == FamilyOptions.iSharedParameter_UseParameter)
                 {
-                iTrueSizeMainBreakerFrame = 5;
+                iTrueSizeMainBreakerFrame = iMainFrameValue;
                 }
             else
                 {
@@ -148,10 +148,10 @@ namespace ZallaNix
                 {
                 string sSizeMainBreakerFrame_SharedParameter = infoPanel.GetString(PanelFields.sSizeMainBreakerFrame_SharedParameter);
                 sxWireAmpacityMainBreakerFrame = DMUtil.StripNegativeSign(DMUtil.GetParamReturnString(panel, sSizeMainBreakerFrame_SharedParameter, false));
-                iSizeMainBreakerFrame = 5;
+                iSizeMainBreakerFrame = iMainFrameValue;
                 }
-            else if (iSizeMainBreakerFrame == 2 ||
-                iSizeMainBreakerFrame == 3)
+            else if (iSizeMainBreakerFrame == iMainFrameDefaultAutomatic ||
+                iSizeMainBreakerFrame == iMainFrameDefaultValue)
                 {
                 DMElementInfo family = ElementInfo.GetFamilyInfo(panel);
                 int iDeviceType = family.GetInt("iDeviceType");
@@ -167,7 +167,7 @@ namespace ZallaNix
                         // This amps value is not used after this point. Only the string form of
                         // the same parameter is returned.
                         iBusAmps = Math.Abs(DMUtil.GetParamReturnInt(panel, sSharedParam, false));
-                        iSizeMainBreakerFrame = 5;
+                        iSizeMainBreakerFrame = iMainFrameValue;
                         sxWireAmpacityMainBreakerFrame = DMUtil.StripNegativeSign(DMUtil.GetParamReturnString(panel, sSharedParam, false));
                         }
                     else
@@ -184,13 +184,13 @@ namespace ZallaNix
                     sxWireAmpacityMainBreakerFrame = infoPanel.GetString("sxWireAmpacityMainBreakerFrame");
                     }
                 //set the true values
-                if (iSizeMainBreakerFrame == 3)
+                if (iSizeMainBreakerFrame == iMainFrameDefaultValue)
                     {
-                    iSizeMainBreakerFrame = 5;
+                    iSizeMainBreakerFrame = iMainFrameValue;
                     }
-                else if (iSizeMainBreakerFrame == 2)
+                else if (iSizeMainBreakerFrame == iMainFrameDefaultAutomatic)
                     {
-                    iSizeMainBreakerFrame = 4;
+                    iSizeMainBreakerFrame = iMainFrameAutomaticBusAmps;
                     }
                 }
             else
