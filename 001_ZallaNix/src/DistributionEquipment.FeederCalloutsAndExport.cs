@@ -39,7 +39,7 @@ namespace ZallaNix
             else
             {
                 List<ElectricalSystem> feeders = FindFeeders(panel);
-                int iFeederConnectionType = 1; //standard feeder
+                int iFeederConnectionType = iConnectionTypeStandard; //standard feeder
 
                 //FIND CONNECTION TYPE
                 if (feeders.Count >= iFeederNumber)
@@ -51,7 +51,7 @@ namespace ZallaNix
                 // The trip stays 0 when OCP is NONE, or when it is automatic and this feeder comes
                 // from a transformer or has connection type 2 or 3. upstreamPanels is indexed by
                 // iFeederNumber - 1, so the Count check must come before IsXFMR.
-                if (iSizeOCP == FamilyOptions.NONE || ((iSizeOCP == FamilyOptions.AUTOMATIC || iSizeOCP == FamilyOptions.AUTOMATIC_SharedParameter) && upstreamPanels.Count >= iFeederNumber && (IsXFMR(upstreamPanels[iFeederNumber - 1]) || iFeederConnectionType == 2 || iFeederConnectionType == 3)))
+                if (iSizeOCP == FamilyOptions.NONE || ((iSizeOCP == FamilyOptions.AUTOMATIC || iSizeOCP == FamilyOptions.AUTOMATIC_SharedParameter) && upstreamPanels.Count >= iFeederNumber && (IsXFMR(upstreamPanels[iFeederNumber - 1]) || iFeederConnectionType == iConnectionTypeDouble || iFeederConnectionType == iConnectionTypeFeedthrough)))
                 {
                     //auto from xfmr
                 }

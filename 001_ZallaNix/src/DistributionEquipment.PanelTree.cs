@@ -891,7 +891,7 @@ namespace ZallaNix
             {
                 return GetLugs(es.BaseEquipment);
             }
-            return 1;
+            return iConnectionTypeStandard;
         }
 
         #endregion Feeder Connection Type

@@ -85,11 +85,11 @@ namespace ZallaNix
                 fExport.WriteLine(infoPanel.GetInt("ixPanelExport"));
 
                 int iFeederConnectionType1 = GetFeederConnectionType(feeders[0]);
-                if (iFeederConnectionType1 == 2)
+                if (iFeederConnectionType1 == iConnectionTypeDouble)
                 {
                     fExport.WriteLine("-1"); // 3-phase feeder (interpreted as phase 3)
                 }
-                else if (iFeederConnectionType1 == 3)
+                else if (iFeederConnectionType1 == iConnectionTypeFeedthrough)
                 {
                     fExport.WriteLine("0"); // 3 phase-all phases feeder
                 }
@@ -108,11 +108,11 @@ namespace ZallaNix
                 fExport.WriteLine(infoPanel.GetInt("ixPanelExport"));
 
                 int iFeederConnectionType2 = GetFeederConnectionType(feeders[1]);
-                if (iFeederConnectionType2 == 2)
+                if (iFeederConnectionType2 == iConnectionTypeDouble)
                 {
                     fExport.WriteLine("-1"); // 3-phase feeder (interpreted as phase 3)
                 }
-                else if (iFeederConnectionType2 == 3)
+                else if (iFeederConnectionType2 == iConnectionTypeFeedthrough)
                 {
                     fExport.WriteLine("0"); // 3 phase-all phases feeder
                 }
