@@ -589,29 +589,29 @@ namespace ZallaNix
             // -3 means the length is taken from the feeder's circuit-length parameter, -2 means a
             // manual length, -1 means inherit a default, 0 means straight-line distance and 1
             // means distance at the building angle.
-            int domiFeederLengthBasis = -3;
-            double domdBuildingAngle = 0;
+            int iFeederLengthBasis = -3;
+            double dBuildingAngle = 0;
 
             if (iFeederNumber == 1)
             {
-                domiFeederLengthBasis = infoPanel.GetInt("iFeederLengthBasis");
-                domdBuildingAngle = infoPanel.GetDouble("dBuildingAngle");
+                iFeederLengthBasis = infoPanel.GetInt("iFeederLengthBasis");
+                dBuildingAngle = infoPanel.GetDouble("dBuildingAngle");
 
                 // if the value in the panel is manually specified, use it
 
-                if (domiFeederLengthBasis == -2)
+                if (iFeederLengthBasis == -2)
                 {
                     return infoPanel.GetDouble("dFeederLength");
                 }
             }
             else
             {
-                domiFeederLengthBasis = infoPanel.GetInt("iFeederLengthBasis2");
-                domdBuildingAngle = infoPanel.GetDouble("dBuildingAngle2");
+                iFeederLengthBasis = infoPanel.GetInt("iFeederLengthBasis2");
+                dBuildingAngle = infoPanel.GetDouble("dBuildingAngle2");
 
                 // if the value in the panel is manually specified, use it
 
-                if (domiFeederLengthBasis == -2)
+                if (iFeederLengthBasis == -2)
                 {
                     return infoPanel.GetDouble("dFeederLength2");
                 }
@@ -620,29 +620,29 @@ namespace ZallaNix
             if (feeder != null)
             {
                 // get default if appropriate
-                if (domiFeederLengthBasis == -1)
+                if (iFeederLengthBasis == -1)
                 {
                     // The inherited default is taken from the supplying equipment's settings. If
                     // that setting is also -1, the document-wide method and building angle are
                     // used instead.
                     DMElementInfo infoPanelDefault = ElementInfo.GetPanelInfo(feeder.BaseEquipment);
                     int iFeederDistanceMethod = infoPanelDefault.GetInt("iFeederDistanceMethod");
-                    domdBuildingAngle = infoPanelDefault.GetDouble("dCircuitBuildingAngle");
+                    dBuildingAngle = infoPanelDefault.GetDouble("dCircuitBuildingAngle");
 
                     if (iFeederDistanceMethod == -1)
                     {
                         DMElementInfo infoDocument = ElementInfo.GetDocumentInfo(panel);
-                        domiFeederLengthBasis = infoDocument.GetInt("iFeederDistanceMethod");
-                        domdBuildingAngle = infoDocument.GetDouble("dBuildingAngle");
+                        iFeederLengthBasis = infoDocument.GetInt("iFeederDistanceMethod");
+                        dBuildingAngle = infoDocument.GetDouble("dBuildingAngle");
                     }
                     else
                     {
-                        domiFeederLengthBasis = iFeederDistanceMethod;
+                        iFeederLengthBasis = iFeederDistanceMethod;
                     }
                 }
                 // The supplying equipment becomes panel2, so the length runs between the two
                 // insertion points.
-                return DistributionEquipment.GetFeederLength(panel, feeder.BaseEquipment, feeder, domiFeederLengthBasis, domdBuildingAngle, iFeederNumber);
+                return DistributionEquipment.GetFeederLength(panel, feeder.BaseEquipment, feeder, iFeederLengthBasis, dBuildingAngle, iFeederNumber);
             }
             return 0;
         }
