@@ -599,7 +599,7 @@ namespace ZallaNix
 
                 // if the value in the panel is manually specified, use it
 
-                if (iFeederLengthBasis == -2)
+                if (iFeederLengthBasis == iFeederDistanceMethodCustom)
                 {
                     return infoPanel.GetDouble("dFeederLength");
                 }
@@ -611,7 +611,7 @@ namespace ZallaNix
 
                 // if the value in the panel is manually specified, use it
 
-                if (iFeederLengthBasis == -2)
+                if (iFeederLengthBasis == iFeederDistanceMethodCustom)
                 {
                     return infoPanel.GetDouble("dFeederLength2");
                 }
@@ -620,7 +620,7 @@ namespace ZallaNix
             if (feeder != null)
             {
                 // get default if appropriate
-                if (iFeederLengthBasis == -1)
+                if (iFeederLengthBasis == iFeederDistanceMethodDefault)
                 {
                     // The inherited default is taken from the supplying equipment's settings. If
                     // that setting is also -1, the document-wide method and building angle are
@@ -629,7 +629,7 @@ namespace ZallaNix
                     int iFeederDistanceMethod = infoPanelDefault.GetInt("iFeederDistanceMethod");
                     dBuildingAngle = infoPanelDefault.GetDouble("dCircuitBuildingAngle");
 
-                    if (iFeederDistanceMethod == -1)
+                    if (iFeederDistanceMethod == iFeederDistanceMethodDefault)
                     {
                         DMElementInfo infoDocument = ElementInfo.GetDocumentInfo(panel);
                         iFeederLengthBasis = infoDocument.GetInt("iFeederDistanceMethod");
@@ -668,7 +668,7 @@ namespace ZallaNix
             int iFeederMakeup = infoPanel.GetInt("iFeederMakeup" + sAppend);
             // Only a makeup option of 2 uses the panel's own length. Every other value falls back
             // to the document's makeup length.
-            if (iFeederMakeup == 2)
+            if (iFeederMakeup == iFeederMakeupCustom)
             {
                 dFeederMakeup = infoPanel.GetDouble("dFeederMakeup" + sAppend);
             }
@@ -733,7 +733,7 @@ namespace ZallaNix
             }
 
             // Basis is customized
-            else if (iFeederLengthBasis == -2)
+            else if (iFeederLengthBasis == iFeederDistanceMethodCustom)
             {
                 // This reads only the feeder-1 manual length and adds no makeup length.
                 return infoPanel.GetDouble("dFeederLength");
