@@ -257,16 +257,16 @@ namespace ZallaNix
             DMUtil.SetOldParam(es, DMP.old_DMET_Circuit_Number2, Options.filter(es, es.CircuitNumber));
             DMUtil.SetOldParam(es, DMP.old_DMEN_Circuit_Poles, es.PolesNumber);
 
-            String sNoWires = "";
-            String sSize = "";
-            String sWires = "";
-            String sConcentric = "";
-            String sGrande = "";
-            String sParallel = "";
-            String sNo = "";
-            String sBreakerSize = "";
-            double cableLength = 0, wirePrice = 0, conduitPrice = 0, wireLength = 0;
-            Int32 cableSize = 0, parallelRuns = 0;
+            String sWireCallout = "";
+            String sWireCalloutCompact = "";
+            String sWireCalloutHR = "";
+            String sConduitFill = "";
+            String sConduitSize = "";
+            String sWireSize = "";
+            String sNeutral = "";
+            String sGround = "";
+            double dConduitArea = 0, dConductorArea = 0, dNeutralArea = 0, dGroundArea = 0;
+            Int32 iNeutralCount = 0, parallelRuns = 0;
             // Feeders are excluded here; their values come from panel-level routines such as
             // CopyFaultAndVoltageDropToCircuit.
             if (!Circuit.IsFeeder(es, out FamilyInstance outputDataFeeder))
@@ -275,7 +275,7 @@ namespace ZallaNix
 
                 bool bDisplayError = false;
 
-                bool bPanelHasLug124 = false;
+                bool bDisplayAmbientTempError = false;
 
                 // When the caller passes no options, missing feeder tags are created.
                 if (tagOptions == null)
@@ -297,22 +297,22 @@ namespace ZallaNix
                 ResetCircuitUpsize(infoCkt, es);
 
 
-                Circuit.GetWireCalloutComplete(es, infoCkt, out sNoWires, out sSize, out sWires, tagOptions, out int wireQty, out sConcentric, out double breakerFactor, out sGrande, out sParallel, out wireOriginal, out sNo, out sBreakerSize, out bool existingWire, out bool existingConduit, out cableLength, out wirePrice, out conduitPrice, out cableSize, out wireLength, out parallelRuns, ref bDisplayError, ref bPanelHasLug124);
+                Circuit.GetWireCalloutComplete(es, infoCkt, out sWireCallout, out sWireCalloutCompact, out sWireCalloutHR, tagOptions, out int iAmpacity, out sConduitFill, out double dConduitFill, out sConduitSize, out sWireSize, out wireOriginal, out sNeutral, out sGround, out bool bServiceGround, out bool bIG, out dConduitArea, out dConductorArea, out dNeutralArea, out iNeutralCount, out dGroundArea, out parallelRuns, ref bDisplayError, ref bDisplayAmbientTempError);
 
                 int breakerSize = Circuit.GetBreakerSize(es, infoCkt, ref bDisplayError);
                 int breakerFrameSize = Circuit.GetBreakerFrameSize(es, infoCkt, ref bDisplayError);
                 es.Rating = breakerSize;
                 Circuit.SetFrameSize(es, breakerFrameSize);
 
-                double voltageDrop, sVDtotal, circuitLength;
+                double voltageDrop, voltageDropTotal, circuitLength;
                 string loadName = es.LoadName;
-                VoltageDrop.CalculateCircuitTotal(es, infoCkt, panel, out voltageDrop, out sVDtotal, out circuitLength);
+                VoltageDrop.CalculateCircuitTotal(es, infoCkt, panel, out voltageDrop, out voltageDropTotal, out circuitLength);
 
                 if (conOps != null && VoltageDrop.CanUpsizeBranchCircuit(es.Document))
                 {
                     // The pre-upsize voltage drop is written first, so the "original" values are
                     // recorded before UpsizeCircuit changes the conductor.
-                    SetVoltageDropCircuitParameters(es, voltageDrop, circuitLength, sVDtotal, VoltageDrop.IsCircuitUpsized(infoCkt));
+                    SetVoltageDropCircuitParameters(es, voltageDrop, circuitLength, voltageDropTotal, VoltageDrop.IsCircuitUpsized(infoCkt));
 
                     ConductorOption selectedConductorOption;
                     // If the original wire is not among the conductor options, upsizing starts
@@ -323,11 +323,11 @@ namespace ZallaNix
                     }
                     VoltageDrop.UpsizeCircuit(panel, es, conOps, out ConductorOption optimzedConductorOption, selectedConductorOption, infoCkt);
 
-                    VoltageDrop.GetBranchValues(es, out voltageDrop, out sVDtotal);
+                    VoltageDrop.GetBranchValues(es, out voltageDrop, out voltageDropTotal);
 
                     // The callout, voltage drop and breaker sizes are read again, because upsizing
                     // may have changed the conductor.
-                    Circuit.GetWireCalloutComplete(es, infoCkt, out sNoWires, out sSize, out sWires, tagOptions, out wireQty, out sConcentric, out breakerFactor, out sGrande, out sParallel, out wireOriginal, out sNo, out sBreakerSize, out existingWire, out existingConduit, out cableLength, out wirePrice, out conduitPrice, out cableSize, out wireLength, out parallelRuns, ref bDisplayError, ref bPanelHasLug124);
+                    Circuit.GetWireCalloutComplete(es, infoCkt, out sWireCallout, out sWireCalloutCompact, out sWireCalloutHR, tagOptions, out iAmpacity, out sConduitFill, out dConduitFill, out sConduitSize, out sWireSize, out wireOriginal, out sNeutral, out sGround, out bServiceGround, out bIG, out dConduitArea, out dConductorArea, out dNeutralArea, out iNeutralCount, out dGroundArea, out parallelRuns, ref bDisplayError, ref bDisplayAmbientTempError);
 
                     // These new breaker values are not written back to es.Rating or the frame
                     // size; only the values from before upsizing were applied above.
@@ -338,11 +338,11 @@ namespace ZallaNix
                 string description = Circuit.GetDescription(es, infoCkt, bRoomNameInCircuit, true);
 
                 string tagID;
-                int tagCableSize;
-                DmFeederTags.QuickFind(es.Document, FeederTagModel.GetSx(wireQty, sSize, existingWire), out tagID, out tagCableSize);
+                int ixFeederTagGroup;
+                DmFeederTags.QuickFind(es.Document, FeederTagModel.GetSx(iAmpacity, sWireCalloutCompact, bServiceGround), out tagID, out ixFeederTagGroup);
 
-                SetCircuitParameters(es, sNoWires, sSize, sWires, tagID, tagCableSize, parallelRuns, sConcentric, breakerFactor, Circuit.ParallelRunsString(es, parallelRuns) + sParallel, sParallel, sBreakerSize,
-                    existingConduit, sNo, sGrande, wirePrice, wireLength, conduitPrice, cableLength, voltageDrop, circuitLength, description, bDMCircuitDescriptions, sVDtotal, true);
+                SetCircuitParameters(es, sWireCallout, sWireCalloutCompact, sWireCalloutHR, tagID, ixFeederTagGroup, parallelRuns, sConduitFill, dConduitFill, Circuit.ParallelRunsString(es, parallelRuns) + sWireSize, sWireSize, sGround,
+                    bIG, sNeutral, sConduitSize, dConductorArea, dGroundArea, dNeutralArea, dConduitArea, voltageDrop, circuitLength, description, bDMCircuitDescriptions, voltageDropTotal, true);
                 es.SetModifiedTimeStamp();
 
                 return infoCkt;
