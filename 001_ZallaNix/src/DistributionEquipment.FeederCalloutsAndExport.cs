@@ -575,9 +575,9 @@ namespace ZallaNix
             string sFeederCompact;
             string sFeederHR;
             FeederTagOptions feederTag = new FeederTagOptions(distributionEquipment.Document);
-            string sConduitType;
-            string sConduitFill;
             string sConduitSize;
+            string sConduitFill;
+            string sxConduitSize;
             string sNeutral;
             string sGround;
             bool bFeederError = false;
@@ -586,7 +586,7 @@ namespace ZallaNix
             // holding the ground wire size key, which is assigned last. An empty key later
             // triggers a fallback to the stored ground option.
             GetFeederCalloutFromInfoSimple(infoPanel, distributionEquipment, 1, out sFeeder, out sFeederCompact, out sFeederHR, feederTag, out iAmpacity, out sConduitFill,
-                out sConduitType, out sConduitSize, out sNeutral, out sGround, out sGround, ref bFeederError);
+                out sConduitSize, out sxConduitSize, out sNeutral, out sGround, out sGround, ref bFeederError);
 
             fExport.WriteLine(sFeeder);
             fExport.WriteLine(iAmpacity.ToString());
@@ -732,9 +732,9 @@ namespace ZallaNix
             // Automatic conduit writes the computed size, or NONE when none was produced.
             if (iSizeConduit == FamilyOptions.AUTOMATIC)
             {
-                if (sConduitSize != "")
+                if (sxConduitSize != "")
                 {
-                    fExport.WriteLine(sConduitSize);
+                    fExport.WriteLine(sxConduitSize);
                 }
                 else
                 {
@@ -765,7 +765,7 @@ namespace ZallaNix
                 // sGround is overwritten here and sFeederGround gets the wire size key, mirroring
                 // the feeder 1 call.
                 GetFeederCalloutFromInfoSimple(infoPanel, distributionEquipment, 2, out sFeeder, out sFeederCompact, out sFeederHR, feederTag, out iAmpacity, out sConduitFill,
-                    out sConduitType, out sConduitSize, out sNeutral, out sGround, out sFeederGround, ref bFeederError);
+                    out sConduitSize, out sxConduitSize, out sNeutral, out sGround, out sFeederGround, ref bFeederError);
                 fExport.WriteLine(sFeeder);
                 fExport.WriteLine(iAmpacity.ToString());
 
@@ -905,10 +905,10 @@ namespace ZallaNix
                 iSizeConduit = infoPanel.GetInt("iSizeConduit2");
                 if (iSizeConduit == FamilyOptions.AUTOMATIC)
                 {
-                    // sConduitSize now holds feeder 2's result from the callout call above.
-                    if (sConduitSize != "")
+                    // sxConduitSize now holds feeder 2's result from the callout call above.
+                    if (sxConduitSize != "")
                     {
-                        fExport.WriteLine(sConduitSize);
+                        fExport.WriteLine(sxConduitSize);
                     }
                     else
                     {
