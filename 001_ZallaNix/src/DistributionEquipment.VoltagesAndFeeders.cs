@@ -1025,15 +1025,15 @@ namespace ZallaNix
             out string sFeederHR, out string sConduitFill, out string sNeutral, out string sGround, ref bool bDisplayError)
         {
             DMElementInfo info = ElementInfo.GetPanelInfo(panel);
-            string _sConduitType;
             string _sConduitSize;
-            FeederTagOptions oGetFeederCallout = new FeederTagOptions(panel.Document);
-            int _iWiresInConduit;
-            string _sGroundDetail;
+            string _sxConduitSize;
+            FeederTagOptions tagOptions = new FeederTagOptions(panel.Document);
+            int _iAmpacity;
+            string _sxWireSizeGround;
 
             DistributionEquipment.GetFeederCalloutFromInfoSimple(info, panel, iFeederNumber, out sFeeder,
-                out sFeederCompact, out sFeederHR, oGetFeederCallout, out _iWiresInConduit,
-                out sConduitFill, out _sConduitType, out _sConduitSize, out sNeutral, out sGround, out _sGroundDetail, ref bDisplayError);
+                out sFeederCompact, out sFeederHR, tagOptions, out _iAmpacity,
+                out sConduitFill, out _sConduitSize, out _sxConduitSize, out sNeutral, out sGround, out _sxWireSizeGround, ref bDisplayError);
         }
 
         // ==================================================
