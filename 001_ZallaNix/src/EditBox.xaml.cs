@@ -14,7 +14,7 @@ namespace ZallaNix
         public object Label
         {
             get { return GetValue(LabelProperty); }
-            set { SetValue(LabelProperty, (object)value); }
+            set { SetValue(LabelProperty, value); }
         }
 
         public static readonly DependencyProperty TextProperty = DependencyProperty.Register("Text", typeof(string), typeof(EditBox),
@@ -27,7 +27,7 @@ namespace ZallaNix
             }
             set
             {
-                SetValue(TextProperty, (string)value);
+                SetValue(TextProperty, value);
             }
         }
 
@@ -103,14 +103,14 @@ namespace ZallaNix
         public string TextBoxToolTip
         {
             get { return (string)GetValue(TextBoxToolTipProperty); }
-            set { SetValue(TextBoxToolTipProperty, (string)value); }
+            set { SetValue(TextBoxToolTipProperty, value); }
         }
 
         public static readonly DependencyProperty AcceptsReturnProperty = DependencyProperty.Register("AcceptsReturn", typeof(bool), typeof(EditBox), new PropertyMetadata(false));
         public bool AcceptsReturn
         {
             get { return (bool)GetValue(AcceptsReturnProperty); }
-            set { SetValue(AcceptsReturnProperty, (bool)value); }
+            set { SetValue(AcceptsReturnProperty, value); }
         }
 
         private void tb_GotFocus(object sender, RoutedEventArgs e)

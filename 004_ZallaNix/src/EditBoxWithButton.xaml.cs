@@ -49,7 +49,7 @@ namespace ZallaNix
         {
             get
             {
-                return (object)GetValue(LabelProperty);
+                return GetValue(LabelProperty);
             }
             set
             {
@@ -61,7 +61,7 @@ namespace ZallaNix
         {
             get
             {
-                return (string)(object)GetValue(TextProperty);
+                return (string)GetValue(TextProperty);
             }
             set
             {
@@ -73,7 +73,7 @@ namespace ZallaNix
         {
             get
             {
-                return (bool)(object)GetValue(TextIsEnabledProperty);
+                return (bool)GetValue(TextIsEnabledProperty);
             }
             set
             {
@@ -85,7 +85,7 @@ namespace ZallaNix
         {
             get
             {
-                return (string)(object)GetValue(ButtonLabelProperty);
+                return (string)GetValue(ButtonLabelProperty);
             }
             set
             {
@@ -112,7 +112,7 @@ namespace ZallaNix
         {
             get
             {
-                return (bool)(object)GetValue(ButtonIsEnabledProperty);
+                return (bool)GetValue(ButtonIsEnabledProperty);
             }
             set
             {
@@ -124,7 +124,7 @@ namespace ZallaNix
         {
             get
             {
-                return (object)GetValue(ButtonCommandProperty);
+                return GetValue(ButtonCommandProperty);
             }
             set
             {
