@@ -676,7 +676,7 @@ namespace ZallaNix
             // flag.
             if (bDisplayError)
             {
-                DMUtil.MessageBox("Wire ampacity in use that no longer exists in project.\n\nUsed on: " + sErrorOn + "\n\nMissing wire ampacity: \"" + sxWireAmpacityToLookup + "\"\n\nReplacement: \"" + DMUtil.atoi((object)iAmps).ToString() + "\"");
+                DMUtil.MessageBox("Wire ampacity in use that no longer exists in project.\n\nUsed on: " + sErrorOn + "\n\nMissing wire ampacity: \"" + sxWireAmpacityToLookup + "\"\n\nReplacement: \"" + DMUtil.atoi(iAmps).ToString() + "\"");
                 bDisplayError = false;
             }
             return iAmps;
