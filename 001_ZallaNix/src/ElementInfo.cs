@@ -14,8 +14,7 @@ namespace ZallaNix
 
         private static DMElementInfo GetElementInfo(Element e)
         {
-            DMElementInfo info = new DMElementInfo(ElectricalSchemas.GetDataListsSchema(), ElectricalSchemas.GetDataIdListsSchema(), e, ElectricalSchemas.GetDataLists(e), ElectricalSchemas.GetDataIdLists(e));
-            return info;
+            return new DMElementInfo(ElectricalSchemas.GetDataListsSchema(), ElectricalSchemas.GetDataIdListsSchema(), e, ElectricalSchemas.GetDataLists(e), ElectricalSchemas.GetDataIdLists(e));
         }
 
         public static bool FamilyInfoUpgradePending(Family f)

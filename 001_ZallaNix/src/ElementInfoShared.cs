@@ -22,8 +22,7 @@ namespace ZallaNix
         static private DMElementInfo GetElementInfo(Element e)
         {
             // Both entities are read now. A later save writes them back to this element.
-            DMElementInfo elementInfo = new DMElementInfo(SharedDataSchemas.GetDataListsSchema(), SharedDataSchemas.GetDataIdListsSchema(), e, SharedDataSchemas.GetDataLists(e), SharedDataSchemas.GetDataIdLists(e));
-            return elementInfo;
+            return new DMElementInfo(SharedDataSchemas.GetDataListsSchema(), SharedDataSchemas.GetDataIdListsSchema(), e, SharedDataSchemas.GetDataLists(e), SharedDataSchemas.GetDataIdLists(e));
         }
 
         #region Non cached

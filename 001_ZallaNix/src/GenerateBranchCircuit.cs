@@ -149,8 +149,7 @@ namespace ZallaNix
         private static BoundingBoxXYZ BBN_Timed(Element ele, View view)
         {
             {
-                BoundingBoxXYZ r = DMUtil.BoundingBoxNotNull(ele, view);
-                return r;
+                return DMUtil.BoundingBoxNotNull(ele, view);
             }
         }
 
