@@ -2120,7 +2120,7 @@ namespace ZallaNix
             if (family_info.GetInt(ixFamilyType, ElementInfo.FamilyFields.iCircuitDescription_SharedParameter) == FamilyOptions.iSharedParameter_UseParameter)
             {
                 var guid = family_info.GetString(ixFamilyType, ElementInfo.FamilyFields.sCircuitDescription_SharedParameter);
-                return (DMUtil.GetParamReturnString((Element)fi, guid, false));
+                return (DMUtil.GetParamReturnString(fi, guid, false));
             }
 
             var description = family_info.GetString(ixFamilyType, "sCircuitDescription");
@@ -2269,7 +2269,7 @@ namespace ZallaNix
                 if (info_ifi.GetInt(InstanceFields.iCircuitDescription_SharedParameter) == FamilyOptions.iSharedParameter_UseParameter)
                 {
                     var guid = info_ifi.GetString(InstanceFields.sCircuitDescription_SharedParameter);
-                    sReturn = (DMUtil.GetParamReturnString((Element)device, guid, false));
+                    sReturn = (DMUtil.GetParamReturnString(device, guid, false));
                 }
                 else if (info_ifi.GetBool("bInstanceCircuitDescription"))
                 {
