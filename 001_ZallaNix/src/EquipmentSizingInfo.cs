@@ -182,7 +182,7 @@ namespace ZallaNix {
         /// </summary>
         public bool Get(Autodesk.Revit.DB.FamilySymbol fs) {
             DMElementInfo eiFamily = ElementInfo.GetFamilyInfo(fs.Family);
-            if (eiFamily.GetInt( "iDeviceType") == 2) {
+            if (eiFamily.GetInt( "iDeviceType") == FamilyOptions.iDevice_equipment) {
                 bDisplayOnOneLine = eiFamily.GetInt("iShowOnOneLine") == 1;
                 // Each value is stored per type under an ID found from the type name.
                 int iTypeNameID = eiFamily.GetInt(DMFamily.TypeName(fs.Name));
