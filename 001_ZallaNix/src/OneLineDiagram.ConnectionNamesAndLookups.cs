@@ -335,7 +335,7 @@ namespace ZallaNix {
                     DMUtil.MessageBox("A panel was selected.\n\nSelect a device or branch circuit.");
                     return false;
                 } else {
-                    MEPModel model = (MEPModel)mep.MEPModel;
+                    MEPModel model = mep.MEPModel;
                     var es_list = model.GetElectricalSystems().ToList();
                     if (es_list.Count == 1) {
                         es = es_list[0];
@@ -431,7 +431,7 @@ namespace ZallaNix {
                             // which message to show if nothing else resolves.
                             panelSelected = true;
                         } else {
-                            MEPModel model = (MEPModel)mep.MEPModel;
+                            MEPModel model = mep.MEPModel;
                             foreach (var m in model.GetElectricalSystems()) {
                                 if(!es_ints.Contains(m.Id.GetIntValue())) {
                                     es_list.Add(m);

@@ -21,7 +21,7 @@ namespace ZallaNix
         public static void MatchLabelsCommandImpl(UIDocument uidoc, string commandName)
         {
             Document doc = uidoc.Document;
-            View activeView = (View)doc.ActiveView;
+            View activeView = doc.ActiveView;
 
             if (!SelectOneLineElement("Select riser diagram device to copy labels from:", uidoc,
                                            out FamilyInstance fiDevice, out FamilyInstance fiFeeder))

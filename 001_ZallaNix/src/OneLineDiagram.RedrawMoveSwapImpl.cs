@@ -26,7 +26,7 @@ namespace ZallaNix
         public static void RedrawFeederAutomaticImpl(UIDocument uidoc, string commandName)
         {
             Document doc = uidoc.Document;
-            View activeView = (View)doc.ActiveView;
+            View activeView = doc.ActiveView;
 
             using (TransactionGroup tg = new TransactionGroup(doc, commandName))
             {
@@ -377,7 +377,7 @@ namespace ZallaNix
         public static void FeederSegmentSwapImpl(UIDocument uidoc, string commandName)
         {
             Document doc = uidoc.Document;
-            View activeView = (View)doc.ActiveView;
+            View activeView = doc.ActiveView;
 
             FamilyInstance fi1 = SelectOneLineFeeder("Select first feeder segment to swap:", uidoc);
             if (fi1 == null || !fi1.IsValidObject)

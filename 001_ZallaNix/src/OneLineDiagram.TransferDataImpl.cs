@@ -18,7 +18,7 @@ namespace ZallaNix
         public static bool TransferDataImpl_Equipment(FamilyInstance fiModel, Element oneLineDetail, InternalDefinition internalD,
             ref Parameter pOneLine)
         {
-            switch ((BuiltInParameter)internalD.BuiltInParameter)
+            switch (internalD.BuiltInParameter)
             {
                 case BuiltInParameter.RBS_ELEC_PANEL_TOTALAREA_PARAM:
                     if (fiModel != null)
