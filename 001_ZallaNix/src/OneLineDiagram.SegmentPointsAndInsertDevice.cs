@@ -878,8 +878,7 @@ namespace ZallaNix
                     // The scale is checked here only when it was not already checked on entry.
                     if (!need_to_check_the_scale)
                     {
-                        bool ok = CheckScale(doc);
-                        if (!ok)
+                        if (!CheckScale(doc))
                         {
                             tg.RollBack();
                             return;
