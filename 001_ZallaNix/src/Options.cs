@@ -1129,8 +1129,7 @@ namespace ZallaNix
                 else if (p.StorageType == StorageType.String)
                 {
                     string s = p.AsString();
-                    double d = DMUtil.atof(s);
-                    return d;
+                    return DMUtil.atof(s);
                 }
             }
             return -1.0;
