@@ -15,7 +15,7 @@ namespace ZallaNix
         /// <summary>
         /// Move a feeder that is connected to selected equipment where (from or to)
         /// connection point of feeder is below midpoint of bottom of equipment and midpoint of
-        /// top of equipment #143.
+        /// top of equipment.
         /// 
         /// If feeder is too short to extend connection, insert two lines.
         /// </summary>
@@ -484,7 +484,7 @@ namespace ZallaNix
 
         /// <summary>
         /// Default feeder start point on the upstream device of the one line
-        /// for a feeder to the downstream device. #143, 192.
+        /// for a feeder to the downstream device.
         /// </summary>
         public static XYZ DefaultFeederConnectionPoint(
             ElementId idPanelUpstream,
@@ -531,7 +531,6 @@ namespace ZallaNix
         /// <summary>
         /// Find the best connection point in the downstream device
         /// for new feeders.
-        /// #171 #181
         /// </summary>
         public static XYZ GetDefaultFeederEnd(FamilyInstance panelDownstream,
             ElectricalSystem feederCircuit)
@@ -545,7 +544,7 @@ namespace ZallaNix
         
         /// <summary>
         /// Find the best connection point in the downstream device on one line for
-        /// new feeders. #171 #181 #197
+        /// new feeders.
         /// </summary>
         public static XYZ GetDefaultFeederEnd(FamilyInstance panelDownstream,
             ElectricalSystem feederCircuit,
