@@ -52,7 +52,7 @@ namespace ZallaNix
 
             // Reset to "default" if using the standard graphic
             DMElementInfo eD = ElementInfo.GetDocumentInfo(fiModel);
-            bool bUseNew = eD.GetInt("OLD_default_graphics") == 0;
+            bool bUseNew = eD.GetInt("OLD_default_graphics") == Options.iOLD_default_graphics_OneLine;
             GenerateOneLineFamilySettings ss = new GenerateOneLineFamilySettings(eD, bUseNew);
             List<FamilyInstance> panels = DistributionEquipment.FindDownstreamPanels(fiModel, DistributionEquipment.SortOrder.equipmentName, true);
             // The standard graphic depends on the count of downstream panels: Panel0 for none,

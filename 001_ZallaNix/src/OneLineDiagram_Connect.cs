@@ -344,7 +344,7 @@ namespace ZallaNix
 						DMElementInfo myElementInfo2 = ElementInfo.GetDocumentInfo(equipmentInstance);
 						// The family's default-graphics flag being 0 means graphics are drawn from
 						// settings.
-						bool drawGraphics = myElementInfo2.GetInt("OLD_default_graphics") == 0;
+						bool drawGraphics = myElementInfo2.GetInt("OLD_default_graphics") == Options.iOLD_default_graphics_OneLine;
 						GenerateSingleLine.GenerateSettings.GenerateOneLineFamilySettings newFormat =
 							new GenerateSingleLine.GenerateSettings.GenerateOneLineFamilySettings(
 								myElementInfo2, drawGraphics);
