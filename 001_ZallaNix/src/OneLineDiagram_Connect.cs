@@ -342,12 +342,12 @@ namespace ZallaNix
 							return;
 						}
 						DMElementInfo myElementInfo2 = ElementInfo.GetDocumentInfo(equipmentInstance);
-						// The family's default-graphics flag being 0 means graphics are drawn from
-						// settings.
-						bool drawGraphics = myElementInfo2.GetInt("OLD_default_graphics") == Options.iOLD_default_graphics_OneLine;
+						// The document's default-graphics setting picks the one-line defaults over
+						// the riser defaults.
+						bool useOneLineDefaults = myElementInfo2.GetInt("OLD_default_graphics") == Options.iOLD_default_graphics_OneLine;
 						GenerateSingleLine.GenerateSettings.GenerateOneLineFamilySettings newFormat =
 							new GenerateSingleLine.GenerateSettings.GenerateOneLineFamilySettings(
-								myElementInfo2, drawGraphics);
+								myElementInfo2, useOneLineDefaults);
 						if (newFormat != null && vm?.Model != null)
 						{
 							SaveGraphicsToPanel(doc, newFormat, equipmentInstance,
