@@ -198,10 +198,10 @@ namespace ZallaNix
                         fsCircuitBreaker.Activate();
                     }
                     FamilyInstance fiOCP = doc.Create.NewFamilyInstance(new XYZ(0, 0, 0), fsCircuitBreaker, viewOneLine);
-                    Parameter paraLeader = fiOCP.LookupParameter(SegmentLength);
-                    if (paraLeader != null)
+                    Parameter paraSegmentLength = fiOCP.LookupParameter(SegmentLength);
+                    if (paraSegmentLength != null)
                     {
-                        result = paraLeader.AsDouble();
+                        result = paraSegmentLength.AsDouble();
                     }
                     tTemp.RollBack();
                 }
