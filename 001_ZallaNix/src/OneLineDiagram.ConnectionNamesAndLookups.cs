@@ -401,8 +401,7 @@ namespace ZallaNix {
             // picks share a circuit.
             List<int> es_ints = new List<int>();
             List<FamilyInstance> inst_list = null, arrow0_list = null, arrow1_list = null;
-            bool b = OneLineDiagram.SelectOneLineElements("Select circuit or device on a circuit:", uidoc, out inst_list, out arrow0_list, out arrow1_list);
-            if (!b) return false;
+            if (!OneLineDiagram.SelectOneLineElements("Select circuit or device on a circuit:", uidoc, out inst_list, out arrow0_list, out arrow1_list)) return false;
             if (inst_list == null && arrow0_list == null && arrow1_list == null) {
                 return false;
             } else {
