@@ -445,7 +445,7 @@ namespace ZallaNix.UIForm
                     // iDeviceType 8 marks panels whose family supplies a default disconnect. For
                     // these a "family default" entry is inserted first in the list, showing Varies
                     // when the panels' defaults differ.
-                    if (SelectedPanels.All(x => x.InfoFamilyClassObject.GetInt("iDeviceType") == 8))
+                    if (SelectedPanels.All(x => x.InfoFamilyClassObject.GetInt("iDeviceType") == FamilyOptions.iDevice_panel))
                     {
                         IsFamilyPanel = true;
                         var sFamilyDefaultMainDisconnect = GetMainDisconnectFamilyValueAsString(FirstSelectedPanelListItem);
@@ -608,7 +608,7 @@ namespace ZallaNix.UIForm
         {
             // Family panels storing 1, 2 or 3 start as the family default entry. That keeps the
             // initial state matching what the item source shows.
-            bool IsFamilyPanel = pli.InfoFamilyClassObject.GetInt("iDeviceType") == 8;
+            bool IsFamilyPanel = pli.InfoFamilyClassObject.GetInt("iDeviceType") == FamilyOptions.iDevice_panel;
             int iMainDisconnectType = pli.InfoPanelClassObject.GetInt("iMainDisconnectType");
             int iMainDisconnectType_SharedParameter = pli.InfoPanelClassObject.GetInt(PanelFields.iMainDisconnectType_SharedParameter);
             var value = DistributionEquipment.ConvertiMainDisconnectType(iMainDisconnectType);

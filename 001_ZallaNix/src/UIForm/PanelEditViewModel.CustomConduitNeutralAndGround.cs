@@ -163,7 +163,7 @@ namespace ZallaNix.UIForm
                 // Any bit of mask 28 (values 4, 8 or 16) in iDeviceType marks a family type whose
                 // defaults can be offered. The "family default" entry is added only when every
                 // selected panel has such a bit.
-                bool SelectedPanels_IsFamilyType = SelectedPanels.All((PanelListItem x) => (x.InfoFamilyClassObject.GetInt("iDeviceType") & 28) != 0);
+                bool SelectedPanels_IsFamilyType = SelectedPanels.All((PanelListItem x) => (x.InfoFamilyClassObject.GetInt("iDeviceType") & FamilyOptions.iDevice_distributionEquipment) != 0);
                 if (SelectedPanels_IsFamilyType)
                 {
                     foreach (PanelListItem panel in SelectedPanels)
@@ -271,7 +271,7 @@ namespace ZallaNix.UIForm
 		{
 			int iSizeNeutral_instance = pli.InfoPanelClassObject.GetInt("iSizeNeutral");
 			string sxWireSizeNeutral_instance = pli.InfoPanelClassObject.GetString("sxWireSizeNeutral");
-			bool IsFamilyType = (pli.InfoFamilyClassObject.GetInt("iDeviceType") & 28) != 0;
+			bool IsFamilyType = (pli.InfoFamilyClassObject.GetInt("iDeviceType") & FamilyOptions.iDevice_distributionEquipment) != 0;
 			string initValue = "";
 			// Family-type panels with codes 4 to 7 show their value wrapped as a family default,
 			// so it matches the family entry in the item source. Non-family panels with codes 4, 5
@@ -427,7 +427,7 @@ namespace ZallaNix.UIForm
                 int iIsGround_family;
                 string sxGroundMultiplier_family;
                 DistributionEquipment.GetGround(FirstSelectedPanelInfo, FirstSelectedFamilyInstance, out iSizeGround_instance, out sxWireSizeGround_instance, out iSizeGround_family, out sxWireSizeGround_family, out iIsGround_family, out sxGroundMultiplier_family);
-                if (SelectedPanels.All((PanelListItem x) => (x.InfoFamilyClassObject.GetInt("iDeviceType") & 28) != 0))
+                if (SelectedPanels.All((PanelListItem x) => (x.InfoFamilyClassObject.GetInt("iDeviceType") & FamilyOptions.iDevice_distributionEquipment) != 0))
                 {
                     string familyDefaultText = GetGroundSizeFamilyDefault(FirstSelectedPanelListItem);
                     // If any panel's family default differs from the first panel's, the family
@@ -438,7 +438,7 @@ namespace ZallaNix.UIForm
                     }
                     result.Insert(0, DMFamily.FamilyDefault(familyDefaultText));
                 }
-                bool SelectedPanels_IsFamilyType = SelectedPanels.All((PanelListItem x) => (x.InfoFamilyClassObject.GetInt("iDeviceType") & 28) != 0);
+                bool SelectedPanels_IsFamilyType = SelectedPanels.All((PanelListItem x) => (x.InfoFamilyClassObject.GetInt("iDeviceType") & FamilyOptions.iDevice_distributionEquipment) != 0);
                 // A panel counts as following its family default when its stored ground code is 5
                 // to 9; codes 0 to 4 are explicit instance choices.
                 bool SelectedPanels_family_all = SelectedPanels.All((PanelListItem x) => !(x.InfoPanelClassObject.GetInt("iSizeGround") != 5 && x.InfoPanelClassObject.GetInt("iSizeGround") != 6 && x.InfoPanelClassObject.GetInt("iSizeGround") != 7 && x.InfoPanelClassObject.GetInt("iSizeGround") != 8) || x.InfoPanelClassObject.GetInt("iSizeGround") == 9);
@@ -504,7 +504,7 @@ namespace ZallaNix.UIForm
         {
             int iSizeGround_instance = pli.InfoPanelClassObject.GetInt("iSizeGround");
             string sxWireSizeGround_instance = pli.InfoPanelClassObject.GetString("sxWireSizeGround");
-            bool IsFamilyType = (pli.InfoFamilyClassObject.GetInt("iDeviceType") & 28) != 0;
+            bool IsFamilyType = (pli.InfoFamilyClassObject.GetInt("iDeviceType") & FamilyOptions.iDevice_distributionEquipment) != 0;
             string initValue = "";
             // Family-type panels with codes 5 to 9 show a family-default entry. The other codes
             // use the plain text.

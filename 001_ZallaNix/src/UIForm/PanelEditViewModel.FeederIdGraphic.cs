@@ -142,7 +142,7 @@ namespace ZallaNix.UIForm
                 // When every selected panel's device type shares a bit with the mask 28, the group
                 // list is seeded with the family-default form of the shared graphic (or of
                 // Varies); otherwise the plain graphic name is used.
-                string firstSelectedFeederIdFamilyGraphic = SelectedPanels.All(x => (x.InfoFamilyClassObject.GetInt(ElementInfo.FamilyFields.iDeviceType) & 28) != 0) ? DMFamily.FamilyDefault(selectedFeederIdFamilyGraphic) : selectedFeederIdFamilyGraphic;
+                string firstSelectedFeederIdFamilyGraphic = SelectedPanels.All(x => (x.InfoFamilyClassObject.GetInt(ElementInfo.FamilyFields.iDeviceType) & FamilyOptions.iDevice_distributionEquipment) != 0) ? DMFamily.FamilyDefault(selectedFeederIdFamilyGraphic) : selectedFeederIdFamilyGraphic;
 
                 int iFeederIdFamily = OneLineDiagram.FeederIdFieldValue.iDefault;
                 string sFeederIdFamily = "";
@@ -252,7 +252,7 @@ namespace ZallaNix.UIForm
                 // A non-custom panel shows the first selected panel's family graphic, not its own,
                 // wrapped as a family default when its device type shares a bit with mask 28.
                 GetFeederIdGraphicAndTypeFromFamily(FirstSelectedPanelListItem, out string feederIdGraphic, out string feederIdType);
-                if ((pli.InfoFamilyClassObject.GetInt(ElementInfo.FamilyFields.iDeviceType) & 28) != 0)
+                if ((pli.InfoFamilyClassObject.GetInt(ElementInfo.FamilyFields.iDeviceType) & FamilyOptions.iDevice_distributionEquipment) != 0)
                 {
                     if (Model.FeederIdFamilyToLabel.ContainsKey(feederIdGraphic))
                     {
@@ -465,7 +465,7 @@ namespace ZallaNix.UIForm
                         selectedFeederIdFamilyGraphic = EditMultiUtil.Varies;
                     }
                 }
-                string firstSelectedFeederIdFamilyGraphic = SelectedPanels.All(x => (x.InfoFamilyClassObject.GetInt(ElementInfo.FamilyFields.iDeviceType) & 28) != 0) ? DMFamily.FamilyDefault(selectedFeederIdFamilyGraphic) : selectedFeederIdFamilyGraphic;
+                string firstSelectedFeederIdFamilyGraphic = SelectedPanels.All(x => (x.InfoFamilyClassObject.GetInt(ElementInfo.FamilyFields.iDeviceType) & FamilyOptions.iDevice_distributionEquipment) != 0) ? DMFamily.FamilyDefault(selectedFeederIdFamilyGraphic) : selectedFeederIdFamilyGraphic;
 
                 int iFeederIdFamily2 = OneLineDiagram.FeederIdFieldValue.iDefault;
                 string sFeederIdFamily2 = "";
@@ -559,7 +559,7 @@ namespace ZallaNix.UIForm
                 // As for the main feeder, a non-custom panel takes the first selected panel's
                 // family graphic.
                 GetFeederIdGraphicAndTypeFromFamily(FirstSelectedPanelListItem, out string feederIdGraphic, out string feederIdType);
-                if ((pli.InfoFamilyClassObject.GetInt(ElementInfo.FamilyFields.iDeviceType) & 28) != 0)
+                if ((pli.InfoFamilyClassObject.GetInt(ElementInfo.FamilyFields.iDeviceType) & FamilyOptions.iDevice_distributionEquipment) != 0)
                 {
                     if (Model.FeederIdFamilyToLabel.ContainsKey(feederIdGraphic))
                     {

@@ -58,7 +58,7 @@ namespace ZallaNix.UIForm
                 // The family-default entry is offered only when every selected panel has one of
                 // the device-type bits 4, 8 or 16 set. Its label shows "varies" when those panels'
                 // family defaults disagree.
-                if (SelectedPanels.All(x => (x.InfoFamilyClassObject.GetInt("iDeviceType") & (16 + 8 + 4)) != 0))
+                if (SelectedPanels.All(x => (x.InfoFamilyClassObject.GetInt("iDeviceType") & FamilyOptions.iDevice_distributionEquipment) != 0))
                 {
                     string sIGDefault = GetIGFamilyDefault(FirstSelectedPanelListItem);
                     if (!SelectedPanels.All(x => GetIGFamilyDefault(x) == sIGDefault))
@@ -68,7 +68,7 @@ namespace ZallaNix.UIForm
                     c.Insert(0, DMFamily.FamilyDefault(sIGDefault));
                 }
 
-                bool bIf1 = SelectedPanels.All(x => (x.InfoFamilyClassObject.GetInt("iDeviceType") & (16 + 8 + 4)) != 0);
+                bool bIf1 = SelectedPanels.All(x => (x.InfoFamilyClassObject.GetInt("iDeviceType") & FamilyOptions.iDevice_distributionEquipment) != 0);
                 // Stored iIG values 2 and 3 mean the panel follows the family default (No and
                 // Yes). Values 0 and 1 are plain No and Yes, and 4 means a shared parameter.
                 bool bIf2 = SelectedPanels.All(x => x.InfoPanelClassObject.GetInt("iIG") == 3 || x.InfoPanelClassObject.GetInt("iIG") == 2);
@@ -175,7 +175,7 @@ namespace ZallaNix.UIForm
         void IGInitValue(PanelListItem pli)
         {
             int iIG = pli.InfoPanelClassObject.GetInt("iIG");
-            bool bType = (pli.InfoFamilyClassObject.GetInt("iDeviceType") & (16 + 8 + 4)) != 0;
+            bool bType = (pli.InfoFamilyClassObject.GetInt("iDeviceType") & FamilyOptions.iDevice_distributionEquipment) != 0;
 
             string sString = "";
             if (iIG == 4)

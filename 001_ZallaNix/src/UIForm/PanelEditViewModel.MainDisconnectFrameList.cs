@@ -74,7 +74,7 @@ namespace ZallaNix.UIForm
                     MainDisconnectAmpsFrameIsEnabled = true;
                     RaisePropertyChanged("MainDisconnectAmpsFrameIsEnabled");
                     bool IsFamilyPanel = false;
-                    if (SelectedPanels.All(x => x.InfoFamilyClassObject.GetInt(FK.iDeviceType) == 8))
+                    if (SelectedPanels.All(x => x.InfoFamilyClassObject.GetInt(FK.iDeviceType) == FamilyOptions.iDevice_panel))
                     {
                         IsFamilyPanel = true;
                         string familyDefault = GetMainDisconnectFrameFamilyValueAsString(FirstSelectedPanelListItem);
@@ -185,7 +185,7 @@ namespace ZallaNix.UIForm
         /// </summary>
         private void MainDisconnectAmpsFrameInitValue(PanelListItem pli)
         {
-            bool IsFamilyPanel = pli.InfoFamilyClassObject.GetInt(FK.iDeviceType) == 8;
+            bool IsFamilyPanel = pli.InfoFamilyClassObject.GetInt(FK.iDeviceType) == FamilyOptions.iDevice_panel;
             int iMainDisconnectFrame = pli.InfoPanelClassObject.GetInt(FK.iSizeMainBreakerFrame);
 
             string value = "";

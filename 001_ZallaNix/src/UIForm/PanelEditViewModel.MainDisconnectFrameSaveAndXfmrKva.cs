@@ -39,7 +39,7 @@ namespace ZallaNix.UIForm
                 pli.InfoPanelClassObject.SetString("sxWireAmpacityMainBreakerFrame", "");
                 pli.InfoPanelClassObject.SetInt(PanelFields.iSizeMainBreakerFrame_SharedParameter, FamilyOptions.iSharedParameter_UseParameter);
             }
-            else if (pli.InfoFamilyClassObject.GetInt("iDeviceType") == 8)
+            else if (pli.InfoFamilyClassObject.GetInt("iDeviceType") == FamilyOptions.iDevice_panel)
             {
                 if (DMFamily.IsFamilyDefault(value))
                 {

@@ -113,7 +113,7 @@ namespace ZallaNix.UIForm
                     bool IsFamilyPanel = false;
                     // Device type 8 on every panel adds a family-default entry at the top, showing
                     // "varies" when the panels' families disagree.
-                    if (SelectedPanels.All(x => x.InfoFamilyClassObject.GetInt(FK.iDeviceType) == 8))
+                    if (SelectedPanels.All(x => x.InfoFamilyClassObject.GetInt(FK.iDeviceType) == FamilyOptions.iDevice_panel))
                     {
                         IsFamilyPanel = true;
                         string familyDefault = GetMainDisconnectTripFamilyValueAsString(FirstSelectedPanelListItem);
@@ -238,7 +238,7 @@ namespace ZallaNix.UIForm
         /// </summary>
         private void MainDisconnectAmpsTripInitValue(PanelListItem pli)
         {
-            bool IsFamilyPanel = pli.InfoFamilyClassObject.GetInt(FK.iDeviceType) == 8;
+            bool IsFamilyPanel = pli.InfoFamilyClassObject.GetInt(FK.iDeviceType) == FamilyOptions.iDevice_panel;
             int iMainDisconnectTrip = pli.InfoPanelClassObject.GetInt(FK.iSizeMainBreakerTrip);
             int iMainDisconnectTrip_SharedParameter = pli.InfoPanelClassObject.GetInt(PanelFields.iSizeMainBreakerTrip_SharedParameter);
             string value = "";
@@ -296,7 +296,7 @@ namespace ZallaNix.UIForm
                 pli.InfoPanelClassObject.SetString(FK.sxWireAmpacityMainBreakerTrip, "");
                 elementInfoPanel.SaveDuringTransaction();
             }
-            else if (pli.InfoFamilyClassObject.Info.GetInt(FK.iDeviceType) == 8)
+            else if (pli.InfoFamilyClassObject.Info.GetInt(FK.iDeviceType) == FamilyOptions.iDevice_panel)
             {
                 if (DMFamily.IsFamilyDefault(value))
                 {

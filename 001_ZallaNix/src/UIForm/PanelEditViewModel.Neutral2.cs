@@ -77,7 +77,7 @@ namespace ZallaNix.UIForm
                 // (28 = 4 + 8 + 16). For example, a device type of 8 gives 8 & 28 = 8, which is a
                 // custom feeder, while 3 gives 0, which is not. Only when every selected panel
                 // passes this test is a family-default entry offered.
-                bool areAllCustomFeeder = SelectedPanels.All(x => (x.InfoFamilyClassObject.GetInt("iDeviceType") & 28) != 0);
+                bool areAllCustomFeeder = SelectedPanels.All(x => (x.InfoFamilyClassObject.GetInt("iDeviceType") & FamilyOptions.iDevice_distributionEquipment) != 0);
 
                 if (areAllCustomFeeder)
                 {
@@ -126,7 +126,7 @@ namespace ZallaNix.UIForm
                     itemSource.Insert(0, DMFamily.FamilyDefault(sSizeNeutral2Family));
                 }
 
-                bool areAllBasedOnFamily = SelectedPanels.All(x => (x.InfoFamilyClassObject.GetInt("iDeviceType") & 28) != 0);
+                bool areAllBasedOnFamily = SelectedPanels.All(x => (x.InfoFamilyClassObject.GetInt("iDeviceType") & FamilyOptions.iDevice_distributionEquipment) != 0);
                 bool areAllBasedOnInstance = SelectedPanels.All(
                     x => !(x.InfoPanelClassObject.GetInt("iSizeNeutral2") != 4
                     && x.InfoPanelClassObject.GetInt("iSizeNeutral2") != 5
@@ -202,7 +202,7 @@ namespace ZallaNix.UIForm
             string sxWireSizeNeutral2 = pli.InfoPanelClassObject.GetString("sxWireSizeNeutral2");
 
             bool IsCustomFeeder = (pli.InfoFamilyClassObject.GetInt("iDeviceType")
-                        & 28) != 0;
+                        & FamilyOptions.iDevice_distributionEquipment) != 0;
 
             string neutral2Selected = "";
             // Family-default codes count only on custom feeders. Elsewhere, 4 to 7 fall through
@@ -443,7 +443,7 @@ namespace ZallaNix.UIForm
                                          out iSizeGround2_type, out sxWireSizeGround2_type,
                                          out iSizeGround2, out sxWireSizeGround2);
 
-                    bool areAllCustomFeeder = SelectedPanels.All(x => (x.InfoFamilyClassObject.GetInt("iDeviceType") & 28) != 0);
+                    bool areAllCustomFeeder = SelectedPanels.All(x => (x.InfoFamilyClassObject.GetInt("iDeviceType") & FamilyOptions.iDevice_distributionEquipment) != 0);
 
                     if (areAllCustomFeeder)
                     {
@@ -457,7 +457,7 @@ namespace ZallaNix.UIForm
                         itemSource.Insert(0, DMFamily.FamilyDefault(sGroundDefault));
                     }
 
-                    bool areAllBasedOnFamily = SelectedPanels.All(x => (x.InfoFamilyClassObject.GetInt("iDeviceType") & 28) != 0);
+                    bool areAllBasedOnFamily = SelectedPanels.All(x => (x.InfoFamilyClassObject.GetInt("iDeviceType") & FamilyOptions.iDevice_distributionEquipment) != 0);
                     bool areAllBasedOnInstance = SelectedPanels.All(
                         x => !(x.InfoPanelClassObject.GetInt("iSizeGround2") != 5
                         && x.InfoPanelClassObject.GetInt("iSizeGround2") != 6
@@ -535,7 +535,7 @@ namespace ZallaNix.UIForm
             string sxWireSizeGround2_type;
             string sxWireSizeGround2 = pli.InfoPanelClassObject.GetString("sxWireSizeGround2");
 
-            bool IsCustomFeeder = (pli.InfoFamilyClassObject.GetInt("iDeviceType") & 28) != 0;
+            bool IsCustomFeeder = (pli.InfoFamilyClassObject.GetInt("iDeviceType") & FamilyOptions.iDevice_distributionEquipment) != 0;
 
             string ground2Selected = "";
 
@@ -757,7 +757,7 @@ namespace ZallaNix.UIForm
                                          out iIG2_instance, out iIG2_type,
                                          out iIG2);
 
-                    bool areAllCustomFeeder = SelectedPanels.All(x => (x.InfoFamilyClassObject.GetInt("iDeviceType") & 28) != 0);
+                    bool areAllCustomFeeder = SelectedPanels.All(x => (x.InfoFamilyClassObject.GetInt("iDeviceType") & FamilyOptions.iDevice_distributionEquipment) != 0);
 
                     if (areAllCustomFeeder)
                     {
@@ -781,7 +781,7 @@ namespace ZallaNix.UIForm
                         itemSource.Insert(0, DMFamily.FamilyDefault(sSharedParameter_or_Yes_or_No_Default));
                     }
 
-                    bool areAllBasedOnFamily = SelectedPanels.All(x => (x.InfoFamilyClassObject.GetInt("iDeviceType") & 28) != 0);
+                    bool areAllBasedOnFamily = SelectedPanels.All(x => (x.InfoFamilyClassObject.GetInt("iDeviceType") & FamilyOptions.iDevice_distributionEquipment) != 0);
                     // Stored iIG2 codes are 0 for No, 1 for Yes, 2 for family No, 3 for family Yes
                     // and 4 for shared parameter. Codes 2 and 3 mean the panel follows its family.
                     bool areAllBasedOnInstance = SelectedPanels.All(
@@ -881,7 +881,7 @@ namespace ZallaNix.UIForm
         private void IG2InitValue(PanelListItem pli)
         {
             int iIG2 = pli.InfoPanelClassObject.GetInt("iIG2");
-            bool IsCustomFeeder = (pli.InfoFamilyClassObject.GetInt("iDeviceType") & 28) != 0;
+            bool IsCustomFeeder = (pli.InfoFamilyClassObject.GetInt("iDeviceType") & FamilyOptions.iDevice_distributionEquipment) != 0;
             string selected = "";
             // Code 4 is checked first, so it shows the shared-parameter option whether or not the
             // panel is a custom feeder.

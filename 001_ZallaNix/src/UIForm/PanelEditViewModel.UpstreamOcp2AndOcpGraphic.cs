@@ -44,7 +44,7 @@ namespace ZallaNix.UIForm
                 }
 
                 //oldGraphicValue = OCP label, oldTypeValue = type name
-                string graphicOldFamilyOption = SelectedPanels.All(x => (x.InfoFamilyClassObject.GetInt(ElementInfo.FamilyFields.iDeviceType) & 0x1C) != 0) ? DMFamily.FamilyDefault(oldGraphicValue) : oldGraphicValue;
+                string graphicOldFamilyOption = SelectedPanels.All(x => (x.InfoFamilyClassObject.GetInt(ElementInfo.FamilyFields.iDeviceType) & FamilyOptions.iDevice_distributionEquipment) != 0) ? DMFamily.FamilyDefault(oldGraphicValue) : oldGraphicValue;
 
                 bool bCustomUpstreamOCPFamily2 = false;
                 string sCustomUpstreamOCPFamily2 = "";
@@ -198,7 +198,7 @@ namespace ZallaNix.UIForm
                 // Uses FirstSelectedPanelListItem rather than pli, so every panel that is not
                 // custom gets the same derived graphic.
                 GetUpstreamOcpGraphicAndTypeFromFamily(FirstSelectedPanelListItem, 2, out string graphicValue, out string typeValue);
-                if ((pli.InfoFamilyClassObject.GetInt(ElementInfo.FamilyFields.iDeviceType) & 0x1C) != 0)
+                if ((pli.InfoFamilyClassObject.GetInt(ElementInfo.FamilyFields.iDeviceType) & FamilyOptions.iDevice_distributionEquipment) != 0)
                 {
                     //controllers (switch, contactor, relay)
                     if (Model.UpstreamOcpGraphicFamilyToLabel.ContainsKey(graphicValue))
@@ -573,7 +573,7 @@ namespace ZallaNix.UIForm
                 }
                 
                 //oldGraphicValue = OCP label, oldTypeValue = type name
-                string graphicOldFamilyOption = SelectedPanels.All(x => (x.InfoFamilyClassObject.GetInt(ElementInfo.FamilyFields.iDeviceType) & 0x1C) != 0) ? DMFamily.FamilyDefault(oldGraphicValue) : oldGraphicValue;
+                string graphicOldFamilyOption = SelectedPanels.All(x => (x.InfoFamilyClassObject.GetInt(ElementInfo.FamilyFields.iDeviceType) & FamilyOptions.iDevice_distributionEquipment) != 0) ? DMFamily.FamilyDefault(oldGraphicValue) : oldGraphicValue;
 
                 bool bCustomOCPFamily = false;
                 string sCustomOCPFamily = "";
@@ -705,7 +705,7 @@ namespace ZallaNix.UIForm
             {
                 // The derived value comes from the first selected panel, not from pli.
                 GetOcpGraphicAndTypeFromFamily(FirstSelectedPanelListItem, out string graphicValue, out string typeValue);
-                if ((pli.InfoFamilyClassObject.GetInt(ElementInfo.FamilyFields.iDeviceType) & 0x1C) != 0) 
+                if ((pli.InfoFamilyClassObject.GetInt(ElementInfo.FamilyFields.iDeviceType) & FamilyOptions.iDevice_distributionEquipment) != 0) 
                 {
                     //controllers (switch, contactor, relay)
                     if (Model.OcpPanelFamilyToLabel.ContainsKey(graphicValue))

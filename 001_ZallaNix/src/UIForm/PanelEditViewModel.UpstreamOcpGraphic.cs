@@ -437,7 +437,7 @@ namespace ZallaNix.UIForm
                 // mixed-value marker, and it is wrapped or passed on as is.
                 string defaultEntry = SelectedPanels.All(x =>
                     ((x.InfoFamilyClassObject.GetInt(ElementInfo.FamilyFields.iDeviceType)
-                     & 28) != 0)
+                     & FamilyOptions.iDevice_distributionEquipment) != 0)
                 ) ? DMFamily.FamilyDefault(upstreamOcpGraphic) : upstreamOcpGraphic;
 
                 bool bCustomUpstreamOCPFamily = false;
