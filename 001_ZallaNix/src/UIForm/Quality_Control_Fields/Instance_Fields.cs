@@ -42,15 +42,15 @@ namespace ZallaNix.UIForm.Quality_Control_Fields
 			/// 3 passes this test but fails both of those.
 			/// </summary>
 			public bool IsBranchCircuitDevice() { // Other branch circuits, or equipment
-				return(iDeviceType & 3) != 0;
+				return(iDeviceType & FamilyOptions.iDevice_branchCircuitDevice) != 0;
 			}
 			public bool IsOtherBranchCircuit()
 			{
-				return iDeviceType == 1;
+				return iDeviceType == FamilyOptions.iDevice_otherBranchCircuit;
 			}
 			public bool IsEquipment()
 			{
-				return iDeviceType == 2;
+				return iDeviceType == FamilyOptions.iDevice_equipment;
 			}
 			private int iDeviceType { get; set; }
 

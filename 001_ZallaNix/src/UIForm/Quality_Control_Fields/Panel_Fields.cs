@@ -533,7 +533,7 @@ namespace ZallaNix.UIForm.Quality_Control_Fields
                 int iPanelType = Panel.InfoFamily.GetInt("iDeviceType");
                 // Only family device type 0x08 can report this row. Every other device type
                 // returns false in the else branch below.
-                if (iPanelType == 0x08)
+                if (iPanelType == FamilyOptions.iDevice_panel)
                 {
                     // Panel
                     if (iDisconnectType == 1 || iDisconnectType == 2 || iDisconnectType == 3)
@@ -595,7 +595,7 @@ namespace ZallaNix.UIForm.Quality_Control_Fields
                 DistributionEquipment.GetTrueMainDisconnectTrip(Panel.InfoPanel, Panel.Panel, out iNoSizeTrip, out iSizeTrip, out iNoAmps, ref bCancel);
 
                 int iPanelType = Panel.InfoFamily.GetInt("iDeviceType");
-                if (iPanelType == 0x08)
+                if (iPanelType == FamilyOptions.iDevice_panel)
                 {  // Panel
                     // For a 0x08 device, only raw types 2, 3, 5 and 6 can be reported. Any other
                     // type is skipped.
@@ -672,7 +672,7 @@ namespace ZallaNix.UIForm.Quality_Control_Fields
                 DistributionEquipment.GetTrueMainDisconnectFrame(Panel.InfoPanel, Panel.Panel, out iNoSizeFrame, out iSizeFrame, out sSizeFrame, ref bCancel);
 
                 int iPanelType = Panel.InfoFamily.GetInt("iDeviceType");
-                if (iPanelType == 0x08)
+                if (iPanelType == FamilyOptions.iDevice_panel)
                 {  // Panel
                     // This uses the same raw-type gate as the trip row: 2, 3, 5 and 6 for a 0x08
                     // device.
@@ -749,7 +749,7 @@ namespace ZallaNix.UIForm.Quality_Control_Fields
                 // This tests whether any of bits 4, 8 or 16 is set in the device type (28 = 4 + 8
                 // + 16). Device types with those bits and device types without them use different
                 // sets of automatic values.
-                if ((iPanelType & 28) != 0)
+                if ((iPanelType & FamilyOptions.iDevice_distributionEquipment) != 0)
                 {
                     // With one of those bits set, values 4 to 7 count as automatic. Values 0 to 3
                     // are reported.
@@ -823,7 +823,7 @@ namespace ZallaNix.UIForm.Quality_Control_Fields
                 // for the first neutral.
                 DistributionEquipment.GetNeutral2(Panel.InfoPanel, Panel.Panel, out iNoSizeNeutral, out sSizeNeutral, out iNeutralAmps, out sNeutralHot, out iSizeNeutral, out sHot);
                 int iPanelType = Panel.InfoFamily.GetInt("iDeviceType");
-                if ((iPanelType & 28) != 0)
+                if ((iPanelType & FamilyOptions.iDevice_distributionEquipment) != 0)
                 {
                     if (iNoSizeNeutral == 4 || iNoSizeNeutral == 5 || iNoSizeNeutral == 6 || iNoSizeNeutral == 7)
                     {
@@ -887,7 +887,7 @@ namespace ZallaNix.UIForm.Quality_Control_Fields
                 string sNoGround, sSameAsNeutral;
                 DistributionEquipment.GetGround(Panel.InfoPanel, Panel.Panel, out iNoSizeGround, out sNoGround, out iGroundChoice, out sSameAsNeutral, out iSizeGround, out sSizeGround);
                 int iPanelType = Panel.InfoFamily.GetInt("iDeviceType");
-                if ((iPanelType & 28) != 0)
+                if ((iPanelType & FamilyOptions.iDevice_distributionEquipment) != 0)
                 {
                     // With bits 4, 8 or 16 set in the device type, values 5 to 9 count as
                     // automatic. For other device types only 4 and 5 do.
@@ -956,7 +956,7 @@ namespace ZallaNix.UIForm.Quality_Control_Fields
                 // row.
                 DistributionEquipment.GetGround2(Panel.InfoPanel, Panel.Panel, out iNoSizeGround, out sNoGround, out iGroundChoice, out sSameAsNeutral, out iSizeGround, out sSizeGround);
                 int iPanelType = Panel.InfoFamily.GetInt("iDeviceType");
-                if ((iPanelType & 28) != 0)
+                if ((iPanelType & FamilyOptions.iDevice_distributionEquipment) != 0)
                 {
                     if (iNoSizeGround == 5 || iNoSizeGround == 6 || iNoSizeGround == 7 || iNoSizeGround == 8 || iNoSizeGround == 9)
                     {
@@ -1017,7 +1017,7 @@ namespace ZallaNix.UIForm.Quality_Control_Fields
                 DistributionEquipment.GetIG(Panel.InfoPanel, Panel.Panel, out iInstanceIG, out iIGSelect, out bSingleIG);
                 int iPanelType = Panel.InfoFamily.GetInt("iDeviceType");
                 // Device types without bits 4, 8 or 16 never report the IG row.
-                if ((iPanelType & 28) != 0)
+                if ((iPanelType & FamilyOptions.iDevice_distributionEquipment) != 0)
                 {
                     // Values 2 and 3 count as automatic. Values 0 and 1 are reported.
                     if (iInstanceIG == 3 || iInstanceIG == 2)
@@ -1079,7 +1079,7 @@ namespace ZallaNix.UIForm.Quality_Control_Fields
                 // applies.
                 DistributionEquipment.GetIG2(Panel.InfoPanel, Panel.Panel, out iInstanceIG, out iIGSelect, out bSingleIG);
                 int iPanelType = Panel.InfoFamily.GetInt("iDeviceType");
-                if ((iPanelType & 28) != 0)
+                if ((iPanelType & FamilyOptions.iDevice_distributionEquipment) != 0)
                 {
                     if (iInstanceIG == 3 || iInstanceIG == 2)
                     {
