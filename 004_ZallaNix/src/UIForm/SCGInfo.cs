@@ -200,7 +200,7 @@ namespace ZallaNix.UIForm
                 int iDeviceType = einfoEquipment.GetInt("iDeviceType");
                 // Equipment with device type 8 is plotted as a panel, which gives it the panel
                 // handling when the curve is later edited.
-                if (iDeviceType == 8)
+                if (iDeviceType == DMDeviceType.iPanel)
                 {
                     TimeCurrentCurveInfo.eType = TCCInfo.EquipmentType.Panel;
                 }
