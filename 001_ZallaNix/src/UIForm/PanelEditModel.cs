@@ -185,8 +185,7 @@ namespace ZallaNix.UIForm
                 return new List<OneLineDiagram.FeederGraphics.OneLine>();
             }
 
-            var list = oneLines.Where(x => x.GroupId == group.Id).ToList();
-            return list;
+            return oneLines.Where(x => x.GroupId == group.Id).ToList();
         }
 
         /// <summary>

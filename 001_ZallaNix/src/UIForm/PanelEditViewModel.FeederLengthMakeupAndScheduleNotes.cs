@@ -755,9 +755,7 @@ namespace ZallaNix.UIForm
 			double averageWidthOfChar = (double)size.Width / text.Length;
 
 			int iNumChars = (int)(sizeOfTextBox / averageWidthOfChar) - 3;
-			string sNewText = text.Substring(0, iNumChars) + "...";
-
-			return sNewText;
+			return text.Substring(0, iNumChars) + "...";
 		}
 
 		void PanelScheduleHeaderNoteTextInitValue(PanelListItem pli)

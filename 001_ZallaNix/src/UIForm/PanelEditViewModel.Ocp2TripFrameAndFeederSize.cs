@@ -323,8 +323,7 @@ namespace ZallaNix.UIForm
             SelectSharedParamModel model = new SelectSharedParamModel(this.doc, this.FirstSelectedFamilyInstance, ocpTrip2SharedParameterClassObject.SaveString);
             SelectSharedParamViewModel viewModel = new SelectSharedParamViewModel(model);
             SelectSharedParamView view = new SelectSharedParamView(viewModel);
-            Boolean b = view.ShowDialog().GetValueOrDefault();
-            if (b)
+            if (view.ShowDialog().GetValueOrDefault())
             {
                 ocpTrip2SharedParameterClassObject = model.SelectedParameter;
                 RaisePropertyChanged("OCPTrip2SharedParameterText");
@@ -598,8 +597,7 @@ namespace ZallaNix.UIForm
             SelectSharedParamModel model = new SelectSharedParamModel(this.doc, this.FirstSelectedFamilyInstance, ocpFrame2SharedParameterClassObject.SaveString);
             SelectSharedParamViewModel viewModel = new SelectSharedParamViewModel(model);
             SelectSharedParamView view = new SelectSharedParamView(viewModel);
-            Boolean b = view.ShowDialog().GetValueOrDefault();
-            if (b)
+            if (view.ShowDialog().GetValueOrDefault())
             {
                 ocpFrame2SharedParameterClassObject = model.SelectedParameter;
                 RaisePropertyChanged("OCPFrame2SharedParameterText");

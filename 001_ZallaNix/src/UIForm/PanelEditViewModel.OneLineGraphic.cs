@@ -39,8 +39,7 @@ namespace ZallaNix.UIForm
         /// </summary>
         private string GetOneLineGroupFromInstance(PanelListItem pli, string familyDefault)
         {
-            bool b = pli.InfoPanelClassObject.GetBool("bCustomOneLineFamily");
-            if (!b)
+            if (!pli.InfoPanelClassObject.GetBool("bCustomOneLineFamily"))
             {
                 return familyDefault;
             }
@@ -271,8 +270,7 @@ namespace ZallaNix.UIForm
             {
                 return groups.FirstOrDefault();
             }
-            Group group = groups.FirstOrDefault(x => x.Name == oneLineGroupSelectedItem);
-            return group;
+            return groups.FirstOrDefault(x => x.Name == oneLineGroupSelectedItem);
         }
 
         /// <summary>
@@ -592,8 +590,7 @@ namespace ZallaNix.UIForm
             List<OneLine> oneLines = GetOneLines();
             if (oneLines == null || oneLines.Count == 0)
                 return null;
-            OneLine selectedOneLine = oneLines.FirstOrDefault(x => x.File == sFile);
-            return selectedOneLine;
+            return oneLines.FirstOrDefault(x => x.File == sFile);
         }
 
         /// <summary>

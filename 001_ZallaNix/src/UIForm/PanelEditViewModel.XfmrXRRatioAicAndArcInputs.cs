@@ -133,8 +133,7 @@ namespace ZallaNix.UIForm
         {
             double XFMRXRRatio;
             DistributionEquipment.XFMRXRRatio(pli.InfoPanelClassObject.Info, pli.fi, out XFMRXRRatio);
-            var retXFMRXRRatio = XFMRXRRatio.ToString("0.######");
-            return retXFMRXRRatio;
+            return XFMRXRRatio.ToString("0.######");
         }
 
         private string _xFMRXRRatioText { get; set; }
