@@ -364,8 +364,7 @@ namespace ZallaNix.UIForm
                 SelectBreakerCurveModel.BreakerGroup temp = CurveModel.BreakerGroup2List.Find(y => y.ixBreakerGroup == bg1_index);
                 bg1_index = temp.ixBreakerGroupAbove;
             }
-            SelectBreakerCurveModel.BreakerGroup bg1 = CurveModel.BreakerGroup1List.Find(x => x.ixBreakerGroup == bg1_index);
-            return bg1;
+            return CurveModel.BreakerGroup1List.Find(x => x.ixBreakerGroup == bg1_index);
         }
 
         /// <summary>
