@@ -137,7 +137,7 @@ namespace ZallaNix.UIForm
                     varies2.ixBreakerGroupAbove = group1.ixBreakerGroup;
                     if (
                         !EquipmentInfoDict.All(
-                            x => GetBreakerGroup1FromInfo(x.Value) == (SelectBreakerCurveModel.BaseClass)group1))
+                            x => GetBreakerGroup1FromInfo(x.Value) == group1))
                     {
                         SelectBreakerCurveModel.BreakerGroup varies3 = new SelectBreakerCurveModel.BreakerGroup();
                         // The manufacturer-level placeholder uses VariesIndex - 1 so it never
