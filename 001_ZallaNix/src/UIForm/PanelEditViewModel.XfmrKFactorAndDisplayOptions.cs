@@ -194,7 +194,7 @@ namespace ZallaNix.UIForm
             // Transformer families (device type 16) fix the K-factor at type level, unless the
             // type's own K-factor code is 70. In that case, and for panels, the per-panel value is
             // used.
-            if (deviceType == 16 && iKFactor != 70) //transformers
+            if (deviceType == FamilyOptions.iDevice_xfmr && iKFactor != 70) //transformers
             {
                 isFixedString = "Yes";
                 // Code 60 returns the type's stored custom K-factor text instead of the preset
@@ -221,7 +221,7 @@ namespace ZallaNix.UIForm
         {
             DMElementInfo info = pli.InfoFamilyClassObject.Info;
             int deviceType = info.GetInt("iDeviceType");
-            if (deviceType == 16) //transformers
+            if (deviceType == FamilyOptions.iDevice_xfmr) //transformers
             {
                 int typeID = pli.InfoFamilyClassObject.Info.GetInt(DMFamily.TypeName(pli.fi.Symbol.Name));
                 return info.GetString(typeID, ElementInfo.FamilyFields.sXFMR_kFactor);
@@ -234,7 +234,7 @@ namespace ZallaNix.UIForm
         {
             DMElementInfo info = pli.InfoFamilyClassObject.Info;
             int deviceType = info.GetInt("iDeviceType");
-            if (deviceType == 16) //transformers
+            if (deviceType == FamilyOptions.iDevice_xfmr) //transformers
             {
                 int typeID = pli.InfoFamilyClassObject.Info.GetInt(DMFamily.TypeName(pli.fi.Symbol.Name));
                 return info.GetString(typeID, ElementInfo.FamilyFields.sXFMR_kFactor_SharedParameter);
