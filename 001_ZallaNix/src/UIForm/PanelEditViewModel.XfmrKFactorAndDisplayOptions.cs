@@ -20,13 +20,13 @@ namespace ZallaNix.UIForm
             if (value == null) return;
             DMElementInfo info = pli.InfoPanelClassObject.Info;
             //XFMR kVA
-            double temp = 0;
+            double dXFMRkVA = 0;
             if (value == FamilyOptions.sSharedParameter_UseParameter)
             {
                 pli.InfoPanelClassObject.SetInt(PanelFields.iXFMRkVA_SharedParameter, FamilyOptions.iSharedParameter_UseParameter);
                 // In parameter mode the size is read from the model parameter named in the saved
                 // field, not from the typed text.
-                temp = DMUtil.GetParamReturnDouble(pli.fi, pli.InfoPanelClassObject.GetString(PanelFields.sXFMRkVA_SharedParameter), true, false);
+                dXFMRkVA = DMUtil.GetParamReturnDouble(pli.fi, pli.InfoPanelClassObject.GetString(PanelFields.sXFMRkVA_SharedParameter), true, false);
             }
             else if (value == Display_Strings.Custom)
             {
@@ -40,24 +40,24 @@ namespace ZallaNix.UIForm
             {
                 //Parameter is not set by text typed in => Parameter is set by value => set the sharedParam bool value
                 pli.InfoPanelClassObject.SetInt(PanelFields.iXFMRkVA_SharedParameter, FamilyOptions.iSharedParameter_StandardInput);
-                temp = DMUtil.atof(value);
+                dXFMRkVA = DMUtil.atof(value);
             }
             // Negative sizes, whether typed or read from a parameter, are stored as their absolute
             // value. For example, -75 is stored as 75.
-            temp = Math.Abs(temp);
+            dXFMRkVA = Math.Abs(dXFMRkVA);
 
-            pli.InfoPanelClassObject.SetDouble("dXFMRkVA", temp);
+            pli.InfoPanelClassObject.SetDouble("dXFMRkVA", dXFMRkVA);
             info.SaveDuringTransaction();
             FamilyInstance panel = pli.fi;
             // The new and the old-style parameters are written together, so families using either
             // set stay in step. The short kVA field keeps two decimals; for example, 112.5 stays
             // 112.5. The fault fields keep four decimals.
-            DMUtil.SetParam(panel, DMP.DMET_Transformer_kVA, Options.filter(panel, temp.ToString("0.##")), true);
-            DMUtil.SetOldParam(panel, DMP.old_DMET_Fault_Transformer_kVA, Options.filter(panel, temp.ToString("0.####")));
-            DMUtil.SetOldParam(panel, DMP.old_DMET_Fault_Transformer_kVA2, temp.ToString("0.####"));
+            DMUtil.SetParam(panel, DMP.DMET_Transformer_kVA, Options.filter(panel, dXFMRkVA.ToString("0.##")), true);
+            DMUtil.SetOldParam(panel, DMP.old_DMET_Fault_Transformer_kVA, Options.filter(panel, dXFMRkVA.ToString("0.####")));
+            DMUtil.SetOldParam(panel, DMP.old_DMET_Fault_Transformer_kVA2, dXFMRkVA.ToString("0.####"));
             // The VA parameters take the converted kVA value, not the formatted text.
-            DMUtil.SetParam(panel, DMP.DMEN_Transformer_VA, DMUtil.RevitSetKVAConversion(temp));
-            DMUtil.SetOldParam(panel, DMP.old_DMEN_Fault_Transformer_VA, DMUtil.RevitSetKVAConversion(temp));
+            DMUtil.SetParam(panel, DMP.DMEN_Transformer_VA, DMUtil.RevitSetKVAConversion(dXFMRkVA));
+            DMUtil.SetOldParam(panel, DMP.old_DMEN_Fault_Transformer_VA, DMUtil.RevitSetKVAConversion(dXFMRkVA));
         }
 
         private bool xfmrkVASharedParameterIsVisible { get; set; }
@@ -114,22 +114,22 @@ namespace ZallaNix.UIForm
         private void XFMRkVASharedParameterSave(PanelListItem pli, string value)
         {
             DMElementInfo info = pli.InfoPanelClassObject.Info;
-            double temp = 0;
+            double dXFMRkVA = 0;
             // The size is read from the newly chosen parameter, which is then stored in the
             // field below.
-            temp = DMUtil.GetParamReturnDouble(pli.fi, xfmrkVASharedParameterClassObject.SaveString, true, false);
+            dXFMRkVA = DMUtil.GetParamReturnDouble(pli.fi, xfmrkVASharedParameterClassObject.SaveString, true, false);
 
-            temp = Math.Abs(temp);
-            pli.InfoPanelClassObject.SetDouble("dXFMRkVA", temp);
+            dXFMRkVA = Math.Abs(dXFMRkVA);
+            pli.InfoPanelClassObject.SetDouble("dXFMRkVA", dXFMRkVA);
 
             pli.InfoPanelClassObject.SetString(PanelFields.sXFMRkVA_SharedParameter, xfmrkVASharedParameterClassObject.SaveString);
             info.SaveDuringTransaction();
             FamilyInstance panel = pli.fi;
-            DMUtil.SetParam(panel, DMP.DMET_Transformer_kVA, Options.filter(panel, temp.ToString("0.##")), true);
-            DMUtil.SetOldParam(panel, DMP.old_DMET_Fault_Transformer_kVA, Options.filter(panel, temp.ToString("0.####")));
-            DMUtil.SetOldParam(panel, DMP.old_DMET_Fault_Transformer_kVA2, temp.ToString("0.####"));
-            DMUtil.SetParam(panel, DMP.DMEN_Transformer_VA, DMUtil.RevitSetKVAConversion(temp));
-            DMUtil.SetOldParam(panel, DMP.old_DMEN_Fault_Transformer_VA, DMUtil.RevitSetKVAConversion(temp));
+            DMUtil.SetParam(panel, DMP.DMET_Transformer_kVA, Options.filter(panel, dXFMRkVA.ToString("0.##")), true);
+            DMUtil.SetOldParam(panel, DMP.old_DMET_Fault_Transformer_kVA, Options.filter(panel, dXFMRkVA.ToString("0.####")));
+            DMUtil.SetOldParam(panel, DMP.old_DMET_Fault_Transformer_kVA2, dXFMRkVA.ToString("0.####"));
+            DMUtil.SetParam(panel, DMP.DMEN_Transformer_VA, DMUtil.RevitSetKVAConversion(dXFMRkVA));
+            DMUtil.SetOldParam(panel, DMP.old_DMEN_Fault_Transformer_VA, DMUtil.RevitSetKVAConversion(dXFMRkVA));
 
             // Panel parameters are recalculated after the size changes, so values derived from the
             // transformer size follow it.
@@ -252,55 +252,55 @@ namespace ZallaNix.UIForm
                 bool auto = TurnOn_IgnoreSave_UpdatingField();
 
                 List<string> ls = new List<string>(FamilyOptions.sXFMR_kfactor_withSharedParameters);
-                string temp0 = GetXFMRkFactor(FirstSelectedPanelListItem, out string temp1);
+                string sKFactor = GetXFMRkFactor(FirstSelectedPanelListItem, out string sIsFixed);
                 bool addedVaries = false;
                 foreach (PanelListItem pli in SelectedPanels)
                 {
                     // Each selected panel is compared with the first panel. A difference in either
                     // the value or the fixed flag turns that value into "varies".
-                    string temp2 = GetXFMRkFactor(pli, out string temp3);
-                    if (temp0 != temp2)
+                    string sPanelKFactor = GetXFMRkFactor(pli, out string sPanelIsFixed);
+                    if (sKFactor != sPanelKFactor)
                     {
-                        temp0 = EditMultiUtil.Varies;
+                        sKFactor = EditMultiUtil.Varies;
                         addedVaries = true;
                     }
-                    if (temp1 != temp3)
+                    if (sIsFixed != sPanelIsFixed)
                     {
-                        temp1 = EditMultiUtil.Varies;
+                        sIsFixed = EditMultiUtil.Varies;
                         addedVaries = true;
                     }
                 }
                 // If the panels disagree on whether the K-factor is fixed by the family, the
                 // combined value is shown as "varies" too. This holds even when the displayed
                 // K-factor strings happen to match.
-                if (temp1 == EditMultiUtil.Varies)
+                if (sIsFixed == EditMultiUtil.Varies)
                 {
-                    temp0 = EditMultiUtil.Varies;
+                    sKFactor = EditMultiUtil.Varies;
                     addedVaries = true;
                 }
 
                 // When every selected panel's family fixes the K-factor, the text is wrapped as
                 // "Set in family (...)". That wrapped text is not in the preset list, so it is
                 // inserted as its own item.
-                if (temp1 == "Yes")
+                if (sIsFixed == "Yes")
                 {
-                    temp0 = "Set in family (" + temp0 + ")";
+                    sKFactor = "Set in family (" + sKFactor + ")";
                     addedVaries = true;
                 }
 
                 if (addedVaries)
                 {
-                    ls.Insert(0, temp0);
+                    ls.Insert(0, sKFactor);
                 }
 
                 // This assignment runs while the ignore-save flag is on. The selected-item setter
                 // does not save it, so the panels keep their stored values.
-                XFMRkFactorSelectedItem = temp0;
+                XFMRkFactorSelectedItem = sKFactor;
 
                 // Both "Yes" and "varies" lock the combo and hide the custom text box and the
                 // parameter button. Only panels whose K-factor is editable for all selected items
                 // stay enabled.
-                if (temp1 != "No")
+                if (sIsFixed != "No")
                 {
                     XFMRkFactorSharedParameterIsVisible = false;
                     XFMRkFactorTextIsVisible = false;
@@ -312,7 +312,7 @@ namespace ZallaNix.UIForm
                     XFMRkFactorIsEnabled = true;
                 }
 
-                if (temp0 == FamilyOptions.sSharedParameter_UseParameter)
+                if (sKFactor == FamilyOptions.sSharedParameter_UseParameter)
                 {
                     //The item is SharedParameter
                     XFMRkFactorTextIsVisible = false;
@@ -337,7 +337,7 @@ namespace ZallaNix.UIForm
                     return ls;
                 }
 
-                else if (temp0 == "Custom")
+                else if (sKFactor == "Custom")
                 {
                     //The item is Custom
                     XFMRkFactorTextIsVisible = true;
