@@ -70,15 +70,15 @@ namespace ZallaNix.UIForm
                         // Bus amps follow a model parameter only when the panel's stored flag
                         // equals iSharedParameter_UseParameter. Any other value counts as standard
                         // input.
-                        var AllSeniorSelectedPanels_UseSharedParameter =
+                        var AllSelectedPanels_UseSharedParameter =
                             SelectedPanels.All(x => x.InfoPanelClassObject.GetInt(PanelFields.iBusAmps_SharedParameter) == FamilyOptions.iSharedParameter_UseParameter);
-                        var AnySeniorSelectedPanels_UseSharedParameter =
+                        var AnySelectedPanels_UseSharedParameter =
                             SelectedPanels.Any(x => x.InfoPanelClassObject.GetInt(PanelFields.iBusAmps_SharedParameter) == FamilyOptions.iSharedParameter_UseParameter);
 
                         // A mix of parameter-driven and standard panels cannot show a single
                         // value. Varies is put at the head of the list and selected, and both the
                         // text box and the parameter picker are hidden.
-                        if (AnySeniorSelectedPanels_UseSharedParameter && !AllSeniorSelectedPanels_UseSharedParameter)
+                        if (AnySelectedPanels_UseSharedParameter && !AllSelectedPanels_UseSharedParameter)
                         {
                             // Insert mutates the list returned by
                             // sBusAmpsList_withSharedParameters. Whether it is a shared instance
@@ -98,7 +98,7 @@ namespace ZallaNix.UIForm
                             TurnOff_IgnoreSave_UpdatingField(b);
                             return r;
                         }
-                        else if (AllSeniorSelectedPanels_UseSharedParameter)
+                        else if (AllSelectedPanels_UseSharedParameter)
                         {
                             BusAmpsSelectedItem = FamilyOptions.sSharedParameter_UseParameter;
                             BusAmpsSharedParameterIsVisible = true;
