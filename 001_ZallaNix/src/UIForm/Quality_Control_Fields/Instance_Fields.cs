@@ -687,10 +687,10 @@ namespace ZallaNix.UIForm.Quality_Control_Fields
 				{
 					// The resolved value can be null, and that shows as an empty cell, as it does
 					// when the stored field is 0.
-					bool? somevalue = Circuit.ResolveShowOnOneLine(QC_Instance_Object.InfoInstance, QC_Instance_Object.DeviceObject, QC_Instance_Object.InfoFamily);
-					if (somevalue == null)
+					bool? showOnOneLine = Circuit.ResolveShowOnOneLine(QC_Instance_Object.InfoInstance, QC_Instance_Object.DeviceObject, QC_Instance_Object.InfoFamily);
+					if (showOnOneLine == null)
 						return "";
-					return somevalue == true ? "Yes" : "No";
+					return showOnOneLine == true ? "Yes" : "No";
 				}
 			}
 			public string Comment_Field
