@@ -167,7 +167,7 @@ namespace ZallaNix.UIForm
 							}
 							else
 							{
-								if (sch_info.GetInt("iDMCircuitDescriptions") == 1)
+								if (sch_info.GetInt("iDMCircuitDescriptions") == Options.iCircuitDescription_DM)
 								{
 									DMElementInfo circuit_info = ElementInfo.GetCircuitInfo(es);
 									rec.Description = Circuit.GetDescription(es, circuit_info, sch_info.GetBool("bRoomNameInCircuit"), false);

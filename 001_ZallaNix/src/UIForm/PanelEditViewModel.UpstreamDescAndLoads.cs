@@ -215,7 +215,7 @@ namespace ZallaNix.UIForm
         /// </summary>
         private void IsUpstreamDescControlledByRevit()
         {
-            if (InfoDoc.GetInt("iDMCircuitDescriptions") == 0)
+            if (InfoDoc.GetInt("iDMCircuitDescriptions") == Options.iCircuitDescription_Revit)
             {
                 IsUpstreamDescRevitVisible = true;
                 IsUpstreamDescVisible = false;

@@ -189,7 +189,7 @@ namespace ZallaNix.UIForm
 			CalcDE = DMUtil.RegGetBool(Calculate.DoDistributionEquipment, true);
 			CalcBC = DMUtil.RegGetBool(Calculate.DoBranchCircuits, true);
 			// Circuit descriptions are enabled only when the document value equals 1.
-			bDMCircuitDescriptions = InfoDoc.GetInt("iDMCircuitDescriptions") == 1;
+			bDMCircuitDescriptions = InfoDoc.GetInt("iDMCircuitDescriptions") == Options.iCircuitDescription_DM;
 		}
 
 		//load

@@ -205,7 +205,7 @@ namespace ZallaNix.UIForm.Quality_Control_Fields
             {
                 // When the document does not use these circuit descriptions, the prefix is never
                 // reported.
-                if (this.QC_BC_Object.Project.InfoDoc.GetInt("iDMCircuitDescriptions") == 0) return false;
+                if (this.QC_BC_Object.Project.InfoDoc.GetInt("iDMCircuitDescriptions") == Options.iCircuitDescription_Revit) return false;
 
                 // A replacement description overrides the prefix, so a prefix that is set but
                 // hidden behind a replacement is not listed.
@@ -252,7 +252,7 @@ namespace ZallaNix.UIForm.Quality_Control_Fields
             {
                 // Same rules as the prefix: skipped when descriptions are off or when a
                 // replacement description hides the suffix.
-                if (this.QC_BC_Object.Project.InfoDoc.GetInt("iDMCircuitDescriptions") == 0) return false;
+                if (this.QC_BC_Object.Project.InfoDoc.GetInt("iDMCircuitDescriptions") == Options.iCircuitDescription_Revit) return false;
 
                 if (this.QC_BC_Object.InfoCircuit.GetString("sCircuitDescriptionReplacement") != "") return false;
 
@@ -297,7 +297,7 @@ namespace ZallaNix.UIForm.Quality_Control_Fields
             {
                 // The replacement is checked only against the document option, because it is the
                 // value that masks the prefix, suffix and room-name settings.
-                if (this.QC_BC_Object.Project.InfoDoc.GetInt("iDMCircuitDescriptions") == 0) return false;
+                if (this.QC_BC_Object.Project.InfoDoc.GetInt("iDMCircuitDescriptions") == Options.iCircuitDescription_Revit) return false;
                 return (this.QC_BC_Object.InfoCircuit.GetString(Field) != "");
             }
 
@@ -335,7 +335,7 @@ namespace ZallaNix.UIForm.Quality_Control_Fields
             public bool Is_Workshare_Status_Ok() { return this.QC_BC_Object.Branch_Circuit.IsEditable(); }
             public bool Is_Manually_Set()
             {
-                if (this.QC_BC_Object.Project.InfoDoc.GetInt("iDMCircuitDescriptions") == 0) return false;
+                if (this.QC_BC_Object.Project.InfoDoc.GetInt("iDMCircuitDescriptions") == Options.iCircuitDescription_Revit) return false;
                 if (this.QC_BC_Object.InfoCircuit.GetString("sCircuitDescriptionReplacement") != "") return false;
 
                 // Any value other than 1 or 2 is treated as not overridden, and GetValue then

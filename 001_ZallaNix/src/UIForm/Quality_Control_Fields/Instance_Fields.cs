@@ -244,7 +244,7 @@ namespace ZallaNix.UIForm.Quality_Control_Fields
 				// A circuit description counts only while the document-level setting
 				// iDMCircuitDescriptions equals 1. Any other value hides every instance's custom
 				// description from the list.
-				return QC_Instance_Object.Project.InfoDoc.GetInt("iDMCircuitDescriptions") == 1 && QC_Instance_Object.InfoInstance.GetBool(Field);
+				return QC_Instance_Object.Project.InfoDoc.GetInt("iDMCircuitDescriptions") == Options.iCircuitDescription_DM && QC_Instance_Object.InfoInstance.GetBool(Field);
 			}
 			public string GetValue()
 			{

@@ -1975,7 +1975,7 @@ namespace ZallaNix.UIForm.Quality_Control_Fields
             {
                 // When circuit descriptions are turned off for the whole document, this row is
                 // never reported, whatever the panel flag says.
-                if (Panel.Project.InfoDoc.GetInt(Options.iDMCircuitDescriptions) == 0) return false;
+                if (Panel.Project.InfoDoc.GetInt(Options.iDMCircuitDescriptions) == Options.iCircuitDescription_Revit) return false;
 
                 return Panel.InfoPanel.GetBool(PanelFields.bUpstreamDescription);
             }
@@ -2010,7 +2010,7 @@ namespace ZallaNix.UIForm.Quality_Control_Fields
                 if (!Panel.IsSecondFeederConnected) return false;
                 // The second feeder is checked before the document setting. Both must pass before
                 // the panel flag is read.
-                if (Panel.Project.InfoDoc.GetInt(Options.iDMCircuitDescriptions) == 0) return false;
+                if (Panel.Project.InfoDoc.GetInt(Options.iDMCircuitDescriptions) == Options.iCircuitDescription_Revit) return false;
 
                 return Panel.InfoPanel.GetBool(PanelFields.bUpstreamDescription2);
             }
