@@ -213,7 +213,7 @@ namespace ZallaNix.UIForm
         /// A document setting of 0 means Revit owns circuit descriptions, so a fixed label is shown
         /// instead of the editor.
         /// </summary>
-        private void IsUpstreamDescControlledByRevit()
+        private void SetUpstreamDescVisibility()
         {
             if (InfoDoc.GetInt("iDMCircuitDescriptions") == Options.iCircuitDescription_Revit)
             {

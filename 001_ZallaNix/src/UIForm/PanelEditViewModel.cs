@@ -143,7 +143,7 @@ namespace ZallaNix.UIForm
 			Model = _model;
 			this.doc = Model.Doc;
 			this.InfoDoc = ElementInfo.GetDocumentInfo(doc);
-			IsUpstreamDescControlledByRevit();
+			SetUpstreamDescVisibility();
 			BreakerOps = new Electrical.DmBreakerOps();
 			CustomFeederTextFocused = false;
 			CustomFeeder2TextFocused = false;
