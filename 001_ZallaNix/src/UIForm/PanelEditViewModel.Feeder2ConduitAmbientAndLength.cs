@@ -28,7 +28,7 @@ namespace ZallaNix.UIForm
             {
                 //You can either use Shared Param or Uses Grounding Conductor
                 //Set to Uses Grounding Conductor and get the current value of the shared parameter we are using to drive this
-                pli.InfoPanelClassObject.SetInt("iIG2", 4);
+                pli.InfoPanelClassObject.SetInt("iIG2", Circuit.iIsoGround_SharedParameter);
                 //We don't set sIG2_SharedParameter at all because that value is established in Get/Set
                 bool bDriveIG2 = Circuit.ResolveYesNoSharedParameter(pli.fi, pli.InfoPanelClassObject.GetString(PanelFields.sIG2_SharedParameter));
                 pli.InfoPanelClassObject.SetBool("bIG2", bDriveIG2);
@@ -47,12 +47,12 @@ namespace ZallaNix.UIForm
                     // A family default of 3 means the family drives the value from a shared
                     // parameter. The panel stores that as 4 along with the family's parameter
                     // name.
-                    if (iDefaultIG == 3)
+                    if (iDefaultIG == FamilyOptions.iIG_SharedParameter)
                     {
                         string sParam = famInfo.GetString(iType, ElementInfo.FamilyFields.device_sIG_SharedParameter);
                         //You can either use Shared Param or Uses Grounding Conductor
                         //Set to Uses Grounding Conductor and get the current value of the shared parameter we are using to drive this
-                        pli.InfoPanelClassObject.SetInt("iIG2", 4);
+                        pli.InfoPanelClassObject.SetInt("iIG2", Circuit.iIsoGround_SharedParameter);
                         pli.InfoPanelClassObject.SetString(PanelFields.sIG2_SharedParameter, sParam);
                         bool bDriveIG = Circuit.ResolveYesNoSharedParameter(pli.fi, sParam);
                         pli.InfoPanelClassObject.SetBool("bIG2", bDriveIG);
@@ -73,7 +73,7 @@ namespace ZallaNix.UIForm
                         }
                         else if (value == Display_Strings.Yes)
                         {
-                            pli.InfoPanelClassObject.SetInt("iIG2", 3);
+                            pli.InfoPanelClassObject.SetInt("iIG2", Circuit.iIsoGroundYes_familyDefault);
                             pli.InfoPanelClassObject.SetBool("bIG2", true);
                             info.SaveDuringTransaction();
 
@@ -81,7 +81,7 @@ namespace ZallaNix.UIForm
                         }
                         else if (value == Display_Strings.No)
                         {
-                            pli.InfoPanelClassObject.SetInt("iIG2", 2);
+                            pli.InfoPanelClassObject.SetInt("iIG2", Circuit.iIsoGroundNo_familyDefault);
                             pli.InfoPanelClassObject.SetBool("bIG2", false);
                             info.SaveDuringTransaction();
 
@@ -94,7 +94,7 @@ namespace ZallaNix.UIForm
                 //Custom
                 else if (value == Display_Strings.Yes)
                 {
-                    pli.InfoPanelClassObject.SetInt("iIG2", 1);
+                    pli.InfoPanelClassObject.SetInt("iIG2", Circuit.iIsoGroundYes);
                     pli.InfoPanelClassObject.SetBool("bIG2", true);
                     info.SaveDuringTransaction();
 
@@ -102,7 +102,7 @@ namespace ZallaNix.UIForm
                 }
                 else if (value == Display_Strings.No)
                 {
-                    pli.InfoPanelClassObject.SetInt("iIG2", 0);
+                    pli.InfoPanelClassObject.SetInt("iIG2", Circuit.iIsoGroundNo);
                     pli.InfoPanelClassObject.SetBool("bIG2", false);
                     info.SaveDuringTransaction();
 

@@ -46,8 +46,8 @@ namespace ZallaNix.UIForm
                 // FamilyOptions.iSharedParameter_UseParameter. Keep each number in step with the
                 // option lists that write these fields.
                 case "displayOneLine": return (classInfoPanel.GetInt(PanelFields.iDisplayOneLine) == 3);
-                case "igConductor": return (classInfoPanel.GetInt("iIG") == 4);
-                case "igConductor2": return (classInfoPanel.GetInt("iIG2") == 4);
+                case "igConductor": return (classInfoPanel.GetInt("iIG") == Circuit.iIsoGround_SharedParameter);
+                case "igConductor2": return (classInfoPanel.GetInt("iIG2") == Circuit.iIsoGround_SharedParameter);
             }
 
             return false;

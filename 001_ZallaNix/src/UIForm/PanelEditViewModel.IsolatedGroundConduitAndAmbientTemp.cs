@@ -71,11 +71,11 @@ namespace ZallaNix.UIForm
                 bool bIf1 = SelectedPanels.All(x => (x.InfoFamilyClassObject.GetInt("iDeviceType") & FamilyOptions.iDevice_distributionEquipment) != 0);
                 // Stored iIG values 2 and 3 mean the panel follows the family default (No and
                 // Yes). Values 0 and 1 are plain No and Yes, and 4 means a shared parameter.
-                bool bIf2 = SelectedPanels.All(x => x.InfoPanelClassObject.GetInt("iIG") == 3 || x.InfoPanelClassObject.GetInt("iIG") == 2);
+                bool bIf2 = SelectedPanels.All(x => x.InfoPanelClassObject.GetInt("iIG") == Circuit.iIsoGroundYes_familyDefault || x.InfoPanelClassObject.GetInt("iIG") == Circuit.iIsoGroundNo_familyDefault);
                 // iIG_instance comes from the first panel only, so this is true when every panel
                 // stores the same value as the first one.
                 bool bIf3 = SelectedPanels.All(x => x.InfoPanelClassObject.GetInt("iIG") == iIG_instance);
-                bool bIf4 = SelectedPanels.All(x => x.InfoPanelClassObject.GetInt("iIG") == 4);
+                bool bIf4 = SelectedPanels.All(x => x.InfoPanelClassObject.GetInt("iIG") == Circuit.iIsoGround_SharedParameter);
 
                 // Shared-parameter mode takes precedence. The parameter text is shown only when
                 // all panels name the same parameter, and otherwise reads as "varies".
@@ -178,23 +178,23 @@ namespace ZallaNix.UIForm
             bool bType = (pli.InfoFamilyClassObject.GetInt("iDeviceType") & FamilyOptions.iDevice_distributionEquipment) != 0;
 
             string sString = "";
-            if (iIG == 4)
+            if (iIG == Circuit.iIsoGround_SharedParameter)
             {
                 sString = FamilyOptions.sSharedParameter_UseParameter;
             }
-            else if (bType && iIG == 3)
+            else if (bType && iIG == Circuit.iIsoGroundYes_familyDefault)
             {
                 sString = DMFamily.FamilyDefault(Display_Strings.Yes);
             }
-            else if (bType && iIG == 2)
+            else if (bType && iIG == Circuit.iIsoGroundNo_familyDefault)
             {
                 sString = DMFamily.FamilyDefault(Display_Strings.No);
             }
-            else if (iIG == 1 || iIG == 3)
+            else if (iIG == Circuit.iIsoGroundYes || iIG == Circuit.iIsoGroundYes_familyDefault)
             {
                 sString = Display_Strings.Yes;
             }
-            else if (iIG == 0 || iIG == 2)
+            else if (iIG == Circuit.iIsoGroundNo || iIG == Circuit.iIsoGroundNo_familyDefault)
             {
                 sString = Display_Strings.No;
             }
@@ -218,7 +218,7 @@ namespace ZallaNix.UIForm
 
             if (value == FamilyOptions.sSharedParameter_UseParameter)
             {
-                pli.InfoPanelClassObject.SetInt("iIG", 4);
+                pli.InfoPanelClassObject.SetInt("iIG", Circuit.iIsoGround_SharedParameter);
                 bool bValue = Circuit.ResolveYesNoSharedParameter(pli.fi, pli.InfoPanelClassObject.GetString(PanelFields.sIG_SharedParameter));
                 pli.InfoPanelClassObject.SetBool("bIG", bValue);
                 info_panel.SaveDuringTransaction();
@@ -235,11 +235,11 @@ namespace ZallaNix.UIForm
                     int ic2 = info_family.GetInt(DMFamily.TypeName(pli.fi.Symbol.Name));
                     int iIG2 = info_family.GetInt(ic2, ElementInfo.FamilyFields.device_iIG);
 
-                    if (iIG2 == 3)
+                    if (iIG2 == FamilyOptions.iIG_SharedParameter)
                     {
 
                         string familySP = info_family.GetString(ic2, ElementInfo.FamilyFields.device_sIG_SharedParameter);
-                        pli.InfoPanelClassObject.SetInt("iIG", 4);
+                        pli.InfoPanelClassObject.SetInt("iIG", Circuit.iIsoGround_SharedParameter);
                         pli.InfoPanelClassObject.SetString(PanelFields.sIG_SharedParameter, familySP);
                         bool bValue = Circuit.ResolveYesNoSharedParameter(pli.fi, familySP);
                         pli.InfoPanelClassObject.SetBool("bIG", bValue);
@@ -263,7 +263,7 @@ namespace ZallaNix.UIForm
 
                     if (value == Display_Strings.Yes)
                     {
-                        pli.InfoPanelClassObject.SetInt("iIG", 3);
+                        pli.InfoPanelClassObject.SetInt("iIG", Circuit.iIsoGroundYes_familyDefault);
                         pli.InfoPanelClassObject.SetBool("bIG", true);
                         info_panel.SaveDuringTransaction();
                         SetIGFeederParam(pli, true);
@@ -271,7 +271,7 @@ namespace ZallaNix.UIForm
                     }
                     else if (value == Display_Strings.No)
                     {
-                        pli.InfoPanelClassObject.SetInt("iIG", 2);
+                        pli.InfoPanelClassObject.SetInt("iIG", Circuit.iIsoGroundNo_familyDefault);
                         pli.InfoPanelClassObject.SetBool("bIG", false);
                         info_panel.SaveDuringTransaction();
                         SetIGFeederParam(pli, false);
@@ -281,14 +281,14 @@ namespace ZallaNix.UIForm
 
                 if (value == Display_Strings.Yes)
                 {
-                    pli.InfoPanelClassObject.SetInt("iIG", 1);
+                    pli.InfoPanelClassObject.SetInt("iIG", Circuit.iIsoGroundYes);
                     pli.InfoPanelClassObject.SetBool("bIG", true);
                     info_panel.SaveDuringTransaction();
                     SetIGFeederParam(pli, true);
                 }
                 else if (value == Display_Strings.No)
                 {
-                    pli.InfoPanelClassObject.SetInt("iIG", 0);
+                    pli.InfoPanelClassObject.SetInt("iIG", Circuit.iIsoGroundNo);
                     pli.InfoPanelClassObject.SetBool("bIG", false);
                     info_panel.SaveDuringTransaction();
                     SetIGFeederParam(pli, false);

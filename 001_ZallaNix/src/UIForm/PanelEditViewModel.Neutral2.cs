@@ -785,15 +785,15 @@ namespace ZallaNix.UIForm
                     // Stored iIG2 codes are 0 for No, 1 for Yes, 2 for family No, 3 for family Yes
                     // and 4 for shared parameter. Codes 2 and 3 mean the panel follows its family.
                     bool areAllBasedOnInstance = SelectedPanels.All(
-                        x => x.InfoPanelClassObject.GetInt("iIG2") == 3
-                        || x.InfoPanelClassObject.GetInt("iIG2") == 2);
+                        x => x.InfoPanelClassObject.GetInt("iIG2") == Circuit.iIsoGroundYes_familyDefault
+                        || x.InfoPanelClassObject.GetInt("iIG2") == Circuit.iIsoGroundNo_familyDefault);
 
                     bool areTheSame = SelectedPanels.All(
                         x => x.InfoPanelClassObject.GetInt("iIG2") == iIG2_instance);
 
                     // The shared-parameter case is checked before the other selection rules. It
                     // only applies when every selected panel uses code 4.
-                    bool itIsThisSharedParameter = SelectedPanels.All(x => x.InfoPanelClassObject.GetInt("iIG2") == 4);
+                    bool itIsThisSharedParameter = SelectedPanels.All(x => x.InfoPanelClassObject.GetInt("iIG2") == Circuit.iIsoGround_SharedParameter);
 
                     if (itIsThisSharedParameter)
                     {
@@ -885,23 +885,23 @@ namespace ZallaNix.UIForm
             string selected = "";
             // Code 4 is checked first, so it shows the shared-parameter option whether or not the
             // panel is a custom feeder.
-            if (iIG2 == 4)
+            if (iIG2 == Circuit.iIsoGround_SharedParameter)
             {
                 selected = FamilyOptions.sSharedParameter_UseParameter;
             }
-            else if (IsCustomFeeder && iIG2 == 3)
+            else if (IsCustomFeeder && iIG2 == Circuit.iIsoGroundYes_familyDefault)
             {
                 selected = DMFamily.FamilyDefault(Display_Strings.Yes);
             }
-            else if (IsCustomFeeder && iIG2 == 2)
+            else if (IsCustomFeeder && iIG2 == Circuit.iIsoGroundNo_familyDefault)
             {
                 selected = DMFamily.FamilyDefault(Display_Strings.No);
             }
-            else if (iIG2 == 1 || iIG2 == 3)
+            else if (iIG2 == Circuit.iIsoGroundYes || iIG2 == Circuit.iIsoGroundYes_familyDefault)
             {
                 selected = Display_Strings.Yes;
             }
-            else if (iIG2 == 0 || iIG2 == 2)
+            else if (iIG2 == Circuit.iIsoGroundNo || iIG2 == Circuit.iIsoGroundNo_familyDefault)
             {
                 selected = Display_Strings.No;
             }
