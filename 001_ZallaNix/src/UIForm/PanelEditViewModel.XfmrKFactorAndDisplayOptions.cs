@@ -194,12 +194,12 @@ namespace ZallaNix.UIForm
             // Transformer families (device type 16) fix the K-factor at type level, unless the
             // type's own K-factor code is 70. In that case, and for panels, the per-panel value is
             // used.
-            if (deviceType == FamilyOptions.iDevice_xfmr && iKFactor != 70) //transformers
+            if (deviceType == FamilyOptions.iDevice_xfmr && iKFactor != FamilyOptions.iXfmr_kfactor_setInInstance) //transformers
             {
                 isFixedString = "Yes";
                 // Code 60 returns the type's stored custom K-factor text instead of the preset
                 // label.
-                if (iKFactor == 60)
+                if (iKFactor == FamilyOptions.iXfmr_kfactor_custom)
                 {
                     return info.GetString(typeID, ElementInfo.FamilyFields.sXFMR_kFactor);
                 }
