@@ -212,7 +212,7 @@ namespace ZallaNix.UIForm
                 }
                 // A panel counts as following its family default when its stored neutral code is
                 // 4, 5, 6 or 7; codes 0 to 3 are explicit instance choices.
-                bool SelectedPanels_family_all = SelectedPanels.All((PanelListItem x) => !(x.InfoPanelClassObject.GetInt("iSizeNeutral") != 4 && x.InfoPanelClassObject.GetInt("iSizeNeutral") != 5 && x.InfoPanelClassObject.GetInt("iSizeNeutral") != 6) || x.InfoPanelClassObject.GetInt("iSizeNeutral") == 7);
+                bool SelectedPanels_family_all = SelectedPanels.All((PanelListItem x) => !(x.InfoPanelClassObject.GetInt("iSizeNeutral") != Circuit.iSizeNeutralSameAsPhase_familyDefault && x.InfoPanelClassObject.GetInt("iSizeNeutral") != Circuit.iSizeNeutralDoublePhase_familyDefault && x.InfoPanelClassObject.GetInt("iSizeNeutral") != Circuit.iSizeNeutralNone_familyDefault) || x.InfoPanelClassObject.GetInt("iSizeNeutral") == Circuit.iSizeNeutralValue_familyDefault);
                 bool SelectedPanels_same = SelectedPanels.All((PanelListItem x) => x.InfoPanelClassObject.GetInt("iSizeNeutral") == iSizeNeutral_instance);
                 if (SelectedPanels_IsFamilyType && SelectedPanels_family_all)
                 {
@@ -332,19 +332,19 @@ namespace ZallaNix.UIForm
 				}
 				else if (value == PanelEditViewModel.Display_Strings.sNeutralNone)
 				{
-					pli.InfoPanelClassObject.SetInt("iSizeNeutral", 6);
+					pli.InfoPanelClassObject.SetInt("iSizeNeutral", Circuit.iSizeNeutralNone_familyDefault);
 					pli.InfoPanelClassObject.SetString("sxWireSizeNeutral", "");
 					info.SaveDuringTransaction();
 				}
 				else if (value == PanelEditViewModel.Display_Strings.sNeutralSameAsPhase)
 				{
-					pli.InfoPanelClassObject.SetInt("iSizeNeutral", 4);
+					pli.InfoPanelClassObject.SetInt("iSizeNeutral", Circuit.iSizeNeutralSameAsPhase_familyDefault);
 					pli.InfoPanelClassObject.SetString("sxWireSizeNeutral", "");
 					info.SaveDuringTransaction();
 				}
 				else if (value == PanelEditViewModel.Display_Strings.sNeutralDoublePhase)
 				{
-					pli.InfoPanelClassObject.SetInt("iSizeNeutral", 5);
+					pli.InfoPanelClassObject.SetInt("iSizeNeutral", Circuit.iSizeNeutralDoublePhase_familyDefault);
 					pli.InfoPanelClassObject.SetString("sxWireSizeNeutral", "");
 					info.SaveDuringTransaction();
 				}
@@ -352,26 +352,26 @@ namespace ZallaNix.UIForm
 				{
 					// Any other family-default text is a wire size. The family's size is stored
 					// rather than the displayed text.
-					pli.InfoPanelClassObject.SetInt("iSizeNeutral", 7);
+					pli.InfoPanelClassObject.SetInt("iSizeNeutral", Circuit.iSizeNeutralValue_familyDefault);
 					pli.InfoPanelClassObject.SetString("sxWireSizeNeutral", sxWireSizeNeutral_family);
 					info.SaveDuringTransaction();
 				}
 			}
 			else if (value == PanelEditViewModel.Display_Strings.sNeutralNone)
 			{
-				pli.InfoPanelClassObject.SetInt("iSizeNeutral", 2);
+				pli.InfoPanelClassObject.SetInt("iSizeNeutral", Circuit.iSizeNeutralNone);
 				pli.InfoPanelClassObject.SetString("sxWireSizeNeutral", "");
 				info.SaveDuringTransaction();
 			}
 			else if (value == PanelEditViewModel.Display_Strings.sNeutralSameAsPhase)
 			{
-				pli.InfoPanelClassObject.SetInt("iSizeNeutral", 0);
+				pli.InfoPanelClassObject.SetInt("iSizeNeutral", Circuit.iSizeNeutralSameAsPhase);
 				pli.InfoPanelClassObject.SetString("sxWireSizeNeutral", "");
 				info.SaveDuringTransaction();
 			}
 			else if (value == PanelEditViewModel.Display_Strings.sNeutralDoublePhase)
 			{
-				pli.InfoPanelClassObject.SetInt("iSizeNeutral", 1);
+				pli.InfoPanelClassObject.SetInt("iSizeNeutral", Circuit.iSizeNeutralDoublePhase);
 				pli.InfoPanelClassObject.SetString("sxWireSizeNeutral", "");
 				info.SaveDuringTransaction();
 			}
@@ -379,7 +379,7 @@ namespace ZallaNix.UIForm
 			{
 				// Any text that is not one of the fixed choices is taken as a wire size name and
 				// stored as given.
-				pli.InfoPanelClassObject.SetInt("iSizeNeutral", 3);
+				pli.InfoPanelClassObject.SetInt("iSizeNeutral", Circuit.iSizeNeutralValue);
 				pli.InfoPanelClassObject.SetString("sxWireSizeNeutral", value);
 				info.SaveDuringTransaction();
 			}
@@ -441,7 +441,7 @@ namespace ZallaNix.UIForm
                 bool SelectedPanels_IsFamilyType = SelectedPanels.All((PanelListItem x) => (x.InfoFamilyClassObject.GetInt("iDeviceType") & FamilyOptions.iDevice_distributionEquipment) != 0);
                 // A panel counts as following its family default when its stored ground code is 5
                 // to 9; codes 0 to 4 are explicit instance choices.
-                bool SelectedPanels_family_all = SelectedPanels.All((PanelListItem x) => !(x.InfoPanelClassObject.GetInt("iSizeGround") != 5 && x.InfoPanelClassObject.GetInt("iSizeGround") != 6 && x.InfoPanelClassObject.GetInt("iSizeGround") != 7 && x.InfoPanelClassObject.GetInt("iSizeGround") != 8) || x.InfoPanelClassObject.GetInt("iSizeGround") == 9);
+                bool SelectedPanels_family_all = SelectedPanels.All((PanelListItem x) => !(x.InfoPanelClassObject.GetInt("iSizeGround") != Circuit.iSizeGroundAutomatic_familyDefault && x.InfoPanelClassObject.GetInt("iSizeGround") != Circuit.iSizeGroundEquipment_familyDefault && x.InfoPanelClassObject.GetInt("iSizeGround") != Circuit.iSizeGroundService_familyDefault && x.InfoPanelClassObject.GetInt("iSizeGround") != Circuit.iSizeGroundNone_familyDefault) || x.InfoPanelClassObject.GetInt("iSizeGround") == Circuit.iSizeGroundValue_familyDefault);
                 bool SelectedPanels_same = SelectedPanels.All((PanelListItem x) => x.InfoPanelClassObject.GetInt("iSizeGround") == iSizeGround_instance);
                 if (SelectedPanels_IsFamilyType && SelectedPanels_family_all)
                 {
@@ -571,64 +571,64 @@ namespace ZallaNix.UIForm
 				}
 				else if (value == PanelEditViewModel.Display_Strings.sGroundAutomatic)
 				{
-					pli.InfoPanelClassObject.SetInt("iSizeGround", 5);
+					pli.InfoPanelClassObject.SetInt("iSizeGround", Circuit.iSizeGroundAutomatic_familyDefault);
 					pli.InfoPanelClassObject.SetString("sxWireSizeGround", "");
 					info.SaveDuringTransaction();
 				}
 				else if (value == PanelEditViewModel.Display_Strings.sGroundEquipment)
 				{
-					pli.InfoPanelClassObject.SetInt("iSizeGround", 6);
+					pli.InfoPanelClassObject.SetInt("iSizeGround", Circuit.iSizeGroundEquipment_familyDefault);
 					pli.InfoPanelClassObject.SetString("sxWireSizeGround", "");
 					info.SaveDuringTransaction();
 				}
 				else if (value == PanelEditViewModel.Display_Strings.sGroundService)
 				{
-					pli.InfoPanelClassObject.SetInt("iSizeGround", 7);
+					pli.InfoPanelClassObject.SetInt("iSizeGround", Circuit.iSizeGroundService_familyDefault);
 					pli.InfoPanelClassObject.SetString("sxWireSizeGround", "");
 					info.SaveDuringTransaction();
 				}
 				else if (value == PanelEditViewModel.Display_Strings.sGroundNone)
 				{
-					pli.InfoPanelClassObject.SetInt("iSizeGround", 8);
+					pli.InfoPanelClassObject.SetInt("iSizeGround", Circuit.iSizeGroundNone_familyDefault);
 					pli.InfoPanelClassObject.SetString("sxWireSizeGround", "");
 					info.SaveDuringTransaction();
 				}
 				else
 				{
 					// Code 9 stores the family's own wire size, not the text that was shown.
-					pli.InfoPanelClassObject.SetInt("iSizeGround", 9);
+					pli.InfoPanelClassObject.SetInt("iSizeGround", Circuit.iSizeGroundValue_familyDefault);
 					pli.InfoPanelClassObject.SetString("sxWireSizeGround", sxWireSizeGround_family);
 					info.SaveDuringTransaction();
 				}
 			}
 			else if (value == PanelEditViewModel.Display_Strings.sGroundAutomatic)
 			{
-				pli.InfoPanelClassObject.SetInt("iSizeGround", 4);
+				pli.InfoPanelClassObject.SetInt("iSizeGround", Circuit.iSizeGroundAutomatic);
 				pli.InfoPanelClassObject.SetString("sxWireSizeGround", "");
 				info.SaveDuringTransaction();
 			}
 			else if (value == PanelEditViewModel.Display_Strings.sGroundEquipment)
 			{
-				pli.InfoPanelClassObject.SetInt("iSizeGround", 0);
+				pli.InfoPanelClassObject.SetInt("iSizeGround", Circuit.iSizeGroundEquipment);
 				pli.InfoPanelClassObject.SetString("sxWireSizeGround", "");
 				info.SaveDuringTransaction();
 			}
 			else if (value == PanelEditViewModel.Display_Strings.sGroundService)
 			{
-				pli.InfoPanelClassObject.SetInt("iSizeGround", 1);
+				pli.InfoPanelClassObject.SetInt("iSizeGround", Circuit.iSizeGroundService);
 				pli.InfoPanelClassObject.SetString("sxWireSizeGround", "");
 				info.SaveDuringTransaction();
 			}
 			else if (value == PanelEditViewModel.Display_Strings.sGroundNone)
 			{
-				pli.InfoPanelClassObject.SetInt("iSizeGround", 2);
+				pli.InfoPanelClassObject.SetInt("iSizeGround", Circuit.iSizeGroundNone);
 				pli.InfoPanelClassObject.SetString("sxWireSizeGround", "");
 				info.SaveDuringTransaction();
 			}
 			else
 			{
 				// Unmatched text is taken as an explicit wire size name.
-				pli.InfoPanelClassObject.SetInt("iSizeGround", 3);
+				pli.InfoPanelClassObject.SetInt("iSizeGround", Circuit.iSizeGroundValue);
 				pli.InfoPanelClassObject.SetString("sxWireSizeGround", value);
 				info.SaveDuringTransaction();
 			}

@@ -334,19 +334,19 @@ namespace ZallaNix.UIForm
             var info = pli.InfoPanelClassObject.Info;
             if (value == Display_Strings.sConduitAutomatic)
             {
-                pli.InfoPanelClassObject.SetInt("iSizeConduit2", 0);
+                pli.InfoPanelClassObject.SetInt("iSizeConduit2", Circuit.iSizeConduitAutomatic);
                 pli.InfoPanelClassObject.SetString("sxConduitSize2", "");
                 info.SaveDuringTransaction();
             }
             else if (value == Display_Strings.sConduitNone)
             {
-                pli.InfoPanelClassObject.SetInt("iSizeConduit2", 1);
+                pli.InfoPanelClassObject.SetInt("iSizeConduit2", Circuit.iSizeConduitNone);
                 pli.InfoPanelClassObject.SetString("sxConduitSize2", "");
                 info.SaveDuringTransaction();
             }
             else
             {
-                pli.InfoPanelClassObject.SetInt("iSizeConduit2", 2);
+                pli.InfoPanelClassObject.SetInt("iSizeConduit2", Circuit.iSizeConduitValue);
                 pli.InfoPanelClassObject.SetString("sxConduitSize2", value);
                 info.SaveDuringTransaction();
             }
@@ -463,10 +463,10 @@ namespace ZallaNix.UIForm
                 var iAmbientTemp2 = FirstSelectedPanelListItem.InfoPanelClassObject.GetInt("iAmbientTemp2");
                 var dAmbientTemp2 = FirstSelectedPanelListItem.InfoPanelClassObject.GetDouble("dAmbientTemp2");
 
-                var bAllDefault = SelectedPanels.All(x => x.InfoPanelClassObject.GetInt("iAmbientTemp2") == 0);
+                var bAllDefault = SelectedPanels.All(x => x.InfoPanelClassObject.GetInt("iAmbientTemp2") == Circuit.iAmbientTempDefault);
                 // Custom matches only when every panel is custom and has exactly the first panel's
                 // temperature.
-                var bAllSameCustom = SelectedPanels.All(x => x.InfoPanelClassObject.GetInt("iAmbientTemp2") == 1 && x.InfoPanelClassObject.GetDouble("dAmbientTemp2") == dAmbientTemp2);
+                var bAllSameCustom = SelectedPanels.All(x => x.InfoPanelClassObject.GetInt("iAmbientTemp2") == Circuit.iAmbientTempCustom && x.InfoPanelClassObject.GetDouble("dAmbientTemp2") == dAmbientTemp2);
                 if (bAllDefault)
                 {
                     AmbientTemp2SelectedItem = "Default";
@@ -584,7 +584,7 @@ namespace ZallaNix.UIForm
             if (value == "") return;
             if (!double.TryParse(value, out double dValue)) return;
             DMElementInfo info = pli.InfoPanelClassObject.Info;
-            pli.InfoPanelClassObject.SetInt("iAmbientTemp2", 1);
+            pli.InfoPanelClassObject.SetInt("iAmbientTemp2", Circuit.iAmbientTempCustom);
             pli.InfoPanelClassObject.SetDouble("dAmbientTemp2", dValue);
             info.SaveDuringTransaction();
         }

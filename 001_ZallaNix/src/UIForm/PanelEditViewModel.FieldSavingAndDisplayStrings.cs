@@ -45,7 +45,7 @@ namespace ZallaNix.UIForm
                 // These fields compare against their own fixed option numbers, not
                 // FamilyOptions.iSharedParameter_UseParameter. Keep each number in step with the
                 // option lists that write these fields.
-                case "displayOneLine": return (classInfoPanel.GetInt(PanelFields.iDisplayOneLine) == 3);
+                case "displayOneLine": return (classInfoPanel.GetInt(PanelFields.iDisplayOneLine) == FamilyOptions.IntegerIndex.SharedParameter);
                 case "igConductor": return (classInfoPanel.GetInt("iIG") == Circuit.iIsoGround_SharedParameter);
                 case "igConductor2": return (classInfoPanel.GetInt("iIG2") == Circuit.iIsoGround_SharedParameter);
             }

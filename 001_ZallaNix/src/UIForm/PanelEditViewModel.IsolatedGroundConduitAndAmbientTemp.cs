@@ -508,19 +508,19 @@ namespace ZallaNix.UIForm
             DMElementInfo info_panel = pli.InfoPanelClassObject.Info;
             if (value == Display_Strings.sConduitAutomatic)
             {
-                pli.InfoPanelClassObject.SetInt("iSizeConduit", 0);
+                pli.InfoPanelClassObject.SetInt("iSizeConduit", Circuit.iSizeConduitAutomatic);
                 pli.InfoPanelClassObject.SetString("sxConduitSize", "");
                 info_panel.SaveDuringTransaction();
             }
             else if (value == Display_Strings.sConduitNone)
             {
-                pli.InfoPanelClassObject.SetInt("iSizeConduit", 1);
+                pli.InfoPanelClassObject.SetInt("iSizeConduit", Circuit.iSizeConduitNone);
                 pli.InfoPanelClassObject.SetString("sxConduitSize", "");
                 info_panel.SaveDuringTransaction();
             }
             else
             {
-                pli.InfoPanelClassObject.SetInt("iSizeConduit", 2);
+                pli.InfoPanelClassObject.SetInt("iSizeConduit", Circuit.iSizeConduitValue);
                 pli.InfoPanelClassObject.SetString("sxConduitSize", value);
                 info_panel.SaveDuringTransaction();
             }
@@ -653,10 +653,10 @@ namespace ZallaNix.UIForm
                 int iAmbientTemp = FirstSelectedPanelListItem.InfoPanelClassObject.GetInt("iAmbientTemp");
                 dAmbientTemp = FirstSelectedPanelListItem.InfoPanelClassObject.GetDouble("dAmbientTemp");
 
-                bool bDefault = SelectedPanels.All(x => x.InfoPanelClassObject.GetInt("iAmbientTemp") == 0);
+                bool bDefault = SelectedPanels.All(x => x.InfoPanelClassObject.GetInt("iAmbientTemp") == Circuit.iAmbientTempDefault);
                 // Custom counts as common only when every panel is custom with exactly the first
                 // panel's temperature.
-                bool bCustom = SelectedPanels.All(x => (x.InfoPanelClassObject.GetInt("iAmbientTemp") == 1) && (x.InfoPanelClassObject.GetDouble("dAmbientTemp") == dAmbientTemp));
+                bool bCustom = SelectedPanels.All(x => (x.InfoPanelClassObject.GetInt("iAmbientTemp") == Circuit.iAmbientTempCustom) && (x.InfoPanelClassObject.GetDouble("dAmbientTemp") == dAmbientTemp));
 
                 if (bDefault)
                 {
@@ -772,7 +772,7 @@ namespace ZallaNix.UIForm
             if (value == "") return;
             if (!double.TryParse(value, out double dValue)) return;
             DMElementInfo info_panel = pli.InfoPanelClassObject.Info;
-            pli.InfoPanelClassObject.SetInt("iAmbientTemp", 1);
+            pli.InfoPanelClassObject.SetInt("iAmbientTemp", Circuit.iAmbientTempCustom);
             pli.InfoPanelClassObject.SetDouble("dAmbientTemp", dValue);
             info_panel.SaveDuringTransaction();
         }

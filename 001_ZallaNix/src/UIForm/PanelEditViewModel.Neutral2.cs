@@ -128,10 +128,10 @@ namespace ZallaNix.UIForm
 
                 bool areAllBasedOnFamily = SelectedPanels.All(x => (x.InfoFamilyClassObject.GetInt("iDeviceType") & FamilyOptions.iDevice_distributionEquipment) != 0);
                 bool areAllBasedOnInstance = SelectedPanels.All(
-                    x => !(x.InfoPanelClassObject.GetInt("iSizeNeutral2") != 4
-                    && x.InfoPanelClassObject.GetInt("iSizeNeutral2") != 5
-                    && x.InfoPanelClassObject.GetInt("iSizeNeutral2") != 6)
-                    || x.InfoPanelClassObject.GetInt("iSizeNeutral2") == 7);
+                    x => !(x.InfoPanelClassObject.GetInt("iSizeNeutral2") != Circuit.iSizeNeutralSameAsPhase_familyDefault
+                    && x.InfoPanelClassObject.GetInt("iSizeNeutral2") != Circuit.iSizeNeutralDoublePhase_familyDefault
+                    && x.InfoPanelClassObject.GetInt("iSizeNeutral2") != Circuit.iSizeNeutralNone_familyDefault)
+                    || x.InfoPanelClassObject.GetInt("iSizeNeutral2") == Circuit.iSizeNeutralValue_familyDefault);
 
                 // All panels are compared against the first panel's instance code. If they match,
                 // that panel's value can stand for the whole selection.
@@ -292,7 +292,7 @@ namespace ZallaNix.UIForm
                     // none is 2/6 and an explicit size is 3/7. The init and list code read both
                     // codes of a pair as the same display value, so this offset has to stay in
                     // step with them.
-                    pli.InfoPanelClassObject.SetInt("iSizeNeutral2", 6);
+                    pli.InfoPanelClassObject.SetInt("iSizeNeutral2", Circuit.iSizeNeutralNone_familyDefault);
                     pli.InfoPanelClassObject.SetString("sxWireSizeNeutral2", "");
                     dmInfo_instance.SaveDuringTransaction();
                 }
@@ -459,11 +459,11 @@ namespace ZallaNix.UIForm
 
                     bool areAllBasedOnFamily = SelectedPanels.All(x => (x.InfoFamilyClassObject.GetInt("iDeviceType") & FamilyOptions.iDevice_distributionEquipment) != 0);
                     bool areAllBasedOnInstance = SelectedPanels.All(
-                        x => !(x.InfoPanelClassObject.GetInt("iSizeGround2") != 5
-                        && x.InfoPanelClassObject.GetInt("iSizeGround2") != 6
-                        && x.InfoPanelClassObject.GetInt("iSizeGround2") != 7
-                        && x.InfoPanelClassObject.GetInt("iSizeGround2") != 8)
-                        || x.InfoPanelClassObject.GetInt("iSizeGround2") == 9);
+                        x => !(x.InfoPanelClassObject.GetInt("iSizeGround2") != Circuit.iSizeGroundAutomatic_familyDefault
+                        && x.InfoPanelClassObject.GetInt("iSizeGround2") != Circuit.iSizeGroundEquipment_familyDefault
+                        && x.InfoPanelClassObject.GetInt("iSizeGround2") != Circuit.iSizeGroundService_familyDefault
+                        && x.InfoPanelClassObject.GetInt("iSizeGround2") != Circuit.iSizeGroundNone_familyDefault)
+                        || x.InfoPanelClassObject.GetInt("iSizeGround2") == Circuit.iSizeGroundValue_familyDefault);
 
                     bool areTheSame = SelectedPanels.All(
                         x => x.InfoPanelClassObject.GetInt("iSizeGround2") == iSizeGround2_instance);
@@ -630,7 +630,7 @@ namespace ZallaNix.UIForm
                     // service is 1/7, none is 2/8 and an explicit size is 3/9. Automatic is the
                     // one exception to the +5 pairing: its plain code is 4 and its family-default
                     // code is 5.
-                    pli.InfoPanelClassObject.SetInt("iSizeGround2", 5);
+                    pli.InfoPanelClassObject.SetInt("iSizeGround2", Circuit.iSizeGroundAutomatic_familyDefault);
                     pli.InfoPanelClassObject.SetString("sxWireSizeGround2", "");
                     dmInfo_instance.SaveDuringTransaction();
                 }
