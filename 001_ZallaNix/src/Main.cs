@@ -1459,7 +1459,7 @@ namespace ZallaNix
     // Occurs when the DM software initially loads
     // or when switching between the font and back layouts in a title block
     // or when a project is created from a plain title block, so the new project
-    // can keep its default job parameters (issue #159)
+    // can keep its default job parameters
     public static bool ConfigureDocument(Document doc)
     {
       return ConfigureDocument(null, doc);
