@@ -24,7 +24,7 @@ namespace ZallaNix
         public ObservableCollection<string> SelectedItemsList
         {
             get { return (ObservableCollection<string>)GetValue(SelectedItemsListProperty); }
-            set { SetValue(SelectedItemsListProperty, (ObservableCollection<string>)value); }
+            set { SetValue(SelectedItemsListProperty, value); }
         }
         private static void OnSelctedItemsChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
@@ -35,24 +35,24 @@ namespace ZallaNix
         public object Label
         {
             get { return GetValue(LabelProperty); }
-            set { SetValue(LabelProperty, (object)value); }
+            set { SetValue(LabelProperty, value); }
         }
 
         public static readonly DependencyProperty ItemsSourceProperty = DependencyProperty.Register("ItemsSource", typeof(System.Collections.IEnumerable), typeof(ListBoxDM));
         public System.Collections.IEnumerable ItemsSource
         {
             get { return (System.Collections.IEnumerable)GetValue(ItemsSourceProperty); }
-            set { SetValue(ItemsSourceProperty, (System.Collections.IEnumerable)value); }
+            set { SetValue(ItemsSourceProperty, value); }
         }
 
         public static readonly DependencyProperty SelectedItemProperty = DependencyProperty.Register("SelectedItem", typeof(object), typeof(ListBoxDM), new FrameworkPropertyMetadata(default(object), FrameworkPropertyMetadataOptions.BindsTwoWayByDefault));
         public object SelectedItem
         {
-            get { return (object)GetValue(SelectedItemProperty); }
+            get { return GetValue(SelectedItemProperty); }
             // Setting this in code rebuilds SelectedItemsList as the one item and raises
             // SelectionChangedList with null args. Updates made by bindings skip this setter.
             set
-            { SetValue(SelectedItemProperty, (object)value);
+            { SetValue(SelectedItemProperty, value);
                 if (SelectedItemsList!=null)
                 {
                     SelectedItemsList.Clear();
@@ -70,8 +70,8 @@ namespace ZallaNix
         public static readonly DependencyProperty IsEnabledProperty = DependencyProperty.Register("IsEnabled", typeof(object), typeof(ListBoxDM), new FrameworkPropertyMetadata(default(object), FrameworkPropertyMetadataOptions.BindsTwoWayByDefault));
         public object IsEnabled
         {
-            get { return (object)GetValue(IsEnabledProperty); }
-            set { SetValue(IsEnabledProperty, (object)value); }
+            get { return GetValue(IsEnabledProperty); }
+            set { SetValue(IsEnabledProperty, value); }
         }
 
         //Constructor

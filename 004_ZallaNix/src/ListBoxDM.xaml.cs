@@ -78,7 +78,7 @@ namespace ZallaNix
 
         public object SelectedItem
         {
-            get { return (object)GetValue(SelectedItemProperty); }
+            get { return GetValue(SelectedItemProperty); }
             set 
             { 
                 // Setting the selection in code replaces the selected-items list with just this
