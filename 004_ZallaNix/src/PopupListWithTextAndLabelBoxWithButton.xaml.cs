@@ -91,7 +91,7 @@ namespace ZallaNix
         }
         public object Label
         {
-            get { return (object)GetValue(LabelProperty); }
+            get { return GetValue(LabelProperty); }
             set { SetValue(LabelProperty, value); }
         }
         public IList ItemsSource
@@ -102,7 +102,7 @@ namespace ZallaNix
 
         public object SelectedItem
         {
-            get { return (object)GetValue(SelectedItemProperty); }
+            get { return GetValue(SelectedItemProperty); }
             set { SetValue(SelectedItemProperty, value); }
         }
 
@@ -186,7 +186,7 @@ namespace ZallaNix
         }
         public object LabelBoxLabel
         {
-            get { return (object)GetValue(LabelBoxLabelProperty); }
+            get { return GetValue(LabelBoxLabelProperty); }
             set { SetValue(LabelBoxLabelProperty, value); }
         }
         public string LabelBoxText
@@ -208,7 +208,7 @@ namespace ZallaNix
 
         public object LabelBoxButtonCommand
         {
-            get { return (object)GetValue(LabelBoxButtonCommandProperty); }
+            get { return GetValue(LabelBoxButtonCommandProperty); }
             set { SetValue(LabelBoxButtonCommandProperty, value); }
         }
 
