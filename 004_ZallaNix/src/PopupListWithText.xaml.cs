@@ -55,7 +55,7 @@ namespace ZallaNix
         /// Only the change to true triggers focusing. Setting it true again while already true
         /// raises no callback, so the source must reset it to false before it can refocus.
         /// </summary>
-        public static readonly DependencyProperty TextIsFocusedProperty = DependencyProperty.Register("TextIsFocused", typeof(bool), typeof(PopupListWithText), new PropertyMetadata((bool)false, ChangeOn_TextIsFocused));
+        public static readonly DependencyProperty TextIsFocusedProperty = DependencyProperty.Register("TextIsFocused", typeof(bool), typeof(PopupListWithText), new PropertyMetadata(false, ChangeOn_TextIsFocused));
 
         public static void ChangeOn_TextIsFocused(DependencyObject obj, DependencyPropertyChangedEventArgs e)
         {
