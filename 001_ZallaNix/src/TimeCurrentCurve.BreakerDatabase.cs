@@ -339,17 +339,17 @@ namespace ZallaNix
             }
 
             // Time to update?
-            long nextTime = (long)DMUtil.RegGetLong(regValue);
+            long nextTime = DMUtil.RegGetLong(regValue);
             // A missing registry value reads as 0, which forces a check right away.
             if (nextTime == 0 || nextTime < DateTime.UtcNow.ToUniversalTime().Ticks)
             {
                 tblInts table = new tblInts(dbBreakers);
                 int iStructVersion = 0;
                 if (table.Seek("iStructureVersion"))
-                    iStructVersion = (int)table.iValue;
+                    iStructVersion = table.iValue;
                 int iDataVersion = 0;
                 if (table.Seek("iDataVersion"))
-                    iDataVersion = (int)table.iValue;
+                    iDataVersion = table.iValue;
 
                 // If the version file can't be fetched, the local database is still used, and the
                 // next check is pushed back a day.
