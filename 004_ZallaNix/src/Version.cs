@@ -395,7 +395,7 @@ namespace ZallaNix
                             f.WriteLine("<CIRCUIT>");
                             // Import looks up this line as the circuit key among the target
                             // panel's circuit start slots.
-                            f.WriteLine((string)circuit.StartSlot.ToString());
+                            f.WriteLine(circuit.StartSlot.ToString());
                             DMElementInfo cdmei = ElementInfo.GetCircuitInfo(circuit);
                             cdmei.ExportData(f);
                             f.WriteLine("</CIRCUIT>");
