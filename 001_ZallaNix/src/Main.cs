@@ -425,8 +425,7 @@ namespace ZallaNix
 			pbd.SetContextualHelp(new ContextualHelp(
 				ContextualHelpType.Url, sHelpUrlSplit));
 
-			var split = panel.AddItem(pbd) as SplitButton;
-			return split;
+			return panel.AddItem(pbd) as SplitButton;
 		}
 
 		private void AddSplitButton(
