@@ -39,8 +39,7 @@ namespace ZallaNix
         private static void OnIsEnabledChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             var ctl = d as LabelBox;
-            bool enabled = (bool)e.NewValue;
-            if (enabled)
+            if ((bool)e.NewValue)
             {
                 ctl.tb.Opacity = 1.0;
             }
