@@ -48,8 +48,7 @@ namespace ZallaNix
         private static void OnIsEnabledChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             var ctl = d as LabelBoxWithButton;
-            bool enabled = (bool)e.NewValue;
-            if (enabled)
+            if ((bool)e.NewValue)
             {
                 ctl.button.Opacity = 1.0;
             }
