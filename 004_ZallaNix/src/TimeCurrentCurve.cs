@@ -360,7 +360,7 @@ namespace ZallaNix
             }
             else if (dReturn < dMinTime)
             {
-                return dReturn = 0.01;
+                return dReturn = dMinTime;
             }
             else
             {
