@@ -69,8 +69,8 @@ namespace UIForm
 
             int iStdFeederDistanceMethod = InfoDoc.GetInt("iFeederDistanceMethod", 0);
             string sStdFeederDistanceMethod = "Default (Straight line)";
-            if (iStdFeederDistanceMethod == 1) { sStdFeederDistanceMethod = "Default (Right angles)"; }
-            else if (iStdFeederDistanceMethod == -3) { sStdFeederDistanceMethod = "Default (Revit calculated length)"; }
+            if (iStdFeederDistanceMethod == Options.iFeederDistanceMethod_orthogonal) { sStdFeederDistanceMethod = "Default (Right angles)"; }
+            else if (iStdFeederDistanceMethod == Options.iFeederDistanceMethod_revit) { sStdFeederDistanceMethod = "Default (Revit calculated length)"; }
             List<string> myStringList = new List<string>() { sStdFeederDistanceMethod, "Straight line", "Right angles", "Revit calculated length" };
 
             // With no panel selected, the list is left unset, so the getter tries again on the
@@ -87,9 +87,9 @@ namespace UIForm
             else
             {
                 //using values 0,1,-3
-                if (iFeederDistanceMethod == 0) { _feederDistanceMethodSelectedItem = myStringList[1]; }
-                else if (iFeederDistanceMethod == 1) { _feederDistanceMethodSelectedItem = myStringList[2]; }
-                else if (iFeederDistanceMethod == -3) { _feederDistanceMethodSelectedItem = myStringList[3]; }
+                if (iFeederDistanceMethod == Options.iFeederDistanceMethod_shortest) { _feederDistanceMethodSelectedItem = myStringList[1]; }
+                else if (iFeederDistanceMethod == Options.iFeederDistanceMethod_orthogonal) { _feederDistanceMethodSelectedItem = myStringList[2]; }
+                else if (iFeederDistanceMethod == Options.iFeederDistanceMethod_revit) { _feederDistanceMethodSelectedItem = myStringList[3]; }
                 else _feederDistanceMethodSelectedItem = myStringList.First();
             }
 
@@ -128,9 +128,9 @@ namespace UIForm
             int iFeederDistanceMethod = pli.InfoPanelClassObject.GetInt("iFeederDistanceMethod");
             // The "Default" string matches no save test, so an initial-state restore writes -1.
             string sFeederDistanceMethod = "Default";
-            if (iFeederDistanceMethod == 0) { sFeederDistanceMethod = "Straight line"; }
-            else if (iFeederDistanceMethod == 1) { sFeederDistanceMethod = "Right angles"; }
-            else if (iFeederDistanceMethod == -3) { sFeederDistanceMethod = "Revit calculated length"; }
+            if (iFeederDistanceMethod == Options.iFeederDistanceMethod_shortest) { sFeederDistanceMethod = "Straight line"; }
+            else if (iFeederDistanceMethod == Options.iFeederDistanceMethod_orthogonal) { sFeederDistanceMethod = "Right angles"; }
+            else if (iFeederDistanceMethod == Options.iFeederDistanceMethod_revit) { sFeederDistanceMethod = "Revit calculated length"; }
 
             InitPanelState_Add(pli.fi, FeederDistanceMethodSave, sFeederDistanceMethod);
         }
@@ -140,10 +140,10 @@ namespace UIForm
 
             // Anything but the three fixed names, such as a Default entry, is stored as -1. That
             // includes Varies.
-            int iFeederDistanceMethod = -1;
-            if (value == "Straight line") iFeederDistanceMethod = 0;
-            else if (value == "Right angles") iFeederDistanceMethod = 1;
-            else if (value == "Revit calculated length") iFeederDistanceMethod = -3;
+            int iFeederDistanceMethod = DistributionEquipment.iFeederDistanceMethodDefault;
+            if (value == "Straight line") iFeederDistanceMethod = Options.iFeederDistanceMethod_shortest;
+            else if (value == "Right angles") iFeederDistanceMethod = Options.iFeederDistanceMethod_orthogonal;
+            else if (value == "Revit calculated length") iFeederDistanceMethod = Options.iFeederDistanceMethod_revit;
 
             pli.InfoPanelClassObject.SetInt("iFeederDistanceMethod", iFeederDistanceMethod);
             dmP.SaveDuringTransaction();
@@ -157,8 +157,8 @@ namespace UIForm
 
             int iStdCircuitDistanceMethod = InfoDoc.GetInt("iCircuitDistanceMethod", 0);
             string sStdCircuitDistanceMethod = "Default (Straight line)";
-            if (iStdCircuitDistanceMethod == 1) { sStdCircuitDistanceMethod = "Default (Right angles)"; }
-            else if (iStdCircuitDistanceMethod == -3) { sStdCircuitDistanceMethod = "Default (Revit calculated length)"; }
+            if (iStdCircuitDistanceMethod == Options.iCircuitDistanceMethod_orthogonal) { sStdCircuitDistanceMethod = "Default (Right angles)"; }
+            else if (iStdCircuitDistanceMethod == Options.iCircuitDistanceMethod_revit) { sStdCircuitDistanceMethod = "Default (Revit calculated length)"; }
             List<string> myStringList = new List<string>() { sStdCircuitDistanceMethod, "Straight line", "Right angles", "Revit calculated length" };
 
             if (FirstSelectedPanelListItem == null) { TurnOff_IgnoreSave_UpdatingField(IgnoreSaveVal); return; }
@@ -171,9 +171,9 @@ namespace UIForm
             else
             {
                 //using values 0,1,-3
-                if (iCircuitDistanceMethod == 0) { _circuitDistanceMethodSelectedItem = myStringList[1]; }
-                else if (iCircuitDistanceMethod == 1) { _circuitDistanceMethodSelectedItem = myStringList[2]; }
-                else if (iCircuitDistanceMethod == -3) { _circuitDistanceMethodSelectedItem = myStringList[3]; }
+                if (iCircuitDistanceMethod == Options.iCircuitDistanceMethod_shortest) { _circuitDistanceMethodSelectedItem = myStringList[1]; }
+                else if (iCircuitDistanceMethod == Options.iCircuitDistanceMethod_orthogonal) { _circuitDistanceMethodSelectedItem = myStringList[2]; }
+                else if (iCircuitDistanceMethod == Options.iCircuitDistanceMethod_revit) { _circuitDistanceMethodSelectedItem = myStringList[3]; }
                 else _circuitDistanceMethodSelectedItem = myStringList.First();
             }
 
@@ -209,9 +209,9 @@ namespace UIForm
         {
             int iCircuitDistanceMethod = pli.InfoPanelClassObject.GetInt("iCircuitDistanceMethod");
             string sCircuitDistanceMethod = "Default";
-            if (iCircuitDistanceMethod == 0) { sCircuitDistanceMethod = "Straight line"; }
-            else if (iCircuitDistanceMethod == 1) { sCircuitDistanceMethod = "Right angles"; }
-            else if (iCircuitDistanceMethod == -3) { sCircuitDistanceMethod = "Revit calculated length"; }
+            if (iCircuitDistanceMethod == Options.iCircuitDistanceMethod_shortest) { sCircuitDistanceMethod = "Straight line"; }
+            else if (iCircuitDistanceMethod == Options.iCircuitDistanceMethod_orthogonal) { sCircuitDistanceMethod = "Right angles"; }
+            else if (iCircuitDistanceMethod == Options.iCircuitDistanceMethod_revit) { sCircuitDistanceMethod = "Revit calculated length"; }
 
             InitPanelState_Add(pli.fi, CircuitDistanceMethodSave, sCircuitDistanceMethod);
         }
@@ -220,10 +220,10 @@ namespace UIForm
             DMElementInfo dmP = pli.InfoPanelClassObject.Info;
 
             // Anything but the three fixed names is stored as -1, the same as in the feeder save.
-            int iCircuitDistanceMethod = -1;
-            if (value == "Straight line") iCircuitDistanceMethod = 0;
-            else if (value == "Right angles") iCircuitDistanceMethod = 1;
-            else if (value == "Revit calculated length") iCircuitDistanceMethod = -3;
+            int iCircuitDistanceMethod = Circuit.iCircuitDistanceMethodDefault;
+            if (value == "Straight line") iCircuitDistanceMethod = Options.iCircuitDistanceMethod_shortest;
+            else if (value == "Right angles") iCircuitDistanceMethod = Options.iCircuitDistanceMethod_orthogonal;
+            else if (value == "Revit calculated length") iCircuitDistanceMethod = Options.iCircuitDistanceMethod_revit;
 
             pli.InfoPanelClassObject.SetInt("iCircuitDistanceMethod", iCircuitDistanceMethod);
             dmP.SaveDuringTransaction();
