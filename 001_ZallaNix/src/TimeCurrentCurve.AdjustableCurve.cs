@@ -254,7 +254,7 @@ namespace ZallaNix
             #endregion
 
             #region Instantaneous Curve Label
-            if (tblBreakerTrip.iInstType == 1 || tblBreakerTrip.iInstType == 4)
+            if (tblBreakerTrip.iInstType == (int)BreakerInstType.eType1Time || tblBreakerTrip.iInstType == (int)BreakerInstType.eType4Adjustable)
             {
                 if (dbBreakers.SQL("select count(ixBreakerInst) from tblBreakerInst where ixBreakerInstGroup = " + tblBreakerInst.ixBreakerInstGroup, out var scalar))
                 {
@@ -262,7 +262,7 @@ namespace ZallaNix
                         sLabel += "\nINST PICKUP: " + tblBreakerInst.sDisplayName;
                 }
             }
-            else if (tblBreakerTrip.iInstType == 2 || tblBreakerTrip.iInstType == 3)
+            else if (tblBreakerTrip.iInstType == (int)BreakerInstType.eType2Short || tblBreakerTrip.iInstType == (int)BreakerInstType.eType3Ground)
             {
                 // A negative dBreakerInst holds an absolute current in amps, shown without its
                 // sign. A positive value is a multiplier.
@@ -781,9 +781,9 @@ namespace ZallaNix
             // adjustable setting. A type 1 trip with no minimum instantaneous current draws no
             // instantaneous step and runs flat to the fault current, or to ten times the last
             // current.
-            if (tblBreakerTrip.iInstType == 1 || tblBreakerTrip.iInstType == 3 || tblBreakerTrip.iInstType == 4)
+            if (tblBreakerTrip.iInstType == (int)BreakerInstType.eType1Time || tblBreakerTrip.iInstType == (int)BreakerInstType.eType3Ground || tblBreakerTrip.iInstType == (int)BreakerInstType.eType4Adjustable)
             {
-                if (tblBreakerTrip.iInstType == 1 && tblBreakerInst.dMinInstCurrent == 0.0)
+                if (tblBreakerTrip.iInstType == (int)BreakerInstType.eType1Time && tblBreakerInst.dMinInstCurrent == 0.0)
                 {
                     if (dFault > dMinCurrent)
                     {
@@ -820,17 +820,17 @@ namespace ZallaNix
                     var instList = new List<XYZ>();
                     int org3 = iBreakerAmps;
                     XYZ instMin = GetPoint(GetCurrent(tblBreakerInst.dMaxInstCurrent, iBreakerAmps, dVoltageMultiplier), tblBreakerInst.dMaxInstTime);
-                    if (tblBreakerTrip.iInstType == 1)
+                    if (tblBreakerTrip.iInstType == (int)BreakerInstType.eType1Time)
                     {
                         instList.Add(instMin);
                     }
-                    else if (tblBreakerTrip.iInstType == 3)
+                    else if (tblBreakerTrip.iInstType == (int)BreakerInstType.eType3Ground)
                     {
                         org3 = tblBreakerTrip.iMaxAmps;
                         instList.Add(instMin);
                         instList.Add(new XYZ(pMaxList[0].X, instMin.Y, 0.0));
                     }
-                    else if (tblBreakerTrip.iInstType == 4)
+                    else if (tblBreakerTrip.iInstType == (int)BreakerInstType.eType4Adjustable)
                     {
                         org3 = tblBreakerTrip.iMaxAmps;
                         instList.Add(GetPoint(GetCurrent(tblBreakerInst.dMaxInstCurrent, org3, dVoltageMultiplier), tblBreakerInst.dMaxInstTime));
@@ -1003,7 +1003,7 @@ namespace ZallaNix
                     dMaxCurrent = Math.Max(dMaxCurrent, dFault);
                 }
             }
-            else if (tblBreakerTrip.iInstType == 2)
+            else if (tblBreakerTrip.iInstType == (int)BreakerInstType.eType2Short)
             {
                 if (dBreakerInst > 0.0)
                 {

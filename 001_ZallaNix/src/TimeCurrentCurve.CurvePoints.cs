@@ -18,23 +18,23 @@ namespace ZallaNix
 		{
 			dCurrentMin = 0.0;
 			dCurrentMax = 0.0;
-			if (infoBreakerTrip.iInstType == 1)
+			if (infoBreakerTrip.iInstType == (int)BreakerInstType.eType1Time)
 			{
 				dCurrentMin = GetCurrent(infoBreakerInst.dMinInstCurrent, iBreakerAmps, voltageMultiplier);
 				dCurrentMax = GetCurrent(infoBreakerInst.dMaxInstCurrent, iBreakerAmps, voltageMultiplier);
 			}
-			else if (infoBreakerTrip.iInstType == 4)
+			else if (infoBreakerTrip.iInstType == (int)BreakerInstType.eType4Adjustable)
 			{
 				dCurrentMin = GetCurrent(infoBreakerInst.dMinInstCurrent, infoBreakerTrip.iMaxAmps, voltageMultiplier);
 				dCurrentMax = GetCurrent(infoBreakerInst.dMaxInstCurrent, infoBreakerTrip.iMaxAmps, voltageMultiplier);
 			}
-			else if (infoBreakerTrip.iInstType == 2)
+			else if (infoBreakerTrip.iInstType == (int)BreakerInstType.eType2Short)
 			{
 				// Math.Abs keeps the band positive when the setting is stored negative.
 				dCurrentMin = Math.Abs(dBreakerInst * (1.0 - infoBreakerTrip.dInstWidth * 0.5) * voltageMultiplier);
 				dCurrentMax = Math.Abs(dBreakerInst * (1.0 + infoBreakerTrip.dInstWidth * 0.5) * voltageMultiplier);
 			}
-			else if (infoBreakerTrip.iInstType == 3)
+			else if (infoBreakerTrip.iInstType == (int)BreakerInstType.eType3Ground)
 			{
 				dCurrentMin = dBreakerInst * infoBreakerTrip.iMaxAmps * (1.0 - infoBreakerTrip.dInstWidth * 0.5) * voltageMultiplier;
 				dCurrentMax = dBreakerInst * infoBreakerTrip.iMaxAmps * (1.0 + infoBreakerTrip.dInstWidth * 0.5) * voltageMultiplier;
@@ -325,9 +325,9 @@ namespace ZallaNix
 		/// </summary>
 		public void UpdateMinMaxInst(ref tblBreakerInst infoBreakerInst, int iBreakerAmps, double dBreakerInst, tblBreakerTrip infoBreakerTrip)
 		{
-			if (infoBreakerTrip.iInstType == 2 || infoBreakerTrip.iInstType == 3)
+			if (infoBreakerTrip.iInstType == (int)BreakerInstType.eType2Short || infoBreakerTrip.iInstType == (int)BreakerInstType.eType3Ground)
 			{
-				if (infoBreakerTrip.iInstType == 3) iBreakerAmps = infoBreakerTrip.iMaxAmps;
+				if (infoBreakerTrip.iInstType == (int)BreakerInstType.eType3Ground) iBreakerAmps = infoBreakerTrip.iMaxAmps;
 				// A negative setting flips the sign through the amps, so the products stay
 				// positive before being negated.
 				if (dBreakerInst < 0) iBreakerAmps = -1;

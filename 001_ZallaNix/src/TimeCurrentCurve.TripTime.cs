@@ -99,7 +99,7 @@ namespace ZallaNix
                 int iBaseCurr = iBreakerAmps;
                 // Instantiation type 4 scales the fillet points from the frame maximum amps
                 // instead of the actual rating.
-                if (tblBreakerTripValue.iInstType == 4)
+                if (tblBreakerTripValue.iInstType == (int)BreakerInstType.eType4Adjustable)
                 {
                     iBaseCurr = tblBreakerTripValue.iMaxAmps;
                 }
