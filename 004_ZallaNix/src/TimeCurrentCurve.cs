@@ -114,7 +114,7 @@ namespace ZallaNix
                 int iFilletAmps = iBreakerAmps;
                 // For adjustable instantaneous trips the fillet multiples are scaled by the trip's
                 // maximum amps instead of the breaker amps.
-                if (breakerTrip.iInstType == 4) // adjustable
+                if (breakerTrip.iInstType == (int)BreakerInstType.eType4Adjustable)
                 {
                     iFilletAmps = breakerTrip.iMaxAmps;
                 }
