@@ -440,11 +440,11 @@ namespace UIForm
 
         private void CircuitMakeupInitValue(PanelListItem pli)
         {
-            int iAutoSize = pli.InfoPanelClassObject.GetInt("iCircuitMakeup");
+            int iCircuitMakeup = pli.InfoPanelClassObject.GetInt("iCircuitMakeup");
 
             // This text matches no choice, so a restore stores mode 0, the default.
             string value = "This will be Default";
-            if (iAutoSize == 1)
+            if (iCircuitMakeup == 1)
             {
                 value = Display_Strings.Custom;
             }
@@ -545,19 +545,19 @@ namespace UIForm
         public bool CircuitMakeupEachDeviceListVisible { get { return true; } }
         private void CircuitMakeupEachDeviceInitValue(PanelListItem pli)
         {
-            int iAutoSize = pli.InfoPanelClassObject.GetInt("iCircuitMakeupEachDevice");
+            int iCircuitMakeupEachDevice = pli.InfoPanelClassObject.GetInt("iCircuitMakeupEachDevice");
             string value = "Default";
-            if (iAutoSize == 1) { value = "Yes"; }
-            else if (iAutoSize == 2) { value = "No"; }
+            if (iCircuitMakeupEachDevice == 1) { value = "Yes"; }
+            else if (iCircuitMakeupEachDevice == 2) { value = "No"; }
             InitPanelState_Add(pli.fi, CircuitMakeupEachDeviceSave, value);
         }
         private void CircuitMakeupEachDeviceSave(PanelListItem pli, string value)
         {
             var dmP = pli.InfoPanelClassObject.Info;
-            int iAutoSize = 0;
-            if (value == "Yes") { iAutoSize = 1; }
-            else if (value == "No") { iAutoSize = 2; }
-            pli.InfoPanelClassObject.SetInt("iCircuitMakeupEachDevice", iAutoSize);
+            int iCircuitMakeupEachDevice = 0;
+            if (value == "Yes") { iCircuitMakeupEachDevice = 1; }
+            else if (value == "No") { iCircuitMakeupEachDevice = 2; }
+            pli.InfoPanelClassObject.SetInt("iCircuitMakeupEachDevice", iCircuitMakeupEachDevice);
             dmP.SaveDuringTransaction();
         }
 
