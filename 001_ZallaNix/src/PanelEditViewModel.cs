@@ -343,7 +343,7 @@ namespace UIForm
                 }
                 else
                 {
-                    if (iCircuitMakeup == 0)
+                    if (iCircuitMakeup == Circuit.iCircuitMakeupDefault)
                     {
                         CircuitMakeupSelectedItem = list.First();
                         CircuitMakeupCustomText = ConduitSize.GetLengthAsRevitString(doc, dStdBranchCircuitWireMakeup);
@@ -444,7 +444,7 @@ namespace UIForm
 
             // This text matches no choice, so a restore stores mode 0, the default.
             string value = "This will be Default";
-            if (iCircuitMakeup == 1)
+            if (iCircuitMakeup == Circuit.iCircuitMakeupCustom)
             {
                 value = Display_Strings.Custom;
             }
@@ -453,10 +453,10 @@ namespace UIForm
         }
         private void CircuitMakeupSave(PanelListItem pli, string value)
         {
-            int iCircuitMakeup = 0;
+            int iCircuitMakeup = Circuit.iCircuitMakeupDefault;
             if (value == Display_Strings.Custom)
             {
-                iCircuitMakeup = 1;
+                iCircuitMakeup = Circuit.iCircuitMakeupCustom;
 
             }
 
@@ -518,8 +518,8 @@ namespace UIForm
                 {
                     // Stored 1 means Yes, 2 means No, and 0 or any other value falls back to
                     // Default.
-                    if (iCircuitMakeupEachDevice == 1) { CircuitMakeupEachDeviceSelectedItem = list[1]; }
-                    else if (iCircuitMakeupEachDevice == 2) { CircuitMakeupEachDeviceSelectedItem = list[2]; }
+                    if (iCircuitMakeupEachDevice == Circuit.iCircuitMakeupEachDeviceYes) { CircuitMakeupEachDeviceSelectedItem = list[1]; }
+                    else if (iCircuitMakeupEachDevice == Circuit.iCircuitMakeupEachDeviceNo) { CircuitMakeupEachDeviceSelectedItem = list[2]; }
                     else
                         CircuitMakeupEachDeviceSelectedItem = list.First();
                 }
@@ -547,16 +547,16 @@ namespace UIForm
         {
             int iCircuitMakeupEachDevice = pli.InfoPanelClassObject.GetInt("iCircuitMakeupEachDevice");
             string value = "Default";
-            if (iCircuitMakeupEachDevice == 1) { value = "Yes"; }
-            else if (iCircuitMakeupEachDevice == 2) { value = "No"; }
+            if (iCircuitMakeupEachDevice == Circuit.iCircuitMakeupEachDeviceYes) { value = "Yes"; }
+            else if (iCircuitMakeupEachDevice == Circuit.iCircuitMakeupEachDeviceNo) { value = "No"; }
             InitPanelState_Add(pli.fi, CircuitMakeupEachDeviceSave, value);
         }
         private void CircuitMakeupEachDeviceSave(PanelListItem pli, string value)
         {
             var dmP = pli.InfoPanelClassObject.Info;
-            int iCircuitMakeupEachDevice = 0;
-            if (value == "Yes") { iCircuitMakeupEachDevice = 1; }
-            else if (value == "No") { iCircuitMakeupEachDevice = 2; }
+            int iCircuitMakeupEachDevice = Circuit.iCircuitMakeupEachDeviceDefault;
+            if (value == "Yes") { iCircuitMakeupEachDevice = Circuit.iCircuitMakeupEachDeviceYes; }
+            else if (value == "No") { iCircuitMakeupEachDevice = Circuit.iCircuitMakeupEachDeviceNo; }
             pli.InfoPanelClassObject.SetInt("iCircuitMakeupEachDevice", iCircuitMakeupEachDevice);
             dmP.SaveDuringTransaction();
         }
