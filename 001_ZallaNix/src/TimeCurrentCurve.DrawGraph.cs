@@ -131,7 +131,7 @@ namespace ZallaNix
                 List<Element> printedText = new List<Element>();
 
                 // A stored setting of 0 means the border is drawn; any other value leaves it off.
-                bool bDrawBorder = docInfo.GetInt("SCG_draw_border") == 0;
+                bool bDrawBorder = docInfo.GetInt("SCG_draw_border") == Options.iSCG_draw_border;
 
                 // Start values: min 1000 A and max 100 A. They are inverted on purpose, so the
                 // first real curve replaces both; if no curve prints, the clamp below turns them
