@@ -464,10 +464,10 @@ namespace ZallaNix
             }
             else if (tblLTDelayGroup.iLTDelayType == 4 || tblLTDelayGroup.iLTDelayType == 44)
             {
-                int org1 = iBreakerAmps;
+                int iThermalCurveAmps = iBreakerAmps;
                 if (tblLTDelayGroup.iLTDelayType == 44)
                 {
-                    org1 = tblBreakerTrip.iMaxAmps;
+                    iThermalCurveAmps = tblBreakerTrip.iMaxAmps;
                 }
                 // When the ST pickup was clamped to the LT pickup, the thermal curve would have
                 // zero extent. The list is saved beforehand and restored afterwards.
@@ -481,7 +481,7 @@ namespace ZallaNix
                 {
                     maxLineCopy = new List<XYZ>(pMaxList);
                 }
-                AdjustableBreakerCurve(tblLTDelay.ixBreakerThermalCurve, org1, ref pMinList, ref pMaxList, dPhaseAMin2, dPhaseAMax2, dMinTime, 0.0, dVoltageMultiplier, null);
+                AdjustableBreakerCurve(tblLTDelay.ixBreakerThermalCurve, iThermalCurveAmps, ref pMinList, ref pMaxList, dPhaseAMin2, dPhaseAMax2, dMinTime, 0.0, dVoltageMultiplier, null);
                 if (dPhaseAMin2 == dThreePhaseLTMin && minLineCopy != null)
                 {
                     pMinList = new List<XYZ>(minLineCopy);
@@ -818,7 +818,7 @@ namespace ZallaNix
 
                     bool instFilletDone = false;
                     var instList = new List<XYZ>();
-                    int org3 = iBreakerAmps;
+                    int iFilletAmps = iBreakerAmps;
                     XYZ instMin = GetPoint(GetCurrent(tblBreakerInst.dMaxInstCurrent, iBreakerAmps, dVoltageMultiplier), tblBreakerInst.dMaxInstTime);
                     if (tblBreakerTrip.iInstType == (int)BreakerInstType.eType1Time)
                     {
@@ -826,14 +826,14 @@ namespace ZallaNix
                     }
                     else if (tblBreakerTrip.iInstType == (int)BreakerInstType.eType3Ground)
                     {
-                        org3 = tblBreakerTrip.iMaxAmps;
+                        iFilletAmps = tblBreakerTrip.iMaxAmps;
                         instList.Add(instMin);
                         instList.Add(new XYZ(pMaxList[0].X, instMin.Y, 0.0));
                     }
                     else if (tblBreakerTrip.iInstType == (int)BreakerInstType.eType4Adjustable)
                     {
-                        org3 = tblBreakerTrip.iMaxAmps;
-                        instList.Add(GetPoint(GetCurrent(tblBreakerInst.dMaxInstCurrent, org3, dVoltageMultiplier), tblBreakerInst.dMaxInstTime));
+                        iFilletAmps = tblBreakerTrip.iMaxAmps;
+                        instList.Add(GetPoint(GetCurrent(tblBreakerInst.dMaxInstCurrent, iFilletAmps, dVoltageMultiplier), tblBreakerInst.dMaxInstTime));
                     }
 
                     // Up to four fillet points round off the instantaneous corner, each used only
@@ -850,7 +850,7 @@ namespace ZallaNix
                     {
                         if (!instFilletDone && item.Item1)
                         {
-                            double dValue = GetCurrent(item.Item2, org3, dVoltageMultiplier);
+                            double dValue = GetCurrent(item.Item2, iFilletAmps, dVoltageMultiplier);
                             if (item.Item3 > dMinTime)
                             {
                                 instList.Insert(0, GetPoint(dValue, item.Item3));
@@ -892,7 +892,7 @@ namespace ZallaNix
                         if (GetOriginalPoint(pMaxList.First()).X > dMinTime)
                         {
                             XYZ p = null;
-                            if (DMUtil.Inters(instList.First(), GetPoint(GetCurrent(tblBreakerInst.dEndCurrent, org3, dVoltageMultiplier), tblBreakerInst.dEndTime), GetPoint(dFault, 10.0), GetPoint(dFault, dMaxTime), out p)
+                            if (DMUtil.Inters(instList.First(), GetPoint(GetCurrent(tblBreakerInst.dEndCurrent, iFilletAmps, dVoltageMultiplier), tblBreakerInst.dEndTime), GetPoint(dFault, 10.0), GetPoint(dFault, dMaxTime), out p)
                                 && p.X > pMaxList.First().X && p.X > instList.First().X)
                             {
                                 if (GetOriginalPoint(p).Y > dMinTime)
@@ -983,7 +983,7 @@ namespace ZallaNix
                         {
                             XYZ p;
                             if (DMUtil.Inters(pMaxList.First(),
-                                GetPoint(GetCurrent(tblBreakerInst.dEndCurrent, org3, dVoltageMultiplier), tblBreakerInst.dEndTime),
+                                GetPoint(GetCurrent(tblBreakerInst.dEndCurrent, iFilletAmps, dVoltageMultiplier), tblBreakerInst.dEndTime),
                                 GetPoint(dFault, 10.0), GetPoint(dFault, dMaxTime), out p)
                                 && p.X > pMaxList.First().X)
                             {
@@ -991,8 +991,8 @@ namespace ZallaNix
                             }
                             else
                             {
-                                pMaxList.Insert(0, GetPoint(GetCurrent(tblBreakerInst.dEndCurrent, org3, dVoltageMultiplier), tblBreakerInst.dEndTime));
-                                dMaxCurrent = GetCurrent(tblBreakerInst.dEndCurrent, org3, dVoltageMultiplier);
+                                pMaxList.Insert(0, GetPoint(GetCurrent(tblBreakerInst.dEndCurrent, iFilletAmps, dVoltageMultiplier), tblBreakerInst.dEndTime));
+                                dMaxCurrent = GetCurrent(tblBreakerInst.dEndCurrent, iFilletAmps, dVoltageMultiplier);
                             }
                         }
                     }
@@ -1087,7 +1087,7 @@ namespace ZallaNix
 
                 bool instFilletDone = false;
                 var instList = new List<XYZ>();
-                int org4 = iBreakerAmps;
+                int iFilletAmps = iBreakerAmps;
                 instList.Add(GetPoint(dMaxCurrent, tblBreakerInst.dMaxInstTime));
 
                 var dict = new List<Tuple<bool, double /* value */, double/* key */>>();
@@ -1101,7 +1101,7 @@ namespace ZallaNix
                 {
                     if (!instFilletDone && item.Item1)
                     {
-                        double dValue = GetCurrent(item.Item2, org4, dVoltageMultiplier);
+                        double dValue = GetCurrent(item.Item2, iFilletAmps, dVoltageMultiplier);
                         if (item.Item3 > dMinTime)
                         {
                             instList.Insert(0, GetPoint(dValue, item.Item3));
@@ -1145,7 +1145,7 @@ namespace ZallaNix
                     if (GetOriginalPoint(pMaxList.First()).X > dMinTime)
                     {
                         XYZ origP = null;
-                        if (DMUtil.Inters(instList.First(), GetPoint(GetCurrent(tblBreakerInst.dEndCurrent, org4, dVoltageMultiplier), tblBreakerInst.dEndTime),
+                        if (DMUtil.Inters(instList.First(), GetPoint(GetCurrent(tblBreakerInst.dEndCurrent, iFilletAmps, dVoltageMultiplier), tblBreakerInst.dEndTime),
                             GetPoint(dFault, 10.0), GetPoint(dFault, dMaxTime),
                             out origP
                             ) && origP.X > pMaxList.First().X && origP.X > instList.First().X)
@@ -1230,7 +1230,7 @@ namespace ZallaNix
                     {
                         XYZ pEnd;
                         if (DMUtil.Inters(pMaxList.First(),
-                            GetPoint(GetCurrent(tblBreakerInst.dEndCurrent, org4, dVoltageMultiplier), tblBreakerInst.dEndTime),
+                            GetPoint(GetCurrent(tblBreakerInst.dEndCurrent, iFilletAmps, dVoltageMultiplier), tblBreakerInst.dEndTime),
                             GetPoint(dFault, 10.0), GetPoint(dFault, dMaxTime), out pEnd)
                             && pEnd.X > pMaxList.First().X)
                         {
@@ -1238,8 +1238,8 @@ namespace ZallaNix
                         }
                         else
                         {
-                            pMaxList.Insert(0, GetPoint(GetCurrent(tblBreakerInst.dEndCurrent, org4, dVoltageMultiplier), tblBreakerInst.dEndTime));
-                            dMaxCurrent = GetCurrent(tblBreakerInst.dEndCurrent, org4, dVoltageMultiplier);
+                            pMaxList.Insert(0, GetPoint(GetCurrent(tblBreakerInst.dEndCurrent, iFilletAmps, dVoltageMultiplier), tblBreakerInst.dEndTime));
+                            dMaxCurrent = GetCurrent(tblBreakerInst.dEndCurrent, iFilletAmps, dVoltageMultiplier);
                         }
                     }
                 }
