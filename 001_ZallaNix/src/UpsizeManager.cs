@@ -448,13 +448,13 @@ namespace ZallaNix
             // With iXFMRVoltageDrop set to 1, a transformer ends the walk and nothing beyond it is
             // visited.
             if (panel == null 
-                || (DistributionEquipment.IsXFMR(panel) && _iXFMRVoltageDrop == 1))
+                || (DistributionEquipment.IsXFMR(panel) && _iXFMRVoltageDrop == Options.iXFMRVoltageDrop_reset))
             {
                 return;
             }
             // A transformer is added to the list only when iXFMRVoltageDrop is not 0, but the walk
             // still continues through it.
-            if (!DistributionEquipment.IsXFMR(panel) || _iXFMRVoltageDrop != 0)
+            if (!DistributionEquipment.IsXFMR(panel) || _iXFMRVoltageDrop != Options.iXFMRVoltageDrop_ignore)
             {
                 // Duplicates are matched by element id, so a panel reached along two paths is
                 // added only once.
@@ -636,7 +636,7 @@ namespace ZallaNix
                 // Transformers get info only when iXFMRVoltageDrop is 2; otherwise they are left
                 // out of ranking and upsizing.
                 if (DistributionEquipment.IsXFMR(panel) 
-                    && _iXFMRVoltageDrop != 2)
+                    && _iXFMRVoltageDrop != Options.iXFMRVoltageDrop_include)
                 {
                     return null;
                 }
