@@ -91,7 +91,7 @@ namespace ZallaNix.MCP.Tools
                     try { typeImage = fm.get_Parameter(BuiltInParameter.ALL_MODEL_TYPE_IMAGE); }
                     catch { /* resolved to null below */ }
                     if (typeImage == null)
-                        throw new McpException(-32003,
+                        throw new McpException(McpErrorCodes.StateConflict,
                             $"'{famDoc.Title}' has no Type Image parameter, so the image cannot be assigned to a family type. Call again without familyType / familyTypes / applyToAllTypes to import it only.",
                             new JObject { ["kind"] = "NoTypeImageParameter" });
 
@@ -104,7 +104,7 @@ namespace ZallaNix.MCP.Tools
                     // Reachable with applyToAllTypes on a family with no types; an empty target
                     // list would otherwise report success with nothing set.
                     if (targets.Count == 0)
-                        throw new McpException(-32003,
+                        throw new McpException(McpErrorCodes.StateConflict,
                             $"'{famDoc.Title}' has no family types to give a Type Image. Add one with edit_family op create_type.",
                             new JObject { ["kind"] = "NoFamilyTypes" });
                 }
@@ -166,7 +166,7 @@ namespace ZallaNix.MCP.Tools
                             // Only ImageType.Create can leave image null; a found image is never
                             // null here.
                             if (image == null)
-                                throw new McpException(-32000,
+                                throw new McpException(McpErrorCodes.ServerError,
                                     $"Revit returned no image for '{filePath}'.",
                                     new JObject { ["kind"] = "RevitReturnedNothing" });
 
@@ -263,7 +263,7 @@ namespace ZallaNix.MCP.Tools
                         write.AttachWarnings(result);
                     }
                     catch (McpException) { try { group.RollBack(); } catch { } throw; }
-                    catch (Exception ex) { try { group.RollBack(); } catch { } throw new McpException(-32000, $"Could not import '{filePath}': {ex.Message}", new JObject { ["kind"] = "RevitApiFailed" }); }
+                    catch (Exception ex) { try { group.RollBack(); } catch { } throw new McpException(McpErrorCodes.ServerError, $"Could not import '{filePath}': {ex.Message}", new JObject { ["kind"] = "RevitApiFailed" }); }
                 }
                 return (JToken)result;
             });

@@ -123,7 +123,7 @@ namespace ZallaNix.MCP.Tools
                     // The null check comes after the commit, so on this path the transaction has
                     // already been committed when the error is raised.
                     if (newParam == null)
-                        throw new McpException(-32000, $"Revit returned no parameter for '{name}'.",
+                        throw new McpException(McpErrorCodes.ServerError, $"Revit returned no parameter for '{name}'.",
                             new JObject { ["kind"] = "RevitReturnedNothing" });
                 }
                 catch (McpException) { throw; }
@@ -138,7 +138,7 @@ namespace ZallaNix.MCP.Tools
                     // A failure on the Family Type overload gets its own error code and guidance,
                     // so the caller does not keep retrying with other categories.
                     if (hasCategory)
-                        throw new McpException(-32003,
+                        throw new McpException(McpErrorCodes.StateConflict,
                             $"Revit refused to create the \"Family Type\" parameter '{name}' bound to {categoryName}: {ex.Message}. " +
                             "This overload was rejected on every family and category tested (Revit 2026), while ordinary parameters (parameterType) create normally — so treat it as not currently available rather than as a problem with your arguments. " +
                             "Add the Family Type parameter in Revit's Family Types dialog; once it exists, get_family_parameter and edit_family op set_parameter read and write it (including by nested-family type name). Nothing was created.",
@@ -148,7 +148,7 @@ namespace ZallaNix.MCP.Tools
                                 ["familyTypeCategory"] = categoryName,
                                 ["revitMessage"] = ex.Message
                             }));
-                    throw new McpException(-32000, $"Could not add parameter '{name}': {ex.Message}",
+                    throw new McpException(McpErrorCodes.ServerError, $"Could not add parameter '{name}': {ex.Message}",
                         FamilyManagerCommon.WithIntercepted(scope, new JObject { ["kind"] = "RevitApiFailed" }));
                 }
 
@@ -210,14 +210,14 @@ namespace ZallaNix.MCP.Tools
                 scope.Commit(tx, "Add shared parameter (MCP)");
                 // The null check comes after the commit, as on the local path.
                 if (newParam == null)
-                    throw new McpException(-32000,
+                    throw new McpException(McpErrorCodes.ServerError,
                         $"Revit returned no parameter when loading shared parameter '{SharedParameterFileScope.SafeDefName(definition)}'.",
                         new JObject { ["kind"] = "RevitReturnedNothing" });
             }
             catch (McpException) { throw; }
             catch (Exception ex)
             {
-                throw new McpException(-32000,
+                throw new McpException(McpErrorCodes.ServerError,
                     $"Could not load shared parameter '{SharedParameterFileScope.SafeDefName(definition)}' into '{famDoc.Title}': {ex.Message}",
                     FamilyManagerCommon.WithIntercepted(scope, new JObject
                     {

@@ -29,18 +29,18 @@ namespace ZallaNix.MCP.Tools
         /// </summary>
         public static Task<JToken> ExecuteAsync(JObject? args)
         {
-            if (args == null) throw new McpException(-32602, "request is required.");
+            if (args == null) throw new McpException(McpErrorCodes.InvalidParams, "request is required.");
             long panelId = args.Value<long?>("panelId")
-                           ?? throw new McpException(-32602, "panelId is required.");
+                           ?? throw new McpException(McpErrorCodes.InvalidParams, "panelId is required.");
             int slot = args.Value<int?>("slot")
-                       ?? throw new McpException(-32602,
+                       ?? throw new McpException(McpErrorCodes.InvalidParams,
                            "slot is required (the panel-schedule slot number to fill).");
             // A missing kind becomes an empty string here and falls through to the 'spare' or
             // 'space' check below, so it is reported as required rather than as a null error.
             string kind = (args.Value<string>("kind") ?? "")
                           .Trim().ToLowerInvariant();
             if (kind != "spare" && kind != "space")
-                throw new McpException(-32602, "kind is required and must be 'spare' or 'space'.");
+                throw new McpException(McpErrorCodes.InvalidParams, "kind is required and must be 'spare' or 'space'.");
 
             // Optional OCP trip for a spare, as a non-negative number of amps.
             bool hasOcp = args["ocpTrip"] != null && args["ocpTrip"]!.Type != JTokenType.Null;
@@ -50,7 +50,7 @@ namespace ZallaNix.MCP.Tools
             if (hasOcp)
             {
                 if (kind != "spare")
-                    throw new McpException(-32602,
+                    throw new McpException(McpErrorCodes.InvalidParams,
                         "ocpTrip applies only to a spare (a space has no breaker).");
                 // ToString on the token accepts both a JSON number and a numeric string; "20" and
                 // 20 both parse to 20 amps with the invariant culture.
@@ -59,7 +59,7 @@ namespace ZallaNix.MCP.Tools
                         out ocpAmps) || double.IsNaN(ocpAmps) || double.IsInfinity(ocpAmps) ||
                     ocpAmps < 0)
                 {
-                    throw new McpException(-32602,
+                    throw new McpException(McpErrorCodes.InvalidParams,
                         $"'{trip}' is not a valid OCP trip rating; it must be a non-negative " +
                         "number of amps.");
                 }
@@ -76,7 +76,7 @@ namespace ZallaNix.MCP.Tools
                 if (!(doc.GetElement(DmExtensions.MakeElementId(panelId)) is FamilyInstance fi) ||
                     !DistributionEquipment.IsPanel(fi))
                 {
-                    throw new McpException(-32002,
+                    throw new McpException(McpErrorCodes.NotFound,
                         $"panelId {panelId} is not a panel / distribution equipment managed by " +
                         $"{McpServerHost.Product}.",
                         new JObject { ["kind"] = "NotAPanel" });
@@ -102,7 +102,7 @@ namespace ZallaNix.MCP.Tools
                         view.GetCellsBySlotNumber(slot, ref columns, ref rows);
                         if (columns == null || columns.Count == 0 || rows == null || rows.Count == 0)
                         {
-                            throw new McpException(-32602,
+                            throw new McpException(McpErrorCodes.InvalidParams,
                                 $"Slot {slot} is not a valid slot in panel {panelId}'s schedule.",
                                 new JObject { ["kind"] = "SlotNotFound" });
                         }
@@ -119,7 +119,7 @@ namespace ZallaNix.MCP.Tools
                         if (occupant != null && occupant != ElementId.InvalidElementId &&
                             occupant.GetIdValue() > 0)
                         {
-                            throw new McpException(-32003,
+                            throw new McpException(McpErrorCodes.StateConflict,
                                 $"Slot {slot} is already occupied (circuit " +
                                 $"{occupant.GetIdValue()}). Choose an empty slot.",
                                 new JObject { ["kind"] = "SlotOccupied" });
@@ -141,7 +141,7 @@ namespace ZallaNix.MCP.Tools
                         ElementId created = view.GetCircuitIdByCell(col, row);
                         if (created == null || created == ElementId.InvalidElementId)
                         {
-                            throw new McpException(-32000,
+                            throw new McpException(McpErrorCodes.ServerError,
                                 $"The {kind} was not created at slot {slot}.",
                                 new JObject { ["kind"] = "CreateFailed" });
                         }
@@ -179,7 +179,7 @@ namespace ZallaNix.MCP.Tools
                         try { tg.RollBack(); } catch { }
                         // Any other exception is wrapped as -32000 with kind RevitApiFailed, after
                         // the same rollback.
-                        throw new McpException(-32000,
+                        throw new McpException(McpErrorCodes.ServerError,
                             $"Add {kind} failed: {ex.Message}",
                             new JObject { ["kind"] = "RevitApiFailed" });
                     }

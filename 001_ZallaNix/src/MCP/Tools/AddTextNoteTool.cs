@@ -23,9 +23,9 @@ namespace ZallaNix.MCP.Tools
         /// </summary>
         public static Task<JToken> ExecuteAsync(JObject? args)
         {
-            if (args is null) throw new McpException(-32602, "request is required.");
+            if (args is null) throw new McpException(McpErrorCodes.InvalidParams, "request is required.");
             var text = args.Value<string>("text");
-            if (string.IsNullOrEmpty(text)) throw new McpException(-32602, "text is required and must be non-empty.");
+            if (string.IsNullOrEmpty(text)) throw new McpException(McpErrorCodes.InvalidParams, "text is required and must be non-empty.");
             var viewId = args.Value<long?>("viewId");
             var typeId = args.Value<long?>("typeId");
             var point = ArgParse.ReadPoint(args["point"] as JObject, "point", required: true);
@@ -42,7 +42,7 @@ namespace ZallaNix.MCP.Tools
                 {
                     var textType = doc.GetElement(ti.MakeElementId()) as TextNoteType;
                     if (textType is null)
-                        throw new McpException(-32002,
+                        throw new McpException(McpErrorCodes.NotFound,
                             $"typeId {ti} is not a TextNoteType (got {AnnotationShared.Describe(doc, ti)}).",
                             new JObject { ["kind"] = "NotATextNoteType" });
                     // The id is rebuilt from the parsed value. It is the id of the TextNoteType
@@ -55,7 +55,7 @@ namespace ZallaNix.MCP.Tools
                     // The null check is defensive; an invalid id means the document has no default
                     // text type.
                     if (typeElementId == null || typeElementId == ElementId.InvalidElementId)
-                        throw new McpException(-32003,
+                        throw new McpException(McpErrorCodes.StateConflict,
                             "No default TextNoteType is set in this document; pass typeId (a TextNoteType id).",
                             new JObject { ["kind"] = "NoDefaultType" });
                 }
@@ -82,7 +82,7 @@ namespace ZallaNix.MCP.Tools
                             }
                             catch (Exception ex)
                             {
-                                throw new McpException(-32000,
+                                throw new McpException(McpErrorCodes.ServerError,
                                     $"TextNote.Create failed in view '{view.Name}' ({view.ViewType}): {ex.Message}. " +
                                     "Text notes can only be placed in graphical views (plans, sections, drafting views, etc.).",
                                     new JObject { ["kind"] = "RevitApiFailed" });
@@ -96,7 +96,7 @@ namespace ZallaNix.MCP.Tools
                     catch (Exception ex)
                     {
                         try { tg.RollBack(); } catch { }
-                        throw new McpException(-32000, "Adding text note failed (rolled back): " + ex.Message,
+                        throw new McpException(McpErrorCodes.ServerError, "Adding text note failed (rolled back): " + ex.Message,
                             new JObject { ["kind"] = "RevitApiFailed" });
                     }
                 }

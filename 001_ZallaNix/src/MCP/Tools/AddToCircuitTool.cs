@@ -40,7 +40,7 @@ namespace ZallaNix.MCP.Tools
                 // The lookup repeats in the message only to name the actual element type, or "no
                 // such element" when the id is absent.
                 if (doc.GetElement(circuitId.MakeElementId()) is not ElectricalSystem circuit)
-                    throw CircuitToolsShared.Fail(-32002, "NotACircuit",
+                    throw CircuitToolsShared.Fail(McpErrorCodes.NotFound, "NotACircuit",
                         $"circuitId {circuitId} is not an ElectricalSystem (got {doc.GetElement(circuitId.MakeElementId())?.GetType().Name ?? "no such element"}).");
 
                 var toAdd = new ElementSet();
@@ -85,7 +85,7 @@ namespace ZallaNix.MCP.Tools
                             }
                             catch (System.Exception ex)
                             {
-                                throw CircuitToolsShared.Fail(-32000, "AddFailed",
+                                throw CircuitToolsShared.Fail(McpErrorCodes.ServerError, "AddFailed",
                                     $"Revit rejected adding the device(s) to circuit {circuitId}: {ex.Message}. " +
                                     $"The devices' connector system type must match the circuit ({circuit.SystemType}).");
                             }
@@ -116,7 +116,7 @@ namespace ZallaNix.MCP.Tools
                     catch (System.Exception ex)
                     {
                         try { group.RollBack(); } catch { }
-                        throw new McpException(-32000, "Add to circuit failed: " + ex.Message,
+                        throw new McpException(McpErrorCodes.ServerError, "Add to circuit failed: " + ex.Message,
                             new JObject { ["kind"] = "RevitApiFailed", });
                     }
                 }

@@ -75,7 +75,7 @@ namespace ZallaNix.MCP.Tools
 				{
 					// Without a backup the save is refused, so the previous version is not lost.
 					throw new McpException(
-						-32000,
+						McpErrorCodes.ServerError,
 						"Did not save '" + doc.Title + "': backing up the current file to '"
 							+ BackupFolderName + "' failed (" + backupEx.Message + "). Saving without the"
 							+ " backup would overwrite the only copy of the previous version. Ask"
@@ -96,7 +96,7 @@ namespace ZallaNix.MCP.Tools
 			catch (Autodesk.Revit.Exceptions.ApplicationException appEx)
 			{
 				throw new McpException(
-					-32000,
+					McpErrorCodes.ServerError,
 					"Failed to save '" + doc.Title + "': " + appEx.Message,
 					new JObject
 					{

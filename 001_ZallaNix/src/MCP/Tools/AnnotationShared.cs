@@ -27,7 +27,7 @@ namespace ZallaNix.MCP.Tools
             if (viewId.HasValue)
             {
                 if (!(doc.GetElement(viewId.Value.MakeElementId()) is View v))
-                    throw new McpException(-32002,
+                    throw new McpException(McpErrorCodes.NotFound,
                         $"viewId {viewId.Value} is not a View " +
                         $"(got {Describe(doc, viewId.Value)}).",
                         new JObject { ["kind"] = "NotAView" });
@@ -37,13 +37,13 @@ namespace ZallaNix.MCP.Tools
             {
                 var active = DocumentTarget.DefaultView(uidoc);
                 if (active == null)
-                    throw new McpException(-32003,
+                    throw new McpException(McpErrorCodes.StateConflict,
                         "No active view; pass viewId.",
                         new JObject { ["kind"] = "NoActiveView" });
                 view = active;
             }
             if (view.IsTemplate)
-                throw new McpException(-32003,
+                throw new McpException(McpErrorCodes.StateConflict,
                     $"View '{view.Name}' is a view template and cannot host annotations. " +
                     "Pass a graphical view's viewId.",
                     new JObject { ["kind"] = "ViewIsTemplate" });

@@ -17,14 +17,14 @@ namespace ZallaNix.MCP.Tools
     {
         public static Task<JToken> ExecuteAsync(JObject args)
         {
-            if (args == null) throw new McpException(-32602, "request is required.");
+            if (args == null) throw new McpException(McpErrorCodes.InvalidParams, "request is required.");
             long? elementId = args.Value<long?>("elementId");
             if (elementId == null)
-                throw new McpException(-32602, "elementId is required: the connector (or other element) in the family document — list_family_connectors gives connectorId.");
+                throw new McpException(McpErrorCodes.InvalidParams, "elementId is required: the connector (or other element) in the family document — list_family_connectors gives connectorId.");
 
             string elementParam = args.Value<string>("elementParameter");
             if (string.IsNullOrWhiteSpace(elementParam))
-                throw new McpException(-32602, "elementParameter is required: the element's parameter to link, by name or BuiltInParameter (e.g. RBS_ELEC_APPARENT_LOAD).");
+                throw new McpException(McpErrorCodes.InvalidParams, "elementParameter is required: the element's parameter to link, by name or BuiltInParameter (e.g. RBS_ELEC_APPARENT_LOAD).");
 
             string familyParam = args.Value<string>("familyParameter");
             bool unlink = args.Value<bool?>("unlink") == true;
@@ -32,7 +32,7 @@ namespace ZallaNix.MCP.Tools
             // Both set or neither set is rejected: a link needs a target, and unlink must not name
             // one.
             if (unlink == !string.IsNullOrWhiteSpace(familyParam))
-                throw new McpException(-32602, "Pass exactly one of familyParameter (to link) or unlink:true (to remove the link).");
+                throw new McpException(McpErrorCodes.InvalidParams, "Pass exactly one of familyParameter (to link) or unlink:true (to remove the link).");
 
             return RevitDispatcher.RunAsync<JToken>(uiapp =>
             {
@@ -42,12 +42,12 @@ namespace ZallaNix.MCP.Tools
                 var fm  = doc.FamilyManager;
                 var element = doc.GetElement(elementId.Value.MakeElementId());
                 if (element == null)
-                    throw new McpException(-32002, $"No element {elementId.Value} in family document '{doc.Title}'. Call list_family_connectors for connector ids.",
+                    throw new McpException(McpErrorCodes.NotFound, $"No element {elementId.Value} in family document '{doc.Title}'. Call list_family_connectors for connector ids.",
                         new JObject { ["kind"] = "NotFound" });
 
                 var param = ArgParse.ResolveParameterOnElement(element, elementParam.Trim());
                 if (param == null)
-                    throw new McpException(-32002, $"Element {elementId.Value} has no parameter '{elementParam}'. list_family_connectors shows the ones that can be linked.",
+                    throw new McpException(McpErrorCodes.NotFound, $"Element {elementId.Value} has no parameter '{elementParam}'. list_family_connectors shows the ones that can be linked.",
                         new JObject { ["kind"] = "ParameterNotFound" });
 
                 string paramLabel = param.Definition?.Name ?? elementParam;
@@ -55,7 +55,7 @@ namespace ZallaNix.MCP.Tools
                 // Checked before the transaction so a refused parameter is reported with its own
                 // kind rather than as a generic Revit failure.
                 if (!FamilyConnectorCommon.CanAssociate(fm, param))
-                    throw new McpException(-32003,
+                    throw new McpException(McpErrorCodes.StateConflict,
                         $"Revit does not allow '{paramLabel}' on element {elementId.Value} to be linked to a family parameter.",
                         new JObject { ["kind"] = "CannotAssociate", ["elementParameter"] = paramLabel });
 
@@ -69,7 +69,7 @@ namespace ZallaNix.MCP.Tools
                     {
                         string from = FamilyConnectorCommon.SpecLabel(param.Definition) ?? param.StorageType.ToString();
                         string to   = FamilyConnectorCommon.SpecLabel(target.Definition) ?? target.StorageType.ToString();
-                        throw new McpException(-32003,
+                        throw new McpException(McpErrorCodes.StateConflict,
                             $"'{paramLabel}' is {from} but family parameter '{FamilyManagerCommon.DefName(target)}' is {to}; Revit only links parameters of the same type. Add a family parameter of type '{from}' (edit_family op add_parameter parameterType), move the value onto it, and link that one.",
                             new JObject { ["kind"] = "IncompatibleParameterType", ["elementParameterType"] = from, ["familyParameterType"] = to });
                     }
@@ -113,7 +113,7 @@ namespace ZallaNix.MCP.Tools
                             catch (System.Exception ex)
                             {
                                 try { tg.RollBack(); } catch { }
-                                throw new McpException(-32000, $"Revit refused to {(unlink ? "unlink" : "link")} '{paramLabel}': {ex.Message}",
+                                throw new McpException(McpErrorCodes.ServerError, $"Revit refused to {(unlink ? "unlink" : "link")} '{paramLabel}': {ex.Message}",
                                     new JObject { ["kind"] = "RevitApiFailed" });
                             }
                         }

@@ -63,7 +63,7 @@ namespace ZallaNix.MCP.Tools
             {
                 var document = DocumentTarget.Resolve(uiapp, args).Document;
                 if (document.IsReadOnly)
-                    throw new McpException(-32003, $"'{document.Title}' is read-only.",
+                    throw new McpException(McpErrorCodes.StateConflict, $"'{document.Title}' is read-only.",
                         new JObject { ["kind"] = "DocumentReadOnly" });
 
                 var targets = ProjectParameterCommon.ResolveCategories(document, args["categories"]);
@@ -121,7 +121,7 @@ namespace ZallaNix.MCP.Tools
                         // re-bind.
                         bool kindMatches = (kind == "Instance") == requestedInstance;
                         if (!kindMatches)
-                            throw new McpException(-32003,
+                            throw new McpException(McpErrorCodes.StateConflict,
                                 $"'{SharedParameterFileScope.SafeDefName(def)}' is already bound in '{document.Title}' as a " +
                                 $"{kind} parameter, and switching between Instance and Type is not an edit — Revit drops every " +
                                 $"value already entered for it. Unbind it first (manage_parameters op unbind), accepting that " +
@@ -179,7 +179,7 @@ namespace ZallaNix.MCP.Tools
                                     // The rollback is wrapped in try so that a failing rollback
                                     // cannot hide the original Revit error raised below.
                                     try { tx.RollBack(); } catch { }
-                                    throw new McpException(-32000,
+                                    throw new McpException(McpErrorCodes.ServerError,
                                         $"Revit failed binding '{SharedParameterFileScope.SafeDefName(def)}' in '{document.Title}': {ex.Message}",
                                         FamilyManagerCommon.WithIntercepted(write, new JObject { ["kind"] = "BindFailed" }));
                                 }
@@ -188,7 +188,7 @@ namespace ZallaNix.MCP.Tools
                                 if (!ok)
                                 {
                                     try { tx.RollBack(); } catch { }
-                                    throw new McpException(-32000,
+                                    throw new McpException(McpErrorCodes.ServerError,
                                         $"Revit refused to bind '{SharedParameterFileScope.SafeDefName(def)}' in '{document.Title}' " +
                                         $"(Insert returned false and nothing was changed). Common causes: the parameter is already " +
                                         $"bound under a different definition of the same name, or none of the requested categories " +

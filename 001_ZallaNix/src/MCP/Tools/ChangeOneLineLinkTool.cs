@@ -49,7 +49,7 @@ namespace ZallaNix.MCP.Tools
                 // An element appears once per view.
                 FamilyInstance existingOnView = OneLineDiagram.DeviceFromModel(modelNew, symbol.OwnerViewId);
                 if (existingOnView != null)
-                    throw new McpException(-32003,
+                    throw new McpException(McpErrorCodes.StateConflict,
                         $"'{OneLineViewShared.ModelName(modelNew)}' is already on this view as symbol " +
                         $"{existingOnView.Id.GetIdValue()}; an element appears once per view. Remove that symbol " +
                         "first (op remove_symbol).",

@@ -83,7 +83,7 @@ namespace ZallaNix.MCP.Tools
             // The kind argument is checked before any Revit work is queued, so a bad kind fails
             // with -32602 (invalid params) without touching the model.
             if (kindArg != "auto" && kindArg != "device" && kindArg != "wire")
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     "kind '" + kindArg + "' must be 'auto', 'device' (equipment / device graphic) or 'wire' (wire / feeder segment graphic).", null);
 
             // Revit API calls must run on Revit's thread, so the audit is handed to the dispatcher

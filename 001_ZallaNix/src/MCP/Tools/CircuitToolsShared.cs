@@ -253,7 +253,7 @@ namespace ZallaNix.MCP.Tools
                 "wireIds in error.data, and get_connectors on a device shows its wires), or pass " +
                 "allowWireNetworkMerge=true if merging these circuits is genuinely what you want.";
 
-            return new McpException(-32003, message, new JObject
+            return new McpException(McpErrorCodes.StateConflict, message, new JObject
             {
                 ["kind"] = "WireNetworkMerge",
                 ["circuitId"] = circuit.Id.GetIdValue(),
@@ -867,7 +867,7 @@ namespace ZallaNix.MCP.Tools
                     ? $"only {ps.FreePoles} free pole(s) remain of {ps.TotalSlots}"
                     : $"{ps.FreePoles} pole(s) are free but the longest run in one column is " +
                       $"{ps.LargestBreakerPolesThatFit}, so a {poles}-pole breaker has nowhere contiguous to land";
-                return new McpException(-32003,
+                return new McpException(McpErrorCodes.StateConflict,
                     $"Panel {panelId} ('{panelName}') has no room for this {poles}-pole circuit: {why}. " +
                     "Read the panel's occupancy with list_panel_slots; free a slot (delete_elements on " +
                     "a spare, or edit_circuits op move some other circuit elsewhere), or enlarge the panel by raising its " +
@@ -904,7 +904,7 @@ namespace ZallaNix.MCP.Tools
                 : "The panel still has free slots, so this is a compatibility problem, not capacity: ";
             // Mismatch uses a different error code from exhaustion, so a caller can tell the two
             // failures apart by code as well as by kind.
-            return new McpException(-32000,
+            return new McpException(McpErrorCodes.ServerError,
                 $"Could not {verb} panel {panelId} ('{panelName}'): {revitMessage}. " + lead +
                 "check that the panel's distribution system (voltage / phase / wires) matches " +
                 "the circuit's voltage and pole count — compare panelDistributionSystem and " +
@@ -1076,7 +1076,7 @@ namespace ZallaNix.MCP.Tools
             }
 
             if (devices.Count == 0)
-                return Fail(-32000, "CreateFailed",
+                return Fail(McpErrorCodes.ServerError, "CreateFailed",
                     $"Revit could not create a {systemType} circuit from the given device(s)" +
                     (string.IsNullOrEmpty(revitMessage) ? "" : ": " + revitMessage) +
                     ". Common causes: the devices' connector system types are mixed, or none has an unused " +
@@ -1117,7 +1117,7 @@ namespace ZallaNix.MCP.Tools
                     : JValue.CreateNull()
             };
 
-            return new McpException(-32003,
+            return new McpException(McpErrorCodes.StateConflict,
                 $"Cannot create a new {systemType} circuit: {devices.Count} of the device(s) are ALREADY on a " +
                 $"{systemType} circuit, so their connector is not free for a new one " +
                 $"[{string.Join("; ", detail)}]. {fix} " +

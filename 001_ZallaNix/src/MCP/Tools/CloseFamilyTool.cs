@@ -18,7 +18,7 @@ namespace ZallaNix.MCP.Tools
         {
             if (args == null)
             {
-                throw new McpException(-32602, "request is required.");
+                throw new McpException(McpErrorCodes.InvalidParams, "request is required.");
             }
 
             // Only an explicit true saves; a missing or null value closes without saving.
@@ -41,7 +41,7 @@ namespace ZallaNix.MCP.Tools
                 // An active document is refused here, before any write scope is opened.
                 if (activeDocument != null && familyDoc.Equals(activeDocument))
                 {
-                    throw new McpException(-32003,
+                    throw new McpException(McpErrorCodes.StateConflict,
                         $"Family '{documentTitle}' is the active document and cannot be closed via MCP. Switch the active view to a project first.",
                         new JObject { ["kind"] = "DocumentIsActive" });
                 }
@@ -50,7 +50,7 @@ namespace ZallaNix.MCP.Tools
                 // project gets the warning that saving would overwrite its source file.
                 if (save && fromProject)
                 {
-                    throw new McpException(-32602,
+                    throw new McpException(McpErrorCodes.InvalidParams,
                         $"Family '{documentTitle}' was opened from a project, so it has no .rfa of its own to save to" +
                         (string.IsNullOrEmpty(familyDoc.PathName)
                             ? ""
@@ -61,7 +61,7 @@ namespace ZallaNix.MCP.Tools
 
                 if (save && string.IsNullOrEmpty(pathName))
                 {
-                    throw new McpException(-32602,
+                    throw new McpException(McpErrorCodes.InvalidParams,
                         $"Family '{documentTitle}' has no file path (opened from a project), so it can't be saved to disk. To keep the changes, call manage_families op load_into_project first, then close with save=false.",
                         new JObject { ["kind"] = "FamilyHasNoPath" });
                 }
@@ -77,7 +77,7 @@ namespace ZallaNix.MCP.Tools
                     }
                     catch (Exception ex)
                     {
-                        throw new McpException(-32000,
+                        throw new McpException(McpErrorCodes.ServerError,
                             $"Failed to close family '{documentTitle}': {ex.Message}",
                             FamilyManagerCommon.WithIntercepted(guard, new JObject
                             {

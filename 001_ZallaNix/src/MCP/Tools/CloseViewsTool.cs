@@ -16,14 +16,14 @@ namespace ZallaNix.MCP.Tools {
     internal static class CloseViewsTool {
 
         public static Task<JToken> ExecuteAsync(JObject args) {
-            if (args == null) throw new McpException(-32602, "request is required.");
+            if (args == null) throw new McpException(McpErrorCodes.InvalidParams, "request is required.");
             List<long> ids = ArgParse.ReadIdList(args["viewIds"]);
             bool allButActive = args.Value<bool?>("allButActive") == true;
             // viewIds and allButActive exclude each other, and one of them must be given;
             // allButActive:false counts as not given.
-            if (ids.Count == 0 && !allButActive) throw new McpException(-32602,
+            if (ids.Count == 0 && !allButActive) throw new McpException(McpErrorCodes.InvalidParams,
                 "Pass viewIds, or allButActive:true.");
-            if (ids.Count > 0 && allButActive) throw new McpException(-32602,
+            if (ids.Count > 0 && allButActive) throw new McpException(McpErrorCodes.InvalidParams,
                 "Pass viewIds or allButActive:true, not both.");
 
             return RevitDispatcher.RunAsync(uiapp => {

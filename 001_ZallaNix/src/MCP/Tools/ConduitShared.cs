@@ -82,7 +82,7 @@ namespace ZallaNix.MCP.Tools
                                .Select(s => (double?)s).FirstOrDefault();
             if (hit.HasValue) return hit.Value;
 
-            throw new McpException(-32602,
+            throw new McpException(McpErrorCodes.InvalidParams,
                 Show(sizeFt) + " " + (mm ? "mm" : "in") + " is not a trade size of conduit type '" +
                 t.Name + "' (" + StandardOf(t) + "). Its sizes are " + (mm ? "(mm)" : "(in)") + ": " +
                 string.Join(", ", sizes.Select(Show)) + ".",
@@ -113,7 +113,7 @@ namespace ZallaNix.MCP.Tools
             {
                 var e = doc.GetElement(id.Value.MakeElementId()) as ConduitType;
                 if (e == null)
-                    throw new McpException(-32002,
+                    throw new McpException(McpErrorCodes.NotFound,
                         $"conduitTypeId {id.Value} is not a ConduitType (got {AnnotationShared.Describe(doc, id.Value)}). See list_conduit_types.",
                         new JObject { ["kind"] = "NotAConduitType" });
                 return e;
@@ -125,7 +125,7 @@ namespace ZallaNix.MCP.Tools
             var first = new FilteredElementCollector(doc).OfClass(typeof(ConduitType)).Cast<ConduitType>()
                 .FirstOrDefault();
             if (first == null)
-                throw new McpException(-32003, "The document has no conduit types.",
+                throw new McpException(McpErrorCodes.StateConflict, "The document has no conduit types.",
                     new JObject { ["kind"] = "NoConduitType" });
             return first;
         }
@@ -199,7 +199,7 @@ namespace ZallaNix.MCP.Tools
                     ConduitType alt = new FilteredElementCollector(doc)
                         .OfClass(typeof(ConduitType)).Cast<ConduitType>()
                         .FirstOrDefault(t => { try { return !t.IsWithFitting && StandardOf(t) == standard; } catch { return false; } });
-                    throw new McpException(-32003,
+                    throw new McpException(McpErrorCodes.StateConflict,
                         "The bends of conduit type '" + type.Name + "' cannot be swept: its bend family '" +
                         f.Symbol?.FamilyName + "' sets its own radius (Bend Radius is read-only). Sweeps need a conduit type WITHOUT fittings" +
                         (alt != null
@@ -252,7 +252,7 @@ namespace ZallaNix.MCP.Tools
                 {
                     McpUnits.ReportUnit lu = McpUnits.ForInput().Length;
                     string V(XYZ q) => FormattableString.Invariant($"({lu.ToReport(q.X)}, {lu.ToReport(q.Y)}, {lu.ToReport(q.Z)})");
-                    throw new McpException(-32602,
+                    throw new McpException(McpErrorCodes.InvalidParams,
                         $"The sweeps do not fit: leg {k} {V(pts[k])} → {V(pts[k + 1])} {lu.Symbol} is {LengthText(leg)} long, but the " +
                         LengthText(radiusFt) + "-radius bends at its ends need " + LengthText(trim) + " of it. Lengthen that leg or use a smaller bendRadius.",
                         new JObject { ["kind"] = "SweepDoesNotFit", ["leg"] = k });
@@ -316,7 +316,7 @@ namespace ZallaNix.MCP.Tools
     {
         public static Task<JToken> ExecuteAsync(JObject args)
         {
-            if (args == null) throw new McpException(-32602, "request is required.");
+            if (args == null) throw new McpException(McpErrorCodes.InvalidParams, "request is required.");
             // Standard sizes are returned only when asked for, which keeps the default listing
             // small.
             bool standardSizes = args.Value<bool?>("standardSizes") ?? false;
@@ -355,7 +355,7 @@ namespace ZallaNix.MCP.Tools
     {
         public static Task<JToken> ExecuteAsync(JObject args)
         {
-            if (args == null) throw new McpException(-32602, "request is required.");
+            if (args == null) throw new McpException(McpErrorCodes.InvalidParams, "request is required.");
 
             List<XYZ> points = MepCurveShared.ReadPoints(args["points"], "points");
             long? startElementId = args.Value<long?>("startElementId");
@@ -372,7 +372,7 @@ namespace ZallaNix.MCP.Tools
             // element is already a valid run.
             int provided = points.Count + (startElementId.HasValue ? 1 : 0) + (endElementId.HasValue ? 1 : 0);
             if (provided < 2)
-                throw new McpException(-32602, "A run needs at least 2 points in total (points, plus the start/end element's connector when given).");
+                throw new McpException(McpErrorCodes.InvalidParams, "A run needs at least 2 points in total (points, plus the start/end element's connector when given).");
 
             return RevitDispatcher.RunAsync<JToken>(uiapp =>
             {
@@ -398,7 +398,7 @@ namespace ZallaNix.MCP.Tools
                 List<XYZ> pts = MepCurveShared.RunVertices(points, startCon, endCon, level, offset);
                 // RunVertices may merge coincident points, so the count is checked again after
                 // resolving connectors and level.
-                if (pts.Count < 2) throw new McpException(-32602, "The points collapse to a single location; a conduit needs length.");
+                if (pts.Count < 2) throw new McpException(McpErrorCodes.InvalidParams, "The points collapse to a single location; a conduit needs length.");
                 // The fit check runs before the write scope opens. A refused sweep then leaves no
                 // half-drawn run behind.
                 if (bendRadius.HasValue) ConduitShared.CheckSweepsFit(pts, (double)bendRadius);

@@ -27,12 +27,12 @@ namespace ZallaNix.MCP.Tools
                 // empty list.
                 if (!required)
                     return null;
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     "curves is required: [{panelId, position?} | {instanceId}], in the order to draw them.",
                     new JObject { ["kind"] = "MissingField", ["field"] = "curves" });
             }
             if (!(specs is JArray arr))
-                throw new McpException(-32602, "curves must be an array of {panelId, position?} | {instanceId}.",
+                throw new McpException(McpErrorCodes.InvalidParams, "curves must be an array of {panelId, position?} | {instanceId}.",
                     new JObject { ["kind"] = "BadType", ["field"] = "curves" });
             var curves = new List<CoordinationGraphService.CurveRequest>();
             int i = 0;
@@ -40,18 +40,18 @@ namespace ZallaNix.MCP.Tools
             {
                 string where = string.Format("curves[{0}]: ", i++);
                 if (!(token is JObject o))
-                    throw new McpException(-32602, where + "must be an object {panelId, position?} or {instanceId}.",
+                    throw new McpException(McpErrorCodes.InvalidParams, where + "must be an object {panelId, position?} or {instanceId}.",
                         new JObject { ["kind"] = "BadType", ["field"] = "curves" });
                 long? panelId = (long?)o["panelId"];
                 long? instanceId = (long?)o["instanceId"];
                 string panelPosition = (string)o["position"];
                 // Equal HasValue means both or neither were given; exactly one is required.
                 if (panelId.HasValue == instanceId.HasValue)
-                    throw new McpException(-32602,
+                    throw new McpException(McpErrorCodes.InvalidParams,
                         where + "pass panelId (a panel's main or feeder OCP) or instanceId (a device's own breaker), exactly one.",
                         new JObject { ["kind"] = "ConflictingSelectors" });
                 if (instanceId.HasValue && !string.IsNullOrEmpty(panelPosition))
-                    throw new McpException(-32602, where + "position applies to panels; a device has one breaker.",
+                    throw new McpException(McpErrorCodes.InvalidParams, where + "position applies to panels; a device has one breaker.",
                         new JObject { ["kind"] = "BadArgument" });
                 // Order is kept, since curves are drawn in the order given; a panel's position is
                 // left unparsed here.
@@ -76,7 +76,7 @@ namespace ZallaNix.MCP.Tools
             var inst = doc.GetElement(id.MakeElementId()) as FamilyInstance;
             // -32002 marks a lookup failure, distinct from the -32602 argument errors.
             if (inst == null)
-                throw new McpException(-32002,
+                throw new McpException(McpErrorCodes.NotFound,
                     string.Format("{0} {1} is not a family instance in this document.", field, id),
                     new JObject { ["kind"] = "NotFound", ["field"] = field });
             return inst;
@@ -96,7 +96,7 @@ namespace ZallaNix.MCP.Tools
             var instanceId = (long?)args?["instanceId"];
             // viewId may be combined with either filter; only panel and device together conflict.
             if (panelId.HasValue && instanceId.HasValue)
-                throw new McpException(-32602, "Pass panelId or instanceId, not both.",
+                throw new McpException(McpErrorCodes.InvalidParams, "Pass panelId or instanceId, not both.",
                     new JObject { ["kind"] = "ConflictingSelectors" });
             var maxResults = ArgParse.ReadMaxResults(args, 50);
             return RevitDispatcher.RunAsync(uiapp =>
@@ -118,7 +118,7 @@ namespace ZallaNix.MCP.Tools
         {
             // Caught here because ReadCurves would report only curves as missing.
             if (args == null)
-                throw new McpException(-32602, "curves and location are required.",
+                throw new McpException(McpErrorCodes.InvalidParams, "curves and location are required.",
                     new JObject { ["kind"] = "MissingField" });
             var curves = CoordinationGraphToolsShared.ReadCurves(args, required: true);
             // Location is required for insert; edit reads it as optional.
@@ -139,7 +139,7 @@ namespace ZallaNix.MCP.Tools
                 else if (doc.ActiveView is ViewDrafting active)
                     view = active;
                 else
-                    throw new McpException(-32602,
+                    throw new McpException(McpErrorCodes.InvalidParams,
                         "viewId is required: the active view is not a drafting view, and coordination graphs are drawn on drafting views only (list_views viewType='DraftingView'; edit_views op create kind drafting makes one).",
                         new JObject { ["kind"] = "MissingField", ["field"] = "viewId" });
                 return CoordinationGraphService.Insert(ui, view, location, curves, title, subtitle, note);
@@ -158,7 +158,7 @@ namespace ZallaNix.MCP.Tools
             // Checked before anything else; without a graph id no other field matters.
             var graphId = (long?)args?["graphId"];
             if (!graphId.HasValue)
-                throw new McpException(-32602, "graphId is required (from list_coordination_graphs).",
+                throw new McpException(McpErrorCodes.InvalidParams, "graphId is required (from list_coordination_graphs).",
                     new JObject { ["kind"] = "MissingField", ["field"] = "graphId" });
             // Optional here: null means keep the current curves.
             var curves = CoordinationGraphToolsShared.ReadCurves(args, required: false);
@@ -168,7 +168,7 @@ namespace ZallaNix.MCP.Tools
             var location = ArgParse.ReadPoint(args["location"], "location", false, 0d, true);
             // Null means "unchanged", so an empty string title is a real change, e.g. clearing it.
             if (curves == null && title == null && subtitle == null && note == null && location == null)
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     "Provide at least one change: curves, title, subtitle, note or location. To redraw a graph unchanged, use op redraw.",
                     new JObject { ["kind"] = "MissingField" });
             return RevitDispatcher.RunAsync(uiapp =>

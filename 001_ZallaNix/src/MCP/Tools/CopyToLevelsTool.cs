@@ -25,14 +25,14 @@ namespace ZallaNix.MCP.Tools
         /// </summary>
         public static Task<JToken> ExecuteAsync(JObject args)
         {
-            if (args == null) throw new McpException(-32602, "request is required.", null);
+            if (args == null) throw new McpException(McpErrorCodes.InvalidParams, "request is required.", null);
 
             // Duplicate ids are dropped so each element is copied once per level and
             // requestedCount reflects distinct ids.
             var requestedIds = ArgParse.RequireElementIds(args, "elementIds").Distinct().ToList();
 
             var target = args["targetLevels"] as JArray
-                         ?? throw new McpException(-32602, "targetLevels is required (a list of Level ElementIds, Int64).", null);
+                         ?? throw new McpException(McpErrorCodes.InvalidParams, "targetLevels is required (a list of Level ElementIds, Int64).", null);
             var targetLevelIds = new List<long>();
             foreach (var tok in target)
             {
@@ -41,12 +41,12 @@ namespace ZallaNix.MCP.Tools
                 if (tok is JValue jv && jv.Value is long l) { targetLevelIds.Add(l); continue; }
                 if (tok is JValue jv2 && jv2.Value is int i) { targetLevelIds.Add(i); continue; }
                 if (long.TryParse(tok?.ToString(), out var parsed)) { targetLevelIds.Add(parsed); continue; }
-                throw new McpException(-32002,
+                throw new McpException(McpErrorCodes.NotFound,
                     $"targetLevels entry '{tok}' is not a Level ElementId (Int64).",
                     new JObject { ["kind"] = "NotALevel" });
             }
             // An empty list is refused here rather than producing a run with no results.
-            if (targetLevelIds.Count == 0) throw new McpException(-32602, "targetLevels must contain at least one Level ElementId.", null);
+            if (targetLevelIds.Count == 0) throw new McpException(McpErrorCodes.InvalidParams, "targetLevels must contain at least one Level ElementId.", null);
 
             var sourceLevelId = args.Value<long?>("sourceLevelId");
             // stopOnError defaults to true, so by default one bad level undoes every level.
@@ -59,7 +59,7 @@ namespace ZallaNix.MCP.Tools
 
                 TransformHelpers.SplitFoundNotFound(doc, requestedIds, out var found, out var notFound);
                 if (found.Count == 0)
-                    throw new McpException(-32602, "None of the requested elementIds resolved in the target document; nothing to copy.",
+                    throw new McpException(McpErrorCodes.InvalidParams, "None of the requested elementIds resolved in the target document; nothing to copy.",
                         new JObject { ["kind"] = "NoElements" });
 
                 // Every offset is measured from this level's elevation; a copy to the source level
@@ -103,7 +103,7 @@ namespace ZallaNix.MCP.Tools
                     // Refuses the whole request before any transaction starts, so nothing is
                     // created when any element would leave its host.
                     if (offHostArrivals.Count > 0)
-                        throw new McpException(-32602,
+                        throw new McpException(McpErrorCodes.InvalidParams,
                             $"{offHostArrivals.Count} of {found.Count} element(s) are FACE-HOSTED on a face the level offset leaves (a floor or ceiling, " +
                             "not a wall): each copy would stay hosted to the source level's face with its geometry on the " +
                             "target level, which then has to be repaired by hand. NOTHING was " +
@@ -131,7 +131,7 @@ namespace ZallaNix.MCP.Tools
                             // An unknown level throws inside the try, so it becomes a per-level
                             // error row and follows stopOnError like any other failure.
                             var level = TransformHelpers.ResolveLevel(doc, levelId)
-                                        ?? throw new McpException(-32602, $"targetLevels[{ix}] {levelId} is not a Level in this document.", null);
+                                        ?? throw new McpException(McpErrorCodes.InvalidParams, $"targetLevels[{ix}] {levelId} is not a Level in this document.", null);
                             var dzOne = level.Elevation - sourceElevation;
 
                             List<ElementId> created;

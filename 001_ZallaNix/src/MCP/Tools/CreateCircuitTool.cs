@@ -116,7 +116,7 @@ namespace ZallaNix.MCP.Tools
                             if (panelId.HasValue)
                             {
                                 if (doc.GetElement(panelId.Value.MakeElementId()) is not FamilyInstance panel)
-                                    throw CircuitToolsShared.Fail(-32002, "InvalidPanel",
+                                    throw CircuitToolsShared.Fail(McpErrorCodes.NotFound, "InvalidPanel",
                                         $"panelId {panelId.Value} is not electrical equipment (expected a FamilyInstance panel).");
                                 try
                                 {
@@ -160,7 +160,7 @@ namespace ZallaNix.MCP.Tools
                     catch (System.Exception ex)
                     {
                         try { group.RollBack(); } catch { }
-                        throw new McpException(-32000, "Create circuit failed: " + ex.Message,
+                        throw new McpException(McpErrorCodes.ServerError, "Create circuit failed: " + ex.Message,
                             new JObject { ["kind"] = "RevitApiFailed", });
                     }
                 }

@@ -71,7 +71,7 @@ internal static class CreateFamilyFromTemplateTool
                     // another spelling of the same path will not match here.
                     if (open is not null && open.IsValidObject
                         && string.Equals(open.PathName, savePath, System.StringComparison.OrdinalIgnoreCase))
-                        throw new McpException(-32003,
+                        throw new McpException(McpErrorCodes.StateConflict,
                             $"'{savePath}' is open in Revit ('{open.Title}'), so it cannot be overwritten. Close it first.",
                             new JObject { ["kind"] = "FileOpen" });
                 }
@@ -84,7 +84,7 @@ internal static class CreateFamilyFromTemplateTool
             if (!string.IsNullOrEmpty(dir) && !Directory.Exists(dir))
             {
                 try { Directory.CreateDirectory(dir); }
-                catch (Exception ex) { throw new McpException(-32000, $"Could not create folder '{dir}': {ex.Message}", new JObject { ["kind"] = "CreateFolderFailed" }); }
+                catch (Exception ex) { throw new McpException(McpErrorCodes.ServerError, $"Could not create folder '{dir}': {ex.Message}", new JObject { ["kind"] = "CreateFolderFailed" }); }
             }
 
             // Started before NewFamilyDocument so warnings from creating, categorising and saving
@@ -95,12 +95,12 @@ internal static class CreateFamilyFromTemplateTool
             try { doc = app.NewFamilyDocument(tplPath); }
             catch (Exception ex)
             {
-                throw new McpException(-32000,
+                throw new McpException(McpErrorCodes.ServerError,
                     $"Revit could not start a family from '{tplPath}': {ex.Message} (a template authored in a newer Revit, or not a family template).",
                     FamilyManagerCommon.WithIntercepted(scope, new JObject { ["kind"] = "TemplateFailed" }));
             }
             if (doc is null || !doc.IsFamilyDocument)
-                throw new McpException(-32000, $"Revit returned no family document for '{tplPath}'.",
+                throw new McpException(McpErrorCodes.ServerError, $"Revit returned no family document for '{tplPath}'.",
                     FamilyManagerCommon.WithIntercepted(scope, new JObject { ["kind"] = "RevitReturnedNothing" }));
 
             // An optional category replaces the one the template carries.
@@ -144,7 +144,7 @@ internal static class CreateFamilyFromTemplateTool
                 catch (Exception ex)
                 {
                     try { doc.Close(false); } catch { /* best-effort */ }
-                    throw new McpException(-32003,
+                    throw new McpException(McpErrorCodes.StateConflict,
                         $"Revit would not make this family a {cat.Name} family: {ex.Message} (a family can only move between model categories, or between annotation categories).",
                         FamilyManagerCommon.WithIntercepted(scope, new JObject { ["kind"] = "CategoryRejected" }));
                 }
@@ -156,7 +156,7 @@ internal static class CreateFamilyFromTemplateTool
             catch (Exception ex)
             {
                 try { doc.Close(false); } catch { /* best-effort */ }
-                throw new McpException(-32000, $"Revit could not save the new family to '{savePath}': {ex.Message}",
+                throw new McpException(McpErrorCodes.ServerError, $"Revit could not save the new family to '{savePath}': {ex.Message}",
                     FamilyManagerCommon.WithIntercepted(scope, new JObject { ["kind"] = "SaveFailed" }));
             }
 
@@ -206,7 +206,7 @@ internal static class CreateFamilyFromTemplateTool
         }
 
         if (string.IsNullOrWhiteSpace(templateRoot) || !Directory.Exists(templateRoot))
-            throw new McpException(-32003,
+            throw new McpException(McpErrorCodes.StateConflict,
                 $"Revit's {what} folder is not set or does not exist ('{templateRoot}'), so '{template}' cannot be looked up. Pass the template's absolute path.",
                 new JObject { ["kind"] = "NoTemplateFolder" });
 
@@ -216,7 +216,7 @@ internal static class CreateFamilyFromTemplateTool
         // The search includes subfolders, so a name can match in more than one place. Those cases
         // are rejected below as ambiguous.
         try { all = Directory.GetFiles(templateRoot, "*" + ext, SearchOption.AllDirectories); }
-        catch (Exception ex) { throw new McpException(-32000, $"Could not read the template folder '{templateRoot}': {ex.Message}", new JObject { ["kind"] = "TemplateFolderUnreadable" }); }
+        catch (Exception ex) { throw new McpException(McpErrorCodes.ServerError, $"Could not read the template folder '{templateRoot}': {ex.Message}", new JObject { ["kind"] = "TemplateFolderUnreadable" }); }
 
         // A name with folders in it is tried under the template folder first, before falling back
         // to the bare file name

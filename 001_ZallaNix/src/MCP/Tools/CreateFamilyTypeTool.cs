@@ -94,7 +94,7 @@ namespace ZallaNix.MCP.Tools
                         FamilyType created = FamilyManagerCommon.TypeList(famDoc)
                             .FirstOrDefault(t => string.Equals(FamilyManagerCommon.NameOf(t), name, StringComparison.Ordinal));
                         if (created == null)
-                            throw new McpException(-32000,
+                            throw new McpException(McpErrorCodes.ServerError,
                                 "Revit reported no family type named '" + name + "' after creating it.",
                                 new JObject { ["kind"] = "RevitReturnedNothing" });
 
@@ -129,7 +129,7 @@ namespace ZallaNix.MCP.Tools
                     catch (Exception e)
                     {
                         try { group.RollBack(); } catch { }
-                        throw new McpException(-32000,
+                        throw new McpException(McpErrorCodes.ServerError,
                             "Could not create family type '" + name + "': " + e.Message,
                             new JObject { ["kind"] = "RevitApiFailed" });
                     }

@@ -24,11 +24,11 @@ namespace ZallaNix.MCP.Tools
             // This argument check runs before the unsupported-masking refusal, so a caller gets
             // the more specific argument error first.
             if (masking && fillType != null)
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     "fillType does not apply to a masking region (it has no fill pattern).",
                     new JObject { ["kind"] = "ArgumentNotApplicable" });
             if (masking)
-                throw new McpException(-32003,
+                throw new McpException(McpErrorCodes.StateConflict,
                     "Masking regions can be created over MCP from Revit 2024 on (the API call does not exist before that).",
                     new JObject { ["kind"] = "NotSupportedInThisRevit" });
 
@@ -59,7 +59,7 @@ namespace ZallaNix.MCP.Tools
                         try { region = FilledRegion.Create(doc, typeId, view.Id, loops); }
                         catch (Exception ex)
                         {
-                            throw new McpException(-32003,
+                            throw new McpException(McpErrorCodes.StateConflict,
                                 $"Revit refused the boundary: {ex.Message} Each loop must be closed and not cross itself or another loop (an inner loop is a hole), and view '{view.Name}' must accept filled regions.",
                                 new JObject { ["kind"] = "BadBoundary" });
                         }
@@ -85,7 +85,7 @@ namespace ZallaNix.MCP.Tools
         private static CurveLoop Loop(JObject o, string name)
         {
             if (o == null)
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     $"{name} must be an object with `points` or `center` + `radius`.", null);
             var loop = new CurveLoop();
             if (o["points"] is JArray pts)
@@ -93,7 +93,7 @@ namespace ZallaNix.MCP.Tools
                 // Fewer than three corners cannot enclose an area, and this check runs before the
                 // duplicate end is removed.
                 if (pts.Count < 3)
-                    throw new McpException(-32602,
+                    throw new McpException(McpErrorCodes.InvalidParams,
                         $"{name}.points needs at least 3 corners.", null);
                 var ps = pts.Select((t, k) => FamilyDrawingShared.Pt(t, $"{name}.points[{k}]")).ToList();
                 // A closing corner that repeats the first is dropped, so the wrap-around edge
@@ -109,7 +109,7 @@ namespace ZallaNix.MCP.Tools
                     // Two equal consecutive corners would give a zero-length line, which
                     // Line.CreateBound rejects, so the bad index is reported up front.
                     if (from.IsAlmostEqualTo(to))
-                        throw new McpException(-32602,
+                        throw new McpException(McpErrorCodes.InvalidParams,
                             $"{name}.points[{k}] repeats the next point.", null);
                     loop.Append(Line.CreateBound(from, to));
                 }
@@ -125,13 +125,13 @@ namespace ZallaNix.MCP.Tools
             if (o["segments"] is JArray segs)
             {
                 if (segs.Count == 0)
-                    throw new McpException(-32602,
+                    throw new McpException(McpErrorCodes.InvalidParams,
                         $"{name}.segments is empty.", null);
                 for (var k = 0; k < segs.Count; k++)
                 {
                     var segName = $"{name}.segments[{k}]";
                     if (!(segs[k] is JObject sg))
-                        throw new McpException(-32602, $"{segName} must be an object.", null);
+                        throw new McpException(McpErrorCodes.InvalidParams, $"{segName} must be an object.", null);
                     foreach (var curve in Segment(sg, segName, segs.Count))
                     {
                         // CurveLoop.Append throws when a curve does not start where the previous
@@ -139,7 +139,7 @@ namespace ZallaNix.MCP.Tools
                         try { loop.Append(curve); }
                         catch (Autodesk.Revit.Exceptions.ArgumentException)
                         {
-                            throw new McpException(-32602,
+                            throw new McpException(McpErrorCodes.InvalidParams,
                                 $"{segName} does not start where the previous segment ended.",
                                 new JObject { ["kind"] = "BadBoundary" });
                         }
@@ -148,12 +148,12 @@ namespace ZallaNix.MCP.Tools
                 // Each segment may join its neighbour and the loop still be open if the last end
                 // misses the first start.
                 if (loop.IsOpen())
-                    throw new McpException(-32602,
+                    throw new McpException(McpErrorCodes.InvalidParams,
                         $"{name}.segments do not close: each segment must start where the previous one ended, and the last end where the first starts.",
                         new JObject { ["kind"] = "BadBoundary" });
                 return loop;
             }
-            throw new McpException(-32602,
+            throw new McpException(McpErrorCodes.InvalidParams,
                 $"{name} must have `points` (polygon corners, closed for you), `center` + `radius` (circle), or `segments` (lines and arcs end to end, as describe_family_graphics reports a loop with arcs).", null);
         }
 
@@ -175,7 +175,7 @@ namespace ZallaNix.MCP.Tools
                         FamilyDrawingShared.Pt(s["end"], name + ".end")) };
                 case "arc":
                     if (s["through"] == null)
-                        throw new McpException(-32602,
+                        throw new McpException(McpErrorCodes.InvalidParams,
                             name + ": an arc segment needs start, end and through (a point on the arc).", null);
                     return new Curve[] { Arc.Create(
                         FamilyDrawingShared.Pt(s["start"], name + ".start"),
@@ -185,13 +185,13 @@ namespace ZallaNix.MCP.Tools
                     // A circle is already a whole closed loop, so it is only accepted as the
                     // single segment of its loop.
                     if (segmentCount != 1)
-                        throw new McpException(-32602,
+                        throw new McpException(McpErrorCodes.InvalidParams,
                             name + ": a circle is a whole loop; it cannot share a loop with other segments.", null);
                     return FamilyDrawingShared.Circle(
                         FamilyDrawingShared.Pt(s["center"], name + ".center"),
                         FamilyDrawingShared.Positive(s, "radius", name));
                 default:
-                    throw new McpException(-32602,
+                    throw new McpException(McpErrorCodes.InvalidParams,
                         name + ": shape '" + shape + "' cannot be drawn here; a filled region boundary takes line, arc and circle segments.",
                         new JObject { ["kind"] = "UnsupportedSegment" });
             }
@@ -209,7 +209,7 @@ namespace ZallaNix.MCP.Tools
                 if (doc2 != null && doc2 != ElementId.InvalidElementId) return doc2;
                 var first = types.FirstOrDefault()?.Id;
                 if (first == null)
-                    throw new McpException(-32003,
+                    throw new McpException(McpErrorCodes.StateConflict,
                         $"'{doc.Title}' has no filled region types.",
                         new JObject { ["kind"] = "NoFillTypes" });
                 return first;
@@ -222,7 +222,7 @@ namespace ZallaNix.MCP.Tools
             var match = types.FirstOrDefault(t => string.Equals(t.Name, fillType.Trim(),
                 StringComparison.OrdinalIgnoreCase));
             if (match?.Id == null)
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     $"fillType '{fillType}' is not a filled region type here. Available: {string.Join(", ", types.Select(t => t.Name).OrderBy(s => s))}.",
                     new JObject { ["kind"] = "FillTypeNotFound" });
             return match.Id;

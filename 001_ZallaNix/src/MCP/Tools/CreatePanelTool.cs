@@ -31,9 +31,9 @@ namespace ZallaNix.MCP.Tools
         {
             // A null request is rejected here, so the reads below can call args directly without a
             // null check.
-            if (args == null) throw new McpException(-32602, "request is required.");
+            if (args == null) throw new McpException(McpErrorCodes.InvalidParams, "request is required.");
             long symbolId = args.Value<long?>("symbolId")
-                ?? throw new McpException(-32602, "symbolId is required (a FamilySymbol id — discover with list_family_symbols).");
+                ?? throw new McpException(McpErrorCodes.InvalidParams, "symbolId is required (a FamilySymbol id — discover with list_family_symbols).");
             string panelName = args.Value<string>("panelName");
             long? distributionSystemId = args.Value<long?>("distributionSystemId");
             long? secondaryDistributionSystemId = args.Value<long?>("secondaryDistributionSystemId");
@@ -41,11 +41,11 @@ namespace ZallaNix.MCP.Tools
             // Zero and negative values are refused before Revit is touched; an absent value falls
             // through to the inherited or family default.
             if (maxSinglePoleBreakers.HasValue && maxSinglePoleBreakers.Value < 1)
-                throw new McpException(-32602, $"maxSinglePoleBreakers must be at least 1 (got {maxSinglePoleBreakers.Value}).");
+                throw new McpException(McpErrorCodes.InvalidParams, $"maxSinglePoleBreakers must be at least 1 (got {maxSinglePoleBreakers.Value}).");
             // The level is required, with no fallback, so equipment is never placed on a level the
             // caller did not choose.
             long levelId = args.Value<long?>("levelId")
-                ?? throw new McpException(-32602, "levelId is required (a Level id to place the equipment on). " +
+                ?? throw new McpException(McpErrorCodes.InvalidParams, "levelId is required (a Level id to place the equipment on). " +
                     "Discover levels by querying categories=[\"OST_Levels\"]. There is no default level — DorleRa's \"DM Electrical Equipment\" fallback is not used by this tool.");
 
             // Everything below runs on Revit's thread through the dispatcher; argument checks stay
@@ -59,13 +59,13 @@ namespace ZallaNix.MCP.Tools
                     // The element is fetched a second time only to name its actual type in the
                     // error message.
                     FamilySymbol symbol = doc.GetElement(symbolId.MakeElementId()) as FamilySymbol
-                        ?? throw new McpException(-32002, $"symbolId {symbolId} is not a FamilySymbol " +
+                        ?? throw new McpException(McpErrorCodes.NotFound, $"symbolId {symbolId} is not a FamilySymbol " +
                             $"(got {doc.GetElement(symbolId.MakeElementId())?.GetType().Name ?? "no such element"}). " +
                             "Use list_family_symbols to find the model family/type to create.",
                             new JObject { ["kind"] = "NotAFamilySymbol" });
 
                     Level level = doc.GetElement(levelId.MakeElementId()) as Level
-                        ?? throw new McpException(-32002, $"levelId {levelId} is not a Level " +
+                        ?? throw new McpException(McpErrorCodes.NotFound, $"levelId {levelId} is not a Level " +
                             $"(got {doc.GetElement(levelId.MakeElementId())?.GetType().Name ?? "no such element"}). " +
                             "Discover levels by querying categories=[\"OST_Levels\"].",
                             new JObject { ["kind"] = "NotALevel" });
@@ -120,7 +120,7 @@ namespace ZallaNix.MCP.Tools
                                     // A null or dead instance throws inside the group, so the
                                     // rollback below removes anything partly created.
                                     if (device == null || !device.IsValidObject)
-                                        throw new McpException(-32000, $"Revit could not create an instance of '{symbol.FamilyName}:{symbol.Name}'.",
+                                        throw new McpException(McpErrorCodes.ServerError, $"Revit could not create an instance of '{symbol.FamilyName}:{symbol.Name}'.",
                                             new JObject { ["kind"] = "RevitReturnedNothing" });
                                     scope.Commit(trans, "Create equipment");
                                 }
@@ -224,7 +224,7 @@ namespace ZallaNix.MCP.Tools
                                 // Any other exception is turned into an McpException so the caller
                                 // always gets a coded error with a kind.
                                 try { tg.RollBack(); } catch { }
-                                throw new McpException(-32000, "Create panel failed: " + ex.Message,
+                                throw new McpException(McpErrorCodes.ServerError, "Create panel failed: " + ex.Message,
                                     new JObject { ["kind"] = "RevitApiFailed" });
                             }
                         }
@@ -267,7 +267,7 @@ namespace ZallaNix.MCP.Tools
             // throws before anything is written.
             if (!id.HasValue) return null;
             if (!(doc.GetElement(id.Value.MakeElementId()) is DistributionSysType ds))
-                throw new McpException(-32002,
+                throw new McpException(McpErrorCodes.NotFound,
                     $"{argName} {id.Value} is not a DistributionSysType " +
                     $"(got {doc.GetElement(id.Value.MakeElementId())?.GetType().Name ?? "no such element"}). " +
                     "Call list_distribution_systems to find a valid id (it also reports each system's voltage/phase/wires).",

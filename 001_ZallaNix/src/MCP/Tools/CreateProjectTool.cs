@@ -74,14 +74,14 @@ namespace ZallaNix.MCP.Tools
 				catch (Autodesk.Revit.Exceptions.ApplicationException appEx)
 				{
 					throw new McpException(
-						-32000,
+						McpErrorCodes.ServerError,
 						"Revit could not create a project from '" + resolvedTemplate + "': " + appEx.Message,
 						new JObject { ["kind"] = "CreateFailed" });
 				}
 
 				if (document == null)
 				{
-					throw new McpException(-32000, "Revit returned no document for template '" + resolvedTemplate + "'.", new JObject { ["kind"] = "RevitReturnedNothing" });
+					throw new McpException(McpErrorCodes.ServerError, "Revit returned no document for template '" + resolvedTemplate + "'.", new JObject { ["kind"] = "RevitReturnedNothing" });
 				}
 
 				try
@@ -108,7 +108,7 @@ namespace ZallaNix.MCP.Tools
 				{
 					try { document.Close(false); } catch { }
 					throw new McpException(
-						-32000,
+						McpErrorCodes.ServerError,
 						"The project was created but could not be saved to '" + filePath + "', so it was closed again: " + saveEx.Message,
 						new JObject { ["kind"] = "SaveFailed" });
 				}

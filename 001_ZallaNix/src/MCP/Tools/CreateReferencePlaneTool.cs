@@ -39,13 +39,13 @@ namespace ZallaNix.MCP.Tools
                         created.Add(FamilyDrawingShared.Item("planes", index, () =>
                         {
                             if (!(items[index] is JObject o))
-                                throw new McpException(-32602, "must be an object.", null);
+                                throw new McpException(McpErrorCodes.InvalidParams, "must be an object.", null);
                             var x = FamilyDrawingShared.Len(o, "x");
                             var y = FamilyDrawingShared.Len(o, "y");
                             // Exactly one of x, y, or from/to must be present; `from` or `to`
                             // alone still counts as that form and then fails in Pt.
                             if ((x != null ? 1 : 0) + (y != null ? 1 : 0) + (o["from"] != null || o["to"] != null ? 1 : 0) != 1)
-                                throw new McpException(-32602,
+                                throw new McpException(McpErrorCodes.InvalidParams,
                                     "pass exactly one of `x` (a vertical plane at that x), `y` (a horizontal plane at that y), or `from` + `to`.", null);
                             var rangeFrom = FamilyDrawingShared.Len(o, "rangeFrom") ?? lo;
                             var rangeTo = FamilyDrawingShared.Len(o, "rangeTo") ?? hi;
@@ -68,7 +68,7 @@ namespace ZallaNix.MCP.Tools
                                 to = FamilyDrawingShared.Pt(o["to"], "to");
                             }
                             if (from.IsAlmostEqualTo(to))
-                                throw new McpException(-32602,
+                                throw new McpException(McpErrorCodes.InvalidParams,
                                     "the plane's two ends coincide.", null);
                             // The plane's cut vector is Z, so every plane here is perpendicular to
                             // the XY plane of the view.
@@ -125,7 +125,7 @@ namespace ZallaNix.MCP.Tools
         {
             var p = rp.get_Parameter(BuiltInParameter.ELEM_REFERENCE_NAME);
             if (p == null)
-                throw new McpException(-32003,
+                throw new McpException(McpErrorCodes.StateConflict,
                     "This plane has no Is Reference parameter.", new JObject { ["kind"] = "NoIsReference" });
             if (values == null)
             {
@@ -143,7 +143,7 @@ namespace ZallaNix.MCP.Tools
                 p.Set(keep);
             }
             if (!values.TryGetValue(LabelKey(want), out var v))
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     $"isReference '{want}' is not a value Revit offers. Use one of the labels describe_family_graphics reports, e.g. \"Not a Reference\", \"Weak Reference\", \"Strong Reference\", \"Left\", \"Center (Left/Right)\", \"Right\", \"Top\", \"Bottom\".",
                     new JObject { ["kind"] = "BadIsReference" });
             p.Set(v);

@@ -40,10 +40,10 @@ namespace ZallaNix.MCP.Tools
         /// </summary>
         public static Task<JToken> ExecuteAsync(JObject args)
         {
-            if (args == null) throw new McpException(-32602, "request is required.");
+            if (args == null) throw new McpException(McpErrorCodes.InvalidParams, "request is required.");
             var items = args["clouds"] as JArray;
-            if (items == null || items.Count == 0) throw new McpException(-32602, "clouds is required: [{viewId, revisionId?, region | points | aroundElementIds}, ...].");
-            if (items.Count > MAX_CLOUDS) throw new McpException(-32602, "clouds: at most " + MAX_CLOUDS + " per call.");
+            if (items == null || items.Count == 0) throw new McpException(McpErrorCodes.InvalidParams, "clouds is required: [{viewId, revisionId?, region | points | aroundElementIds}, ...].");
+            if (items.Count > MAX_CLOUDS) throw new McpException(McpErrorCodes.InvalidParams, "clouds: at most " + MAX_CLOUDS + " per call.");
             var defaultRevisionId = args.Value<long?>("revisionId");
             return RevitDispatcher.RunAsync<JToken>(uiapp =>
             {
@@ -63,7 +63,7 @@ namespace ZallaNix.MCP.Tools
                         .Where(r => r != null && !r.Issued)
                         .OrderBy(r => r.SequenceNumber).LastOrDefault();
                     return defaultRevision
-                        ?? throw new McpException(-32003, "The project has no revision that is not issued, and a revision cloud needs one. Create one with edit_sheets op revisions, or pass revisionId.",
+                        ?? throw new McpException(McpErrorCodes.StateConflict, "The project has no revision that is not issued, and a revision cloud needs one. Create one with edit_sheets op revisions, or pass revisionId.",
                                new JObject { ["kind"] = "NoOpenRevision" });
                 }
                 // Resolved and validated first, so a wrong view or revision in a
@@ -71,19 +71,19 @@ namespace ZallaNix.MCP.Tools
                 var plans = items.Select((t, i) =>
                 {
                     var where = "clouds[" + i + "]";
-                    var o = t as JObject ?? throw new McpException(-32602, where + " must be an object.");
+                    var o = t as JObject ?? throw new McpException(McpErrorCodes.InvalidParams, where + " must be an object.");
                     // Without viewId, the active view is used; if there is none, the call fails.
-                    var viewId = o.Value<long?>("viewId") ?? (uidoc.ActiveView ?? throw new McpException(-32602, where + ".viewId is required (there is no active view).")).Id.GetIdValue();
+                    var viewId = o.Value<long?>("viewId") ?? (uidoc.ActiveView ?? throw new McpException(McpErrorCodes.InvalidParams, where + ".viewId is required (there is no active view).")).Id.GetIdValue();
                     var view = ViewToolsShared.RequireView(doc, viewId, where + ".viewId");
                     // These view kinds take no clouds, so they are rejected before any drawing
                     // starts.
                     if (view is View3D || view is ViewSchedule || view.ViewType == ViewType.ProjectBrowser || view.ViewType == ViewType.SystemBrowser)
-                        throw new McpException(-32602, where + ": revision clouds cannot be drawn in '" + view.Name + "' (" + view.ViewType + "). Use a plan, section, elevation, drafting view or sheet.",
+                        throw new McpException(McpErrorCodes.InvalidParams, where + ": revision clouds cannot be drawn in '" + view.Name + "' (" + view.ViewType + "). Use a plan, section, elevation, drafting view or sheet.",
                             new JObject { ["kind"] = "ViewTakesNoClouds", ["viewId"] = viewId });
                     // An explicit per-item revisionId overrides the call-level one; Issued is
                     // checked on both.
                     var revision = o["revisionId"] != null ? SheetShared.RequireRevision(doc, o.Value<long>("revisionId"), where + ".revisionId") : DefaultRevision();
-                    if (revision.Issued) throw new McpException(-32003,
+                    if (revision.Issued) throw new McpException(McpErrorCodes.StateConflict,
                         where + ": revision " + revision.SequenceNumber + " ('" + revision.Description + "') is issued, and Revit adds no clouds to an issued revision. Pass another revisionId, or un-issue it with edit_sheets op revisions issued:false.",
                         new JObject { ["kind"] = "RevisionIssued", ["revisionId"] = revision.Id.GetIdValue() });
                     return (view, revision, curves: CloudCurves(doc, view, o, where));
@@ -98,7 +98,7 @@ namespace ZallaNix.MCP.Tools
                         // Any Revit refusal is rethrown as McpException, so the write scope sees a
                         // failure and none of the clouds from this call remain.
                         try { cloud = RevisionCloud.Create(doc, view, rev.Id, curves); }
-                        catch (Exception e) { throw new McpException(-32000, "clouds[" + i + "]: Revit refused the cloud in '" + view.Name + "': " + e.Message + " Nothing was created.",
+                        catch (Exception e) { throw new McpException(McpErrorCodes.ServerError, "clouds[" + i + "]: Revit refused the cloud in '" + view.Name + "': " + e.Message + " Nothing was created.",
                                 new JObject { ["kind"] = "CloudRefused", ["viewId"] = view.Id.GetIdValue() }); }
                         var done = new JObject
                         {
@@ -140,7 +140,7 @@ namespace ZallaNix.MCP.Tools
             // An empty points array or an empty id list counts as not given, so passing one of
             // those alongside another source still counts as one.
             if ((region != null ? 1 : 0) + (pts != null && pts.Count > 0 ? 1 : 0) + (around.Count > 0 ? 1 : 0) != 1)
-                throw new McpException(-32602, where + ": pass exactly one of region, points or aroundElementIds.");
+                throw new McpException(McpErrorCodes.InvalidParams, where + ": pass exactly one of region, points or aroundElementIds.");
             var plane = new Plane2 { origin = view.Origin, right = view.RightDirection, up = view.UpDirection };
             // The corners, in the plane's u/v coordinates.
             var uv = new List<(double u, double v)>();
@@ -148,7 +148,7 @@ namespace ZallaNix.MCP.Tools
             {
                 // Fewer than 3 points cannot enclose an area; duplicate points are allowed here
                 // and removed later by the tolerance check.
-                if (pts.Count < 3) throw new McpException(-32602, where + ".points: at least 3 points.");
+                if (pts.Count < 3) throw new McpException(McpErrorCodes.InvalidParams, where + ".points: at least 3 points.");
                 for (int i = 0; i < pts.Count; i++) uv.Add(Uv(ReadPlanePoint(pts[i], where + ".points[" + i + "]", plane), plane));
             }
             else
@@ -166,7 +166,7 @@ namespace ZallaNix.MCP.Tools
                 {
                     TransformHelpers.SplitFoundNotFound(doc, around, out var ids, out var notFound);
                     if (notFound.Count > 0)
-                        throw new McpException(-32602, where + ".aroundElementIds: " + string.Join(", ", notFound) + " not found.", new JObject { ["kind"] = "NotFound" });
+                        throw new McpException(McpErrorCodes.InvalidParams, where + ".aroundElementIds: " + string.Join(", ", notFound) + " not found.", new JObject { ["kind"] = "NotFound" });
                     foreach (var id in ids)
                     {
                         BoundingBoxXYZ box = null;
@@ -187,7 +187,7 @@ namespace ZallaNix.MCP.Tools
                     }
                     // Reached only when every found element lacked a bounding box.
                     if (r.minU == double.MaxValue)
-                        throw new McpException(-32602, where + ".aroundElementIds: none of them has a size in this view.", new JObject { ["kind"] = "NothingToCloud" });
+                        throw new McpException(McpErrorCodes.InvalidParams, where + ".aroundElementIds: none of them has a size in this view.", new JObject { ["kind"] = "NothingToCloud" });
                     // Default margin: a quarter inch on paper at the view's scale.
                     int scale = 1;
                     // Sheets are drawn at 1:1, so their margin stays a quarter inch. For a view at
@@ -195,7 +195,7 @@ namespace ZallaNix.MCP.Tools
                     if (!(view is ViewSheet)) { try { scale = Math.Max(1, view.Scale); } catch { } }
                     // ReadNamedLength returns a length in feet, the same unit as the default.
                     margin = ArgParse.ReadNamedLength(o, "margin") ?? 0.25 / 12.0 * scale;
-                    if (margin < 0) throw new McpException(-32602, where + ".margin (marginFeet / marginMeters) cannot be negative.");
+                    if (margin < 0) throw new McpException(McpErrorCodes.InvalidParams, where + ".margin (marginFeet / marginMeters) cannot be negative.");
                 }
                 // For region, margin stays 0, so the rectangle is exactly the two projected
                 // corners.
@@ -203,7 +203,7 @@ namespace ZallaNix.MCP.Tools
                 // Depth is lost in projection, so two corners that differ only along the view
                 // direction give zero width or height.
                 if (r.maxU - r.minU < TOL || r.maxV - r.minV < TOL)
-                    throw new McpException(-32602, where + ": the rectangle has no area in this view's plane (for a section or elevation, the corners must differ across the view, not only in depth).",
+                    throw new McpException(McpErrorCodes.InvalidParams, where + ": the rectangle has no area in this view's plane (for a section or elevation, the corners must differ across the view, not only in depth).",
                         new JObject { ["kind"] = "ZeroArea" });
                 // Corners start counter-clockwise in u/v and are reversed by the winding step
                 // below.
@@ -238,7 +238,7 @@ namespace ZallaNix.MCP.Tools
             // A rectangle whose sides all pass the tolerance keeps 4 sides; a thin polygon can
             // lose enough sides to fall below 3.
             if (curves.Count < 3)
-                throw new McpException(-32602, where + ": the outline collapses to fewer than 3 sides in this view's plane.",
+                throw new McpException(McpErrorCodes.InvalidParams, where + ": the outline collapses to fewer than 3 sides in this view's plane.",
                     new JObject { ["kind"] = "ZeroArea" });
             return curves;
         }

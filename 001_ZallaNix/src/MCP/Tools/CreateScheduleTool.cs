@@ -22,10 +22,10 @@ namespace ZallaNix.MCP.Tools
     {
         public static Task<JToken> ExecuteAsync(JObject args)
         {
-            if (args == null) throw new McpException(-32602, "request is required.");
+            if (args == null) throw new McpException(McpErrorCodes.InvalidParams, "request is required.");
             var category = args.Value<string>("category");
             if (string.IsNullOrWhiteSpace(category))
-                throw new McpException(-32602, "category is required (e.g. OST_PipeCurves, Conduits, Lighting Fixtures).");
+                throw new McpException(McpErrorCodes.InvalidParams, "category is required (e.g. OST_PipeCurves, Conduits, Lighting Fixtures).");
             var name = args.Value<string>("name");
             var fieldNames = (args["fields"] as JArray)?.Select(t => t?.ToString()).Where(s => !string.IsNullOrWhiteSpace(s)).ToList();
             var areaScheme = args["areaScheme"]?.ToString();
@@ -39,7 +39,7 @@ namespace ZallaNix.MCP.Tools
             // Checked before any Revit work so an oversized filter list fails without touching the
             // document.
             if (filterArgs != null && filterArgs.Count > 8)
-                throw new McpException(-32602, "Revit allows at most 8 schedule filters.");
+                throw new McpException(McpErrorCodes.InvalidParams, "Revit allows at most 8 schedule filters.");
             // Parsed here, outside the Revit dispatch, so a bad argument fails before any model
             // work; only used for the read-back after creation.
             int maxRows = ArgParse.ReadMaxResults(args, 50);
@@ -50,13 +50,13 @@ namespace ZallaNix.MCP.Tools
                 var cat = ViewFilterShared.ResolveCategory(doc, category, "category");
 
                 if (!ViewSchedule.IsValidCategoryForSchedule(cat.Id))
-                    throw new McpException(-32602, "Revit cannot schedule the " + cat.Name + " category.",
+                    throw new McpException(McpErrorCodes.InvalidParams, "Revit cannot schedule the " + cat.Name + " category.",
                         new JObject { ["kind"] = "NotSchedulable" });
                 // The name check runs before the write so a clash is refused without opening a
                 // change; the comparison is case-insensitive and on the trimmed name.
                 if (!string.IsNullOrWhiteSpace(name) && new FilteredElementCollector(doc)
                         .OfClass(typeof(ViewSchedule)).Any(v => string.Equals(v.Name, name.Trim(), StringComparison.OrdinalIgnoreCase)))
-                    throw new McpException(-32602, "A schedule named '" + name.Trim() + "' already exists. Pick another name, or read it with read_schedule.",
+                    throw new McpException(McpErrorCodes.InvalidParams, "A schedule named '" + name.Trim() + "' already exists. Pick another name, or read it with read_schedule.",
                         new JObject { ["kind"] = "DuplicateViewName" });
 
                 // No explicit fields → takeoff mode with the candidate fields.
@@ -96,7 +96,7 @@ namespace ZallaNix.MCP.Tools
                     // Thrown inside the write, so the empty schedule view created above is
                     // discarded with it.
                     if (addedFields.Count == 0)
-                        throw new McpException(-32602,
+                        throw new McpException(McpErrorCodes.InvalidParams,
                             "None of the fields could be added to a " + cat.Name + " schedule. Pass `fields` (list_schedule_fields lists them).",
                             new JObject { ["kind"] = "NoFields" });
 
@@ -144,7 +144,7 @@ namespace ZallaNix.MCP.Tools
                     // reached only through sortBy or filters cannot be totalled.
                     if (totalNames != null)
                         foreach (var tn in totalNames.Where(tn => !totals.Contains(tn, StringComparer.OrdinalIgnoreCase)))
-                            throw new McpException(-32602,
+                            throw new McpException(McpErrorCodes.InvalidParams,
                                 "totalFields: '" + tn + "' is not a visible field that Revit can total.",
                                 new JObject { ["kind"] = "CannotTotal", ["field"] = tn });
 
@@ -165,8 +165,8 @@ namespace ZallaNix.MCP.Tools
                         {
                             // Missing field or value aborts the whole write; entries that are not
                             // objects are skipped.
-                            var fn = fa.Value<string>("field") ?? throw new McpException(-32602, "filters[].field is required.");
-                            var val = fa.Value<string>("value") ?? throw new McpException(-32602, "filters[].value is required.");
+                            var fn = fa.Value<string>("field") ?? throw new McpException(McpErrorCodes.InvalidParams, "filters[].field is required.");
+                            var val = fa.Value<string>("value") ?? throw new McpException(McpErrorCodes.InvalidParams, "filters[].value is required.");
                             var comp = RevitScheduleShared.ParseComparison(fa.Value<string>("comparison"));
                             var sfield = ResolveFilterField(def, available, fn, "filters[].field", cat);
                             RevitScheduleShared.AddFilter(doc, def, sfield, comp, val);

@@ -31,10 +31,10 @@ namespace ZallaNix.MCP.Tools
                 case "callout": family = ViewFamily.Detail; break;
                 case "threeD": family = ViewFamily.ThreeDimensional; break;
                 default:
-                    throw new McpException(-32602, "kind '" + kind + "' is not floorPlan, ceilingPlan, structuralPlan, section, elevation, callout or threeD.");
+                    throw new McpException(McpErrorCodes.InvalidParams, "kind '" + kind + "' is not floorPlan, ceilingPlan, structuralPlan, section, elevation, callout or threeD.");
             }
             ViewFamilyType type = vftId == null && string.IsNullOrWhiteSpace(vftName)
-                ? ViewToolsShared.TypesOf(doc, family).FirstOrDefault() ?? throw new McpException(-32003,
+                ? ViewToolsShared.TypesOf(doc, family).FirstOrDefault() ?? throw new McpException(McpErrorCodes.StateConflict,
                     "This project has no " + family + " view type, so a " + kind + " view cannot be made.", new JObject { ["kind"] = "NoViewFamilyType" })
                 : ViewToolsShared.ResolveViewFamilyType(doc, new[] { family }, vftId, vftName);
 
@@ -52,7 +52,7 @@ namespace ZallaNix.MCP.Tools
                     XYZ at = ArgParse.ReadPoint(args["point"], "point");
                     List<long> indices = args["indices"] != null ? ArgParse.ReadIdList(args["indices"]) : new List<long> { 0 };
                     if (indices.Count == 0 || indices.Any(i => i < 0 || i > 3) || indices.Distinct().Count() != indices.Count)
-                        throw new McpException(-32602, "indices: distinct marker sides 0-3.");
+                        throw new McpException(McpErrorCodes.InvalidParams, "indices: distinct marker sides 0-3.");
                     ElevationMarker marker = ElevationMarker.CreateElevationMarker(doc, type.Id, at, scale ?? plan.Scale);
                     foreach (long i in indices) made.Add((marker.CreateElevation(doc, plan.Id, (int)i), i.ToString()));
                     break;
@@ -61,8 +61,8 @@ namespace ZallaNix.MCP.Tools
                 {
                     long? parentId = args.Value<long?>("parentViewId");
                     View parent = parentId != null ? ViewToolsShared.RequireView(doc, parentId.Value, "parentViewId")
-                        : uidoc.ActiveView ?? throw new McpException(-32003, "No active view; pass parentViewId.", new JObject { ["kind"] = "NoActiveView" });
-                    var (lo, hi) = ViewToolsShared.ReadBox(args["region"] as JObject ?? throw new McpException(-32602, "region {min, max} is required for a callout."), "region");
+                        : uidoc.ActiveView ?? throw new McpException(McpErrorCodes.StateConflict, "No active view; pass parentViewId.", new JObject { ["kind"] = "NoActiveView" });
+                    var (lo, hi) = ViewToolsShared.ReadBox(args["region"] as JObject ?? throw new McpException(McpErrorCodes.InvalidParams, "region {min, max} is required for a callout."), "region");
                     made.Add((ViewSection.CreateCallout(doc, parent.Id, type.Id, lo, hi), null));
                     break;
                 }
@@ -83,12 +83,12 @@ namespace ZallaNix.MCP.Tools
                     token = "{level}";
                     List<long> levelIds = args["levelIds"] != null ? ArgParse.ReadIdList(args["levelIds"])
                         : args["levelId"] != null ? new List<long> { args.Value<long>("levelId") } : new List<long>();
-                    if (levelIds.Count == 0) throw new McpException(-32602, "levelId or levelIds is required for a " + kind + ".");
-                    if (levelIds.Count > MaxViews) throw new McpException(-32602, "levelIds: at most " + MaxViews + " per call.");
+                    if (levelIds.Count == 0) throw new McpException(McpErrorCodes.InvalidParams, "levelId or levelIds is required for a " + kind + ".");
+                    if (levelIds.Count > MaxViews) throw new McpException(McpErrorCodes.InvalidParams, "levelIds: at most " + MaxViews + " per call.");
                     foreach (long id in levelIds.Distinct())
                     {
                         Level level = doc.GetElement(id.MakeElementId()) as Level
-                            ?? throw new McpException(-32002, "levelId " + id + " is not a level.", new JObject { ["kind"] = "NotALevel" });
+                            ?? throw new McpException(McpErrorCodes.NotFound, "levelId " + id + " is not a level.", new JObject { ["kind"] = "NotALevel" });
                         made.Add((ViewPlan.Create(doc, type.Id, level.Id), level.Name));
                     }
                     break;
@@ -113,11 +113,11 @@ namespace ZallaNix.MCP.Tools
         {
             XYZ start = ArgParse.ReadPoint(args["start"], "start"), end = ArgParse.ReadPoint(args["end"], "end");
             XYZ along = new XYZ(end.X - start.X, end.Y - start.Y, 0);
-            if (along.GetLength() < 1e-6) throw new McpException(-32602, "start and end must differ in plan.");
+            if (along.GetLength() < 1e-6) throw new McpException(McpErrorCodes.InvalidParams, "start and end must differ in plan.");
             var (defBottom, defTop) = DefaultHeights(doc);
             double bottom = McpUnits.ReadLength(args["bottom"], "bottom") ?? defBottom, top = McpUnits.ReadLength(args["top"], "top") ?? defTop;
             double depth = ArgParse.ReadNamedLength(args, "depth") ?? 10.0;
-            if (top <= bottom || depth <= 0) throw new McpException(-32602, "top must be above bottom, and depth positive.");
+            if (top <= bottom || depth <= 0) throw new McpException(McpErrorCodes.InvalidParams, "top must be above bottom, and depth positive.");
             XYZ dir = along.Normalize();
             var t = Transform.Identity;
             t.Origin = new XYZ((start.X + end.X) / 2, (start.Y + end.Y) / 2, 0);

@@ -53,7 +53,7 @@ namespace ZallaNix.MCP.Tools
             if (planViewId != null)
             {
                 var v = ViewToolsShared.RequireView(doc, planViewId.Value, "planViewId");
-                return v as ViewPlan ?? throw new McpException(-32602,
+                return v as ViewPlan ?? throw new McpException(McpErrorCodes.InvalidParams,
                     $"planViewId {planViewId.Value} ('{v.Name}') is not a plan view.",
                     new JObject { ["kind"] = "NotAPlanView" });
             }
@@ -61,7 +61,7 @@ namespace ZallaNix.MCP.Tools
             if (uidoc.ActiveView is ViewPlan active && !active.IsTemplate) return active;
             return new FilteredElementCollector(doc).OfClass(typeof(ViewPlan)).Cast<ViewPlan>()
                 .FirstOrDefault(v => !v.IsTemplate && v.ViewType == ViewType.FloorPlan)
-                ?? throw new McpException(-32003, "An elevation marker needs a plan view to sit in, and this project has none; pass planViewId.",
+                ?? throw new McpException(McpErrorCodes.StateConflict, "An elevation marker needs a plan view to sit in, and this project has none; pass planViewId.",
                     new JObject { ["kind"] = "NoPlanView" });
         }
 
@@ -71,16 +71,16 @@ namespace ZallaNix.MCP.Tools
         /// </summary>
         public static Task<JToken> ExecuteAsync(JObject args)
         {
-            if (args == null) throw new McpException(-32602, "request is required.");
+            if (args == null) throw new McpException(McpErrorCodes.InvalidParams, "request is required.");
             string kind = (args.Value<string>("kind") ?? "").Trim();
-            if (kind.Length == 0) throw new McpException(-32602,
+            if (kind.Length == 0) throw new McpException(McpErrorCodes.InvalidParams,
                 "kind is required: floorPlan, ceilingPlan, structuralPlan, section, elevation, callout or threeD.");
             long? vftId = args.Value<long?>("viewFamilyTypeId");
             string vftName = args.Value<string>("viewFamilyTypeName");
             string name = args.Value<string>("name");
             int? scale = args.Value<int?>("scale");
             // Zero and negative scales are rejected; an absent scale leaves the type's default.
-            if (scale != null && scale.Value <= 0) throw new McpException(-32602,
+            if (scale != null && scale.Value <= 0) throw new McpException(McpErrorCodes.InvalidParams,
                 "scale must be a positive integer (e.g. 96 for 1/8\"=1'-0\").");
             long? templateId = args.Value<long?>("viewTemplateId");
             bool activate = args.Value<bool?>("activate") ?? false;
@@ -128,10 +128,10 @@ namespace ZallaNix.MCP.Tools
     {
         public static Task<JToken> ExecuteAsync(JObject args)
         {
-            if (args == null) throw new McpException(-32602, "request is required.");
+            if (args == null) throw new McpException(McpErrorCodes.InvalidParams, "request is required.");
             var viewIds = ArgParse.RequireElementIds(args, "viewIds");
             // Same cap of 100 as MaxViews, written as a literal.
-            if (viewIds.Count > 100) throw new McpException(-32602, "viewIds: at most 100 per call.");
+            if (viewIds.Count > 100) throw new McpException(McpErrorCodes.InvalidParams, "viewIds: at most 100 per call.");
             string mode = (args.Value<string>("mode") ?? "duplicate").Trim();
             // Mode is matched case-insensitively but echoed back as given.
             ViewDuplicateOption option = mode.ToLowerInvariant() switch
@@ -139,12 +139,12 @@ namespace ZallaNix.MCP.Tools
                 "duplicate" => ViewDuplicateOption.Duplicate,
                 "withdetailing" => ViewDuplicateOption.WithDetailing,
                 "asdependent" => ViewDuplicateOption.AsDependent,
-                _ => throw new McpException(-32602, $"mode '{mode}' is not duplicate, withDetailing or asDependent."),
+                _ => throw new McpException(McpErrorCodes.InvalidParams, $"mode '{mode}' is not duplicate, withDetailing or asDependent."),
             };
             var names = (args["names"] as JArray)?.Select(t => t?.ToString()).ToList();
             // Names pair with viewIds by position, so the counts must match; a blank entry keeps
             // the generated name.
-            if (names != null && names.Count != viewIds.Count) throw new McpException(-32602,
+            if (names != null && names.Count != viewIds.Count) throw new McpException(McpErrorCodes.InvalidParams,
                 $"names has {names.Count} entries but viewIds has {viewIds.Count}; give one name per view, in the same order.");
 
             return RevitDispatcher.RunAsync<JToken>(uiapp =>
@@ -155,7 +155,7 @@ namespace ZallaNix.MCP.Tools
                 // Every source is checked before any duplicate is made, so an undupliable view
                 // aborts the call with nothing created.
                 foreach (var s in sources)
-                    if (!s.CanViewBeDuplicated(option)) throw new McpException(-32003,
+                    if (!s.CanViewBeDuplicated(option)) throw new McpException(McpErrorCodes.StateConflict,
                         $"View '{s.Name}' ({s.ViewType}) cannot be duplicated {mode}.",
                         new JObject { ["kind"] = "ViewNotDuplicable", ["viewId"] = DmExtensions.GetIdValue(s.Id) });
                 return McpWriteScope.Write(uiapp, doc, "Duplicate view", () =>

@@ -193,7 +193,7 @@ namespace ZallaNix.MCP.Tools
             long tid = typeId ?? duplicateFromTypeId.Value;
             T src = doc.GetElement(DmExtensions.MakeElementId(tid)) as T;
             if (src == null)
-                throw new McpException(-32002,
+                throw new McpException(McpErrorCodes.NotFound,
                     string.Format("{0} {1} is not a {2} (got {3}). See {4}.",
                         typeId.HasValue ? typeIdArg : "duplicateFromTypeId", tid, typeof(T).Name,
                         AnnotationShared.Describe(doc, tid), listTool),
@@ -210,7 +210,7 @@ namespace ZallaNix.MCP.Tools
             try { created = true; return (T)src.Duplicate(name.Trim()); }
             catch (Autodesk.Revit.Exceptions.ArgumentException ex)
             {
-                throw new McpException(-32003,
+                throw new McpException(McpErrorCodes.StateConflict,
                     "Revit would not create a type named '" + name.Trim() + "': " + ex.Message,
                     new JObject { ["kind"] = "NameRejected" });
             }
@@ -226,7 +226,7 @@ namespace ZallaNix.MCP.Tools
             try { t.Name = name.Trim(); }
             catch (Exception ex)
             {
-                throw new McpException(-32003,
+                throw new McpException(McpErrorCodes.StateConflict,
                     string.Format("Revit would not rename type {0} to '{1}': {2}", t.Id.GetIdValue(), name.Trim(), ex.Message),
                     new JObject { ["kind"] = "NameRejected" });
             }
@@ -279,7 +279,7 @@ namespace ZallaNix.MCP.Tools
                 // FittingsJson reports. The message relies on the enclosing write scope rolling
                 // back on error.
                 if (!wrote || slots[0].AsElementId() != sym)
-                    throw new McpException(-32003,
+                    throw new McpException(McpErrorCodes.StateConflict,
                         "Revit would not set the '" + prop.Name + "' fitting of type '" + t.Name + "'; nothing was changed (rolled back).",
                         new JObject { ["kind"] = "ParameterNotSet", ["field"] = prop.Name });
             }

@@ -23,7 +23,7 @@ namespace ZallaNix.MCP.Tools
         {
             // Edits need arguments, so a null request fails here with JSON-RPC invalid params
             // (-32602) before any work is queued on the Revit thread.
-            if (args == null) throw new McpException(-32602, "request is required.");
+            if (args == null) throw new McpException(McpErrorCodes.InvalidParams, "request is required.");
             return RevitDispatcher.RunAsync(uiapp => WireSizeService.Edit(uiapp, args));
         }
     }
@@ -40,7 +40,7 @@ namespace ZallaNix.MCP.Tools
     {
         public static System.Threading.Tasks.Task<JToken> ExecuteAsync(JObject args)
         {
-            if (args == null) throw new McpException(-32602, "request is required.");
+            if (args == null) throw new McpException(McpErrorCodes.InvalidParams, "request is required.");
             return RevitDispatcher.RunAsync(uiapp => ConduitSizeService.Edit(uiapp, args));
         }
     }
@@ -60,7 +60,7 @@ namespace ZallaNix.MCP.Tools
     {
         public static System.Threading.Tasks.Task<JToken> ExecuteAsync(JObject args)
         {
-            if (args == null) throw new McpException(-32602, "request is required.");
+            if (args == null) throw new McpException(McpErrorCodes.InvalidParams, "request is required.");
             return RevitDispatcher.RunAsync(uiapp => TransformerOcpSizeService.Edit(uiapp, args));
         }
     }

@@ -18,7 +18,7 @@ namespace ZallaNix.MCP.Tools
             // A missing or JSON-null graphId both cast to null and are rejected here, before any
             // Revit work is queued.
             if (graphId == null)
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     "graphId is required (from list_coordination_graphs).",
                     new JObject { ["kind"] = "MissingField", ["field"] = "graphId" });
 

@@ -44,7 +44,7 @@ namespace ZallaNix.MCP.Tools
 
         public static Task<JToken> ExecuteAsync(JObject args)
         {
-            if (args == null) throw new McpException(-32602, "request is required.", null);
+            if (args == null) throw new McpException(McpErrorCodes.InvalidParams, "request is required.", null);
             var requestedIds = ArgParse.RequireElementIds(args, "elementIds");
             // Off by default: without it, load-less circuits are only reported and keep their
             // panel slots.
@@ -144,7 +144,7 @@ namespace ZallaNix.MCP.Tools
                             try { group.RollBack(); } catch { }
                             // Any other exception is reported as a rollback of the whole request,
                             // including the first delete if the circuit delete failed.
-                            throw new McpException(-32000,
+                            throw new McpException(McpErrorCodes.ServerError,
                                 "Delete failed; no elements were deleted (rolled back). " +
                                 $"Attempted {validIds.Count} element(s): {ex.Message}",
                                 new JObject { ["kind"] = "RevitApiFailed" });

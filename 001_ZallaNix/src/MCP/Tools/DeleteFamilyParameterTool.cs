@@ -38,7 +38,7 @@ namespace ZallaNix.MCP.Tools
                 // Built-in parameters are refused before any transaction opens, so they leave no
                 // group to roll back.
                 if (kind == "builtIn")
-                    throw new McpException(-32003,
+                    throw new McpException(McpErrorCodes.StateConflict,
                         $"'{actual}' is one of Revit's built-in family parameters and cannot be removed — only family and shared parameters can. Clear its value instead (edit_family op set_parameter with value:\"\").",
                         new JObject { ["kind"] = "BuiltInParameter" });
 
@@ -70,7 +70,7 @@ namespace ZallaNix.MCP.Tools
                     // problem, not an engine failure.
                     catch (Autodesk.Revit.Exceptions.ArgumentException ex)
                     { try { group.RollBack(); } catch { } throw new McpException(McpJsonRpc.InvalidParams, $"Revit refused to remove '{actual}': {ex.Message}", new JObject { ["kind"] = "ParameterNotRemovable" }); }
-                    catch (Exception ex) { try { group.RollBack(); } catch { } throw new McpException(-32000, $"Could not remove '{actual}': {ex.Message}", new JObject { ["kind"] = "RevitApiFailed" }); }
+                    catch (Exception ex) { try { group.RollBack(); } catch { } throw new McpException(McpErrorCodes.ServerError, $"Could not remove '{actual}': {ex.Message}", new JObject { ["kind"] = "RevitApiFailed" }); }
 
                     // Reached only after a successful removal; every failure above leaves by a
                     // throw.

@@ -34,7 +34,7 @@ namespace ZallaNix.MCP.Tools
                 // Refused before any transaction opens, with its own error code, so the caller is
                 // steered to create a replacement first.
                 if (types.Count <= 1)
-                    throw new McpException(-32003,
+                    throw new McpException(McpErrorCodes.StateConflict,
                         "'" + typeLabel + "' is the only family type in '" + famDoc.Title
                         + "' and Revit will not delete a family's last type. Create the replacement type first "
                         + "(edit_family op create_type), then delete this one.",
@@ -67,7 +67,7 @@ namespace ZallaNix.MCP.Tools
                     catch (Exception e)
                     {
                         try { group.RollBack(); } catch { }
-                        throw new McpException(-32000,
+                        throw new McpException(McpErrorCodes.ServerError,
                             "Could not delete family type '" + typeLabel + "': " + e.Message,
                             new JObject { ["kind"] = "RevitApiFailed" });
                     }

@@ -29,10 +29,10 @@ namespace ZallaNix.MCP.Tools
             var instanceId = (long?)args?["instanceId"];
             var instanceIds = ArgParse.ReadIdList(args?["instanceIds"]);
             if (panelId.HasValue && panelIds.Count > 0)
-                throw new McpException(-32602, "Pass panelId (one panel) or panelIds (several), not both.",
+                throw new McpException(McpErrorCodes.InvalidParams, "Pass panelId (one panel) or panelIds (several), not both.",
                     new JObject { ["kind"] = "ConflictingSelectors" });
             if (instanceId.HasValue && instanceIds.Count > 0)
-                throw new McpException(-32602, "Pass instanceId (one device) or instanceIds (several), not both.",
+                throw new McpException(McpErrorCodes.InvalidParams, "Pass instanceId (one device) or instanceIds (several), not both.",
                     new JObject { ["kind"] = "ConflictingSelectors" });
             // The single form wins only when set; the earlier checks guarantee the list form is
             // empty in that case.
@@ -41,7 +41,7 @@ namespace ZallaNix.MCP.Tools
             // Panels and devices may be combined in one request; only asking for neither is
             // rejected.
             if (req.PanelIds.Count == 0 && req.InstanceIds.Count == 0)
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     "panelId / panelIds (a panel's main or feeder breakers) or instanceId / instanceIds (a device's own breaker) is required.",
                     new JObject { ["kind"] = "MissingField" });
 
@@ -51,7 +51,7 @@ namespace ZallaNix.MCP.Tools
                 // Position is meaningful only for panels; sending it with device ids alone is
                 // rejected rather than ignored.
                 if (req.PanelIds.Count == 0)
-                    throw new McpException(-32602, "position applies to panels (panelId / panelIds); a device has one breaker.",
+                    throw new McpException(McpErrorCodes.InvalidParams, "position applies to panels (panelId / panelIds); a device has one breaker.",
                         new JObject { ["kind"] = "BadArgument" });
                 // The empty prefix means position errors carry no edits[n] location, since this
                 // request has only one.
@@ -61,7 +61,7 @@ namespace ZallaNix.MCP.Tools
             // Trimmed and lower-cased, so " Edit " is accepted as "edit".
             var detail = ((string)args?["detail"] ?? "standard").Trim().ToLowerInvariant();
             if (detail != "standard" && detail != "edit")
-                throw new McpException(-32602, "Unknown detail '" + detail + "'. Use 'standard' (default) or 'edit'.",
+                throw new McpException(McpErrorCodes.InvalidParams, "Unknown detail '" + detail + "'. Use 'standard' (default) or 'edit'.",
                     new JObject { ["kind"] = "BadValue" });
             req.Edit = detail == "edit";
 
@@ -72,7 +72,7 @@ namespace ZallaNix.MCP.Tools
             // value.
             if (!req.Edit && (req.LeafId.HasValue || !string.IsNullOrWhiteSpace(req.Search)
                 || args?["maxResults"] != null))
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     "leafId, search and maxResults shape the breaker catalog, which only detail:'edit' returns. Add detail:'edit'.",
                     new JObject { ["kind"] = "BadArgument" });
             // Defaults to 50 when maxResults is absent.

@@ -13,16 +13,16 @@ namespace ZallaNix.MCP.Tools
     {
         public static Task<JToken> ExecuteAsync(JObject args)
         {
-            if (args == null) throw new McpException(-32602, "request is required.");
+            if (args == null) throw new McpException(McpErrorCodes.InvalidParams, "request is required.");
             // A lone circuitId and a circuitIds list are mutually exclusive; both end up as one id
             // list so DescribeMany handles one or many alike.
             var single    = (long?)args?["circuitId"];
             var multi     = ArgParse.ReadIdList(args?["circuitIds"]);
             if (single != null && multi.Count > 0)
-                throw new McpException(-32602, "Pass circuitId (one circuit) or circuitIds (several), not both.",
+                throw new McpException(McpErrorCodes.InvalidParams, "Pass circuitId (one circuit) or circuitIds (several), not both.",
                     new JObject { ["kind"] = "ConflictingSelectors" });
             if (single == null && multi.Count == 0)
-                throw new McpException(-32602, "circuitId or circuitIds is required.");
+                throw new McpException(McpErrorCodes.InvalidParams, "circuitId or circuitIds is required.");
             var ids = single != null ? new List<long> { single.Value } : multi;
             var spec = McpDescribeSpec.Parse(args);
             // Defaults to 50 when the caller gives no limit.

@@ -32,7 +32,7 @@ namespace ZallaNix.MCP.Tools
                     string s = t?.ToString().Trim();
                     sections.Add(ElectricalSettingsShared.Sections.FirstOrDefault(x =>
                         string.Equals(x, s, StringComparison.OrdinalIgnoreCase))
-                        ?? throw new McpException(-32602,
+                        ?? throw new McpException(McpErrorCodes.InvalidParams,
                             "sections: unknown section '" + s + "'. Sections: " +
                             string.Join(", ", ElectricalSettingsShared.Sections) + ".", null));
                 }

@@ -13,16 +13,16 @@ namespace ZallaNix.MCP.Tools
     {
         public static Task<JToken> ExecuteAsync(JObject args)
         {
-            if (args == null) throw new McpException(-32602, "request is required.");
+            if (args == null) throw new McpException(McpErrorCodes.InvalidParams, "request is required.");
             var single    = (long?)args?["instanceId"];
             // instanceId and instanceIds are mutually exclusive; both become one id list for
             // DescribeMany.
             var multi     = ArgParse.ReadIdList(args?["instanceIds"]);
             if (single != null && multi.Count > 0)
-                throw new McpException(-32602, "Pass instanceId (one device) or instanceIds (several), not both.",
+                throw new McpException(McpErrorCodes.InvalidParams, "Pass instanceId (one device) or instanceIds (several), not both.",
                     new JObject { ["kind"] = "ConflictingSelectors" });
             if (single == null && multi.Count == 0)
-                throw new McpException(-32602, "instanceId or instanceIds is required.");
+                throw new McpException(McpErrorCodes.InvalidParams, "instanceId or instanceIds is required.");
             var ids = single != null ? new List<long> { single.Value } : multi;
             var spec = McpDescribeSpec.Parse(args);
             // Defaults to 50 when no limit is given; spec and limit apply to each device.

@@ -26,7 +26,7 @@ namespace ZallaNix.MCP.Tools
             // Validated before dispatching to Revit, so a bad option fails without touching the
             // document.
             if (otherDetail != "regions" && otherDetail != "items")
-                throw new McpException(-32602, "otherContentDetail must be 'regions' (default) or 'items'.", null);
+                throw new McpException(McpErrorCodes.InvalidParams, "otherContentDetail must be 'regions' (default) or 'items'.", null);
 
             return RevitDispatcher.RunAsync(uiapp =>
             {

@@ -26,11 +26,11 @@ namespace ZallaNix.MCP.Tools
             var panelIds = ArgParse.ReadIdList(args?["panelIds"]);
             // Passing both is rejected rather than merged, so the caller always knows which
             // selector was used.
-            if (panelId.HasValue && panelIds.Count > 0) throw new McpException(-32602,
+            if (panelId.HasValue && panelIds.Count > 0) throw new McpException(McpErrorCodes.InvalidParams,
                 "Pass panelId (one panel) or panelIds (several), not both.",
                 new JObject { ["kind"] = "ConflictingSelectors" });
             if (!panelId.HasValue && panelIds.Count == 0)
-                throw new McpException(-32602, "panelId or panelIds is required.");
+                throw new McpException(McpErrorCodes.InvalidParams, "panelId or panelIds is required.");
             McpDescribeSpec spec = McpDescribeSpec.Parse(args);
             // The cap defaults to 50 when the request does not give one.
             int maxResults = ArgParse.ReadMaxResults(args, 50);

@@ -32,7 +32,7 @@ namespace ZallaNix.MCP.Tools
                     // reported as unknown.
                     string section = n?.ToString().Trim();
                     string match = ProjectSettingsShared.Sections.FirstOrDefault(s => string.Equals(s, section, StringComparison.OrdinalIgnoreCase))
-                                   ?? throw new McpException(-32602,
+                                   ?? throw new McpException(McpErrorCodes.InvalidParams,
                                        $"sections: unknown section '{section}'. Sections: {string.Join(", ", ProjectSettingsShared.Sections)}.");
                     // Names are matched case-insensitively but stored in their canonical spelling,
                     // so "Units" and "units" collapse into one entry and keep the order of first
@@ -138,7 +138,7 @@ namespace ZallaNix.MCP.Tools
             if (!all)
                 foreach (string w in wanted)
                     if (!disciplines.Contains(w, StringComparer.OrdinalIgnoreCase))
-                        throw new McpException(-32602,
+                        throw new McpException(McpErrorCodes.InvalidParams,
                             $"disciplines: unknown discipline '{w}'. Disciplines: {string.Join(", ", disciplines)}, or 'all'.");
 
             var specs = new JArray();
@@ -199,7 +199,7 @@ namespace ZallaNix.MCP.Tools
             {
                 string ct = (args.Value<string>("categoryType") ?? "model").Trim().ToLowerInvariant();
                 if (ct != "model" && ct != "annotation" && ct != "analytical")
-                    throw new McpException(-32602, $"categoryType '{ct}': use model, annotation or analytical.");
+                    throw new McpException(McpErrorCodes.InvalidParams, $"categoryType '{ct}': use model, annotation or analytical.");
                 foreach (Category c in doc.Settings.Categories)
                     if (ProjectSettingsShared.CategoryTypeName(c.CategoryType) == ct) cats.Add(c);
             }

@@ -17,7 +17,7 @@ namespace ZallaNix.MCP.Tools
         {
             // An empty or absent list means the active view is described instead.
             var viewIds = ArgParse.ReadIdList(args?["viewIds"]);
-            if (viewIds.Count > 50) throw new McpException(-32602, "viewIds: at most 50 per call.");
+            if (viewIds.Count > 50) throw new McpException(McpErrorCodes.InvalidParams, "viewIds: at most 50 per call.");
             // Cast to JToken lets a null args yield false rather than throw.
             bool graphics = ((JToken)args)?.Value<bool?>("includeGraphics") == true;
             return RevitDispatcher.RunAsync<JToken>(uiapp =>
@@ -26,7 +26,7 @@ namespace ZallaNix.MCP.Tools
                 var doc = uidoc.Document;
                 var views = viewIds.Count > 0
                     ? viewIds.Select(id => ViewToolsShared.RequireView(doc, id, "viewIds entry", allowViewTemplate: true)).ToList()
-                    : new List<View> { uidoc.ActiveView ?? throw new McpException(-32003, "No active view; pass viewIds.", new JObject { ["kind"] = "NoActiveView" }) };
+                    : new List<View> { uidoc.ActiveView ?? throw new McpException(McpErrorCodes.StateConflict, "No active view; pass viewIds.", new JObject { ["kind"] = "NoActiveView" }) };
                 // Sheet placements are gathered once per call and shared across all described
                 // views.
                 var map = ViewToolsShared.PlacementMap(doc);

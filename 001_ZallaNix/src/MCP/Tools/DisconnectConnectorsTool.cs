@@ -15,9 +15,9 @@ namespace ZallaNix.MCP.Tools
         public static Task<JToken> ExecuteAsync(JObject args) {
             // Unlike the read-only search, a missing request is an error here, since this tool
             // edits the model.
-            if (args == null) throw new McpException(-32602, "request is required.");
+            if (args == null) throw new McpException(McpErrorCodes.InvalidParams, "request is required.");
             List<long> ids = ArgParse.ReadIdList(args["elementIds"]);
-            if (ids.Count == 0) throw new McpException(-32602, "elementIds is required: the elements whose connectors to disconnect.");
+            if (ids.Count == 0) throw new McpException(McpErrorCodes.InvalidParams, "elementIds is required: the elements whose connectors to disconnect.");
             var fromIds = new HashSet<long>(ArgParse.ReadIdList(args["fromElementIds"]));
             string domain = MepConnectivity.ReadDomain(args);
             return RevitDispatcher.RunAsync(uiapp => {

@@ -75,7 +75,7 @@ namespace ZallaNix.MCP.Tools
                         // Both IDs given: the device must already have a connector on that
                         // circuit; nothing is inferred.
                         if (WireToolsShared.ConnectorOnCircuit(device, circuit) == null)
-                            throw new McpException(-32003,
+                            throw new McpException(McpErrorCodes.StateConflict,
                                 $"Device {deviceId.Value} is not on circuit {circuitId.Value}.",
                                 new JObject
                                 {
@@ -111,7 +111,7 @@ namespace ZallaNix.MCP.Tools
                 {
                     // Pick the shown device nearest the panel, measured in plan.
                     if (panelPt == null)
-                        throw new McpException(-32003,
+                        throw new McpException(McpErrorCodes.StateConflict,
                             $"Circuit {circuit.Id.GetIdValue()} is not fed by a panel, so there is no " +
                             "'device nearest the panel'. Pass deviceId (and endPoint), or " +
                             "assign the circuit to a panel first (edit_circuits op move).",
@@ -129,7 +129,7 @@ namespace ZallaNix.MCP.Tools
                     }
                     catch { /* ElectricalSystem.Elements is not guaranteed accessible */ }
                     if (devices.Count == 0)
-                        throw new McpException(-32003,
+                        throw new McpException(McpErrorCodes.StateConflict,
                             $"Circuit {circuit.Id.GetIdValue()} has no devices to run a homerun from.",
                             new JObject { ["kind"] = "NoDevices", ["circuitId"] = circuit.Id.GetIdValue() });
 
@@ -150,7 +150,7 @@ namespace ZallaNix.MCP.Tools
 
                 Connector dConn = WireToolsShared.ConnectorOnCircuit(device, circuit);
                 if (dConn == null)
-                    throw new McpException(-32003,
+                    throw new McpException(McpErrorCodes.StateConflict,
                         $"Device {device.Id.GetIdValue()} has no connector on circuit {circuit.Id.GetIdValue()}.",
                         new JObject { ["kind"] = "NotOnCircuit" });
                 XYZ dPt = dConn.Origin;
@@ -179,7 +179,7 @@ namespace ZallaNix.MCP.Tools
                 else
                 {
                     if (panelPt == null)
-                        throw new McpException(-32003,
+                        throw new McpException(McpErrorCodes.StateConflict,
                             $"Circuit {circuit.Id.GetIdValue()} is not fed by a panel, so the homerun has " +
                             "nothing to point at. Pass endPoint.",
                             new JObject { ["kind"] = "NoPanel", ["circuitId"] = circuit.Id.GetIdValue() });
@@ -188,7 +188,7 @@ namespace ZallaNix.MCP.Tools
                     // A plan offset under 0.1 ft is treated as no direction, because Normalize of
                     // a near-zero vector would give a meaningless heading.
                     if (dir.GetLength() < 0.1)
-                        throw new McpException(-32003,
+                        throw new McpException(McpErrorCodes.StateConflict,
                             "The device sits directly over the panel in plan, so there is no direction " +
                             "to point the homerun. Pass endPoint.",
                             new JObject { ["kind"] = "NoDirection" });
@@ -246,7 +246,7 @@ namespace ZallaNix.MCP.Tools
                 // Only wires that HomerunsFrom reports for this device, circuit and view count as
                 // existing. Homeruns in other views are never touched.
                 if (existing.Count > 0 && !replaceExisting)
-                    throw new McpException(-32003,
+                    throw new McpException(McpErrorCodes.StateConflict,
                         $"Device {device.Id.GetIdValue()} already has a homerun on circuit " +
                         $"{circuit.Id.GetIdValue()} in this view (wire(s) " +
                         $"[{string.Join(",", existing.Select(w => w.Id.GetIdValue()))}]). Pass " +
@@ -263,7 +263,7 @@ namespace ZallaNix.MCP.Tools
                 {
                     var otherCircuits = shared.SelectMany(w => wireCircuitsBefore.Of(w))
                         .Select(c => c.Id.GetIdValue()).Where(i => i != circuit.Id.GetIdValue()).Distinct().ToList();
-                    throw new McpException(-32003,
+                    throw new McpException(McpErrorCodes.StateConflict,
                         $"Device {device.Id.GetIdValue()}'s homerun on circuit {circuit.Id.GetIdValue()} " +
                         $"in this view (wire(s) [{string.Join(",", shared.Select(w => w.Id.GetIdValue()))}]) is " +
                         $"shared with circuit(s) [{string.Join(",", otherCircuits)}], so replacing it would " +
@@ -316,7 +316,7 @@ namespace ZallaNix.MCP.Tools
                             }
                             catch (Exception ex)
                             {
-                                throw new McpException(-32000,
+                                throw new McpException(McpErrorCodes.ServerError,
                                     $"Revit refused the homerun wire: {ex.Message}",
                                     new JObject { ["kind"] = "RevitApiFailed" });
                             }
@@ -332,7 +332,7 @@ namespace ZallaNix.MCP.Tools
                             // did, roll back rather than silently rewire elsewhere.
                             var changed = WireToolsShared.MembershipChanges(doc, circuitsBefore);
                             if (changed.Count > 0)
-                                throw new McpException(-32003,
+                                throw new McpException(McpErrorCodes.StateConflict,
                                     "Drawing the homerun changed circuit membership, so it was " +
                                     "rolled back and the model is unchanged.",
                                     new JObject
@@ -392,7 +392,7 @@ namespace ZallaNix.MCP.Tools
                     catch (Exception ex)
                     {
                         try { tg.RollBack(); } catch { }
-                        throw new McpException(-32000,
+                        throw new McpException(McpErrorCodes.ServerError,
                             $"Drawing the homerun failed (rolled back): {ex.Message}",
                             new JObject { ["kind"] = "RevitApiFailed" });
                     }

@@ -18,14 +18,14 @@ namespace ZallaNix.MCP.Tools
         public static Task<JToken> ExecuteAsync(JObject args)
         {
             var rawIds = args?["ids"] as JArray;
-            if (rawIds == null || rawIds.Count == 0) throw new McpException(-32602, "ids is required: the detail elements to reorder.");
+            if (rawIds == null || rawIds.Count == 0) throw new McpException(McpErrorCodes.InvalidParams, "ids is required: the detail elements to reorder.");
             // Order is trimmed and case-folded before the check, so "Front" is accepted.
             var order = (args.Value<string>("order") ?? "").Trim().ToLowerInvariant();
             if (order != "front" && order != "back" && order != "forward" && order != "backward")
-                throw new McpException(-32602, "order must be 'front' (Bring to Front), 'back' (Send to Back), 'forward' (Bring Forward) or 'backward' (Send Backward).");
+                throw new McpException(McpErrorCodes.InvalidParams, "order must be 'front' (Bring to Front), 'back' (Send to Back), 'forward' (Bring Forward) or 'backward' (Send Backward).");
             // Duplicate ids are dropped so an element is not moved twice and reorderedCount counts
             // distinct elements.
-            var ids = rawIds.Select((t, k) => t.Value<long?>() ?? throw new McpException(-32602, $"ids[{k}] must be an element id.")).Distinct().ToList();
+            var ids = rawIds.Select((t, k) => t.Value<long?>() ?? throw new McpException(McpErrorCodes.InvalidParams, $"ids[{k}] must be an element id.")).Distinct().ToList();
             return RevitDispatcher.RunAsync(uiapp =>
             {
                 var uidoc = FamilyDrawingShared.Resolve(uiapp, args);
@@ -41,12 +41,12 @@ namespace ZallaNix.MCP.Tools
                 foreach (var id in ids)
                 {
                     var elemId = id.MakeElementId();
-                    var element = doc.GetElement(elemId) ?? throw new McpException(-32002, $"Element {id} does not exist in '{doc.Title}'.",
+                    var element = doc.GetElement(elemId) ?? throw new McpException(McpErrorCodes.NotFound, $"Element {id} does not exist in '{doc.Title}'.",
                         new JObject { ["kind"] = "ElementNotFound", ["elementId"] = id });
                     var view = targetView ?? (element.OwnerViewId != ElementId.InvalidElementId ? doc.GetElement(element.OwnerViewId) as View : null)
-                        ?? throw new McpException(-32003, $"Element {id} ({AnnotationShared.Describe(doc, id)}) is not drawn in a view, so it has no draw order.",
+                        ?? throw new McpException(McpErrorCodes.StateConflict, $"Element {id} ({AnnotationShared.Describe(doc, id)}) is not drawn in a view, so it has no draw order.",
                             new JObject { ["kind"] = "NotADetailElement", ["elementId"] = id });
-                    if (!DetailElementOrderUtils.IsDetailElement(doc, view, elemId)) throw new McpException(-32003,
+                    if (!DetailElementOrderUtils.IsDetailElement(doc, view, elemId)) throw new McpException(McpErrorCodes.StateConflict,
                         $"Element {id} ({AnnotationShared.Describe(doc, id)}) is not a detail element in view '{view.Name}'; " +
                         "draw order applies to detail lines, filled / masking regions, detail components and text.",
                         new JObject { ["kind"] = "NotADetailElement", ["elementId"] = id });

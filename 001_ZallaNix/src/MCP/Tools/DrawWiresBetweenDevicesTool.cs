@@ -73,7 +73,7 @@ namespace ZallaNix.MCP.Tools
                         Connector a = WireToolsShared.ConnectorOnCircuit(from, restrictTo);
                         Connector b = WireToolsShared.ConnectorOnCircuit(to, restrictTo);
                         if (a is null || b is null)
-                            throw new McpException(-32003,
+                            throw new McpException(McpErrorCodes.StateConflict,
                                 $"Device {(a is null ? from : to).Id.GetIdValue()} is not on circuit {restrictTo.Id.GetIdValue()}. " +
                                 "circuitId applies to every device; to wire devices on different circuits, omit it " +
                                 "(the wire then carries both circuits).",
@@ -201,7 +201,7 @@ namespace ZallaNix.MCP.Tools
                                     // Any Revit refusal aborts the whole batch through the outer
                                     // catch, which rolls the group back. No partial set of wires
                                     // is kept.
-                                    throw new McpException(-32000,
+                                    throw new McpException(McpErrorCodes.ServerError,
                                         $"Revit refused the wire {p.from.Id.GetIdValue()} → {p.to.Id.GetIdValue()}: {ex.Message}",
                                         new JObject { ["kind"] = "RevitApiFailed" });
                                 }
@@ -226,7 +226,7 @@ namespace ZallaNix.MCP.Tools
 
                             // Circuit membership changes are refused by default; the whole batch rolls back.
                             if (membership.Count > 0 && !allowMerge)
-                                throw new McpException(-32003,
+                                throw new McpException(McpErrorCodes.StateConflict,
                                     $"Drawing these wires made Revit change the membership of {membership.Count} circuit(s) " +
                                     "(see circuitChanges), so the whole call was ROLLED BACK and the model is unchanged. " +
                                     "Pass allowWireNetworkMerge=true only if that change is what you want.",
@@ -285,7 +285,7 @@ namespace ZallaNix.MCP.Tools
                         // Rollback failures are swallowed so the original error reaches the caller
                         // instead of being replaced.
                         try { group.RollBack(); } catch { }
-                        throw new McpException(-32000,
+                        throw new McpException(McpErrorCodes.ServerError,
                             $"Drawing wires failed; nothing was drawn (rolled back): {ex.Message}",
                             new JObject { ["kind"] = "RevitApiFailed" });
                     }

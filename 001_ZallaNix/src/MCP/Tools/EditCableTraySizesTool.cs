@@ -25,7 +25,7 @@ namespace ZallaNix.MCP.Tools
         {
             if (args == null)
             {
-                throw new McpException(-32602, "request is required.");
+                throw new McpException(McpErrorCodes.InvalidParams, "request is required.");
             }
 
             ForgeTypeId spec = SpecTypeId.CableTraySize;
@@ -40,7 +40,7 @@ namespace ZallaNix.MCP.Tools
 
             if (add.Count == 0 && remove.Count == 0)
             {
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     "Nothing to change: pass add (or addInches / addMm) and/or remove (or removeInches / removeMm).");
             }
 

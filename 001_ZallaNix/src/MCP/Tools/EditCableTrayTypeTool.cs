@@ -17,7 +17,7 @@ namespace ZallaNix.MCP.Tools
         {
             if (args == null)
             {
-                throw new McpException(-32602, "request is required.");
+                throw new McpException(McpErrorCodes.InvalidParams, "request is required.");
             }
 
             long? typeId = args.Value<long?>("cableTrayTypeId");
@@ -30,7 +30,7 @@ namespace ZallaNix.MCP.Tools
             // fields.
             if (typeId != null && string.IsNullOrWhiteSpace(name) && fittings == null && multiplier == null)
             {
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     "Nothing to change: pass name, fittings and/or bendRadiusMultiplier.");
             }
 
@@ -62,7 +62,7 @@ namespace ZallaNix.MCP.Tools
                         // error and the write scope rolls back.
                         if (!type.IsValidBendMultiplier(multiplier.Value))
                         {
-                            throw new McpException(-32602,
+                            throw new McpException(McpErrorCodes.InvalidParams,
                                 string.Format("bendRadiusMultiplier {0} is not valid for Revit (it must be positive).",
                                     multiplier.Value),
                                 new JObject { ["kind"] = "InvalidValue" });

@@ -90,7 +90,7 @@ namespace ZallaNix.MCP.Tools
                                 .Where(t => string.Equals(ConduitShared.StandardOf(t), standard, StringComparison.OrdinalIgnoreCase))
                                 .Select(t => t.Name).ToList();
                             if (users.Count > 0)
-                                throw new McpException(-32003,
+                                throw new McpException(McpErrorCodes.StateConflict,
                                     $"Conduit standard '{standard}' is used by conduit type(s) " + string.Join(", ", users.Select(u => "'" + u + "'")) +
                                     "; switch them to another standard first (edit_mep_settings op conduit_type standard).",
                                     new JObject
@@ -100,7 +100,7 @@ namespace ZallaNix.MCP.Tools
                                     });
                             // The in-use check runs first, so a sole standard that types still
                             // name reports StandardInUse, not LastStandard.
-                            if (standards.Count == 1) throw new McpException(-32003,
+                            if (standards.Count == 1) throw new McpException(McpErrorCodes.StateConflict,
                                 $"'{standard}' is the project's only conduit standard; Revit keeps at least one.",
                                 new JObject { ["kind"] = "LastStandard" });
                             settings.RemoveConduitStandardType(doc, standard);
@@ -122,7 +122,7 @@ namespace ZallaNix.MCP.Tools
                                 throw new McpException(McpErrors.InvalidParams,
                                     $"createFromStandard '{createFrom}' is not a conduit standard.", unknown(createFrom));
                             if (!settings.CreateConduitStandardTypeFromExisingStandardType(doc, standard, createFrom))
-                                throw new McpException(-32000,
+                                throw new McpException(McpErrorCodes.ServerError,
                                     $"Revit did not create conduit standard '{standard}' from '{createFrom}'.",
                                     new JObject { ["kind"] = "RevitApiFailed" });
                             created = true;

@@ -20,7 +20,7 @@ namespace ZallaNix.MCP.Tools
         {
             if (args == null)
             {
-                throw new McpException(-32602, "request is required.");
+                throw new McpException(McpErrorCodes.InvalidParams, "request is required.");
             }
 
             long? typeId = args.Value<long?>("conduitTypeId");
@@ -33,7 +33,7 @@ namespace ZallaNix.MCP.Tools
             // type may pass with no fields, since creating it is itself the change.
             if (typeId != null && string.IsNullOrWhiteSpace(name) && fittings == null && standard == null)
             {
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     "Nothing to change: pass name, fittings and/or standard.");
             }
 
@@ -64,7 +64,7 @@ namespace ZallaNix.MCP.Tools
                     if (standards.Count > 0
                         && !standards.Any(s => string.Equals(s, standard, StringComparison.OrdinalIgnoreCase)))
                     {
-                        throw new McpException(-32602,
+                        throw new McpException(McpErrorCodes.InvalidParams,
                             "'" + standard + "' is not a conduit standard of this project. Its standards are: "
                                 + string.Join(", ", standards) + ".",
                             new JObject { ["kind"] = "UnknownStandard" });
@@ -130,7 +130,7 @@ namespace ZallaNix.MCP.Tools
             Parameter p = t.get_Parameter(BuiltInParameter.CONDUIT_STANDARD_TYPE_PARAM);
             if (p == null || p.IsReadOnly)
             {
-                throw new McpException(-32003,
+                throw new McpException(McpErrorCodes.StateConflict,
                     "Revit would not set conduit type '" + t.Name + "' to the " + standard
                         + " standard; nothing was changed (rolled back).",
                     new JObject { ["kind"] = "ParameterNotSet", ["field"] = "standard" });
@@ -219,7 +219,7 @@ namespace ZallaNix.MCP.Tools
 
             // Reached when no storage type path produced the requested standard; the write scope
             // rolls back the whole edit.
-            throw new McpException(-32003,
+            throw new McpException(McpErrorCodes.StateConflict,
                 "Revit would not set conduit type '" + t.Name + "' to the " + standard
                     + " standard; nothing was changed (rolled back).",
                 new JObject { ["kind"] = "ParameterNotSet", ["field"] = "standard" });

@@ -34,7 +34,7 @@ namespace ZallaNix.MCP.Tools
                         // whole write is reported as rolled back, so one bad entry leaves every
                         // line unchanged.
                         lines.Add(FamilyDrawingShared.Item("edits", index, () => EditOne(doc,
-                            edits[index] as JObject ?? throw new McpException(-32602, "must be an object.")), "Nothing was changed (rolled back)."));
+                            edits[index] as JObject ?? throw new McpException(McpErrorCodes.InvalidParams, "must be an object.")), "Nothing was changed (rolled back)."));
                     }
                     return new JObject { ["document"] = doc.Title, ["isFamilyDocument"] = doc.IsFamilyDocument, ["editedCount"] = lines.Count, ["lines"] = lines };
                 });
@@ -44,14 +44,14 @@ namespace ZallaNix.MCP.Tools
         /// <summary>Reshape / restyle one detail line; returns its before and after state.</summary>
         private static JObject EditOne(Document doc, JObject o)
         {
-            var lineId = o.Value<long?>("lineId") ?? throw new McpException(-32602, "lineId is required.");
+            var lineId = o.Value<long?>("lineId") ?? throw new McpException(McpErrorCodes.InvalidParams, "lineId is required.");
             if (!(doc.GetElement(lineId.MakeElementId()) is CurveElement curveElem))
-                throw new McpException(-32002, $"lineId {lineId} is not a detail, model or symbolic line (got {AnnotationShared.Describe(doc, lineId)}).",
+                throw new McpException(McpErrorCodes.NotFound, $"lineId {lineId} is not a detail, model or symbolic line (got {AnnotationShared.Describe(doc, lineId)}).",
                     new JObject { ["kind"] = "NotALine" });
             // Sketch lines are CurveElements too, but they belong to a filled region or other
             // sketch and cannot be edited on their own.
             if (curveElem.Category?.Id.GetIdValue() == (long)BuiltInCategory.OST_SketchLines)
-                throw new McpException(-32003, $"Line {lineId} is a sketch line (the boundary of a filled region or other sketch); it cannot be edited on its own.",
+                throw new McpException(McpErrorCodes.StateConflict, $"Line {lineId} is a sketch line (the boundary of a filled region or other sketch); it cannot be edited on its own.",
                     new JObject { ["kind"] = "SketchLine" });
 
             // Any one geometry key present means the curve is rebuilt; keys left out keep their
@@ -61,7 +61,7 @@ namespace ZallaNix.MCP.Tools
             var importedLevels = o["detailLevels"];
             // An edit with no geometry, style or level keys is rejected rather than silently
             // reported as a no-op.
-            if (!geometryChanges && lineStyleName == null && importedLevels == null) throw new McpException(-32602,
+            if (!geometryChanges && lineStyleName == null && importedLevels == null) throw new McpException(McpErrorCodes.InvalidParams,
                 "nothing to change: pass start / end (a line or arc), through (an arc), center / radius (a circle), lineStyle or detailLevels.");
 
             var curve = curveElem.GeometryCurve;
@@ -73,7 +73,7 @@ namespace ZallaNix.MCP.Tools
                 // The true flag asks Revit to keep attached elements following the line; a refused
                 // curve is usually one out of the line's plane, hence the z in the message.
                 try { curveElem.SetGeometryCurve(reshaped, true); }
-                catch (Exception ex) { throw new McpException(-32003,
+                catch (Exception ex) { throw new McpException(McpErrorCodes.StateConflict,
                     $"Revit refused the new geometry for line {lineId}: {ex.Message.TrimEnd()} The points must lie in the line's own plane (z = {McpUnits.Inv(McpGeom.Len(curve.GetEndPoint(0).Z))}).",
                     new JObject { ["kind"] = "BadGeometry" }); }
             }
@@ -100,7 +100,7 @@ namespace ZallaNix.MCP.Tools
         private static (bool coarse, bool medium, bool fine) ParseLevels(JToken tok)
         {
             // An empty array would hide the line at every level, so it is refused here.
-            if (!(tok is JArray arr) || arr.Count == 0) throw new McpException(-32602,
+            if (!(tok is JArray arr) || arr.Count == 0) throw new McpException(McpErrorCodes.InvalidParams,
                 "detailLevels must be a non-empty array of 'coarse', 'medium', 'fine' (a line shown at no level is hidden; delete it or link visibleParameter instead).");
             bool coarse = false, medium = false, fine = false;
             foreach (var t in arr)
@@ -109,7 +109,7 @@ namespace ZallaNix.MCP.Tools
                     case "coarse": coarse = true; break;
                     case "medium": medium = true; break;
                     case "fine": fine = true; break;
-                    default: throw new McpException(-32602, $"detailLevels entry '{t}' must be 'coarse', 'medium' or 'fine'.");
+                    default: throw new McpException(McpErrorCodes.InvalidParams, $"detailLevels entry '{t}' must be 'coarse', 'medium' or 'fine'.");
                 }
             return (coarse, medium, fine);
         }
@@ -122,7 +122,7 @@ namespace ZallaNix.MCP.Tools
             XYZ From(string key, XYZ current) => o[key] != null ? ArgParse.ReadPoint(o[key], key, true, current.Z, false) : current;
             void NotApplicable(string shape, params string[] keys)
             {
-                foreach (var key in keys) if (o[key] != null) throw new McpException(-32602, $"`{key}` does not apply to a {shape}.",
+                foreach (var key in keys) if (o[key] != null) throw new McpException(McpErrorCodes.InvalidParams, $"`{key}` does not apply to a {shape}.",
                     new JObject { ["kind"] = "ArgumentNotApplicable" });
             }
             switch (c)
@@ -130,7 +130,7 @@ namespace ZallaNix.MCP.Tools
                 case Line line:
                     NotApplicable("straight line", "through", "center", "radius");
                     var start = From("start", line.GetEndPoint(0)); var end = From("end", line.GetEndPoint(1));
-                    if (start.IsAlmostEqualTo(end)) throw new McpException(-32602, "start and end coincide (a zero-length line).");
+                    if (start.IsAlmostEqualTo(end)) throw new McpException(McpErrorCodes.InvalidParams, "start and end coincide (a zero-length line).");
                     return Line.CreateBound(start, end);
                 // An unbound arc is a full circle; it is rebuilt from 0 to 2π on its old axes, so
                 // only centre and radius can change.
@@ -147,7 +147,7 @@ namespace ZallaNix.MCP.Tools
                     var through = arc.Evaluate(0.5, true);
                     var newStart = From("start", ends);
                     var newEnd = From("end", arc.GetEndPoint(1));
-                    if (newStart.IsAlmostEqualTo(newEnd)) throw new McpException(-32602, "start and end coincide; draw a circle instead.");
+                    if (newStart.IsAlmostEqualTo(newEnd)) throw new McpException(McpErrorCodes.InvalidParams, "start and end coincide; draw a circle instead.");
 
                     // The third point of the new arc: the new chord's midpoint pushed off the chord by the old sagitta,
                     // scaled by the new chord length.
@@ -176,13 +176,13 @@ namespace ZallaNix.MCP.Tools
                     // Arc.Create fails for collinear points; that failure is reported as a sending
                     // mistake instead.
                     try { return Arc.Create(newStart, newEnd, newThrough); }
-                    catch (Exception ex) { throw new McpException(-32602,
+                    catch (Exception ex) { throw new McpException(McpErrorCodes.InvalidParams,
                         $"Cannot make an arc through these points ({ex.Message.TrimEnd()}): through must not lie on the line from start to end.",
                         new JObject { ["kind"] = "BadGeometry" }); }
                 // Other curve kinds, such as splines and ellipses, are refused instead of being
                 // rebuilt.
                 default:
-                    throw new McpException(-32003, $"This line is a {c.GetType().Name}; edit_lines reshapes straight lines, arcs and circles.",
+                    throw new McpException(McpErrorCodes.StateConflict, $"This line is a {c.GetType().Name}; edit_lines reshapes straight lines, arcs and circles.",
                         new JObject { ["kind"] = "UnsupportedCurve" });
             }
         }

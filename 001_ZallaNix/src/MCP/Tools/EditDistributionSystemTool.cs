@@ -115,7 +115,7 @@ namespace ZallaNix.MCP.Tools
                 {
                     // Deleting a system that is in use is refused up front, before a transaction
                     // is opened.
-                    if (current.IsInUse) throw new McpException(-32003,
+                    if (current.IsInUse) throw new McpException(McpErrorCodes.StateConflict,
                         "'" + current.Name + "' is assigned to equipment; Revit will not delete a distribution system in use.", new JObject { ["kind"] = "InUse" });
                     var data = McpWriteScope.Write(uiapp, doc, "Delete distribution system", () => { es.RemoveDistributionSysType(current); return new JObject(); });
                     data["deleted"] = before;
@@ -174,7 +174,7 @@ namespace ZallaNix.MCP.Tools
             // InvalidElementId. Any of these failing throws, which aborts the whole edit
             // transaction.
             if (p == null || p.IsReadOnly || p.StorageType != StorageType.ElementId || !p.Set(ElementId.InvalidElementId))
-                throw new McpException(-32003,
+                throw new McpException(McpErrorCodes.StateConflict,
                     "Revit does not allow " + argName + " to be cleared on the existing system '" + d.Name +
                     "'. Create a new system with " + argName + " 'none' (action 'create') and assign it to the equipment instead.",
                     new JObject { ["kind"] = "VoltageNotClearable", ["argument"] = argName });

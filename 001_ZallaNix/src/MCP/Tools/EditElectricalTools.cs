@@ -35,14 +35,14 @@ namespace ZallaNix.MCP.Tools
                 // precedence.
                 double? metric = McpUnits.ReadLength(args["circuitPathOffset"], "circuitPathOffset");
                 if (metric != null && offset != null)
-                    throw new McpException(-32602, "Pass one of circuitPathOffset, " +
+                    throw new McpException(McpErrorCodes.InvalidParams, "Pass one of circuitPathOffset, " +
                         "circuitPathOffsetInches or circuitPathOffsetMm, not several.", null);
                 offset = offset ?? metric;
                 double? rating = args.Value<double?>("circuitRatingAmps");
                 // Zero and negative ratings are rejected. The amps are converted to internal units
                 // only inside the write.
                 if (rating != null && rating <= 0)
-                    throw new McpException(-32602, "circuitRatingAmps must be greater than 0.", null);
+                    throw new McpException(McpErrorCodes.InvalidParams, "circuitRatingAmps must be greater than 0.", null);
 
                 ElementId scheme = null;
                 // The id is checked against the document up front. Assigning a non-scheme id
@@ -51,7 +51,7 @@ namespace ZallaNix.MCP.Tools
                 {
                     scheme = args.Value<long>("defaultCircuitNamingSchemeId").MakeElementId();
                     if (!CircuitNamingSchemeSettings.IsValidCircuitNamingSchemeId(doc, scheme))
-                        throw new McpException(-32602,
+                        throw new McpException(McpErrorCodes.InvalidParams,
                             "defaultCircuitNamingSchemeId is not a circuit naming scheme " +
                             "(describe_electrical_settings sections ['circuit_naming']).", null);
                 }
@@ -111,12 +111,12 @@ namespace ZallaNix.MCP.Tools
                 if (action == "create")
                 {
                     if (string.IsNullOrEmpty(name))
-                        throw new McpException(-32602, "create needs name (e.g. \"277\").", null);
+                        throw new McpException(McpErrorCodes.InvalidParams, "create needs name (e.g. \"277\").", null);
                     if (v != null)
-                        throw new McpException(-32602, "A voltage definition named '" + v.Name +
+                        throw new McpException(McpErrorCodes.InvalidParams, "A voltage definition named '" + v.Name +
                             "' already exists; use action 'edit'.", new JObject { ["kind"] = "NameInUse" });
                     if (volts == null)
-                        throw new McpException(-32602, "create needs volts (and optionally minVolts / maxVolts; default ±10%).", null);
+                        throw new McpException(McpErrorCodes.InvalidParams, "create needs volts (and optionally minVolts / maxVolts; default ±10%).", null);
                     // When bounds are omitted they default to ±10% of volts, rounded to 3 places.
                     // For example, volts 277 gives min 249.3 and max 304.7.
                     double mn = min ?? System.Math.Round(volts.Value * 0.9, 3), mx = max ?? System.Math.Round(volts.Value * 1.1, 3);
@@ -132,7 +132,7 @@ namespace ZallaNix.MCP.Tools
                 }
 
                 if (v == null)
-                    throw new McpException(-32602, "Pass voltageId or name (the voltage definition).",
+                    throw new McpException(McpErrorCodes.InvalidParams, "Pass voltageId or name (the voltage definition).",
                         new JObject { ["kind"] = "NotFound" });
                 JObject before = ElectricalSettingsShared.VoltageRow(v);
 
@@ -141,7 +141,7 @@ namespace ZallaNix.MCP.Tools
                     // In-use voltages are refused here with a distinct code and kind ("InUse"),
                     // rather than letting the removal fail inside a transaction.
                     if (v.IsInUse)
-                        throw new McpException(-32003, "'" + v.Name + "' is used by a distribution system or " +
+                        throw new McpException(McpErrorCodes.StateConflict, "'" + v.Name + "' is used by a distribution system or " +
                             "an element; Revit will not delete a voltage in use.", new JObject { ["kind"] = "InUse" });
                     JObject a = McpWriteScope.Write(uiapp, doc, "Delete voltage", () =>
                     { es.RemoveVoltageType(v); return new JObject(); });
@@ -181,7 +181,7 @@ namespace ZallaNix.MCP.Tools
         private static void Check(double v, double min, double max)
         {
             if (!(v > 0 && !(min > v)) || max < v)
-                throw new McpException(-32602, string.Format(
+                throw new McpException(McpErrorCodes.InvalidParams, string.Format(
                     "Voltages must satisfy 0 < minVolts ≤ volts ≤ maxVolts (got {0} ≤ {1} ≤ {2}).", min, v, max),
                     new JObject { ["kind"] = "BadVoltage" });
         }

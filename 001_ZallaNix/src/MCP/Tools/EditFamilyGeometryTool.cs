@@ -89,7 +89,7 @@ namespace ZallaNix.MCP.Tools
         private static Category SetSubcategory(Document doc, Element e, string name, bool create)
         {
             var fam = doc.OwnerFamily?.FamilyCategory;
-            if (fam == null) throw new McpException(-32003, "This family has no category to take a subcategory.",
+            if (fam == null) throw new McpException(McpErrorCodes.StateConflict, "This family has no category to take a subcategory.",
                                                     new JObject { ["kind"] = "NoFamilyCategory" });
             var cat = (Category)fam;
             // Names are matched ignoring case against the family category's subcategories.
@@ -106,7 +106,7 @@ namespace ZallaNix.MCP.Tools
             }
             var p = e.get_Parameter(BuiltInParameter.FAMILY_ELEMENT_SUBCATEGORY);
             if (p == null || p.IsReadOnly || !p.Set(sub.Id))
-                throw new McpException(-32003,
+                throw new McpException(McpErrorCodes.StateConflict,
                     string.Format("Revit would not put element {0} on subcategory '{1}'.", e.Id.GetIdValue(), name),
                     new JObject { ["kind"] = "SubcategoryRejected" });
             return sub;
@@ -122,7 +122,7 @@ namespace ZallaNix.MCP.Tools
                                        new JObject { ["kind"] = "MaterialNotFound" });
             var p = e.get_Parameter(BuiltInParameter.MATERIAL_ID_PARAM);
             if (p == null || p.IsReadOnly || !p.Set(mat.Id))
-                throw new McpException(-32003,
+                throw new McpException(McpErrorCodes.StateConflict,
                     string.Format("Revit would not set material '{0}' on element {1}.", name, e.Id.GetIdValue()),
                     new JObject { ["kind"] = "MaterialRejected" });
         }
@@ -272,7 +272,7 @@ namespace ZallaNix.MCP.Tools
             {
                 v0 = plans.FirstOrDefault();
                 if (v0 == null)
-                    throw new McpException(-32003,
+                    throw new McpException(McpErrorCodes.StateConflict,
                         "This family has no floor plan view to lay the reference planes and dimensions out in (2D families cannot take 3D solids).",
                         new JObject { ["kind"] = "NoPlanView" });
             }
@@ -450,7 +450,7 @@ namespace ZallaNix.MCP.Tools
             try { dim = doc.FamilyCreate.NewDimension(view, Line.CreateBound(at, at + along), refs); }
             catch (Exception ex)
             {
-                throw new McpException(-32003,
+                throw new McpException(McpErrorCodes.StateConflict,
                     "Revit would not dimension planes " + string.Join(", ", planes.Select(p => p.Name)) + ": " + ex.Message,
                     new JObject { ["kind"] = "CannotDimension" });
             }
@@ -465,7 +465,7 @@ namespace ZallaNix.MCP.Tools
             var face = ShapeProfiles.FaceToward(solid, n);
             if (face == null)
             {
-                throw new McpException(-32003,
+                throw new McpException(McpErrorCodes.StateConflict,
                     string.Format("Element {0} has no face toward ({1:0.##}, {2:0.##}, {3:0.##}) to lock.",
                                   solid.Id.GetIdValue(), n.X, n.Y, n.Z),
                     new JObject { ["kind"] = "FaceNotFound" });
@@ -474,7 +474,7 @@ namespace ZallaNix.MCP.Tools
             try  { dim = doc.FamilyCreate.NewAlignment(view, plane.GetReference(), face.Reference); }
             catch (Exception ex)
             {
-                throw new McpException(-32003,
+                throw new McpException(McpErrorCodes.StateConflict,
                     string.Format("Revit would not lock the face toward ({0:0.##}, {1:0.##}, {2:0.##}) to plane '{3}': {4}",
                                   n.X, n.Y, n.Z, plane.Name, ex.Message),
                     new JObject { ["kind"] = "CannotAlign" });
@@ -880,7 +880,7 @@ namespace ZallaNix.MCP.Tools
                       ?? throw new McpException(McpErrorCode.InvalidParams, "elementId (the solid whose face takes the connector) is required.");
             var host = doc.GetElement(ZallaNix.Utilities.Extensions.DmExtensions.MakeElementId(id));
             if (host == null)
-                throw new McpException(-32002, string.Format("elementId {0} is not in this family.", id),
+                throw new McpException(McpErrorCodes.NotFound, string.Format("elementId {0} is not in this family.", id),
                                        new JObject { ["kind"] = "NotFound" });
             // faceNormal must be an object and must not be zero. It is normalised before faces are
             // compared.
@@ -915,7 +915,7 @@ namespace ZallaNix.MCP.Tools
                 if (score < bestScore) { bestScore = score; best = f; }
             }
             if (best == null)
-                throw new McpException(-32003,
+                throw new McpException(McpErrorCodes.StateConflict,
                     string.Format("Element {0} has no planar face whose outward normal is ({1:0.###}, {2:0.###}, {3:0.###}). Its faces: {4}",
                                   id, n.X, n.Y, n.Z, ShapeProfiles.PlanarFaces(host)),
                     new JObject { ["kind"] = "FaceNotFound" });
@@ -951,7 +951,7 @@ namespace ZallaNix.MCP.Tools
                 doc.Regenerate();
                 where.Disc = disc;
                 where.Face = ShapeProfiles.FaceToward(disc, best.FaceNormal)
-                             ?? throw new McpException(-32000, "The disc for the off-centre connector has no end face.",
+                             ?? throw new McpException(McpErrorCodes.ServerError, "The disc for the off-centre connector has no end face.",
                                                        new JObject { ["kind"] = "RevitApiFailed" });
             }
             try
@@ -1099,7 +1099,7 @@ namespace ZallaNix.MCP.Tools
                                                      && p.Name != "revitInstanceId"))
                 throw new McpException(McpErrorCode.InvalidParams, "remove:true deletes the connector; pass no other change with it.");
             // This is checked before any write, so a move request changes nothing.
-            if (changesSpot) throw new McpException(-32003,
+            if (changesSpot) throw new McpException(McpErrorCodes.StateConflict,
                 "Moving a connector to another face needs Revit 2023 or later (ConnectorElement.ChangeHostReference). Remove it and add a new one with op connector.",
                 new JObject { ["kind"] = "NotAvailableInThisRevit" });
             return McpWriteScope.Write(uiapp, doc, remove ? "Delete family connector" : "Edit family connector", () =>
@@ -1217,7 +1217,7 @@ namespace ZallaNix.MCP.Tools
             if (locked.TryGetValue(Key(n), out var near))
             {
                 string driver = DriverOf(doc, near);
-                throw new McpException(-32003,
+                throw new McpException(McpErrorCodes.StateConflict,
                     "That face is locked to reference plane '" + near.Name + "'"
                     + (driver != null ? ", whose position the parameter '" + driver + "' drives: set it with edit_family op set_parameter instead." : ": move the plane, or delete the lock (delete_elements) first."),
                     new JObject { ["kind"] = "FaceLocked", ["referencePlaneId"] = near.Id.GetIdValue(), ["parameter"] = driver });
@@ -1230,7 +1230,7 @@ namespace ZallaNix.MCP.Tools
             var face = ShapeProfiles.Faces(ext).Where(f => f.Reference != null && f.FaceNormal.DotProduct(n) > 0.999)
                                      .OrderByDescending(f => f.Origin.DotProduct(n)).ThenByDescending(f => f.Area).FirstOrDefault();
             if (face == null)
-                throw new McpException(-32003,
+                throw new McpException(McpErrorCodes.StateConflict,
                     string.Format("Extrusion {0} has no flat face facing that way (a curved side cannot be pushed). Its faces: {1}", ext.Id.GetIdValue(), ShapeProfiles.PlanarFaces(ext)),
                     new JObject { ["kind"] = "FaceNotFound" });
             // z0 is the face's position along n, used to confirm it moved by dist.
@@ -1250,7 +1250,7 @@ namespace ZallaNix.MCP.Tools
             try { bring = doc.FamilyCreate.NewAlignment(plan, temp.GetReference(), face.Reference); }
             catch (Exception ex)
             {
-                throw new McpException(-32003,
+                throw new McpException(McpErrorCodes.StateConflict,
                     "Revit would not lock that face to move it: " + ex.Message,
                     new JObject { ["kind"] = "CannotAlign" });
             }
@@ -1267,7 +1267,7 @@ namespace ZallaNix.MCP.Tools
             // The new outermost face must sit at z0 + dist within 1e-4. Otherwise something held
             // the face and the edit is reported as failed.
             if (double.IsNaN(after) || Math.Abs(after - (z0 + dist)) > 1e-4)
-                throw new McpException(-32003,
+                throw new McpException(McpErrorCodes.StateConflict,
                     FormattableString.Invariant($"The face did not move by {McpGeom.Len(dist)} {McpUnits.LengthSymbol} (another constraint holds it, or the profile cannot stretch that way). Nothing was changed."),
                     new JObject { ["kind"] = "FaceNotMoved" });
             McpUnits.SetNamedLength(result, "moved", dist);
@@ -1291,11 +1291,11 @@ namespace ZallaNix.MCP.Tools
             // cannot disagree.
             var assoc = FamilyConnectorCommon.AssociatedOf(fm, p);
             if (assoc != null)
-                throw new McpException(-32003,
+                throw new McpException(McpErrorCodes.StateConflict,
                     label + " is driven by the parameter '" + assoc.Definition.Name + "': set it with edit_family op set_parameter instead.",
                     new JObject { ["kind"] = "ExtentDriven", ["parameter"] = assoc.Definition.Name });
             if (!p.Set(v))
-                throw new McpException(-32003, "Revit would not set " + label + ".", new JObject { ["kind"] = "ParameterNotSet" });
+                throw new McpException(McpErrorCodes.StateConflict, "Revit would not set " + label + ".", new JObject { ["kind"] = "ParameterNotSet" });
         }
 
         private static string DriverOf(Document doc, ReferencePlane plane)

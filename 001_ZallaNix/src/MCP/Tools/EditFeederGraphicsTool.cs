@@ -20,7 +20,7 @@ namespace ZallaNix.MCP.Tools
     {
         public static Task<JToken> ExecuteAsync(string op, JObject args)
         {
-            long segmentId = args?.Value<long?>("segmentId") ?? throw new McpException(-32602, "segmentId is required.");
+            long segmentId = args?.Value<long?>("segmentId") ?? throw new McpException(McpErrorCodes.InvalidParams, "segmentId is required.");
             return RevitDispatcher.RunAsync<JToken>(uiapp =>
             {
                 var uidoc = DocumentTarget.Resolve(uiapp, args);
@@ -35,7 +35,7 @@ namespace ZallaNix.MCP.Tools
                     case "move":   return Move(uidoc, seg, args);
                     case "flip":   return Flip(uidoc, seg);
                     case "swap":   return Swap(uidoc, seg, args);
-                    default:       throw new McpException(-32602, $"Unknown op '{op}'.");
+                    default:       throw new McpException(McpErrorCodes.InvalidParams, $"Unknown op '{op}'.");
                 }
             });
         }
@@ -47,12 +47,12 @@ namespace ZallaNix.MCP.Tools
         {
             Element element = doc.GetElement(id.MakeElementId());
             if (element == null)
-                throw new McpException(-32002, $"segmentId {id} not found.",
+                throw new McpException(McpErrorCodes.NotFound, $"segmentId {id} not found.",
                     new JObject { ["kind"] = "NotFound" });
 
             OneLineViewShared.Item it = element is FamilyInstance fi ? OneLineViewShared.Classify(fi) : null;
             if (it == null || it.IsSymbol)
-                throw new McpException(-32002, $"segmentId {id} is not a one-line feeder segment (describe_one_line_view feeders[].segments[].segmentId).",
+                throw new McpException(McpErrorCodes.NotFound, $"segmentId {id} is not a one-line feeder segment (describe_one_line_view feeders[].segments[].segmentId).",
                     new JObject { ["kind"] = "NotAFeederSegment" });
             return it.Fi;
         }
@@ -62,7 +62,7 @@ namespace ZallaNix.MCP.Tools
         {
             OneLineFeederPath path = OneLineFeederPath.Of(seg);
             if (!path.IsChain)
-                throw new McpException(-32003,
+                throw new McpException(McpErrorCodes.StateConflict,
                     $"The feeder of segment {seg.Id.GetIdValue()} branches or is broken, so a distance along it is ambiguous. Edit it by segment (op swap / flip / remove), or redraw it (edit_one_line op reroute_feeder).",
                     new JObject { ["kind"] = "FeederNotAChain" });
             return path;
@@ -76,7 +76,7 @@ namespace ZallaNix.MCP.Tools
             {
                 s = OneLineFeederPath.Lone(seg);
                 if (s == null)
-                    throw new McpException(-32003,
+                    throw new McpException(McpErrorCodes.StateConflict,
                         $"Segment {seg.Id.GetIdValue()}'s end points could not be read, so it cannot be located on its feeder. Redraw the feeder (edit_one_line op reroute_feeder or redraw_feeders).",
                         new JObject { ["kind"] = "SegmentUnreadable" });
             }
@@ -86,21 +86,21 @@ namespace ZallaNix.MCP.Tools
         private static double ReadDistance(JObject args, OneLineFeederPath path)
         {
             double d = McpUnits.ReadLength(args["distance"], "distance")
-                ?? throw new McpException(-32602, "distance is required (from the feeder's upstream end, in the document's length unit).");
+                ?? throw new McpException(McpErrorCodes.InvalidParams, "distance is required (from the feeder's upstream end, in the document's length unit).");
             if (d < -0.001 || d > path.Length + 0.001)
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     $"distance {McpGeom.LenText(d)} is off the feeder, which is {McpGeom.LenText(path.Length)} long.",
                     new JObject { ["kind"] = "DistanceOutOfRange", ["feederLength"] = McpGeom.Len(path.Length) });
             return d;
         }
 
-        private static McpException ModelDriven(OneLineFeederPath.Seg s, string what) => new McpException(-32003,
+        private static McpException ModelDriven(OneLineFeederPath.Seg s, string what) => new McpException(McpErrorCodes.StateConflict,
             $"Segment {s.Fi.Id.GetIdValue()} carries the feeder's {(s.IsOcp ? "OCP" : "feeder ID")} graphic, which comes from the model, so it is not {what} here. " +
             $"Change it with set_single_line_graphics (panel slot {(s.IsOcp ? "upstreamOcp1/upstreamOcp2 of the panel it feeds, or ocp for a device's circuit" : "feederId1/feederId2 of the panel it feeds, or feederId for a device")}; graphic None removes it), " +
             "then edit_one_line op refresh. op move and op flip work on it.",
             new JObject { ["kind"] = "ModelDrivenGraphic", ["graphic"] = s.Kind });
 
-        private static McpException NoFit(string what, string why) => new McpException(-32003,
+        private static McpException NoFit(string what, string why) => new McpException(McpErrorCodes.StateConflict,
             $"{what} does not fit: {why}. Nothing was changed.",
             new JObject { ["kind"] = "GraphicDoesNotFit" });
 
@@ -227,7 +227,7 @@ namespace ZallaNix.MCP.Tools
             // direction.
             XYZ pBreak = a + (b - a).Normalize() * ((a1 + b1) / 2);
             if (!OneLineDiagram.SplitSegment(seg, view, ref pBreak, out FamilyInstance newSeg) || newSeg == null || !newSeg.IsValidObject)
-                throw new McpException(-32000, $"Splitting segment {seg.Id.GetIdValue()} failed; nothing was changed.",
+                throw new McpException(McpErrorCodes.ServerError, $"Splitting segment {seg.Id.GetIdValue()} failed; nothing was changed.",
                     new JObject { ["kind"] = "SplitFailed" });
             return newSeg;
         }
@@ -348,19 +348,19 @@ namespace ZallaNix.MCP.Tools
         private static JObject Add(UIDocument uidoc, FamilyInstance seg, JObject args)
         {
             Document doc = uidoc.Document;
-            string graphicRef = args.Value<string>("graphic") ?? throw new McpException(-32602, "graphic is required (list_feeder_graphics).");
+            string graphicRef = args.Value<string>("graphic") ?? throw new McpException(McpErrorCodes.InvalidParams, "graphic is required (list_feeder_graphics).");
             string mode = args.Value<string>("mode")?.Trim().ToLowerInvariant();
             // A missing mode is allowed, but only for a plain segment; on a segment with a graphic
             // the caller must choose below.
             if (mode != null && mode != "replace" && mode != "add")
-                throw new McpException(-32602, "mode must be 'replace' or 'add'.");
+                throw new McpException(McpErrorCodes.InvalidParams, "mode must be 'replace' or 'add'.");
             OneLineFeederPath path = ChainOf(seg);
             double d = ReadDistance(args, path);
             // This lookup happens before any write so mode and model-driven checks can refuse
             // without changing anything; AddAt looks it up again inside the write.
             OneLineFeederPath.Seg at = path.At(d) ?? throw NoFit($"Graphic at {McpGeom.LenText(d)}", $"the feeder is only {McpGeom.LenText(path.Length)} long");
             if (at.HasGraphic && mode == null)
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     $"Distance {McpGeom.LenText(d)} falls on segment {at.Fi.Id.GetIdValue()}, which already has a graphic ({OneLineViewShared.FamilyName(at.Fi)} : {OneLineViewShared.TypeName(at.Fi)}, {at.Kind}). Pass mode 'add' to split the segment and keep both, or 'replace' to put the new graphic in its place.",
                     new JObject
                     {
@@ -411,7 +411,7 @@ namespace ZallaNix.MCP.Tools
             OneLineFeederPath path = OneLineFeederPath.Of(seg);
             OneLineFeederPath.Seg s = SegOf(path, seg);
             if (!s.HasGraphic)
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     $"Segment {seg.Id.GetIdValue()} is a plain line; it has no graphic to remove.",
                     new JObject { ["kind"] = "NoGraphic" });
             if (s.IsOcp || s.IsId)
@@ -430,7 +430,7 @@ namespace ZallaNix.MCP.Tools
                 // nothing.
                 FamilySymbol plain = OneLineDiagram.DefaultFeederSegmentSymbol(seg, doc);
                 if (plain == null || !plain.IsValidObject)
-                    throw new McpException(-32003, "No plain feeder segment family could be found or loaded to put back.",
+                    throw new McpException(McpErrorCodes.StateConflict, "No plain feeder segment family could be found or loaded to put back.",
                         new JObject { ["kind"] = "GraphicLoadFailed" });
                 List<long> deleted;
                 using (Transaction t = new(doc, "Remove feeder graphic"))
@@ -473,7 +473,7 @@ namespace ZallaNix.MCP.Tools
             OneLineFeederPath path = ChainOf(seg);
             OneLineFeederPath.Seg s = SegOf(path, seg);
             if (!s.HasGraphic)
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     $"Segment {seg.Id.GetIdValue()} is a plain line; it has no graphic to move.",
                     new JObject { ["kind"] = "NoGraphic" });
             double d = ReadDistance(args, path);
@@ -507,7 +507,7 @@ namespace ZallaNix.MCP.Tools
             OneLineFeederPath path = OneLineFeederPath.Of(seg);
             OneLineFeederPath.Seg s = SegOf(path, seg);
             if (!s.HasGraphic)
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     $"Segment {seg.Id.GetIdValue()} is a plain line; only a graphic is flipped.",
                     new JObject { ["kind"] = "NoGraphic" });
             long oldId = seg.Id.GetIdValue();
@@ -523,7 +523,7 @@ namespace ZallaNix.MCP.Tools
                     // The flip replaces after with a new element; seg still names the original, so
                     // only after is used from here on.
                     if (!OneLineDiagram.OCPFlipSymbol(ref after, true))
-                        throw new McpException(-32003, $"Segment {oldId} could not be mirrored (it is pinned, or too far from the origin for Revit to mirror).",
+                        throw new McpException(McpErrorCodes.StateConflict, $"Segment {oldId} could not be mirrored (it is pinned, or too far from the origin for Revit to mirror).",
                             new JObject { ["kind"] = "FlipFailed" });
                     OneLineDiagram.SetVertical(after, t);
                     DMElementInfo info = ElementInfo.GetOneLineInstanceElectricalSystemInfo(after);
@@ -556,11 +556,11 @@ namespace ZallaNix.MCP.Tools
             string graphicRef = args.Value<string>("graphic");
             string typeRef = args.Value<string>("graphicType");
             if (string.IsNullOrWhiteSpace(graphicRef) && string.IsNullOrWhiteSpace(typeRef))
-                throw new McpException(-32602, "Give graphic, graphicType, or both.");
+                throw new McpException(McpErrorCodes.InvalidParams, "Give graphic, graphicType, or both.");
             OneLineFeederPath path = OneLineFeederPath.Of(seg);
             OneLineFeederPath.Seg s = SegOf(path, seg);
             if (!s.HasGraphic)
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     $"Segment {seg.Id.GetIdValue()} is a plain line; put a graphic on it with op add.",
                     new JObject { ["kind"] = "NoGraphic" });
             if (s.IsOcp || s.IsId)

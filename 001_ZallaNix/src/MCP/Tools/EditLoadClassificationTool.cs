@@ -127,7 +127,7 @@ namespace ZallaNix.MCP.Tools
                     // Those classifications must be repointed first.
                     var users = new FilteredElementCollector(doc).OfClass(typeof(ElectricalLoadClassification)).Cast<ElectricalLoadClassification>()
                         .Where(x => x.DemandFactorId == current.Id).Select(x => x.Name).ToList();
-                    if (users.Count > 0) throw new McpException(-32003,
+                    if (users.Count > 0) throw new McpException(McpErrorCodes.StateConflict,
                         "'" + current.Name + "' is the demand factor of load classification(s) " + string.Join(", ", users) + "; point them at another first (op load_classification demandFactor).",
                         new JObject { ["kind"] = "InUse" });
                     var deleted = McpWriteScope.Write(uiapp, doc, "Delete demand factor", () => { doc.Delete(current.Id); return new JObject(); });

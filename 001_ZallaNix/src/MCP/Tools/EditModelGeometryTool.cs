@@ -342,7 +342,7 @@ namespace ZallaNix.MCP.Tools
                 .OrderBy(t => t.Name)
                 .FirstOrDefault();
             if (baseType == null)
-                throw new McpException(-32003, "This project has no floor type to make a pad type from; pass floorTypeId.",
+                throw new McpException(McpErrorCodes.StateConflict, "This project has no floor type to make a pad type from; pass floorTypeId.",
                     new JObject { ["kind"] = "NoFloorType" });
 
             var materials = new FilteredElementCollector(doc).OfClass(typeof(Material)).Cast<Material>().ToList();

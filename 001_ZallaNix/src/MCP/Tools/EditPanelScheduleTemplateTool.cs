@@ -229,7 +229,7 @@ namespace ZallaNix.MCP.Tools
                 catch (Exception ex)
                 {
                     try { group.RollBack(); } catch { }
-                    throw new McpException(-32000,
+                    throw new McpException(McpErrorCodes.ServerError,
                         $"Edit panel schedule template failed; nothing was changed (rolled back): {ex.Message}",
                         new JObject { ["kind"] = "RevitApiFailed" });
                 }

@@ -18,13 +18,13 @@ namespace ZallaNix.MCP.Tools
             // A missing, non-object or empty values object is rejected before any Revit work is
             // queued.
             if (!(args?["values"] is JObject values) || !values.HasValues)
-                throw new McpException(-32602, "values is required: {parameter: value, …}, e.g. {\"Project Name\": \"Main Street Clinic\"}.");
+                throw new McpException(McpErrorCodes.InvalidParams, "values is required: {parameter: value, …}, e.g. {\"Project Name\": \"Main Street Clinic\"}.");
 
             return RevitDispatcher.RunAsync(uiapp =>
             {
                 var doc = DocumentTarget.Resolve(uiapp, args).Document;
                 ProjectInfo pi = doc.ProjectInformation
-                    ?? throw new McpException(-32003, "This document has no Project Information.",
+                    ?? throw new McpException(McpErrorCodes.StateConflict, "This document has no Project Information.",
                         new JObject { ["kind"] = "NoProjectInformation" });
 
                 // Resolve and check every name before changing anything: a bad one refuses the whole call.
@@ -59,7 +59,7 @@ namespace ZallaNix.MCP.Tools
                 // All problems are joined into one error, so the caller sees every bad name at
                 // once and nothing is written.
                 if (problems.Count > 0)
-                    throw new McpException(-32602, string.Join("; ", problems) + ". describe_project_settings sections ['project_info'] " +
+                    throw new McpException(McpErrorCodes.InvalidParams, string.Join("; ", problems) + ". describe_project_settings sections ['project_info'] " +
                         "lists the parameters and which are read-only.",
                         new JObject { ["kind"] = "BadParameter" });
 

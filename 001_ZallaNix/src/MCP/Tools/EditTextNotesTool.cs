@@ -14,11 +14,11 @@ namespace ZallaNix.MCP.Tools
         /// </summary>
         public static Task<JToken> ExecuteAsync(JObject args)
         {
-            if (args == null) throw new McpException(-32602, "request is required.");
+            if (args == null) throw new McpException(McpErrorCodes.InvalidParams, "request is required.");
             var d = args["edits"];
             var edits = d as JArray;
             if (edits == null || edits.Count == 0)
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     "edits is required: [{textNoteId, text? | find + replace?, typeId?, location?}].");
 
             // All edits share one write scope, so a failing item rolls the whole batch back, as
@@ -36,7 +36,7 @@ namespace ZallaNix.MCP.Tools
                         var index = i;
                         edited.Add(FamilyDrawingShared.Item("edits", index, () =>
                             EditOne(doc, edits[index] as JObject
-                                         ?? throw new McpException(-32602, "must be an object.")),
+                                         ?? throw new McpException(McpErrorCodes.InvalidParams, "must be an object.")),
                             "Nothing was changed (rolled back)."));
                     }
                     return new JObject { ["editedCount"] = edited.Count, ["textNotes"] = edited };
@@ -46,9 +46,9 @@ namespace ZallaNix.MCP.Tools
 
         private static JObject EditOne(Document doc, JObject o)
         {
-            var id = o.Value<long?>("textNoteId") ?? throw new McpException(-32602, "textNoteId is required.");
+            var id = o.Value<long?>("textNoteId") ?? throw new McpException(McpErrorCodes.InvalidParams, "textNoteId is required.");
             if (!(doc.GetElement(id.MakeElementId()) is TextNote note))
-                throw new McpException(-32002,
+                throw new McpException(McpErrorCodes.NotFound,
                     $"textNoteId {id} is not a text note (got {AnnotationShared.Describe(doc, id)}).",
                     new JObject { ["kind"] = "NotATextNote" });
 
@@ -61,21 +61,21 @@ namespace ZallaNix.MCP.Tools
             // Whole-text and find/replace are exclusive; typeId and location may be combined with
             // either.
             if (text != null && find != null)
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     "pass text (replace the whole note) OR find + replace (change part of it), not both.");
             // An empty replace is allowed and deletes the match; only a missing replace is
             // rejected.
             if (find != null && replace == null)
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     "find needs replace (an empty string deletes the found text).");
             // An empty find would match at every position and never advance.
             if (find != null && find.Length == 0)
-                throw new McpException(-32602, "find must not be empty.");
+                throw new McpException(McpErrorCodes.InvalidParams, "find must not be empty.");
             if (text != null && text.Length == 0)
-                throw new McpException(-32602, "text must not be empty; delete_elements removes a note.");
+                throw new McpException(McpErrorCodes.InvalidParams, "text must not be empty; delete_elements removes a note.");
             // At least one change is required so the call never runs as a silent no-op.
             if (text == null && find == null && typeId == null && location == null)
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     "nothing to change: pass text, find + replace, typeId or location.");
 
             var before = note.Text;
@@ -106,7 +106,7 @@ namespace ZallaNix.MCP.Tools
                 }
                 // Throwing here leaves the note untouched and rolls back the batch.
                 if (replaced == 0)
-                    throw new McpException(-32003,
+                    throw new McpException(McpErrorCodes.StateConflict,
                         $"'{find}' was not found in text note {id} (matching case). " +
                         $"Its text is: {before}",
                         new JObject { ["kind"] = "TextNotFound" });
@@ -117,7 +117,7 @@ namespace ZallaNix.MCP.Tools
             if (typeId != null)
             {
                 if (!(doc.GetElement(typeId.Value.MakeElementId()) is TextNoteType))
-                    throw new McpException(-32002,
+                    throw new McpException(McpErrorCodes.NotFound,
                         $"typeId {typeId.Value} is not a TextNoteType " +
                         $"(got {AnnotationShared.Describe(doc, typeId.Value)}).",
                         new JObject { ["kind"] = "NotATextNoteType" });

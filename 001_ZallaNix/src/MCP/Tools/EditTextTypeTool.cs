@@ -63,7 +63,7 @@ namespace ZallaNix.MCP.Tools
                 // model is used instead. The error is raised only when the model has none at all.
                 source = doc.GetElement(fromEid) as TextNoteType ?? ts.FirstOrDefault();
                 if (source == null)
-                    throw new McpException(-32003, "There is no text type to copy.",
+                    throw new McpException(McpErrorCodes.StateConflict, "There is no text type to copy.",
                         new JObject { ["kind"] = "NoTextType" });
             }
 

@@ -25,7 +25,7 @@ namespace ZallaNix.MCP.Tools
             // GetElectricalSettings returns null for family documents, so callers can rely on a
             // non-null result.
             if (s == null)
-                throw new McpException(-32003, "This document has no Electrical Settings (a family document).",
+                throw new McpException(McpErrorCodes.StateConflict, "This document has no Electrical Settings (a family document).",
                                        new JObject { ["kind"] = "NoElectricalSettings" });
             return s;
         }
@@ -248,7 +248,7 @@ namespace ZallaNix.MCP.Tools
             // The error lists every voltage with its id so the caller can retry with a valid
             // value.
             if (v == null)
-                throw new McpException(-32602, arg + ": no voltage definition '" + s + "'. Voltages: " +
+                throw new McpException(McpErrorCodes.InvalidParams, arg + ": no voltage definition '" + s + "'. Voltages: " +
                     string.Join(", ", all.Select(x => string.Format(
                         "{0} ({1})", x.Name, x.Id.GetIdValue()))) + ".",
                     new JObject { ["kind"] = "VoltageNotFound" });
@@ -267,7 +267,7 @@ namespace ZallaNix.MCP.Tools
             {
                 T hit = all.FirstOrDefault(x => x.Id.GetIdValue() == id.Value);
                 if (hit == null)
-                    throw new McpException(-32602, string.Format(
+                    throw new McpException(McpErrorCodes.InvalidParams, string.Format(
                         "{0} {1} is not a {2}. {3}s: {4}.", idKey, id.Value, noun, noun,
                         string.Join(", ", all.Select(x => string.Format(
                             "{0} ({1})", x.Name, x.Id.GetIdValue())))),
@@ -286,7 +286,7 @@ namespace ZallaNix.MCP.Tools
             if (string.IsNullOrEmpty(newName)) return;
             bool clash = new FilteredElementCollector(doc).OfClass(typeof(T)).Any(
                 x => x.Id != self && string.Equals(x.Name, newName, StringComparison.OrdinalIgnoreCase));
-            if (clash) throw new McpException(-32602, "A " + noun + " named '" + newName + "' already exists.",
+            if (clash) throw new McpException(McpErrorCodes.InvalidParams, "A " + noun + " named '" + newName + "' already exists.",
                 new JObject { ["kind"] = "NameInUse" });
         }
 
@@ -317,7 +317,7 @@ namespace ZallaNix.MCP.Tools
                 Parameter p = ArgParse.ResolveParameterOnElement(sample, s);
                 if (p != null) return p.Id;
             }
-            throw new McpException(-32602, arg + ": no circuit parameter '" + s +
+            throw new McpException(McpErrorCodes.InvalidParams, arg + ": no circuit parameter '" + s +
                 "'. Pass a BuiltInParameter name (RBS_ELEC_CIRCUIT_PANEL_PARAM, RBS_ELEC_CIRCUIT_NUMBER, " +
                 "RBS_ELEC_CIRCUIT_START_SLOT, RBS_ELEC_CIRCUIT_NAME…), a shared-parameter GUID, or a circuit " +
                 "parameter's name" + (sample == null ? " (names need a circuit in the project to look them up on; there is none)." : "."),
@@ -345,7 +345,7 @@ namespace ZallaNix.MCP.Tools
             // are not named members.
             if (Enum.TryParse<T>(s?.Trim(), true, out v) && Enum.IsDefined(typeof(T), v)) return v;
             // Undefined is left out of the suggested names even though it would parse.
-            throw new McpException(-32602, arg + " '" + s + "': use " +
+            throw new McpException(McpErrorCodes.InvalidParams, arg + " '" + s + "': use " +
                 string.Join(", ", Enum.GetNames(typeof(T)).Where(n => n != "Undefined")) + ".", null);
         }
 
@@ -362,7 +362,7 @@ namespace ZallaNix.MCP.Tools
             // to match.
             string a = (args.Value<string>("action") ?? "").Trim().ToLowerInvariant();
             if (!allowed.Contains(a))
-                throw new McpException(-32602, "action is required: " + string.Join(", ", allowed) + ".", null);
+                throw new McpException(McpErrorCodes.InvalidParams, "action is required: " + string.Join(", ", allowed) + ".", null);
             return a;
         }
     }

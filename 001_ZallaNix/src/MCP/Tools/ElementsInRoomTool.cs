@@ -25,14 +25,14 @@ namespace ZallaNix.MCP.Tools
                 var doc = DocumentTarget.Resolve(uiapp, args).Document;
                 var scope = LinkScope.Open(doc, linkInstanceId);
                 var se = scope.Doc.GetElement(roomId.Value.MakeElementId()) as SpatialElement
-                    ?? throw new McpException(-32002,
+                    ?? throw new McpException(McpErrorCodes.NotFound,
                         $"Element {roomId.Value} is not a room or MEP space{(scope.IsLink ? $" in the linked model '{scope.Doc.Title}'" : "")}.",
                         new JObject { ["kind"] = "NotARoom" });
                 // Reading Location can throw for unplaced elements; any failure counts as not
                 // placed.
                 bool placed = false; try { placed = se.Location != null; } catch { }
                 if (!placed)
-                    throw new McpException(-32003,
+                    throw new McpException(McpErrorCodes.StateConflict,
                         $"Room/space {roomId.Value} is not placed (no enclosed area), so it contains nothing.",
                         new JObject { ["kind"] = "RoomNotPlaced" });
                 var room = se as Room;

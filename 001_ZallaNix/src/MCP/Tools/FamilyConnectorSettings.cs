@@ -75,7 +75,7 @@ namespace ZallaNix.MCP.Tools
             try { return ce.Domain; } catch { return Domain.DomainUndefined; }
         }
 
-        private static McpException Bad(string message, string kind) => new McpException(-32602, message,
+        private static McpException Bad(string message, string kind) => new McpException(McpErrorCodes.InvalidParams, message,
             new JObject { ["kind"] = kind });
 
         /// <summary>Refuse an edit of a value a family parameter drives.</summary>
@@ -86,7 +86,7 @@ namespace ZallaNix.MCP.Tools
             FamilyParameter linked = p is null ? null
                 : AssociatedOf(ce.Document.FamilyManager, p);
             if (linked is not null)
-                throw new McpException(-32003,
+                throw new McpException(McpErrorCodes.StateConflict,
                     "The connector's " + field + " is linked to the family parameter '" + DefName(linked) +
                     "': set that with edit_family op set_parameter, or unlink it (edit_family op associate_parameter unlink:true).",
                     new JObject { ["kind"] = "FieldLinked", ["field"] = field, ["familyParameter"] = DefName(linked) });
@@ -101,7 +101,7 @@ namespace ZallaNix.MCP.Tools
                                   ?? throw Bad("This " + DomainOf(ce) + " connector has no " + field + ".", "FieldNotApplicable");
             RefuseIfLinked(ce, field, p);
             if (p.IsReadOnly)
-                throw new McpException(-32003,
+                throw new McpException(McpErrorCodes.StateConflict,
                     "The connector's " + field + " is read-only here" + (whyReadOnly is null ? "." : ": " + whyReadOnly),
                     new JObject { ["kind"] = "FieldReadOnly", ["field"] = field });
             set(p);
@@ -110,7 +110,7 @@ namespace ZallaNix.MCP.Tools
         private static void SetDouble(ConnectorElement ce, string field, double v, string why = null) =>
             Write(ce, field, p =>
             {
-                if (!p.Set(v)) throw new McpException(-32003, "Revit would not set the connector's " + field + ".",
+                if (!p.Set(v)) throw new McpException(McpErrorCodes.StateConflict, "Revit would not set the connector's " + field + ".",
                     new JObject { ["kind"] = "ParameterNotSet", ["field"] = field });
             }, why);
 
@@ -119,7 +119,7 @@ namespace ZallaNix.MCP.Tools
             // A missing, read-only or rejected parameter all give the same ParameterNotSet
             // refusal.
             if (p is null || p.IsReadOnly || !p.Set(v))
-                throw new McpException(-32003, "Revit would not set the connector's " + label + ".",
+                throw new McpException(McpErrorCodes.StateConflict, "Revit would not set the connector's " + label + ".",
                     new JObject { ["kind"] = "ParameterNotSet", ["field"] = label });
         }
 
@@ -222,13 +222,13 @@ namespace ZallaNix.MCP.Tools
             if (dia is not null
                 && !SetLength(ce, BuiltInParameter.CONNECTOR_RADIUS, dia.Value / 2)
                 && !SetLength(ce, BuiltInParameter.CONNECTOR_DIAMETER, dia.Value))
-                throw new McpException(-32003, "This connector does not take a diameter (a rectangular one takes width + height, or it is linked to a family parameter).",
+                throw new McpException(McpErrorCodes.StateConflict, "This connector does not take a diameter (a rectangular one takes width + height, or it is linked to a family parameter).",
                     new JObject { ["kind"] = "SizeNotApplicable" });
             if (wide is not null && !SetLength(ce, BuiltInParameter.CONNECTOR_WIDTH, wide.Value))
-                throw new McpException(-32003, "This connector does not take a width (a round one takes diameter, or it is linked to a family parameter).",
+                throw new McpException(McpErrorCodes.StateConflict, "This connector does not take a width (a round one takes diameter, or it is linked to a family parameter).",
                     new JObject { ["kind"] = "SizeNotApplicable" });
             if (high is not null && !SetLength(ce, BuiltInParameter.CONNECTOR_HEIGHT, high.Value))
-                throw new McpException(-32003, "This connector does not take a height (a round one takes diameter, or it is linked to a family parameter).",
+                throw new McpException(McpErrorCodes.StateConflict, "This connector does not take a height (a round one takes diameter, or it is linked to a family parameter).",
                     new JObject { ["kind"] = "SizeNotApplicable" });
 
             // 3. flow, and what it is read from (calculated, a flow of its own ('preset'),
@@ -358,7 +358,7 @@ namespace ZallaNix.MCP.Tools
                 // The pipe direction parameter is tried first, then the duct one; a connector with
                 // neither is refused.
                 if (p is null || p.IsReadOnly || !p.Set(fd))
-                    throw new McpException(-32003, "This connector has no flow direction to set (only pipe and duct connectors do).",
+                    throw new McpException(McpErrorCodes.StateConflict, "This connector has no flow direction to set (only pipe and duct connectors do).",
                         new JObject { ["kind"] = "FlowNotApplicable" });
             }
 
@@ -492,7 +492,7 @@ namespace ZallaNix.MCP.Tools
                 // Revit allows some links only in the matching flow configuration or loss method;
                 // the message names the setting needed.
                 if (!CanAssociate(fm, p))
-                    throw new McpException(-32003, "Revit does not allow the connector's " + field + " to be linked"
+                    throw new McpException(McpErrorCodes.StateConflict, "Revit does not allow the connector's " + field + " to be linked"
                         + (field == "fixtureUnits" ? " unless flowConfiguration is 'fixtureUnits'"
                             : field == "flow" ? " unless flowConfiguration is 'preset'"
                             : field == "flowFactor" ? " unless flowConfiguration is 'system'"
@@ -523,7 +523,7 @@ namespace ZallaNix.MCP.Tools
                 {
                     string elementType = SpecLabel(p.Definition) ?? p.StorageType.ToString();
                     string familyType = SpecLabel(fp.Definition) ?? fp.StorageType.ToString();
-                    throw new McpException(-32003, "The connector's " + field + " is " + elementType
+                    throw new McpException(McpErrorCodes.StateConflict, "The connector's " + field + " is " + elementType
                         + " but family parameter '" + pname + "' is " + familyType
                         + "; Revit only links parameters of the same type.",
                         new JObject { ["kind"] = "IncompatibleParameterType", ["elementParameterType"] = elementType, ["familyParameterType"] = familyType });

@@ -38,7 +38,7 @@ namespace ZallaNix.MCP.Tools
             }
             catch (Exception ex)
             {
-                throw new McpException(-32000,
+                throw new McpException(McpErrorCodes.ServerError,
                     $"{key}[{index}]: {ex.Message.TrimEnd()} {undone}",
                     new JObject { ["kind"] = "RevitApiFailed", [key + "Index"] = index });
             }

@@ -38,10 +38,10 @@ internal static class CreateDimensionTool
 				for (int i = 0; i < jarray.Count; i++) {
 					int capturedIndex = i;
 					jArray.Add(FamilyDrawingShared.Item("dimensions", capturedIndex, delegate {
-						JObject obj3 = jarray[capturedIndex] as JObject ?? throw new McpException(-32602, "must be an object.");
+						JObject obj3 = jarray[capturedIndex] as JObject ?? throw new McpException(McpErrorCodes.InvalidParams, "must be an object.");
 						JArray jArray2 = obj3["references"] as JArray;
 						if (jArray2 == null || jArray2.Count < 2) {
-							throw new McpException(-32602, "references needs at least 2 reference tokens.");
+							throw new McpException(McpErrorCodes.InvalidParams, "references needs at least 2 reference tokens.");
 						}
 						ReferenceArray referenceArray = new ReferenceArray();
 						List<Reference> list2 = new List<Reference>();
@@ -61,12 +61,12 @@ internal static class CreateDimensionTool
 							dimension = ((dimensionType != null) ? FamilyDrawingShared.Factory(doc).NewDimension(view, curve, referenceArray, dimensionType) : FamilyDrawingShared.Factory(doc).NewDimension(view, curve, referenceArray));
 						}
 						catch (Exception ex) {
-							throw new McpException(-32003, string.Format("Revit could not dimension these references along ({0}, {1}): {2} ", McpGeom.Vec(xYZ.X), McpGeom.Vec(xYZ.Y), ex.Message) + "The references must be parallel to each other and perpendicular to the dimension direction.", new JObject {
+							throw new McpException(McpErrorCodes.StateConflict, string.Format("Revit could not dimension these references along ({0}, {1}): {2} ", McpGeom.Vec(xYZ.X), McpGeom.Vec(xYZ.Y), ex.Message) + "The references must be parallel to each other and perpendicular to the dimension direction.", new JObject {
 								["kind"] = "CannotDimension"
 							});
 						}
 						if (dimension == null) {
-							throw new McpException(-32003, "Revit created no dimension (the references are probably not parallel, or coincide).", new JObject {
+							throw new McpException(McpErrorCodes.StateConflict, "Revit created no dimension (the references are probably not parallel, or coincide).", new JObject {
 								["kind"] = "CannotDimension"
 							});
 						}
@@ -74,7 +74,7 @@ internal static class CreateDimensionTool
 						// segments Revit actually created rather than the number of references.
 						if (obj3.Value<bool?>("equal").GetValueOrDefault()) {
 							if (dimension.NumberOfSegments < 2) {
-								throw new McpException(-32602, "equal (EQ) needs at least 3 references (2 segments).", new JObject {
+								throw new McpException(McpErrorCodes.InvalidParams, "equal (EQ) needs at least 3 references (2 segments).", new JObject {
 									["kind"] = "EqualNeedsSegments"
 								});
 							}
@@ -119,20 +119,20 @@ internal static class CreateDimensionTool
 					// reported against the original item index.
 					FamilyDrawingShared.Item("dimensions", itemIndex, delegate {
 						if (!doc.IsFamilyDocument) {
-							throw new McpException(-32602, "label applies only in a family document.", new JObject {
+							throw new McpException(McpErrorCodes.InvalidParams, "label applies only in a family document.", new JObject {
 								["kind"] = "ArgumentNotApplicable"
 							});
 						}
 						FamilyParameter familyParameter = FamilyManagerCommon.RequireParameter(doc, lab);
 						if (!FamilyGraphicsShared.IsSpec(familyParameter, SpecTypeId.Length)) {
-							throw new McpException(-32602, "label '" + lab + "' is not a Length parameter.", new JObject {
+							throw new McpException(McpErrorCodes.InvalidParams, "label '" + lab + "' is not a Length parameter.", new JObject {
 								["kind"] = "WrongParameterType"
 							});
 						}
 						// Checked against created segments. A multi-segment dimension cannot carry
 						// a single length label.
 						if (dim.NumberOfSegments > 1) {
-							throw new McpException(-32602, "a label goes on a single-segment dimension (a multi-segment one takes equal:true instead).", new JObject {
+							throw new McpException(McpErrorCodes.InvalidParams, "a label goes on a single-segment dimension (a multi-segment one takes equal:true instead).", new JObject {
 								["kind"] = "LabelNeedsOneSegment"
 							});
 						}
@@ -243,7 +243,7 @@ internal static class CreateDimensionTool
 				return XYZ.BasisY;
 		}
 		if (text != "auto") {
-			throw new McpException(-32602, "direction '" + arg + "' must be 'horizontal' (measures along x), 'vertical' (along y) or 'auto'.");
+			throw new McpException(McpErrorCodes.InvalidParams, "direction '" + arg + "' must be 'horizontal' (measures along x), 'vertical' (along y) or 'auto'.");
 		}
 		// The first reference plane or whole line in the list decides the direction. Later
 		// references are not consulted.
@@ -265,7 +265,7 @@ internal static class CreateDimensionTool
 				return new XYZ(0.0 - direction.Y, direction.X, 0.0).Normalize();
 			}
 		}
-		throw new McpException(-32602, "Cannot tell which way to measure (no reference plane or whole line among the references); pass direction 'horizontal' or 'vertical'.", new JObject {
+		throw new McpException(McpErrorCodes.InvalidParams, "Cannot tell which way to measure (no reference plane or whole line among the references); pass direction 'horizontal' or 'vertical'.", new JObject {
 			["kind"] = "DirectionRequired"
 		});
 	}
@@ -296,7 +296,7 @@ internal static class CreateDimensionTool
 		DimensionType dimensionType2 = list.FirstOrDefault((DimensionType t) => string.Equals(t.Name, arg.Trim(), StringComparison.OrdinalIgnoreCase));
 		if (dimensionType2 == null) {
 			// The error lists the distinct names of available linear types in sorted order.
-			throw new McpException(-32602, "dimensionType '" + arg + "' is not a linear dimension type here. Available: " + string.Join(", ", from s in (from t in list
+			throw new McpException(McpErrorCodes.InvalidParams, "dimensionType '" + arg + "' is not a linear dimension type here. Available: " + string.Join(", ", from s in (from t in list
 					select t.Name).Distinct()
 				orderby s
 				select s) + ".", new JObject {
@@ -332,7 +332,7 @@ internal static class CreateAlignmentTool
 				for (int i = 0; i < jarray.Count; i++) {
 					int capturedIndex = i;
 					jArray.Add(FamilyDrawingShared.Item("alignments", capturedIndex, delegate {
-						JObject obj3 = jarray[capturedIndex] as JObject ?? throw new McpException(-32602, "must be an object.");
+						JObject obj3 = jarray[capturedIndex] as JObject ?? throw new McpException(McpErrorCodes.InvalidParams, "must be an object.");
 						string text = obj3.Value<string>("reference");
 						string text2 = obj3.Value<string>("target");
 						Reference first = FamilyRefs.Resolve(doc, text, "reference");
@@ -349,7 +349,7 @@ internal static class CreateAlignmentTool
 						if (dimension == null && value) {
 							XYZ xYZ = Normal(doc, first);
 							if (xYZ == null) {
-								throw new McpException(-32602, "To move the target into line, `reference` must be a reference plane or a whole line (its direction is what the target moves across). Swap reference and target, or pass moveTarget false with references that already coincide.", new JObject {
+								throw new McpException(McpErrorCodes.InvalidParams, "To move the target into line, `reference` must be a reference plane or a whole line (its direction is what the target moves across). Swap reference and target, or pass moveTarget false with references that already coincide.", new JObject {
 									["kind"] = "ReferenceNotPlanar"
 								});
 							}
@@ -360,7 +360,7 @@ internal static class CreateAlignmentTool
 							dimension = TryAlign(doc, view, first, second, out error);
 						}
 						if (dimension == null) {
-							throw new McpException(-32003, "Revit would not lock these references: " + error + " They must be parallel and lie on the same line" + (value ? "." : " — pass moveTarget true (the default) to move the target there first."), new JObject {
+							throw new McpException(McpErrorCodes.StateConflict, "Revit would not lock these references: " + error + " They must be parallel and lie on the same line" + (value ? "." : " — pass moveTarget true (the default) to move the target there first."), new JObject {
 								["kind"] = "CannotAlign"
 							});
 						}
@@ -420,7 +420,7 @@ internal static class CreateAlignmentTool
 	{
 		ElementId elementId = target.ElementId;
 		if (elementId == reference.ElementId) {
-			throw new McpException(-32602, "reference and target are on the same element.", new JObject {
+			throw new McpException(McpErrorCodes.InvalidParams, "reference and target are on the same element.", new JObject {
 				["kind"] = "SameElement"
 			});
 		}
@@ -434,7 +434,7 @@ internal static class CreateAlignmentTool
 		// or drag other geometry, and the error can name the holding elements.
 		List<long> list = HeldBy(doc, elementId, reference.ElementId, n);
 		if (list.Count > 0) {
-			throw new McpException(-32003, $"Element {elementId.GetIdValue()} is already held across this direction by {string.Join(", ", list)} (an alignment lock, locked or labelled dimension). Delete that lock first (delete_elements), or lock to the plane it is held by.", new JObject {
+			throw new McpException(McpErrorCodes.StateConflict, $"Element {elementId.GetIdValue()} is already held across this direction by {string.Join(", ", list)} (an alignment lock, locked or labelled dimension). Delete that lock first (delete_elements), or lock to the plane it is held by.", new JObject {
 				["kind"] = "TargetHeld",
 				["heldByIds"] = new JArray(list.Cast<object>().ToArray())
 			});
@@ -456,7 +456,7 @@ internal static class CreateAlignmentTool
 		if (Measure(doc, view, reference, target, n) < 1E-06) {
 			return xYZ.Negate();
 		}
-		throw new McpException(-32003, $"Element {elementId.GetIdValue()} did not move into line (another lock or a labelled dimension holds it in place).", new JObject {
+		throw new McpException(McpErrorCodes.StateConflict, $"Element {elementId.GetIdValue()} did not move into line (another lock or a labelled dimension holds it in place).", new JObject {
 			["kind"] = "TargetHeld"
 		});
 	}

@@ -154,7 +154,7 @@ namespace ZallaNix.MCP.Tools
             {
                 Parameter par = ce.get_Parameter(BuiltInParameter.GEOM_VISIBILITY_PARAM);
                 if (par == null || par.IsReadOnly || par.StorageType != StorageType.Integer)
-                    throw new McpException(-32003,
+                    throw new McpException(McpErrorCodes.StateConflict,
                         $"Line {ce.Id.GetIdValue()} has no editable detail-level visibility.",
                         new JObject { ["kind"] = "NoDetailLevelVisibility" });
                 int bits = par.AsInteger();

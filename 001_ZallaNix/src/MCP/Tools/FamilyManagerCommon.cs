@@ -32,14 +32,14 @@ namespace ZallaNix.MCP.Tools
             // -32602 marks a document that cannot be reached. The -32003 errors below mark a
             // document that is reachable but unsuitable.
             if (fam == null || !fam.IsValidObject)
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     "That family document is no longer open.", new JObject { ["kind"] = "FamilyDocumentNotFound" });
             if (!fam.IsFamilyDocument)
-                throw new McpException(-32003,
+                throw new McpException(McpErrorCodes.StateConflict,
                     "The target is not a family document. Open a family with manage_families ops open_from_project or open_from_disk first.",
                     new JObject { ["kind"] = "NotAFamilyDocument" });
             if (fam.FamilyManager == null)
-                throw new McpException(-32003,
+                throw new McpException(McpErrorCodes.StateConflict,
                     "'" + fam.Title + "' has no FamilyManager, so it has no family types or family parameters to work with.",
                     new JObject { ["kind"] = "NoFamilyManager" });
             return fam;
@@ -49,7 +49,7 @@ namespace ZallaNix.MCP.Tools
         public static void RequireWritable(Document famDoc)
         {
             if (famDoc.IsReadOnly)
-                throw new McpException(-32003,
+                throw new McpException(McpErrorCodes.StateConflict,
                     "Family document '" + famDoc.Title + "' is read-only, so it cannot be edited.",
                     new JObject { ["kind"] = "DocumentReadOnly" });
         }
@@ -131,7 +131,7 @@ namespace ZallaNix.MCP.Tools
         {
             // An empty array is refused here. A null array is not checked and would fail on Count.
             if (typeNames.Count == 0)
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     "familyTypes must contain at least one family type name.", null);
             var names = new List<string>();
             for (int i = 0; i < typeNames.Count; i++)
@@ -140,7 +140,7 @@ namespace ZallaNix.MCP.Tools
                 // rejected with their index.
                 string n = typeNames[i] is { Type: Newtonsoft.Json.Linq.JTokenType.String } ? typeNames[i].Value<string>() : null;
                 if (string.IsNullOrWhiteSpace(n))
-                    throw new McpException(-32602,
+                    throw new McpException(McpErrorCodes.InvalidParams,
                         $"familyTypes[{i}] must be a family type name.", null);
                 names.Add(n);
             }
@@ -162,7 +162,7 @@ namespace ZallaNix.MCP.Tools
             {
                 var ft = RequireType(famDoc, name, listArg);
                 if (!seen.Add(NameOf(ft)))
-                    throw new McpException(-32602,
+                    throw new McpException(McpErrorCodes.InvalidParams,
                         "Family type '" + NameOf(ft) + "' is listed more than once in " + listArg + ".",
                         new JObject { ["kind"] = "DuplicateFamilyType" });
                 types.Add(ft);
@@ -180,7 +180,7 @@ namespace ZallaNix.MCP.Tools
             // This is checked before matching, so an empty family gets NoFamilyTypes rather than a
             // not-found error with an empty list.
             if (types.Count == 0)
-                throw new McpException(-32003,
+                throw new McpException(McpErrorCodes.StateConflict,
                     "'" + famDoc.Title + "' has no family types. Add one with edit_family op create_type first.",
                     new JObject { ["kind"] = "NoFamilyTypes" });
             string trimmed = (want ?? "").Trim();
@@ -188,7 +188,7 @@ namespace ZallaNix.MCP.Tools
             // whitespace (NameOf). The first type whose name matches ignoring case wins.
             var found = types.FirstOrDefault(t => string.Equals(NameOf(t), trimmed, StringComparison.OrdinalIgnoreCase));
             if (found != null) return found;
-            throw new McpException(-32002,
+            throw new McpException(McpErrorCodes.NotFound,
                 "No family type named '" + want + "' in '" + famDoc.Title + "'. Available: " +
                     string.Join(", ", types.Select(t => "'" + NameOf(t) + "'")) + ".",
                 new JObject
@@ -211,7 +211,7 @@ namespace ZallaNix.MCP.Tools
             if (!string.IsNullOrWhiteSpace(want)) return RequireType(famDoc, want, argName);
             var types = TypeList(famDoc);
             if (types.Count == 0)
-                throw new McpException(-32003,
+                throw new McpException(McpErrorCodes.StateConflict,
                     "'" + famDoc.Title + "' has no family types, so there is nothing to read or set. Add one with edit_family op create_type.",
                     new JObject { ["kind"] = "NoFamilyTypes" });
             FamilyType current = null;
@@ -253,7 +253,7 @@ namespace ZallaNix.MCP.Tools
         {
             var fp = FindParameter(famDoc, name);
             if (fp == null)
-                throw new McpException(-32002,
+                throw new McpException(McpErrorCodes.NotFound,
                     "No family parameter '" + name + "' in '" + famDoc.Title + "'. Call describe_family_type to see what this family has.",
                     new JObject { ["kind"] = "FamilyParameterNotFound" });
             return fp;
@@ -586,7 +586,7 @@ namespace ZallaNix.MCP.Tools
             {
                 var byId = famDoc.GetElement(DmExtensions.MakeElementId(idv));
                 if (byId == null)
-                    throw new McpException(-32602,
+                    throw new McpException(McpErrorCodes.InvalidParams,
                         $"No element with id {idv} exists in family document '{famDoc.Title}'.",
                         new JObject { ["kind"] = "NotFound" });
                 return byId.Id;
@@ -597,14 +597,14 @@ namespace ZallaNix.MCP.Tools
             var byName = cands.Where(e => SafeName(e).Equals(v, StringComparison.OrdinalIgnoreCase)).ToList();
             if (byName.Count == 1) return byName[0].Id;
             if (byName.Count > 1)
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     $"'{v}' matches {byName.Count} elements in '{famDoc.Title}'. Pass \"Family: Type\" or the element id instead.",
                     new JObject { ["kind"] = "ValueAmbiguous" });
             // "Family: Type" form for a FamilySymbol target.
             var bySym = cands.OfType<FamilySymbol>().Where(fs =>
                 (SafeFamilyName(fs) + ": " + SafeName(fs)).Equals(v, StringComparison.OrdinalIgnoreCase)).ToList();
             if (bySym.Count == 1) return bySym[0].Id;
-            throw new McpException(-32602,
+            throw new McpException(McpErrorCodes.InvalidParams,
                 $"'{v}' is not an element in '{famDoc.Title}' that '{DefName(fp)}' can be set to. Call get_family_parameter for this parameter to see its valid options (or pass an element id).",
                 new JObject
                 {
@@ -647,13 +647,13 @@ namespace ZallaNix.MCP.Tools
         {
             string wantNorm = Norm(want);
             if (wantNorm.Length == 0)
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     "parameterType is required (e.g. 'Length', 'Text', 'Number', 'Yes/No', 'Electrical Current').", null);
             IList<ForgeTypeId> specs;
             try { specs = SpecUtils.GetAllSpecs(); }
             catch (Exception e)
             {
-                throw new McpException(-32000,
+                throw new McpException(McpErrorCodes.ServerError,
                     "Revit would not enumerate its parameter specs: " + e.Message, null);
             }
             ForgeTypeId exactId = null, exactLabel = null, suffix = null;
@@ -680,7 +680,7 @@ namespace ZallaNix.MCP.Tools
             // which matched first during enumeration.
             var hit = exactId ?? exactLabel ?? suffix;
             if (hit != null) return hit;
-            throw new McpException(-32602,
+            throw new McpException(McpErrorCodes.InvalidParams,
                 "'" + want + "' is not a Revit parameter type (spec). Use the name Revit shows in the Family Types dialog's \"Type of Parameter\" list, e.g. 'Text', 'Integer', 'Number', 'Length', 'Yes/No', 'Electrical Current'." +
                     (close.Count > 0 ? " Close matches: " + string.Join(", ", close.Distinct()) + "." : ""),
                 new JObject
@@ -701,7 +701,7 @@ namespace ZallaNix.MCP.Tools
             try { all = ParameterUtils.GetAllBuiltInGroups(); }
             catch (Exception e)
             {
-                throw new McpException(-32000,
+                throw new McpException(McpErrorCodes.ServerError,
                     "Revit would not enumerate its parameter groups: " + e.Message, null);
             }
             var usable = new List<ForgeTypeId>();
@@ -729,7 +729,7 @@ namespace ZallaNix.MCP.Tools
             var names = usable.Select(g => { try { return LabelUtils.GetLabelForGroup(g); } catch { return null; } })
                 .Where(s => !string.IsNullOrEmpty(s)).Distinct().ToList();
             names = McpSort.Names(names);
-            throw new McpException(-32602,
+            throw new McpException(McpErrorCodes.InvalidParams,
                 "'" + want + "' is not a parameter group this family can use. Valid groups: " + string.Join(", ", names) + ".",
                 new JObject
                 {

@@ -43,7 +43,7 @@ namespace ZallaNix.MCP.Tools
         {
             // Rejects blank tokens first so every later form can assume text.
             if (string.IsNullOrWhiteSpace(token))
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     $"{argName} is empty; pass a reference token (see describe_family_graphics).",
                     new JObject { ["kind"] = "BadReference" });
             token = token.Trim();
@@ -58,7 +58,7 @@ namespace ZallaNix.MCP.Tools
                     if (r != null) return r;
                 }
                 catch { }
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     $"{argName} '{token}' is not a valid stable reference in '{doc.Title}'.",
                     new JObject { ["kind"] = "BadReference" });
             }
@@ -74,7 +74,7 @@ namespace ZallaNix.MCP.Tools
                 var sub = m.Groups[2].Success ? m.Groups[2].Value.Trim() : null;
                 var e = doc.GetElement(id.MakeElementId());
                 if (e == null)
-                    throw new McpException(-32602,
+                    throw new McpException(McpErrorCodes.InvalidParams,
                         $"{argName} '{token}': no element {id} in '{doc.Title}'.",
                         new JObject { ["kind"] = "BadReference" });
                 return FromElement(e, sub, token, argName);
@@ -87,10 +87,10 @@ namespace ZallaNix.MCP.Tools
                 .Where(p => string.Equals(p.Name, token, StringComparison.OrdinalIgnoreCase)).ToList();
             if (byName.Count == 1) return byName[0].GetReference();
             if (byName.Count > 1)
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     $"{argName} '{token}' names {byName.Count} reference planes ({string.Join(", ", byName.Select(p => p.Id.GetIdValue()))}); pass the id instead.",
                     new JObject { ["kind"] = "BadReference" });
-            throw new McpException(-32602,
+            throw new McpException(McpErrorCodes.InvalidParams,
                 $"{argName} '{token}' is not an element id and no reference plane has that name. " +
                 "Tokens: \"123\" (plane or line), \"123:start\" / \"123:end\" (line end), " +
                 "\"123:<reference name>\" (nested instance), a plane name, or \"stable:…\". " +
@@ -105,7 +105,7 @@ namespace ZallaNix.MCP.Tools
             {
                 case ReferencePlane p:
                     if (sub != null)
-                        throw new McpException(-32602,
+                        throw new McpException(McpErrorCodes.InvalidParams,
                             $"{argName} '{token}': {id} is a reference plane, which has only the one reference — pass \"{id}\".",
                             new JObject { ["kind"] = "BadReference" });
                     return p.GetReference();
@@ -120,7 +120,7 @@ namespace ZallaNix.MCP.Tools
                         return curve.GetEndPointReference(0);
                     if (sub.Equals("end", StringComparison.OrdinalIgnoreCase))
                         return curve.GetEndPointReference(1);
-                    throw new McpException(-32602,
+                    throw new McpException(McpErrorCodes.InvalidParams,
                         $"{argName} '{token}': a line takes \"{id}\", \"{id}:start\" or \"{id}:end\".",
                         new JObject { ["kind"] = "BadReference" });
 
@@ -143,7 +143,7 @@ namespace ZallaNix.MCP.Tools
                     }
                     // An instance with no selector, or an unknown one, always errors, listing the
                     // tokens it does accept.
-                    throw new McpException(-32602,
+                    throw new McpException(McpErrorCodes.InvalidParams,
                         $"{argName} '{token}': nested instance {id} ({FamilyAndType(fi)}) " +
                         (sub == null ? "needs a reference name after the id" : $"has no reference '{sub}'") +
                         (refs.Count == 0
@@ -152,7 +152,7 @@ namespace ZallaNix.MCP.Tools
                         new JObject { ["kind"] = "BadReference" });
 
                 default:
-                    throw new McpException(-32602,
+                    throw new McpException(McpErrorCodes.InvalidParams,
                         $"{argName} '{token}': element {id} is a {e.GetType().Name}; only reference " +
                         "planes, lines and nested instances are named by id " +
                         "(use a \"stable:…\" token from describe_family_graphics for anything else).",

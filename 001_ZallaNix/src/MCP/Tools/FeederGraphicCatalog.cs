@@ -43,14 +43,14 @@ namespace ZallaNix.MCP.Tools
             var folder = UserOptions.CustomizationPath();
             var path = System.IO.Path.Combine(folder ?? "", OneLineDiagram.FeedersFileName);
             if (string.IsNullOrEmpty(folder) || !System.IO.File.Exists(path))
-                throw new McpException(-32003,
+                throw new McpException(McpErrorCodes.StateConflict,
                     "The feeder graphic catalog " + OneLineDiagram.FeedersFileName +
                     " was not found in the customization folder ('" + folder +
                     "'). The customization folder is set in the desktop's User Options; until it points at a folder holding that file, feeder graphics cannot be listed or placed.",
                     new JObject { ["kind"] = "FeederGraphicsFileMissing", ["path"] = path });
             // The file is present but its contents failed to load.
             if (!OneLineDiagram.FeederGraphics.Load(doc))
-                throw new McpException(-32003,
+                throw new McpException(McpErrorCodes.StateConflict,
                     path + " could not be read (see the desktop's single-line feeder graphics customization).",
                     new JObject { ["kind"] = "FeederGraphicsFileUnreadable", ["path"] = path });
         }
@@ -126,7 +126,7 @@ namespace ZallaNix.MCP.Tools
             OneLineDiagram.LoadFeederSegmentGraphic(file, type, doc, out var symbol, out var baseLine, false);
             // Only the placed symbol is checked; the base line may come back null.
             if (symbol == null || !symbol.IsValidObject)
-                throw new McpException(-32003,
+                throw new McpException(McpErrorCodes.StateConflict,
                     "Feeder graphic '" + file + "' type '" + type + "' could not be loaded (its file is missing from the customization folder, or the type is not in it).",
                     new JObject { ["kind"] = "GraphicLoadFailed", ["file"] = file, ["type"] = type });
             return (symbol, baseLine);

@@ -50,7 +50,7 @@ namespace ZallaNix.MCP.Tools
                 // With no feeder IDs the old table is left in place, because this check comes
                 // before the delete.
                 if (idCount == 0)
-                    throw new McpException(-32003,
+                    throw new McpException(McpErrorCodes.StateConflict,
                         $"No feeder IDs are drawn on view '{view.Name}', so there is nothing to schedule. " +
                         $"(Feeder IDs come with the feeders: the project's Include feeder ID option and each " +
                         $"panel's feeder ID graphic.)",

@@ -27,17 +27,17 @@ namespace ZallaNix.MCP.Tools
 
         public static Task<JToken> ExecuteAsync(JObject args)
         {
-            if (args == null) throw new McpException(-32602, "setA and setB are required.");
-            var aObj = args["setA"] as JObject ?? throw new McpException(-32602, "setA is required: {categories?, elementIds?, source?, linkInstanceIds?}.");
-            var bObj = args["setB"] as JObject ?? throw new McpException(-32602, "setB is required: {categories?, elementIds?, source?, linkInstanceIds?}.");
+            if (args == null) throw new McpException(McpErrorCodes.InvalidParams, "setA and setB are required.");
+            var aObj = args["setA"] as JObject ?? throw new McpException(McpErrorCodes.InvalidParams, "setA is required: {categories?, elementIds?, source?, linkInstanceIds?}.");
+            var bObj = args["setB"] as JObject ?? throw new McpException(McpErrorCodes.InvalidParams, "setB is required: {categories?, elementIds?, source?, linkInstanceIds?}.");
             double? inches = args.Value<double?>("clearanceInches");
             double? mm = args.Value<double?>("clearanceMm");
-            if (inches.HasValue && mm.HasValue) throw new McpException(-32602, "Pass clearanceInches OR clearanceMm, not both.");
+            if (inches.HasValue && mm.HasValue) throw new McpException(McpErrorCodes.InvalidParams, "Pass clearanceInches OR clearanceMm, not both.");
             // Revit internal length is feet, so inches divide by 12 and millimetres by 304.8; for
             // example 2 in becomes 0.1667 ft and 50 mm becomes 0.164 ft. With neither given the
             // clearance is 0 and no grown volume is built.
             double clearance = inches.HasValue ? inches.Value / 12.0 : (mm.HasValue ? mm.Value / 304.8 : 0.0);
-            if (clearance < 0) throw new McpException(-32602, "Clearance cannot be negative.");
+            if (clearance < 0) throw new McpException(McpErrorCodes.InvalidParams, "Clearance cannot be negative.");
             int maxResults = ArgParse.ReadMaxResults(args, 100);
             int maxElements = args.Value<int?>("maxElements") ?? 3000;
             bool ignoreConnected = args.Value<bool?>("ignoreConnected") ?? true;
@@ -61,7 +61,7 @@ namespace ZallaNix.MCP.Tools
 
                 var setAElems = Collect(setA, regionHost);
                 if (setAElems.Count > maxElements)
-                    throw new McpException(-32003,
+                    throw new McpException(McpErrorCodes.StateConflict,
                         $"setA has {setAElems.Count} elements, more than maxElements ({maxElements}). Narrow it (fewer categories, elementIds, a boundingBox region, or one link), or raise maxElements.",
                         new JObject { ["kind"] = "TooManyElements", ["count"] = setAElems.Count });
                 var geomOpts = new Options { DetailLevel = ViewDetailLevel.Fine, ComputeReferences = false, IncludeNonVisibleObjects = false };
@@ -182,19 +182,19 @@ namespace ZallaNix.MCP.Tools
             if (o["categories"] is JArray cats)
                 foreach (var c in cats)
                     if (!Enum.TryParse(c?.ToString(), true, out BuiltInCategory bic))
-                        throw new McpException(-32602, $"{name}.categories: unknown BuiltInCategory '{c}'.");
+                        throw new McpException(McpErrorCodes.InvalidParams, $"{name}.categories: unknown BuiltInCategory '{c}'.");
                     else set.Cats.Add(bic);
             set.Ids = ArgParse.ReadIdList(o["elementIds"]);
             if (set.Cats.Count == 0 && set.Ids.Count == 0)
-                throw new McpException(-32602, name + " needs categories or elementIds.");
+                throw new McpException(McpErrorCodes.InvalidParams, name + " needs categories or elementIds.");
 
             // A missing source means the host. The value is trimmed but compared with case.
             string source = (o.Value<string>("source") ?? "host").Trim();
             var linkIds = ArgParse.ReadIdList(o["linkInstanceIds"]);
             if (source != "host" && source != "links" && source != "hostAndLinks")
-                throw new McpException(-32602, name + ".source must be 'host', 'links' or 'hostAndLinks'.");
+                throw new McpException(McpErrorCodes.InvalidParams, name + ".source must be 'host', 'links' or 'hostAndLinks'.");
             if (source == "host" && linkIds.Count > 0)
-                throw new McpException(-32602, name + ".linkInstanceIds needs source 'links' or 'hostAndLinks'.");
+                throw new McpException(McpErrorCodes.InvalidParams, name + ".linkInstanceIds needs source 'links' or 'hostAndLinks'.");
             set.Scopes = new List<LinkScope>();
             if (source != "links") set.Scopes.Add(LinkScope.Open(host, null));
             if (source != "host")
@@ -205,12 +205,12 @@ namespace ZallaNix.MCP.Tools
                 else set.Scopes.AddRange(LinkScope.AllLoaded(host));
             }
             if (set.Scopes.Count == 0)
-                throw new McpException(-32003, name + ": this project has no loaded links to search.",
+                throw new McpException(McpErrorCodes.StateConflict, name + ": this project has no loaded links to search.",
                     new JObject { ["kind"] = "NoLoadedLinks" });
             // Element ids have meaning in only one document, so explicit ids need exactly one
             // scope.
             if (set.Ids.Count > 0 && set.Scopes.Count != 1)
-                throw new McpException(-32602, name + ".elementIds are ids in ONE document: use source 'host', or 'links' with exactly one linkInstanceIds entry.");
+                throw new McpException(McpErrorCodes.InvalidParams, name + ".elementIds are ids in ONE document: use source 'host', or 'links' with exactly one linkInstanceIds entry.");
             return set;
         }
 
@@ -236,7 +236,7 @@ namespace ZallaNix.MCP.Tools
                     // Ids missing from this document are dropped first so the collector is built
                     // only from ids that exist.
                     var ids = set.Ids.Select(DmExtensions.MakeElementId).Where(id => scope.Doc.GetElement(id) != null).ToList();
-                    if (ids.Count == 0) throw new McpException(-32602, set.Name + ".elementIds: none of them is an element in " + (scope.IsLink ? $"link '{scope.Doc.Title}' ({scope.InstanceIdValue})" : "this project") + ".",
+                    if (ids.Count == 0) throw new McpException(McpErrorCodes.InvalidParams, set.Name + ".elementIds: none of them is an element in " + (scope.IsLink ? $"link '{scope.Doc.Title}' ({scope.InstanceIdValue})" : "this project") + ".",
                         new JObject { ["kind"] = "ElementsNotFound" });
                     col = new FilteredElementCollector(scope.Doc, ids);
                 }

@@ -27,7 +27,7 @@ namespace ZallaNix.MCP.Tools
                 // meaningful alongside viewId.
                 if (panelId.HasValue && view == null)
                 {
-                    throw new McpException(-32602,
+                    throw new McpException(McpErrorCodes.InvalidParams,
                         "panelId only applies with viewId: it names the root of the diagram to check that view against.");
                 }
                 var root = panelId.HasValue ? OneLineToolsShared.ResolvePanel(doc, panelId.Value) : null;

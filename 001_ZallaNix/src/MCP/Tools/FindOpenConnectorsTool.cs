@@ -32,7 +32,7 @@ namespace ZallaNix.MCP.Tools
                 Level levelFilter = null;
                 // A levelId that is not a Level fails the call instead of quietly matching
                 // nothing.
-                if (levelId.HasValue) { if (!(doc.GetElement(levelId.Value.MakeElementId()) is Level l)) throw new McpException(-32002, $"levelId {levelId.Value} is not a Level (got {AnnotationShared.Describe(doc, levelId.Value)}).", new JObject { ["kind"] = "NotALevel" }); levelFilter = l; }
+                if (levelId.HasValue) { if (!(doc.GetElement(levelId.Value.MakeElementId()) is Level l)) throw new McpException(McpErrorCodes.NotFound, $"levelId {levelId.Value} is not a Level (got {AnnotationShared.Describe(doc, levelId.Value)}).", new JObject { ["kind"] = "NotALevel" }); levelFilter = l; }
 
                 List<Element> candidates = new List<Element>();
                 // Explicit ids replace the category search; each must exist or the call fails.

@@ -213,7 +213,7 @@ namespace ZallaNix.MCP.Tools
                         catch (Exception ex)
                         {
                             try { tg.RollBack(); } catch { }
-                            throw new McpException(-32000,
+                            throw new McpException(McpErrorCodes.ServerError,
                                 "fix_graphic_family failed; nothing was changed (rolled back): " + ex.Message,
                                 new JObject { ["kind"] = "RevitApiFailed" });
                         }

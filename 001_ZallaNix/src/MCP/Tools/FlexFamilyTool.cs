@@ -61,7 +61,7 @@ namespace ZallaNix.MCP.Tools
                     ? typeNames.Select(n => FamilyManagerCommon.RequireType(doc, n, "familyTypes")).ToList()
                     : FamilyManagerCommon.TypeList(doc);
                 if (types.Count == 0)
-                    throw new McpException(-32003,
+                    throw new McpException(McpErrorCodes.StateConflict,
                         $"'{doc.Title}' has no family types to flex.",
                         new JObject { ["kind"] = "NoFamilyTypes" });
 

@@ -77,12 +77,12 @@ namespace ZallaNix.MCP.Tools
             // ---- 1. Validate the panel id --------------------------------------
             var panelIdToken = args?["panelId"];
             if (panelIdToken == null)
-                throw new McpException(-32602, "panelId is required.", null);
+                throw new McpException(McpErrorCodes.InvalidParams, "panelId is required.", null);
 
             // A present but null token also lands here, so it gets the same "required" message.
             var panelId = panelIdToken.Value<long?>();
             if (panelId == null)
-                throw new McpException(-32602, "panelId is required.", null);
+                throw new McpException(McpErrorCodes.InvalidParams, "panelId is required.", null);
             var panelIdFinal = panelId.Value;
 
             // Missing maxDepth means 0, which Build treats as unlimited.
@@ -96,7 +96,7 @@ namespace ZallaNix.MCP.Tools
             var direction = (args.Value<string>("direction") ?? "").Trim();
             if (direction.Length == 0)
             {
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     "direction is required: 'upstream' (what feeds this panel, up to the root), " +
                     "'downstream' (everything it feeds) or 'both'. It has no default on purpose — " +
                     "a root panel's downstream tree can be the whole distribution system, so asking " +
@@ -116,7 +116,7 @@ namespace ZallaNix.MCP.Tools
                        || direction.Equals("both", StringComparison.OrdinalIgnoreCase);
 
             if (!wantUp && !wantDown)
-                throw new McpException(-32602, $"Unknown direction '{direction}'. Use 'upstream', 'downstream' or 'both'.",
+                throw new McpException(McpErrorCodes.InvalidParams, $"Unknown direction '{direction}'. Use 'upstream', 'downstream' or 'both'.",
                     new JObject
                     {
                         ["kind"] = "DirectionInvalid",

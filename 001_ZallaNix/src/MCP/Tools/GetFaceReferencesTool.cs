@@ -39,25 +39,25 @@ namespace ZallaNix.MCP.Tools
                 if (linkInstanceId != null)
                 {
                     if (!(host.GetElement(linkInstanceId.Value.MakeElementId()) is RevitLinkInstance li))
-                        throw new McpException(-32002, $"linkInstanceId {linkInstanceId.Value} is not a RevitLinkInstance.",
+                        throw new McpException(McpErrorCodes.NotFound, $"linkInstanceId {linkInstanceId.Value} is not a RevitLinkInstance.",
                             new JObject { ["kind"] = "NotALinkInstance" });
                     linkInst = li;
                     Document ld = linkInst.GetLinkDocument();
-                    if (ld == null) throw new McpException(-32003,
+                    if (ld == null) throw new McpException(McpErrorCodes.StateConflict,
                         $"Linked document for link instance {linkInstanceId.Value} is not loaded; load/reload the link first.",
                         new JObject { ["kind"] = "LinkNotLoaded" });
                     queryDoc = ld;
                     toHost = linkInst.GetTotalTransform();
                 }
                 Element el = queryDoc.GetElement(elementId.MakeElementId());
-                if (el == null) throw new McpException(-32002,
+                if (el == null) throw new McpException(McpErrorCodes.NotFound,
                     $"Element {elementId} not found{(linkInst != null ? $" in linked document '{queryDoc.Title}'" : "")}.",
                     new JObject { ["kind"] = "NotFound" });
 
                 // ComputeReferences must be true, otherwise Face.Reference is null for every face
                 // and nothing would be listed.
                 GeometryElement geom = el.get_Geometry(new Autodesk.Revit.DB.Options { ComputeReferences = true, IncludeNonVisibleObjects = false, DetailLevel = ViewDetailLevel.Fine });
-                if (geom == null) throw new McpException(-32003, $"Element {elementId} has no geometry (Options.ComputeReferences returned null).",
+                if (geom == null) throw new McpException(McpErrorCodes.StateConflict, $"Element {elementId} has no geometry (Options.ComputeReferences returned null).",
                     new JObject { ["kind"] = "NoGeometry" });
 
                 // Gather all solid faces, descending into geometry instances.

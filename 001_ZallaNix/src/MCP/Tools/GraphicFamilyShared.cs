@@ -213,7 +213,7 @@ namespace ZallaNix.MCP.Tools
             if (tok.Type == JTokenType.String)
                 return new List<string> { (string)tok };
             if (tok.Type != JTokenType.Array)
-                throw new McpException(-32602, argName + " must be an array of strings.", null);
+                throw new McpException(McpErrorCodes.InvalidParams, argName + " must be an array of strings.", null);
             // Array items are trimmed, and blank or null entries are removed. A non-string item
             // such as an object makes the cast throw.
             return tok.Select(t => ((string)t ?? "").Trim()).Where(s => s.Length > 0).ToList();

@@ -66,7 +66,7 @@ namespace ZallaNix.MCP.Tools
                     // The hint about grids in linked models is offered only when the host itself
                     // was searched.
                     string hint = scope.IsLink ? null : GridShared.LinkedGridSources(doc);
-                    throw new McpException(-32003,
+                    throw new McpException(McpErrorCodes.StateConflict,
                         (scope.IsLink ? "The linked model '" + scope.Doc.Title + "' has no grids." : "This project has no grids.")
                         + (hint != null ? " " + hint : ""), data);
                 }
@@ -118,7 +118,7 @@ namespace ZallaNix.MCP.Tools
                         // A null crossing of two straight grids can only mean parallel lines; with
                         // an arc involved the circles simply miss.
                         bool parallel = !a.IsCurved && !b.IsCurved;
-                        throw new McpException(-32003,
+                        throw new McpException(McpErrorCodes.StateConflict,
                             parallel
                                 ? "Grids " + a.Name + " and " + b.Name + " are parallel and never cross."
                                 : "Grids " + a.Name + " and " + b.Name + " never meet, even extended (an arc grid is read as its full circle).",
@@ -137,7 +137,7 @@ namespace ZallaNix.MCP.Tools
                     // The pairwise search is quadratic: 400 grids already means 79,800
                     // intersections.
                     if (grids.Count > 400)
-                        throw new McpException(-32003,
+                        throw new McpException(McpErrorCodes.StateConflict,
                             String.Format("{0} grids is too many to search pairwise; pass linkInstanceId or use list_grids.", grids.Count));
 
                     // Distances are measured in plan, so the Z of the given point is dropped.

@@ -78,14 +78,14 @@ namespace ZallaNix.MCP.Tools
                 if (circuitId.HasValue)
                 {
                     circuit = doc.GetElement(circuitId.Value.MakeElementId()) as ElectricalSystem
-                        ?? throw new McpException(-32002, $"circuitId {circuitId} is not a circuit.",
+                        ?? throw new McpException(McpErrorCodes.NotFound, $"circuitId {circuitId} is not a circuit.",
                             new JObject { ["kind"] = "NotFound" });
                     // A circuit is drawn once per view.
                     List<FamilyInstance> drawn = OneLineDiagram.FeederFromCircuit(circuit, view.Id).Where(x => x != null && x.IsValidObject).ToList();
                     // Only valid segments count, so elements left over from a deleted drawing do
                     // not block a new one.
                     if (drawn.Count > 0)
-                        throw new McpException(-32003,
+                        throw new McpException(McpErrorCodes.StateConflict,
                             $"Circuit {circuitId} is already drawn on this view (segments " +
                             $"{string.Join(", ", drawn.Select(x => x.Id.GetIdValue()))}); a circuit is drawn " +
                             $"once per view. Redraw it with op reroute_feeder, or remove it with op " +
@@ -100,7 +100,7 @@ namespace ZallaNix.MCP.Tools
                     // The default graphic is needed even when there is a single leg, since it is
                     // also the first leg's graphic when there is no OCP.
                     if (spanSymbol == null || !spanSymbol.IsValidObject)
-                        throw new McpException(-32003,
+                        throw new McpException(McpErrorCodes.StateConflict,
                             "The project's default feeder segment family could not be loaded (desktop Project " +
                             "Options: default feeder segment graphic / type).",
                             new JObject { ["kind"] = "GraphicLoadFailed" });

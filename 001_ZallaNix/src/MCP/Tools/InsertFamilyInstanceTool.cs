@@ -753,7 +753,7 @@ namespace ZallaNix.MCP.Tools
             // Auto returns null, so downstream code cannot tell it apart from an omitted hint.
             if (t.Equals("Auto", StringComparison.OrdinalIgnoreCase)) return null;
             // This is the same code as InvalidParams.
-            const int code = -32602;
+            const int code = InvalidParams;
             string message =
                 "hostFaceHint '" + hint + "' is not one of TopFace, BottomFace, Auto. " +
                 "It selects between the two horizontal faces of a ceiling/floor/slab; omit it (or pass Auto) for wall hosting and for level-only placement, and Revit picks the face.";

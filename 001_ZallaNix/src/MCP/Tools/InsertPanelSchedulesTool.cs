@@ -40,29 +40,29 @@ namespace ZallaNix.MCP.Tools
         /// </summary>
         public static Task<JToken> ExecuteAsync(JObject args)
         {
-            if (args == null) throw new McpException(-32602, "request is required.");
+            if (args == null) throw new McpException(McpErrorCodes.InvalidParams, "request is required.");
 
             var panelsToken = args["panels"] as JArray;
             if (panelsToken == null || panelsToken.Count == 0)
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     "panels is required: [{panelId, templateId?}, ...].");
             if (panelsToken.Count > MaxPanels)
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     $"panels: at most {MaxPanels} per call.");
 
             var requests = new List<Request>();
             for (int k = 0; k < panelsToken.Count; k++)
             {
                 var item = panelsToken[k] as JObject
-                    ?? throw new McpException(-32602, $"panels[{k}] must be an object " +
+                    ?? throw new McpException(McpErrorCodes.InvalidParams, $"panels[{k}] must be an object " +
                         "{panelId, templateId?}.");
                 long? panelId = item.Value<long?>("panelId");
                 if (panelId == null)
-                    throw new McpException(-32602, $"panels[{k}].panelId is required.");
+                    throw new McpException(McpErrorCodes.InvalidParams, $"panels[{k}].panelId is required.");
                 // Duplicates are refused rather than merged, because a panel has only one schedule
                 // per view and a second entry would have nothing of its own to draw.
                 if (requests.Any(r => r.PanelId == panelId.Value))
-                    throw new McpException(-32602,
+                    throw new McpException(McpErrorCodes.InvalidParams,
                         $"panels[{k}]: panel {panelId.Value} is listed twice. A panel " +
                         "has one schedule per view.");
                 requests.Add(new Request
@@ -79,16 +79,16 @@ namespace ZallaNix.MCP.Tools
             // The width can be given in model length or in paper length, but not both, since the
             // two would disagree once the view scale is applied.
             if (rowWidthFeet != null && rowWidthPaper != null)
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     "Pass rowWidth (rowWidthFeet / rowWidthMeters) OR rowWidthPaperInches / " +
                     "rowWidthPaperMm, not both.");
             // When neither width is given the fallback 1 passes this check, so leaving both out is
             // allowed and means a single unbounded row.
             if ((rowWidthFeet ?? rowWidthPaper ?? 1) <= 0)
-                throw new McpException(-32602, "The row width must be positive.");
+                throw new McpException(McpErrorCodes.InvalidParams, "The row width must be positive.");
             string order = args.Value<string>("order") ?? "given";
             if (order != "given" && order != "alphabetical")
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     $"order '{order}' is not an order. Use given or alphabetical.");
 
             return RevitDispatcher.RunAsync(uiapp =>
@@ -113,7 +113,7 @@ namespace ZallaNix.MCP.Tools
                         string why =
                             PanelScheduleMakerOperations.UnsuitedTemplateReason(panel, template);
                         if (why != null)
-                            throw new McpException(-32602,
+                            throw new McpException(McpErrorCodes.InvalidParams,
                                 $"panels[{k}]: {why} describe_panel_schedule_templates lists " +
                                 "the templates with their scheduleType and configuration; " +
                                 "omit templateId to use the panel's default.",
@@ -202,7 +202,7 @@ namespace ZallaNix.MCP.Tools
                         // If not one schedule was drawn, the call fails and the group rolls back,
                         // even where some redraws ran without error.
                         if (drawnOnes.Count == 0)
-                            throw new McpException(-32003,
+                            throw new McpException(McpErrorCodes.StateConflict,
                                 "No schedule could be drawn; nothing was changed.",
                                 new JObject
                                 {
@@ -249,7 +249,7 @@ namespace ZallaNix.MCP.Tools
                         // Any other exception is wrapped as RevitApiFailed once the group has been
                         // rolled back.
                         try { tgr.RollBack(); } catch { }
-                        throw new McpException(-32000,
+                        throw new McpException(McpErrorCodes.ServerError,
                             "Insert panel schedules failed; nothing was changed (rolled back): " +
                             ex.Message,
                             new JObject { ["kind"] = "RevitApiFailed" });

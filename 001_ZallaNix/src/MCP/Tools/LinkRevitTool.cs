@@ -87,14 +87,14 @@ namespace ZallaNix.MCP.Tools
                     }
                     catch (Autodesk.Revit.Exceptions.ApplicationException ex)
                     {
-                        throw new McpException(-32000,
+                        throw new McpException(McpErrorCodes.ServerError,
                             $"Revit could not link '{filePath}': {ex.Message}",
                             new JObject { ["kind"] = "LinkFailed" });
                     }
                     // An open-document failure is checked first so it gets its own error kind
                     // before the general load failure below.
                     if (load != null && load.LoadResult == LinkLoadResultType.LinkLoadFailedOpenDocument)
-                        throw new McpException(-32003,
+                        throw new McpException(McpErrorCodes.StateConflict,
                             $"'{filePath}' is open in this Revit session as a project, and Revit cannot "
                             + "link a model that is open. Close it in Revit first; nothing was changed.",
                             new JObject
@@ -104,7 +104,7 @@ namespace ZallaNix.MCP.Tools
                             });
                     if (load == null || load.ElementId == ElementId.InvalidElementId
                                      || load.LoadResult != LinkLoadResultType.LinkLoaded)
-                        throw new McpException(-32000,
+                        throw new McpException(McpErrorCodes.ServerError,
                             $"Revit did not load '{filePath}' ({load?.LoadResult.ToString() ?? "no result"}); "
                             + "nothing was changed.",
                             new JObject
@@ -121,7 +121,7 @@ namespace ZallaNix.MCP.Tools
                     }
                     catch (Autodesk.Revit.Exceptions.ApplicationException ex) when (placement == "shared")
                     {
-                        throw new McpException(-32000,
+                        throw new McpException(McpErrorCodes.ServerError,
                             $"Revit could not place the link by shared coordinates: {ex.Message} "
                             + "The two models may not share coordinates yet; use placement 'origin'.",
                             new JObject { ["kind"] = "SharedPlacementFailed" });

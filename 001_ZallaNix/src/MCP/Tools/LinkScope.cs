@@ -43,12 +43,12 @@ namespace ZallaNix.MCP.Tools
             // The cast yields null both for an id that names no element and for an element of
             // another class, so both get the same NotALinkInstance error.
             var link = host.GetElement(linkInstanceId.Value.MakeElementId()) as RevitLinkInstance;
-            if (link == null) throw new McpException(-32002, $"linkInstanceId {linkInstanceId.Value} is not a RevitLinkInstance (list_links lists them).", new JObject { ["kind"] = "NotALinkInstance" });
+            if (link == null) throw new McpException(McpErrorCodes.NotFound, $"linkInstanceId {linkInstanceId.Value} is not a RevitLinkInstance (list_links lists them).", new JObject { ["kind"] = "NotALinkInstance" });
 
             // An instance whose link is unloaded returns no document here, which is reported
             // rather than read as an empty model.
             var doc = link.GetLinkDocument();
-            if (doc == null) throw new McpException(-32003, $"Linked document for link instance {linkInstanceId.Value} is not loaded; load it first (manage_links op reload).", new JObject { ["kind"] = "LinkNotLoaded" });
+            if (doc == null) throw new McpException(McpErrorCodes.StateConflict, $"Linked document for link instance {linkInstanceId.Value} is not loaded; load it first (manage_links op reload).", new JObject { ["kind"] = "LinkNotLoaded" });
 
             scope.Doc = doc;
             scope.Instance = link;
@@ -83,7 +83,7 @@ namespace ZallaNix.MCP.Tools
             try { return link.GetTotalTransform() ?? throw new InvalidOperationException("Revit returned no transform."); }
             catch (Exception ex)
             {
-                throw new McpException(-32000,
+                throw new McpException(McpErrorCodes.ServerError,
                     $"Could not read the transform of link instance {link.Id.GetIdValue()} ('{link.Name}'), so its geometry cannot be given in host coordinates: {ex.Message}",
                     new JObject { ["kind"] = "LinkTransformUnavailable", ["linkInstanceId"] = link.Id.GetIdValue() });
             }

@@ -30,7 +30,7 @@ namespace ZallaNix.MCP.Tools
                 // Any element that is not a FamilyInstance, or that IsPanel rejects, is refused
                 // before slots are read.
                 if (panel == null || !DistributionEquipment.IsPanel(panel))
-                    throw new McpException(-32002,
+                    throw new McpException(McpErrorCodes.NotFound,
                         $"panelId {panelId} is not a panel / distribution equipment managed by {McpServerHost.Product}.",
                         new JObject { ["kind"] = "NotAPanel" });
 

@@ -31,7 +31,7 @@ namespace ZallaNix.MCP.Tools
             string detail = ((((JToken)args)?.Value<string>("detail")) ?? "standard").Trim().ToLowerInvariant();
             // Detail is trimmed and lower-cased first, so " IDS " is accepted as ids.
             if (detail != "ids" && detail != "standard")
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     "Unknown detail '" + detail + "'. Use 'ids' (id, name, viewType, isActive) or " +
                     "'standard' (default — adds isTemplate, canBePrinted, scale, sheetNumber and the owning level).");
             bool lean = detail == "ids";
@@ -45,7 +45,7 @@ namespace ZallaNix.MCP.Tools
             {
                 // Matching is case-insensitive, so "floorplan" selects FloorPlan.
                 if (!Enum.TryParse<ViewType>(viewType, ignoreCase: true, out var vt))
-                    throw new McpException(-32602,
+                    throw new McpException(McpErrorCodes.InvalidParams,
                         $"Unknown viewType '{viewType}'. Use a Revit ViewType enum name " +
                         "(e.g. FloorPlan, Section, ThreeD, DrawingSheet, Schedule).");
                 filter = vt;

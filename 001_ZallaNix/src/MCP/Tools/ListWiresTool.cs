@@ -42,7 +42,7 @@ namespace ZallaNix.MCP.Tools
                 {
                     if (!(doc.GetElement(viewId.Value.MakeElementId()) is View resolvedView))
                     {
-                        throw new McpException(-32002,
+                        throw new McpException(McpErrorCodes.NotFound,
                             $"viewId {viewId.Value} is not a View (got {AnnotationShared.Describe(doc, viewId.Value)}).",
                             new JObject { ["kind"] = "NotAView" });
                     }
@@ -61,7 +61,7 @@ namespace ZallaNix.MCP.Tools
                     var element = doc.GetElement(cid.MakeElementId());
                     if (element is ElectricalSystem circuit) requested[cid] = circuit;
                     else if (element == null) notFound.Add(cid);
-                    else throw CircuitToolsShared.Fail(-32002, "NotACircuit", $"circuitId {cid} is not an ElectricalSystem (got {AnnotationShared.Describe(doc, cid)}).");
+                    else throw CircuitToolsShared.Fail(McpErrorCodes.NotFound, "NotACircuit", $"circuitId {cid} is not an ElectricalSystem (got {AnnotationShared.Describe(doc, cid)}).");
                 }
 
                 IEnumerable<Wire> Wires;

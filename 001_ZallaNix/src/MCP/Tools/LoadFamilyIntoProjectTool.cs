@@ -22,7 +22,7 @@ namespace ZallaNix.MCP.Tools
         {
             if (args == null)
             {
-                throw new McpException(-32602, "request is required.");
+                throw new McpException(McpErrorCodes.InvalidParams, "request is required.");
             }
 
             // A missing or null value counts as false; only an explicit true asks Revit to
@@ -48,7 +48,7 @@ namespace ZallaNix.MCP.Tools
                 // A family cannot be loaded into itself.
                 if (projectDoc.Equals(famDoc))
                 {
-                    throw new McpException(-32602,
+                    throw new McpException(McpErrorCodes.InvalidParams,
                         "targetFamilyDocument is the family being loaded; name the family it is nested in.",
                         new JObject { ["kind"] = "SameDocument" });
                 }
@@ -80,7 +80,7 @@ namespace ZallaNix.MCP.Tools
                     // ids that do not exist.
                     if (loaded == null || !loaded.IsValidObject)
                     {
-                        McpException nothing = new McpException(-32000,
+                        McpException nothing = new McpException(McpErrorCodes.ServerError,
                             "LoadFamily returned no family when loading into '" + projectDoc.Title + "'.",
                             FamilyManagerCommon.WithIntercepted(guard, new JObject { ["kind"] = "RevitReturnedNothing" }));
                         throw nothing;
@@ -242,7 +242,7 @@ namespace ZallaNix.MCP.Tools
                 ["familiesWithSameName"] = families,
                 ["reasons"] = reasons,
             };
-            McpException outer = new McpException(-32000,
+            McpException outer = new McpException(McpErrorCodes.ServerError,
                 "Revit could not load '" + name + "' into '" + projectDoc.Title + "': " + ex.Message + " " + cause + options + " Nothing was loaded.",
                 FamilyManagerCommon.WithIntercepted(guard, detail));
             return outer;

@@ -53,7 +53,7 @@ namespace ZallaNix.MCP.Tools
                 // A read-only document cannot take a loaded family — refuse
                 // cleanly before any transaction is started.
                 if (doc.IsReadOnly)
-                    throw new McpException(-32003,
+                    throw new McpException(McpErrorCodes.StateConflict,
                         "'" + doc.Title + "' is read-only, so a family cannot be loaded into it.",
                         new JObject { ["kind"] = "DocumentReadOnly" });
 
@@ -176,7 +176,7 @@ namespace ZallaNix.MCP.Tools
             // this call.
             var existing = FindFamilyByName(doc, baseName);
             if (existing != null) return existing;
-            throw new McpException(-32000,
+            throw new McpException(McpErrorCodes.ServerError,
                 "Failed to load family from '" + filePath + "'. Revit loaded no family — the file may be " +
                 "authored in a newer Revit version than this session, or may not be a loadable family.",
                 FamilyManagerCommon.WithIntercepted(guard,
@@ -246,7 +246,7 @@ namespace ZallaNix.MCP.Tools
                     openedByUs = true;
                 }
                 if (famDoc == null || !famDoc.IsFamilyDocument)
-                    throw new McpException(-32000, "Could not open '" + filePath + "' to reload it.",
+                    throw new McpException(McpErrorCodes.ServerError, "Could not open '" + filePath + "' to reload it.",
                         FamilyManagerCommon.WithIntercepted(guard, new JObject { ["kind"] = "ReloadFailed" }));
 
                 // This overload manages its own changes in the target, so no transaction is opened
@@ -255,7 +255,7 @@ namespace ZallaNix.MCP.Tools
                 if (reloaded == null || !reloaded.IsValidObject)
                     reloaded = FindFamilyByName(doc, baseName);
                 if (reloaded == null || !reloaded.IsValidObject)
-                    throw new McpException(-32000,
+                    throw new McpException(McpErrorCodes.ServerError,
                         "Reloading '" + baseName + "' from '" + filePath + "' into '" + doc.Title + "' loaded no family. " +
                         "Both routes were tried (in-place by path, then via an opened document).",
                         FamilyManagerCommon.WithIntercepted(guard, new JObject { ["kind"] = "ReloadFailed" }));

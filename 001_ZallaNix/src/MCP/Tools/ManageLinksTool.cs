@@ -53,7 +53,7 @@ namespace ZallaNix.MCP.Tools
                 // Reload and unload must run outside a transaction. If one is already open, the
                 // whole call is refused before any link is touched.
                 if (doc.IsModifiable)
-                    throw new McpException(-32003,
+                    throw new McpException(McpErrorCodes.StateConflict,
                         "A transaction is open on this document; links can only be reloaded or "
                         + "unloaded outside one.",
                         new JObject { ["kind"] = "TransactionOpen" });

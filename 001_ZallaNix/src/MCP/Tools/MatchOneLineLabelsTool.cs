@@ -85,12 +85,12 @@ namespace ZallaNix.MCP.Tools
         {
             Element element = doc.GetElement(id.MakeElementId());
             if (element == null)
-                throw new McpException(-32002, $"{field} {id} not found.",
+                throw new McpException(McpErrorCodes.NotFound, $"{field} {id} not found.",
                     new JObject { ["kind"] = "NotFound" });
             var fi = element as FamilyInstance;
             OneLineViewShared.Item item = fi != null ? OneLineViewShared.Classify(fi) : null;
             if (item == null)
-                throw new McpException(-32002,
+                throw new McpException(McpErrorCodes.NotFound,
                     $"{field} {id} is not a one-line symbol or feeder segment.",
                     new JObject { ["kind"] = "NotAOneLineSymbol" });
             return item;

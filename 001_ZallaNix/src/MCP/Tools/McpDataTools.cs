@@ -28,7 +28,7 @@ namespace ZallaNix.MCP.Tools
 
         public SharedParameterFileScope(Autodesk.Revit.ApplicationServices.Application app, string overridePath)
         {
-            if (app == null) throw new McpException(-32000, "No Revit application.");
+            if (app == null) throw new McpException(McpErrorCodes.ServerError, "No Revit application.");
             _app = app;
             // Captured before any override so Dispose can put the session's file back; a getter
             // that throws is read as null, and Restore then writes an empty filename.
@@ -48,14 +48,14 @@ namespace ZallaNix.MCP.Tools
                 // Only surrounding whitespace is trimmed; a relative path is refused because
                 // Revit's working directory is not the caller's.
                 string full = overridePath.Trim();
-                if (!Path.IsPathRooted(full)) throw new McpException(-32602,
+                if (!Path.IsPathRooted(full)) throw new McpException(McpErrorCodes.InvalidParams,
                     "sharedParameterFile must be an absolute path on the machine running Revit; got '" + full + "'.",
                     new JObject { ["kind"] = "PathNotAbsolute" });
-                if (!System.IO.File.Exists(full)) throw new McpException(-32602,
+                if (!System.IO.File.Exists(full)) throw new McpException(McpErrorCodes.InvalidParams,
                     "No shared-parameter file at '" + full + "'. Create it with manage_parameters op set_shared_file(create:true), or pass the path of an existing one.",
                     new JObject { ["kind"] = "FileNotFound" });
                 try { _app.SharedParametersFilename = full; }
-                catch (Exception ex) { throw new McpException(-32000,
+                catch (Exception ex) { throw new McpException(McpErrorCodes.ServerError,
                     "Revit would not accept '" + full + "' as the shared-parameter file: " + ex.Message,
                     new JObject { ["kind"] = "SetFileFailed" }); }
                 // Set only after the filename assignment succeeds, so a rejected override leaves
@@ -72,7 +72,7 @@ namespace ZallaNix.MCP.Tools
                 // never disposed by a using block and the override would otherwise stay set for
                 // the session.
                 Restore();
-                throw new McpException(-32003,
+                throw new McpException(McpErrorCodes.StateConflict,
                     "Revit has no shared-parameter file set. Pass sharedParameterFile with an absolute path, or set one for the session with manage_parameters op set_shared_file.",
                     new JObject { ["kind"] = "NoSharedParameterFile" });
             }
@@ -80,14 +80,14 @@ namespace ZallaNix.MCP.Tools
 
             ADB.DefinitionFile df = null;
             try { df = _app.OpenSharedParameterFile(); }
-            catch (Exception ex) { Restore(); throw new McpException(-32000,
+            catch (Exception ex) { Restore(); throw new McpException(McpErrorCodes.ServerError,
                 "Revit could not open the shared-parameter file '" + path + "': " + ex.Message,
                 new JObject { ["kind"] = "OpenFailed" }); }
             // Only report "no file set" when we genuinely saw none. If the API handed
             // back nothing for a non-empty filename (missing file, empty/non-shared
             // file, permissions), say so — misreporting it as "no file set" sends the
             // caller hunting for a setting that isn't the problem.
-            if (df == null) { Restore(); throw new McpException(-32003,
+            if (df == null) { Restore(); throw new McpException(McpErrorCodes.StateConflict,
                 "Revit returned nothing for the shared-parameter file '" + path + "'. It is missing, unreadable, or not a shared-parameter file (Revit writes these as a tab-delimited .txt with a *META header).",
                 new JObject { ["kind"] = "OpenReturnedNothing", ["filePath"] = path }); }
             File = df;
@@ -158,7 +158,7 @@ namespace ZallaNix.MCP.Tools
         /// </summary>
         public ADB.ExternalDefinition RequireDefinition(string nameOrGuid, string groupName)
         {
-            if (string.IsNullOrWhiteSpace(nameOrGuid)) throw new McpException(-32602, "The shared parameter's name (or GUID) is required.");
+            if (string.IsNullOrWhiteSpace(nameOrGuid)) throw new McpException(McpErrorCodes.InvalidParams, "The shared parameter's name (or GUID) is required.");
             string want = nameOrGuid.Trim();
             var all = Definitions(groupName);
 
@@ -171,7 +171,7 @@ namespace ZallaNix.MCP.Tools
                 // can match definitions whose GUID could not be read.
                 var byGuid = all.Where(p => SafeGuid(p.Value) == asGuid).ToList();
                 if (byGuid.Count == 1) return byGuid[0].Value;
-                if (byGuid.Count == 0) throw new McpException(-32002,
+                if (byGuid.Count == 0) throw new McpException(McpErrorCodes.NotFound,
                     string.Format("No shared parameter with GUID {0} in '{1}'", asGuid, FilePath) +
                     (string.IsNullOrWhiteSpace(groupName) ? "." : " group '" + groupName + "'.") +
                     " Call list_shared_parameters to see what the file holds.",
@@ -190,7 +190,7 @@ namespace ZallaNix.MCP.Tools
                 // suggest "Panel Load" and "Load Class".
                 var near = all.Select(p => SafeDefName(p.Value)).Where(n => n != null && n.IndexOf(want, StringComparison.OrdinalIgnoreCase) >= 0)
                     .Distinct(StringComparer.OrdinalIgnoreCase).Take(15).ToList();
-                throw new McpException(-32002,
+                throw new McpException(McpErrorCodes.NotFound,
                     "No shared parameter named '" + want + "' in '" + FilePath + "'" +
                     (string.IsNullOrWhiteSpace(groupName) ? "." : " group '" + groupName + "'.") +
                     (near.Count > 0 ? " Close matches: " + string.Join(", ", near) + "." : "") +
@@ -199,7 +199,7 @@ namespace ZallaNix.MCP.Tools
             }
             // More than one match means several groups hold that name, since groups were already
             // filtered by groupName when one was given.
-            if (matches.Count > 1) throw new McpException(-32602,
+            if (matches.Count > 1) throw new McpException(McpErrorCodes.InvalidParams,
                 string.Format("'{0}' appears in {1} groups of '{2}' ", want, matches.Count, FilePath) +
                 "(" + string.Join(", ", matches.Select(m => "'" + SafeName(m.Key) + "'")) + "), and they are different parameters with different GUIDs. Pass sharedParameterGroup to say which.",
                 new JObject { ["kind"] = "SharedParameterAmbiguous", ["groups"] = new JArray(matches.Select(m => (JToken)SafeName(m.Key)).ToArray()) });
@@ -308,14 +308,14 @@ namespace ZallaNix.MCP.Tools
             // Assembly.Location can be empty or throw for some load contexts; both end in the
             // missing-folder error below.
             try { dir = Path.GetDirectoryName(typeof(DMParameters).Assembly.Location); } catch { }
-            if (string.IsNullOrEmpty(dir)) throw new McpException(-32000,
+            if (string.IsNullOrEmpty(dir)) throw new McpException(McpErrorCodes.ServerError,
                 "Could not find the " + McpServerHost.Product + " add-in folder (the assembly reports no location), so '" + name +
                 "' cannot be located. Pass its absolute path instead.",
                 new JObject { ["kind"] = "DorleRaFileNotFound", ["fileName"] = name });
             string path = Path.Combine(dir, name);
             // This check is repeated later in the scope constructor, but here the error names the
             // add-in's file and points to reinstalling.
-            if (!File.Exists(path)) throw new McpException(-32000,
+            if (!File.Exists(path)) throw new McpException(McpErrorCodes.ServerError,
                 "The DorleRa shared-parameter file is missing: '" + path + "'. The " + McpServerHost.Product +
                 " installation is incomplete; reinstall, or pass the path of a copy.",
                 new JObject { ["kind"] = "DorleRaFileNotFound", ["filePath"] = path });
@@ -330,7 +330,7 @@ namespace ZallaNix.MCP.Tools
             // Values that are not the keyword, including null or blank, pass through untouched for
             // the tool's own path handling.
             if (!IsKeyword(value)) return;
-            throw new McpException(-32003, toolName + " does not accept 'DorleRa': " + why +
+            throw new McpException(McpErrorCodes.StateConflict, toolName + " does not accept 'DorleRa': " + why +
                 " Use 'DorleRa' with list_shared_parameters, edit_family op add_parameter or manage_parameters op bind, which read it for one call only.",
                 new JObject { ["kind"] = "DorleRaFileReadOnly" });
         }

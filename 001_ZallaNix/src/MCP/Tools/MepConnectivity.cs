@@ -33,7 +33,7 @@ namespace ZallaNix.MCP.Tools
             var d = (args.Value<string>("domain") ?? "all").Trim().ToLowerInvariant();
             var names = DomainNames();
             if (d != "all" && !names.Contains(d))
-                throw new McpException(-32602, "domain must be 'all' or " + string.Join(" / ", names.Select(n => "'" + n + "'")) + ".");
+                throw new McpException(McpErrorCodes.InvalidParams, "domain must be 'all' or " + string.Join(" / ", names.Select(n => "'" + n + "'")) + ".");
             return d;
         }
         /// <summary>

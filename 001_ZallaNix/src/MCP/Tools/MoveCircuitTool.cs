@@ -51,20 +51,20 @@ namespace ZallaNix.MCP.Tools
                 Document doc = uidoc.Document;
 
                 ElectricalSystem circuit = doc.GetElement(circuitId.MakeElementId()) as ElectricalSystem
-                    ?? throw CircuitToolsShared.Fail(-32002, "NotACircuit",
+                    ?? throw CircuitToolsShared.Fail(McpErrorCodes.NotFound, "NotACircuit",
                         $"circuitId {circuitId} is not an ElectricalSystem (got {doc.GetElement(circuitId.MakeElementId())?.GetType().Name ?? "no such element"}).");
                 // Circuit numbers are compared without spaces and ignoring case, so "2, 4" matches
                 // "2,4" and "a1" matches "A1". A blank expectation skips the check.
                 if (!string.IsNullOrWhiteSpace(expectCircuitNumber)
                     && !string.Equals(Norm(circuit.CircuitNumber), Norm(expectCircuitNumber), StringComparison.OrdinalIgnoreCase))
-                    throw CircuitToolsShared.Fail(-32003, "StaleExpectation",
+                    throw CircuitToolsShared.Fail(McpErrorCodes.StateConflict, "StaleExpectation",
                         $"Circuit {circuitId} is now numbered '{circuit.CircuitNumber}', not '{expectCircuitNumber}' as expected, so " +
                         "nothing was moved. The model has changed since it was read; re-read the panel (list_panel_slots) and re-plan.");
                 // A circuit with no feeding panel compares as -1 here, so any positive
                 // expectPanelId counts as stale for an unfed circuit.
                 if (expectPanelId != null
                     && (circuit.BaseEquipment?.Id.GetIdValue() ?? -1) != expectPanelId.Value)
-                    throw CircuitToolsShared.Fail(-32003, "StaleExpectation",
+                    throw CircuitToolsShared.Fail(McpErrorCodes.StateConflict, "StaleExpectation",
                         $"Circuit {circuitId} is now fed from {(circuit.BaseEquipment == null ? "no panel" : $"panel {circuit.BaseEquipment.Id.GetIdValue()} ('{circuit.BaseEquipment.Name}')")}, " +
                         $"not panel {expectPanelId.Value} as expected, so nothing was moved. Re-read and re-plan.");
 
@@ -87,7 +87,7 @@ namespace ZallaNix.MCP.Tools
                         if (panelId != null)
                         {
                             FamilyInstance panel = doc.GetElement(panelId.Value.MakeElementId()) as FamilyInstance
-                                ?? throw CircuitToolsShared.Fail(-32002, "InvalidPanel",
+                                ?? throw CircuitToolsShared.Fail(McpErrorCodes.NotFound, "InvalidPanel",
                                     $"panelId {panelId.Value} is not electrical equipment (expected a FamilyInstance panel).");
 
                             FamilyInstance current = circuit.BaseEquipment;
@@ -121,7 +121,7 @@ namespace ZallaNix.MCP.Tools
                             // A slot-only move needs an existing feeding panel, because its
                             // schedule is the only place a slot can be resolved.
                             FamilyInstance current = circuit.BaseEquipment
-                                ?? throw CircuitToolsShared.Fail(-32003, "NoPanel",
+                                ?? throw CircuitToolsShared.Fail(McpErrorCodes.StateConflict, "NoPanel",
                                     "The circuit has no feeding panel, so it has no panel-schedule slot to move within. Provide panelId to assign one.");
                             targetPanelId = current.Id.GetIdValue();
                         }
@@ -138,7 +138,7 @@ namespace ZallaNix.MCP.Tools
                             // too large for int, gives null.
                             int? currentSlot = ParseFirstInt(circuit.CircuitNumber);
                             if (currentSlot == null)
-                                throw CircuitToolsShared.Fail(-32000, "CannotResolveSlot",
+                                throw CircuitToolsShared.Fail(McpErrorCodes.ServerError, "CannotResolveSlot",
                                     $"Could not determine the circuit's current slot from its circuit number '{circuit.CircuitNumber}'.");
 
                             // If the circuit is already in the requested slot, nothing is moved
@@ -152,7 +152,7 @@ namespace ZallaNix.MCP.Tools
                                 IList<int> fromCols = null, fromRows = null;
                                 view.GetCellsBySlotNumber(currentSlot.Value, ref fromCols, ref fromRows);
                                 if (fromCols == null || fromCols.Count == 0)
-                                    throw CircuitToolsShared.Fail(-32000, "SourceSlotNotFound",
+                                    throw CircuitToolsShared.Fail(McpErrorCodes.ServerError, "SourceSlotNotFound",
                                         $"Slot {currentSlot.Value} (the circuit's current slot) was not found in panel {targetPanelId}'s schedule.");
 
                                 // The source is the first cell the schedule reports for the
@@ -166,7 +166,7 @@ namespace ZallaNix.MCP.Tools
                                 // circuit than intended.
                                 ElementId idAtSource = view.GetCircuitIdByCell(fromCol, fromRow);
                                 if (idAtSource == null || idAtSource.GetIdValue() != circuitId)
-                                    throw CircuitToolsShared.Fail(-32000, "SlotResolveMismatch",
+                                    throw CircuitToolsShared.Fail(McpErrorCodes.ServerError, "SlotResolveMismatch",
                                         $"The resolved source slot {currentSlot.Value} holds circuit {idAtSource?.GetIdValue().ToString() ?? "none"}, not {circuitId}. " +
                                         "The circuit may span the panel differently than its number implies.");
 
@@ -198,7 +198,7 @@ namespace ZallaNix.MCP.Tools
                                     if (!view.CanMoveSlotTo(fromCol, fromRow, toCol, toRow))
                                     {
                                         tx.RollBack();
-                                        throw new McpException(-32003,
+                                        throw new McpException(McpErrorCodes.StateConflict,
                                             $"Revit will not move the circuit to slot {slot.Value}. The target slot must exist and be the right size " +
                                             "for the circuit's pole count. On Revit 2022 the source and target slots must also be unlocked (spares and spaces are created locked).",
                                             new JObject
@@ -216,7 +216,7 @@ namespace ZallaNix.MCP.Tools
                                     }
                                     catch (Exception ex)
                                     {
-                                        throw CircuitToolsShared.Fail(-32000, "MoveSlotFailed",
+                                        throw CircuitToolsShared.Fail(McpErrorCodes.ServerError, "MoveSlotFailed",
                                             $"Revit rejected moving the circuit to slot {slot.Value}: {ex.Message}.");
                                     }
                                     // Regenerate so the circuit numbers read below reflect the
@@ -259,7 +259,7 @@ namespace ZallaNix.MCP.Tools
                                 // the committed slot move and any earlier reassignment.
                                 if (occupiedSlotDisplaced && !swapIfOccupied)
                                 {
-                                    throw new McpException(-32003,
+                                    throw new McpException(McpErrorCodes.StateConflict,
                                         $"Slot {slot.Value} is occupied, so the move would have SWAPPED circuits (" +
                                         $"{string.Join(", ", swapped.Select(s => $"circuit {s["circuitId"]} {s["from"]} -> {s["to"]}"))}" +
                                         "). Nothing was changed. Move the other circuit out first, or pass swapIfOccupied:true if the swap is intended.",
@@ -303,7 +303,7 @@ namespace ZallaNix.MCP.Tools
                         // Any non-MCP exception is wrapped as RevitApiFailed after rolling back,
                         // so callers always get an McpException.
                         try { group.RollBack(); } catch { }
-                        throw new McpException(-32000,
+                        throw new McpException(McpErrorCodes.ServerError,
                             "Move circuit failed: " + ex.Message,
                             new JObject { ["kind"] = "RevitApiFailed" });
                     }

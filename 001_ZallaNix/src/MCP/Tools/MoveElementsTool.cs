@@ -13,7 +13,7 @@ namespace ZallaNix.MCP.Tools
     {
         public static Task<JToken> ExecuteAsync(JObject args)
         {
-            if (args == null) throw new McpException(-32602, "request is required.", null);
+            if (args == null) throw new McpException(McpErrorCodes.InvalidParams, "request is required.", null);
             // Duplicates are removed so an element listed twice is not moved twice.
             var requestedIds = ArgParse.RequireElementIds(args, "elementIds").Distinct().ToList();
             // A zero vector is allowed; it still runs the transaction and the snap-back check.
@@ -26,7 +26,7 @@ namespace ZallaNix.MCP.Tools
                 var doc = target.Document;
                 TransformHelpers.SplitFoundNotFound(doc, requestedIds, out var validIds, out var notFound);
                 if (validIds.Count == 0)
-                    throw new McpException(-32602, "None of the requested elementIds resolved in the target document; nothing to move.",
+                    throw new McpException(McpErrorCodes.InvalidParams, "None of the requested elementIds resolved in the target document; nothing to move.",
                         new JObject { ["kind"] = "NoElements" });
 
                 var moveIds = validIds;
@@ -86,7 +86,7 @@ namespace ZallaNix.MCP.Tools
                 // A single off-host element blocks the whole request before any transaction
                 // starts, so nothing is moved.
                 if (offHost.Count > 0)
-                    throw new McpException(-32602,
+                    throw new McpException(McpErrorCodes.InvalidParams,
                         $"{offHost.Count} of {moveIds.Count} element(s) are FACE-HOSTED and this translation would " +
                         "push them off their host face by up to " + McpUnits.Inv(McpGeom.Len(worstOffHost)) + " " + McpUnits.LengthSymbol + ". " +
                         "Revit carries the host binding through a translate without re-checking it, so that move does " +
@@ -157,7 +157,7 @@ namespace ZallaNix.MCP.Tools
                     catch (Exception ex)
                     {
                         try { group.RollBack(); } catch { }
-                        throw new McpException(-32000,
+                        throw new McpException(McpErrorCodes.ServerError,
                             $"Move failed; no elements were moved (rolled back). Attempted {validIds.Count} element(s): {ex.Message}",
                             new JObject { ["kind"] = "RevitApiFailed" });
                     }

@@ -20,11 +20,11 @@ namespace ZallaNix.MCP.Tools
     {
         public static Task<JToken> ExecuteAsync(JObject args)
         {
-            if (args == null) throw new McpException(-32602, "request is required.");
+            if (args == null) throw new McpException(McpErrorCodes.InvalidParams, "request is required.");
 
             var ids = CircuitToolsShared.ReadIds(args["elementIds"]);
             if (ids.Count == 0)
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     "elementIds must contain at least one device ElementId.");
             long? targetCircuitId = args.Value<long?>("targetCircuitId");
             bool createNew = args.Value<bool?>("createNew") ?? false;
@@ -34,12 +34,12 @@ namespace ZallaNix.MCP.Tools
             // Exactly one destination is allowed: a target id with createNew true, or neither, is
             // rejected before any model access.
             if (targetCircuitId.HasValue == createNew)
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     "Provide exactly one destination: targetCircuitId (move onto an existing circuit) OR createNew:true (make a new circuit).");
             // With an existing target, panel and type come from that circuit, so supplying either
             // is treated as a contradiction rather than silently ignored.
             if (!createNew && (panelId.HasValue || !string.IsNullOrEmpty(systemTypeName)))
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     "panelId and systemType apply only with createNew:true (the target circuit already has them).");
             bool allowMerge = args.Value<bool?>("allowWireNetworkMerge") ?? false;
 
@@ -62,7 +62,7 @@ namespace ZallaNix.MCP.Tools
                     else missing.Add(id);
                 }
                 if (missing.Count > 0)
-                    throw CircuitToolsShared.Fail(-32002, "NotFound",
+                    throw CircuitToolsShared.Fail(McpErrorCodes.NotFound, "NotFound",
                         $"{missing.Count} device(s) not found or not a family instance: [{string.Join(",", missing)}].");
 
                 // ---- resolve the destination circuit + its type ---------------------------
@@ -71,7 +71,7 @@ namespace ZallaNix.MCP.Tools
                 if (targetCircuitId.HasValue)
                 {
                     if (doc.GetElement(targetCircuitId.Value.MakeElementId()) is not ElectricalSystem existing)
-                        throw CircuitToolsShared.Fail(-32002, "NotACircuit",
+                        throw CircuitToolsShared.Fail(McpErrorCodes.NotFound, "NotACircuit",
                             $"targetCircuitId {targetCircuitId.Value} is not an ElectricalSystem.");
                     targetCircuit = existing;
                     systemType = existing.SystemType;
@@ -79,7 +79,7 @@ namespace ZallaNix.MCP.Tools
                 else if (!string.IsNullOrEmpty(systemTypeName))
                 {
                     if (!Enum.TryParse(systemTypeName, true, out systemType))
-                        throw CircuitToolsShared.Fail(-32602, "BadSystemType",
+                        throw CircuitToolsShared.Fail(McpErrorCodes.InvalidParams, "BadSystemType",
                             $"Unknown systemType '{systemTypeName}'. Use one of: PowerCircuit, FireAlarm, Data, Security, NurseCall, Communication, Controls, Telephone.");
                 }
                 else
@@ -88,7 +88,7 @@ namespace ZallaNix.MCP.Tools
                     // only; the check below then rejects any other device lacking that type.
                     var candidates = CircuitToolsShared.CircuitableConnectorTypes(devices[0]);
                     if (candidates.Count == 0)
-                        throw CircuitToolsShared.Fail(-32602, "NoConnector",
+                        throw CircuitToolsShared.Fail(McpErrorCodes.InvalidParams, "NoConnector",
                             $"Cannot infer the circuit type: device {devices[0].Id.GetIdValue()} ('{devices[0].Name}') — {CircuitToolsShared.DescribeNotCircuitable(devices[0])}.");
                     systemType = candidates[0];
                 }
@@ -103,7 +103,7 @@ namespace ZallaNix.MCP.Tools
                         notCircuitable.Add($"{fi.Id.GetIdValue()} ('{fi.Name}')");
                 }
                 if (notCircuitable.Count > 0)
-                    throw CircuitToolsShared.Fail(-32602, "NoConnector",
+                    throw CircuitToolsShared.Fail(McpErrorCodes.InvalidParams, "NoConnector",
                         $"{notCircuitable.Count} device(s) have no {systemType} connector to put on the target circuit: [{string.Join("; ", notCircuitable)}].");
 
                 // ---- move everything in ONE transaction (TransactionGroup wrapper) --------
@@ -203,7 +203,7 @@ namespace ZallaNix.MCP.Tools
                                     try { if (!targetCircuit.AddToCircuit(requestedElementSet)) throw new InvalidOperationException("AddToCircuit returned false"); }
                                     catch (Exception ex)
                                     {
-                                        throw CircuitToolsShared.Fail(-32000, "AddFailed",
+                                        throw CircuitToolsShared.Fail(McpErrorCodes.ServerError, "AddFailed",
                                             $"Revit rejected adding the device(s) to target circuit {targetCircuitId!.Value}: {ex.Message}.");
                                     }
                                 }
@@ -217,7 +217,7 @@ namespace ZallaNix.MCP.Tools
                                 // A new circuit is built from requestedElements only; since there
                                 // is no target here, no device is ever skipped as already on it.
                                 if (targetCircuit is null)
-                                    throw CircuitToolsShared.Fail(-32000, "CreateFailed",
+                                    throw CircuitToolsShared.Fail(McpErrorCodes.ServerError, "CreateFailed",
                                         $"Revit could not create a {systemType} circuit from the moved device(s).");
 
                                 if (panelId.HasValue)
@@ -226,7 +226,7 @@ namespace ZallaNix.MCP.Tools
                                     // bad panelId rolls back the new circuit with the whole group.
                                     var panel = doc.GetElement(panelId.Value.MakeElementId()) as FamilyInstance;
                                     if (panel is null)
-                                        throw CircuitToolsShared.Fail(-32002, "InvalidPanel",
+                                        throw CircuitToolsShared.Fail(McpErrorCodes.NotFound, "InvalidPanel",
                                             $"panelId {panelId.Value} is not electrical equipment (expected a FamilyInstance panel).");
                                     try { targetCircuit.SelectPanel(panel); }
                                     catch (Exception ex)
@@ -274,7 +274,7 @@ namespace ZallaNix.MCP.Tools
                         try { group.RollBack(); } catch { /* best effort */ }
                         // Any other exception is wrapped with kind RevitApiFailed after the group
                         // is rolled back, so the model is left as before the call.
-                        throw new McpException(-32000, "Move to circuit failed: " + ex.Message,
+                        throw new McpException(McpErrorCodes.ServerError, "Move to circuit failed: " + ex.Message,
                             new JObject { ["kind"] = "RevitApiFailed" });
                     }
                 }

@@ -22,17 +22,17 @@ namespace ZallaNix.MCP.Tools
         {
             Element el = doc.GetElement(id.MakeElementId());
             if (el == null)
-                throw new McpException(-32002,
+                throw new McpException(McpErrorCodes.NotFound,
                     $"{field} {id} not found.",
                     new JObject { ["kind"] = "NotFound" });
             FamilyInstance fi = el as FamilyInstance;
             OneLineViewShared.Item item = fi == null ? null : OneLineViewShared.Classify(fi);
             if (item == null)
-                throw new McpException(-32002,
+                throw new McpException(McpErrorCodes.NotFound,
                     $"{field} {id} is not a one-line diagram item (see describe_one_line_view for the symbols on a view).",
                     new JObject { ["kind"] = "NotAOneLineSymbol" });
             if (!item.IsSymbol)
-                throw new McpException(-32002,
+                throw new McpException(McpErrorCodes.NotFound,
                     $"{field} {id} is a feeder segment, not an equipment/device symbol. Feeders are redrawn through their symbols (op redraw_feeders).",
                     new JObject { ["kind"] = "NotAOneLineSymbol" });
             return item.Fi;
@@ -42,7 +42,7 @@ namespace ZallaNix.MCP.Tools
         {
             FamilyInstance model = OneLineDiagram.DeviceModelFromOneLine(symbol);
             if (model == null || !model.IsValidObject)
-                throw new McpException(-32003,
+                throw new McpException(McpErrorCodes.StateConflict,
                     $"Symbol {symbol.Id.GetIdValue()} is not linked to a model element (it was deleted, or the symbol was never linked). Remove it with op remove_symbol.",
                     new JObject { ["kind"] = "SymbolUnlinked" });
             return model;
@@ -76,7 +76,7 @@ namespace ZallaNix.MCP.Tools
             };
             if (owner != null)
                 data["owner"] = owner;
-            throw new McpException(-32003,
+            throw new McpException(McpErrorCodes.StateConflict,
                 $"The {role} ({e.Id.GetIdValue()}) is not editable: {why}. Nothing was changed.",
                 data);
         }
@@ -149,7 +149,7 @@ namespace ZallaNix.MCP.Tools
                                 .Select(l => l.Trim())
                                 .Where(l => l.StartsWith("at DorleRa"))
                                 .Take(4);
-                            throw new McpException(-32000,
+                            throw new McpException(McpErrorCodes.ServerError,
                                 name + " failed; nothing was changed (rolled back): " + ex.Message,
                                 new JObject { ["kind"] = "RevitApiFailed", ["at"] = new JArray(at.Cast<object>().ToArray()) });
                         }
@@ -236,7 +236,7 @@ namespace ZallaNix.MCP.Tools
     {
         public static Task<JToken> ExecuteAsync(JObject args)
         {
-            long symbolId = args?.Value<long?>("symbolId") ?? throw new McpException(-32602, "symbolId is required.", null);
+            long symbolId = args?.Value<long?>("symbolId") ?? throw new McpException(McpErrorCodes.InvalidParams, "symbolId is required.", null);
             bool keepFeeders = args.Value<bool?>("keepFeeders") ?? false;
             return RevitDispatcher.RunAsync<JToken>(uiapp =>
             {
@@ -324,7 +324,7 @@ namespace ZallaNix.MCP.Tools
     {
         public static Task<JToken> ExecuteAsync(JObject args)
         {
-            long symbolId = args?.Value<long?>("symbolId") ?? throw new McpException(-32602, "symbolId is required.", null);
+            long symbolId = args?.Value<long?>("symbolId") ?? throw new McpException(McpErrorCodes.InvalidParams, "symbolId is required.", null);
             return RevitDispatcher.RunAsync<JToken>(uiapp =>
             {
                 UIDocument uidoc = DocumentTarget.Resolve(uiapp, args);
@@ -365,11 +365,11 @@ namespace ZallaNix.MCP.Tools
     {
         public static Task<JToken> ExecuteAsync(JObject args)
         {
-            long symbolId = args?.Value<long?>("symbolId") ?? throw new McpException(-32602, "symbolId is required.", null);
+            long symbolId = args?.Value<long?>("symbolId") ?? throw new McpException(McpErrorCodes.InvalidParams, "symbolId is required.", null);
             bool hasOffset = args["offset"] is JObject;
             bool hasLocation = args["location"] is JObject;
             if (hasOffset == hasLocation)
-                throw new McpException(-32602, "Provide exactly one of offset {x,y} (a translation) or location {x,y} (the new insertion point), in the document's length unit.", null);
+                throw new McpException(McpErrorCodes.InvalidParams, "Provide exactly one of offset {x,y} (a translation) or location {x,y} (the new insertion point), in the document's length unit.", null);
             return RevitDispatcher.RunAsync<JToken>(uiapp =>
             {
                 UIDocument uidoc = DocumentTarget.Resolve(uiapp, args);

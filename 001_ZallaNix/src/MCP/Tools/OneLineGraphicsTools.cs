@@ -29,10 +29,10 @@ namespace ZallaNix.MCP.Tools
         {
             var el = doc.GetElement(panelId.MakeElementId());
             if (el == null)
-                throw new McpException(-32002, $"panelId {panelId} not found.", new JObject { ["kind"] = "NotFound" });
+                throw new McpException(McpErrorCodes.NotFound, $"panelId {panelId} not found.", new JObject { ["kind"] = "NotFound" });
             var fi = el as FamilyInstance;
             if (fi == null || !DistributionEquipment.IsPanel(fi))
-                throw new McpException(-32002,
+                throw new McpException(McpErrorCodes.NotFound,
                     $"panelId {panelId} ('{el.Name}') is not a panel / distribution equipment.",
                     new JObject { ["kind"] = "NotAPanel" });
             return fi;
@@ -46,10 +46,10 @@ namespace ZallaNix.MCP.Tools
         {
             var el = doc.GetElement(instanceId.MakeElementId());
             if (el == null)
-                throw new McpException(-32002, $"instanceId {instanceId} not found.", new JObject { ["kind"] = "NotFound" });
+                throw new McpException(McpErrorCodes.NotFound, $"instanceId {instanceId} not found.", new JObject { ["kind"] = "NotFound" });
             var fi = DMUtil.GetFamilyInstanceFromElement(el);
             if (fi == null || !fi.IsValidObject)
-                throw new McpException(-32002, $"instanceId {instanceId} ('{el.Name}') is not a family instance.",
+                throw new McpException(McpErrorCodes.NotFound, $"instanceId {instanceId} ('{el.Name}') is not a family instance.",
                     new JObject { ["kind"] = "NotAFamilyInstance" });
             return fi;
         }
@@ -62,12 +62,12 @@ namespace ZallaNix.MCP.Tools
             // is -32002.
             var viewId = args?.Value<long?>("viewId");
             if (viewId == null)
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     "viewId is required (a drafting view — see list_views with viewType='DraftingView').", null);
             var el = doc.GetElement(viewId.Value.MakeElementId());
             var dv = el as ViewDrafting;
             if (dv == null)
-                throw new McpException(-32002,
+                throw new McpException(McpErrorCodes.NotFound,
                     $"viewId {viewId.Value} is not a drafting view. One-line/riser diagrams are drawn on drafting views only.",
                     new JObject { ["kind"] = "NotADraftingView" });
             return dv;
@@ -104,7 +104,7 @@ namespace ZallaNix.MCP.Tools
             // viewScale 48 and requiredScale 12. At 1:12 it returns without throwing.
             if (problem == null || ignoreScaleWarning)
                 return;
-            throw new McpException(-32003,
+            throw new McpException(McpErrorCodes.StateConflict,
                 problem + " Nothing was drawn. Set that drafting view's scale to 1:" + RequiredDiagramScale +
                 " and call again, or pass ignoreScaleWarning:true to draw at the current scale anyway.",
                 new JObject
@@ -153,10 +153,10 @@ namespace ZallaNix.MCP.Tools
         public static Task<JToken> Execute(JObject args, bool oneLine)
         {
             if (args == null)
-                throw new McpException(-32602, "panelId and viewId are required.", null);
+                throw new McpException(McpErrorCodes.InvalidParams, "panelId and viewId are required.", null);
             var panelId = args.Value<long?>("panelId");
             if (panelId == null)
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     "panelId is required (the starting panel / distribution equipment).", null);
             // Only a literal true turns these on; an absent value or null leaves them off.
             bool ignoreScaleWarning = args.Value<bool?>("ignoreScaleWarning") == true;
@@ -216,14 +216,14 @@ namespace ZallaNix.MCP.Tools
         public static Task<JToken> ExecuteAsync(JObject args)
         {
             if (args == null)
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     "Provide panelId or instanceId, plus viewId and location.", null);
             var panelId = args.Value<long?>("panelId");
             var instanceId = args.Value<long?>("instanceId");
             // This fails when both ids are given or both are missing, because (a == null) equals
             // (b == null) in exactly those cases.
             if ((panelId == null) == (instanceId == null))
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     "Provide exactly one of panelId or instanceId.", null);
             var graphic = args.Value<string>("graphic");
             var graphicType = args.Value<string>("graphicType");
@@ -447,14 +447,14 @@ namespace ZallaNix.MCP.Tools
             if (viewId == null)
             {
                 if (required)
-                    throw new McpException(-32602,
+                    throw new McpException(McpErrorCodes.InvalidParams,
                         "viewId is required (a drafting view — see list_views with viewType='DraftingView').", null);
                 return null;
             }
             var el = doc.GetElement(viewId.Value.MakeElementId());
             var dv = el as ViewDrafting;
             if (dv == null)
-                throw new McpException(-32002,
+                throw new McpException(McpErrorCodes.NotFound,
                     $"viewId {viewId.Value} is not a drafting view. One-line diagrams are drawn on drafting views only.",
                     new JObject { ["kind"] = "NotADraftingView" });
             return dv;

@@ -107,7 +107,7 @@ namespace ZallaNix.MCP.Tools
                 var host = OneLineViewShared.Classify(doc.GetElement(hostId.MakeElementId()) as FamilyInstance);
                 if (host == null)
                 {
-                    throw new McpException(-32002,
+                    throw new McpException(McpErrorCodes.NotFound,
                         $"hostId {hostId} is not a one-line symbol or feeder segment.",
                         new JObject { ["kind"] = "NotAOneLineSymbol" });
                 }
@@ -148,7 +148,7 @@ namespace ZallaNix.MCP.Tools
                         // committing it, so nothing is left behind.
                         if (tag == null)
                         {
-                            throw new McpException(-32003,
+                            throw new McpException(McpErrorCodes.StateConflict,
                                 $"Revit would not place a tag of that type on {hostId} (the tag's category must be Detail Items).",
                                 new JObject { ["kind"] = "TagFailed" });
                         }
@@ -173,7 +173,7 @@ namespace ZallaNix.MCP.Tools
         private static (IndependentTag Tag, OneLineViewShared.Item Host) ResolveLabel(Document doc, long id)
         {
             var tag = doc.GetElement(id.MakeElementId()) as IndependentTag
-                      ?? throw new McpException(-32002,
+                      ?? throw new McpException(McpErrorCodes.NotFound,
                           $"labelId {id} is not a tag (describe_one_line_view labelIds).",
                           new JObject { ["kind"] = "NotALabel" });
             OneLineViewShared.Item host = null;
@@ -186,7 +186,7 @@ namespace ZallaNix.MCP.Tools
             }
             if (host == null)
             {
-                throw new McpException(-32002,
+                throw new McpException(McpErrorCodes.NotFound,
                     $"labelId {id} does not tag a one-line symbol or feeder segment.",
                     new JObject { ["kind"] = "NotAOneLineLabel" });
             }

@@ -40,7 +40,7 @@ namespace ZallaNix.MCP.Tools
             {
                 return await run(op, opArgs).ConfigureAwait(false);
             }
-            catch (McpException ex) when (ex.Code == -32602)
+            catch (McpException ex) when (ex.Code == McpErrorCodes.InvalidParams)
             {
                 // Argument-shaped rejections from inside the op say exactly what is wrong;
                 // the op's spec is attached so the caller can fix it. Whatever a handler
@@ -120,7 +120,7 @@ namespace ZallaNix.MCP.Tools
         /// </summary>
         public static McpException Unhandled(string tool, string op)
         {
-            return new McpException(-32603, $"{tool}: op '{op}' is listed but not implemented in this build.",
+            return new McpException(McpErrorCodes.InternalError, $"{tool}: op '{op}' is listed but not implemented in this build.",
                 new JObject { ["kind"] = "OpNotImplemented" });
         }
 
@@ -214,7 +214,7 @@ namespace ZallaNix.MCP.Tools
                 ["problems"] = new JArray(found.List.Select(p => new JObject { ["field"] = p.path, ["kind"] = p.kind, ["message"] = p.message }).ToArray()),
                 ["opHelp"] = ErrorHelpFor(spec),
             };
-            return new McpException(-32602, text, data);
+            return new McpException(McpErrorCodes.InvalidParams, text, data);
         }
 
         static JObject Find(string tool, IReadOnlyList<JObject> ops, JObject args)
@@ -225,7 +225,7 @@ namespace ZallaNix.MCP.Tools
             string list = string.Join(", ", Names(ops));
 
             if (want.Length == 0)
-                throw new McpException(-32602, tool + ": op is required — one of " + list + ". op 'help' lists each op's fields.",
+                throw new McpException(McpErrorCodes.InvalidParams, tool + ": op is required — one of " + list + ". op 'help' lists each op's fields.",
                     new JObject { ["kind"] = "OpRequired", ["ops"] = Names(ops) });
 
             JObject spec = ops.FirstOrDefault(o => string.Equals((string)o["op"], want, StringComparison.OrdinalIgnoreCase));
@@ -233,7 +233,7 @@ namespace ZallaNix.MCP.Tools
             {
                 // An unknown op is not an unknown tool: the tool exists, the op inside it
                 // is the problem, and this says so with the legal op names.
-                throw new McpException(-32602, tool + ": op '" + want + "' is not one of " + list + ".",
+                throw new McpException(McpErrorCodes.InvalidParams, tool + ": op '" + want + "' is not one of " + list + ".",
                     new JObject { ["kind"] = "UnknownOp", ["ops"] = Names(ops) });
             }
 
@@ -501,16 +501,16 @@ namespace ZallaNix.MCP.Tools
         public static JArray RequireArray(JObject args, string key)
         {
             if (!(args?[key] is JArray a) || a.Count == 0)
-                throw new McpException(-32602, key + " is required and must contain at least one entry.");
+                throw new McpException(McpErrorCodes.InvalidParams, key + " is required and must contain at least one entry.");
             return a;
         }
 
         public static double RequirePositive(JObject o, string key, string where = null)
         {
             double? v = o.Value<double?>(key);
-            if (v == null) throw new McpException(-32602, (where != null ? where + "." : "") + key + " is required.");
+            if (v == null) throw new McpException(McpErrorCodes.InvalidParams, (where != null ? where + "." : "") + key + " is required.");
             // Written as !(v > 1e-6) so NaN is rejected along with zero and negatives.
-            if (!(v.Value > 1e-6)) throw new McpException(-32602, (where != null ? where + "." : "") + key + " must be greater than 0.");
+            if (!(v.Value > 1e-6)) throw new McpException(McpErrorCodes.InvalidParams, (where != null ? where + "." : "") + key + " must be greater than 0.");
             return v.Value;
         }
 
@@ -529,7 +529,7 @@ namespace ZallaNix.MCP.Tools
             // surprised by which one won.
             int specified = (inches.HasValue ? 1 : 0) + (mm.HasValue ? 1 : 0) + (hasBare ? 1 : 0);
             if (specified > 1)
-                throw new McpException(-32602, hasBare ? "pass one of " + name + "Inches, " + name + "Mm or " + name + ", not several." : "pass " + name + "Inches OR " + name + "Mm, not both.");
+                throw new McpException(McpErrorCodes.InvalidParams, hasBare ? "pass one of " + name + "Inches, " + name + "Mm or " + name + ", not several." : "pass " + name + "Inches OR " + name + "Mm, not both.");
             if (inches.HasValue) return inches.Value / 12.0;
             // 304.8 mm per foot; 609.6 mm gives 2.0 feet, and 18 inches gives 1.5 feet.
             if (mm.HasValue) return mm.Value / 304.8;

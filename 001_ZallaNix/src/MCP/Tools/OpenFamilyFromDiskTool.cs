@@ -114,25 +114,25 @@ internal static class OpenFamilyFromDiskTool
             }
             catch (OperationCanceledException ex)
             {
-                throw new McpException(-32000,
+                throw new McpException(McpErrorCodes.ServerError,
                     $"User canceled open of file '{filePath}': {ex.Message}",
                     FamilyManagerCommon.WithIntercepted(scope, new JObject { ["kind"] = "OpenCanceled" }));
             }
             catch (CorruptModelException ex)
             {
-                throw new McpException(-32000,
+                throw new McpException(McpErrorCodes.ServerError,
                     $"Cannot open '{filePath}': {ex.Message} (the file may be authored in a newer Revit version than this session).",
                     FamilyManagerCommon.WithIntercepted(scope, new JObject { ["kind"] = "OpenFailed" }));
             }
             catch (AppException ex)
             {
-                throw new McpException(-32000,
+                throw new McpException(McpErrorCodes.ServerError,
                     $"Revit could not open '{filePath}': {ex.Message}",
                     FamilyManagerCommon.WithIntercepted(scope, new JObject { ["kind"] = "OpenFailed" }));
             }
 
             if (doc is null)
-                throw new McpException(-32000, $"Revit returned no document for '{filePath}'.",
+                throw new McpException(McpErrorCodes.ServerError, $"Revit returned no document for '{filePath}'.",
                     FamilyManagerCommon.WithIntercepted(scope, new JObject { ["kind"] = "RevitReturnedNothing" }));
 
             if (!doc.IsFamilyDocument)

@@ -49,7 +49,7 @@ internal static class OpenFamilyFromProjectTool
                 long familyIdValue = args.Value<long>("familyId");
                 var fam = doc.GetElement(familyIdValue.MakeElementId()) as Family;
                 if (fam is null)
-                    throw new McpException(-32002,
+                    throw new McpException(McpErrorCodes.NotFound,
                         $"No Family with id {familyIdValue} in '{doc.Title}'.",
                         new JObject { ["kind"] = "NotFound" });
                 family = fam;
@@ -58,7 +58,7 @@ internal static class OpenFamilyFromProjectTool
             {
                 long symbolIdValue = args.Value<long>("symbolId");
                 if (doc.GetElement(symbolIdValue.MakeElementId()) is not FamilySymbol sym)
-                    throw new McpException(-32002,
+                    throw new McpException(McpErrorCodes.NotFound,
                         $"No FamilySymbol (family type) with id {symbolIdValue} in '{doc.Title}'.",
                         new JObject { ["kind"] = "NotFound" });
                 // A type resolves to the Family that owns it, so familyId and symbolId can land on
@@ -69,7 +69,7 @@ internal static class OpenFamilyFromProjectTool
             {
                 Family? fam = FindFamilyByName(doc, familyName!);
                 if (fam is null)
-                    throw new McpException(-32002,
+                    throw new McpException(McpErrorCodes.NotFound,
                         $"No family named '{familyName}' loaded in '{doc.Title}'.",
                         new JObject { ["kind"] = "NotFound" });
                 family = fam;
@@ -78,12 +78,12 @@ internal static class OpenFamilyFromProjectTool
             // This catches a family that sym.Family returned as null or that has stopped being
             // valid.
             if (family is null || !family.IsValidObject)
-                throw new McpException(-32002, "Could not resolve the family to edit.",
+                throw new McpException(McpErrorCodes.NotFound, "Could not resolve the family to edit.",
                     new JObject { ["kind"] = "NotFound" });
             // System families and in-place families report IsEditable false, and EditFamily cannot
             // open them.
             if (!family.IsEditable)
-                throw new McpException(-32003,
+                throw new McpException(McpErrorCodes.StateConflict,
                     $"Family '{family!.Name}' is not editable (a system family or in-place family).",
                     new JObject { ["kind"] = "FamilyNotEditable" });
 
@@ -95,7 +95,7 @@ internal static class OpenFamilyFromProjectTool
             // A document that came back but is not a family document is treated the same as none
             // at all.
             if (familyDoc is null || !familyDoc.IsFamilyDocument)
-                throw new McpException(-32000,
+                throw new McpException(McpErrorCodes.ServerError,
                     $"Revit did not open family '{family.Name}' for editing.",
                     FamilyManagerCommon.WithIntercepted(scope, new JObject { ["kind"] = "RevitReturnedNothing" }));
 

@@ -168,25 +168,25 @@ namespace ZallaNix.MCP.Tools
 				catch (Autodesk.Revit.Exceptions.OperationCanceledException cancel)
 				{
 					throw new McpException(
-						-32000,
+						McpErrorCodes.ServerError,
 						"User canceled open of file '" + filePath + "': " + cancel.Message);
 				}
 				catch (CorruptModelException corrupt)
 				{
 					throw new McpException(
-						-32000,
+						McpErrorCodes.ServerError,
 						"Cannot open '" + filePath + "': " + corrupt.Message + " (the file may be authored in a newer Revit version than this session).",
 						new JObject { ["kind"] = "OpenFailed" });
 				}
 				catch (Autodesk.Revit.Exceptions.ApplicationException appEx)
 				{
-					throw new McpException(-32000, "Revit could not open '" + filePath + "': " + appEx.Message, new JObject { ["kind"] = "OpenFailed" });
+					throw new McpException(McpErrorCodes.ServerError, "Revit could not open '" + filePath + "': " + appEx.Message, new JObject { ["kind"] = "OpenFailed" });
 				}
 
 				if (document == null)
 				{
 					throw new McpException(
-						-32000,
+						McpErrorCodes.ServerError,
 						"Revit returned no document for '" + filePath + "'.",
 						new JObject { ["kind"] = "RevitReturnedNothing" });
 				}

@@ -63,14 +63,14 @@ namespace ZallaNix.MCP.Tools
             var el = doc.GetElement(id.MakeElementId());
             var fi = el as FamilyInstance;
             if (fi == null)
-                throw new McpException(-32002,
+                throw new McpException(McpErrorCodes.NotFound,
                     $"panelId {id} is not a family instance (got {el?.GetType().Name ?? "no such element"}).",
                     new JObject { ["kind"] = "NotAFamilyInstance" });
 
             // Both errors use -32002 but differ in "kind", so a caller can tell a wrong element
             // type from a non-panel instance.
             if (!DistributionEquipment.IsPanel(fi))
-                throw new McpException(-32002,
+                throw new McpException(McpErrorCodes.NotFound,
                     $"Element {id} ('{PanelName(fi)}') is not distribution equipment (a panel/transformer). " +
                     "Pass a panel id — e.g. from list_root_panels or list_circuits.",
                     new JObject { ["kind"] = "NotAPanel" });

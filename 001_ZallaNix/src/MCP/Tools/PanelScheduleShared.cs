@@ -29,7 +29,7 @@ namespace ZallaNix.MCP.Tools
             if (e != null && DistributionEquipment.IsPanel(e)) return e;
 
             throw new McpException(
-                -32002,
+                McpErrorCodes.NotFound,
                 $"{argName} {id} is not a panel / distribution equipment managed by {McpServerHost.Product}.",
                 new JObject
                 {
@@ -45,7 +45,7 @@ namespace ZallaNix.MCP.Tools
             // attached so the caller can see what it passed.
             if (view.ViewType != ViewType.DraftingView)
                 throw new McpException(
-                    -32003,
+                    McpErrorCodes.StateConflict,
                     $"View '{view.Name}' is a {view.ViewType}; panel schedules are drawn on DRAFTING views. " +
                     "Make one with edit_views op create (kind drafting), then put it on a sheet with edit_sheets op place.",
                     new JObject

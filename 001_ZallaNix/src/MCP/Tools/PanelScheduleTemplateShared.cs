@@ -91,7 +91,7 @@ namespace ZallaNix.MCP.Tools
                     return st;
 
             throw new McpException(
-                -32602,
+                McpErrorCodes.InvalidParams,
                 argName + ": '" + s + "' is not a section. Use header, body, summary or footer.");
         }
 
@@ -132,7 +132,7 @@ namespace ZallaNix.MCP.Tools
             if (doc.GetElement(id.MakeElementId()) is PanelScheduleTemplate template)
                 return template;
 
-            throw new McpException(-32602, string.Format(
+            throw new McpException(McpErrorCodes.InvalidParams, string.Format(
                 "{0} {1} is not a panel schedule template. describe_panel_schedule_templates lists them.",
                 argName, id),
                 new JObject { ["kind"] = "TemplateNotFound" });
@@ -202,7 +202,7 @@ namespace ZallaNix.MCP.Tools
         {
             string q = (string)spec;
             if (string.IsNullOrWhiteSpace(q))
-                throw new McpException(-32602, where + ": parameter is empty.");
+                throw new McpException(McpErrorCodes.InvalidParams, where + ": parameter is empty.");
             q = q.Trim();
 
             ElementId cat = SectionCategory(s, st);
@@ -235,14 +235,14 @@ namespace ZallaNix.MCP.Tools
             }
 
             if (id == null)
-                throw new McpException(-32602, where + ": no parameter '" + q
+                throw new McpException(McpErrorCodes.InvalidParams, where + ": no parameter '" + q
                     + "' was found for the " + SectionName(st)
                     + " section. describe_panel_schedule_templates with includeAvailableFields lists the ones it takes.",
                     new JObject { ["kind"] = "ParameterNotFound" });
 
             // Revit's own check of whether this parameter belongs in the section.
             if (!Safe(() => s.IsAcceptableParamIdAndCategoryId(column, id, cat)))
-                throw new McpException(-32602, where + ": Revit does not accept '"
+                throw new McpException(McpErrorCodes.InvalidParams, where + ": Revit does not accept '"
                     + ParamName(doc, id) + "' in the " + SectionName(st)
                     + " section. describe_panel_schedule_templates with includeAvailableFields"
                     + " lists the ones it takes.",
@@ -408,7 +408,7 @@ namespace ZallaNix.MCP.Tools
 
             List<string> names = new List<string>();
             foreach (Category c in lines.SubCategories) names.Add(c.Name);
-            throw new McpException(-32602, where + ": no line style '" + name + "'. "
+            throw new McpException(McpErrorCodes.InvalidParams, where + ": no line style '" + name + "'. "
                 + "Line styles: " + string.Join(", ", McpSort.Names(names)) + ", or 'none'.",
                 new JObject { ["kind"] = "LineStyleNotFound" });
         }
@@ -427,14 +427,14 @@ namespace ZallaNix.MCP.Tools
             };
             foreach (JProperty p in style.Properties())
                 if (!keys.Contains(p.Name))
-                    throw new McpException(-32602, where + ": unknown style key '"
+                    throw new McpException(McpErrorCodes.InvalidParams, where + ": unknown style key '"
                         + p.Name + "'. Keys: " + string.Join(", ", keys) + ".");
 
             double? fontIn = McpUnits.ReadPaper(style, "textSize", where);
             // Zero, negative values and anything over one inch of paper are rejected. Exactly one
             // inch is allowed.
             if (fontIn.HasValue && (fontIn.Value <= 0 || fontIn.Value > 1))
-                throw new McpException(-32602, where + ": the text size must be between 0 and"
+                throw new McpException(McpErrorCodes.InvalidParams, where + ": the text size must be between 0 and"
                     + " 1 inch of paper (textSizeInches 3/32\" = 0.09375, or textSizeMm 2.5).");
 
             // These calls only throw on a bad value. Their results are dropped, and ApplyStyle
@@ -452,7 +452,7 @@ namespace ZallaNix.MCP.Tools
             if (s == null) return null;
             if (Enum.TryParse(s.Trim(), true, out T v)) return v;
 
-            throw new McpException(-32602, where + ": '" + s + "' is not one of "
+            throw new McpException(McpErrorCodes.InvalidParams, where + ": '" + s + "' is not one of "
                 + string.Join(", ", Enum.GetNames(typeof(T)).Select(n => n.ToLowerInvariant())) + ".");
         }
 

@@ -43,15 +43,15 @@ namespace ZallaNix.MCP.Tools
             {
                 Document doc = DocumentTarget.Resolve(uiapp, args).Document;
                 if (doc.IsLinked)
-                    throw new McpException(-32003, "The target document is a link; a linked model can't be saved on its own.",
+                    throw new McpException(McpErrorCodes.StateConflict, "The target document is a link; a linked model can't be saved on its own.",
                         new JObject { ["kind"] = "DocumentIsLink" });
                 if (doc.IsFamilyDocument)
-                    throw new McpException(-32003, "The target 'document' is a family document; manage_families op close (save=true) saves a family.",
+                    throw new McpException(McpErrorCodes.StateConflict, "The target 'document' is a family document; manage_families op close (save=true) saves a family.",
                         new JObject { ["kind"] = "NotAProjectDocument" });
                 // A read-only document is rejected only for in-place saves; a Save As to a new
                 // path is still attempted for it.
                 if (!hasSaveAs && doc.IsReadOnly)
-                    throw new McpException(-32003,
+                    throw new McpException(McpErrorCodes.StateConflict,
                         "'" + doc.Title + "' is read-only and can't be saved. Ask the user to save a copy with File > Save As in Revit.",
                         new JObject { ["kind"] = "DocumentReadOnly" });
                 // The extension check is case-insensitive, so "Model.RVT" passes; any other
@@ -84,7 +84,7 @@ namespace ZallaNix.MCP.Tools
                     {
                         // Only Revit API exceptions are wrapped as SaveFailed; any other exception
                         // type propagates unchanged.
-                        throw new McpException(-32000, "Failed to save '" + doc.Title + "': " + ex.Message,
+                        throw new McpException(McpErrorCodes.ServerError, "Failed to save '" + doc.Title + "': " + ex.Message,
                             new JObject { ["kind"] = "SaveFailed" });
                     }
                 }
@@ -112,10 +112,10 @@ namespace ZallaNix.MCP.Tools
             {
                 Document doc = DocumentTarget.Resolve(uiapp, args).Document;
                 if (doc.IsLinked)
-                    throw new McpException(-32003, "The target document is a link; close its host project, not the link.",
+                    throw new McpException(McpErrorCodes.StateConflict, "The target document is a link; close its host project, not the link.",
                         new JObject { ["kind"] = "DocumentIsLink" });
                 if (doc.IsFamilyDocument)
-                    throw new McpException(-32003, "The target 'document' is a family document; use manage_families op close.",
+                    throw new McpException(McpErrorCodes.StateConflict, "The target 'document' is a family document; use manage_families op close.",
                         new JObject { ["kind"] = "NotAProjectDocument" });
                 // Title and path are copied before Close, because the document can't be read once
                 // it is closed.
@@ -126,7 +126,7 @@ namespace ZallaNix.MCP.Tools
                 // Revit does not let the active document be closed through the API, so it is
                 // refused here with a clearer error than the API would give.
                 if (activeDoc != null && doc.Equals(activeDoc))
-                    throw new McpException(-32003,
+                    throw new McpException(McpErrorCodes.StateConflict,
                         "'" + title + "' is the active document and cannot be closed via MCP. Switch Revit's active view to another open project first, "
                         + "or use close_revit to exit the whole application.",
                         new JObject { ["kind"] = "DocumentIsActive" });
@@ -147,7 +147,7 @@ namespace ZallaNix.MCP.Tools
                     // The read-only check sits inside the suppression scope but runs before any
                     // save, so throwing here leaves nothing half done.
                     if (save && doc.IsReadOnly)
-                        throw new McpException(-32003,
+                        throw new McpException(McpErrorCodes.StateConflict,
                             "'" + title + "' is read-only and can't be saved; close with save=false to discard, or ask the user to save a copy in Revit.",
                             new JObject { ["kind"] = "DocumentReadOnly" });
                     // If AgentSave throws, the exception leaves before Close, so the document
@@ -167,7 +167,7 @@ namespace ZallaNix.MCP.Tools
                 }
                 catch (Exception ex)
                 {
-                    throw new McpException(-32000, "Failed to close '" + title + "': " + ex.Message,
+                    throw new McpException(McpErrorCodes.ServerError, "Failed to close '" + title + "': " + ex.Message,
                         new JObject { ["kind"] = "CloseFailed" });
                 }
 
@@ -226,7 +226,7 @@ namespace ZallaNix.MCP.Tools
                 // exit is queued.
                 RevitCommandId exit = RevitCommandId.LookupPostableCommandId(PostableCommand.ExitRevit);
                 if (exit == null)
-                    throw new McpException(-32000, "Revit did not provide the Exit command id; cannot close the application.",
+                    throw new McpException(McpErrorCodes.ServerError, "Revit did not provide the Exit command id; cannot close the application.",
                         new JObject { ["kind"] = "RevitReturnedNothing" });
                 // Because the post is deferred, the response can still be returned before Revit
                 // shuts down.
@@ -263,7 +263,7 @@ namespace ZallaNix.MCP.Tools
                 // whether anything was undone.
                 RevitCommandId undo = RevitCommandId.LookupPostableCommandId(PostableCommand.Undo);
                 if (undo == null)
-                    throw new McpException(-32000, "Revit did not provide the Undo command id.",
+                    throw new McpException(McpErrorCodes.ServerError, "Revit did not provide the Undo command id.",
                         new JObject { ["kind"] = "RevitReturnedNothing" });
                 uiapp.PostCommand(undo);   // asynchronous: the command runs after this closure returns
                 return new JObject

@@ -194,7 +194,7 @@ namespace ZallaNix.MCP.Tools
         {
             var arr = token as JArray;
             if (arr == null || arr.Count == 0)
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     "categories is required: an array of BuiltInCategory enum names (e.g. " +
                     "[\"OST_ElectricalEquipment\", \"OST_ElectricalFixtures\"]) naming what the " +
                     "parameter binds to.");
@@ -243,7 +243,7 @@ namespace ZallaNix.MCP.Tools
             // non-empty class is reported, so a later class shows up only after the earlier ones
             // are fixed.
             if (notEnum.Count > 0)
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     "Not BuiltInCategory enum names: " + string.Join(", ", notEnum) +
                     ". Use the enum spelling, e.g. OST_ElectricalEquipment, " +
                     "OST_ElectricalFixtures, OST_LightingFixtures.",
@@ -254,7 +254,7 @@ namespace ZallaNix.MCP.Tools
                     });
 
             if (notInDoc.Count > 0)
-                throw new McpException(-32003,
+                throw new McpException(McpErrorCodes.StateConflict,
                     string.Join(", ", notInDoc) +
                     " — spelled correctly, but this document has no such category, so nothing could " +
                     "carry the parameter. Revit exposes only the categories a document actually uses; " +
@@ -267,7 +267,7 @@ namespace ZallaNix.MCP.Tools
                     });
 
             if (notBindable.Count > 0)
-                throw new McpException(-32003,
+                throw new McpException(McpErrorCodes.StateConflict,
                     "Revit does not allow parameters to be bound to: " + string.Join(", ", notBindable) +
                     " (Category.AllowsBoundParameters is false — annotation, view and internal " +
                     "categories mostly cannot carry project parameters). Drop them from `categories`.",
@@ -280,7 +280,7 @@ namespace ZallaNix.MCP.Tools
             // Reached only when every entry was blank, since every other rejected name has already
             // thrown.
             if (resolved.Count == 0)
-                throw new McpException(-32602, "categories resolved to nothing usable.");
+                throw new McpException(McpErrorCodes.InvalidParams, "categories resolved to nothing usable.");
 
             return resolved;
         }
@@ -311,7 +311,7 @@ namespace ZallaNix.MCP.Tools
             string detail = (args.Value<string>("detail") ?? "standard").Trim();
             if (!detail.Equals("standard", StringComparison.OrdinalIgnoreCase) &&
                 !detail.Equals("complete", StringComparison.OrdinalIgnoreCase))
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     "Unknown detail '" + detail + "'. Use 'standard' or 'complete'.");
             bool complete = detail.Equals("complete", StringComparison.OrdinalIgnoreCase);
 
@@ -326,7 +326,7 @@ namespace ZallaNix.MCP.Tools
             if (!string.IsNullOrWhiteSpace(bindingFilter) &&
                 !bindingFilter.Equals("Instance", StringComparison.OrdinalIgnoreCase) &&
                 !bindingFilter.Equals("Type",     StringComparison.OrdinalIgnoreCase))
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     "Unknown bindingType '" + bindingFilter + "'. Use 'Instance' or 'Type'.");
 
             return RevitDispatcher.RunAsync(uiapp =>
@@ -340,7 +340,7 @@ namespace ZallaNix.MCP.Tools
                 {
                     if (!Enum.TryParse<BuiltInCategory>(categoryFilter.Trim(), out var bic) ||
                         bic == BuiltInCategory.INVALID)
-                        throw new McpException(-32602,
+                        throw new McpException(McpErrorCodes.InvalidParams,
                             "category '" + categoryFilter + "' is not a BuiltInCategory enum name.",
                             data: new JObject { ["kind"] = "CategoryInvalid" });
                     wantCat = bic;

@@ -20,11 +20,11 @@ namespace ZallaNix.MCP.Tools
         {
             var doc = DocumentTarget.Resolve(uiapp, args).Document;
             if (doc.IsFamilyDocument)
-                throw new McpException(-32003,
+                throw new McpException(McpErrorCodes.StateConflict,
                     "'" + doc.Title + "' is a family document. This tool renames in a PROJECT; inside an open family use " + familySideTool + ".",
                     new JObject { ["kind"] = "NotAProjectDocument" });
             if (doc.IsReadOnly)
-                throw new McpException(-32003, "'" + doc.Title + "' is read-only, so nothing in it can be renamed.",
+                throw new McpException(McpErrorCodes.StateConflict, "'" + doc.Title + "' is read-only, so nothing in it can be renamed.",
                     new JObject { ["kind"] = "DocumentReadOnly" });
             return doc;
         }
@@ -45,13 +45,13 @@ namespace ZallaNix.MCP.Tools
         {
             string name = args.Value<string>("newName");
             if (string.IsNullOrWhiteSpace(name))
-                throw new McpException(-32602, "newName is required.");
+                throw new McpException(McpErrorCodes.InvalidParams, "newName is required.");
             // Trimmed before the forbidden-character check, so the trimmed name is both checked
             // and returned.
             name = name.Trim();
             int bad = name.IndexOfAny(Forbidden);
             if (bad >= 0)
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     $"'{name}' contains '{name[bad]}', which Revit does not allow in a name. Forbidden: {new string(Forbidden)}",
                     new JObject { ["kind"] = "NameInvalid" });
             return name;

@@ -124,7 +124,7 @@ namespace ZallaNix.MCP.Tools
                     name(c) + (label(c) != null && !string.Equals(label(c), name(c), StringComparison.OrdinalIgnoreCase) ? " (" + label(c) + ")" : "")))
                   + (all.Count > 60 ? " … (" + all.Count + " in all)" : "") + ".";
 
-            throw new McpException(-32602, arg + ": unknown " + noun + " '" + s + "'. " + choices,
+            throw new McpException(McpErrorCodes.InvalidParams, arg + ": unknown " + noun + " '" + s + "'. " + choices,
                 new JObject { ["kind"] = kind });
         }
 
@@ -159,7 +159,7 @@ namespace ZallaNix.MCP.Tools
             double? inches = o.Value<double?>(name + "Inches"), mm = o.Value<double?>(name + "Mm");
             // A length named in both units is rejected rather than letting one silently win.
             if (inches != null && mm != null)
-                throw new McpException(-32602, "Pass " + name + "Inches OR " + name + "Mm, not both.", null);
+                throw new McpException(McpErrorCodes.InvalidParams, "Pass " + name + "Inches OR " + name + "Mm, not both.", null);
             // Worked example for the conversion to feet: 6 inches gives 0.5 and 304.8 mm gives
             // 1.0. A result of null means neither key was passed. Zero is a real value and is not
             // treated as absent.
@@ -191,7 +191,7 @@ namespace ZallaNix.MCP.Tools
             {
                 // Any parse failure is rethrown with this tool's argument name and the BadColor
                 // kind, so all colour errors share one message.
-                throw new McpException(-32602, arg + " '" + s + "' is not a colour. Use \"#RRGGBB\" or \"r,g,b\" (0-255 each).",
+                throw new McpException(McpErrorCodes.InvalidParams, arg + " '" + s + "' is not a colour. Use \"#RRGGBB\" or \"r,g,b\" (0-255 each).",
                     new JObject { ["kind"] = "BadColor" });
             }
         }
@@ -220,7 +220,7 @@ namespace ZallaNix.MCP.Tools
                          .FirstOrDefault(x => string.Equals(x.Name, s, StringComparison.OrdinalIgnoreCase));
             if (byName != null) return byName.Id;
 
-            throw new McpException(-32602, arg + ": no line pattern named '" + s + "'. Use 'Solid' or a name from "
+            throw new McpException(McpErrorCodes.InvalidParams, arg + ": no line pattern named '" + s + "'. Use 'Solid' or a name from "
                 + "describe_project_settings sections ['line_patterns'].",
                 new JObject { ["kind"] = "LinePatternNotFound" });
         }
@@ -242,7 +242,7 @@ namespace ZallaNix.MCP.Tools
             // Line weights are pen numbers from 1 to 16 inclusive, and 0 is rejected. The value is
             // returned unchanged so the check can be used inline.
             if (w < 1 || w > 16)
-                throw new McpException(-32602, string.Format("{0} {1} is not a line weight; Revit's line weights are 1–16.", arg, w),
+                throw new McpException(McpErrorCodes.InvalidParams, string.Format("{0} {1} is not a line weight; Revit's line weights are 1–16.", arg, w),
                     new JObject { ["kind"] = "BadLineWeight" });
             return w;
         }
@@ -402,7 +402,7 @@ namespace ZallaNix.MCP.Tools
         {
             Category c = Category.GetCategory(doc, BuiltInCategory.OST_Lines);
             if (c == null)
-                throw new McpException(-32003, "This document has no Lines category.", new JObject { ["kind"] = "NoLinesCategory" });
+                throw new McpException(McpErrorCodes.StateConflict, "This document has no Lines category.", new JObject { ["kind"] = "NoLinesCategory" });
             return c;
         }
 
@@ -545,7 +545,7 @@ namespace ZallaNix.MCP.Tools
         public static void RequireGlobalParameters(Document doc)
         {
             if (!GlobalParametersManager.AreGlobalParametersAllowed(doc))
-                throw new McpException(-32003, "'" + doc.Title + "' cannot have global parameters (family documents cannot).",
+                throw new McpException(McpErrorCodes.StateConflict, "'" + doc.Title + "' cannot have global parameters (family documents cannot).",
                     new JObject { ["kind"] = "GlobalParametersNotAllowed" });
         }
 
@@ -636,18 +636,18 @@ namespace ZallaNix.MCP.Tools
             {
                 GlobalParameter found = doc.GetElement(id.Value.MakeElementId()) as GlobalParameter;
                 if (found == null)
-                    throw new McpException(-32602, string.Format("globalParameterId {0} is not a global parameter (got {1}).", id, AnnotationShared.Describe(doc, id.Value)),
+                    throw new McpException(McpErrorCodes.InvalidParams, string.Format("globalParameterId {0} is not a global parameter (got {1}).", id, AnnotationShared.Describe(doc, id.Value)),
                         new JObject { ["kind"] = "GlobalParameterNotFound" });
                 return found;
             }
 
             if (string.IsNullOrWhiteSpace(name))
-                throw new McpException(-32602, "Pass globalParameterId or name (the global parameter to change).", null);
+                throw new McpException(McpErrorCodes.InvalidParams, "Pass globalParameterId or name (the global parameter to change).", null);
 
             // The name is trimmed before lookup. Both null and InvalidElementId mean no match.
             ElementId hit = GlobalParametersManager.FindByName(doc, name.Trim());
             if (hit == null || hit == ElementId.InvalidElementId)
-                throw new McpException(-32602, "No global parameter named '" + name + "'. Existing: "
+                throw new McpException(McpErrorCodes.InvalidParams, "No global parameter named '" + name + "'. Existing: "
                     + string.Join(", ", GlobalParametersManager.GetGlobalParametersOrdered(doc).Select(x => doc.GetElement(x)?.Name)) + ".",
                     new JObject { ["kind"] = "GlobalParameterNotFound" });
             return (GlobalParameter)doc.GetElement(hit);

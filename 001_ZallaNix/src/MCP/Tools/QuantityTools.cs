@@ -18,8 +18,8 @@ namespace ZallaNix.MCP.Tools
         {
             JToken raw = args?["grids"];
             if (!(raw is JArray items) || items.Count == 0)
-                throw new McpException(-32602, "grids is required: [{start, end, through?, name?}].");
-            if (items.Count > 200) throw new McpException(-32602, "At most 200 grids per call.");
+                throw new McpException(McpErrorCodes.InvalidParams, "grids is required: [{start, end, through?, name?}].");
+            if (items.Count > 200) throw new McpException(McpErrorCodes.InvalidParams, "At most 200 grids per call.");
             return RevitDispatcher.RunAsync<JToken>(uiapp =>
             {
                 Document doc = DocumentTarget.Resolve(uiapp, args).Document;
@@ -32,7 +32,7 @@ namespace ZallaNix.MCP.Tools
                     new List<(Curve, string, double?, double?)>();
                 foreach (JToken t in items)
                 {
-                    if (!(t is JObject o)) throw new McpException(-32602, "Each grids entry must be an object.");
+                    if (!(t is JObject o)) throw new McpException(McpErrorCodes.InvalidParams, "Each grids entry must be an object.");
                     XYZ a = ArgParse.ReadPoint(o["start"] as JObject, "start");
                     XYZ b = ArgParse.ReadPoint(o["end"] as JObject, "end");
                     XYZ th = ArgParse.ReadPoint(o["through"] as JObject, "through", required: false);
@@ -40,7 +40,7 @@ namespace ZallaNix.MCP.Tools
                     // extents come from bottomElevation and topElevation.
                     a = new XYZ(a.X, a.Y, 0);
                     b = new XYZ(b.X, b.Y, 0);
-                    if (a.DistanceTo(b) < 0.1) throw new McpException(-32602, System.FormattableString.Invariant(
+                    if (a.DistanceTo(b) < 0.1) throw new McpException(McpErrorCodes.InvalidParams, System.FormattableString.Invariant(
                         $"A grid's start and end must be at least {McpGeom.Len(0.1)} {McpUnits.LengthSymbol} apart."));
                     Curve curve;
                     try
@@ -50,12 +50,12 @@ namespace ZallaNix.MCP.Tools
                         // parameter error.
                         curve = th != null ? (Curve)Arc.Create(a, b, new XYZ(th.X, th.Y, 0)) : Line.CreateBound(a, b);
                     }
-                    catch (System.Exception ex) { throw new McpException(-32602, "Cannot make a grid curve from those points: " + ex.Message); }
+                    catch (System.Exception ex) { throw new McpException(McpErrorCodes.InvalidParams, "Cannot make a grid curve from those points: " + ex.Message); }
                     string name = o.Value<string>("name")?.Trim();
                     // An all-blank name is rejected, and reported the same way as a duplicate. A
                     // missing name lets the model assign one.
                     if (name != null && (name.Length == 0 || !used.Add(name)))
-                        throw new McpException(-32602, "A grid named '" + name + "' already exists (or is named twice in this call).",
+                        throw new McpException(McpErrorCodes.InvalidParams, "A grid named '" + name + "' already exists (or is named twice in this call).",
                             new JObject { ["kind"] = "NameInUse" });
                     specs.Add((curve, name, McpUnits.ReadLength(o["bottomElevation"], "bottomElevation"),
                         McpUnits.ReadLength(o["topElevation"], "topElevation")));
@@ -104,19 +104,19 @@ namespace ZallaNix.MCP.Tools
 
         public static Task<JToken> ExecuteAsync(JObject args)
         {
-            if (args == null) throw new McpException(-32602, "point is required.");
+            if (args == null) throw new McpException(McpErrorCodes.InvalidParams, "point is required.");
             XYZ point = ArgParse.ReadPoint(args["point"] as JObject, "point");
             long? levelId = args.Value<long?>("levelId");
             double? heightAboveLevel = ArgParse.ReadNamedLength(args, "heightAboveLevel");
             if (heightAboveLevel != null && levelId == null)
-                throw new McpException(-32602, "heightAboveLevel needs levelId.");
+                throw new McpException(McpErrorCodes.InvalidParams, "heightAboveLevel needs levelId.");
             string direction = (args.Value<string>("direction") ?? "both").Trim();
             if (direction != "both" && direction != "up" && direction != "down")
-                throw new McpException(-32602, "direction must be 'both', 'up' or 'down'.");
+                throw new McpException(McpErrorCodes.InvalidParams, "direction must be 'both', 'up' or 'down'.");
             bool includeLinks = args.Value<bool?>("includeLinks") ?? true;
             long? viewId = args.Value<long?>("viewId");
             int maxHits = args.Value<int?>("maxHits") ?? 10;
-            if (maxHits < 1) throw new McpException(-32602, "maxHits must be at least 1.");
+            if (maxHits < 1) throw new McpException(McpErrorCodes.InvalidParams, "maxHits must be at least 1.");
             // Null entries become null names, and Enum.TryParse rejects them as unknown
             // categories.
             List<string> catNames = (args["categories"] as JArray)?.Select(t => t?.ToString()).ToList();
@@ -127,7 +127,7 @@ namespace ZallaNix.MCP.Tools
                 if (levelId != null)
                 {
                     Level lvl = doc.GetElement(levelId.Value.MakeElementId()) as Level;
-                    if (lvl == null) throw new McpException(-32602, $"levelId {levelId.Value} is not a level of this project (list_levels).",
+                    if (lvl == null) throw new McpException(McpErrorCodes.InvalidParams, $"levelId {levelId.Value} is not a level of this project (list_levels).",
                         new JObject { ["kind"] = "NotALevel" });
                     level = lvl;
                     // With a level, the point's height is replaced by the level elevation plus
@@ -144,7 +144,7 @@ namespace ZallaNix.MCP.Tools
                         // Matching is case-insensitive on the enum member name, such as
                         // ost_floors.
                         if (!System.Enum.TryParse(n, true, out BuiltInCategory c))
-                            throw new McpException(-32602, "Unknown BuiltInCategory '" + n + "'.");
+                            throw new McpException(McpErrorCodes.InvalidParams, "Unknown BuiltInCategory '" + n + "'.");
                         cats.Add(c);
                     }
                 }
@@ -166,7 +166,7 @@ namespace ZallaNix.MCP.Tools
                         {
                             view = doc.GetElement(viewId.Value.MakeElementId()) as View3D;
                             if (view == null || view.IsTemplate)
-                                throw new McpException(-32602, $"viewId {viewId.Value} is not a 3D view.",
+                                throw new McpException(McpErrorCodes.InvalidParams, $"viewId {viewId.Value} is not a 3D view.",
                                     new JObject { ["kind"] = "NotA3DView" });
                             result["viewNote"] = "Searched what this view shows: hidden categories, worksets " +
                                                  "and anything outside its section box are not found.";
@@ -199,7 +199,7 @@ namespace ZallaNix.MCP.Tools
         private static View3D TempView(Document doc, List<BuiltInCategory> cats)
         {
             ViewFamilyType type = ViewToolsShared.TypesOf(doc, ViewFamily.ThreeDimensional).FirstOrDefault();
-            if (type == null) throw new McpException(-32003,
+            if (type == null) throw new McpException(McpErrorCodes.StateConflict,
                 "This project has no 3D view type to search with; pass viewId.",
                 new JObject { ["kind"] = "NoViewFamilyType" });
             // Clear the template, section box, hidden categories and hidden worksets so that

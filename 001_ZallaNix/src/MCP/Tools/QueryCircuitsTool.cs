@@ -39,7 +39,7 @@ namespace ZallaNix.MCP.Tools
             // thread.
             if (detail != "ids" && detail != "standard" && detail != "complete")
             {
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     $"Unknown detail '{detail}'. Use 'ids' (circuitId, circuitNumber, panelName, " +
                     "elementCount), 'standard' (default — the full circuit summary WITHOUT the " +
                     "per-circuit elementIds), or 'complete' (adds elementIds; pair it with " +
@@ -49,7 +49,7 @@ namespace ZallaNix.MCP.Tools
             if (deviceIds.Count > 0 &&
                 (circuitId.HasValue || panelId.HasValue || deviceId.HasValue))
             {
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     "deviceIds cannot be combined with circuitId, panelId or deviceId. Pass " +
                     "deviceIds alone for the per-device grouping, or one of the others for a " +
                     "flat circuit list.",
@@ -62,7 +62,7 @@ namespace ZallaNix.MCP.Tools
                 // Matched case-insensitively against the ElectricalSystemType names; an empty or
                 // missing systemType applies no type filter.
                 if (!Enum.TryParse(typeName, true, out ElectricalSystemType t))
-                    throw new McpException(-32602, $"Unknown systemType '{typeName}'.");
+                    throw new McpException(McpErrorCodes.InvalidParams, $"Unknown systemType '{typeName}'.");
                 filterType = t;
             }
 
@@ -77,17 +77,17 @@ namespace ZallaNix.MCP.Tools
                 if (circuitId.HasValue)
                 {
                     if (!(doc.GetElement(DmExtensions.MakeElementId(circuitId.Value)) is ElectricalSystem one))
-                        throw new McpException(-32002, $"circuitId {circuitId.Value} is not an ElectricalSystem.",
+                        throw new McpException(McpErrorCodes.NotFound, $"circuitId {circuitId.Value} is not an ElectricalSystem.",
                             new JObject { ["kind"] = "NotACircuit" });
                     source = new[] { one };
                 }
                 else if (panelId.HasValue)
                 {
                     Element? el = doc.GetElement(DmExtensions.MakeElementId(panelId.Value));
-                    if (el == null) throw new McpException(-32002, $"panelId {panelId.Value} not found.",
+                    if (el == null) throw new McpException(McpErrorCodes.NotFound, $"panelId {panelId.Value} not found.",
                         new JObject { ["kind"] = "NotFound" });
                     if (!(el is FamilyInstance fi) || fi.MEPModel == null)
-                        throw new McpException(-32002, $"panelId {panelId.Value} ('{el.Name}') is not MEP equipment.",
+                        throw new McpException(McpErrorCodes.NotFound, $"panelId {panelId.Value} ('{el.Name}') is not MEP equipment.",
                             new JObject { ["kind"] = "NotMepEquipment" });
                     // A panel lists the circuits it feeds (assigned systems), while a device below
                     // lists the circuits it sits on; a null from either becomes an empty sequence.
@@ -96,10 +96,10 @@ namespace ZallaNix.MCP.Tools
                 else if (deviceId.HasValue)
                 {
                     Element? el = doc.GetElement(DmExtensions.MakeElementId(deviceId.Value));
-                    if (el == null) throw new McpException(-32002, $"deviceId {deviceId.Value} not found.",
+                    if (el == null) throw new McpException(McpErrorCodes.NotFound, $"deviceId {deviceId.Value} not found.",
                         new JObject { ["kind"] = "NotFound" });
                     if (!(el is FamilyInstance fi) || fi.MEPModel == null)
-                        throw new McpException(-32002, $"deviceId {deviceId.Value} ('{el.Name}') has no MEP model.",
+                        throw new McpException(McpErrorCodes.NotFound, $"deviceId {deviceId.Value} ('{el.Name}') has no MEP model.",
                             new JObject { ["kind"] = "NoMepModel" });
                     source = fi.MEPModel.GetElectricalSystems() ?? Enumerable.Empty<ElectricalSystem>();
                 }

@@ -11,10 +11,10 @@ namespace ZallaNix.MCP.Tools
     {
         public static Task<JToken> ExecuteAsync(JObject args)
         {
-            if (args == null) throw new McpException(-32602, "request is required.");
+            if (args == null) throw new McpException(McpErrorCodes.InvalidParams, "request is required.");
             long? id = args.Value<long?>("scheduleId");
             if (!id.HasValue)
-                throw new McpException(-32602, "scheduleId is required (list_views viewType='Schedule' lists them).");
+                throw new McpException(McpErrorCodes.InvalidParams, "scheduleId is required (list_views viewType='Schedule' lists them).");
             // Caps the rows put in the payload at 200 unless maxResults is given, keeping large
             // schedules from producing huge responses.
             int maxRows = ArgParse.ReadMaxResults(args, 200);

@@ -15,18 +15,18 @@ namespace ZallaNix.MCP.Tools
     {
         public static Task<JToken> ExecuteAsync(JObject args)
         {
-            if (args == null) throw new McpException(-32602, "request is required.");
+            if (args == null) throw new McpException(McpErrorCodes.InvalidParams, "request is required.");
             // Matching is case-insensitive: "Whole" and "PART" are accepted; a missing scope
             // becomes "" and is rejected.
             var scope = ((string)args?["scope"] ?? "").ToLowerInvariant();
             if (scope != "whole" && scope != "part")
-                throw new McpException(-32602, "scope is required and must be 'whole' or 'part'.");
+                throw new McpException(McpErrorCodes.InvalidParams, "scope is required and must be 'whole' or 'part'.");
 
             long? panelId = (long?)args?["panelId"];
             // panelId is only required for part; with whole it is kept and echoed in results but
             // not used to pick a panel.
             if (scope == "part" && panelId == null)
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     "panelId is required when scope='part' (the panel to recalculate downstream from).");
 
             return RunAsyncStart(scope, panelId, (string)args?["document"],
@@ -116,7 +116,7 @@ namespace ZallaNix.MCP.Tools
                     // request itself rather than surfacing later in async_status.
                     var err = CalculateRunner.ValidatePanel(doc, (long)panelId, McpServerHost.Product,
                         out var _, out string msg);
-                    if (err != null) throw new McpException(-32002, msg, new JObject { ["kind"] = err });
+                    if (err != null) throw new McpException(McpErrorCodes.NotFound, msg, new JObject { ["kind"] = err });
                 }
 
                 cost = ReadProjectCost(doc);

@@ -26,7 +26,7 @@ namespace ZallaNix.MCP.Tools
             int given = (graphId.HasValue ? 1 : 0) + (panelId.HasValue ? 1 : 0)
                       + (instanceId.HasValue ? 1 : 0) + (all ? 1 : 0);
             if (given != 1)
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     "Provide exactly one of graphId (that graph), panelId / instanceId (every " +
                     "graph that panel or device is on), or all:true.",
                     new JObject { ["kind"] = given == 0 ? "MissingField" : "ConflictingSelectors" });

@@ -38,7 +38,7 @@ namespace ZallaNix.MCP.Tools
                 Document doc = uiDoc.Document;
 
                 if (doc.GetElement(circuitId.MakeElementId()) is not ElectricalSystem circuit)
-                    throw CircuitToolsShared.Fail(-32002, "NotACircuit",
+                    throw CircuitToolsShared.Fail(McpErrorCodes.NotFound, "NotACircuit",
                         $"circuitId {circuitId} is not an ElectricalSystem (got {doc.GetElement(circuitId.MakeElementId())?.GetType().Name ?? "no such element"}).");
 
                 // A failure while enumerating members is swallowed and leaves the set partial or
@@ -89,7 +89,7 @@ namespace ZallaNix.MCP.Tools
                             }
                             catch (System.Exception ex)
                             {
-                                throw CircuitToolsShared.Fail(-32000, "RemoveFailed",
+                                throw CircuitToolsShared.Fail(McpErrorCodes.ServerError, "RemoveFailed",
                                     $"Revit rejected removing the device(s) from circuit {circuitId}: {ex.Message}.");
                             }
                             doc.Regenerate();
@@ -109,7 +109,7 @@ namespace ZallaNix.MCP.Tools
                     catch (System.Exception ex)
                     {
                         try { group.RollBack(); } catch { }
-                        throw new McpException(-32000, "Remove from circuit failed: " + ex.Message,
+                        throw new McpException(McpErrorCodes.ServerError, "Remove from circuit failed: " + ex.Message,
                             new JObject { ["kind"] = "RevitApiFailed", });
                     }
                 }

@@ -26,14 +26,14 @@ namespace ZallaNix.MCP.Tools
 
                 Element element = doc.GetElement(segmentId.MakeElementId());
                 if (element == null)
-                    throw new McpException(-32002, $"segmentId {segmentId} not found.",
+                    throw new McpException(McpErrorCodes.NotFound, $"segmentId {segmentId} not found.",
                         new JObject { ["kind"] = "NotFound" });
                 var fi = element as FamilyInstance;
                 OneLineViewShared.Item item = fi != null ? OneLineViewShared.Classify(fi) : null;
                 // A symbol id is rejected here even though it resolves, since only feeder segments
                 // can be removed with this op.
                 if (item == null || item.IsSymbol)
-                    throw new McpException(-32002,
+                    throw new McpException(McpErrorCodes.NotFound,
                         $"segmentId {segmentId} is not a one-line feeder segment (describe_one_line_view " +
                         "feeders[].segments[].segmentId).",
                         new JObject { ["kind"] = "NotAFeederSegment" });

@@ -43,10 +43,10 @@ namespace ZallaNix.MCP.Tools
                 string kind = FamilyManagerCommon.KindOf(fp);
 
                 if (kind == "builtIn")
-                    throw new McpException(-32003, $"'{oldName}' is one of Revit's built-in family parameters and cannot be renamed.",
+                    throw new McpException(McpErrorCodes.StateConflict, $"'{oldName}' is one of Revit's built-in family parameters and cannot be renamed.",
                         new JObject { ["kind"] = "BuiltInParameter" });
                 if (kind == "shared")
-                    throw new McpException(-32003,
+                    throw new McpException(McpErrorCodes.StateConflict,
                         $"'{oldName}' is a SHARED parameter: its name comes from the shared-parameter definition and cannot be changed in a family. " +
                         "To use another name, add the other shared parameter (edit_family op add_parameter sharedParameterName), move the values and formulas onto it, and delete this one.",
                         new JObject { ["kind"] = "SharedParameter" });
@@ -119,7 +119,7 @@ namespace ZallaNix.MCP.Tools
                     catch (Exception ex)
                     {
                         try { group.RollBack(); } catch { }
-                        throw new McpException(-32000, $"Could not rename '{oldName}': {ex.Message}",
+                        throw new McpException(McpErrorCodes.ServerError, $"Could not rename '{oldName}': {ex.Message}",
                             new JObject { ["kind"] = "RevitApiFailed" });
                     }
                 }

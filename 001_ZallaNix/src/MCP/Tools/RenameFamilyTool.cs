@@ -65,7 +65,7 @@ namespace ZallaNix.MCP.Tools
 					if (element == null)
 					{
 						throw new McpException(
-							-32002,
+							McpErrorCodes.NotFound,
 							$"No element with id {familyIdArg.Value} in '{doc.Title}'.",
 							new JObject { ["kind"] = "NotFound" });
 					}
@@ -90,7 +90,7 @@ namespace ZallaNix.MCP.Tools
 					if (family == null)
 					{
 						throw new McpException(
-							-32002,
+							McpErrorCodes.NotFound,
 							"No family named '" + familyNameArg + "' is loaded in '" + doc.Title + "'.",
 							new JObject { ["kind"] = "NotFound" });
 					}

@@ -78,7 +78,7 @@ namespace ZallaNix.MCP.Tools
                             // Revit's warnings are attached to the error detail so the caller can
                             // see why the rename did not hold.
                             writeScope.AttachWarnings(detail);
-                            throw new McpException(-32000,
+                            throw new McpException(McpErrorCodes.ServerError,
                                 "Revit rolled the rename of '" + previous
                                 + "' back: making that type current did not regenerate — usually over-constrained reference planes "
                                 + "(any warnings Revit gave are attached).", detail);
@@ -105,7 +105,7 @@ namespace ZallaNix.MCP.Tools
                     {
                         try { group.RollBack(); } catch { }
                         // The message names the previous name, since the rename never took effect.
-                        throw new McpException(-32000,
+                        throw new McpException(McpErrorCodes.ServerError,
                             "Could not rename family type '" + previous + "': " + e.Message,
                             new JObject { ["kind"] = "RevitApiFailed" });
                     }

@@ -23,7 +23,7 @@ namespace ZallaNix.MCP.Tools
     {
         public static Task<JToken> ExecuteAsync(JObject args)
         {
-            if (args == null) throw new McpException(-32602, "request is required.");
+            if (args == null) throw new McpException(McpErrorCodes.InvalidParams, "request is required.");
 
             long? typeIdArg     = args.Value<long?>("typeId");
             var   familyNameArg = args.Value<string>("familyName");
@@ -33,11 +33,11 @@ namespace ZallaNix.MCP.Tools
             // the paired check below rather than the missing-id check.
             bool hasByName = !string.IsNullOrWhiteSpace(familyNameArg) || !string.IsNullOrWhiteSpace(typeNameArg);
             if (!typeIdArg.HasValue && !hasByName)
-                throw new McpException(-32602, "Identify the type to rename: pass typeId, or familyName + typeName.");
+                throw new McpException(McpErrorCodes.InvalidParams, "Identify the type to rename: pass typeId, or familyName + typeName.");
             if (typeIdArg.HasValue && hasByName)
-                throw new McpException(-32602, "Identify the type with EITHER typeId OR familyName + typeName, not both.");
+                throw new McpException(McpErrorCodes.InvalidParams, "Identify the type with EITHER typeId OR familyName + typeName, not both.");
             if (hasByName && (string.IsNullOrWhiteSpace(familyNameArg) || string.IsNullOrWhiteSpace(typeNameArg)))
-                throw new McpException(-32602, "familyName and typeName are required together.");
+                throw new McpException(McpErrorCodes.InvalidParams, "familyName and typeName are required together.");
 
             string newName = ProjectRenameCommon.ValidateNewName(args);
 
@@ -51,10 +51,10 @@ namespace ZallaNix.MCP.Tools
                 {
                     var e = doc.GetElement(typeIdArg.Value.MakeElementId());
                     if (e == null)
-                        throw new McpException(-32002, $"No element with id {typeIdArg.Value} in '{doc.Title}'.",
+                        throw new McpException(McpErrorCodes.NotFound, $"No element with id {typeIdArg.Value} in '{doc.Title}'.",
                             new JObject { ["kind"] = "NotFound" });
                     if (!(e is ElementType))
-                        throw new McpException(-32602, $"Element {typeIdArg.Value} is not a type (it is a {e.GetType().Name}). Pass the TYPE's id — " +
+                        throw new McpException(McpErrorCodes.InvalidParams, $"Element {typeIdArg.Value} is not a type (it is a {e.GetType().Name}). Pass the TYPE's id — " +
                             "get_element_data on an instance reports it as its type id — or familyName + typeName.",
                             new JObject { ["kind"] = "NotAType" });
                     type = (ElementType)e;
@@ -63,7 +63,7 @@ namespace ZallaNix.MCP.Tools
                 {
                     var family = LoadFamilyTool.FindFamilyByName(doc, familyNameArg.Trim());
                     if (family == null)
-                        throw new McpException(-32002, $"No family named '{familyNameArg}' is loaded in '{doc.Title}'.",
+                        throw new McpException(McpErrorCodes.NotFound, $"No family named '{familyNameArg}' is loaded in '{doc.Title}'.",
                             new JObject { ["kind"] = "NotFound" });
 
                     var available = ProjectRenameCommon.TypesJson(family);
@@ -72,7 +72,7 @@ namespace ZallaNix.MCP.Tools
                         .FirstOrDefault(fs => fs != null && string.Equals(
                             ProjectRenameCommon.SafeName(fs).Trim(), typeNameArg.Trim(), System.StringComparison.OrdinalIgnoreCase));
                     if (symbol == null)
-                        throw new McpException(-32002,
+                        throw new McpException(McpErrorCodes.NotFound,
                             $"Family '{family.Name}' has no type named '{typeNameArg}'. Available: " +
                             string.Join(", ", available.Select(t => $"'{(string)t["name"]}'")) + ".",
                             new JObject { ["kind"] = "TypeNotFound", ["availableTypes"] = available });
@@ -104,7 +104,7 @@ namespace ZallaNix.MCP.Tools
                         .FirstOrDefault(e => e != null && string.Equals(
                             ProjectRenameCommon.SafeName(e).Trim(), newName, System.StringComparison.OrdinalIgnoreCase));
                     if (clash != null)
-                        throw new McpException(-32602,
+                        throw new McpException(McpErrorCodes.InvalidParams,
                             $"Family '{famName}' already has a type named '{ProjectRenameCommon.SafeName(clash)}' (id {clash.Id.GetIdValue()}).",
                             new JObject { ["kind"] = "TypeNameExists", ["existingTypeId"] = clash.Id.GetIdValue() });
                 }
@@ -122,7 +122,7 @@ namespace ZallaNix.MCP.Tools
                         // Throwing inside the write makes it roll back, so the type name reverts
                         // when its settings exist but could not move.
                         if (dmHad && !dmMoved)
-                            throw new McpException(-32003,
+                            throw new McpException(McpErrorCodes.StateConflict,
                                 $"'{oldName}' has DorleRa per-type settings, but family '{famName}' cannot be edited here (in a workshared model it is probably owned by " +
                                 "another user), so the settings could not follow the new name. Nothing was renamed. Get the family element relinquished, then retry.",
                                 new JObject {

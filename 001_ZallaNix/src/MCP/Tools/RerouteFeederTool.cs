@@ -64,7 +64,7 @@ namespace ZallaNix.MCP.Tools
                 Document doc = uidoc.Document;
                 View view = OneLineViewShared.ResolveView(doc, args, true);
                 ElectricalSystem circuit = (doc.GetElement(circuitId.MakeElementId()) as ElectricalSystem)
-                    ?? throw new McpException(-32002, $"circuitId {circuitId} is not a circuit.",
+                    ?? throw new McpException(McpErrorCodes.NotFound, $"circuitId {circuitId} is not a circuit.",
                         new JObject { ["kind"] = "NotFound" });
 
                 return OneLineEditShared.Write(uidoc, "Redraw Feeder (MCP)", () =>
@@ -83,14 +83,14 @@ namespace ZallaNix.MCP.Tools
                     && OneLineViewShared.ConnectionNumber(item) == connectionNumber)
                 .ToList();
             if (oldFeeders.Count == 0)
-                throw new McpException(-32003,
+                throw new McpException(McpErrorCodes.StateConflict,
                     $"Circuit {circuit.Id.GetIdValue()} (connection {connectionNumber}) has no feeder drawn on view {view.Id.GetIdValue()}. " +
                     "Draw it with edit_one_line op redraw_feeders on either end's symbol.",
                     new JObject { ["kind"] = "FeederNotDrawn" });
             // Distances are measured along one chain from the upstream end. A circuit that reaches
             // several symbols has more than one downstream end, so it is refused.
             if (OneLineDiagram.GetDevicesOnCircuitInOneLine(circuit, view.Id).Count > 1)
-                throw new McpException(-32003,
+                throw new McpException(McpErrorCodes.StateConflict,
                     $"Circuit {circuit.Id.GetIdValue()} runs to more than one symbol on this view; rerouting one branch of it is not supported (the desktop asks which segments to replace).",
                     new JObject { ["kind"] = "MultipleDevicesOnCircuit" });
 
@@ -98,7 +98,7 @@ namespace ZallaNix.MCP.Tools
             // Graphics are stored by distance from the upstream end, and that distance is only
             // defined along an unbranched, unbroken chain.
             if (!oldPath.IsChain)
-                throw new McpException(-32003,
+                throw new McpException(McpErrorCodes.StateConflict,
                     "The feeder branches or is broken, so its graphics cannot be located by distance. Delete it (edit_one_line op remove_feeder) and draw it again (op redraw_feeders).",
                     new JObject { ["kind"] = "FeederNotAChain" });
 
@@ -108,7 +108,7 @@ namespace ZallaNix.MCP.Tools
             FamilyInstance toDevice = (downstreamId == null ? null : doc.GetElement(downstreamId) as FamilyInstance)
                 is { } dsFi ? OneLineDiagram.DeviceFromModel(dsFi, view.Id) : null;
             if (fromDevice == null || toDevice == null)
-                throw new McpException(-32003,
+                throw new McpException(McpErrorCodes.StateConflict,
                     $"The feeder's {(fromDevice == null ? "upstream" : "downstream")} equipment is not on this view, so there is nothing to route " +
                     $"{(fromDevice == null ? "from" : "to")}.",
                     new JObject { ["kind"] = fromDevice == null ? "UpstreamNotOnView" : "DownstreamNotOnView" });
@@ -138,7 +138,7 @@ namespace ZallaNix.MCP.Tools
                 // An explicit path is refused when parallel sibling circuits exist, because the
                 // engine would ignore it.
                 if (siblings.Count != 0)
-                    throw new McpException(-32003,
+                    throw new McpException(McpErrorCodes.StateConflict,
                         $"This feeder runs in parallel with circuit(s) {string.Join(", ", siblings)} from the same panel into the same symbol; " +
                         "the engine lays parallel feeders out itself and ignores a given path. Use path \"auto\".",
                         new JObject
@@ -160,7 +160,7 @@ namespace ZallaNix.MCP.Tools
                 // this one and add a leg, so the path is refused.
                 if (siblingFeeders.Any(o => OneLineDiagram.GetFeederPoints(o, out XYZ ds, out XYZ df)
                     && (ds.DistanceTo(points.Last()) < 0.01 || df.DistanceTo(points.Last()) < 0.01)))
-                    throw new McpException(-32003,
+                    throw new McpException(McpErrorCodes.StateConflict,
                         "Another feeder already ends at that connection point; the engine offsets this one itself and would add a leg to the given path. Use path \"auto\".",
                         new JObject { ["kind"] = "SharedEndPoint" });
                 // the route must begin on the upstream symbol
@@ -260,7 +260,7 @@ namespace ZallaNix.MCP.Tools
             // delete leaves the old feeder in place.
             List<FamilyInstance> newSegments = newReturn?.segments?.Where(s => s is { IsValidObject: true }).ToList();
             if (newSegments == null || newSegments.Count == 0)
-                throw new McpException(-32000,
+                throw new McpException(McpErrorCodes.ServerError,
                     "The feeder could not be drawn (the engine found no route or connection); nothing was changed.",
                     new JObject { ["kind"] = "DrawFailed" });
             // Drawing the new feeder can already remove some old segments, so only the instances
@@ -292,7 +292,7 @@ namespace ZallaNix.MCP.Tools
                         // The 0.001 tolerance lets a graphic saved exactly at the old end fit on a
                         // new route of the same length.
                         if (graphic.Distance > newer.Length + 0.001)
-                            throw new McpException(-32003,
+                            throw new McpException(McpErrorCodes.StateConflict,
                                 $"{graphicName} does not fit: the new feeder is only {McpGeom.LenText(newer.Length)} long.",
                                 new JObject { ["kind"] = "GraphicDoesNotFit" });
                         FamilyInstance placed;
@@ -349,7 +349,7 @@ namespace ZallaNix.MCP.Tools
                             }).ToArray();
                         // Throwing here aborts the outer write, so the new feeder, the deletion of
                         // the old one and the graphics already placed are all undone together.
-                        throw new McpException(-32003,
+                        throw new McpException(McpErrorCodes.StateConflict,
                             $"Refused: {graphicName} would not fit on the new route at the same distance from the upstream end; nothing was changed."
                             + (notTried.Length > 0 ? $" {notTried.Length} later graphic(s) were not tried (notTried)." : "")
                             + " Choose a route with room for it, move or remove it first (edit_feeder_graphics), or pass keepGraphics:false.",

@@ -14,7 +14,7 @@ namespace ZallaNix.MCP.Tools
     {
         public static Task<JToken> ExecuteAsync(JObject args)
         {
-            if (args is null) throw new McpException(-32602, "request is required.");
+            if (args is null) throw new McpException(McpErrorCodes.InvalidParams, "request is required.");
             var ids = ArgParse.RequireElementIds(args, "elementIds");
             return RevitDispatcher.RunAsync(uiapp =>
             {

@@ -48,7 +48,7 @@ namespace ZallaNix.MCP.Tools
             // With no scheme at all there is no valid scheme id to pass to CreateSchedule, so the
             // call is refused before creating anything.
             if (schemes.Count == 0)
-                throw new McpException(-32003,
+                throw new McpException(McpErrorCodes.StateConflict,
                     "The project has no area schemes, so there is nothing for an Areas schedule to list.",
                     AreaSchemes("NoAreaScheme", schemes));
             AreaScheme scheme;
@@ -82,12 +82,12 @@ namespace ZallaNix.MCP.Tools
         {
             var el = doc.GetElement(DmExtensions.MakeElementId(id));
             if (el == null)
-                throw new McpException(-32002, $"scheduleId {id} not found.",
+                throw new McpException(McpErrorCodes.NotFound, $"scheduleId {id} not found.",
                     new JObject { ["kind"] = "NotFound" });
             // An element that exists but is some other view or element is reported by its class
             // and name, so the caller can tell a wrong id from a missing one.
             if (el is ViewSchedule vs) return vs;
-            throw new McpException(-32002,
+            throw new McpException(McpErrorCodes.NotFound,
                 $"scheduleId {id} is a {el.GetType().Name} ('{AnnotationShared.SafeName(el)}'), not a Revit schedule. "
                 + "Panel schedules and DorleRa's drafted schedules are not read by this tool.",
                 new JObject { ["kind"] = "NotASchedule" });

@@ -28,17 +28,17 @@ namespace ZallaNix.MCP.Tools
         {
             // A missing or non-numeric roomId fails here, before any work is queued on the Revit
             // thread.
-            var roomId = args?.Value<long?>("roomId") ?? throw new McpException(-32602, "roomId is required (from list_rooms or room_at_point).");
+            var roomId = args?.Value<long?>("roomId") ?? throw new McpException(McpErrorCodes.InvalidParams, "roomId is required (from list_rooms or room_at_point).");
 
             // Parsing ignores case, so "center" and "Center" both select the same location; an
             // absent value means Finish.
             var boundaryName = (args.Value<string>("boundaryLocation") ?? "Finish").Trim();
             if (!Enum.TryParse(boundaryName, true, out SpatialElementBoundaryLocation boundaryLocation))
-                throw new McpException(-32602, "boundaryLocation '" + boundaryName + "' is not valid. Use Finish (the room-side face — the default), Center (the wall centerline), CoreBoundary, or CoreCenter.");
+                throw new McpException(McpErrorCodes.InvalidParams, "boundaryLocation '" + boundaryName + "' is not valid. Use Finish (the room-side face — the default), Center (the wall centerline), CoreBoundary, or CoreCenter.");
 
             var detailArg = (args.Value<string>("detail") ?? "standard").Trim().ToLowerInvariant();
             if (detailArg != "standard" && detailArg != "complete")
-                throw new McpException(-32602, "Unknown detail '" + detailArg + "'. Use 'standard' (default — placement essentials) or 'complete' (adds direction, bounding-element names, and the wall location line).");
+                throw new McpException(McpErrorCodes.InvalidParams, "Unknown detail '" + detailArg + "'. Use 'standard' (default — placement essentials) or 'complete' (adds direction, bounding-element names, and the wall location line).");
             var complete = detailArg == "complete";
 
             // Merging is on unless the caller turns it off; wallsOnly only filters the output and
@@ -51,7 +51,7 @@ namespace ZallaNix.MCP.Tools
                 var doc = DocumentTarget.Resolve(uiapp, args).Document;
                 var se = doc.GetElement(roomId.MakeElementId()) as SpatialElement;
                 if (se == null)
-                    throw new McpException(-32002, $"Element {roomId} is not a room or MEP space.",
+                    throw new McpException(McpErrorCodes.NotFound, $"Element {roomId} is not a room or MEP space.",
                         new JObject { ["kind"] = "NotARoom" });
 
                 var placed = false;
@@ -59,7 +59,7 @@ namespace ZallaNix.MCP.Tools
                 // same as a null location.
                 try { placed = se.Location != null; } catch { }
                 if (!placed)
-                    throw new McpException(-32003, $"Room/space {roomId} is not placed (no enclosed area), so it has no boundary.",
+                    throw new McpException(McpErrorCodes.StateConflict, $"Room/space {roomId} is not placed (no enclosed area), so it has no boundary.",
                         new JObject { ["kind"] = "RoomNotPlaced" });
 
                 var room = se as Room;
@@ -74,13 +74,13 @@ namespace ZallaNix.MCP.Tools
                 }
                 catch (Exception ex)
                 {
-                    throw new McpException(-32003, $"Could not read the boundary of {roomId}: {ex.Message}",
+                    throw new McpException(McpErrorCodes.StateConflict, $"Could not read the boundary of {roomId}: {ex.Message}",
                         new JObject { ["kind"] = "BoundaryReadFailed" });
                 }
                 // A null result is reported as no boundary, while an empty list falls through and
                 // yields zero loops.
                 if (loops == null)
-                    throw new McpException(-32003, $"Room/space {roomId} returned no boundary loops (it may be unenclosed or redundant).",
+                    throw new McpException(McpErrorCodes.StateConflict, $"Room/space {roomId} returned no boundary loops (it may be unenclosed or redundant).",
                         new JObject { ["kind"] = "NoBoundary" });
 
                 var loopsJson = new JArray();

@@ -119,7 +119,7 @@ namespace ZallaNix.MCP.Tools
                 case "ids": return RoomDetail.Ids;
                 case "standard": return RoomDetail.Standard;
                 case "complete": return RoomDetail.Complete;
-                default: throw new McpException(-32602,
+                default: throw new McpException(McpErrorCodes.InvalidParams,
                     "Unknown detail '" + detail + "'. Use 'ids' (id/kind/name/number only), 'standard' (default — adds level, placed, area), or 'complete' (adds bbox).");
             }
         }
@@ -136,7 +136,7 @@ namespace ZallaNix.MCP.Tools
             if (phaseIdVal == null) return null;
             Phase phase = doc.GetElement(phaseIdVal.Value.MakeElementId()) as Phase;
             if (phase == null)
-                throw new McpException(-32002,
+                throw new McpException(McpErrorCodes.NotFound,
                     string.Format("phaseId {0} is not a Phase in this document. Call list_phases to see valid ids, or omit phaseId for the default phase.", phaseIdVal.Value),
                     new JObject { ["kind"] = "NotAPhase" });
             return phase;
@@ -266,7 +266,7 @@ namespace ZallaNix.MCP.Tools
             bool includeRooms = kindArg == "all" || kindArg == "room" || kindArg == "rooms";
             bool includeSpaces = kindArg == "all" || kindArg == "space" || kindArg == "spaces";
             if (!includeRooms && !includeSpaces)
-                throw new McpException(-32602, "kind must be 'room', 'space', or 'all'.");
+                throw new McpException(McpErrorCodes.InvalidParams, "kind must be 'room', 'space', or 'all'.");
 
             long? levelFilter = args?.Value<long?>("levelId");
             bool includeUnplaced = args?.Value<bool?>("includeUnplaced") ?? false;
@@ -426,12 +426,12 @@ namespace ZallaNix.MCP.Tools
         {
             // The args check runs before ReadPoint so a missing object gives the same "point is
             // required" error.
-            if (args == null) throw new McpException(-32602, "point is required.");
+            if (args == null) throw new McpException(McpErrorCodes.InvalidParams, "point is required.");
             XYZ pt = ArgParse.ReadPoint(args["point"], "point", required: true);
 
             string kind = (args.Value<string>("kind") ?? "room").Trim().ToLowerInvariant();
             // Unlike list_rooms, only singular kinds are accepted here and there is no "all".
-            if (kind != "room" && kind != "space") throw new McpException(-32602, "kind must be 'room' or 'space'.");
+            if (kind != "room" && kind != "space") throw new McpException(McpErrorCodes.InvalidParams, "kind must be 'room' or 'space'.");
             string wantLevel = args.Value<string>("level");
             long? linkInstanceId = args.Value<long?>("linkInstanceId");
 
@@ -444,7 +444,7 @@ namespace ZallaNix.MCP.Tools
                 if (!string.IsNullOrWhiteSpace(wantLevel))
                 {
                     Level lvl = ResolveLevel(hostDoc, wantLevel);
-                    if (lvl == null) throw new McpException(-32602, "No level matches '" + wantLevel + "'. Call list_levels to see them.");
+                    if (lvl == null) throw new McpException(McpErrorCodes.InvalidParams, "No level matches '" + wantLevel + "'. Call list_levels to see them.");
                     // The level is resolved in the host document. ProjectElevation is used so the
                     // Z is in internal coordinates, and the 1 ft offset lifts the point off the floor so it
                     // lands inside the room volume.

@@ -20,24 +20,24 @@ namespace ZallaNix.MCP.Tools
         public static async Task<JToken> RouteAsync(JObject args, string tool,
             Func<string, Func<JObject, Task<JToken>>> byKind)
         {
-            if (args is null) throw new McpException(-32602, "request is required.");
+            if (args is null) throw new McpException(McpErrorCodes.InvalidParams, "request is required.");
             // A missing or null elementId yields null and is rejected as an invalid parameter
             // before any Revit work.
             var id = args.Value<long?>("elementId");
-            if (id is null) throw new McpException(-32602, "elementId is required.");
+            if (id is null) throw new McpException(McpErrorCodes.InvalidParams, "elementId is required.");
             // Only the kind is resolved on the Revit thread here; the chosen implementation does
             // its own lookup and write in a later dispatch.
             var kind = await RevitDispatcher.RunAsync(uiapp =>
             {
                 var e = DocumentTarget.Resolve(uiapp, args).Document.GetElement(id.Value.MakeElementId());
                 if (e is null)
-                    throw new McpException(-32002, $"elementId {id.Value} does not exist.",
+                    throw new McpException(McpErrorCodes.NotFound, $"elementId {id.Value} does not exist.",
                         new JObject { ["kind"] = "NotFound" });
                 // Null means neither conduit nor cable tray, reported as NotARun with the category
                 // name, or the type name when there is no category.
                 var k = KindOf(e);
                 if (k is null)
-                    throw new McpException(-32002,
+                    throw new McpException(McpErrorCodes.NotFound,
                         $"{tool}: elementId {id.Value} ({e.Category?.Name ?? e.GetType().Name}) is not a {Kinds}.",
                         new JObject { ["kind"] = "NotARun", ["elementId"] = id.Value });
                 return k;
@@ -70,7 +70,7 @@ namespace ZallaNix.MCP.Tools
                     ConduitShared.SweepAfterConnect(a)),
                 "cableTray" => a => MepCurveShared.ConnectRunAsync<CableTray>(a, CableTrayShared.Kind,
                     CableTrayShared.NoteIgnoredBendRadius(a)),
-                _ => throw new McpException(-32603, $"connect_runs: no implementation for {kind}")
+                _ => throw new McpException(McpErrorCodes.InternalError, $"connect_runs: no implementation for {kind}")
             });
     }
 
@@ -84,7 +84,7 @@ namespace ZallaNix.MCP.Tools
             {
                 "conduit" => a => MepCurveShared.SplitRunAsync<Conduit>(a, ConduitShared.Kind),
                 "cableTray" => a => MepCurveShared.SplitRunAsync<CableTray>(a, CableTrayShared.Kind),
-                _ => throw new McpException(-32603, $"split_run: no implementation for {kind}")
+                _ => throw new McpException(McpErrorCodes.InternalError, $"split_run: no implementation for {kind}")
             });
     }
 }

@@ -23,7 +23,7 @@ namespace ZallaNix.MCP.Tools
         public static Task<JToken> ExecuteAsync(JObject args)
         {
             if (args == null)
-                throw new McpException(-32602, "request is required.", new JObject { ["kind"] = "MissingField" });
+                throw new McpException(McpErrorCodes.InvalidParams, "request is required.", new JObject { ["kind"] = "MissingField" });
 
             var edits = ReadEdits(args);
             var refreshDisplay = (bool?)args["refreshDisplay"] ?? false;
@@ -54,7 +54,7 @@ namespace ZallaNix.MCP.Tools
                 // Any top-level target, breaker, clear or position alongside `edits` is ambiguous,
                 // so the whole request is rejected.
                 if (target || args["breaker"] != null || args["clear"] != null || args["position"] != null)
-                    throw new McpException(-32602,
+                    throw new McpException(McpErrorCodes.InvalidParams,
                         "Pass `edits` (a breaker per target) OR a target with `breaker` / `clear` at the top level, not both.",
                         new JObject { ["kind"] = "ConflictingSelectors" });
                 int i = 0;
@@ -64,20 +64,20 @@ namespace ZallaNix.MCP.Tools
                     // entry.
                     string where = string.Format("edits[{0}]: ", i++);
                     if (!(t is JObject o))
-                        throw new McpException(-32602, where + "must be an object { panelId + position | instanceId, breaker | clear }.",
+                        throw new McpException(McpErrorCodes.InvalidParams, where + "must be an object { panelId + position | instanceId, breaker | clear }.",
                             new JObject { ["kind"] = "BadType", ["field"] = "edits" });
                     // allowMany is false, so each entry names exactly one target and yields at
                     // most one edit.
                     edits.AddRange(Targets(o, where, allowMany: false).Select(x => WithBreaker(x, o, where)));
                 }
                 if (edits.Count == 0)
-                    throw new McpException(-32602, "`edits` is empty.",
+                    throw new McpException(McpErrorCodes.InvalidParams, "`edits` is empty.",
                         new JObject { ["kind"] = "MissingField", ["field"] = "edits" });
                 return edits;
             }
 
             if (!target)
-                throw new McpException(-32602, "Name what to set: panelId / panelIds with a position (main, feeder1, feeder2), instanceId / instanceIds for a device's own breaker, or `edits` for a different breaker per target.",
+                throw new McpException(McpErrorCodes.InvalidParams, "Name what to set: panelId / panelIds with a position (main, feeder1, feeder2), instanceId / instanceIds for a device's own breaker, or `edits` for a different breaker per target.",
                     new JObject { ["kind"] = "MissingField" });
             // At the top level a list form expands to one edit per id, each with the same breaker
             // or clear.
@@ -102,7 +102,7 @@ namespace ZallaNix.MCP.Tools
             // Counts the selectors present; zero or two or more fail. An empty id list counts as
             // absent.
             if ((panelId.HasValue ? 1 : 0) + (panelIds.Count > 0 ? 1 : 0) + (instanceId.HasValue ? 1 : 0) + (instanceIds.Count > 0 ? 1 : 0) != 1)
-                throw new McpException(-32602, where + (allowMany
+                throw new McpException(McpErrorCodes.InvalidParams, where + (allowMany
                         ? "pass exactly one of panelId, panelIds, instanceId, instanceIds (or use `edits`)."
                         : "pass exactly one of panelId (with position) or instanceId."),
                     new JObject { ["kind"] = "ConflictingSelectors" });
@@ -114,7 +114,7 @@ namespace ZallaNix.MCP.Tools
                 // A panel has several breakers (main, feeder1, feeder2), so position has no
                 // default.
                 if (string.IsNullOrEmpty(positionArg))
-                    throw new McpException(-32602, where + "position is required for a panel: main (main disconnect), feeder1 or feeder2 (the upstream breaker on the panel's first / second feeder).",
+                    throw new McpException(McpErrorCodes.InvalidParams, where + "position is required for a panel: main (main disconnect), feeder1 or feeder2 (the upstream breaker on the panel's first / second feeder).",
                         new JObject { ["kind"] = "MissingField", ["field"] = "position" });
                 var pos = BreakerCurveService.ParsePosition(positionArg, where);
                 foreach (var id in panelId.HasValue ? (IEnumerable<long>)new[] { panelId.Value } : panelIds)
@@ -123,7 +123,7 @@ namespace ZallaNix.MCP.Tools
             else
             {
                 if (!string.IsNullOrEmpty(positionArg))
-                    throw new McpException(-32602, where + "position applies to panels; a device has one breaker.",
+                    throw new McpException(McpErrorCodes.InvalidParams, where + "position applies to panels; a device has one breaker.",
                         new JObject { ["kind"] = "BadArgument" });
                 foreach (var id in instanceId.HasValue ? (IEnumerable<long>)new[] { instanceId.Value } : instanceIds)
                     list.Add(new BreakerCurveService.Edit { Id = id, IsPanel = false, Position = BreakerCurvePosition.Device });
@@ -141,15 +141,15 @@ namespace ZallaNix.MCP.Tools
             // Separates "breaker absent" from "breaker present but not an object", so a wrong type
             // gets its own error.
             if (o["breaker"] != null && breaker == null)
-                throw new McpException(-32602, where + "breaker must be an object { leaf, ltDelay?, stPickup?, stDelay?, i2t?, instPickup? }.",
+                throw new McpException(McpErrorCodes.InvalidParams, where + "breaker must be an object { leaf, ltDelay?, stPickup?, stDelay?, i2t?, instPickup? }.",
                     new JObject { ["kind"] = "BadType", ["field"] = "breaker" });
             if (clear && breaker != null)
-                throw new McpException(-32602, where + "pass `breaker` (select one) or clear:true (remove the selection), not both.",
+                throw new McpException(McpErrorCodes.InvalidParams, where + "pass `breaker` (select one) or clear:true (remove the selection), not both.",
                     new JObject { ["kind"] = "ConflictingSelectors" });
             // An empty breaker object {} counts as missing; clear:false without a breaker is
             // rejected.
             if (!clear && (breaker == null || !breaker.Properties().Any()))
-                throw new McpException(-32602, where + "`breaker` is required (or clear:true to remove the selection).",
+                throw new McpException(McpErrorCodes.InvalidParams, where + "`breaker` is required (or clear:true to remove the selection).",
                     new JObject { ["kind"] = "MissingField", ["field"] = "breaker" });
             // Mutates and returns the same Edit instance built by Targets.
             e.Breaker = breaker;

@@ -15,7 +15,7 @@ namespace ZallaNix.MCP.Tools
     {
         public static Task<JToken> ExecuteAsync(JObject args)
         {
-            if (args == null) throw new McpException(-32602, "request is required.");
+            if (args == null) throw new McpException(McpErrorCodes.InvalidParams, "request is required.");
             var recompute = (bool?)args?["recompute"] ?? false;
             // Edits are read before dispatch so malformed input is rejected without touching the
             // model.
@@ -46,7 +46,7 @@ namespace ZallaNix.MCP.Tools
             // An `edits` array rules out every shared-shape key, even an empty circuitIds list
             // being absent is required, so the two shapes never mix.
             if (raw != null && (single != null || multi.Count > 0 || shared != null))
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     "Pass `edits` (per-circuit values) OR circuitId/circuitIds + `fields` (the same values on each), not both.",
                     new JObject { ["kind"] = "ConflictingSelectors" });
 
@@ -60,18 +60,18 @@ namespace ZallaNix.MCP.Tools
                     i++;
                     var e = item as JObject;
                     if (e == null)
-                        throw new McpException(-32602, $"edits[{i - 1}] must be an object {{ circuitId, fields }}.");
+                        throw new McpException(McpErrorCodes.InvalidParams, $"edits[{i - 1}] must be an object {{ circuitId, fields }}.");
                     // A missing or null circuitId fails the pattern and is rejected, so every edit
                     // carries a concrete id.
                     if ((long?)e["circuitId"] is not long circuitId)
-                        throw new McpException(-32602, $"edits[{i - 1}] needs a circuitId.");
+                        throw new McpException(McpErrorCodes.InvalidParams, $"edits[{i - 1}] needs a circuitId.");
                     var fields = e["fields"] as JObject;
                     if (fields == null)
                     {
                         // `fields` may be omitted on an edit of a recompute pass —
                         // that circuit gets refreshed, not changed.
                         if (!recompute)
-                            throw new McpException(-32602, $"edits[{i - 1}] (circuitId {circuitId}) needs a fields object.");
+                            throw new McpException(McpErrorCodes.InvalidParams, $"edits[{i - 1}] (circuitId {circuitId}) needs a fields object.");
                         // Empty fields under recompute means the circuit is re-evaluated with
                         // nothing changed.
                         fields = new JObject();
@@ -80,19 +80,19 @@ namespace ZallaNix.MCP.Tools
                 }
                 // An empty array is rejected rather than treated as a no-op, even under recompute.
                 if (edits.Count == 0)
-                    throw new McpException(-32602, "`edits` is empty.");
+                    throw new McpException(McpErrorCodes.InvalidParams, "`edits` is empty.");
             }
             else
             {
                 if (single != null && multi.Count > 0)
-                    throw new McpException(-32602, "Pass circuitId (one circuit) or circuitIds (several), not both.",
+                    throw new McpException(McpErrorCodes.InvalidParams, "Pass circuitId (one circuit) or circuitIds (several), not both.",
                         new JObject { ["kind"] = "ConflictingSelectors" });
                 if (single == null && multi.Count == 0)
-                    throw new McpException(-32602, "circuitId, circuitIds or edits is required.");
+                    throw new McpException(McpErrorCodes.InvalidParams, "circuitId, circuitIds or edits is required.");
                 // A recompute pass may send no fields at all: refresh, change nothing.
                 if (shared == null && recompute) shared = new JObject();
                 if (shared == null)
-                    throw new McpException(-32602, "fields is required and must be an object of { fieldKey: value }. (Use `edits` to give each circuit its own values, or recompute:true to refresh without changing a field.)");
+                    throw new McpException(McpErrorCodes.InvalidParams, "fields is required and must be an object of { fieldKey: value }. (Use `edits` to give each circuit its own values, or recompute:true to refresh without changing a field.)");
                 // Every id shares the same fields object; duplicate ids in circuitIds produce
                 // duplicate edits.
                 foreach (var id in single != null ? new List<long> { single.Value } : multi)

@@ -18,7 +18,7 @@ namespace ZallaNix.MCP.Tools
     {
         public static Task<JToken> ExecuteAsync(JObject args)
         {
-            if (args == null) throw new McpException(-32602, "request is required.", null);
+            if (args == null) throw new McpException(McpErrorCodes.InvalidParams, "request is required.", null);
             var ids = ArgParse.RequireElementIds(args, "conduitIds");
             var sizeFt = MepCurveShared.ReadLengthFeet(args, "diameter", 12, SpecTypeId.ConduitSize);
             bool mm = ConduitShared.ReadInMm(args);
@@ -26,7 +26,7 @@ namespace ZallaNix.MCP.Tools
             var typeId = args.Value<long?>("conduitTypeId");
             // Rejected before any model access so an empty request opens no transaction.
             if (sizeFt == null && offset == null && typeId == null)
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     "Nothing to set: pass at least one of diameter (or diameterInches/diameterMm), offsetFromLevel (or offsetFromLevelFeet/Meters), conduitTypeId.", null);
 
             return RevitDispatcher.RunAsync<JToken>(uiapp =>

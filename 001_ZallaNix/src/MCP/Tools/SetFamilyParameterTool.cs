@@ -131,7 +131,7 @@ namespace ZallaNix.MCP.Tools
                 // A stock Revit parameter whose value the product owns cannot be written here.
                 if (ManagedParameters.TryGetNativeRule(fp, out var nativeRule))
                 {
-                    throw new McpException(-32010,
+                    throw new McpException(McpErrorCodes.ParameterInvalidElementType,
                         "'" + label + "' is a stock Revit parameter whose value " + McpServerHost.Product + " owns — writing it here "
                         + "would not change the family. " + ManagedParameters.FamilyGuidanceFor(nativeRule, famDoc),
                         new JObject { ["kind"] = "ProductOwnedParameter" });
@@ -154,7 +154,7 @@ namespace ZallaNix.MCP.Tools
                     // always let through, even on a parameter that cannot take a formula.
                     if (!canAssignFormula && formula != null)
                         // Clearing (formula == null) stays allowed.
-                        throw new McpException(-32003,
+                        throw new McpException(McpErrorCodes.StateConflict,
                             "'" + label + "' cannot be driven by a formula (Revit reports CanAssignFormula=false — reporting "
                             + "parameters, shared parameters bound as instance-reporting, and some built-ins are excluded).",
                             new JObject { ["kind"] = "FormulaNotAssignable" });
@@ -171,7 +171,7 @@ namespace ZallaNix.MCP.Tools
                 // A formula-driven parameter is refused up front. Revit would accept the Set and
                 // silently keep the computed value.
                 if (existingFormula != null)
-                    throw new McpException(-32003,
+                    throw new McpException(McpErrorCodes.StateConflict,
                         "'" + label + "' is driven by the formula \"" + existingFormula + "\", so its value cannot be set "
                         + "directly (Revit ignores the write silently rather than refusing it). Clear the formula first — "
                         + "edit_family op set_parameter with formula:null — then set the value.",
@@ -205,7 +205,7 @@ namespace ZallaNix.MCP.Tools
                 // This can happen only through applyToAllTypes on a family with no types. The
                 // other selector paths always add at least one assignment.
                 if (assignments.Count == 0)
-                    throw new McpException(-32003,
+                    throw new McpException(McpErrorCodes.StateConflict,
                         "'" + famDoc.Title + "' has no family types to set a value on. Add one with edit_family op create_type.",
                         new JObject { ["kind"] = "NoFamilyTypes" });
 
@@ -269,7 +269,7 @@ namespace ZallaNix.MCP.Tools
                                     }
                                     catch (Exception ex) when (assignments.Count > 1)
                                     {
-                                        throw new McpException(-32000,
+                                        throw new McpException(McpErrorCodes.ServerError,
                                             "Family type '" + FamilyManagerCommon.NameOf(ftype) + "': setting '" + label + "' failed: " + ex.Message
                                             + " Nothing was written to any type.",
                                             new JObject { ["kind"] = "RevitApiFailed", ["familyType"] = FamilyManagerCommon.NameOf(ftype) });
@@ -307,7 +307,7 @@ namespace ZallaNix.MCP.Tools
                     catch (Exception ex)
                     {
                         try { group.RollBack(); } catch { }
-                        throw new McpException(-32000,
+                        throw new McpException(McpErrorCodes.ServerError,
                             "Setting '" + label + "' failed: " + ex.Message, new JObject { ["kind"] = "RevitApiFailed" });
                     }
                 }
@@ -333,7 +333,7 @@ namespace ZallaNix.MCP.Tools
             if (Matches(famDoc, fp, requested, actual)) return;
             // Mismatch: only report an ignored write when the value NEVER moved.
             if (!JToken.DeepEquals(before["value"], actual)) return;
-            throw new McpException(-32000,
+            throw new McpException(McpErrorCodes.ServerError,
                 $"Revit accepted the write to '{label}' but its value did not change (still {actual}). The write was "
                 + "silently ignored rather than refused, so nothing was applied. A formula on the parameter is the usual "
                 + "cause — check `formula` from get_family_parameter; a reporting parameter or one driven by geometry "
@@ -431,7 +431,7 @@ namespace ZallaNix.MCP.Tools
                 catch (Exception ex)
                 {
                     try { group.RollBack(); } catch { }
-                    throw new McpException(-32000,
+                    throw new McpException(McpErrorCodes.ServerError,
                         "Setting the formula for '" + label + "' failed: " + ex.Message, new JObject { ["kind"] = "RevitApiFailed" });
                 }
 

@@ -15,7 +15,7 @@ namespace ZallaNix.MCP.Tools
     {
         public static Task<JToken> ExecuteAsync(JObject args)
         {
-            if (args == null) throw new McpException(-32602, "request is required.");
+            if (args == null) throw new McpException(McpErrorCodes.InvalidParams, "request is required.");
             var recompute = (bool?)args?["recompute"] ?? false;
             // Edits are read before dispatch so malformed input fails without touching the model.
             var edits = ReadEdits(args, recompute);
@@ -45,7 +45,7 @@ namespace ZallaNix.MCP.Tools
             // An `edits` array rules out instanceId, a non-empty instanceIds and fields, so the
             // two shapes never mix.
             if (raw != null && (single != null || multi.Count > 0 || shared != null))
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     "Pass `edits` (per-device values) OR instanceId/instanceIds + `fields` (the same values on each), not both.",
                     new JObject { ["kind"] = "ConflictingSelectors" });
 
@@ -59,18 +59,18 @@ namespace ZallaNix.MCP.Tools
                     i++;
                     var e = item as JObject;
                     if (e == null)
-                        throw new McpException(-32602, $"edits[{i - 1}] must be an object {{ instanceId, fields }}.");
+                        throw new McpException(McpErrorCodes.InvalidParams, $"edits[{i - 1}] must be an object {{ instanceId, fields }}.");
                     // A missing or null instanceId fails the pattern and is rejected, so every
                     // edit carries a concrete id.
                     if ((long?)e["instanceId"] is not long instanceId)
-                        throw new McpException(-32602, $"edits[{i - 1}] needs a instanceId.");
+                        throw new McpException(McpErrorCodes.InvalidParams, $"edits[{i - 1}] needs a instanceId.");
                     var fields = e["fields"] as JObject;
                     if (fields == null)
                     {
                         // `fields` may be omitted on an edit of a recompute pass —
                         // that device gets refreshed, not changed.
                         if (!recompute)
-                            throw new McpException(-32602, $"edits[{i - 1}] (instanceId {instanceId}) needs a fields object.");
+                            throw new McpException(McpErrorCodes.InvalidParams, $"edits[{i - 1}] (instanceId {instanceId}) needs a fields object.");
                         // Empty fields under recompute means the device is re-evaluated with
                         // nothing changed.
                         fields = new JObject();
@@ -79,19 +79,19 @@ namespace ZallaNix.MCP.Tools
                 }
                 // An empty array is rejected rather than treated as a no-op, even under recompute.
                 if (edits.Count == 0)
-                    throw new McpException(-32602, "`edits` is empty.");
+                    throw new McpException(McpErrorCodes.InvalidParams, "`edits` is empty.");
             }
             else
             {
                 if (single != null && multi.Count > 0)
-                    throw new McpException(-32602, "Pass instanceId (one device) or instanceIds (several), not both.",
+                    throw new McpException(McpErrorCodes.InvalidParams, "Pass instanceId (one device) or instanceIds (several), not both.",
                         new JObject { ["kind"] = "ConflictingSelectors" });
                 if (single == null && multi.Count == 0)
-                    throw new McpException(-32602, "instanceId, instanceIds or edits is required.");
+                    throw new McpException(McpErrorCodes.InvalidParams, "instanceId, instanceIds or edits is required.");
                 // A recompute pass may send no fields at all: refresh, change nothing.
                 if (shared == null && recompute) shared = new JObject();
                 if (shared == null)
-                    throw new McpException(-32602, "fields is required and must be an object of { fieldKey: value }. (Use `edits` to give each device its own values, or recompute:true to refresh without changing a field.)");
+                    throw new McpException(McpErrorCodes.InvalidParams, "fields is required and must be an object of { fieldKey: value }. (Use `edits` to give each device its own values, or recompute:true to refresh without changing a field.)");
                 // Every id shares one fields object; duplicate ids in instanceIds produce
                 // duplicate edits.
                 foreach (var id in single != null ? new List<long> { single.Value } : multi)

@@ -20,7 +20,7 @@ namespace ZallaNix.MCP.Tools
         /// </summary>
         public static Task<JToken> ExecuteAsync(JObject args)
         {
-            if (args == null) throw new McpException(-32602, "request is required.");
+            if (args == null) throw new McpException(McpErrorCodes.InvalidParams, "request is required.");
 
             // Parsing happens before the lambda so parse errors surface as -32602 and never open a
             // Revit transaction.
@@ -57,7 +57,7 @@ namespace ZallaNix.MCP.Tools
             // `edits` excludes every other selector, including a bare `fields`; mixing them would
             // leave it unclear which values a panel gets.
             if (edited != null && (single.HasValue || ids.Count > 0 || fields != null))
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     "Pass `edits` (per-panel values) OR panelId/panelIds + `fields` (the same values on each), not both.",
                     new JObject { ["kind"] = "ConflictingSelectors" });
 
@@ -70,34 +70,34 @@ namespace ZallaNix.MCP.Tools
                     // zero-based index of the failing entry.
                     i++;
                     if (!(t is JObject o))
-                        throw new McpException(-32602,
+                        throw new McpException(McpErrorCodes.InvalidParams,
                             string.Format("edits[{0}] must be an object {{ panelId, fields }}.", i - 1));
                     var id = (long?)o["panelId"];
                     if (!id.HasValue)
-                        throw new McpException(-32602,
+                        throw new McpException(McpErrorCodes.InvalidParams,
                             string.Format("edits[{0}] needs a panelId.", i - 1));
                     // A `fields` that is present but not an object fails the same way as a missing
                     // one.
                     var fs = o["fields"] as JObject
-                        ?? throw new McpException(-32602,
+                        ?? throw new McpException(McpErrorCodes.InvalidParams,
                             string.Format("edits[{0}] (panelId {1}) needs a fields object.", i - 1, id.Value));
                     edits.Add(new McpFieldEdit(id.Value, fs));
                 }
                 // An empty `edits` array is rejected rather than treated as a no-op.
                 if (edits.Count == 0)
-                    throw new McpException(-32602, "`edits` is empty.");
+                    throw new McpException(McpErrorCodes.InvalidParams, "`edits` is empty.");
                 return edits;
             }
 
             // Only reached without `edits`; here panelId and a non-empty panelIds conflict.
             if (single.HasValue && ids.Count > 0)
-                throw new McpException(-32602, "Pass panelId (one panel) or panelIds (several), not both.",
+                throw new McpException(McpErrorCodes.InvalidParams, "Pass panelId (one panel) or panelIds (several), not both.",
                     new JObject { ["kind"] = "ConflictingSelectors" });
 
             if (!single.HasValue && ids.Count == 0)
-                throw new McpException(-32602, "panelId, panelIds or edits is required.");
+                throw new McpException(McpErrorCodes.InvalidParams, "panelId, panelIds or edits is required.");
             if (fields == null)
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     "fields is required and must be an object of { fieldKey: value }. (Use `edits` to give each panel its own values.)");
 
             // One edit per id, all sharing the same `fields` object; duplicate ids in panelIds are

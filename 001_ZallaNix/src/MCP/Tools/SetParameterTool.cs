@@ -52,7 +52,7 @@ namespace ZallaNix.MCP.Tools
 
                 Element el = doc.GetElement(elementId.MakeElementId());
                 if (el == null)
-                    throw new McpException(-32002, $"elementId {elementId} not found.", new JObject { ["kind"] = "NotFound" });
+                    throw new McpException(McpErrorCodes.NotFound, $"elementId {elementId} not found.", new JObject { ["kind"] = "NotFound" });
 
                 Parameter p = ArgParse.ResolveParameterOnElement(el, paramName)
                               ?? throw new McpException(McpErrors.InvalidParams, $"parameter '{paramName}' not found on element {elementId}. Use get_element_data (AllParameters) to see available parameters.");
@@ -73,7 +73,7 @@ namespace ZallaNix.MCP.Tools
                     var row = panels?.FirstOrDefault() as JObject;
                     var err = row?["error"] as JObject;
                     if (err != null)
-                        throw new McpException(-32000, $"Routing '{paramName}' through {McpServerHost.Tools.SetPanel} failed: {err["message"]}",
+                        throw new McpException(McpErrorCodes.ServerError, $"Routing '{paramName}' through {McpServerHost.Tools.SetPanel} failed: {err["message"]}",
                             new JObject { ["kind"] = err["kind"]?.DeepClone() ?? "RoutedWriteFailed" });
 
                     return new JObject
@@ -102,7 +102,7 @@ namespace ZallaNix.MCP.Tools
                             group.Assimilate();
                         }
                         catch (McpException) { try { group.RollBack(); } catch { } throw; }
-                        catch (Exception ex) { try { group.RollBack(); } catch { } throw new McpException(-32000, "Set parameter failed: " + ex.Message, new JObject { ["kind"] = "RevitApiFailed" }); }
+                        catch (Exception ex) { try { group.RollBack(); } catch { } throw new McpException(McpErrorCodes.ServerError, "Set parameter failed: " + ex.Message, new JObject { ["kind"] = "RevitApiFailed" }); }
                     }
                 }
                 var res = new JObject { ["elementId"] = elementId, ["parameter"] = p.Definition?.Name, ["storageType"] = p.StorageType.ToString(), ["value"] = after };
@@ -125,7 +125,7 @@ namespace ZallaNix.MCP.Tools
         private static void RejectManagedOutput(Parameter p)
         {
             if (ManagedParameters.IsManagedOutput(p))
-                throw new McpException(-32010, "'" + (p.Definition?.Name) +
+                throw new McpException(McpErrorCodes.ParameterInvalidElementType, "'" + (p.Definition?.Name) +
                     "' is an output/display parameter computed by " + McpServerHost.Product +
                     " — it is derived from the model's inputs and can't be set directly. " + InputHint(),
                     new JObject { ["kind"] = "ManagedOutputParameter" });
@@ -135,7 +135,7 @@ namespace ZallaNix.MCP.Tools
         private static void RejectOwnedOrReadOnly(Document doc, Parameter p)
         {
             if (ManagedParameters.TryGetNativeRule(p, out ManagedParameters.NativeParameterRule nativeRule))
-                throw new McpException(-32010, "'" + (p.Definition?.Name) +
+                throw new McpException(McpErrorCodes.ParameterInvalidElementType, "'" + (p.Definition?.Name) +
                     "' is a stock Revit parameter whose value " + McpServerHost.Product + " owns — writing it here would not change the design. " +
                     ManagedParameters.GuidanceFor(nativeRule, doc),
                     new JObject { ["kind"] = "ProductOwnedParameter" });
@@ -164,7 +164,7 @@ namespace ZallaNix.MCP.Tools
         private static McpException ManagedInputRefusal(Parameter p)
         {
             string host = McpServerHost.Product;
-            return new McpException(-32010,
+            return new McpException(McpErrorCodes.ParameterInvalidElementType,
                 $"'{p.Definition?.Name}' drives {host} panel logic — setting it as a raw parameter would skip its {host} side effects. " + InputHint(),
                 new JObject { ["kind"] = "ManagedInputParameter" });
         }
@@ -283,7 +283,7 @@ namespace ZallaNix.MCP.Tools
                                 if (IsRoutedPanelParameter(doc, el, p, out string fieldKey))
                                 {
                                     if (!HasPanelRoute(fieldKey)) throw ManagedInputRefusal(p);
-                                    throw new McpException(-32010,
+                                    throw new McpException(McpErrorCodes.ParameterInvalidElementType,
                                         "'" + p.Definition?.Name + "' on a panel carries " + McpServerHost.Product + " side effects, which the list form does not run. " +
                                         "Set it with " + McpServerHost.Tools.SetPanel + " (it takes panelIds / edits), or with set_parameter and a single elementId.",
                                         new JObject { ["kind"] = "PanelParameterNotBatchable" });

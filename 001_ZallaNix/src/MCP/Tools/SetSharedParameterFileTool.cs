@@ -80,7 +80,7 @@ namespace ZallaNix.MCP.Tools
                     }
                     catch (Exception ex)
                     {
-                        throw new McpException(-32000,
+                        throw new McpException(McpErrorCodes.ServerError,
                             $"Could not create '{filePath}': {ex.Message}",
                             new JObject { ["kind"] = "CreateFailed" });
                     }
@@ -93,7 +93,7 @@ namespace ZallaNix.MCP.Tools
                 }
                 catch (Exception ex)
                 {
-                    throw new McpException(-32000,
+                    throw new McpException(McpErrorCodes.ServerError,
                         $"Revit would not accept '{filePath}' as the shared-parameter file: {ex.Message}",
                         new JObject { ["kind"] = "SetFileFailed" });
                 }

@@ -14,7 +14,7 @@ namespace ZallaNix.MCP.Tools
         public static Task<JToken> ExecuteAsync(JObject args)
         {
             if (args == null)
-                throw new McpException(-32602, "request is required.");
+                throw new McpException(McpErrorCodes.InvalidParams, "request is required.");
 
             var viewIds = ArgParse.ReadIdList(args["viewIds"]);
 
@@ -27,7 +27,7 @@ namespace ZallaNix.MCP.Tools
             // An array must be non-empty to count; a request that only gives viewIds is rejected
             // before any Revit work is queued.
             if (!keys.Any(k => args[k] is JArray a && a.Count > 0))
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     "Nothing to change: pass at least one of " + string.Join(", ", keys) + ".");
 
             return RevitDispatcher.RunAsync(uiapp => Run(uiapp, args, viewIds));
@@ -56,7 +56,7 @@ namespace ZallaNix.MCP.Tools
             if (o["lineWeight"] != null)
             {
                 int w = o.Value<int>("lineWeight");
-                if (w < 1 || w > 16) throw new McpException(-32602, where + ".lineWeight must be 1..16.");
+                if (w < 1 || w > 16) throw new McpException(McpErrorCodes.InvalidParams, where + ".lineWeight must be 1..16.");
                 style.SetProjectionLineWeight(w);
                 style.SetCutLineWeight(w);
                 any = true;
@@ -68,7 +68,7 @@ namespace ZallaNix.MCP.Tools
                 // is used; without one the colour cannot be applied at all.
                 var solid = ViewFilterShared.SolidFillId(doc);
                 if (solid == ElementId.InvalidElementId)
-                    throw new McpException(-32003,
+                    throw new McpException(McpErrorCodes.StateConflict,
                         "This project has no solid fill pattern, so fillColor cannot be applied.");
                 style.SetSurfaceForegroundPatternId(solid);
                 style.SetSurfaceForegroundPatternColor(col);
@@ -84,14 +84,14 @@ namespace ZallaNix.MCP.Tools
             if (o["transparency"] != null)
             {
                 int t = o.Value<int>("transparency");
-                if (t < 0 || t > 100) throw new McpException(-32602, where + ".transparency must be 0..100.");
+                if (t < 0 || t > 100) throw new McpException(McpErrorCodes.InvalidParams, where + ".transparency must be 0..100.");
                 // Transparency applies to surfaces only; there is no cut equivalent here.
                 style.SetSurfaceTransparency(t);
                 any = true;
             }
 
             if (!any)
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     where + ": give at least one of lineColor, lineWeight, fillColor, halftone, transparency, or reset:true.");
             return style;
         }
@@ -108,7 +108,7 @@ namespace ZallaNix.MCP.Tools
             // the active view is used.
             var views = viewIds.Count > 0
                 ? viewIds.Distinct().Select(id => ViewToolsShared.RequireView(doc, id, "viewIds entry", true)).ToList()
-                : new List<View> { uidoc.ActiveView ?? throw new McpException(-32003,
+                : new List<View> { uidoc.ActiveView ?? throw new McpException(McpErrorCodes.StateConflict,
                     "No active view; pass viewIds.", new JObject { ["kind"] = "NoActiveView" }) };
 
             // A missing or non-array key gives an empty list; every entry is resolved now, so an
@@ -121,7 +121,7 @@ namespace ZallaNix.MCP.Tools
             var showCats = Cats("showCategories");
             var catOverrides = (args["categoryOverrides"] as JArray ?? new JArray()).Select((t, i) =>
             {
-                var o = t as JObject ?? throw new McpException(-32602, $"categoryOverrides[{i}] must be an object.");
+                var o = t as JObject ?? throw new McpException(McpErrorCodes.InvalidParams, $"categoryOverrides[{i}] must be an object.");
                 return (ViewFilterShared.ResolveCategory(doc, o.Value<string>("category"), $"categoryOverrides[{i}].category"),
                         ReadStyle(doc, o, $"categoryOverrides[{i}]"));
             }).ToList();
@@ -130,16 +130,16 @@ namespace ZallaNix.MCP.Tools
             var unhideEls = ArgParse.ReadIdList(args["unhideElementIds"]).Select(DmExtensions.MakeElementId).ToList();
             var elOverrides = (args["elementOverrides"] as JArray ?? new JArray()).Select((t, i) =>
             {
-                var o = t as JObject ?? throw new McpException(-32602, $"elementOverrides[{i}] must be an object.");
+                var o = t as JObject ?? throw new McpException(McpErrorCodes.InvalidParams, $"elementOverrides[{i}] must be an object.");
                 var ids = ArgParse.RequireElementIds(o, "elementIds").Select(DmExtensions.MakeElementId).ToList();
                 return (ids, ReadStyle(doc, o, $"elementOverrides[{i}]"));
             }).ToList();
 
             var filterOps = (args["filters"] as JArray ?? new JArray()).Select((t, i) =>
             {
-                var o = t as JObject ?? throw new McpException(-32602, $"filters[{i}] must be an object.");
+                var o = t as JObject ?? throw new McpException(McpErrorCodes.InvalidParams, $"filters[{i}] must be an object.");
                 var filter = ViewFilterRules.RequireFilter(doc,
-                    o.Value<long?>("filterId") ?? throw new McpException(-32602, $"filters[{i}].filterId is required."),
+                    o.Value<long?>("filterId") ?? throw new McpException(McpErrorCodes.InvalidParams, $"filters[{i}].filterId is required."),
                     $"filters[{i}].filterId");
                 // Only style keys decide whether ReadStyle runs, so an entry with just visible or
                 // enabled does not throw the at-least-one-style error.
@@ -156,7 +156,7 @@ namespace ZallaNix.MCP.Tools
             // methods on doc.GetElement(id) and would otherwise hit null for every view.
             foreach (var id in hideEls.Concat(unhideEls).Concat(elOverrides.SelectMany(x => x.Item1)))
                 if (doc.GetElement(id) == null)
-                    throw new McpException(-32602,
+                    throw new McpException(McpErrorCodes.InvalidParams,
                         $"Element {id.GetIdValue()} does not exist.", new JObject { ["kind"] = "NotFound" });
 
             return McpWriteScope.Write(uiapp, doc, "Set view graphics", () =>

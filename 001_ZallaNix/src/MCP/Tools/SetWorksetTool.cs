@@ -21,16 +21,16 @@ namespace ZallaNix.MCP.Tools
     {
         public static Task<JToken> ExecuteAsync(JObject args)
         {
-            if (args == null) throw new McpException(-32602, "Pass activeWorksetId / activeWorksetName and/or elementIds with worksetId / worksetName.");
+            if (args == null) throw new McpException(McpErrorCodes.InvalidParams, "Pass activeWorksetId / activeWorksetName and/or elementIds with worksetId / worksetName.");
             List<long> ids = ArgParse.ReadIdList(args["elementIds"]);
             bool wantsActive = args["activeWorksetId"] != null || args["activeWorksetName"] != null;
             bool wantsMove = ids.Count > 0 || args["worksetId"] != null || args["worksetName"] != null;
             if (!wantsActive && !wantsMove)
-                throw new McpException(-32602, "Pass activeWorksetId / activeWorksetName, or elementIds with worksetId / worksetName (or both).");
+                throw new McpException(McpErrorCodes.InvalidParams, "Pass activeWorksetId / activeWorksetName, or elementIds with worksetId / worksetName (or both).");
             // A workset given without elementIds is rejected. elementIds given without a workset
             // pass here and fail at resolution below.
             if (wantsMove && ids.Count == 0)
-                throw new McpException(-32602, "worksetId / worksetName moves elements: pass elementIds too.");
+                throw new McpException(McpErrorCodes.InvalidParams, "worksetId / worksetName moves elements: pass elementIds too.");
 
             return RevitDispatcher.RunAsync<JToken>(uiapp =>
             {
@@ -44,13 +44,13 @@ namespace ZallaNix.MCP.Tools
                 // the whole call before either sub-operation changes the model.
                 if (wantsMove)
                     target = WorksharingShared.ResolveWorkset(doc, args, "worksetId", "worksetName")
-                             ?? throw new McpException(-32602, "elementIds needs worksetId or worksetName (the workset to move them to).");
+                             ?? throw new McpException(McpErrorCodes.InvalidParams, "elementIds needs worksetId or worksetName (the workset to move them to).");
 
                 Workset activateTarget = wantsActive
                     ? WorksharingShared.ResolveWorkset(doc, args, "activeWorksetId", "activeWorksetName")
                     : null;
                 if (activateTarget != null && !activateTarget.IsOpen)
-                    throw new McpException(-32003,
+                    throw new McpException(McpErrorCodes.StateConflict,
                         $"Workset '{activateTarget.Name}' is closed in this local file; it cannot be made active.",
                         new JObject { ["kind"] = "WorksetClosed" });
 
@@ -59,7 +59,7 @@ namespace ZallaNix.MCP.Tools
                     // Checked before the transaction opens, so a closed target leaves every
                     // element untouched rather than failing element by element.
                     if (!target.IsOpen)
-                        throw new McpException(-32003,
+                        throw new McpException(McpErrorCodes.StateConflict,
                             $"Workset '{target.Name}' is closed in this local file; open it before moving elements to it.",
                             new JObject { ["kind"] = "WorksetClosed" });
 

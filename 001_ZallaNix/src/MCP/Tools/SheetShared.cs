@@ -17,7 +17,7 @@ namespace ZallaNix.MCP.Tools
             var e = doc.GetElement(DmExtensions.MakeElementId(id));
             // Unlike the other lookups this uses its own error code, and the message names the
             // class that was actually found, or says nothing exists at that id.
-            return e as ViewSheet ?? throw new McpException(-32002,
+            return e as ViewSheet ?? throw new McpException(McpErrorCodes.NotFound,
                 $"{argName} {id} is not a sheet (got {e?.GetType().Name ?? "no such element"}).",
                 new JObject { ["kind"] = "NotASheet" });
         }

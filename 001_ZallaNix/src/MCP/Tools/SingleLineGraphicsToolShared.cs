@@ -24,10 +24,10 @@ namespace ZallaNix.MCP.Tools
         {
             var el = doc.GetElement(panelId.MakeElementId());
             if (el == null)
-                throw new McpException(-32002, $"panelId {panelId} not found.", new JObject { ["kind"] = "NotFound" });
+                throw new McpException(McpErrorCodes.NotFound, $"panelId {panelId} not found.", new JObject { ["kind"] = "NotFound" });
             var fi = el as FamilyInstance;
             if (fi == null || !DistributionEquipment.IsPanel(fi))
-                throw new McpException(-32002,
+                throw new McpException(McpErrorCodes.NotFound,
                     $"panelId {panelId} ('{el.Name}') is not a panel / distribution equipment managed by {McpServerHost.Product}.",
                     new JObject { ["kind"] = "NotAPanel" });
             return fi;
@@ -41,15 +41,15 @@ namespace ZallaNix.MCP.Tools
         {
             var el = doc.GetElement(instanceId.MakeElementId());
             if (el == null)
-                throw new McpException(-32002, $"instanceId {instanceId} not found.", new JObject { ["kind"] = "NotFound" });
+                throw new McpException(McpErrorCodes.NotFound, $"instanceId {instanceId} not found.", new JObject { ["kind"] = "NotFound" });
             var fi = DMUtil.GetFamilyInstanceFromElement(el);
             if (fi == null)
-                throw new McpException(-32002, $"instanceId {instanceId} ('{el.Name}') is not a family instance.",
+                throw new McpException(McpErrorCodes.NotFound, $"instanceId {instanceId} ('{el.Name}') is not a family instance.",
                     new JObject { ["kind"] = "NotAFamilyInstance" });
             // Panels are rejected here so the panel path stays the only way to reach them. The
             // error carries the panel's id, so the client can retry with panelId.
             if (DistributionEquipment.IsPanel(fi))
-                throw new McpException(-32002,
+                throw new McpException(McpErrorCodes.NotFound,
                     $"instanceId {instanceId} ('{el.Name}') is a panel; pass it as panelId instead.",
                     new JObject { ["kind"] = "UsePanelId", ["panelId"] = fi.Id.GetIdValue() });
             return fi;
@@ -80,7 +80,7 @@ namespace ZallaNix.MCP.Tools
             // slot is checked before dispatching to the Revit thread, so a bad call fails without
             // touching the model.
             var slot = args.Value<string>("slot")
-                ?? throw new McpException(-32602,
+                ?? throw new McpException(McpErrorCodes.InvalidParams,
                     "slot is required.", null);
             var type = args.Value<string>("familyType");
             return RevitDispatcher.RunAsync(uiapp =>
@@ -110,10 +110,10 @@ namespace ZallaNix.MCP.Tools
             var panel = SingleLineGraphicsToolShared.Id(args, "panelId");
             var instance = SingleLineGraphicsToolShared.Id(args, "instanceId");
             var slot = args.Value<string>("slot")
-                ?? throw new McpException(-32602,
+                ?? throw new McpException(McpErrorCodes.InvalidParams,
                     "slot is required.", null);
             var graphic = args.Value<string>("graphic")
-                ?? throw new McpException(-32602,
+                ?? throw new McpException(McpErrorCodes.InvalidParams,
                     "graphic is required.", null);
             var type = args.Value<string>("familyType");
             return RevitDispatcher.RunAsync(uiapp =>
@@ -141,10 +141,10 @@ namespace ZallaNix.MCP.Tools
             var panel = SingleLineGraphicsToolShared.Id(args, "panelId");
             var instance = SingleLineGraphicsToolShared.Id(args, "instanceId");
             var slot = args.Value<string>("slot")
-                ?? throw new McpException(-32602,
+                ?? throw new McpException(McpErrorCodes.InvalidParams,
                     "slot is required.", null);
             var graphic = args.Value<string>("graphic")
-                ?? throw new McpException(-32602,
+                ?? throw new McpException(McpErrorCodes.InvalidParams,
                     "graphic is required.", null);
             // "type" is the graphic type to apply. "familyType" picks the family type, and only
             // the family-document path uses it.

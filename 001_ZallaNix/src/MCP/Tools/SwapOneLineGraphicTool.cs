@@ -12,7 +12,7 @@ namespace ZallaNix.MCP.Tools
     {
         public static Task<JToken> ExecuteAsync(JObject args)
         {
-            long symbolId = args?.Value<long?>("symbolId") ?? throw new McpException(-32602, "symbolId is required.", null);
+            long symbolId = args?.Value<long?>("symbolId") ?? throw new McpException(McpErrorCodes.InvalidParams, "symbolId is required.", null);
             string graphic = args.Value<string>("graphic");
             string graphicType = args.Value<string>("graphicType");
             bool redrawFeeders = args.Value<bool?>("redrawFeeders") ?? false;

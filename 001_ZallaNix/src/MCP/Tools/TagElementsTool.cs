@@ -28,11 +28,11 @@ namespace ZallaNix.MCP.Tools
         /// </summary>
         public static Task<JToken> ExecuteAsync(JObject? args)
         {
-            if (args is null) throw new McpException(-32602, "request is required.");
+            if (args is null) throw new McpException(McpErrorCodes.InvalidParams, "request is required.");
 
             // The old single-value argument is rejected with a pointer to its replacement.
             if (args["tagTypeId"] is not null)
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     "tagTypeId was replaced by tagTypeIds (an array: one tag type per tagged category, e.g. a pipe size tag and a duct size tag).",
                     new JObject { ["kind"] = "ArgumentRenamed", ["replacement"] = "tagTypeIds" });
 
@@ -41,7 +41,7 @@ namespace ZallaNix.MCP.Tools
             var hasIds = args["elementIds"] is JArray aIds && aIds.Count > 0;
             var hasCats = args["categories"] is JArray aCats && aCats.Count > 0;
             if (hasIds == hasCats)
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     "Pass exactly one of elementIds (tag these elements) or categories (tag every element of these categories shown in the view).");
 
             // In category mode requestedIds stays empty, and requestedCount is then taken from the
@@ -59,7 +59,7 @@ namespace ZallaNix.MCP.Tools
             // helpers receive the caller's casing.
             var orientation = (args.Value<string>("orientation") ?? "horizontal").Trim();
             if (!new[] { "horizontal", "vertical", "alongElement" }.Contains(orientation, StringComparer.OrdinalIgnoreCase))
-                throw new McpException(-32602, $"orientation '{orientation}' is not one of horizontal, vertical, alongElement.");
+                throw new McpException(McpErrorCodes.InvalidParams, $"orientation '{orientation}' is not one of horizontal, vertical, alongElement.");
 
             int maxResults = ArgParse.ReadMaxResults(args);
 
@@ -79,7 +79,7 @@ namespace ZallaNix.MCP.Tools
                     // later, as a category with no matching entry.
                     var ts = doc.GetElement(t.MakeElementId()) as FamilySymbol;
                     if (ts is null)
-                        throw new McpException(-32002,
+                        throw new McpException(McpErrorCodes.NotFound,
                             $"tagTypeIds entry {t} is not a tag FamilySymbol (got {AnnotationShared.Describe(doc, t)}).",
                             new JObject { ["kind"] = "NotATagType" });
                     tagTypes.Add(ts);
@@ -95,7 +95,7 @@ namespace ZallaNix.MCP.Tools
                     // failing the call, unless none resolve at all.
                     TransformHelpers.SplitFoundNotFound(doc, requestedIds, out targetIds, out notFoundIds);
                     if (targetIds.Count == 0)
-                        throw new McpException(-32602, "None of the requested elementIds resolved in the target document; nothing to tag.",
+                        throw new McpException(McpErrorCodes.InvalidParams, "None of the requested elementIds resolved in the target document; nothing to tag.",
                             new JObject { ["kind"] = "NoElements" });
                 }
                 else
@@ -108,7 +108,7 @@ namespace ZallaNix.MCP.Tools
                         .WherePasses(new ElementMulticategoryFilter(cats.Select(c => c.Id).ToList()))
                         .ToElementIds().ToList();
                     if (targetIds.Count == 0)
-                        throw new McpException(-32003,
+                        throw new McpException(McpErrorCodes.StateConflict,
                             $"View '{view.Name}' shows no {string.Join(", ", cats.Select(c => c.Name))}.",
                             new JObject { ["kind"] = "NothingToTag", ["viewId"] = view.Id.GetIdValue() });
                 }
@@ -135,7 +135,7 @@ namespace ZallaNix.MCP.Tools
                 // An error is raised only when nothing was filtered for a reason the caller chose.
                 // If everything was already tagged or too short, the call succeeds with zero tags.
                 if (toTag.Count == 0 && alreadyTaggedIds.Count == 0 && skippedShort == 0)
-                    throw new McpException(-32003,
+                    throw new McpException(McpErrorCodes.StateConflict,
                         $"None of the requested elements are visible in view '{view.Name}' ({view.ViewType}). " +
                         $"A tag can only annotate an element shown in the target view — pass a viewId whose view displays the elements.",
                         new JObject { ["kind"] = "NotVisibleInView", ["viewId"] = view.Id.GetIdValue() });
@@ -251,7 +251,7 @@ namespace ZallaNix.MCP.Tools
                         // A rollback failure is swallowed so that the original error is the one
                         // reported.
                         try { tg.RollBack(); } catch { }
-                        throw new McpException(-32000,
+                        throw new McpException(McpErrorCodes.ServerError,
                             $"Tagging failed; no tags were created (rolled back): {ex.Message}",
                             new JObject { ["kind"] = "RevitApiFailed" });
                     }

@@ -147,7 +147,7 @@ namespace ZallaNix.MCP.Tools
                 Element start = MepCurveShared.RequireElement(doc, startId, "startElementId");
                 // An element with no connectors in these domains could only return itself, so it
                 // is refused with a NoConnectors kind instead of an empty trace.
-                if (Ports(start).Count == 0) throw new McpException(-32003,
+                if (Ports(start).Count == 0) throw new McpException(McpErrorCodes.StateConflict,
                     $"Element {startId} ({start.Category?.Name}) has no pipe, duct, conduit or cable tray connectors to trace from.",
                     new JObject { ["kind"] = "NoConnectors" });
                 // Checking toElementId up front turns a bad id into an error, not a silent "not

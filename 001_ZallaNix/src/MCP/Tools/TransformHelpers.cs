@@ -533,7 +533,7 @@ namespace ZallaNix.MCP.Tools
                 // An explicit id that is not a Level fails outright rather than falling back to
                 // inference.
                 if (!(doc.GetElement(sourceLevelId.Value.MakeElementId()) is Level lvl))
-                    throw new McpException(-32002,
+                    throw new McpException(McpErrorCodes.NotFound,
                         "sourceLevelId " + sourceLevelId.Value + " is not a Level.",
                         new JObject { ["kind"] = "NotALevel" });
                 return lvl;

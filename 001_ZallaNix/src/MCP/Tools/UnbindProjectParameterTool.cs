@@ -32,7 +32,7 @@ namespace ZallaNix.MCP.Tools
             {
                 var document = DocumentTarget.Resolve(uiapp, args).Document;
                 if (document.IsReadOnly)
-                    throw new McpException(-32003, $"'{document.Title}' is read-only.",
+                    throw new McpException(McpErrorCodes.StateConflict, $"'{document.Title}' is read-only.",
                         new JObject { ["kind"] = "DocumentReadOnly" });
 
                 var all = ProjectParameterCommon.All(document);
@@ -47,7 +47,7 @@ namespace ZallaNix.MCP.Tools
                     matching = all.Where(e => string.Equals(e.Name, want, StringComparison.OrdinalIgnoreCase)).ToList();
 
                 if (matching.Count == 0)
-                    throw new McpException(-32002,
+                    throw new McpException(McpErrorCodes.NotFound,
                         $"'{want}' is not a project parameter in '{document.Title}'. Call list_project_parameters to see them.",
                         new JObject { ["kind"] = "ProjectParameterNotFound" });
                 // Name matching ignores case, so two parameters whose names differ only in case
@@ -62,7 +62,7 @@ namespace ZallaNix.MCP.Tools
                 // A shared parameter the product manages itself is refused: dropping it deletes the
                 // parameter from every element and strips the writes that expect it.
                 if (entry.IsShared && entry.Guid != Guid.Empty && ManagedParameters.IsManagedGuid(entry.Guid))
-                    throw new McpException(-32010,
+                    throw new McpException(McpErrorCodes.ParameterInvalidElementType,
                         $"'{entry.Name}' is one of {McpServerHost.Product}'s own shared parameters. Unbinding it would " +
                         "delete it from every element in this project, and the product writes its computed values into " +
                         "it — the model would keep calculating with nowhere to put the answers, with nothing about the " +
@@ -91,13 +91,13 @@ namespace ZallaNix.MCP.Tools
                             // The rollback is attempted and its own failure is ignored, so the
                             // exception reports Revit's original message.
                             try { tx.RollBack(); } catch { }
-                            throw new McpException(-32000, $"Revit failed removing '{entry.Name}': {ex.Message}",
+                            throw new McpException(McpErrorCodes.ServerError, $"Revit failed removing '{entry.Name}': {ex.Message}",
                                 FamilyManagerCommon.WithIntercepted(write, new JObject { ["kind"] = "UnbindFailed" }));
                         }
                         if (!ok)
                         {
                             try { tx.RollBack(); } catch { }
-                            throw new McpException(-32000,
+                            throw new McpException(McpErrorCodes.ServerError,
                                 $"Revit refused to remove the binding for '{entry.Name}' (Remove returned false; nothing changed).",
                                 FamilyManagerCommon.WithIntercepted(write, new JObject { ["kind"] = "UnbindRefused" }));
                         }

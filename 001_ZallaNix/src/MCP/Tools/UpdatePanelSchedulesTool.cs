@@ -29,7 +29,7 @@ namespace ZallaNix.MCP.Tools
             // A template suits only one schedule type and configuration, so applying it across a
             // whole view without naming panels is refused.
             if (templateId != null && panelIds.Count == 0)
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     "templateId needs panelIds: a template suits one schedule type and " +
                     "configuration, so name the panels to change.");
 
@@ -58,7 +58,7 @@ namespace ZallaNix.MCP.Tools
                         string why = PanelScheduleMakerOperations.UnsuitedTemplateReason(
                             panel, template);
                         if (why != null)
-                            throw new McpException(-32602, why + " Nothing was changed.",
+                            throw new McpException(McpErrorCodes.InvalidParams, why + " Nothing was changed.",
                                 new JObject
                                 {
                                     ["kind"] = "TemplateDoesNotSuitPanel",
@@ -78,7 +78,7 @@ namespace ZallaNix.MCP.Tools
                     .ToList();
                 // With no match at all, the call stops before any transaction is opened.
                 if (targets.Count == 0)
-                    throw new McpException(-32003,
+                    throw new McpException(McpErrorCodes.StateConflict,
                         "No DorleRa panel schedule matches" +
                         (viewId.HasValue ? " on that view" : "") +
                         (wanted.Count > 0 ? " for those panels" : "") +
@@ -159,7 +159,7 @@ namespace ZallaNix.MCP.Tools
                         // If nothing was redrawn, the whole group is rolled back and the failures
                         // are returned in the error data.
                         if (redrawn.Count == 0)
-                            throw new McpException(-32003,
+                            throw new McpException(McpErrorCodes.StateConflict,
                                 "No schedule could be redrawn; nothing was changed.",
                                 new JObject { ["kind"] = "NothingRedrawn", ["failed"] = failed });
 
@@ -191,7 +191,7 @@ namespace ZallaNix.MCP.Tools
                     catch (Exception ex)
                     {
                         try { tgr.RollBack(); } catch { }
-                        throw new McpException(-32000,
+                        throw new McpException(McpErrorCodes.ServerError,
                             "Update panel schedules failed; nothing was changed (rolled back): " +
                             ex.Message, new JObject { ["kind"] = "RevitApiFailed" });
                     }

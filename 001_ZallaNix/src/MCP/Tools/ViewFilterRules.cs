@@ -47,7 +47,7 @@ namespace ZallaNix.MCP.Tools
         {
             // A null name becomes empty and is rejected with the same error as a blank one.
             name = (name ?? "").Trim();
-            if (name.Length == 0) throw new McpException(-32602, where + ".parameter is required.");
+            if (name.Length == 0) throw new McpException(McpErrorCodes.InvalidParams, where + ".parameter is required.");
 
             ICollection<ElementId> filterable;
             // If Revit cannot list filterable parameters for this category set, the list is left
@@ -91,7 +91,7 @@ namespace ZallaNix.MCP.Tools
                 // Names are made distinct because several parameters can show the same label. The
                 // message lists at most 80 names and adds an ellipsis when there are more.
                 List<string> offered = McpSort.Names(filterable.Select(fid => ParamName(doc, fid)).Distinct());
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     where + ".parameter '" + name + "' is not a parameter Revit can filter " +
                     (catIds.Count == 1 ? "this category" : "all of these categories") + " by. " +
                     $"Filterable ({offered.Count}): {string.Join(", ", offered.Take(80))}{(offered.Count > 80 ? ", …" : "")}.",
@@ -193,7 +193,7 @@ namespace ZallaNix.MCP.Tools
             RuleParam rp = ResolveParam(doc, (string)r["parameter"], catIds, where);
             string cmp = ((string)r["comparison"] ?? "equals").Trim();
             string cmpArg = Comparisons.FirstOrDefault(c => string.Equals(c, cmp, StringComparison.OrdinalIgnoreCase))
-                ?? throw new McpException(-32602, where + ".comparison '" + cmp + "' is not one of " + string.Join(", ", Comparisons) + ".");
+                ?? throw new McpException(McpErrorCodes.InvalidParams, where + ".comparison '" + cmp + "' is not one of " + string.Join(", ", Comparisons) + ".");
             ElementId pid = rp.Id;
 
             // Has Value / Has No Value take no value either — Revit's rule factory
@@ -202,19 +202,19 @@ namespace ZallaNix.MCP.Tools
             if (cmpArg == "hasValue" || cmpArg == "hasNoValue")
             {
                 // HasValueFilterRule / HasNoValueFilterRule were added in 2023.
-                throw new McpException(-32602, where + ": hasValue / hasNoValue rules need Revit 2023 or later.",
+                throw new McpException(McpErrorCodes.InvalidParams, where + ": hasValue / hasNoValue rules need Revit 2023 or later.",
                     new JObject { ["kind"] = "NotInThisRevit" });
             }
 
             // Every comparison that reaches this point needs a value. A JSON null counts as
             // missing.
             JToken vt = r["value"];
-            if (vt == null || vt.Type == JTokenType.Null) throw new McpException(-32602, where + ".value is required for " + cmpArg + ".");
+            if (vt == null || vt.Type == JTokenType.Null) throw new McpException(McpErrorCodes.InvalidParams, where + ".value is required for " + cmpArg + ".");
 
             // Text-only comparisons are rejected before any value parsing, so the message names
             // the type mismatch rather than a parse failure.
             if (TextOnly.Contains(cmpArg) && rp.Storage != StorageType.String)
-                throw new McpException(-32602, where + ": " + cmpArg + " works on text parameters; '" + rp.Name + "' holds " +
+                throw new McpException(McpErrorCodes.InvalidParams, where + ": " + cmpArg + " works on text parameters; '" + rp.Name + "' holds " +
                     (rp.Storage == StorageType.ElementId ? "an element reference" : "a number") + ". Use equals / greaterThan / lessThan and the like.",
                     new JObject { ["kind"] = "ComparisonNotForType" });
 
@@ -317,7 +317,7 @@ namespace ZallaNix.MCP.Tools
             // The integer is read with invariant culture, so "1,000" is rejected rather than read
             // with a locale's grouping.
             if (int.TryParse(s, NumberStyles.Integer, CultureInfo.InvariantCulture, out int iv)) return iv;
-            throw new McpException(-32602, where + ".value '" + s + "' is not a whole number" +
+            throw new McpException(McpErrorCodes.InvalidParams, where + ".value '" + s + "' is not a whole number" +
                 (rp.Spec == SpecTypeId.Boolean.YesNo ? " or yes / no" : "") + ", which '" + rp.Name + "' holds.");
         }
 
@@ -338,7 +338,7 @@ namespace ZallaNix.MCP.Tools
             if (measurable)
                 return McpUnits.ParseQuantity(doc, rp.Spec, s, where + ".value ('" + rp.Name + "')", out string _);
             if (double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out double d2)) return d2;
-            throw new McpException(-32602, where + ".value '" + s + "' is not a number '" + rp.Name + "' can hold.");
+            throw new McpException(McpErrorCodes.InvalidParams, where + ".value '" + s + "' is not a number '" + rp.Name + "' can hold.");
         }
 
         // An element-reference value is an element id, or — the way the MCP read
@@ -376,7 +376,7 @@ namespace ZallaNix.MCP.Tools
                 }
             }
             catch { }
-            throw new McpException(-32602, where + ".value '" + s + "': '" + rp.Name +
+            throw new McpException(McpErrorCodes.InvalidParams, where + ".value '" + s + "': '" + rp.Name +
                 "' refers to an element, and none of these categories' elements refers to one named that. Pass its element id" +
                 (offered.Count > 0 ? ", or one of: " + string.Join(", ", offered.Select(x => "'" + x + "'")) + "." : "."),
                 new JObject { ["kind"] = "ValueNotFound" });
@@ -388,12 +388,12 @@ namespace ZallaNix.MCP.Tools
         {
             // An empty group is rejected rather than built into a filter that would match
             // everything or nothing.
-            if (rules.Count == 0) throw new McpException(-32602, where + ".rules: a group needs at least one rule.");
+            if (rules.Count == 0) throw new McpException(McpErrorCodes.InvalidParams, where + ".rules: a group needs at least one rule.");
             var built = new List<ElementFilter>();
             for (int i = 0; i < rules.Count; i++)
             {
                 string rWhere = $"{where}.rules[{i}]";
-                if (!(rules[i] is JObject r)) throw new McpException(-32602, rWhere + " must be an object.");
+                if (!(rules[i] is JObject r)) throw new McpException(McpErrorCodes.InvalidParams, rWhere + " must be an object.");
                 // An object with a "rules" array is a nested group, and its own "logic" applies.
                 // Any other object is a leaf rule.
                 if (r["rules"] is JArray nested)
@@ -412,7 +412,7 @@ namespace ZallaNix.MCP.Tools
         public static string ParseLogic(string logic, string where)
         {
             string L = (logic ?? "and").Trim().ToLowerInvariant();
-            if (L != "and" && L != "or") throw new McpException(-32602, where + ".logic must be 'and' or 'or'.");
+            if (L != "and" && L != "or") throw new McpException(McpErrorCodes.InvalidParams, where + ".logic must be 'and' or 'or'.");
             return L;
         }
 
@@ -620,7 +620,7 @@ namespace ZallaNix.MCP.Tools
             // NotAFilter error.
             var fe = doc.GetElement(id.MakeElementId()) as FilterElement;
             if (fe == null)
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     $"{where} {id} is not a view filter (list_view_filters lists them).",
                     new JObject { ["kind"] = "NotAFilter" });
             return fe;

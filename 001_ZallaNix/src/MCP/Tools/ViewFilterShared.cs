@@ -54,7 +54,7 @@ namespace ZallaNix.MCP.Tools
             foreach (Category c in doc.Settings.Categories)
                 if (string.Equals(c.Name, name, System.StringComparison.OrdinalIgnoreCase)) return c;
 
-            throw new McpException(-32602,
+            throw new McpException(McpErrorCodes.InvalidParams,
                 $"{argName}: unknown category '{name}'. Pass a BuiltInCategory enum name (OST_PipeCurves, OST_DuctCurves, OST_Conduit, OST_CableTray, OST_LightingFixtures, …) or the category's name as Revit shows it (Pipes, Ducts, Conduits).",
                 new JObject { ["kind"] = "UnknownCategory", ["category"] = name });
         }
@@ -169,7 +169,7 @@ namespace ZallaNix.MCP.Tools
                 if (p != null) break;
             }
             if (p == null)
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     $"No {string.Join(", ", categories.Select(c => c.Name))} element in scope has a parameter '{name}'. Pass the name as the Properties palette shows it (e.g. 'System Name', 'System Type', 'System Classification', 'Panel', 'Circuit Number', 'Size'), a BuiltInParameter enum name, or a shared-parameter GUID; get_element_data on one of the elements lists what it has.",
                     new JObject { ["kind"] = "ParameterNotFound", ["parameter"] = name });
 
@@ -181,7 +181,7 @@ namespace ZallaNix.MCP.Tools
                 Storage = p.StorageType,
             };
             if (gp.Storage == StorageType.None)
-                throw new McpException(-32602, $"Parameter '{gp.Name}' holds no value Revit can filter on.",
+                throw new McpException(McpErrorCodes.InvalidParams, $"Parameter '{gp.Name}' holds no value Revit can filter on.",
                     new JObject { ["kind"] = "ParameterNotFilterable" });
 
             // Filterable by which categories? Each category is checked on its own.
@@ -197,7 +197,7 @@ namespace ZallaNix.MCP.Tools
                 if (filterable.Contains(gp.Id)) continue;
 
                 if (categoriesExplicit)
-                    throw new McpException(-32602,
+                    throw new McpException(McpErrorCodes.InvalidParams,
                         $"Revit cannot filter {c.Name} by '{gp.Name}' (not a filterable parameter of that category). Drop that category, or pick a parameter every listed category has.",
                         new JObject { ["kind"] = "ParameterNotFilterable", ["category"] = CategoryKey(c), ["parameter"] = gp.Name });
 
@@ -208,7 +208,7 @@ namespace ZallaNix.MCP.Tools
             // This is reachable only for defaults, because an explicit category that fails has
             // already thrown.
             if (categories.Count == 0)
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     $"Revit cannot filter any of the default categories by '{gp.Name}'. Pass `categories` explicitly.",
                     new JObject { ["kind"] = "ParameterNotFilterable", ["parameter"] = gp.Name });
             return gp;
@@ -470,7 +470,7 @@ namespace ZallaNix.MCP.Tools
             // This is checked before any lookup or creation, so a rejected rule never creates or
             // alters a filter.
             if (!ParameterFilterElement.ElementFilterIsAcceptableForParameterFilterElement(doc, new HashSet<ElementId>(catIds), filter))
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     $"Revit will not accept the rule for filter '{name}' on these categories.",
                     new JObject { ["kind"] = "FilterRuleRejected", ["filterName"] = name });
 
@@ -488,7 +488,7 @@ namespace ZallaNix.MCP.Tools
 
             // A selection filter holding this name is never adopted.
             if (!(existing is ParameterFilterElement adopt))
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     $"A selection filter named '{name}' already exists, so a rule-based filter of that name can't be made. Rename or delete it, or pass filterNamePrefix.",
                     new JObject { ["kind"] = "FilterNameTaken", ["filterId"] = existing.Id.GetIdValue() });
 
@@ -514,7 +514,7 @@ namespace ZallaNix.MCP.Tools
             // If the call throws, the view is refused as taking no overrides.
             try { overrides = v.AreGraphicsOverridesAllowed(); } catch { }
             if (!overrides)
-                throw new McpException(-32003,
+                throw new McpException(McpErrorCodes.StateConflict,
                     $"View '{v.Name}' ({v.ViewType}) does not take filters or graphic overrides.",
                     new JObject { ["kind"] = "ViewTakesNoFilters", ["viewId"] = v.Id.GetIdValue() });
 
@@ -527,7 +527,7 @@ namespace ZallaNix.MCP.Tools
             if (!(doc.GetElement(tplId) is View tpl)) return;
 
             if (TemplateControlsFilters(tpl))
-                throw new McpException(-32003,
+                throw new McpException(McpErrorCodes.StateConflict,
                     $"View '{v.Name}' uses view template '{tpl.Name}', which controls its filters, so filters added to the view would not show. "
                     + $"Pass the template's id ({tpl.Id.GetIdValue()}) as the view to filter every view that uses it, or remove the template from the view first.",
                     new JObject
@@ -593,7 +593,7 @@ namespace ZallaNix.MCP.Tools
                                      byte.Parse(parts[2].Trim(), CultureInfo.InvariantCulture));
             }
             catch { }
-            throw new McpException(-32602,
+            throw new McpException(McpErrorCodes.InvalidParams,
                 $"colors['{forValue}'] = '{s}' is not a colour. Use \"#RRGGBB\" or \"r,g,b\" (0-255 each).",
                 new JObject { ["kind"] = "BadColor" });
         }
@@ -644,7 +644,7 @@ namespace ZallaNix.MCP.Tools
         {
             var name = (string)args["parameter"];
             if (string.IsNullOrWhiteSpace(name))
-                throw new McpException(-32602, "parameter is required (e.g. 'System Name', 'System Type', 'Panel').", null);
+                throw new McpException(McpErrorCodes.InvalidParams, "parameter is required (e.g. 'System Name', 'System Type', 'Panel').", null);
 
             var explicitCats = ReadCategories(doc, args);
             var categories = explicitCats ?? DefaultCategoryList(doc);
@@ -666,17 +666,17 @@ namespace ZallaNix.MCP.Tools
             // The unknown-value error runs before the empty and limit checks. It lists at most 40
             // present labels, followed by "…" when there are more.
             if (notFound.Count > 0)
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     $"No element has '{gp.Name}' = {string.Join(", ", notFound.Select(v => $"'{v}'"))}. Values present: {string.Join(", ", all.Take(40).Select(g => $"'{g.Label}'"))}{(all.Count > 40 ? ", …" : "")}.",
                     new JObject { ["kind"] = "ValueNotFound" });
             if (selected.Count == 0)
-                throw new McpException(-32003,
+                throw new McpException(McpErrorCodes.StateConflict,
                     $"No {string.Join(", ", categories.Select(c => c.Name))} element in scope has a value for '{gp.Name}', so there is nothing to make filters for.",
                     new JObject { ["kind"] = "NoValues" });
             // The limit applies after selection, so a parameter with 200 values passes when
             // "values" picks 64 or fewer.
             if (selected.Count > MaxValues)
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     $"'{gp.Name}' has {selected.Count} distinct values in scope (limit {MaxValues}). Pass `values` to pick the ones you want, or group by a coarser parameter.",
                     new JObject { ["kind"] = "TooManyValues", ["valueCount"] = selected.Count });
 
@@ -699,7 +699,7 @@ namespace ZallaNix.MCP.Tools
             // A negative or unknown id, or an element that is not a view, gets the same "not a
             // view" error.
             return doc.GetElement(id.MakeElementId()) as View
-                ?? throw new McpException(-32002, $"{argName} {id} is not a view.",
+                ?? throw new McpException(McpErrorCodes.NotFound, $"{argName} {id} is not a view.",
                     new JObject { ["kind"] = "NotAView" });
         }
 

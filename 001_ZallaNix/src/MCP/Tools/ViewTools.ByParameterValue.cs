@@ -20,7 +20,7 @@ namespace ZallaNix.MCP.Tools
     {
         public static Task<JToken> ExecuteAsync(JObject args)
         {
-            if (args == null) throw new McpException(-32602,
+            if (args == null) throw new McpException(McpErrorCodes.InvalidParams,
                 "request is required.");
 
             var viewIds = ArgParse.ReadIdList(args["viewIds"]);
@@ -45,7 +45,7 @@ namespace ZallaNix.MCP.Tools
                 else
                 {
                     if (ui.ActiveView == null)
-                        throw new McpException(-32003, "No active view; pass viewIds.",
+                        throw new McpException(McpErrorCodes.StateConflict, "No active view; pass viewIds.",
                             new JObject { ["kind"] = "NoActiveView" });
                     views = new List<View> { ui.ActiveView };
                 }
@@ -176,7 +176,7 @@ namespace ZallaNix.MCP.Tools
     {
         public static Task<JToken> ExecuteAsync(JObject args)
         {
-            if (args == null) throw new McpException(-32602,
+            if (args == null) throw new McpException(McpErrorCodes.InvalidParams,
                 "request is required.");
 
             long? viewId = args.Value<long?>("viewId");
@@ -193,7 +193,7 @@ namespace ZallaNix.MCP.Tools
                     source = ViewFilterShared.ResolveAnyView(doc, viewId.Value, "viewId");
                 else
                 {
-                    source = ui.ActiveView ?? throw new McpException(-32003,
+                    source = ui.ActiveView ?? throw new McpException(McpErrorCodes.StateConflict,
                         "No active view; pass viewId.",
                         new JObject { ["kind"] = "NoActiveView" });
                 }
@@ -201,11 +201,11 @@ namespace ZallaNix.MCP.Tools
                 // Templates are rejected before anything else, because a template is not a view to
                 // duplicate.
                 if (source.IsTemplate)
-                    throw new McpException(-32003,
+                    throw new McpException(McpErrorCodes.StateConflict,
                         $"'{source.Name}' is a view template; pass a plan, section, elevation or 3D view to duplicate.",
                         new JObject { ["kind"] = "ViewIsTemplate" });
                 if (!source.CanViewBeDuplicated(ViewDuplicateOption.Duplicate))
-                    throw new McpException(-32003,
+                    throw new McpException(McpErrorCodes.StateConflict,
                         $"View '{source.Name}' ({source.ViewType}) cannot be duplicated.",
                         new JObject { ["kind"] = "ViewNotDuplicable" });
 
@@ -213,7 +213,7 @@ namespace ZallaNix.MCP.Tools
                 // A view that throws when asked is treated as taking no filters.
                 try { canFilter = source.AreGraphicsOverridesAllowed(); } catch { }
                 if (!canFilter)
-                    throw new McpException(-32003,
+                    throw new McpException(McpErrorCodes.StateConflict,
                         $"View '{source.Name}' ({source.ViewType}) does not take filters.",
                         new JObject { ["kind"] = "ViewTakesNoFilters" });
 

@@ -25,7 +25,7 @@ namespace ZallaNix.MCP.Tools
                 // an empty result.
                 if (v == null)
                 {
-                    throw new McpException(-32003, "No active view.",
+                    throw new McpException(McpErrorCodes.StateConflict, "No active view.",
                         new JObject { ["kind"] = "NoActiveView" });
                 }
 
@@ -44,11 +44,11 @@ namespace ZallaNix.MCP.Tools
     {
         public static Task<JToken> ExecuteAsync(JObject args)
         {
-            if (args == null) throw new McpException(-32602, "request is required.");
+            if (args == null) throw new McpException(McpErrorCodes.InvalidParams, "request is required.");
             long? viewIdArg = ((JToken)args).Value<long?>("viewId");
             // viewId must be numeric; a missing or null value is rejected before any Revit work is
             // queued.
-            if (viewIdArg == null) throw new McpException(-32602, "viewId is required.");
+            if (viewIdArg == null) throw new McpException(McpErrorCodes.InvalidParams, "viewId is required.");
             long viewId = viewIdArg.Value;
 
             return RevitDispatcher.RunAsync(uiapp => {
@@ -59,13 +59,13 @@ namespace ZallaNix.MCP.Tools
                 if (view == null)
                 {
                     // The message names the actual element type found, or says no element exists.
-                    throw new McpException(-32002,
+                    throw new McpException(McpErrorCodes.NotFound,
                         $"viewId {viewId} is not a View (got {doc.GetElement(viewId.MakeElementId())?.GetType().Name ?? "no such element"}).",
                         new JObject { ["kind"] = "NotAView" });
                 }
                 // Templates are rejected before activation is attempted.
                 if (view.IsTemplate)
-                    throw new McpException(-32003, $"View '{view.Name}' is a view template and cannot be made active.",
+                    throw new McpException(McpErrorCodes.StateConflict, $"View '{view.Name}' is a view template and cannot be made active.",
                         new JObject { ["kind"] = "ViewIsTemplate" });
 
                 DocumentTarget.ActivationResult activation;
@@ -80,7 +80,7 @@ namespace ZallaNix.MCP.Tools
                 }
                 catch (Exception ex)
                 {
-                    throw new McpException(-32000,
+                    throw new McpException(McpErrorCodes.ServerError,
                         $"Could not activate view '{view.Name}' ({view.ViewType}): {ex.Message}. " +
                         "Some view kinds (project/system browser, internal views) cannot be made active.",
                         new JObject { ["kind"] = "RevitApiFailed" });
@@ -101,7 +101,7 @@ namespace ZallaNix.MCP.Tools
                 // instead.
                 if (activation == DocumentTarget.ActivationResult.Failed)
                 {
-                    throw new McpException(-32003,
+                    throw new McpException(McpErrorCodes.StateConflict,
                         $"Could not switch to view '{view.Name}': {activationNote}",
                         new JObject { ["kind"] = "DocumentNotActivatable", ["requestedViewId"] = view.Id.GetIdValue() });
                 }

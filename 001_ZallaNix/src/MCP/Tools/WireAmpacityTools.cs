@@ -23,7 +23,7 @@ namespace ZallaNix.MCP.Tools
             // Unlike listing, every ampacity change rejects a null request with -32602 instead of
             // defaulting to an empty object, so the service always receives arguments.
             if (args == null)
-                throw new McpException(-32602, "request is required.");
+                throw new McpException(McpErrorCodes.InvalidParams, "request is required.");
             // The task finishes only after the service call has run on the Revit thread, so
             // callers see its result or its exception.
             return RevitDispatcher.RunAsync(uiapp => WireAmpacityService.EditSizingOptions(uiapp, args));
@@ -35,7 +35,7 @@ namespace ZallaNix.MCP.Tools
         public static Task<JToken> ExecuteAsync(JObject args)
         {
             if (args == null)
-                throw new McpException(-32602, "request is required.");
+                throw new McpException(McpErrorCodes.InvalidParams, "request is required.");
             return RevitDispatcher.RunAsync(uiapp => WireAmpacityService.AddAmpacity(uiapp, args));
         }
     }
@@ -45,7 +45,7 @@ namespace ZallaNix.MCP.Tools
         public static Task<JToken> ExecuteAsync(JObject args)
         {
             if (args == null)
-                throw new McpException(-32602, "request is required.");
+                throw new McpException(McpErrorCodes.InvalidParams, "request is required.");
             return RevitDispatcher.RunAsync(uiapp => WireAmpacityService.EditAmpacity(uiapp, args));
         }
     }
@@ -55,7 +55,7 @@ namespace ZallaNix.MCP.Tools
         public static Task<JToken> ExecuteAsync(JObject args)
         {
             if (args == null)
-                throw new McpException(-32602, "request is required.");
+                throw new McpException(McpErrorCodes.InvalidParams, "request is required.");
             return RevitDispatcher.RunAsync(uiapp => WireAmpacityService.DeleteAmpacity(uiapp, args));
         }
     }
@@ -68,7 +68,7 @@ namespace ZallaNix.MCP.Tools
         public static Task<JToken> ExecuteAsync(JObject args)
         {
             if (args == null)
-                throw new McpException(-32602, "request is required.");
+                throw new McpException(McpErrorCodes.InvalidParams, "request is required.");
             return RevitDispatcher.RunAsync(uiapp => WireAmpacityService.MoveAmpacity(uiapp, args));
         }
     }
@@ -82,7 +82,7 @@ namespace ZallaNix.MCP.Tools
         public static Task<JToken> ExecuteAsync(JObject args)
         {
             if (args == null)
-                throw new McpException(-32602, "request is required.");
+                throw new McpException(McpErrorCodes.InvalidParams, "request is required.");
             return RevitDispatcher.RunAsync(uiapp => WireAmpacityService.SetStandard(uiapp, args));
         }
     }

@@ -40,7 +40,7 @@ namespace ZallaNix.MCP.Tools
             // Called before any workset lookup because a non-workshared document has no workset
             // table to query.
             if (!doc.IsWorkshared)
-                throw new McpException(-32003,
+                throw new McpException(McpErrorCodes.StateConflict,
                     $"'{doc.Title}' is not workshared, so it has no worksets.",
                     new JObject { ["kind"] = "NotWorkshared" });
         }

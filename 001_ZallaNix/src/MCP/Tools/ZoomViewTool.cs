@@ -21,7 +21,7 @@ namespace ZallaNix.MCP.Tools {
         /// rather than carried over.
         /// </summary>
         public static async Task<JToken> ExecuteAsync(JObject args) {
-            if (args == null) throw new McpException(-32602, "request is required.");
+            if (args == null) throw new McpException(McpErrorCodes.InvalidParams, "request is required.");
 
             long? viewId = args.Value<long?>("viewId");
             JObject region = args["region"] as JObject;
@@ -36,13 +36,13 @@ namespace ZallaNix.MCP.Tools {
             // Exactly one mode must be set; fit:false counts as not given, and an empty elementIds
             // list counts as absent.
             if (given != 1)
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     "Pass exactly one of fit:true, region, elementIds or zoomFactor.");
             // A factor of 1 passes this check and zooms nothing; only zero and negatives are
             // rejected.
-            if (factor.HasValue && factor.Value <= 0.0) throw new McpException(-32602,
+            if (factor.HasValue && factor.Value <= 0.0) throw new McpException(McpErrorCodes.InvalidParams,
                     "zoomFactor must be greater than 0 (2 zooms in twice as close, 0.5 zooms out).");
-            if (margin.HasValue && margin.Value < 0.0) throw new McpException(-32602,
+            if (margin.HasValue && margin.Value < 0.0) throw new McpException(McpErrorCodes.InvalidParams,
                     "margin (marginFeet / marginMeters) cannot be negative.");
 
             string openNote = null;
@@ -55,7 +55,7 @@ namespace ZallaNix.MCP.Tools {
                     // Returning false here leaves "opened" false, so the response reports that
                     // this call did not open the window.
                     if (FindOpen(u, v.Id) != null) return false;      // already open: zoom as is
-                    if (v.IsTemplate) throw new McpException(-32003,
+                    if (v.IsTemplate) throw new McpException(McpErrorCodes.StateConflict,
                         "View '" + v.Name + "' is a view template; it has no "
                         + "window to zoom.", new JObject { ["kind"] = "ViewIsTemplate" });
                     DocumentTarget.ActivationResult activation;
@@ -65,14 +65,14 @@ namespace ZallaNix.MCP.Tools {
                             activation = DocumentTarget.ActivateView(uiapp, dd, v, out openNote);
                         }
                     } catch (System.Exception ex) {
-                        throw new McpException(-32000, "Could not open view '" + v.Name
+                        throw new McpException(McpErrorCodes.ServerError, "Could not open view '" + v.Name
                             + "' to zoom it: " + ex.Message,
                             new JObject { ["kind"] = "RevitApiFailed" });
                     }
                     // Activation can finish without an open window, for example when it is still
                     // pending, so the open windows are checked again instead of trusting the
                     // activation result.
-                    if (FindOpen(u, v.Id) == null) throw new McpException(-32003,
+                    if (FindOpen(u, v.Id) == null) throw new McpException(McpErrorCodes.StateConflict,
                         "View '" + v.Name + "' is not open and could not be "
                         + "opened. " + openNote,
                         new JObject { ["kind"] = "ViewNotOpen",
@@ -89,7 +89,7 @@ namespace ZallaNix.MCP.Tools {
                 View view = viewId.HasValue
                     ? ViewToolsShared.RequireView(doc, viewId.Value, "viewId")
                     : (uidoc.ActiveView
-                        ?? throw new McpException(-32003, "No active view; pass viewId.",
+                        ?? throw new McpException(McpErrorCodes.StateConflict, "No active view; pass viewId.",
                             new JObject { ["kind"] = "NoActiveView" }));
 
                 // Resolve the target rectangle (region wins, else elementIds) - computed
@@ -130,7 +130,7 @@ namespace ZallaNix.MCP.Tools {
                             }
                         }
                     }
-                    if (union == null) throw new McpException(-32602,
+                    if (union == null) throw new McpException(McpErrorCodes.InvalidParams,
                         "None of elementIds exists or has a size to zoom to.",
                         new JObject { ["kind"] = "NothingToZoomTo",
                             ["notFoundElementIds"] = TransformHelpers.ToArray(notFound) });
@@ -144,7 +144,7 @@ namespace ZallaNix.MCP.Tools {
                 // The window is checked again because it may have closed between the two
                 // dispatcher passes.
                 UIView uv = FindOpen(uidoc, view.Id);
-                if (uv == null) throw new McpException(-32003,
+                if (uv == null) throw new McpException(McpErrorCodes.StateConflict,
                     "View '" + RoomToolsShared.SafeName(view) + "' is not open (it was closed before it "
                     + "could be zoomed).", new JObject { ["kind"] = "ViewNotOpen" });
 
@@ -154,7 +154,7 @@ namespace ZallaNix.MCP.Tools {
                     else if (factor.HasValue) { uv.Zoom(factor.Value); action = "zoomFactor"; }
                     else { uv.ZoomAndCenterRectangle(min, max); action = region != null ? "region" : "elementIds"; }
                 } catch (System.Exception ex) {
-                    throw new McpException(-32000, "Revit could not zoom view '" + RoomToolsShared.SafeName(view)
+                    throw new McpException(McpErrorCodes.ServerError, "Revit could not zoom view '" + RoomToolsShared.SafeName(view)
                         + "' (" + view.ViewType + "): " + ex.Message,
                         new JObject { ["kind"] = "RevitApiFailed" });
                 }

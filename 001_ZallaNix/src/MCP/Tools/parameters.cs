@@ -36,7 +36,7 @@ namespace ZallaNix.MCP.Tools
                     // groups listed instead of returning an empty parameter list that looks like a
                     // real answer.
                     if (!string.IsNullOrWhiteSpace(groupName) && scope.FindGroup(groupName) == null)
-                        throw new McpException(-32002,
+                        throw new McpException(McpErrorCodes.NotFound,
                             $"No group '{groupName}' in '{scope.FilePath}' — {scope.GroupsForMessage()}.",
                             new JObject { ["kind"] = "SharedParameterGroupNotFound" });
 
@@ -159,7 +159,7 @@ namespace ZallaNix.MCP.Tools
                     // failure surfaces at creation instead.
                     try { readOnly = scope.File.IsReadOnly; } catch { }
                     if (readOnly)
-                        throw new McpException(-32003,
+                        throw new McpException(McpErrorCodes.StateConflict,
                             $"The shared-parameter file '{scope.FilePath}' is read-only, so nothing can be added to it.",
                             new JObject { ["kind"] = "FileReadOnly" });
 
@@ -183,12 +183,12 @@ namespace ZallaNix.MCP.Tools
                         try { group = scope.File.Groups.Create(groupName); }
                         catch (Exception ex)
                         {
-                            throw new McpException(-32000,
+                            throw new McpException(McpErrorCodes.ServerError,
                                 $"Could not create group '{groupName}': {ex.Message}",
                                 new JObject { ["kind"] = "GroupCreateFailed" });
                         }
                         if (group == null)
-                            throw new McpException(-32000,
+                            throw new McpException(McpErrorCodes.ServerError,
                                 $"Revit returned no group for '{groupName}'.",
                                 new JObject { ["kind"] = "RevitReturnedNothing" });
                     }
@@ -292,14 +292,14 @@ namespace ZallaNix.MCP.Tools
                     try { created = group.Definitions.Create(options); }
                     catch (Exception ex)
                     {
-                        throw new McpException(-32000,
+                        throw new McpException(McpErrorCodes.ServerError,
                             $"Revit could not create shared parameter '{name}' in '{groupName}': {ex.Message}",
                             new JObject { ["kind"] = "CreateFailed" });
                     }
                     // Anything other than an ExternalDefinition is treated as no result, since
                     // DefinitionJson and the GUID report need the external form.
                     if (!(created is ExternalDefinition ext))
-                        throw new McpException(-32000,
+                        throw new McpException(McpErrorCodes.ServerError,
                             $"Revit returned no shared-parameter definition for '{name}'.",
                             new JObject { ["kind"] = "RevitReturnedNothing" });
 
