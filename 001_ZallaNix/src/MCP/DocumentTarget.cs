@@ -321,7 +321,7 @@ namespace ZallaNix.MCP
                 if (candidates.Count == 0)
                     throw new McpException(-32001, "No open project document. Open a project first.",
                         new JObject { ["kind"] = "NoProjectDocument" });
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     string.Format("{0} documents are open; specify which with 'document' (title or full path). Call list_documents to see them.", candidates.Count),
                     new JObject { ["kind"] = "DocumentRequired" });
             }
@@ -333,11 +333,11 @@ namespace ZallaNix.MCP
             // Error code -32602 is used for every caller-fixable naming problem; -32001 is kept
             // for the case where nothing is open at all.
             if (matches.Count == 0)
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     "No open (non-linked) document matches '" + want + "'. Call list_documents to see what's open.",
                     new JObject { ["kind"] = "DocumentNotFound" });
             if (matches.Count > 1)
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     string.Format("'{0}' matches {1} open documents. Pass the full file path to disambiguate.", want, matches.Count),
                     new JObject { ["kind"] = "DocumentAmbiguous" });
             return ForDocument(active, matches[0]);
@@ -395,7 +395,7 @@ namespace ZallaNix.MCP
                 // Element ids are not shared between a family and a project, so with a family
                 // active and any project open, the target is never guessed.
                 if (active?.Document != null && active.Document.IsFamilyDocument && projects.Count > 0)
-                    throw new McpException(-32602,
+                    throw new McpException(McpErrorCodes.InvalidParams,
                         string.Format("The active document is the family '{0}', and {1} project(s) are also ", SafeTitle(active.Document), projects.Count)
                         + "open. Pass 'familyDocument' to act on the family, or 'document' to act on a project — element ids differ between the two, so this is not guessed.",
                         new JObject { ["kind"] = "DocumentRequired" });
@@ -407,7 +407,7 @@ namespace ZallaNix.MCP
                     throw new McpException(-32001,
                         "No document is open. Open a project (open_project) or a family (manage_families op open_from_disk) first.",
                         new JObject { ["kind"] = "NoDocument" });
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     string.Format("{0} project document(s) and {1} family document(s) are open; specify which ", projects.Count, families.Count)
                     + "with 'document' (a project's title or full path) or 'familyDocument' (a family document's title, owner-family name, or path). Call list_documents to see them.",
                     new JObject { ["kind"] = "DocumentRequired" });
@@ -424,11 +424,11 @@ namespace ZallaNix.MCP
             }
 
             if (matches.Count == 0)
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     "No open (non-linked) project or family document matches '" + want + "'. Call list_documents to see what's open.",
                     new JObject { ["kind"] = "DocumentNotFound" });
             if (matches.Count > 1)
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     string.Format("'{0}' matches {1} open {2}documents. Pass the full file path to disambiguate.", want, matches.Count, familyMatch ? "family " : ""),
                     new JObject { ["kind"] = "DocumentAmbiguous" });
             return ForDocument(active, matches[0]);
@@ -488,7 +488,7 @@ namespace ZallaNix.MCP
             // The check uses Equals against the active document, not a title match, so two open
             // files with the same title are still told apart.
             if (!(active != null && uidoc?.Document != null && uidoc.Document.Equals(active)))
-                throw new McpException(-32602, toolLabel + " operates on the ACTIVE document (its engine draws into and reads the active view). The target document isn't active — activate it in Revit (or omit 'document' to use the active one), then retry.",
+                throw new McpException(McpErrorCodes.InvalidParams, toolLabel + " operates on the ACTIVE document (its engine draws into and reads the active view). The target document isn't active — activate it in Revit (or omit 'document' to use the active one), then retry.",
                     new JObject { ["kind"] = "DocumentNotActive" });
         }
 
@@ -547,7 +547,7 @@ namespace ZallaNix.MCP
             // never set up as an error.
             if (!alreadyConfigured && !throwIfNotDmProject) return false;
             if (!alreadyConfigured)
-                throw new McpException(-32003,
+                throw new McpException(McpErrorCodes.StateConflict,
                     "'" + doc.Title + "' has never been set up for " + McpServerHost.Product + " (no " + McpServerHost.Product
                     + " command has been run on it), so it has no DorleRa data to read or edit. Ask the "
                     + "user to run any " + McpServerHost.Product + " command on this document in Revit to initialize it, then "
@@ -562,7 +562,7 @@ namespace ZallaNix.MCP
 
             // More than one copy of the project data: which one is current needs the user's decision.
             if (!ProjectDataStorage.Resolve(doc, bAllowPrompt: false))
-                throw new McpException(-32003,
+                throw new McpException(McpErrorCodes.StateConflict,
                     "'" + doc.Title + "' contains more than one copy of its " + McpServerHost.Product
                     + " project data, and which one is current needs a person to decide. Ask the user to run any "
                     + McpServerHost.Product + " command on this document in Revit, which will ask them to"
@@ -614,10 +614,10 @@ namespace ZallaNix.MCP
                 // Unlike Resolve, an empty result uses -32602 with kind FamilyDocumentRequired,
                 // since the caller explicitly asked for a family.
                 if (candidates.Count == 0)
-                    throw new McpException(-32602,
+                    throw new McpException(McpErrorCodes.InvalidParams,
                         "No family document is open. Open one first with manage_families ops open_from_project or open_from_disk.",
                         new JObject { ["kind"] = "FamilyDocumentRequired" });
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     string.Format("{0} family documents are open; specify which with '{1}' (title, family name, or full path). "
                         + "Call list_documents to see them.", candidates.Count, argName),
                     new JObject { ["kind"] = "FamilyDocumentRequired" });
@@ -630,11 +630,11 @@ namespace ZallaNix.MCP
             }
 
             if (matches.Count == 0)
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     "No open family document matches '" + want + "'. Call list_documents to see what's open.",
                     new JObject { ["kind"] = "FamilyDocumentNotFound" });
             if (matches.Count > 1)
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     string.Format("'{0}' matches {1} open family documents. Pass the full file path to disambiguate.", want, matches.Count),
                     new JObject { ["kind"] = "FamilyDocumentAmbiguous" });
             McpUnits.Bind(matches[0]);

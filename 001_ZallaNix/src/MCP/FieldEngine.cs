@@ -185,7 +185,7 @@ namespace ZallaNix.MCP
             JObject aliasMap = AliasMap(fields);
             if (aliasMap != null) data["acceptedAliases"] = aliasMap;
             // -32602 is the JSON-RPC invalid-params code.
-            throw new McpException(-32602,
+            throw new McpException(McpErrorCodes.InvalidParams,
                 "fieldKeys names " + unknown.Count + " key(s) this " + opts.TargetNoun + " has no field for: "
                 + string.Join(", ", unknown.Select(k => "'" + k + "'"))
                 + ". The valid keys are in error.data.validFieldKeys, or call " + opts.DescribeToolName
@@ -297,7 +297,7 @@ namespace ZallaNix.MCP
                 case "complete": return McpDetailLevel.Complete;
                 case "edit": return McpDetailLevel.Edit;
                 default:
-                    throw new McpException(-32602,
+                    throw new McpException(McpErrorCodes.InvalidParams,
                         "Unknown detail '" + detail + "'. Use 'standard' (default), 'complete', or 'edit'.", null);
             }
         }
@@ -315,7 +315,7 @@ namespace ZallaNix.MCP
                 case "compact": return true;
                 case "full": return false;
                 default:
-                    throw new McpException(-32602,
+                    throw new McpException(McpErrorCodes.InvalidParams,
                         "Unknown response '" + response + "'. Use 'compact' (default) or 'full'.", null);
             }
         }
@@ -333,7 +333,7 @@ namespace ZallaNix.MCP
         {
             // A null or empty object is rejected before any key is resolved.
             if (fieldsObj == null || !fieldsObj.Properties().Any())
-                throw new McpException(-32602, "fields must contain at least one { fieldKey: value } entry.", null);
+                throw new McpException(McpErrorCodes.InvalidParams, "fields must contain at least one { fieldKey: value } entry.", null);
 
             // Resolve every key first: unknown/read-only keys all fail loud together,
             // so an agent sees the whole list of problems and the valid-key list in
@@ -374,7 +374,7 @@ namespace ZallaNix.MCP
                     JObject aliasMap = AliasMap(registry);
                     if (aliasMap != null) data["acceptedAliases"] = aliasMap;
                 }
-                throw new McpException(-32602, "One or more fields could not be set.", data);
+                throw new McpException(McpErrorCodes.InvalidParams, "One or more fields could not be set.", data);
             }
 
             JArray applied = new JArray();
@@ -437,7 +437,7 @@ namespace ZallaNix.MCP
             // Phases run one after another, so this throw comes after any earlier phase's setters
             // have already run.
             if (errors.Count > 0)
-                throw new McpException(-32602, "One or more fields could not be set.",
+                throw new McpException(McpErrorCodes.InvalidParams, "One or more fields could not be set.",
                     new JObject { ["kind"] = "SetValidation", ["errors"] = errors });
 
             foreach ((McpField<TVm> field, string matchedLabel, string requested, string input) in planned)

@@ -46,7 +46,7 @@ namespace ZallaNix.MCP
             {
                 var arr = keys as JArray;
                 if (arr == null)
-                    throw new McpException(-32602, "fieldKeys must be an array of field-key strings.");
+                    throw new McpException(McpErrorCodes.InvalidParams, "fieldKeys must be an array of field-key strings.");
                 var list = new List<string>();
                 foreach (JToken t in arr)
                 {
@@ -54,7 +54,7 @@ namespace ZallaNix.MCP
                     // converted, so a caller never matches a key by accident.
                     string key = t != null && t.Type == JTokenType.String ? (string)t : null;
                     if (string.IsNullOrWhiteSpace(key))
-                        throw new McpException(-32602, "fieldKeys contains an entry that is not a field-key string. "
+                        throw new McpException(McpErrorCodes.InvalidParams, "fieldKeys contains an entry that is not a field-key string. "
                             + "Each entry is a `key` from a describe_* payload's `fields`.");
                     list.Add(key.Trim());
                 }
@@ -73,7 +73,7 @@ namespace ZallaNix.MCP
                 case "full": return McpFieldShape.Full;
                 case "lean": return McpFieldShape.Lean;
                 default:
-                    throw new McpException(-32602, "Unknown fieldShape '" + shape + "'. Use 'full' (default) or 'lean'.");
+                    throw new McpException(McpErrorCodes.InvalidParams, "Unknown fieldShape '" + shape + "'. Use 'full' (default) or 'lean'.");
             }
         }
 

@@ -48,7 +48,7 @@ namespace ZallaNix.MCP
             AttachWarnings(data);
             // Error code -32000 goes with a data object giving the kind and status plus any
             // collected warnings.
-            throw new McpException(-32000,
+            throw new McpException(McpErrorCodes.ServerError,
                 string.Format("Revit rolled back '{0}' ({1}) — usually an error it could not resolve (see warnings); nothing was changed.", what, st),
                 data);
         }
@@ -89,7 +89,7 @@ namespace ZallaNix.MCP
                     catch (Exception ex)
                     {
                         try { group.RollBack(); } catch { }
-                        throw new McpException(-32000,
+                        throw new McpException(McpErrorCodes.ServerError,
                             $"{name} failed; nothing was changed (rolled back): {ex.Message}",
                             new JObject { ["kind"] = "RevitApiFailed" });
                     }

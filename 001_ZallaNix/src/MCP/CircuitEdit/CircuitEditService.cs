@@ -157,11 +157,11 @@ namespace ZallaNix.MCP.CircuitEdit
         {
             bool compact = FieldEngine.ParseCompactResponse(response);
             if (edits == null || edits.Count == 0)
-                throw new McpException(-32602, "At least one circuit edit is required.");
+                throw new McpException(McpErrorCodes.InvalidParams, "At least one circuit edit is required.");
             // A full response is limited to a single edit because each one re-describes its
             // circuit in full.
             if (!compact && edits.Count > 1)
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     $"response='full' re-describes each circuit in full, which is {edits.Count} times that here. " +
                     "Use the default compact response and read the result back with describe_circuit.",
                     new JObject { ["kind"] = "ResponseTooLarge" });
@@ -170,7 +170,7 @@ namespace ZallaNix.MCP.CircuitEdit
             if (!recompute)
                 foreach (var e in edits)
                     if (e.Fields == null || !e.Fields.Properties().Any())
-                        throw new McpException(-32602, $"circuitId {e.Id}: fields must contain at least one {{ fieldKey: value }} entry " +
+                        throw new McpException(McpErrorCodes.InvalidParams, $"circuitId {e.Id}: fields must contain at least one {{ fieldKey: value }} entry " +
                             "(or pass recompute:true to refresh the circuit without changing a field).");
 
             var doc = uidoc.Document;
@@ -338,7 +338,7 @@ namespace ZallaNix.MCP.CircuitEdit
         private static void GateBranchOnly(ElectricalSystem es)
         {
             if (Circuit.IsFeeder(es, out var downstream) && downstream != null)
-                throw new McpException(-32010,
+                throw new McpException(McpErrorCodes.ParameterInvalidElementType,
                     $"Circuit {es.Id.GetIdValue()} is a feeder to '{downstream.Name}'. {McpServerHost.Product} edits feeders through the " +
                     $"downstream panel, not the circuit — use {"describe_electrical_panel"} / {"set_electrical_panel"} on panel {downstream.Id.GetIdValue()} ('{downstream.Name}').",
                     new JObject { ["kind"] = "FeederEditViaPanel", ["downstreamPanelId"] = downstream.Id.GetIdValue() });
@@ -455,7 +455,7 @@ namespace ZallaNix.MCP.CircuitEdit
             // Any single invalid key rejects the whole edit before the transaction opens, so a
             // Spare is never left partly changed.
             if (errors.Count > 0)
-                throw new McpException(-32602, "One or more fields could not be set.", new JObject { ["kind"] = "SetValidation", ["errors"] = errors });
+                throw new McpException(McpErrorCodes.InvalidParams, "One or more fields could not be set.", new JObject { ["kind"] = "SetValidation", ["errors"] = errors });
 
             // Apply only after all values have been validated.
             using (var tx = new Transaction(doc, "Set spare circuit"))
@@ -499,7 +499,7 @@ namespace ZallaNix.MCP.CircuitEdit
             var doc = uidoc.Document;
             var panelInstance = es.BaseEquipment;
             if (panelInstance == null)
-                throw new McpException(-32602, $"circuit {es.Id.GetIdValue()} is not connected to a panel, so it has nothing to edit. Assign it to a panel first (edit_circuits ops create / add).", new JObject { ["kind"] = "Unassigned" });
+                throw new McpException(McpErrorCodes.InvalidParams, $"circuit {es.Id.GetIdValue()} is not connected to a panel, so it has nothing to edit. Assign it to a panel first (edit_circuits ops create / add).", new JObject { ["kind"] = "Unassigned" });
 
             var model = new EditCircuitsModel(doc);
             var vm = new EditCircuitsViewModel(model, panelInstance.Id);
@@ -521,7 +521,7 @@ namespace ZallaNix.MCP.CircuitEdit
             // An empty selection after loading means the circuit could not be opened, so this
             // fails instead of describing or editing nothing.
             if (vm.GetSelectedCircuits().Count == 0)
-                throw new McpException(-32000, $"circuit {es.Id.GetIdValue()} could not be loaded for editing.", new JObject { ["kind"] = "EditLoadFailed" });
+                throw new McpException(McpErrorCodes.ServerError, $"circuit {es.Id.GetIdValue()} could not be loaded for editing.", new JObject { ["kind"] = "EditLoadFailed" });
 
             return vm;
         }

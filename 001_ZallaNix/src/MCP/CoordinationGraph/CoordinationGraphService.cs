@@ -66,7 +66,7 @@ namespace ZallaNix.MCP.CoordinationGraph
             {
                 var view = doc.GetElement(viewId.Value.MakeElementId()) as ViewDrafting;
                 if (view == null)
-                    throw new McpException(-32002,
+                    throw new McpException(McpErrorCodes.NotFound,
                         "viewId " + viewId.Value + " is not a drafting view. Coordination graphs are drawn on "
                         + "drafting views only (list_views viewType='DraftingView').",
                         new JObject { ["kind"] = "NotADraftingView" });
@@ -168,7 +168,7 @@ namespace ZallaNix.MCP.CoordinationGraph
                 if (!TimeCurrentCurve.GetGraphInfo(gr.Anchor, gr.View.Id,
                         out var num, out var currentLocation, out var current,
                         out var curTitle, out var curSubtitle, out var curNote))
-                    throw new McpException(-32003,
+                    throw new McpException(McpErrorCodes.StateConflict,
                         "The settings of graph " + gr.GraphNum + " on '" + SafeName(gr.View) + "' could not be read.",
                         new JObject { ["kind"] = "GraphUnreadable" });
 
@@ -243,7 +243,7 @@ namespace ZallaNix.MCP.CoordinationGraph
                     // An empty result with all set is not an error; the reply then lists no
                     // graphs.
                     if (targets.Count == 0 && !all)
-                        throw new McpException(-32003,
+                        throw new McpException(McpErrorCodes.StateConflict,
                             "'" + SafeName(panel ?? (Element)device) + "' (" + id + ") is not on any selective "
                             + "coordination graph. list_coordination_graphs lists the graphs.",
                             new JObject { ["kind"] = "NotOnAnyGraph" });
@@ -308,7 +308,7 @@ namespace ZallaNix.MCP.CoordinationGraph
                     {
                         var e = doc.GetElement(id);
                         if (e != null && !e.IsEditable())
-                            throw new McpException(-32003,
+                            throw new McpException(McpErrorCodes.StateConflict,
                                 "Element " + id.GetIdValue() + " of the graph is owned by another user or grouped, "
                                 + "so the graph was not deleted.",
                                 new JObject { ["kind"] = "NotEditable", ["elementId"] = id.GetIdValue() });
@@ -419,7 +419,7 @@ namespace ZallaNix.MCP.CoordinationGraph
             // so no position could help.
             var available = PanelPositions(fi, out var noneReason);
             if (available.Count == 0)
-                throw new McpException(-32003, where + noneReason,
+                throw new McpException(McpErrorCodes.StateConflict, where + noneReason,
                     new JObject { ["kind"] = "NoUpstreamOcp", ["panelId"] = panelId });
 
             BreakerCurvePosition at;
@@ -642,7 +642,7 @@ namespace ZallaNix.MCP.CoordinationGraph
         {
             var el = doc.GetElement(id.MakeElementId());
             if (el == null)
-                throw new McpException(-32002,
+                throw new McpException(McpErrorCodes.NotFound,
                     "graphId " + id + " not found. list_coordination_graphs lists the graphs; their ids change on every redraw.",
                     new JObject { ["kind"] = "NotFound" });
             return el;
@@ -662,13 +662,13 @@ namespace ZallaNix.MCP.CoordinationGraph
 
             var view = e.Document.GetElement(e.OwnerViewId) as ViewDrafting;
             if (view == null)
-                throw new McpException(-32003,
+                throw new McpException(McpErrorCodes.StateConflict,
                     "Element " + e.Id.GetIdValue() + " is not on a drafting view.",
                     new JObject { ["kind"] = "NotADraftingView" });
 
             var anchor = FindAnchor(view, graphNum);
             if (anchor == null)
-                throw new McpException(-32003,
+                throw new McpException(McpErrorCodes.StateConflict,
                     "Graph " + graphNum + " on '" + SafeName(view) + "' has lost the line that carries its "
                     + "settings (it was deleted in Revit), so it can not be read or redrawn. Delete it and insert it again.",
                     new JObject { ["kind"] = "GraphUnreadable" });
@@ -704,7 +704,7 @@ namespace ZallaNix.MCP.CoordinationGraph
             // DrawGraph returns false when the settings, a panel or device, or the existing graph can not be edited.
             if (!TimeCurrentCurve.DrawGraph(view, location, graphNum, breakerList, title, subtitle, note,
                     false))
-                throw new McpException(-32003,
+                throw new McpException(McpErrorCodes.StateConflict,
                     "The graph could not be drawn: the project's DorleRa settings, a panel or device on "
                     + "it, or the existing graph is owned by another user or grouped. Nothing was changed.",
                     new JObject { ["kind"] = "NotEditable" });
@@ -721,7 +721,7 @@ namespace ZallaNix.MCP.CoordinationGraph
         {
             if (FindAnchor(view, graphNum) != null)
                 return;
-            throw new McpException(-32000,
+            throw new McpException(McpErrorCodes.ServerError,
                 "Graph " + graphNum + " on '" + SafeName(view) + "' did not draw. Nothing was changed.",
                 new JObject { ["kind"] = "NothingDrawn", ["graphNum"] = graphNum });
         }
@@ -762,7 +762,7 @@ namespace ZallaNix.MCP.CoordinationGraph
                     SafeRollback(tg);
                     // Any other exception is wrapped so the caller always gets an McpException
                     // with kind RevitApiFailed. The stack trace is not passed on.
-                    throw new McpException(-32000, groupName + " failed: " + ex.Message,
+                    throw new McpException(McpErrorCodes.ServerError, groupName + " failed: " + ex.Message,
                         new JObject { ["kind"] = "RevitApiFailed" });
                 }
             }

@@ -19,7 +19,7 @@ namespace ZallaNix.MCP.FamilyEdit
                 throw new McpException(McpErrorCodes.InvalidParams, "This is not an open family document.",
                     new JObject { ["kind"] = "NotAFamilyDocument" });
             if (!DocumentTarget.IsDmFamily(famDoc))
-                throw new McpException(-32010, "'" + famDoc.Title + "' carries no DorleRa family data, so it has no DorleRa family-type fields.",
+                throw new McpException(McpErrorCodes.ParameterInvalidElementType, "'" + famDoc.Title + "' carries no DorleRa family data, so it has no DorleRa family-type fields.",
                     new JObject { ["kind"] = "NotADorleRaFamily" });
         }
     }

@@ -254,13 +254,13 @@ namespace ZallaNix.MCP.FamilyEdit
             var compact = FieldEngine.ParseCompactResponse(response);   // bad token = malformed argument, never a full result
             if (edits == null || edits.Count == 0)
             {
-                throw new McpException(-32602, "At least one family-type edit is required.");
+                throw new McpException(McpErrorCodes.InvalidParams, "At least one family-type edit is required.");
             }
             // A full response re-describes every edited type, so full mode is allowed only for a
             // single type; with more than one edit the call is refused before anything is touched.
             if (!compact && edits.Count > 1)
             {
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     $"response='full' re-describes each type in full, which is {edits.Count} times that here. "
                     + "Use the default compact response and read the result back with describe_family_type.",
                     new JObject { ["kind"] = "ResponseTooLarge" });
@@ -271,7 +271,7 @@ namespace ZallaNix.MCP.FamilyEdit
                 // Every entry is checked before any type is looked up or edited, so one empty
                 // field set rejects the whole call with no partial changes.
                 if (e.Value == null || !e.Value.Properties().Any())
-                    throw new McpException(-32602, $"familyType '{e.Key}': fields must contain at least one {{ fieldKey: value }} entry.");
+                    throw new McpException(McpErrorCodes.InvalidParams, $"familyType '{e.Key}': fields must contain at least one {{ fieldKey: value }} entry.");
 
             }
 
@@ -380,7 +380,7 @@ namespace ZallaNix.MCP.FamilyEdit
         {
             if (!EditFamilyModel.HasValidTypes(famDoc))
             {
-                throw new McpException(-32010,
+                throw new McpException(McpErrorCodes.ParameterInvalidElementType,
                     "This family has no valid DorleRa family types to edit.",
                     new JObject { ["kind"] = "NoValidTypes" });
             }
@@ -416,7 +416,7 @@ namespace ZallaNix.MCP.FamilyEdit
             // Reached when a name was given and nothing matched, or when the list is empty.
             if (target == null)
             {
-                throw new McpException(-32602,
+                throw new McpException(McpErrorCodes.InvalidParams,
                     $"Family type '{typeName}' not found. Call describe_family_type with no familyType to use the first type; "
                     + "the open_family_* tools return the available familyTypes.",
                     new JObject { ["kind"] = "FamilyTypeNotFound" });
@@ -430,7 +430,7 @@ namespace ZallaNix.MCP.FamilyEdit
             vm.SelectionChanged();
             if (vm.SelectedFamilyTypes.Count != 1)
             {
-                throw new McpException(-32000,
+                throw new McpException(McpErrorCodes.ServerError,
                     $"Family type '{target.type?.Name}' could not be loaded for editing.",
                     new JObject { ["kind"] = "EditLoadFailed" });
             }

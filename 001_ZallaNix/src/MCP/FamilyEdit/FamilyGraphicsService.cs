@@ -219,7 +219,7 @@ namespace ZallaNix.MCP.FamilyEdit
         public static JObject ListTypes(Document famDoc, string typeName, string slotKey, string graphic)
         {
             // An empty reference is rejected here, before the model is loaded.
-            if (string.IsNullOrWhiteSpace(graphic)) throw new McpException(-32602, "graphic is required (a graphic/label or file — see list_single_line_graphics).", null);
+            if (string.IsNullOrWhiteSpace(graphic)) throw new McpException(McpErrorCodes.InvalidParams, "graphic is required (a graphic/label or file — see list_single_line_graphics).", null);
             EditFamilyModel model = new EditFamilyModel(famDoc);
             DMElementInfo info = ElementInfo.GetFamilyInfo(famDoc.OwnerFamily);
             int ix = ResolveTypeIndex(famDoc, info, typeName, out _);
@@ -238,7 +238,7 @@ namespace ZallaNix.MCP.FamilyEdit
 
         public static JObject Set(Document famDoc, string typeName, string slotKey, string graphic, string type)
         {
-            if (string.IsNullOrWhiteSpace(graphic)) throw new McpException(-32602, "graphic is required (see list_single_line_graphics).", null);
+            if (string.IsNullOrWhiteSpace(graphic)) throw new McpException(McpErrorCodes.InvalidParams, "graphic is required (see list_single_line_graphics).", null);
             // These caches are scoped to this call, so the cached state is dropped once the set is
             // done.
             using (new DMUtil.WorkeshareCaches())
@@ -267,7 +267,7 @@ namespace ZallaNix.MCP.FamilyEdit
             {
                 var match = types.FirstOrDefault(t => string.Equals(t, type, StringComparison.OrdinalIgnoreCase));
                 if (match == null)
-                    throw new McpException(-32602, $"'{type}' is not a valid type for graphic '{gFamily}'.",
+                    throw new McpException(McpErrorCodes.InvalidParams, $"'{type}' is not a valid type for graphic '{gFamily}'.",
                         new JObject { ["kind"] = "BadType", ["types"] = new JArray(types.ToArray()) });
                 // The stored type uses the case from the list, so a request for "abc" stores "ABC"
                 // when that is the listed entry.
@@ -297,7 +297,7 @@ namespace ZallaNix.MCP.FamilyEdit
                     // McpExceptions keep their own code and kind; any other error becomes -32000
                     // with kind RevitApiFailed.
                     if (ex is McpException) throw;
-                    throw new McpException(-32000, "Set family single-line graphics failed: " + ex.Message, new JObject { ["kind"] = "RevitApiFailed" });
+                    throw new McpException(McpErrorCodes.ServerError, "Set family single-line graphics failed: " + ex.Message, new JObject { ["kind"] = "RevitApiFailed" });
                 }
             }
 
@@ -411,7 +411,7 @@ namespace ZallaNix.MCP.FamilyEdit
                 // different groups) throw GraphicAmbiguous, and the caller must pass the file
                 // instead.
                 if (byG.Count == 1) return (byG[0].Graphic, byG[0].File, byG[0].Group);
-                if (byG.Count > 1) throw new McpException(-32602, $"graphic name '{gref}' exists in {byG.Count} groups; pass the graphic's file to disambiguate.", new JObject { ["kind"] = "GraphicAmbiguous" });
+                if (byG.Count > 1) throw new McpException(McpErrorCodes.InvalidParams, $"graphic name '{gref}' exists in {byG.Count} groups; pass the graphic's file to disambiguate.", new JObject { ["kind"] = "GraphicAmbiguous" });
                 // Feeder slots then fall back to the label map by label and then by file, and the
                 // result goes in the catch-all group.
                 var labels = slot.LabelToFamily(model);
@@ -434,7 +434,7 @@ namespace ZallaNix.MCP.FamilyEdit
                 // passed as its file. No fallthrough to labels.
                 var byGraphic = model.oneLineOneLines.Where(x => string.Equals(x.Name, gref, StringComparison.OrdinalIgnoreCase)).ToList();
                 if (byGraphic.Count == 1) return (byGraphic[0].Name, byGraphic[0].File, groupName.TryGetValue(byGraphic[0].GroupId, out var gn2) ? gn2 : "Unknown");
-                if (byGraphic.Count > 1) throw new McpException(-32602, $"graphic name '{gref}' exists in {byGraphic.Count} groups; pass the graphic's file to disambiguate.", new JObject { ["kind"] = "GraphicAmbiguous" });
+                if (byGraphic.Count > 1) throw new McpException(McpErrorCodes.InvalidParams, $"graphic name '{gref}' exists in {byGraphic.Count} groups; pass the graphic's file to disambiguate.", new JObject { ["kind"] = "GraphicAmbiguous" });
             }
             else
             {
@@ -445,15 +445,15 @@ namespace ZallaNix.MCP.FamilyEdit
             }
             // Reached when nothing matched in any branch, including a grouped slot whose name
             // matched nothing.
-            throw new McpException(-32602, "no graphic '" + gref + "' for slot '" + slot.Key + "'. Call list_single_line_graphics to see valid graphics.", new JObject { ["kind"] = "GraphicNotFound" });
+            throw new McpException(McpErrorCodes.InvalidParams, "no graphic '" + gref + "' for slot '" + slot.Key + "'. Call list_single_line_graphics to see valid graphics.", new JObject { ["kind"] = "GraphicNotFound" });
         }
 
         private static Slot ResolveSlot(string slotKey, Cls cls)
         {
             var s = Slots.FirstOrDefault(x => string.Equals(x.Key, slotKey, StringComparison.OrdinalIgnoreCase));
-            if (s == null) throw new McpException(-32602, "Unknown slot '" + slotKey + "'. Valid slots for this family type: " + string.Join(", ", ApplicableKeys(cls)) + ".",
+            if (s == null) throw new McpException(McpErrorCodes.InvalidParams, "Unknown slot '" + slotKey + "'. Valid slots for this family type: " + string.Join(", ", ApplicableKeys(cls)) + ".",
                 new JObject { ["kind"] = "BadSlot", ["slots"] = new JArray(ApplicableKeys(cls).ToArray()) });
-            if (!s.Applies(cls)) throw new McpException(-32602, "slot '" + slotKey + "' does not apply to this family type's device classification. Applicable slots: " + string.Join(", ", ApplicableKeys(cls)) + ".",
+            if (!s.Applies(cls)) throw new McpException(McpErrorCodes.InvalidParams, "slot '" + slotKey + "' does not apply to this family type's device classification. Applicable slots: " + string.Join(", ", ApplicableKeys(cls)) + ".",
                 new JObject { ["kind"] = "SlotNotApplicable", ["slots"] = new JArray(ApplicableKeys(cls).ToArray()) });
             return s;
         }
@@ -471,12 +471,12 @@ namespace ZallaNix.MCP.FamilyEdit
                 if (string.IsNullOrWhiteSpace(typeName)) { ft = t; break; }
                 if (string.Equals(t.Name, typeName, StringComparison.OrdinalIgnoreCase)) { ft = t; break; }
             }
-            if (ft == null) throw new McpException(-32602, "Family type '" + typeName + "' not found. Omit familyType to use the first type.", new JObject { ["kind"] = "FamilyTypeNotFound" });
+            if (ft == null) throw new McpException(McpErrorCodes.InvalidParams, "Family type '" + typeName + "' not found. Omit familyType to use the first type.", new JObject { ["kind"] = "FamilyTypeNotFound" });
             resolvedName = ft.Name;
             // Each family type needs a stored index under its type-name key. A missing or negative
             // index means the type has not been set up for the product.
             if (!info.TryGetInt(DMFamily.TypeName(ft.Name), out int ix) || ix < 0)
-                throw new McpException(-32000, "Family type '" + ft.Name + "' is not initialized for " + McpServerHost.Product + ".", new JObject { ["kind"] = "DorleRaNotInitialized" });
+                throw new McpException(McpErrorCodes.ServerError, "Family type '" + ft.Name + "' is not initialized for " + McpServerHost.Product + ".", new JObject { ["kind"] = "DorleRaNotInitialized" });
             return ix;
         }
 

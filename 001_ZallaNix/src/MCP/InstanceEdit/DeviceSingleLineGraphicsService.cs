@@ -232,7 +232,7 @@ namespace ZallaNix.MCP.InstanceEdit
                     // An McpException passes through unchanged; every other exception is wrapped
                     // with kind "RevitApiFailed" and the underlying message.
                     if (ex is McpException) throw;
-                    throw new McpException(-32000,
+                    throw new McpException(McpErrorCodes.ServerError,
                         "Set single-line graphics failed: " + ex.Message,
                         new JObject { ["kind"] = "RevitApiFailed" });
                 }

@@ -201,12 +201,12 @@ namespace ZallaNix.MCP.InstanceEdit
             bool compact = FieldEngine.ParseCompactResponse(response);
             int edit_count = edits?.Count ?? 0;
             if (edit_count == 0)
-                throw new McpException(-32602, "At least one device edit is required.", null);
+                throw new McpException(McpErrorCodes.InvalidParams, "At least one device edit is required.", null);
 
             // A full response re-describes every device, so it is allowed only for a single edit
             // to keep the result size bounded.
             if (!compact && edit_count > 1)
-                throw new McpException(-32602, $"response='full' re-describes each device in full, which is {edit_count} times that here. " +
+                throw new McpException(McpErrorCodes.InvalidParams, $"response='full' re-describes each device in full, which is {edit_count} times that here. " +
                     "Use the default compact response and read the result back with describe_instance.",
                     new JObject { ["kind"] = "ResponseTooLarge" });
 
@@ -216,7 +216,7 @@ namespace ZallaNix.MCP.InstanceEdit
                 foreach (var e in edits)
                 {
                     if (e.Fields == null || !e.Fields.Properties().Any())
-                        throw new McpException(-32602, $"instanceId {e.Id}: fields must contain at least one {{ fieldKey: value }} entry " +
+                        throw new McpException(McpErrorCodes.InvalidParams, $"instanceId {e.Id}: fields must contain at least one {{ fieldKey: value }} entry " +
                             "(or pass recompute:true to refresh the device's circuits without changing a field).", null);
                 }
             }
@@ -372,16 +372,16 @@ namespace ZallaNix.MCP.InstanceEdit
         {
             var element = doc.GetElement(DmExtensions.MakeElementId(instanceId));
             if (element == null)
-                throw new McpException(-32002, $"instanceId {instanceId} not found.",
+                throw new McpException(McpErrorCodes.NotFound, $"instanceId {instanceId} not found.",
                     new JObject { ["kind"] = "NotFound" });
             var fi = DMUtil.GetFamilyInstanceFromElement(element);
             if (fi == null)
-                throw new McpException(-32002, $"instanceId {instanceId} ('{element.Name}') is not a family instance.",
+                throw new McpException(McpErrorCodes.NotFound, $"instanceId {instanceId} ('{element.Name}') is not a family instance.",
                     new JObject { ["kind"] = "NotAFamilyInstance" });
             // Panels, FACPs and transformers are refused with the panel tool's name, so a caller
             // is pointed to the right tool.
             if (DistributionEquipment.IsPanel(fi))
-                throw new McpException(-32010,
+                throw new McpException(McpErrorCodes.ParameterInvalidElementType,
                     $"Device {fi.Id.GetIdValue()} ('{fi.Name}') is distribution equipment (a panel / FACP / transformer). "
                     + "Edit it with describe_electrical_panel / set_electrical_panel, not describe_instance / set_instance.",
                     new JObject { ["kind"] = "UseDescribePanel", ["panelId"] = fi.Id.GetIdValue() });
@@ -405,7 +405,7 @@ namespace ZallaNix.MCP.InstanceEdit
             // An empty selection means the editor could not load this device, and any field read
             // or write would have nothing to act on.
             if (vm.SelectedDevices.Count == 0)
-                throw new McpException(-32000, $"device {fi.Id.GetIdValue()} could not be loaded for editing.",
+                throw new McpException(McpErrorCodes.ServerError, $"device {fi.Id.GetIdValue()} could not be loaded for editing.",
                     new JObject { ["kind"] = "EditLoadFailed" });
 
             return vm;

@@ -55,7 +55,7 @@ namespace ZallaNix.MCP.OneLineGeneration
                 locationAssumed = locationOrNull == null && dryRun;
                 if (locationAssumed) locationOrNull = XYZ.Zero; // dry-run only estimates the size
                 if (locationOrNull == null)
-                    throw new McpException(-32602,
+                    throw new McpException(McpErrorCodes.InvalidParams,
                         "Panel '" + fiPanel.Name + "' is not yet inserted on drafting view '" + view.Name +
                         "', so a 'location' (where to place it) is required.", new JObject { ["kind"] = "LocationRequired" });
                 pInsertion = locationOrNull;
@@ -135,7 +135,7 @@ namespace ZallaNix.MCP.OneLineGeneration
                     if (!ok)
                     {
                         tg.RollBack();
-                        throw new McpException(-32000, "One-line/riser generation was canceled.",
+                        throw new McpException(McpErrorCodes.ServerError, "One-line/riser generation was canceled.",
                             new JObject { ["kind"] = "GenerationCanceled" });
                     }
 
@@ -180,7 +180,7 @@ namespace ZallaNix.MCP.OneLineGeneration
                 catch (Exception e)
                 {
                     SafeRollback(tg);
-                    throw new McpException(-32000,
+                    throw new McpException(McpErrorCodes.ServerError,
                         (oneLine ? "Generate one-line failed: " : "Generate riser failed: ") + e.Message,
                         new JObject { ["kind"] = "RevitApiFailed" });
                 }
@@ -359,7 +359,7 @@ namespace ZallaNix.MCP.OneLineGeneration
             // replacing the first.
             FamilyInstance existing = OneLineDiagram.DeviceFromModel(fiModel, view.Id);
             if (existing != null && existing.IsValidObject)
-                throw new McpException(-32003,
+                throw new McpException(McpErrorCodes.StateConflict,
                     "'" + fiModel.Name + "' is already inserted on drafting view '" + view.Name + "'; it cannot be inserted again. Delete the existing symbol first.",
                     new JObject { ["kind"] = "AlreadyInserted", ["existingSymbolId"] = existing.Id.GetIdValue() });
 
@@ -385,7 +385,7 @@ namespace ZallaNix.MCP.OneLineGeneration
                     if (fiNew == null || !fiNew.IsValidObject)
                     {
                         tg.RollBack();
-                        throw new McpException(-32000,
+                        throw new McpException(McpErrorCodes.ServerError,
                             "Failed to place one-line graphic '" + graphicName + "' (file '" + file + "', type '" + type + "').",
                             new JObject { ["kind"] = "InsertFailed" });
                     }
@@ -417,7 +417,7 @@ namespace ZallaNix.MCP.OneLineGeneration
                 catch (Exception e)
                 {
                     SafeRollback(tg);
-                    throw new McpException(-32000, "Insert link failed: " + e.Message,
+                    throw new McpException(McpErrorCodes.ServerError, "Insert link failed: " + e.Message,
                         new JObject { ["kind"] = "RevitApiFailed" });
                 }
             }
@@ -450,11 +450,11 @@ namespace ZallaNix.MCP.OneLineGeneration
                     var byName = graphics.Where(g => Eq(g.name, graphicRef)).ToList();
                     if (byName.Count == 1) { var g = byName[0]; graphicName = g.name; file = g.file; groupId = g.groupId; }
                     else if (byName.Count > 1)
-                        throw new McpException(-32602,
+                        throw new McpException(McpErrorCodes.InvalidParams,
                             string.Format("graphic name '{0}' matches {1} graphics; pass the graphic's file to disambiguate.", graphicRef, byName.Count),
                             new JObject { ["kind"] = "GraphicAmbiguous" });
                     else
-                        throw new McpException(-32602,
+                        throw new McpException(McpErrorCodes.InvalidParams,
                             "no one-line graphic '" + graphicRef + "' is available for this element. Call list_single_line_graphics to see valid graphics.",
                             new JObject { ["kind"] = "GraphicNotFound" });
                 }
@@ -469,7 +469,7 @@ namespace ZallaNix.MCP.OneLineGeneration
                 string defaultType;
                 DistributionEquipment.GetOneLineGraphicType(fiModel, downstreamPanelCount, gSettings, out file, out defaultType);
                 if (string.IsNullOrEmpty(file))
-                    throw new McpException(-32602,
+                    throw new McpException(McpErrorCodes.InvalidParams,
                         "No default one-line graphic is configured for this element; pass 'graphic' explicitly (see list_single_line_graphics).",
                         new JObject { ["kind"] = "GraphicRequired" });
                 var g = graphics.FirstOrDefault(x => Eq(x.file, file));
@@ -499,7 +499,7 @@ namespace ZallaNix.MCP.OneLineGeneration
                 // returned.
                 string t = types.FirstOrDefault(x => Eq(x, typeRef));
                 if (t == null)
-                    throw new McpException(-32602,
+                    throw new McpException(McpErrorCodes.InvalidParams,
                         "'" + typeRef + "' is not a valid type for graphic '" + graphicName + "'.",
                         new JObject { ["kind"] = "BadType", ["types"] = new JArray(types.ToArray()) });
                 chosenType = t;

@@ -367,11 +367,11 @@ namespace ZallaNix.MCP.PanelEdit
         {
             Element e = doc.GetElement(panelId.MakeElementId());
             if (e == null)
-                throw new McpException(-32002, $"panelId {panelId} not found.",
+                throw new McpException(McpErrorCodes.NotFound, $"panelId {panelId} not found.",
                     new JObject { ["kind"] = "NotFound" });
             var fi = e as FamilyInstance;
             if (fi == null || !DistributionEquipment.IsPanel(fi))
-                throw new McpException(-32002,
+                throw new McpException(McpErrorCodes.NotFound,
                     $"panelId {panelId} ('{e.Name}') is not a panel / distribution equipment managed by {McpServerHost.Product}.",
                     new JObject { ["kind"] = "NotAPanel" });
             return fi;
@@ -385,7 +385,7 @@ namespace ZallaNix.MCP.PanelEdit
             // refused before any field is read or written.
             vm.SelectPanels(new List<ElementId> { panelId.MakeElementId() });
             if (vm.SelectedPanels.Count == 0)
-                throw new McpException(-32000, $"panelId {panelId} could not be loaded for editing.",
+                throw new McpException(McpErrorCodes.ServerError, $"panelId {panelId} could not be loaded for editing.",
                     new JObject { ["kind"] = "EditLoadFailed" });
             return vm;
         }

@@ -95,9 +95,9 @@ namespace ZallaNix.MCP.PanelEdit
                     if (byName.Count == 1)
                         return (byName[0].Name, byName[0].File, groupsById[byName[0].GroupId]);
                     if (byName.Count > 1)
-                        throw new McpException(-32602, $"graphic name '{gref}' exists in {byName.Count} groups; pass the graphic's file to disambiguate (see list_single_line_graphics).",
+                        throw new McpException(McpErrorCodes.InvalidParams, $"graphic name '{gref}' exists in {byName.Count} groups; pass the graphic's file to disambiguate (see list_single_line_graphics).",
                             new JObject { ["kind"] = "GraphicAmbiguous" });
-                    throw new McpException(-32602, $"no equipment graphic '{gref}'. Call list_single_line_graphics to see valid graphics.",
+                    throw new McpException(McpErrorCodes.InvalidParams, $"no equipment graphic '{gref}'. Call list_single_line_graphics to see valid graphics.",
                         new JObject { ["kind"] = "GraphicNotFound" });
                 },
                 Types = (file, doc) => EquipmentGraphics.TypeList(file, doc),
@@ -203,7 +203,7 @@ namespace ZallaNix.MCP.PanelEdit
             // Whitespace-only input is rejected before the model is built, so no resolve work is
             // done on empty input.
             if (string.IsNullOrWhiteSpace(graphic))
-                throw new McpException(-32602, "graphic is required (a graphic/label or file — see list_single_line_graphics).", null);
+                throw new McpException(McpErrorCodes.InvalidParams, "graphic is required (a graphic/label or file — see list_single_line_graphics).", null);
             var model = new UIForm.PanelEditModel(uidoc);
             var (label, file, _) = slot.Resolve(model, panel, graphic);
             var types = new JArray();
@@ -218,7 +218,7 @@ namespace ZallaNix.MCP.PanelEdit
         {
             var slot = ResolveSlot(slotKey);
             if (string.IsNullOrWhiteSpace(graphic))
-                throw new McpException(-32602, "graphic is required (see list_single_line_graphics).", null);
+                throw new McpException(McpErrorCodes.InvalidParams, "graphic is required (see list_single_line_graphics).", null);
             Document doc = uidoc.Document;
 
             // These cache scopes cover model construction, resolving, type lookup, the write and
@@ -247,7 +247,7 @@ namespace ZallaNix.MCP.PanelEdit
                     // from the type list, not from the caller.
                     string match = types.FirstOrDefault(t => string.Equals(t, type, StringComparison.OrdinalIgnoreCase));
                     if (match == null)
-                        throw new McpException(-32602, $"'{type}' is not a valid type for graphic '{label}'.",
+                        throw new McpException(McpErrorCodes.InvalidParams, $"'{type}' is not a valid type for graphic '{label}'.",
                             new JObject { ["kind"] = "BadType", ["types"] = new JArray(types.ToArray()) });
                     type = match;
                 }
@@ -276,7 +276,7 @@ namespace ZallaNix.MCP.PanelEdit
                         // wrapped as -32000 with kind RevitApiFailed, so the caller always gets an
                         // McpException.
                         if (ex is McpException) throw;
-                        throw new McpException(-32000, "Set single-line graphics failed: " + ex.Message,
+                        throw new McpException(McpErrorCodes.ServerError, "Set single-line graphics failed: " + ex.Message,
                             new JObject { ["kind"] = "RevitApiFailed" });
                     }
                 }
@@ -411,9 +411,9 @@ namespace ZallaNix.MCP.PanelEdit
             if (byName.Count == 1)
                 return (byName[0].Name, byName[0].File, GroupFor(groupNameForFamily, byName[0].File));
             if (byName.Count > 1)
-                throw new McpException(-32602, $"graphic name '{gref}' exists in {byName.Count} groups; pass the graphic's file to disambiguate (see list_single_line_graphics).",
+                throw new McpException(McpErrorCodes.InvalidParams, $"graphic name '{gref}' exists in {byName.Count} groups; pass the graphic's file to disambiguate (see list_single_line_graphics).",
                     new JObject { ["kind"] = "GraphicAmbiguous" });
-            throw new McpException(-32602, $"no graphic '{gref}' for slot '{slotKey}'. Call list_single_line_graphics to see valid graphics.",
+            throw new McpException(McpErrorCodes.InvalidParams, $"no graphic '{gref}' for slot '{slotKey}'. Call list_single_line_graphics to see valid graphics.",
                 new JObject { ["kind"] = "GraphicNotFound" });
         }
 
@@ -438,7 +438,7 @@ namespace ZallaNix.MCP.PanelEdit
                 return (byLabel, labelToFamily.TryGetValue(byLabel, out string f) ? f : byLabel, null);
             if (familyToLabel.TryGetValue(gref, out string lbl))
                 return (lbl, gref, null);
-            throw new McpException(-32602, $"no graphic '{gref}' for slot '{slotKey}'. Call list_single_line_graphics to see valid graphics.",
+            throw new McpException(McpErrorCodes.InvalidParams, $"no graphic '{gref}' for slot '{slotKey}'. Call list_single_line_graphics to see valid graphics.",
                 new JObject { ["kind"] = "GraphicNotFound" });
         }
 
@@ -462,7 +462,7 @@ namespace ZallaNix.MCP.PanelEdit
             // key, which is what the responses echo back.
             var slot = Slots.FirstOrDefault(s => string.Equals(s.Key, slotKey, StringComparison.OrdinalIgnoreCase));
             if (slot == null)
-                throw new McpException(-32602, $"Unknown slot '{slotKey}'. Valid slots: {string.Join(", ", SlotKeys)}.",
+                throw new McpException(McpErrorCodes.InvalidParams, $"Unknown slot '{slotKey}'. Valid slots: {string.Join(", ", SlotKeys)}.",
                     new JObject { ["kind"] = "BadSlot", ["slots"] = new JArray(SlotKeys.ToArray()) });
             return slot;
         }
