@@ -25,8 +25,8 @@ namespace ZallaNix.MCP.Tools
         {
             long elementId = ((JToken)args)?.Value<long?>("elementId")
                 ?? throw new McpException(JsonRpc.InvalidParams, "elementId is required.", null);
-            long? linkInstanceId = ((JToken)args).Value<long?>("linkInstanceId");
-            bool verticalOnly = ((JToken)args).Value<bool?>("verticalOnly") ?? false;
+            long? linkInstanceId = args.Value<long?>("linkInstanceId");
+            bool verticalOnly = args.Value<bool?>("verticalOnly") ?? false;
             XYZ nearPoint = ArgParse.ReadPoint(args["nearPoint"] as JObject, "nearPoint", false, 0, false);
             double? maxDistance = McpUnits.ReadLength(args["maxDistance"], "maxDistance");
             return RevitDispatcher.RunAsync(uiapp =>

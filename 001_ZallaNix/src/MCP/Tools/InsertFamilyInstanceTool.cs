@@ -80,14 +80,14 @@ namespace ZallaNix.MCP.Tools
             if (args == null) throw new McpException(InvalidParams, "request is required.");
 
             // An absent or null symbolId reads as null and is rejected here.
-            long? symbolIdV = ((JToken)args).Value<long?>("symbolId");
+            long? symbolIdV = args.Value<long?>("symbolId");
             if (!symbolIdV.HasValue)
                 throw new McpException(InvalidParams, "symbolId is required.");
             long symbolId = symbolIdV.GetValueOrDefault();
             XYZ point = ArgParse.ReadPoint(args["location"] as JObject, "location");
             if (doc.IsFamilyDocument)
                 return InsertIntoFamily(doc, args, symbolId, point, guard, warnings, out placement);
-            long? levelIdV = ((JToken)args).Value<long?>("levelId");
+            long? levelIdV = args.Value<long?>("levelId");
             if (!levelIdV.HasValue)
                 throw new McpException(InvalidParams, "levelId is required.");
             long levelId = levelIdV.GetValueOrDefault();
@@ -97,21 +97,21 @@ namespace ZallaNix.MCP.Tools
                 throw new McpException(InvalidParams,
                     "viewId applies only when placing into a FAMILY document (familyDocument). In a project a family is placed by level and host, not into a view; omit viewId.",
                     new JObject { ["kind"] = "ArgumentNotApplicable", ["argument"] = "viewId" });
-            long? hostIdV = ((JToken)args).Value<long?>("hostElementId");
-            long? linkIdV = ((JToken)args).Value<long?>("hostLinkInstanceId");
-            string faceHint = NormalizeFaceHint(((JToken)args).Value<string>("hostFaceHint"));
+            long? hostIdV = args.Value<long?>("hostElementId");
+            long? linkIdV = args.Value<long?>("hostLinkInstanceId");
+            string faceHint = NormalizeFaceHint(args.Value<string>("hostFaceHint"));
             // The exact face, by its stable reference (from get_face_references). It carries its
             // own host (and its own link), so it counts as a host selector below.
-            string faceId = ((JToken)args).Value<string>("hostFaceId");
+            string faceId = args.Value<string>("hostFaceId");
             // A blank faceId counts as not given, so it does not act as a host selector.
             if (string.IsNullOrWhiteSpace(faceId))
                 faceId = null;
             // Only an explicit true makes a host mismatch an error. An absent value, null or false
             // leaves it as a warning.
-            bool requireHostV = ((JToken)args).Value<bool?>("requireHostElementId") == true;
+            bool requireHostV = args.Value<bool?>("requireHostElementId") == true;
             ArgParse.RejectUnitlessAngle(args, "rotationZ", "rotationZDegrees", "rotationZRadians");
             double? rotationZRad = ArgParse.ReadAngleRadians(args, "rotationZDegrees", "rotationZRadians");
-            long? phaseId = ((JToken)args).Value<long?>("phaseId");
+            long? phaseId = args.Value<long?>("phaseId");
             double? heightAboveLevel = ArgParse.ReadNamedLength(args, "heightAboveLevel");
             JArray parameters = args["parameters"] as JArray;
             XYZ hostingNormal = null;
@@ -521,8 +521,8 @@ namespace ZallaNix.MCP.Tools
                         // A scalar `"parameters": [1]` is nothing, not an exception.
                         if (!(tok is JObject spec))
                             continue;
-                        string pname = ((JToken)spec).Value<string>("name");
-                        string pvalue = ((JToken)spec).Value<string>("value");
+                        string pname = spec.Value<string>("name");
+                        string pvalue = spec.Value<string>("value");
                         if (string.IsNullOrEmpty(pname))
                             continue;
                         JObject result = ApplyParameter(fi, pname, pvalue, warnings);
@@ -628,7 +628,7 @@ namespace ZallaNix.MCP.Tools
             ArgParse.RejectUnitlessAngle(args, "rotationZ", "rotationZDegrees", "rotationZRadians");
             double? rotationZRad = ArgParse.ReadAngleRadians(args, "rotationZDegrees", "rotationZRadians");
             JArray parameters = args["parameters"] as JArray;
-            long? viewIdV = ((JToken)args).Value<long?>("viewId");
+            long? viewIdV = args.Value<long?>("viewId");
 
             FamilySymbol sym = doc.GetElement(symbolId.MakeElementId()) as FamilySymbol;
             if (sym == null)
@@ -706,8 +706,8 @@ namespace ZallaNix.MCP.Tools
                     foreach (JToken tok in parameters)
                     {
                         if (!(tok is JObject spec)) continue;
-                        string pname = ((JToken)spec).Value<string>("name");
-                        string pvalue = ((JToken)spec).Value<string>("value");
+                        string pname = spec.Value<string>("name");
+                        string pvalue = spec.Value<string>("value");
                         if (string.IsNullOrEmpty(pname)) continue;
                         JObject result = ApplyParameter(fi, pname, pvalue, warnings);
                         if (result != null) applied.Add(result);

@@ -24,12 +24,12 @@ namespace ZallaNix.MCP.Tools
         {
             if (args == null) throw new McpException(McpErrors.InvalidParams, "request is required.");
             var circuitIds = args["circuitIds"] != null ? ArgParse.ReadIdList(args["circuitIds"]) : new List<long>();
-            var viewId = ((JToken)args).Value<long?>("viewId");
-            var deviceId = ((JToken)args).Value<long?>("deviceId");
+            var viewId = args.Value<long?>("viewId");
+            var deviceId = args.Value<long?>("deviceId");
             if (circuitIds.Count == 0 && !viewId.HasValue && !deviceId.HasValue)
                 throw new McpException(McpErrors.InvalidParams, "Pass at least one of circuitIds, viewId or deviceId (they combine).");
 
-            var detail = (((JToken)args).Value<string>("detail") ?? "summary").Trim().ToLowerInvariant();
+            var detail = (args.Value<string>("detail") ?? "summary").Trim().ToLowerInvariant();
             if (detail != "summary" && detail != "complete")
                 throw new McpException(McpErrors.InvalidParams, $"Unknown detail '{detail}'. Use 'summary' (default) or 'complete'.");
 

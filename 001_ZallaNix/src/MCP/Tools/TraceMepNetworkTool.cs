@@ -122,21 +122,21 @@ namespace ZallaNix.MCP.Tools
         public static Task<JToken> ExecuteAsync(JObject args)
         {
             if (args == null) throw new McpException(McpErrorCode.InvalidParams, "request is required.");
-            long? startIdRaw = ((JToken)args).Value<long?>("startElementId");
+            long? startIdRaw = args.Value<long?>("startElementId");
             if (!startIdRaw.HasValue) throw new McpException(McpErrorCode.InvalidParams, "startElementId is required.");
             long startId = startIdRaw.GetValueOrDefault();
-            string direction = (((JToken)args).Value<string>("direction") ?? "all").Trim().ToLowerInvariant();
+            string direction = (args.Value<string>("direction") ?? "all").Trim().ToLowerInvariant();
             if (direction != "all" && direction != "downstream" && direction != "upstream")
                 throw new McpException(McpErrorCode.InvalidParams, "direction must be 'all', 'downstream' or 'upstream'.");
             HashSet<long> exclude = new HashSet<long>(ArgParse.ReadIdList(args["excludeElementIds"]));
             if (exclude.Contains(startId)) throw new McpException(McpErrorCode.InvalidParams, "startElementId is in excludeElementIds.");
-            long? toId = ((JToken)args).Value<long?>("toElementId");
-            bool throughEquipment = ((JToken)args).Value<bool?>("throughEquipment").GetValueOrDefault();
-            int maxElements = ((JToken)args).Value<int?>("maxElements").GetValueOrDefault(5000);
+            long? toId = args.Value<long?>("toElementId");
+            bool throughEquipment = args.Value<bool?>("throughEquipment").GetValueOrDefault();
+            int maxElements = args.Value<int?>("maxElements").GetValueOrDefault(5000);
             if (maxElements < 1) throw new McpException(McpErrorCode.InvalidParams, "maxElements must be at least 1.");
             int maxResults = ArgParse.ReadMaxResults(args, 200);
-            long? systemId = ((JToken)args).Value<long?>("systemId");
-            long? linkInstanceId = ((JToken)args).Value<long?>("linkInstanceId");
+            long? systemId = args.Value<long?>("systemId");
+            long? linkInstanceId = args.Value<long?>("linkInstanceId");
 
             return RevitDispatcher.RunAsync(uiapp =>
             {

@@ -45,7 +45,7 @@ namespace ZallaNix.MCP.Tools
         public static Task<JToken> ExecuteAsync(JObject args)
         {
             if (args == null) throw new McpException(McpErrorCodes.InvalidParams, "request is required.");
-            long? viewIdArg = ((JToken)args).Value<long?>("viewId");
+            long? viewIdArg = args.Value<long?>("viewId");
             // viewId must be numeric; a missing or null value is rejected before any Revit work is
             // queued.
             if (viewIdArg == null) throw new McpException(McpErrorCodes.InvalidParams, "viewId is required.");
