@@ -24,7 +24,7 @@ namespace ZallaNix.MCP.FamilyEdit
         {
             // The "none" entry always comes first, so a file or graphic reference matching
             // NoneFile or NoneName resolves to it before any real one-line.
-            var list = new List<(string, string, string)> { ((string)OneLineDiagram.FeederGraphics.NoneName, (string)OneLineDiagram.FeederGraphics.NoneName, OneLineDiagram.FeederGraphics.NoneFile) };
+            var list = new List<(string, string, string)> { (OneLineDiagram.FeederGraphics.NoneName, OneLineDiagram.FeederGraphics.NoneName, OneLineDiagram.FeederGraphics.NoneFile) };
             // ToDictionary throws on a repeated group id; each slot's groups must have unique ids.
             var groupName = slot.FeederGroups(model).ToDictionary(g => g.Id, g => g.Name);
             string gname;

@@ -28,13 +28,13 @@ namespace ZallaNix.MCP.Tools
         public static Task<JToken> ExecuteAsync(JObject args)
         {
             if (args == null) args = new JObject();
-            var kindArg = ((string)args.Value<string>("kind") ?? "auto").Trim().ToLowerInvariant();
+            var kindArg = (args.Value<string>("kind") ?? "auto").Trim().ToLowerInvariant();
             if (kindArg != "auto" && kindArg != "device" && kindArg != "wire")
                 throw new McpException(McpErrorCodes.InvalidParams,
                     $"kind '{kindArg}' must be 'auto', 'device' or 'wire'.");
             var typeNames = GraphicFamilyShared.StringList(args["familyTypes"], "familyTypes");
-            var cycleVertical = (bool?)args.Value<bool?>("cycleVertical") ?? true;
-            var cycleExisting = (bool?)args.Value<bool?>("cycleExisting") ?? true;
+            var cycleVertical = args.Value<bool?>("cycleVertical") ?? true;
+            var cycleExisting = args.Value<bool?>("cycleExisting") ?? true;
             return RevitDispatcher.RunAsync(uiapp =>
             {
                 var doc = FamilyManagerCommon.Resolve(uiapp, args);
@@ -163,7 +163,7 @@ namespace ZallaNix.MCP.Tools
                         if (kind == "device")
                             item["connectionPoints"] = new JArray(st.Points.Select(p => (JToken)new JObject
                             {
-                                ["elementId"] = (long)p.Item1, ["type"] = p.Item2,
+                                ["elementId"] = p.Item1, ["type"] = p.Item2,
                                 ["x"] = McpGeom.Len(p.Item3.X), ["y"] = McpGeom.Len(p.Item3.Y)
                             }).ToArray());
                     }
@@ -328,7 +328,7 @@ namespace ZallaNix.MCP.Tools
                     // A connection point that cannot be read is skipped, so one bad point does not
                     // lose the rest of the state. An empty type name stands for a point with no
                     // symbol.
-                    st.Points.Add(((long)cp.Id.GetIdValue(), kind, DMUtil.InsertionPoint(cp)));
+                    st.Points.Add((cp.Id.GetIdValue(), kind, DMUtil.InsertionPoint(cp)));
                 }
                 catch { }
             }

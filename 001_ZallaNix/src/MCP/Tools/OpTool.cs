@@ -127,7 +127,7 @@ namespace ZallaNix.MCP.Tools
         // ---- dispatch mechanics ----
 
         static bool IsHelp(JObject args)
-            => ((string)args.Value<string>("op") ?? "").Trim().Equals("help", StringComparison.OrdinalIgnoreCase);
+            => (args.Value<string>("op") ?? "").Trim().Equals("help", StringComparison.OrdinalIgnoreCase);
 
         static JArray Names(IReadOnlyList<JObject> ops)
             => new JArray(ops.Select(o => (string)o["op"]).Concat(new[] { "help" }).ToArray());
@@ -221,7 +221,7 @@ namespace ZallaNix.MCP.Tools
         {
             // A non-string op, such as a number, is read as text; an object or array op throws
             // from Value<string> instead.
-            string want = ((string)args.Value<string>("op") ?? "").Trim();
+            string want = (args.Value<string>("op") ?? "").Trim();
             string list = string.Join(", ", Names(ops));
 
             if (want.Length == 0)

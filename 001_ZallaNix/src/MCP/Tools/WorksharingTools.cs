@@ -178,7 +178,7 @@ namespace ZallaNix.MCP.Tools
                         // Missing ids are kept in place with found false so rows line up with the
                         // requested ids.
                         rows.Add(e == null
-                            ? (JObject)new JObject { ["elementId"] = id, ["found"] = false }
+                            ? new JObject { ["elementId"] = id, ["found"] = false }
                             : WorksharingShared.ElementStatus(doc, e));
                     }
                     result["elements"] = rows;
