@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
@@ -66,7 +65,7 @@ namespace ZallaNix.MCP.Tools
                         $"{where}: pass filterId to change a filter, or name to create one (an existing filter of that name is changed instead).");
                 // Name lookup trims and ignores case, so " Walls " finds an existing "walls" and
                 // changes it instead of creating a duplicate.
-                existing = ((IEnumerable)new FilteredElementCollector(doc).OfClass(typeof(FilterElement)))
+                existing = new FilteredElementCollector(doc).OfClass(typeof(FilterElement))
                     .Cast<FilterElement>()
                     .FirstOrDefault(f => string.Equals(f.Name, name.Trim(), StringComparison.OrdinalIgnoreCase));
             }

@@ -67,7 +67,7 @@ namespace ZallaNix.MCP.Tools
                 fields = result;
                 // The placement fields sit beside elementId and warnings. Merge adds to the result
                 // object and does not replace it.
-                fields.Merge((object)placement);
+                fields.Merge(placement);
                 guard.AttachWarnings(fields);
                 return fields;
             });

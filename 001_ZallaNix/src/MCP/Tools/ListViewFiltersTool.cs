@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
@@ -37,7 +36,7 @@ namespace ZallaNix.MCP.Tools
                 // ids, filters are matched by case-insensitive substring and sorted by name.
                 var filters = filterIds.Count > 0
                     ? filterIds.Distinct().Select(id => ViewFilterRules.RequireFilter(doc, id, "filterIds entry")).ToList()
-                    : McpSort.ByName(((IEnumerable)new FilteredElementCollector(doc).OfClass(typeof(FilterElement))).Cast<FilterElement>()
+                    : McpSort.ByName(new FilteredElementCollector(doc).OfClass(typeof(FilterElement)).Cast<FilterElement>()
                         .Where(f => string.IsNullOrEmpty(nameContains)
                                     || f.Name.IndexOf(nameContains, StringComparison.OrdinalIgnoreCase) >= 0),
                         f => f.Name);
