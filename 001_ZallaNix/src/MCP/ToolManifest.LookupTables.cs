@@ -185,7 +185,7 @@ namespace ZallaNix.MCP
                 var t = tool["timeoutSeconds"];
                 // The explicit double cast accepts an integer token as well, so 120 and 120.0 both
                 // store 120.
-                map[(string)tool["name"]] = t != null ? (double)t : 60d;
+                map[(string)tool["name"]] = t != null ? (double)t : DefaultTimeoutSeconds;
             }
             return map;
         });
