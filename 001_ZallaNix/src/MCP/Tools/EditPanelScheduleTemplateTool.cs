@@ -515,27 +515,27 @@ namespace ZallaNix.MCP.Tools
                 throw new McpException(McpError.InvalidParams, $"{where}: body column widths go through setBodyColumn widthInches / widthMm, which keeps a two-column template's halves matched.",
                     new JObject { ["kind"] = "UseBodyOperation" });
             int c = Col(s, o, "column", where);
-            double feet = RequirePaper(o, "width", where);
-            s.SetColumnWidth(c, feet / 12.0);
-            return new JObject { ["section"] = PanelScheduleTemplateShared.SectionName(st), ["column"] = c, [McpUnits.PaperKey("width")] = McpUnits.Paper(feet) };
+            double inches = RequirePaper(o, "width", where);
+            s.SetColumnWidth(c, inches / 12.0);
+            return new JObject { ["section"] = PanelScheduleTemplateShared.SectionName(st), ["column"] = c, [McpUnits.PaperKey("width")] = McpUnits.Paper(inches) };
         }
 
         private static JObject SetRowHeight(PanelScheduleTemplate t, JObject o, string where)
         {
             var (st, s) = Section(t, o, where);
             int r = Row(s, o, "row", where);
-            double feet = RequirePaper(o, "height", where);
-            s.SetRowHeight(r, feet / 12.0);
-            return new JObject { ["section"] = PanelScheduleTemplateShared.SectionName(st), ["row"] = r, [McpUnits.PaperKey("height")] = McpUnits.Paper(feet) };
+            double inches = RequirePaper(o, "height", where);
+            s.SetRowHeight(r, inches / 12.0);
+            return new JObject { ["section"] = PanelScheduleTemplateShared.SectionName(st), ["row"] = r, [McpUnits.PaperKey("height")] = McpUnits.Paper(inches) };
         }
 
         private static double RequirePaper(JObject o, string stem, string where)
         {
-            var feet = McpUnits.ReadPaper(o, stem, where)
+            var inches = McpUnits.ReadPaper(o, stem, where)
                 ?? throw new McpException(McpError.InvalidParams, $"{where}: {stem}Inches (or {stem}Mm) is required.");
             // Sizes must be above zero and no more than 120 on the unit ReadPaper returns.
-            if (feet <= 0 || feet > 120) throw new McpException(McpError.InvalidParams, $"{where}: {stem} must be a positive paper size, at most 120 in (3048 mm).");
-            return feet;
+            if (inches <= 0 || inches > 120) throw new McpException(McpError.InvalidParams, $"{where}: {stem} must be a positive paper size, at most 120 in (3048 mm).");
+            return inches;
         }
 
         private static JObject Merge(PanelScheduleTemplate t, JObject o, string where)
@@ -629,8 +629,8 @@ namespace ZallaNix.MCP.Tools
             int at = BodyColumn(b, o, "at", where, allowEnd: true);
             if (o["parameter"] == null) throw new McpException(McpError.InvalidParams, $"{where}: parameter is required (the circuit parameter the column shows).");
             // With no width given, the column gets DefaultBodyColumnWidthInches.
-            double feet = McpUnits.ReadPaper(o, "width", where) ?? DefaultBodyColumnWidthInches;
-            if (feet <= 0 || feet > 120) throw new McpException(McpError.InvalidParams, $"{where}: the width must be a positive paper size (widthInches, or widthMm), at most 120 in.");
+            double inches = McpUnits.ReadPaper(o, "width", where) ?? DefaultBodyColumnWidthInches;
+            if (inches <= 0 || inches > 120) throw new McpException(McpError.InvalidParams, $"{where}: the width must be a positive paper size (widthInches, or widthMm), at most 120 in.");
 
             var cat = PanelScheduleTemplateShared.SectionCategory(b, SectionType.Body);
             // The parameter is resolved against the first body column, because the new column does
@@ -665,11 +665,11 @@ namespace ZallaNix.MCP.Tools
                 SetColumnParam(b, c, pid, cat);
                 // With no heading given, the column is headed with the parameter's name.
                 SetHeading(b, c, o.Value<string>("heading") ?? PanelScheduleTemplateShared.ParamName(doc, pid));
-                b.SetColumnWidth(c, feet / 12.0);
+                b.SetColumnWidth(c, inches / 12.0);
                 if (o["style"] is JObject st) StyleColumn(doc, b, c, st, where);
             }
 
-            var result = new JObject { ["columns"] = new JArray(results), ["parameter"] = PanelScheduleTemplateShared.ParamJson(doc, pid), [McpUnits.PaperKey("width")] = McpUnits.Paper(feet) };
+            var result = new JObject { ["columns"] = new JArray(results), ["parameter"] = PanelScheduleTemplateShared.ParamJson(doc, pid), [McpUnits.PaperKey("width")] = McpUnits.Paper(inches) };
             return result;
         }
 
