@@ -73,7 +73,7 @@ namespace ZallaNix.MCP.Tools
             // Sizes are shown in mm to 2 places or in inches to 4 places. For example, 0.0625 ft
             // shows as 19.05 mm or 0.75 in.
             string Show(double ft) =>
-                McpUnits.Inv(mm ? Math.Round(ft * 304.8, 2) : Math.Round(ft * 12.0, 4));
+                McpUnits.Inv(mm ? Math.Round(ft * MepCurveShared.MmPerFoot, 2) : Math.Round(ft * MepCurveShared.InchesPerFoot, 4));
 
             // Only a size within SizeTolFt of a listed size matches, and the listed value is
             // returned. This stores the table's exact size, not the caller's rounded input. For

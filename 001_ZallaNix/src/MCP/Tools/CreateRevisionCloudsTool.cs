@@ -194,7 +194,7 @@ namespace ZallaNix.MCP.Tools
                     // scale 96 the default is 0.25 / 12 * 96 = 2 feet.
                     if (!(view is ViewSheet)) { try { scale = Math.Max(1, view.Scale); } catch { } }
                     // ReadNamedLength returns a length in feet, the same unit as the default.
-                    margin = ArgParse.ReadNamedLength(o, "margin") ?? 0.25 / 12.0 * scale;
+                    margin = ArgParse.ReadNamedLength(o, "margin") ?? 0.25 / MepCurveShared.InchesPerFoot * scale;
                     if (margin < 0) throw new McpException(McpErrorCodes.InvalidParams, where + ".margin (marginFeet / marginMeters) cannot be negative.");
                 }
                 // For region, margin stays 0, so the rectangle is exactly the two projected

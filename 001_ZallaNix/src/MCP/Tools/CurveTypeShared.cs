@@ -304,7 +304,7 @@ namespace ZallaNix.MCP.Tools
                     double f = ReadSize(v, name, sizeSpec);
                     // Bare values are converted to feet first; e.g. 0.5 ft = 6 in, which must be
                     // no more than maxInches.
-                    if (f <= 0 || f * 12 > maxInches)
+                    if (f <= 0 || f * MepCurveShared.InchesPerFoot > maxInches)
                         throw new McpException(ErrorCodes.InvalidParams,
                             $"{name} value {v} is out of range (read in {SizeSymbol(sizeSpec)}); pass {name}Inches or {name}Mm to give the unit explicitly.");
                     feet.Add(f);
@@ -317,7 +317,7 @@ namespace ZallaNix.MCP.Tools
                     if (val <= 0 || val > maxInches)
                         throw new McpException(ErrorCodes.InvalidParams, $"{name}Inches value {val} is out of range (0, {maxInches}] — was a millimetre value put in the inches list?");
                     // Example: 6 in / 12 = 0.5 ft.
-                    feet.Add(val / 12.0);
+                    feet.Add(val / MepCurveShared.InchesPerFoot);
                 }
             if (args[name + "Mm"] is JArray mm)
                 foreach (JToken v in mm)
@@ -326,7 +326,7 @@ namespace ZallaNix.MCP.Tools
                     // Millimetre values have no upper limit, only a positivity check; e.g. 152.4
                     // mm / 304.8 = 0.5 ft.
                     if (val <= 0) throw new McpException(ErrorCodes.InvalidParams, $"{name}Mm value {val} must be positive.");
-                    feet.Add(val / 304.8);
+                    feet.Add(val / MepCurveShared.MmPerFoot);
                 }
             return feet;
         }

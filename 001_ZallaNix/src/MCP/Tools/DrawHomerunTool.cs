@@ -219,7 +219,7 @@ namespace ZallaNix.MCP.Tools
                         // would be 20 ft, so it is capped at 10. At 1:12 it would be 0.5 ft, so it
                         // is raised to 1.
                         length = Math.Max(MinLengthFt, Math.Min(MaxLengthFt,
-                            PaperInches * scale / 12.0));
+                            PaperInches * scale / MepCurveShared.InchesPerFoot));
                         // The half-distance cap is applied after the clamp, so it can push the
                         // length below MinLengthFt. A device 1.2 ft from the panel gets a 0.6 ft
                         // run.

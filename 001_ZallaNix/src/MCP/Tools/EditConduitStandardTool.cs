@@ -34,17 +34,17 @@ namespace ZallaNix.MCP.Tools
             // Each add entry is {trade size, inner diameter, outer diameter, min bend radius, and
             // whether lists / sizing may use it} — all four numbers, or the entry means nothing.
             // usedInSizeLists and usedInSizing are optional and default to true.
-            var add = ReadSizes(args, "addInches", 12, 1);
+            var add = ReadSizes(args, "addInches", MepCurveShared.InchesPerFoot, 1);
             // Millimetre entries get no trade-size ceiling, since double.MaxValue never trips the
             // band check; inch entries stop at 1 (after dividing by 12, so 12 inches).
-            add.AddRange(ReadSizes(args, "addMm", 304.8, double.MaxValue));
+            add.AddRange(ReadSizes(args, "addMm", MepCurveShared.MmPerFoot, double.MaxValue));
             if (args["add"] != null && args["add"].Type != JTokenType.Null)
             {
                 var perFoot = MepCurveShared.SizeUnit(SpecTypeId.ConduitSize);
                 // The generic list divides by the number of size units per foot, e.g. 1 /
                 // ToInternal(1 mm) is about 304.8. With no size unit known it falls back to
                 // inches.
-                add.AddRange(ReadSizes(args, "add", perFoot != null ? 1.0 / perFoot.ToInternal(1) : 12, 1));
+                add.AddRange(ReadSizes(args, "add", perFoot != null ? 1.0 / perFoot.ToInternal(1) : MepCurveShared.InchesPerFoot, 1));
             }
             var remove = CurveTypeShared.ReadLengthList(args, "remove", 12, SpecTypeId.ConduitSize);
             // Deleting is checked against every other edit before any document work, so a mixed

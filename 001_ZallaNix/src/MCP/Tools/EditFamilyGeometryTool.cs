@@ -931,7 +931,7 @@ namespace ZallaNix.MCP.Tools
                                  + ") does not project onto the chosen face (it lies outside the face).",
                                  new JObject { ["kind"] = "PointOffFace" });
                 // The radius is in feet, like the other lengths here.
-                double radius = discRadius ?? 1.0 / 12;   // 1 in
+                double radius = discRadius ?? 1.0 / MepCurveShared.InchesPerFoot;   // 1 in
                 var profile = new ShapeProfiles.Profile
                 {
                     Shape = "cylinder",

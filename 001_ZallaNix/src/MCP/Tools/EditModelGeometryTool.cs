@@ -41,10 +41,10 @@ namespace ZallaNix.MCP.Tools
         private static bool Metric => McpUnits.Current.Length.Metric;
         private static string NamedLengthKey(string stem) => stem + (Metric ? "Meters" : "Feet");
         private static string NamedSmallKey(string stem) => stem + (Metric ? "Mm" : "Inches");
-        private static double Small(double internalFeet) => Metric ? Math.Round(internalFeet * 304.8, 1) : Math.Round(internalFeet * 12.0, 3);
+        private static double Small(double internalFeet) => Metric ? Math.Round(internalFeet * MepCurveShared.MmPerFoot, 1) : Math.Round(internalFeet * MepCurveShared.InchesPerFoot, 3);
         private static void SetNamedSmall(JObject o, string stem, double internalFeet) => o[NamedSmallKey(stem)] = Small(internalFeet);
         private static string SmallLabel(double internalFeet)
-            => Metric ? FormattableString.Invariant($"{internalFeet * 304.8:0.#} mm") : FormattableString.Invariant($"{internalFeet * 12.0:0.###}\"");
+            => Metric ? FormattableString.Invariant($"{internalFeet * MepCurveShared.MmPerFoot:0.#} mm") : FormattableString.Invariant($"{internalFeet * MepCurveShared.InchesPerFoot:0.###}\"");
 
         public static System.Threading.Tasks.Task<JToken> ExecuteAsync(string op, JObject args)
             => RevitDispatcher.RunAsync(uiapp =>
@@ -103,8 +103,8 @@ namespace ZallaNix.MCP.Tools
             // call.
             var ids = OpArgs.RequireArray(args, "equipmentIds").Select(t => t.Value<long>()).Distinct().ToList();
             // The defaults are in internal feet: 4 in thickness and a 6 in margin.
-            double thickness = OpArgs.Length(args, "thickness") ?? (4.0 / 12.0);
-            double margin = OpArgs.Length(args, "margin") ?? (6.0 / 12.0);
+            double thickness = OpArgs.Length(args, "thickness") ?? (4.0 / MepCurveShared.InchesPerFoot);
+            double margin = OpArgs.Length(args, "margin") ?? (6.0 / MepCurveShared.InchesPerFoot);
             if (thickness <= 0.0001) throw new McpException(McpError.InvalidParams, "thickness must be positive.");
             if (margin < 0) throw new McpException(McpError.InvalidParams, "margin cannot be negative.");
             bool raise = args.Value<bool?>("raiseEquipment") ?? true;
@@ -117,8 +117,8 @@ namespace ZallaNix.MCP.Tools
             // given, otherwise the session's units. The type name, and so its reuse, depends on
             // this label.
             string thicknessLabel = args["thicknessMm"] != null || Metric
-                ? FormattableString.Invariant($"{thickness * 304.8:0.#} mm")
-                : FormattableString.Invariant($"{thickness * 12.0:0.##} in");
+                ? FormattableString.Invariant($"{thickness * MepCurveShared.MmPerFoot:0.#} mm")
+                : FormattableString.Invariant($"{thickness * MepCurveShared.InchesPerFoot:0.##} in");
 
             var result = new JObject { ["document"] = doc.Title };
 

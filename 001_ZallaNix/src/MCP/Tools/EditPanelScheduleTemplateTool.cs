@@ -516,7 +516,7 @@ namespace ZallaNix.MCP.Tools
                     new JObject { ["kind"] = "UseBodyOperation" });
             int c = Col(s, o, "column", where);
             double inches = RequirePaper(o, "width", where);
-            s.SetColumnWidth(c, inches / 12.0);
+            s.SetColumnWidth(c, inches / MepCurveShared.InchesPerFoot);
             return new JObject { ["section"] = PanelScheduleTemplateShared.SectionName(st), ["column"] = c, [McpUnits.PaperKey("width")] = McpUnits.Paper(inches) };
         }
 
@@ -525,7 +525,7 @@ namespace ZallaNix.MCP.Tools
             var (st, s) = Section(t, o, where);
             int r = Row(s, o, "row", where);
             double inches = RequirePaper(o, "height", where);
-            s.SetRowHeight(r, inches / 12.0);
+            s.SetRowHeight(r, inches / MepCurveShared.InchesPerFoot);
             return new JObject { ["section"] = PanelScheduleTemplateShared.SectionName(st), ["row"] = r, [McpUnits.PaperKey("height")] = McpUnits.Paper(inches) };
         }
 
@@ -665,7 +665,7 @@ namespace ZallaNix.MCP.Tools
                 SetColumnParam(b, c, pid, cat);
                 // With no heading given, the column is headed with the parameter's name.
                 SetHeading(b, c, o.Value<string>("heading") ?? PanelScheduleTemplateShared.ParamName(doc, pid));
-                b.SetColumnWidth(c, inches / 12.0);
+                b.SetColumnWidth(c, inches / MepCurveShared.InchesPerFoot);
                 if (o["style"] is JObject st) StyleColumn(doc, b, c, st, where);
             }
 
@@ -700,7 +700,7 @@ namespace ZallaNix.MCP.Tools
             {
                 if (pid != null) SetColumnParam(b, col, pid, cat);
                 if (o["heading"] != null) SetHeading(b, col, o.Value<string>("heading"));
-                if (width != null) b.SetColumnWidth(col, width.Value / 12.0);
+                if (width != null) b.SetColumnWidth(col, width.Value / MepCurveShared.InchesPerFoot);
                 if (o["style"] is JObject st) StyleColumn(doc, b, col, st, where);
             }
 

@@ -36,7 +36,7 @@ namespace ZallaNix.MCP.Tools
             // Revit internal length is feet, so inches divide by 12 and millimetres by 304.8; for
             // example 2 in becomes 0.1667 ft and 50 mm becomes 0.164 ft. With neither given the
             // clearance is 0 and no grown volume is built.
-            double clearance = inches.HasValue ? inches.Value / 12.0 : (mm.HasValue ? mm.Value / 304.8 : 0.0);
+            double clearance = inches.HasValue ? inches.Value / MepCurveShared.InchesPerFoot : (mm.HasValue ? mm.Value / MepCurveShared.MmPerFoot : 0.0);
             if (clearance < 0) throw new McpException(McpErrorCodes.InvalidParams, "Clearance cannot be negative.");
             int maxResults = ArgParse.ReadMaxResults(args, 100);
             int maxElements = args.Value<int?>("maxElements") ?? 3000;

@@ -188,7 +188,7 @@ namespace ZallaNix.MCP.Tools
                         double maxWidth =
                             rowWidthFeet != null ? origin.X + rowWidthFeet.Value :
                             rowWidthPaper != null
-                                ? origin.X + rowWidthPaper.Value / 12 * view.Scale
+                                ? origin.X + rowWidthPaper.Value / MepCurveShared.InchesPerFoot * view.Scale
                                 : double.MaxValue;   // one row
                         // An empty list is never passed to InsertInRows, which happens when every
                         // requested panel was already drawn on the view.

@@ -1615,9 +1615,9 @@ namespace ZallaNix.MCP.Tools
             {
                 if (a.Shape != b.Shape) return false;
                 if (a.Shape == ConnectorProfileType.Round)
-                    return Math.Abs(a.Radius - b.Radius) < 0.01 / 12;
-                return Math.Abs(a.Width - b.Width) < 0.01 / 12
-                    && Math.Abs(a.Height - b.Height) < 0.01 / 12;
+                    return Math.Abs(a.Radius - b.Radius) < 0.01 / InchesPerFoot;
+                return Math.Abs(a.Width - b.Width) < 0.01 / InchesPerFoot
+                    && Math.Abs(a.Height - b.Height) < 0.01 / InchesPerFoot;
             }
             catch { return false; }
         }

@@ -530,9 +530,9 @@ namespace ZallaNix.MCP.Tools
             int specified = (inches.HasValue ? 1 : 0) + (mm.HasValue ? 1 : 0) + (hasBare ? 1 : 0);
             if (specified > 1)
                 throw new McpException(McpErrorCodes.InvalidParams, hasBare ? "pass one of " + name + "Inches, " + name + "Mm or " + name + ", not several." : "pass " + name + "Inches OR " + name + "Mm, not both.");
-            if (inches.HasValue) return inches.Value / 12.0;
+            if (inches.HasValue) return inches.Value / MepCurveShared.InchesPerFoot;
             // 304.8 mm per foot; 609.6 mm gives 2.0 feet, and 18 inches gives 1.5 feet.
-            if (mm.HasValue) return mm.Value / 304.8;
+            if (mm.HasValue) return mm.Value / MepCurveShared.MmPerFoot;
             if (hasBare) return MepCurveShared.ReadSize(bare, name, bareSizeSpec);
             return null;
         }

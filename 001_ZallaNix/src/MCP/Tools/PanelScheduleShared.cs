@@ -113,7 +113,7 @@ namespace ZallaNix.MCP.Tools
             // Width and Height are in model units on the view; multiplying by 12 / Scale converts
             // feet to paper inches. For example, at Scale 48 a 4.0 ft wide schedule comes to 1.0
             // in on paper.
-            double toPaper = 12.0 / view.Scale;
+            double toPaper = MepCurveShared.InchesPerFoot / view.Scale;
             o["templateId"]      = r.Template.Id.GetIdValue();
             o["templateName"]    = r.Template.Name;
             o["placement"]       = placement;

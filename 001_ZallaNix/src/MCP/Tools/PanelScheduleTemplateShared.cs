@@ -73,8 +73,8 @@ namespace ZallaNix.MCP.Tools
                     w += sd.GetColumnWidth(c);
                 // Revit gives column widths in feet, so multiplying by 12 gives inches. For
                 // example, 0.5 ft becomes 6 inches.
-                widthsIn.Add(w * 12.0);
-                sectionWidths[SectionName(s)] = McpUnits.Paper(w * 12.0);
+                widthsIn.Add(w * MepCurveShared.InchesPerFoot);
+                sectionWidths[SectionName(s)] = McpUnits.Paper(w * MepCurveShared.InchesPerFoot);
             }
             // Two shown sections of 7.50 and 7.505 inches count as equal, because only a spread
             // over 0.01 inch is reported.
@@ -580,7 +580,7 @@ namespace ZallaNix.MCP.Tools
 
             o[McpUnits.PaperKey("columnWidths")] = new JArray(
                 Enumerable.Range(s.FirstColumnNumber, s.LastColumnNumber - s.FirstColumnNumber + 1)
-                    .Select(c => (JToken)McpUnits.Paper(Safe(() => s.GetColumnWidth(c)) * 12.0)));
+                    .Select(c => (JToken)McpUnits.Paper(Safe(() => s.GetColumnWidth(c)) * MepCurveShared.InchesPerFoot)));
 
             Dictionary<(int, int), string> styleKeyAt = new Dictionary<(int, int), string>();
             Dictionary<string, JObject> styleByKey = new Dictionary<string, JObject>();
@@ -606,7 +606,7 @@ namespace ZallaNix.MCP.Tools
             if (defaultKey != null) o["defaultStyle"] = styleByKey[defaultKey];
 
             Dictionary<int, double> rowHeights = Enumerable.Range(s.FirstRowNumber, s.LastRowNumber - s.FirstRowNumber + 1)
-                .ToDictionary(r => r, r => McpUnits.Paper(Safe(() => s.GetRowHeight(r)) * 12.0));
+                .ToDictionary(r => r, r => McpUnits.Paper(Safe(() => s.GetRowHeight(r)) * MepCurveShared.InchesPerFoot));
             // The most common row height; only rows that differ from it report their own.
             double defaultRowHeight = rowHeights.Values.GroupBy(h => h).OrderByDescending(g => g.Count()).First().Key;
             o[McpUnits.PaperKey("defaultRowHeight")] = defaultRowHeight;

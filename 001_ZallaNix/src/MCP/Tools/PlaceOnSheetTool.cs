@@ -16,12 +16,12 @@ namespace ZallaNix.MCP.Tools
         /// <summary>
         /// The default gap the layout tries to keep between placed items (feet).
         /// </summary>
-        private const double DefaultGap = 0.5 / 12.0;
+        private const double DefaultGap = 0.5 / MepCurveShared.InchesPerFoot;
 
         /// <summary>
         /// The default inset from the title block's sheet outline to the layout region (feet).
         /// </summary>
-        private const double DefaultInset = 1.0 / 12.0;
+        private const double DefaultInset = 1.0 / MepCurveShared.InchesPerFoot;
 
         /// <summary>
         /// The step the layout search moves by, feet (1/4").

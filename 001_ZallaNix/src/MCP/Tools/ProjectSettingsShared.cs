@@ -163,7 +163,7 @@ namespace ZallaNix.MCP.Tools
             // Worked example for the conversion to feet: 6 inches gives 0.5 and 304.8 mm gives
             // 1.0. A result of null means neither key was passed. Zero is a real value and is not
             // treated as absent.
-            return inches != null ? inches / 12.0 : (mm != null ? mm / 304.8 : (double?)null);
+            return inches != null ? inches / MepCurveShared.InchesPerFoot : (mm != null ? mm / MepCurveShared.MmPerFoot : (double?)null);
         }
 
         // ---------- serialisation ----------
@@ -416,7 +416,7 @@ namespace ZallaNix.MCP.Tools
                     // GetSegments hands back feet; the output is in inches.
                     var seg = new JObject { ["kind"] = s.Type.ToString().ToLowerInvariant() };
                     // Dots carry no length, so only dashes and spaces get a length.
-                    if (s.Type != LinePatternSegmentType.Dot) McpUnits.SetPaper(seg, "length", s.Length * 12.0);
+                    if (s.Type != LinePatternSegmentType.Dot) McpUnits.SetPaper(seg, "length", s.Length * MepCurveShared.InchesPerFoot);
                     segs.Add(seg);
                 }
             }
@@ -445,7 +445,7 @@ namespace ZallaNix.MCP.Tools
 
             row["font"] = P(t, BuiltInParameter.TEXT_FONT)?.AsString();
             Parameter size = P(t, BuiltInParameter.TEXT_SIZE);
-            if (size != null) McpUnits.SetPaper(row, "size", size.AsDouble() * 12.0); // feet to inches
+            if (size != null) McpUnits.SetPaper(row, "size", size.AsDouble() * MepCurveShared.InchesPerFoot); // feet to inches
             // Comparing against 1 makes a missing parameter read as false rather than null.
             row["bold"] = P(t, BuiltInParameter.TEXT_STYLE_BOLD)?.AsInteger() == 1;
             row["italic"] = P(t, BuiltInParameter.TEXT_STYLE_ITALIC)?.AsInteger() == 1;
@@ -466,9 +466,9 @@ namespace ZallaNix.MCP.Tools
             if (border != null) row["showBorder"] = border.AsInteger() == 1;
 
             Parameter off = P(t, BuiltInParameter.LEADER_OFFSET_SHEET);
-            if (off != null) McpUnits.SetPaper(row, "leaderBorderOffset", off.AsDouble() * 12.0);
+            if (off != null) McpUnits.SetPaper(row, "leaderBorderOffset", off.AsDouble() * MepCurveShared.InchesPerFoot);
             Parameter tab = P(t, BuiltInParameter.TEXT_TAB_SIZE);
-            if (tab != null) McpUnits.SetPaper(row, "tabSize", tab.AsDouble() * 12.0);
+            if (tab != null) McpUnits.SetPaper(row, "tabSize", tab.AsDouble() * MepCurveShared.InchesPerFoot);
 
             Parameter arrow = P(t, BuiltInParameter.LEADER_ARROWHEAD);
             if (arrow != null) row["leaderArrowhead"] = Ref(doc, arrow.AsElementId());
