@@ -117,8 +117,7 @@ namespace ZallaNix.MCP.Tools
                         if (showing.Count == 0) done["note"] = "This view is not on a sheet, so the cloud is on no sheet's revision schedule until the view is placed (edit_sheets op place).";
                         created.Add(done);
                     }
-                    var result = new JObject { ["createdCount"] = created.Count, ["clouds"] = created };
-                    return result;
+                    return new JObject { ["createdCount"] = created.Count, ["clouds"] = created };
                 }));
             });
         }

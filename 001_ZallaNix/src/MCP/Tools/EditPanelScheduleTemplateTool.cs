@@ -669,8 +669,7 @@ namespace ZallaNix.MCP.Tools
                 if (o["style"] is JObject st) StyleColumn(doc, b, c, st, where);
             }
 
-            var result = new JObject { ["columns"] = new JArray(results), ["parameter"] = PanelScheduleTemplateShared.ParamJson(doc, pid), [McpUnits.PaperKey("width")] = McpUnits.Paper(inches) };
-            return result;
+            return new JObject { ["columns"] = new JArray(results), ["parameter"] = PanelScheduleTemplateShared.ParamJson(doc, pid), [McpUnits.PaperKey("width")] = McpUnits.Paper(inches) };
         }
 
         private static JObject SetBodyColumn(Document doc, PanelScheduleTemplate t, JObject o, string where)
