@@ -99,9 +99,8 @@ internal static class CreateDimensionTool
 				// In a project document nothing is captured; the label loop below then throws
 				// ArgumentNotApplicable for each labelled item.
 				if (doc.IsFamilyDocument) {
-					List<(int, Dimension, string)> list3 = list;
-					for (int num = 0; num < list3.Count; num++) {
-						(int, Dimension, string) tuple = list3[num];
+					for (int num = 0; num < list.Count; num++) {
+						(int, Dimension, string) tuple = list[num];
 						string text2 = tuple.Item3;
 						FamilyParameter parameter = FamilyManagerCommon.FindParameter(doc, text2);
 						// Several labels may name the same parameter; only the first capture is
@@ -153,13 +152,12 @@ internal static class CreateDimensionTool
 						if (value.HasValue && item3.Value.HasValue && Math.Abs(value.Value - item3.Value.Value) < 1E-09) {
 							continue;
 						}
-						JArray jArray4 = jArray3;
 						JObject obj4 = new JObject();
 						obj4["parameter"] = item2.Key;
 						obj4["familyType"] = item3.Key;
 						obj4["from"] = (value.HasValue ? (JToken)McpGeom.Len(value.Value) : JValue.CreateNull());
 						obj4["to"] = ((item3.Value != null) ? (JToken)McpGeom.Len(item3.Value.Value) : JValue.CreateNull());
-						jArray4.Add(obj4);
+						jArray3.Add(obj4);
 					}
 				}
 				// The response is rebuilt from the regenerated elements, so values reflect the
