@@ -25,43 +25,43 @@ internal static class CreateDimensionTool
 {
 	public static Task<JToken> ExecuteAsync(JObject args)
 	{
-		JArray jarray = FamilyDrawingShared.RequireItems(args, "dimensions");
+		JArray items = FamilyDrawingShared.RequireItems(args, "dimensions");
 		return RevitDispatcher.RunAsync<JToken>((UIApplication uiapp) => {
 			UIDocument uidocument = FamilyDrawingShared.Resolve(uiapp, args);
 			Document doc = uidocument.Document;
 			View view = AnnotationShared.ResolveView(uidocument, args.Value<long?>("viewId"));
-			JObject obj = FamilyDrawingShared.Result(doc, view);
+			JObject result = FamilyDrawingShared.Result(doc, view);
 			string label = "Create dimensions";
 			return McpWriteScope.Write(uiapp, doc, label, delegate {
-				JArray jArray = new JArray();
-				List<(int Index, Dimension Dim, string Label)> list = new List<(int, Dimension, string)>();
-				for (int i = 0; i < jarray.Count; i++) {
+				JArray rows = new JArray();
+				List<(int Index, Dimension Dim, string Label)> labels = new List<(int, Dimension, string)>();
+				for (int i = 0; i < items.Count; i++) {
 					int capturedIndex = i;
-					jArray.Add(FamilyDrawingShared.Item("dimensions", capturedIndex, delegate {
-						JObject obj3 = jarray[capturedIndex] as JObject ?? throw new McpException(McpErrorCodes.InvalidParams, "must be an object.");
-						JArray jArray2 = obj3["references"] as JArray;
-						if (jArray2 == null || jArray2.Count < 2) {
+					rows.Add(FamilyDrawingShared.Item("dimensions", capturedIndex, delegate {
+						JObject spec = items[capturedIndex] as JObject ?? throw new McpException(McpErrorCodes.InvalidParams, "must be an object.");
+						JArray refTokens = spec["references"] as JArray;
+						if (refTokens == null || refTokens.Count < 2) {
 							throw new McpException(McpErrorCodes.InvalidParams, "references needs at least 2 reference tokens.");
 						}
 						ReferenceArray referenceArray = new ReferenceArray();
-						List<Reference> list2 = new List<Reference>();
-						for (int j = 0; j < jArray2.Count; j++) {
-							Reference item = FamilyRefs.Resolve(doc, jArray2[j]?.ToString(), $"references[{j}]");
+						List<Reference> refs = new List<Reference>();
+						for (int j = 0; j < refTokens.Count; j++) {
+							Reference item = FamilyRefs.Resolve(doc, refTokens[j]?.ToString(), $"references[{j}]");
 							referenceArray.Append(item);
-							list2.Add(item);
+							refs.Add(item);
 						}
-						XYZ xYZ = Direction(doc, obj3.Value<string>("direction"), list2);
-						XYZ xYZ2 = ((obj3["at"] == null) ? XYZ.Zero : FamilyDrawingShared.Pt(obj3["at"], "at"));
+						XYZ direction = Direction(doc, spec.Value<string>("direction"), refs);
+						XYZ at = ((spec["at"] == null) ? XYZ.Zero : FamilyDrawingShared.Pt(spec["at"], "at"));
 						// Only the direction of this line matters; its length is always 1 from
 						// `at`. With no `at` it starts at the origin.
-						Line curve = Line.CreateBound(xYZ2, xYZ2 + xYZ);
-						DimensionType dimensionType = ResolveDimensionType(doc, obj3.Value<string>("dimensionType"));
+						Line curve = Line.CreateBound(at, at + direction);
+						DimensionType dimensionType = ResolveDimensionType(doc, spec.Value<string>("dimensionType"));
 						Dimension dimension;
 						try {
 							dimension = ((dimensionType != null) ? FamilyDrawingShared.Factory(doc).NewDimension(view, curve, referenceArray, dimensionType) : FamilyDrawingShared.Factory(doc).NewDimension(view, curve, referenceArray));
 						}
 						catch (Exception ex) {
-							throw new McpException(McpErrorCodes.StateConflict, string.Format("Revit could not dimension these references along ({0}, {1}): {2} ", McpGeom.Vec(xYZ.X), McpGeom.Vec(xYZ.Y), ex.Message) + "The references must be parallel to each other and perpendicular to the dimension direction.", new JObject {
+							throw new McpException(McpErrorCodes.StateConflict, string.Format("Revit could not dimension these references along ({0}, {1}): {2} ", McpGeom.Vec(direction.X), McpGeom.Vec(direction.Y), ex.Message) + "The references must be parallel to each other and perpendicular to the dimension direction.", new JObject {
 								["kind"] = "CannotDimension"
 							});
 						}
@@ -72,7 +72,7 @@ internal static class CreateDimensionTool
 						}
 						// EQ is only valid with two or more segments, so it is checked against the
 						// segments Revit actually created rather than the number of references.
-						if (obj3.Value<bool?>("equal").GetValueOrDefault()) {
+						if (spec.Value<bool?>("equal").GetValueOrDefault()) {
 							if (dimension.NumberOfSegments < 2) {
 								throw new McpException(McpErrorCodes.InvalidParams, "equal (EQ) needs at least 3 references (2 segments).", new JObject {
 									["kind"] = "EqualNeedsSegments"
@@ -80,37 +80,37 @@ internal static class CreateDimensionTool
 							}
 							dimension.AreSegmentsEqual = true;
 						}
-						if (obj3.Value<bool?>("locked").GetValueOrDefault()) {
+						if (spec.Value<bool?>("locked").GetValueOrDefault()) {
 							dimension.IsLocked = true;
 						}
-						string text = obj3.Value<string>("label");
-						if (!string.IsNullOrWhiteSpace(text)) {
-							list.Add((capturedIndex, dimension, text));
+						string labelName = spec.Value<string>("label");
+						if (!string.IsNullOrWhiteSpace(labelName)) {
+							labels.Add((capturedIndex, dimension, labelName));
 						}
 						return new JObject {
 							["id"] = dimension.Id.GetIdValue()
 						};
 					}, "Nothing was created (rolled back)."));
 				}
-				JArray jArray3 = new JArray();
+				JArray labelChanges = new JArray();
 				// Parameter name to (type name to value), captured before any label is applied.
 				// Ordinal comparison matches the TypeValues keys.
-				Dictionary<string, Dictionary<string, double?>> dictionary = new Dictionary<string, Dictionary<string, double?>>(StringComparer.Ordinal);
+				Dictionary<string, Dictionary<string, double?>> before = new Dictionary<string, Dictionary<string, double?>>(StringComparer.Ordinal);
 				// In a project document nothing is captured; the label loop below then throws
 				// ArgumentNotApplicable for each labelled item.
 				if (doc.IsFamilyDocument) {
-					for (int num = 0; num < list.Count; num++) {
-						(int, Dimension, string) tuple = list[num];
-						string text2 = tuple.Item3;
-						FamilyParameter parameter = FamilyManagerCommon.FindParameter(doc, text2);
+					for (int num = 0; num < labels.Count; num++) {
+						(int, Dimension, string) tuple = labels[num];
+						string paramName = tuple.Item3;
+						FamilyParameter parameter = FamilyManagerCommon.FindParameter(doc, paramName);
 						// Several labels may name the same parameter; only the first capture is
 						// kept, so "from" is the true pre-label value.
-						if (parameter != null && !dictionary.ContainsKey(parameter.Definition.Name)) {
-							dictionary[parameter.Definition.Name] = TypeValues(doc, parameter);
+						if (parameter != null && !before.ContainsKey(parameter.Definition.Name)) {
+							before[parameter.Definition.Name] = TypeValues(doc, parameter);
 						}
 					}
 				}
-				foreach (var item in list) {
+				foreach (var item in labels) {
 					int itemIndex = item.Index;
 					Dimension dim = item.Dim;
 					string lab = item.Label;
@@ -142,68 +142,68 @@ internal static class CreateDimensionTool
 				// Regeneration makes Revit push the measured distances into the labelled
 				// parameters before they are read again.
 				doc.Regenerate();
-				foreach (KeyValuePair<string, Dictionary<string, double?>> item2 in dictionary) {
-					FamilyParameter familyParameter2 = FamilyManagerCommon.FindParameter(doc, item2.Key);
-					Dictionary<string, double?> dictionary2 = TypeValues(doc, familyParameter2);
-					foreach (KeyValuePair<string, double?> item3 in dictionary2) {
-						item2.Value.TryGetValue(item3.Key, out var value);
+				foreach (KeyValuePair<string, Dictionary<string, double?>> entry in before) {
+					FamilyParameter labelled = FamilyManagerCommon.FindParameter(doc, entry.Key);
+					Dictionary<string, double?> after = TypeValues(doc, labelled);
+					foreach (KeyValuePair<string, double?> typeValue in after) {
+						entry.Value.TryGetValue(typeValue.Key, out var value);
 						// Unchanged types are omitted. A type that gained or lost a value (null on
 						// either side) is always reported.
-						if (value.HasValue && item3.Value.HasValue && Math.Abs(value.Value - item3.Value.Value) < 1E-09) {
+						if (value.HasValue && typeValue.Value.HasValue && Math.Abs(value.Value - typeValue.Value.Value) < 1E-09) {
 							continue;
 						}
-						JObject obj4 = new JObject();
-						obj4["parameter"] = item2.Key;
-						obj4["familyType"] = item3.Key;
-						obj4["from"] = (value.HasValue ? (JToken)McpGeom.Len(value.Value) : JValue.CreateNull());
-						obj4["to"] = ((item3.Value != null) ? (JToken)McpGeom.Len(item3.Value.Value) : JValue.CreateNull());
-						jArray3.Add(obj4);
+						JObject change = new JObject();
+						change["parameter"] = entry.Key;
+						change["familyType"] = typeValue.Key;
+						change["from"] = (value.HasValue ? (JToken)McpGeom.Len(value.Value) : JValue.CreateNull());
+						change["to"] = ((typeValue.Value != null) ? (JToken)McpGeom.Len(typeValue.Value.Value) : JValue.CreateNull());
+						labelChanges.Add(change);
 					}
 				}
 				// The response is rebuilt from the regenerated elements, so values reflect the
 				// labels and EQ applied above.
-				for (int l = 0; l < jArray.Count; l++) {
-					JObject jObject = (JObject)jArray[l];
-					Dimension dimension2 = (Dimension)doc.GetElement(jObject.Value<long>("id").MakeElementId());
-					if (dimension2.NumberOfSegments > 1) {
+				for (int l = 0; l < rows.Count; l++) {
+					JObject row = (JObject)rows[l];
+					Dimension placed = (Dimension)doc.GetElement(row.Value<long>("id").MakeElementId());
+					if (placed.NumberOfSegments > 1) {
 						// A segment without a value is reported as 0.0.
-						jObject["segmentValues"] = new JArray(dimension2.Segments.Cast<DimensionSegment>().Select((DimensionSegment s) => (JToken)(s.Value.HasValue ? McpGeom.Len(s.Value.Value) : 0.0)).ToArray());
+						row["segmentValues"] = new JArray(placed.Segments.Cast<DimensionSegment>().Select((DimensionSegment s) => (JToken)(s.Value.HasValue ? McpGeom.Len(s.Value.Value) : 0.0)).ToArray());
 						// Reading these properties can throw on some dimensions, so each one is
 						// best-effort and an omitted key just means "not set".
 						try {
-							if (dimension2.AreSegmentsEqual) {
-								jObject["equal"] = true;
+							if (placed.AreSegmentsEqual) {
+								row["equal"] = true;
 							}
 						}
 						catch {
 						}
 					}
 					else {
-						if (dimension2.Value.HasValue) {
-							jObject["value"] = McpGeom.Len(dimension2.Value.Value);
+						if (placed.Value.HasValue) {
+							row["value"] = McpGeom.Len(placed.Value.Value);
 						}
 						try {
-							if (dimension2.FamilyLabel != null) {
-								jObject["label"] = dimension2.FamilyLabel.Definition.Name;
+							if (placed.FamilyLabel != null) {
+								row["label"] = placed.FamilyLabel.Definition.Name;
 							}
 						}
 						catch {
 						}
 					}
 					try {
-						if (dimension2.IsLocked) {
-							jObject["locked"] = true;
+						if (placed.IsLocked) {
+							row["locked"] = true;
 						}
 					}
 					catch {
 					}
 				}
-				obj["dimensions"] = jArray;
-				if (jArray3.Count > 0) {
-					obj["labelParameterChanges"] = jArray3;
-					obj["note"] = "Labelling does not move anything: Revit set the parameter to the distance the dimension MEASURED, on the types listed in labelParameterChanges. From now on the parameter drives the geometry — set it with edit_family op set_parameter (types that kept a different value flex to it when made current).";
+				result["dimensions"] = rows;
+				if (labelChanges.Count > 0) {
+					result["labelParameterChanges"] = labelChanges;
+					result["note"] = "Labelling does not move anything: Revit set the parameter to the distance the dimension MEASURED, on the types listed in labelParameterChanges. From now on the parameter drives the geometry — set it with edit_family op set_parameter (types that kept a different value flex to it when made current).";
 				}
-				return obj;
+				return result;
 			});
 		});
 	}
