@@ -318,56 +318,56 @@ internal static class CreateAlignmentTool
 {
 	public static Task<JToken> ExecuteAsync(JObject args)
 	{
-		JArray jarray = FamilyDrawingShared.RequireItems(args, "alignments");
+		JArray items = FamilyDrawingShared.RequireItems(args, "alignments");
 		return RevitDispatcher.RunAsync<JToken>((UIApplication uiapp) => {
 			UIDocument uidocument = FamilyDrawingShared.Resolve(uiapp, args);
 			Document doc = uidocument.Document;
 			View view = AnnotationShared.ResolveView(uidocument, args.Value<long?>("viewId"));
-			JObject obj = FamilyDrawingShared.Result(doc, view);
+			JObject result = FamilyDrawingShared.Result(doc, view);
 			string label = "Create alignments";
 			return McpWriteScope.Write(uiapp, doc, label, delegate {
-				JArray jArray = new JArray();
-				for (int i = 0; i < jarray.Count; i++) {
+				JArray rows = new JArray();
+				for (int i = 0; i < items.Count; i++) {
 					int capturedIndex = i;
-					jArray.Add(FamilyDrawingShared.Item("alignments", capturedIndex, delegate {
-						JObject obj3 = jarray[capturedIndex] as JObject ?? throw new McpException(McpErrorCodes.InvalidParams, "must be an object.");
-						string text = obj3.Value<string>("reference");
-						string text2 = obj3.Value<string>("target");
-						Reference first = FamilyRefs.Resolve(doc, text, "reference");
-						Reference second = FamilyRefs.Resolve(doc, text2, "target");
+					rows.Add(FamilyDrawingShared.Item("alignments", capturedIndex, delegate {
+						JObject spec = items[capturedIndex] as JObject ?? throw new McpException(McpErrorCodes.InvalidParams, "must be an object.");
+						string referenceToken = spec.Value<string>("reference");
+						string targetToken = spec.Value<string>("target");
+						Reference first = FamilyRefs.Resolve(doc, referenceToken, "reference");
+						Reference second = FamilyRefs.Resolve(doc, targetToken, "target");
 						// moveTarget defaults to true when absent or null.
-						bool value = obj3.Value<bool?>("moveTarget") ?? true;
-						JObject obj4 = new JObject {
-							["reference"] = text,
-							["target"] = text2
+						bool moveTarget = spec.Value<bool?>("moveTarget") ?? true;
+						JObject outcome = new JObject {
+							["reference"] = referenceToken,
+							["target"] = targetToken
 						};
 						// An alignment is tried before any move, so references that already
 						// coincide are never moved, even when moveTarget is true.
 						Dimension dimension = TryAlign(doc, view, first, second, out var error);
-						if (dimension == null && value) {
-							XYZ xYZ = Normal(doc, first);
-							if (xYZ == null) {
+						if (dimension == null && moveTarget) {
+							XYZ normal = Normal(doc, first);
+							if (normal == null) {
 								throw new McpException(McpErrorCodes.InvalidParams, "To move the target into line, `reference` must be a reference plane or a whole line (its direction is what the target moves across). Swap reference and target, or pass moveTarget false with references that already coincide.", new JObject {
 									["kind"] = "ReferenceNotPlanar"
 								});
 							}
-							XYZ pt = MoveOnto(doc, view, first, second, xYZ);
-							obj4["moved"] = FamilyGraphicsShared.P(pt);
+							XYZ pt = MoveOnto(doc, view, first, second, normal);
+							outcome["moved"] = FamilyGraphicsShared.P(pt);
 							// Retried only after a move. The error from the first attempt is
 							// overwritten, so the message reports the latest refusal.
 							dimension = TryAlign(doc, view, first, second, out error);
 						}
 						if (dimension == null) {
-							throw new McpException(McpErrorCodes.StateConflict, "Revit would not lock these references: " + error + " They must be parallel and lie on the same line" + (value ? "." : " — pass moveTarget true (the default) to move the target there first."), new JObject {
+							throw new McpException(McpErrorCodes.StateConflict, "Revit would not lock these references: " + error + " They must be parallel and lie on the same line" + (moveTarget ? "." : " — pass moveTarget true (the default) to move the target there first."), new JObject {
 								["kind"] = "CannotAlign"
 							});
 						}
-						obj4["id"] = dimension.Id.GetIdValue();
-						return obj4;
+						outcome["id"] = dimension.Id.GetIdValue();
+						return outcome;
 					}, "Nothing was created (rolled back)."));
 				}
-				obj["alignments"] = jArray;
-				return obj;
+				result["alignments"] = rows;
+				return result;
 			});
 		});
 	}
@@ -422,37 +422,37 @@ internal static class CreateAlignmentTool
 				["kind"] = "SameElement"
 			});
 		}
-		double num = Measure(doc, view, reference, target, n);
+		double gap = Measure(doc, view, reference, target, n);
 		// Exact-zero tolerance is used on the first measurement, so any visible gap triggers a
 		// move. The looser 1E-06 after each move allows for regeneration rounding.
-		if (num < 1E-09) {
+		if (gap < 1E-09) {
 			return XYZ.Zero;
 		}
 		// The check for other locks comes before any move. Moving a target that is held would fail
 		// or drag other geometry, and the error can name the holding elements.
-		List<long> list = HeldBy(doc, elementId, reference.ElementId, n);
-		if (list.Count > 0) {
-			throw new McpException(McpErrorCodes.StateConflict, $"Element {elementId.GetIdValue()} is already held across this direction by {string.Join(", ", list)} (an alignment lock, locked or labelled dimension). Delete that lock first (delete_elements), or lock to the plane it is held by.", new JObject {
+		List<long> holders = HeldBy(doc, elementId, reference.ElementId, n);
+		if (holders.Count > 0) {
+			throw new McpException(McpErrorCodes.StateConflict, $"Element {elementId.GetIdValue()} is already held across this direction by {string.Join(", ", holders)} (an alignment lock, locked or labelled dimension). Delete that lock first (delete_elements), or lock to the plane it is held by.", new JObject {
 				["kind"] = "TargetHeld",
-				["heldByIds"] = new JArray(list.Cast<object>().ToArray())
+				["heldByIds"] = new JArray(holders.Cast<object>().ToArray())
 			});
 		}
-		XYZ xYZ = n.Multiply(num);
-		ElementTransformUtils.MoveElement(doc, elementId, xYZ);
+		XYZ move = n.Multiply(gap);
+		ElementTransformUtils.MoveElement(doc, elementId, move);
 		// Regeneration is needed before re-measuring; otherwise the probe dimension would still
 		// see the old position.
 		doc.Regenerate();
 		if (Measure(doc, view, reference, target, n) < 1E-06) {
-			return xYZ;
+			return move;
 		}
 		// The first move may have gone the wrong way, because Measure returns an unsigned gap.
 		// Moving back by twice the step tries the opposite side. For example, with a gap of 0.5
 		// the target first moves +0.5 along n; if still off, it moves −1.0, ending at −0.5 from
 		// where it started.
-		ElementTransformUtils.MoveElement(doc, elementId, xYZ.Negate().Multiply(2.0));
+		ElementTransformUtils.MoveElement(doc, elementId, move.Negate().Multiply(2.0));
 		doc.Regenerate();
 		if (Measure(doc, view, reference, target, n) < 1E-06) {
-			return xYZ.Negate();
+			return move.Negate();
 		}
 		throw new McpException(McpErrorCodes.StateConflict, $"Element {elementId.GetIdValue()} did not move into line (another lock or a labelled dimension holds it in place).", new JObject {
 			["kind"] = "TargetHeld"
@@ -466,36 +466,36 @@ internal static class CreateAlignmentTool
 	/// </returns>
 	private static List<long> HeldBy(Document doc, ElementId targetId, ElementId referenceId, XYZ n)
 	{
-		List<long> list = new List<long>();
+		List<long> holders = new List<long>();
 		foreach (Dimension item in new FilteredElementCollector(doc).OfClass(typeof(Dimension)).Cast<Dimension>()) {
-			long num = item.Category?.Id.GetIdValue() ?? 0;
+			long categoryId = item.Category?.Id.GetIdValue() ?? 0;
 			// One category counts as holding by itself. The other counts only when its dimension
 			// is locked or is a labelled single-segment dimension. All other categories are
 			// skipped.
-			bool flag = num == -2000262;
-			if (!flag && num == -2000260) {
+			bool holds = categoryId == -2000262;
+			if (!holds && categoryId == -2000260) {
 				try {
-					flag = item.IsLocked;
+					holds = item.IsLocked;
 				}
 				catch {
 				}
-				if (!flag) {
+				if (!holds) {
 					try {
 						// A label is read only on single-segment dimensions, matching where
 						// CreateDimensionTool allows labels.
-						flag = item.NumberOfSegments <= 1 && item.FamilyLabel != null;
+						holds = item.NumberOfSegments <= 1 && item.FamilyLabel != null;
 					}
 					catch {
 					}
 				}
 			}
-			if (!flag) {
+			if (!holds) {
 				continue;
 			}
-			List<Reference> list2 = new List<Reference>();
+			List<Reference> refs = new List<Reference>();
 			try {
 				foreach (Reference reference in item.References) {
-					list2.Add(reference);
+					refs.Add(reference);
 				}
 			}
 			catch {
@@ -503,16 +503,16 @@ internal static class CreateAlignmentTool
 				// whole item.
 				continue;
 			}
-			if (!list2.Any((Reference r) => r.ElementId == targetId)) {
+			if (!refs.Any((Reference r) => r.ElementId == targetId)) {
 				continue;
 			}
-			foreach (Reference item2 in list2) {
+			foreach (Reference other in refs) {
 				// The lock to the reference itself is not a conflict, since moving along its
 				// normal keeps the target relative to it.
-				if (item2.ElementId == targetId || item2.ElementId == referenceId) {
+				if (other.ElementId == targetId || other.ElementId == referenceId) {
 					continue;
 				}
-				Element element = doc.GetElement(item2.ElementId);
+				Element element = doc.GetElement(other.ElementId);
 				XYZ normal = null;
 				if (element is ReferencePlane referencePlane) {
 					normal = referencePlane.Normal;
@@ -524,12 +524,12 @@ internal static class CreateAlignmentTool
 				// A reference is treated as parallel to n within about 2.6 degrees, in either
 				// sense (abs of the dot product).
 				if (normal != null && Math.Abs(normal.Normalize().DotProduct(n)) > 0.999) {
-					list.Add(item.Id.GetIdValue());
+					holders.Add(item.Id.GetIdValue());
 					break;
 				}
 			}
 		}
-		return list;
+		return holders;
 	}
 
 	private static double Measure(Document doc, View view, Reference a, Reference b, XYZ n)
