@@ -345,7 +345,7 @@ namespace ZallaNix.MCP.Tools
                         sizes[standard] = CurveTypeShared.ConduitStandardSizesJson(doc, standard);
                     o["standardSizes"] = sizes;
                 }
-                return (JToken)o;
+                return o;
             });
         }
     }

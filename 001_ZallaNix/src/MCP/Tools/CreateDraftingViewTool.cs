@@ -168,7 +168,7 @@ namespace ZallaNix.MCP.Tools
                 // "activated" appears only when activation was asked for, so its absence is not
                 // read as a failure.
                 if (activate) info["activated"] = activated;
-                return (JToken)info;
+                return info;
             });
         }
     }

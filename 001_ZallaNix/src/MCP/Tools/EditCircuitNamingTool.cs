@@ -80,7 +80,7 @@ namespace ZallaNix.MCP.Tools
                     // The reply from delete holds only the row captured before deletion, because
                     // the element is gone afterwards.
                     deleted["deleted"] = before;
-                    return (JToken)deleted;
+                    return deleted;
                 }
 
                 // PARSE PHASE.
@@ -149,7 +149,7 @@ namespace ZallaNix.MCP.Tools
                 result["created"] = action == "create";
                 if (before != null) result["before"] = before;
                 result["after"] = ElectricalSettingsShared.NamingRow(document, scheme, currentDefault);
-                return (JToken)result;
+                return result;
             });
         }
     }

@@ -103,7 +103,7 @@ namespace ZallaNix.MCP.Tools
                         // never replacing them.
                         if (existingW != null) foreach (var w in warnings) existingW.Add(w); else data["warnings"] = warnings;
                     }
-                    return (JToken)data;
+                    return data;
                 }
 
                 // Edit and delete both need an existing system.
@@ -119,7 +119,7 @@ namespace ZallaNix.MCP.Tools
                         "'" + current.Name + "' is assigned to equipment; Revit will not delete a distribution system in use.", new JObject { ["kind"] = "InUse" });
                     var data = McpWriteScope.Write(uiapp, doc, "Delete distribution system", () => { es.RemoveDistributionSysType(current); return new JObject(); });
                     data["deleted"] = before;
-                    return (JToken)data;
+                    return data;
                 }
 
                 string newName = args.Value<string>("newName")?.Trim();
@@ -155,7 +155,7 @@ namespace ZallaNix.MCP.Tools
                 // A system that is in use stays in use after an edit, so the note warns that
                 // equipment picks up the change.
                 if (((bool?)before["inUse"]).GetValueOrDefault()) edited["note"] = "This system is assigned to equipment: the panels using it now carry the changed system. Recalculate (recalculate) if a DorleRa calculation depends on it.";
-                return (JToken)edited;
+                return edited;
             });
         }
 

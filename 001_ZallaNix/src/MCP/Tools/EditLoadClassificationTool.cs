@@ -55,7 +55,7 @@ namespace ZallaNix.MCP.Tools
                 {
                     var deleted = McpWriteScope.Write(uiapp, doc, "Delete load classification", () => { doc.Delete(current.Id); return new JObject(); });
                     deleted["deleted"] = before;
-                    return (JToken)deleted;
+                    return deleted;
                 }
 
                 string newName = args.Value<string>("newName")?.Trim();
@@ -77,7 +77,7 @@ namespace ZallaNix.MCP.Tools
                 data["created"] = action == "create";
                 if (before != null) data["before"] = before;
                 data["after"] = ElectricalSettingsShared.LoadClassRow(doc, current);
-                return (JToken)data;
+                return data;
             });
         }
 
@@ -132,7 +132,7 @@ namespace ZallaNix.MCP.Tools
                         new JObject { ["kind"] = "InUse" });
                     var deleted = McpWriteScope.Write(uiapp, doc, "Delete demand factor", () => { doc.Delete(current.Id); return new JObject(); });
                     deleted["deleted"] = before;
-                    return (JToken)deleted;
+                    return deleted;
                 }
 
                 // Without a rule argument, an edit keeps the current rule. Create always has one
@@ -169,7 +169,7 @@ namespace ZallaNix.MCP.Tools
                 data["created"] = action == "create";
                 if (before != null) data["before"] = before;
                 data["after"] = ElectricalSettingsShared.DemandRow(current);
-                return (JToken)data;
+                return data;
             });
         }
 

@@ -39,7 +39,7 @@ namespace ZallaNix.MCP.Tools
                         ["reason"] = "Not used by " + McpServerHost.Product + "; Revit's value here is stale.",
                         ["setWith"] = ManagedParameters.FamilyGuidanceFor(hiddenRule, famDoc)
                     };
-                    return (JToken)result;
+                    return result;
                 }
 
                 // Detail is always complete for a single parameter.
@@ -61,7 +61,7 @@ namespace ZallaNix.MCP.Tools
                 // Options are included only when the helper returns some.
                 if (opts != null) result["elementOptions"] = opts;
 
-                return (JToken)result;
+                return result;
             });
         }
     }

@@ -173,7 +173,7 @@ namespace ZallaNix.MCP.Tools
                     };
                     ArgParse.AttachTruncation(gj, allFamilies.Count, famList.Count,
                         "Narrow with category / familyNameFilter.");
-                    return (JToken)gj;
+                    return gj;
                 }
 
                 var sj = new JObject
@@ -186,7 +186,7 @@ namespace ZallaNix.MCP.Tools
                 ArgParse.AttachTruncation(sj, totalSymbols, matches.Count,
                     "Narrow with category, familyNameFilter or typeNameFilter — or use detail:'families' to see " +
                     "what is loaded without every type.");
-                return (JToken)sj;
+                return sj;
             });
         }
     }

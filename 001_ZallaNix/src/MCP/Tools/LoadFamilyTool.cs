@@ -138,7 +138,7 @@ namespace ZallaNix.MCP.Tools
                             "project only when that family is pushed there with manage_families op load_into_project.";
 
                     guard.AttachWarnings(familyObj);
-                    return (JToken)familyObj;
+                    return familyObj;
                 }
             });
         }

@@ -45,7 +45,7 @@ namespace ZallaNix.MCP.Tools
                     same["renamed"] = false;
                     same["unchanged"] = true;
                     same["familyTypes"] = FamilyManagerCommon.TypesJson(famDoc);
-                    return (JToken)same;
+                    return same;
                 }
 
                 // The duplicate check skips the type being renamed, which is what lets a case-only
@@ -110,7 +110,7 @@ namespace ZallaNix.MCP.Tools
                             new JObject { ["kind"] = "RevitApiFailed" });
                     }
                 }
-                return (JToken)result;
+                return result;
             });
         }
     }

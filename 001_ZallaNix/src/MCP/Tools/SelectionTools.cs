@@ -47,7 +47,7 @@ namespace ZallaNix.MCP.Tools
                     result["note"] = "'" + doc.Title + "' is not Revit's active document, and a selection only exists "
                                      + "for the document that has focus — so this reports no selection regardless of what is "
                                      + "selected elsewhere. get_active_view / list_documents show which document is active.";
-                return (JToken)result;
+                return result;
             });
         }
     }
@@ -137,7 +137,7 @@ namespace ZallaNix.MCP.Tools
                 };
                 if (activeViewAfter != null) result["activeViewId"] = activeViewAfter.GetIdValue();
                 if (warning != null) result["warning"] = warning;
-                return (JToken)result;
+                return result;
             });
         }
 

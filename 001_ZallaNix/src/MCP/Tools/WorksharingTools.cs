@@ -118,7 +118,7 @@ namespace ZallaNix.MCP.Tools
                 {
                     result["note"] = "This model is not workshared: there are no worksets, owners or " +
                         "central model, and every element is editable.";
-                    return (JToken)result;
+                    return result;
                 }
 
                 try { result["username"] = doc.Application.Username; } catch { }
@@ -193,7 +193,7 @@ namespace ZallaNix.MCP.Tools
                 result["statusNote"] =
                     "Ownership is Revit's locally cached view of the central model: it can be out of " +
                     "date until the next sync or reload latest.";
-                return (JToken)result;
+                return result;
             });
         }
 

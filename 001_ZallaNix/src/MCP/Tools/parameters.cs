@@ -256,7 +256,7 @@ namespace ZallaNix.MCP.Tools
                         jRet["alreadyExists"] = true;
                         jRet["parameter"] = SharedParameterFileScope.DefinitionJson(
                             group, (ExternalDefinition)existing, true);
-                        return (JToken)jRet;
+                        return jRet;
                     }
 
                     var options = new ExternalDefinitionCreationOptions(name, spec);
