@@ -192,7 +192,7 @@ namespace ZallaNix.MCP.Tools
                             if (fixes.Contains("parameterGroups")) FixParameterGroups(ctx);
                             if (fixes.Contains("typeNames")) FixTypeNames(ctx);
                             if (fixes.Contains("connectionPoints")) FixConnectionPoints(ctx, upPoint, upType,
-                                    (object)args["upstreamType"] != null);
+                                    args["upstreamType"] != null);
 
                             // Audited inside the group, so the report reflects the fixes, also in a dry run.
                             after = CheckGraphicFamilyTool.Audit(doc, ctx.Kind);
