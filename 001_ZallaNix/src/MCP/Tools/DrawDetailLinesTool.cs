@@ -9,7 +9,7 @@ using ZallaNix.Utilities.Extensions;
 
 namespace ZallaNix.MCP.Tools
 {
-    // CC-110-15: create_detail_lines. Forms: polyline (`points`; closed appends the first
+    // create_detail_lines. Forms: polyline (`points`; closed appends the first
     // point), full circle (`center` + `radius`), arc (add startAngleDegrees and
     // endAngleDegrees, measured from +X, counter-clockwise; end < start crosses 360),
     // and three-point arc (`start` + `end` + `through`).
@@ -127,7 +127,7 @@ namespace ZallaNix.MCP.Tools
                 // Degrees are converted to radians; the angles themselves may be any value,
                 // including negative ones.
                 double p = a1.Value * Math.PI / 180, q = a2.Value * Math.PI / 180;
-                while (q <= p) q += 2 * Math.PI;  // CC-110-15: CCW positive; end < start crosses 360
+                while (q <= p) q += 2 * Math.PI;  // CCW positive; end < start crosses 360
                 cs.Add(Arc.Create(c, r, p, q, XYZ.BasisX, XYZ.BasisY));
                 return cs;
             }

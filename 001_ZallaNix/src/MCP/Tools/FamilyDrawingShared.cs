@@ -8,7 +8,7 @@ using ZallaNix.Utilities.Extensions;
 
 namespace ZallaNix.MCP.Tools
 {
-    // CC-110-15: shared primitives for the family-geometry vocabulary. Data only; no UI.
+    // Shared primitives for the family-geometry vocabulary. Data only; no UI.
     internal static class FamilyDrawingShared
     {
         /// <summary>
@@ -23,7 +23,7 @@ namespace ZallaNix.MCP.Tools
             return arr;
         }
 
-        // CC-110-15 S1: fail-fast per item, wrapping inside the delegate; the caller rolls back.
+        // Fail-fast per item, wrapping inside the delegate; the caller rolls back.
         public static T Item<T>(string key, int index, Func<T> f, string undone = "Nothing was created (rolled back).")
         {
             try { return f(); }
@@ -74,7 +74,7 @@ namespace ZallaNix.MCP.Tools
         public static Autodesk.Revit.Creation.ItemFactoryBase Factory(Document doc)
             => doc.IsFamilyDocument ? doc.FamilyCreate : doc.Create;
 
-        // CC-110-15 S2: family-document elements take visibility from the Visible parameter;
+        // Family-document elements take visibility from the Visible parameter;
         // only Yes/No is a visibility.
         public static void AssociateVisible(Document doc, Element e, string familyParameter)
         {
@@ -151,7 +151,7 @@ namespace ZallaNix.MCP.Tools
             Arc.Create(c, r, Math.PI, 2 * Math.PI, XYZ.BasisX, XYZ.BasisY)
         };
 
-        // Shape success result (CC-110-15): the generic creators drawing shapes share.
+        // Shape success result: the generic creators drawing shapes share.
         public static JObject Result(Document doc, View view) => new JObject
         {
             ["document"] = doc.Title,
