@@ -1,6 +1,0 @@
-namespace ZallaNix.UIForm
-{
-    public partial class EditInstanceViewModel
-    {
-    }
-}
