@@ -31,8 +31,8 @@ namespace ZallaNix.UIForm
         // disagree the entry reads "Varies (Already inserted)".
         string alreadyInsertedString = this.GetRiserTypeAlreadyInserted(this.FirstSelectedPanelListItem);
         if (
-          !this.SelectedDevices.All<PanelListItem>((Func<PanelListItem, bool>)(x =>
-            this.GetRiserTypeAlreadyInserted(x) == alreadyInsertedString)))
+          !this.SelectedDevices.All<PanelListItem>(x =>
+            this.GetRiserTypeAlreadyInserted(x) == alreadyInsertedString))
         {
           alreadyInsertedString = EditMultiUtil.Varies + " (Already inserted)";
         }
@@ -43,8 +43,8 @@ namespace ZallaNix.UIForm
       }
 
       string familyDefault = this.GetRiserTypeDefault(this.FirstSelectedPanelListItem);
-      if (!this.SelectedDevices.All<PanelListItem>((Func<PanelListItem, bool>)(x =>
-        this.GetRiserTypeDefault(x) == familyDefault)))
+      if (!this.SelectedDevices.All<PanelListItem>(x =>
+        this.GetRiserTypeDefault(x) == familyDefault))
       {
         familyDefault = DMFamily.FamilyDefault(EditMultiUtil.Varies);
       }
@@ -70,8 +70,8 @@ namespace ZallaNix.UIForm
         OneLineDiagram.OneLineFieldName.sRiserType0);
       // Devices with different stored riser types get "Varies" inserted at index 0 of the type
       // list.
-      if (!this.SelectedDevices.All<PanelListItem>((Func<PanelListItem, bool>)(x =>
-        x.InfoFamilyInstanceClassObject.GetString(OneLineDiagram.OneLineFieldName.sRiserType0) == stringValue)))
+      if (!this.SelectedDevices.All<PanelListItem>(x =>
+        x.InfoFamilyInstanceClassObject.GetString(OneLineDiagram.OneLineFieldName.sRiserType0) == stringValue))
       {
         generalList.Insert(0, EditMultiUtil.Varies);
         this.SetRiserTypeState(generalList, EditMultiUtil.Varies, true);
@@ -155,7 +155,7 @@ namespace ZallaNix.UIForm
         lstreturn.Add(EditMultiUtil.Varies);
       lstreturn.Add(defaultEntry);
       lstreturn.Add(OneLineDiagram.FeederGraphics.NoneName);
-      lstreturn.AddRange((IEnumerable<string>)set.GroupNames);
+      lstreturn.AddRange(set.GroupNames);
       // The orphan group is appended only once and only when not already listed, so a saved custom
       // family still has a matching entry.
       if (orphanGroup != null && !lstreturn.Contains(orphanGroup))
@@ -253,8 +253,8 @@ namespace ZallaNix.UIForm
       }
       // Clearing the cached lists makes the next binding read rebuild graphics and type from the
       // values just saved.
-      this.ocpGraphicsItemSource = (List<string>) null;
-      this.ocpTypeItemSource = (List<string>) null;
+      this.ocpGraphicsItemSource = null;
+      this.ocpTypeItemSource = null;
       this.RaisePropertyChanged("OcpGraphicsItemSource");
       this.RaisePropertyChanged("OcpGraphicsSelectedItem");
       this.RaisePropertyChanged("OcpTypeItemSource");
@@ -275,9 +275,9 @@ namespace ZallaNix.UIForm
       // The family default is named after its custom OCP graphic only when that file is in the
       // known graphic list; otherwise it falls back to the upstream-equipment default.
       if (int1 == OneLineDiagram.OCPFieldValue.iCustom &&
-          OneLineDiagram.FeederGraphics.OCPGraphicListWithNone.Any<OneLineDiagram.FeederGraphics.OneLine>((Func<OneLineDiagram.FeederGraphics.OneLine, bool>) (x => x.File == string1)))
+          OneLineDiagram.FeederGraphics.OCPGraphicListWithNone.Any<OneLineDiagram.FeederGraphics.OneLine>(x => x.File == string1))
         familyDefault = DMFamily.FamilyDefault(OneLineDiagram.FeederGraphics.OCPGraphicListWithNone
-          .First<OneLineDiagram.FeederGraphics.OneLine>((Func<OneLineDiagram.FeederGraphics.OneLine, bool>) (x => x.File == string1)).Name);
+          .First<OneLineDiagram.FeederGraphics.OneLine>(x => x.File == string1).Name);
       return familyDefault;
     }
 
@@ -318,7 +318,7 @@ namespace ZallaNix.UIForm
         // start a second rebuild.
         this.ocpGraphicsItemSource = new List<string>();
         string familyDefault = this.GetOcpGraphicsDefault(this.FirstSelectedPanelListItem);
-        if (!this.SelectedDevices.All<PanelListItem>((Func<PanelListItem, bool>) (x => this.GetOcpGraphicsDefault(x) == familyDefault)))
+        if (!this.SelectedDevices.All<PanelListItem>(x => this.GetOcpGraphicsDefault(x) == familyDefault))
           familyDefault = DMFamily.FamilyDefault(EditMultiUtil.Varies);
         int int32 = this.FirstSelectedPanelListItem.InfoFamilyInstanceClassObject.GetInt(OneLineDiagram.OCPFieldName.iFamily);
         // The instance's own family choice is read from the first device only; flag2 ("varies")
@@ -326,8 +326,8 @@ namespace ZallaNix.UIForm
         // different families.
         string stringValue = this.FirstSelectedPanelListItem.InfoFamilyInstanceClassObject.GetString(OneLineDiagram.OCPFieldName.sFamily);
         bool flag1 = int32 == OneLineDiagram.OCPFieldValue.iCustom;
-        bool flag2 = !this.SelectedDevices.All<PanelListItem>((Func<PanelListItem, bool>) (x => x.InfoFamilyInstanceClassObject.GetInt(OneLineDiagram.OCPFieldName.iFamily) == int32)) || flag1 && !this.SelectedDevices.All<PanelListItem>((Func<PanelListItem, bool>) (x => x.InfoFamilyInstanceClassObject.GetString(OneLineDiagram.OCPFieldName.sFamily) == stringValue));
-        string overrideGroup = (string) null;
+        bool flag2 = !this.SelectedDevices.All<PanelListItem>(x => x.InfoFamilyInstanceClassObject.GetInt(OneLineDiagram.OCPFieldName.iFamily) == int32) || flag1 && !this.SelectedDevices.All<PanelListItem>(x => x.InfoFamilyInstanceClassObject.GetString(OneLineDiagram.OCPFieldName.sFamily) == stringValue);
+        string overrideGroup = null;
         // A custom family that belongs to no known group gets a synthetic "Custom Graphic" group
         // entry so the saved choice can still be shown and selected.
         if (!flag2 && flag1 && stringValue != OneLineDiagram.FeederGraphics.NoneFile && this.model.OcpGroupNameForFamily(stringValue) == null)
@@ -348,7 +348,7 @@ namespace ZallaNix.UIForm
           List<string> list = (this.ocpGroupSelectedItem == "Custom Graphic" ? new List<string>()
           {
             str1
-          } : this.model.OcpGraphicsInGroup(this.ocpGroupSelectedItem).Select<OneLineDiagram.FeederGraphics.OneLine, string>((Func<OneLineDiagram.FeederGraphics.OneLine, string>) (x => x.Name)).ToList<string>());
+          } : this.model.OcpGraphicsInGroup(this.ocpGroupSelectedItem).Select<OneLineDiagram.FeederGraphics.OneLine, string>(x => x.Name).ToList<string>());
           // If the stored label is not in the chosen group, the first graphic of the group is
           // selected instead, or an empty string when the group is empty.
           if (!list.Contains(str1))
@@ -409,10 +409,10 @@ namespace ZallaNix.UIForm
       {
         // The type list is cleared and rebuilt for the new graphic, and its first real type is
         // saved, or an empty string when the list has none.
-        this.ocpTypeItemSource = (List<string>) null;
+        this.ocpTypeItemSource = null;
         this.RaisePropertyChanged("OcpTypeItemSource");
         List<string> ocpTypes = this.OcpTypeItemSource;
-        this.OcpTypeSelectedItem = ocpTypes == null ? "" : (ocpTypes.FirstOrDefault<string>((Func<string, bool>) (x => !this.IsVaries(x))) ?? "");
+        this.OcpTypeSelectedItem = ocpTypes == null ? "" : (ocpTypes.FirstOrDefault<string>(x => !this.IsVaries(x)) ?? "");
         this.UpdateOneLine();
         // An unknown label is registered before lookup so the indexer below does not throw.
         if (!this.model.ocpFamilyLabelToFamily.ContainsKey(value))
@@ -467,7 +467,7 @@ namespace ZallaNix.UIForm
       string string1 = pli.InfoFamilyClassObject.Info.GetString(num1, OneLineDiagram.OCPFieldName.sFamily);
       // The type default uses the family-level stored type only when the family-level graphic is a
       // known custom one.
-      if (int1 == OneLineDiagram.OCPFieldValue.iCustom && OneLineDiagram.FeederGraphics.OCPGraphicListWithNone.Any<OneLineDiagram.FeederGraphics.OneLine>((Func<OneLineDiagram.FeederGraphics.OneLine, bool>) (x => x.File == string1)))
+      if (int1 == OneLineDiagram.OCPFieldValue.iCustom && OneLineDiagram.FeederGraphics.OCPGraphicListWithNone.Any<OneLineDiagram.FeederGraphics.OneLine>(x => x.File == string1))
         b = DMFamily.FamilyDefault(pli.InfoFamilyClassObject.Info.GetString(num1, OneLineDiagram.OCPFieldName.sType));
       return b;
     }
@@ -508,7 +508,7 @@ namespace ZallaNix.UIForm
       using (SaveSuspension saveSuspension = this.SuspendFieldSave())
       {
         string familyDefault = this.GetOcpTypeDefault(this.FirstSelectedPanelListItem);
-        if (!this.SelectedDevices.All<PanelListItem>((Func<PanelListItem, bool>) (x => this.GetOcpTypeDefault(x) == familyDefault)))
+        if (!this.SelectedDevices.All<PanelListItem>(x => this.GetOcpTypeDefault(x) == familyDefault))
           familyDefault = DMFamily.FamilyDefault(EditMultiUtil.Varies);
         if (this.ocpGraphicsSelectedItem == EditMultiUtil.Varies)
         {
@@ -548,11 +548,11 @@ namespace ZallaNix.UIForm
         List<string> generalList = OneLineDiagram.FeederGraphics.TypeList(family, this.Doc).ToList<string>();
         // Natural sort orders types like "2A" before "10A" rather than by plain character order.
         using (DMUtil.NaturalComparer naturalComparer = new DMUtil.NaturalComparer())
-          generalList.Sort((IComparer<string>) naturalComparer);
+          generalList.Sort(naturalComparer);
         string stringValue = this.FirstSelectedPanelListItem.InfoFamilyInstanceClassObject.GetString(OneLineDiagram.OCPFieldName.sType);
         // Once the type has been loaded from stored info, differing device values no longer force
         // "Varies".
-        if (!this.ocpTypeLoadedFromInfo && !this.SelectedDevices.All<PanelListItem>((Func<PanelListItem, bool>) (x => x.InfoFamilyInstanceClassObject.GetString(OneLineDiagram.OCPFieldName.sType) == stringValue)))
+        if (!this.ocpTypeLoadedFromInfo && !this.SelectedDevices.All<PanelListItem>(x => x.InfoFamilyInstanceClassObject.GetString(OneLineDiagram.OCPFieldName.sType) == stringValue))
         {
           this.ocpTypeSelectedItem = EditMultiUtil.Varies;
           this.RaisePropertyChanged("OcpTypeSelectedItem");
@@ -659,8 +659,8 @@ namespace ZallaNix.UIForm
         }
       }
       // Cleared caches rebuild from the just-saved values on the next read.
-      this.feederIdGraphicsItemSource = (List<string>) null;
-      this.feederIdTypeItemSource = (List<string>) null;
+      this.feederIdGraphicsItemSource = null;
+      this.feederIdTypeItemSource = null;
       this.RaisePropertyChanged("FeederIdGraphicsItemSource");
       this.RaisePropertyChanged("FeederIdGraphicsSelectedItem");
       this.RaisePropertyChanged("FeederIdTypeItemSource");
@@ -677,8 +677,8 @@ namespace ZallaNix.UIForm
       int int1 = pli.InfoFamilyClassObject.Info.GetInt(ixFamilyType, OneLineDiagram.FeederIdFieldName.iFamily);
       // The family-level custom feeder ID graphic names the default only when its file is in the
       // known list; otherwise "Feeder group default" is used.
-      if (int1 == OneLineDiagram.FeederIdFieldValue.iCustom && OneLineDiagram.FeederGraphics.FeederIdGraphicListWithNone.Any<OneLineDiagram.FeederGraphics.OneLine>((Func<OneLineDiagram.FeederGraphics.OneLine, bool>) (x => x.File == pli.InfoFamilyClassObject.Info.GetString(ixFamilyType, OneLineDiagram.FeederIdFieldName.sFamily))))
-        b = DMFamily.FamilyDefault(OneLineDiagram.FeederGraphics.FeederIdGraphicListWithNone.First<OneLineDiagram.FeederGraphics.OneLine>((Func<OneLineDiagram.FeederGraphics.OneLine, bool>) (x => x.File == pli.InfoFamilyClassObject.Info.GetString(ixFamilyType, OneLineDiagram.FeederIdFieldName.sFamily))).Name);
+      if (int1 == OneLineDiagram.FeederIdFieldValue.iCustom && OneLineDiagram.FeederGraphics.FeederIdGraphicListWithNone.Any<OneLineDiagram.FeederGraphics.OneLine>(x => x.File == pli.InfoFamilyClassObject.Info.GetString(ixFamilyType, OneLineDiagram.FeederIdFieldName.sFamily)))
+        b = DMFamily.FamilyDefault(OneLineDiagram.FeederGraphics.FeederIdGraphicListWithNone.First<OneLineDiagram.FeederGraphics.OneLine>(x => x.File == pli.InfoFamilyClassObject.Info.GetString(ixFamilyType, OneLineDiagram.FeederIdFieldName.sFamily)).Name);
       return b;
     }
 
