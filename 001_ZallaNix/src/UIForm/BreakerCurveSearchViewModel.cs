@@ -253,7 +253,7 @@ namespace ZallaNix.UIForm {
 
       using (var comparer = new DMUtil.NaturalComparer()) {
         AllBreakerLeafList.Sort((x, y) =>
-          comparer.Compare((object)x.Description, (object)y.Description));
+          comparer.Compare(x.Description, y.Description));
       }
     }
 
@@ -328,7 +328,7 @@ namespace ZallaNix.UIForm {
 
       using (var comparer = new DMUtil.NaturalComparer()) {
         sorted.Sort((x, y) =>
-          comparer.Compare((object)x.Description, (object)y.Description));
+          comparer.Compare(x.Description, y.Description));
       }
 
       // Update the ObservableCollection with sorted items
