@@ -269,15 +269,15 @@ namespace ZallaNix.UIForm
       string familyDefault = DMFamily.FamilyDefault("Use upstream distribution equipment graphic");
       // The type index for the device's symbol name selects the family-level settings row used for
       // the default.
-      int num1 = pli.InfoFamilyClassObject.Info.GetInt(DMFamily.TypeName(((Element) pli.fi.Symbol).Name));
-      int int1 = pli.InfoFamilyClassObject.Info.GetInt(num1, OneLineDiagram.OCPFieldName.iFamily);
-      string string1 = pli.InfoFamilyClassObject.Info.GetString(num1, OneLineDiagram.OCPFieldName.sFamily);
+      int ixFamilyType = pli.InfoFamilyClassObject.Info.GetInt(DMFamily.TypeName(((Element) pli.fi.Symbol).Name));
+      int iFamily = pli.InfoFamilyClassObject.Info.GetInt(ixFamilyType, OneLineDiagram.OCPFieldName.iFamily);
+      string sFamily = pli.InfoFamilyClassObject.Info.GetString(ixFamilyType, OneLineDiagram.OCPFieldName.sFamily);
       // The family default is named after its custom OCP graphic only when that file is in the
       // known graphic list; otherwise it falls back to the upstream-equipment default.
-      if (int1 == OneLineDiagram.OCPFieldValue.iCustom &&
-          OneLineDiagram.FeederGraphics.OCPGraphicListWithNone.Any<OneLineDiagram.FeederGraphics.OneLine>(x => x.File == string1))
+      if (iFamily == OneLineDiagram.OCPFieldValue.iCustom &&
+          OneLineDiagram.FeederGraphics.OCPGraphicListWithNone.Any<OneLineDiagram.FeederGraphics.OneLine>(x => x.File == sFamily))
         familyDefault = DMFamily.FamilyDefault(OneLineDiagram.FeederGraphics.OCPGraphicListWithNone
-          .First<OneLineDiagram.FeederGraphics.OneLine>(x => x.File == string1).Name);
+          .First<OneLineDiagram.FeederGraphics.OneLine>(x => x.File == sFamily).Name);
       return familyDefault;
     }
 
@@ -320,41 +320,41 @@ namespace ZallaNix.UIForm
         string familyDefault = this.GetOcpGraphicsDefault(this.FirstSelectedPanelListItem);
         if (!this.SelectedDevices.All<PanelListItem>(x => this.GetOcpGraphicsDefault(x) == familyDefault))
           familyDefault = DMFamily.FamilyDefault(EditMultiUtil.Varies);
-        int int32 = this.FirstSelectedPanelListItem.InfoFamilyInstanceClassObject.GetInt(OneLineDiagram.OCPFieldName.iFamily);
-        // The instance's own family choice is read from the first device only; flag2 ("varies")
+        int iFamily = this.FirstSelectedPanelListItem.InfoFamilyInstanceClassObject.GetInt(OneLineDiagram.OCPFieldName.iFamily);
+        // The instance's own family choice is read from the first device only; varies
         // becomes true when the devices disagree on iFamily, or when all are custom but name
         // different families.
         string stringValue = this.FirstSelectedPanelListItem.InfoFamilyInstanceClassObject.GetString(OneLineDiagram.OCPFieldName.sFamily);
-        bool flag1 = int32 == OneLineDiagram.OCPFieldValue.iCustom;
-        bool flag2 = !this.SelectedDevices.All<PanelListItem>(x => x.InfoFamilyInstanceClassObject.GetInt(OneLineDiagram.OCPFieldName.iFamily) == int32) || flag1 && !this.SelectedDevices.All<PanelListItem>(x => x.InfoFamilyInstanceClassObject.GetString(OneLineDiagram.OCPFieldName.sFamily) == stringValue);
+        bool isCustom = iFamily == OneLineDiagram.OCPFieldValue.iCustom;
+        bool varies = !this.SelectedDevices.All<PanelListItem>(x => x.InfoFamilyInstanceClassObject.GetInt(OneLineDiagram.OCPFieldName.iFamily) == iFamily) || isCustom && !this.SelectedDevices.All<PanelListItem>(x => x.InfoFamilyInstanceClassObject.GetString(OneLineDiagram.OCPFieldName.sFamily) == stringValue);
         string overrideGroup = null;
         // A custom family that belongs to no known group gets a synthetic "Custom Graphic" group
         // entry so the saved choice can still be shown and selected.
-        if (!flag2 && flag1 && stringValue != OneLineDiagram.FeederGraphics.NoneFile && this.model.OcpGroupNameForFamily(stringValue) == null)
+        if (!varies && isCustom && stringValue != OneLineDiagram.FeederGraphics.NoneFile && this.model.OcpGroupNameForFamily(stringValue) == null)
           overrideGroup = "Custom Graphic";
-        this.ocpGroupItemSource = this.BuildFeederGroupItemSource(this.OcpGroupSet, familyDefault, flag2, overrideGroup);
+        this.ocpGroupItemSource = this.BuildFeederGroupItemSource(this.OcpGroupSet, familyDefault, varies, overrideGroup);
         this.RaisePropertyChanged("OcpGroupItemSource");
-        this.ocpGroupSelectedItem = this.GetFeederGroupSelectedItem(this.OcpGroupSet, flag1, stringValue, familyDefault, flag2);
+        this.ocpGroupSelectedItem = this.GetFeederGroupSelectedItem(this.OcpGroupSet, isCustom, stringValue, familyDefault, varies);
         this.RaisePropertyChanged("OcpGroupSelectedItem");
         this.OcpGroupIsEnabled = true;
         List<string> oneLineDiagramEntries;
         // Only a custom family in a named or custom group gets an editable graphic and type list;
         // defaults, None and other fixed groups lock both boxes to the group entry itself.
-        if (flag1 && !this.IsFixedFeederGroup(this.OcpGroupSet, this.ocpGroupSelectedItem))
+        if (isCustom && !this.IsFixedFeederGroup(this.OcpGroupSet, this.ocpGroupSelectedItem))
         {
           if (!this.model.ocpFamilyToLabel.ContainsKey(stringValue))
             this.model.AddToOcpGraphics(stringValue);
-          string str1 = this.model.ocpFamilyToLabel[stringValue];
+          string graphicLabel = this.model.ocpFamilyToLabel[stringValue];
           List<string> list = (this.ocpGroupSelectedItem == "Custom Graphic" ? new List<string>()
           {
-            str1
+            graphicLabel
           } : this.model.OcpGraphicsInGroup(this.ocpGroupSelectedItem).Select<OneLineDiagram.FeederGraphics.OneLine, string>(x => x.Name).ToList<string>());
           // If the stored label is not in the chosen group, the first graphic of the group is
           // selected instead, or an empty string when the group is empty.
-          if (!list.Contains(str1))
-            str1 = list.FirstOrDefault<string>() ?? "";
+          if (!list.Contains(graphicLabel))
+            graphicLabel = list.FirstOrDefault<string>() ?? "";
           this.OcpGraphicsIsEnabled = true;
-          this.ocpGraphicsSelectedItem = str1;
+          this.ocpGraphicsSelectedItem = graphicLabel;
           this.RaisePropertyChanged("OcpGraphicsSelectedItem");
           this.ocpTypeItemSource = this.GetOcpTypeItemSource();
           this.RaisePropertyChanged("OcpTypeItemSource");
@@ -461,15 +461,15 @@ namespace ZallaNix.UIForm
 
     private string GetOcpTypeDefault(PanelListItem pli)
     {
-      string b = DMFamily.FamilyDefault("Use upstream distribution equipment graphic");
-      int num1 = pli.InfoFamilyClassObject.Info.GetInt(DMFamily.TypeName(((Element) pli.fi.Symbol).Name));
-      int int1 = pli.InfoFamilyClassObject.Info.GetInt(num1, OneLineDiagram.OCPFieldName.iFamily);
-      string string1 = pli.InfoFamilyClassObject.Info.GetString(num1, OneLineDiagram.OCPFieldName.sFamily);
+      string familyDefault = DMFamily.FamilyDefault("Use upstream distribution equipment graphic");
+      int ixFamilyType = pli.InfoFamilyClassObject.Info.GetInt(DMFamily.TypeName(((Element) pli.fi.Symbol).Name));
+      int iFamily = pli.InfoFamilyClassObject.Info.GetInt(ixFamilyType, OneLineDiagram.OCPFieldName.iFamily);
+      string sFamily = pli.InfoFamilyClassObject.Info.GetString(ixFamilyType, OneLineDiagram.OCPFieldName.sFamily);
       // The type default uses the family-level stored type only when the family-level graphic is a
       // known custom one.
-      if (int1 == OneLineDiagram.OCPFieldValue.iCustom && OneLineDiagram.FeederGraphics.OCPGraphicListWithNone.Any<OneLineDiagram.FeederGraphics.OneLine>(x => x.File == string1))
-        b = DMFamily.FamilyDefault(pli.InfoFamilyClassObject.Info.GetString(num1, OneLineDiagram.OCPFieldName.sType));
-      return b;
+      if (iFamily == OneLineDiagram.OCPFieldValue.iCustom && OneLineDiagram.FeederGraphics.OCPGraphicListWithNone.Any<OneLineDiagram.FeederGraphics.OneLine>(x => x.File == sFamily))
+        familyDefault = DMFamily.FamilyDefault(pli.InfoFamilyClassObject.Info.GetString(ixFamilyType, OneLineDiagram.OCPFieldName.sType));
+      return familyDefault;
     }
 
     private bool ocpTypeIsEnabled { get; set; }
@@ -672,14 +672,14 @@ namespace ZallaNix.UIForm
 
     private string GetFeederIdGraphicsDefault(PanelListItem pli)
     {
-      string b = DMFamily.FamilyDefault("Feeder group default");
+      string familyDefault = DMFamily.FamilyDefault("Feeder group default");
       int ixFamilyType = pli.InfoFamilyClassObject.Info.GetInt(DMFamily.TypeName(((Element) pli.fi.Symbol).Name));
-      int int1 = pli.InfoFamilyClassObject.Info.GetInt(ixFamilyType, OneLineDiagram.FeederIdFieldName.iFamily);
+      int iFamily = pli.InfoFamilyClassObject.Info.GetInt(ixFamilyType, OneLineDiagram.FeederIdFieldName.iFamily);
       // The family-level custom feeder ID graphic names the default only when its file is in the
       // known list; otherwise "Feeder group default" is used.
-      if (int1 == OneLineDiagram.FeederIdFieldValue.iCustom && OneLineDiagram.FeederGraphics.FeederIdGraphicListWithNone.Any<OneLineDiagram.FeederGraphics.OneLine>(x => x.File == pli.InfoFamilyClassObject.Info.GetString(ixFamilyType, OneLineDiagram.FeederIdFieldName.sFamily)))
-        b = DMFamily.FamilyDefault(OneLineDiagram.FeederGraphics.FeederIdGraphicListWithNone.First<OneLineDiagram.FeederGraphics.OneLine>(x => x.File == pli.InfoFamilyClassObject.Info.GetString(ixFamilyType, OneLineDiagram.FeederIdFieldName.sFamily)).Name);
-      return b;
+      if (iFamily == OneLineDiagram.FeederIdFieldValue.iCustom && OneLineDiagram.FeederGraphics.FeederIdGraphicListWithNone.Any<OneLineDiagram.FeederGraphics.OneLine>(x => x.File == pli.InfoFamilyClassObject.Info.GetString(ixFamilyType, OneLineDiagram.FeederIdFieldName.sFamily)))
+        familyDefault = DMFamily.FamilyDefault(OneLineDiagram.FeederGraphics.FeederIdGraphicListWithNone.First<OneLineDiagram.FeederGraphics.OneLine>(x => x.File == pli.InfoFamilyClassObject.Info.GetString(ixFamilyType, OneLineDiagram.FeederIdFieldName.sFamily)).Name);
+      return familyDefault;
     }
 
     private bool feederIdGraphicsIsEnabled { get; set; }
