@@ -188,8 +188,7 @@ namespace ZallaNix.UIForm
 
         string GetDownstreamOcpTypeFromInfo(PanelListItem pli)
         {
-            var result = infoFamily.GetString(pli.ixFamilyType, OneLineDiagram.DownstreamOCPFieldName.sType);
-            return result;
+            return infoFamily.GetString(pli.ixFamilyType, OneLineDiagram.DownstreamOCPFieldName.sType);
         }
 
         List<string> downstreamOcpTypeItemSource { get; set; }

@@ -898,8 +898,7 @@ namespace ZallaNix.UIForm
 
         #region FeederIdType
         private string GetFeederIdTypeFromInfo(PanelListItem pli) {
-            string TYPE = infoFamily.GetString(pli.ixFamilyType, OneLineDiagram.FeederIdFieldName.sType);
-            return TYPE;
+            return infoFamily.GetString(pli.ixFamilyType, OneLineDiagram.FeederIdFieldName.sType);
         }
 
 

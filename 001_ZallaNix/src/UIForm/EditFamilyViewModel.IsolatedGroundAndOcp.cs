@@ -777,8 +777,7 @@ namespace ZallaNix.UIForm
         }
         string GetOcpTypeFromInfo(PanelListItem pli)
         {
-            string value = infoFamily.GetString(pli.ixFamilyType, OneLineDiagram.OCPFieldName.sType);
-            return value;
+            return infoFamily.GetString(pli.ixFamilyType, OneLineDiagram.OCPFieldName.sType);
         }
 
         List<string> ocpTypeItemSource { get; set; }
