@@ -38,8 +38,7 @@ namespace ZallaNix.UIForm
         }
 
         this.SetRiserTypeState(new List<string>() { alreadyInsertedString });
-        List<string> oneLineDiagramEntries = new List<string>() { alreadyInsertedString };
-        return oneLineDiagramEntries;
+        return new List<string>() { alreadyInsertedString };
       }
 
       string familyDefault = this.GetRiserTypeDefault(this.FirstSelectedPanelListItem);

@@ -323,8 +323,7 @@ namespace ZallaNix.UIForm
                 }
                 else
                 {
-                    OneLineDiagram.EquipmentGraphics.Group result = groups.FirstOrDefault(x => x.Name == groupSelectedItem);
-                    return result;
+                    return groups.FirstOrDefault(x => x.Name == groupSelectedItem);
                 }
             }
         }
