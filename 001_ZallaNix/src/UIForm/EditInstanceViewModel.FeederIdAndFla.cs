@@ -29,14 +29,14 @@ namespace ZallaNix.UIForm
             {
                 if (feederIdGraphicsItemSource == null)
                 {
-                    feederIdGraphicsItemSource = SetFeederIdGraphicsItemSource();
+                    feederIdGraphicsItemSource = GetFeederIdGraphicsItemSource();
                 }
                 return feederIdGraphicsItemSource;
             }
         }
 
 
-        private List<string> SetFeederIdGraphicsItemSource()
+        private List<string> GetFeederIdGraphicsItemSource()
         {
             using (SaveSuspension pSuspendFieldSave = SuspendFieldSave())
             {

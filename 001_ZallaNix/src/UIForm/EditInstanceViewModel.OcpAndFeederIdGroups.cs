@@ -300,14 +300,14 @@ namespace ZallaNix.UIForm
       {
         if (this.ocpGraphicsItemSource == null)
         {
-          this.ocpGraphicsItemSource = this.SetOcpGraphicsItemSource();
+          this.ocpGraphicsItemSource = this.GetOcpGraphicsItemSource();
         }
 
         return this.ocpGraphicsItemSource;
       }
     }
 
-    private List<string> SetOcpGraphicsItemSource()
+    private List<string> GetOcpGraphicsItemSource()
     {
       // Save is suspended while the lists are rebuilt, so selections set here only reflect stored
       // values and are never written back to the devices.
