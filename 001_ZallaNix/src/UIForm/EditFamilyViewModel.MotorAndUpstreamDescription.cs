@@ -555,15 +555,15 @@ public partial class EditFamilyViewModel : ViewModelBase
 				UpstreamDescriptionSharedParameterIsVisible = true;
 				// The first type's saved shared-parameter string is the reference that all the
 				// others must match.
-				string text2 = FirstSelectedPanelListItem.InfoFamilyClassObject.GetString(FirstSelectedPanelListItem.ixFamilyType, ElementInfo.FamilyFields.sDE_upstreamDescription_SharedParameter);
-				if (SelectedFamilyTypes.All((PanelListItem x) => infoFamily.GetString(x.ixFamilyType, ElementInfo.FamilyFields.sDE_upstreamDescription_SharedParameter) == text2))
+				string upstreamDescription_SharedParameter = FirstSelectedPanelListItem.InfoFamilyClassObject.GetString(FirstSelectedPanelListItem.ixFamilyType, ElementInfo.FamilyFields.sDE_upstreamDescription_SharedParameter);
+				if (SelectedFamilyTypes.All((PanelListItem x) => infoFamily.GetString(x.ixFamilyType, ElementInfo.FamilyFields.sDE_upstreamDescription_SharedParameter) == upstreamDescription_SharedParameter))
 				{
 					// When every type agrees, the display object is built from the shared saved
 					// string and the full list of selected types.
 					DMSharedParameterClass.ParameterClass parameterClass = new DMSharedParameterClass.ParameterClass();
 					List<FamilyType> typeList = SelectedFamilyTypes.Select((PanelListItem x) => x.type).ToList();
 					parameterClass.doc = model.doc;
-					parameterClass.savedSharedParameterString = text2;
+					parameterClass.savedSharedParameterString = upstreamDescription_SharedParameter;
 					parameterClass.typeList = typeList;
 					upstreamDescriptionSharedParameterClassObject = new DMSharedParameterClass(parameterClass);
 					RaisePropertyChanged("UpstreamDescriptionSharedParameterText");
@@ -869,13 +869,13 @@ public partial class EditFamilyViewModel : ViewModelBase
 				UpstreamPrefixTextIsVisible = false;
 				UpstreamPrefixSharedParameterIsVisible = true;
 				// Reads the first type's saved string as the value all the others must match.
-				string text2 = FirstSelectedPanelListItem.InfoFamilyClassObject.GetString(FirstSelectedPanelListItem.ixFamilyType, ElementInfo.FamilyFields.sDE_upstreamPrefix_SharedParameter);
-				if (SelectedFamilyTypes.All((PanelListItem x) => infoFamily.GetString(x.ixFamilyType, ElementInfo.FamilyFields.sDE_upstreamPrefix_SharedParameter) == text2))
+				string upstreamPrefix_SharedParameter = FirstSelectedPanelListItem.InfoFamilyClassObject.GetString(FirstSelectedPanelListItem.ixFamilyType, ElementInfo.FamilyFields.sDE_upstreamPrefix_SharedParameter);
+				if (SelectedFamilyTypes.All((PanelListItem x) => infoFamily.GetString(x.ixFamilyType, ElementInfo.FamilyFields.sDE_upstreamPrefix_SharedParameter) == upstreamPrefix_SharedParameter))
 				{
 					DMSharedParameterClass.ParameterClass parameterClass = new DMSharedParameterClass.ParameterClass();
 					List<FamilyType> typeList = SelectedFamilyTypes.Select((PanelListItem x) => x.type).ToList();
 					parameterClass.doc = model.doc;
-					parameterClass.savedSharedParameterString = text2;
+					parameterClass.savedSharedParameterString = upstreamPrefix_SharedParameter;
 					parameterClass.typeList = typeList;
 					upstreamPrefixSharedParameterClassObject = new DMSharedParameterClass(parameterClass);
 					RaisePropertyChanged("UpstreamPrefixSharedParameterText");
