@@ -247,7 +247,7 @@ namespace ZallaNix.UIForm
                 DMSharedParameterClass sharedParameter = new DMSharedParameterClass(pli.fi, sSharedParamString);
                 return DMFamily.FamilyDefault(sharedParameter.DialogDisplay);
             }
-            else if (esInfo.iWireSizeMethod == 4 || esInfo.iWireSizeMethod == 10)
+            else if (esInfo.iWireSizeMethod == FamilyOptions.iEqu_wireSize_custom || esInfo.iWireSizeMethod == FamilyOptions.iEqu_wireSize_custom_familyDefault)
             {
                 return DMFamily.FamilyDefault(esInfo.sxWireSize);
             }

@@ -759,7 +759,7 @@ namespace ZallaNix.UIForm
 					var test = new DMSharedParameterClass(pli.fi, temp2);
 					return DMFamily.FamilyDefault(test.DialogDisplay);
 				}
-				else if (SizingInfo.iBreakerSizeMethod == 7 || SizingInfo.iBreakerSizeMethod == 15)
+				else if (SizingInfo.iBreakerSizeMethod == FamilyOptions.iEqu_breakerSize_custom || SizingInfo.iBreakerSizeMethod == FamilyOptions.iEqu_breakerSize_custom_familyDefault)
 				{
 					return DMFamily.FamilyDefault(SizingInfo.sxBreakerSize);
 				}
