@@ -388,12 +388,12 @@ namespace ZallaNix.UIForm
 			string defaultString = DMFamily.FamilyDefault(SizingInfo.dMOCP.ToString("0.##"));
 			if (SizingInfo.iMOCP_SharedParameter == FamilyOptions.iSharedParameter_UseParameter)
 			{
-				var temp = SizingInfo.sMOCP_SharedParameter;
+				var sMOCP_SharedParameter = SizingInfo.sMOCP_SharedParameter;
 				// If building the shared parameter object throws, the numeric default from the
 				// family type stays in place.
 				try
 				{
-					var mocpSharedParameterClassObject = new DMSharedParameterClass(pli.fi, temp);
+					var mocpSharedParameterClassObject = new DMSharedParameterClass(pli.fi, sMOCP_SharedParameter);
 					defaultString = DMFamily.FamilyDefault(mocpSharedParameterClassObject.DialogDisplay);
 				}
 				catch
@@ -755,9 +755,9 @@ namespace ZallaNix.UIForm
 				// parameter's display as its default.
 				if (SizingInfo.iBreakerSize_SharedParameter == FamilyOptions.iSharedParameter_UseParameter)
                 {
-					var temp2 = SizingInfo.sBreakerSize_SharedParameter;
-					var test = new DMSharedParameterClass(pli.fi, temp2);
-					return DMFamily.FamilyDefault(test.DialogDisplay);
+					var sBreakerSize_SharedParameter = SizingInfo.sBreakerSize_SharedParameter;
+					var sharedParameter = new DMSharedParameterClass(pli.fi, sBreakerSize_SharedParameter);
+					return DMFamily.FamilyDefault(sharedParameter.DialogDisplay);
 				}
 				else if (SizingInfo.iBreakerSizeMethod == FamilyOptions.iEqu_breakerSize_custom || SizingInfo.iBreakerSizeMethod == FamilyOptions.iEqu_breakerSize_custom_familyDefault)
 				{
