@@ -113,7 +113,7 @@ namespace ZallaNix.UIForm
             }
             else if (value == FamilyOptions.sSharedParameter_UseParameter)
             {
-                ig = 3;
+                ig = FamilyOptions.iIG_SharedParameter;
             }
             infoFamily.SetInt(pli.ixFamilyType, ElementInfo.FamilyFields.device_iIG, ig);
             infoFamily.SaveDuringTransaction();
@@ -191,7 +191,7 @@ namespace ZallaNix.UIForm
             // Stored codes: 1 = Yes, 2 = No, 3 = use shared parameter. Any other value, including
             // 0, shows as the Default entry.
             int ixType = infoFamily.GetInt(pli.ixFamilyType, ElementInfo.FamilyFields.iShowOnOneLine);
-            if (ixType == 3)
+            if (ixType == FamilyOptions.iShowOnOneLine_SharedParameter)
             {
                 return FamilyOptions.sSharedParameter_UseParameter;
             }
@@ -296,7 +296,7 @@ namespace ZallaNix.UIForm
             }
             else if (value == FamilyOptions.sSharedParameter_UseParameter)
             {
-                i = 3;
+                i = FamilyOptions.iShowOnOneLine_SharedParameter;
             }
             infoFamily.SetInt(pli.ixFamilyType, ElementInfo.FamilyFields.iShowOnOneLine, i);
             infoFamily.SaveDuringTransaction();

@@ -588,7 +588,7 @@ namespace ZallaNix.UIForm
             // The stored code means: 3 for the shared parameter option, 1 for "Yes", and any other
             // value reads as "No".
             int iResult = infoFamily.GetInt(pli.ixFamilyType, ElementInfo.FamilyFields.device_iIG);
-            if (iResult == 3)
+            if (iResult == _FamilyOptions.iIG_SharedParameter)
             {
                 return _FamilyOptions.sSharedParameter_UseParameter;
             }
@@ -710,7 +710,7 @@ namespace ZallaNix.UIForm
             }
             else if (value == _FamilyOptions.sSharedParameter_UseParameter)
             {
-                iIGSetting = 3;
+                iIGSetting = _FamilyOptions.iIG_SharedParameter;
             }
 
             // This writes through the family info of the document's owner family, not through

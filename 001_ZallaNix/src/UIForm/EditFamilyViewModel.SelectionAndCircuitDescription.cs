@@ -32,10 +32,10 @@ namespace ZallaNix.UIForm
                 case "isolatedGround":
                 case "igConductor":
                     return infoFamily.GetInt(ixType, ElementInfo.FamilyFields.device_iIG)
-                        == 3;
+                        == FamilyOptions.iIG_SharedParameter;
                 case "showOnOneLine":
                     return infoFamily.GetInt(ixType, ElementInfo.FamilyFields.iShowOnOneLine)
-                        == 3;
+                        == FamilyOptions.iShowOnOneLine_SharedParameter;
                 case "fla":
                     return infoFamily.GetInt(ixType, ElementInfo.FamilyFields.iFLA_SharedParameter)
                         == FamilyOptions.iSharedParameter_UseParameter;
@@ -868,7 +868,7 @@ namespace ZallaNix.UIForm
             int iIsolatedGroundState = infoFamily.GetInt(pli.ixFamilyType, ElementInfo.FamilyFields.device_iIG);
             // The stored value 3 means the shared parameter is used and 1 means Yes; any other
             // value shows as No.
-            if (iIsolatedGroundState == 3)
+            if (iIsolatedGroundState == FamilyOptions.iIG_SharedParameter)
             {
                 return FamilyOptions.sSharedParameter_UseParameter;
             }
