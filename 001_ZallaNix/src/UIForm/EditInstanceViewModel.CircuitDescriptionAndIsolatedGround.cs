@@ -515,7 +515,7 @@ namespace ZallaNix.UIForm
             int device_iIG = infoFamily.GetInt(columnNumber, ElementInfo.FamilyFields.device_iIG);
             // The family setting uses 3 for a shared parameter and 1 for Yes; any other value
             // shows No.
-            if (device_iIG == 3)
+            if (device_iIG == FamilyOptions.iIG_SharedParameter)
             {
                 string sSharedParameterInfo = infoFamily.GetString(columnNumber, ElementInfo.FamilyFields.device_sIG_SharedParameter);
                 try
@@ -571,7 +571,7 @@ namespace ZallaNix.UIForm
                         return items;
                     }
 
-                    if (device_iIG == 3)
+                    if (device_iIG == FamilyOptions.iIG_SharedParameter)
                     {
                         IsolatedGroundSelectedItem = items.Last();
                         IsolatedGroundSharedParameterIsVisible = true;
@@ -639,7 +639,7 @@ namespace ZallaNix.UIForm
             // text back to 0, the family default.
             string familyDefault = DMFamily.FamilyDefault("Does not matter");
             int device_iIG = pli.InfoFamilyInstanceClassObject.GetInt(InstanceFields.device_iIG);
-            if (device_iIG == 3)
+            if (device_iIG == FamilyOptions.iIG_SharedParameter)
             {
                 familyDefault = FamilyOptions.sSharedParameter_UseParameter;
             }
@@ -671,7 +671,7 @@ namespace ZallaNix.UIForm
             }
             else if (value == FamilyOptions.sSharedParameter_UseParameter)
             {
-                set_iIG = 3;
+                set_iIG = FamilyOptions.iIG_SharedParameter;
             }
 
             pli.InfoFamilyInstanceClassObject.SetInt(InstanceFields.device_iIG, set_iIG);
@@ -742,7 +742,7 @@ namespace ZallaNix.UIForm
             int iShowOnOneLine = infoFamily.GetInt(columnNumber, ElementInfo.FamilyFields.iShowOnOneLine);
             // Same encoding as the isolated-ground family field: 3 is a shared parameter, 1 is
             // Yes, anything else is No.
-            if (iShowOnOneLine == 3)
+            if (iShowOnOneLine == FamilyOptions.iShowOnOneLine_SharedParameter)
             {
                 string sSharedParameterInfo = infoFamily.GetString(columnNumber, ElementInfo.FamilyFields.sShowOnOneLine_SharedParameter);
                 try
@@ -827,7 +827,7 @@ namespace ZallaNix.UIForm
                         return items;
                     }
 
-                    if (iShowOnOneLine == 3)
+                    if (iShowOnOneLine == FamilyOptions.iShowOnOneLine_SharedParameter)
                     {
                         // Relies on the shared-parameter option being the last list entry.
                         ShowOnOneLineSelectedItem = items.Last();

@@ -40,7 +40,7 @@ namespace ZallaNix.UIForm
             // Stored codes are 1 = Yes, 2 = No and 3 = use shared parameter. Any other value shows
             // the family-default text.
             int i = pli.InfoFamilyInstanceClassObject.GetInt(InstanceFields.iShowOnOneLine);
-            if (i == 3)
+            if (i == FamilyOptions.iShowOnOneLine_SharedParameter)
             {
                 value = FamilyOptions.sSharedParameter_UseParameter;
             }
@@ -73,7 +73,7 @@ namespace ZallaNix.UIForm
             }
             else if (value == FamilyOptions.sSharedParameter_UseParameter)
             {
-                i = 3;
+                i = FamilyOptions.iShowOnOneLine_SharedParameter;
             }
             pli.InfoFamilyInstanceClassObject.SetInt(InstanceFields.iShowOnOneLine, i);
             ElementInfo.SaveDuringTransaction();

@@ -615,8 +615,8 @@ namespace ZallaNix.UIForm
             switch (fieldKey)
             {
                 case "circuitDescription": return info.GetInt(InstanceFields.iCircuitDescription_SharedParameter) == FamilyOptions.iSharedParameter_UseParameter;
-                case "isolatedGround": return info.GetInt(InstanceFields.device_iIG) == 3;
-                case "showOnOneLine": return info.GetInt(InstanceFields.iShowOnOneLine) == 3;
+                case "isolatedGround": return info.GetInt(InstanceFields.device_iIG) == FamilyOptions.iIG_SharedParameter;
+                case "showOnOneLine": return info.GetInt(InstanceFields.iShowOnOneLine) == FamilyOptions.iShowOnOneLine_SharedParameter;
                 case "fla": return info.GetInt(InstanceFields.iFLA_SharedParameter) == FamilyOptions.iSharedParameter_UseParameter;
                 case "mca": return info.GetInt(InstanceFields.iMCA_SharedParameter) == FamilyOptions.iSharedParameter_UseParameter;
                 case "mocp": return info.GetInt(InstanceFields.iMOCP_SharedParameter) == FamilyOptions.iSharedParameter_UseParameter;
