@@ -190,16 +190,16 @@ namespace ZallaNix.UIForm
         {
             // Stored codes: 1 = Yes, 2 = No, 3 = use shared parameter. Any other value, including
             // 0, shows as the Default entry.
-            int ixType = infoFamily.GetInt(pli.ixFamilyType, ElementInfo.FamilyFields.iShowOnOneLine);
-            if (ixType == FamilyOptions.iShowOnOneLine_SharedParameter)
+            int iShowOnOneLine = infoFamily.GetInt(pli.ixFamilyType, ElementInfo.FamilyFields.iShowOnOneLine);
+            if (iShowOnOneLine == FamilyOptions.iShowOnOneLine_SharedParameter)
             {
                 return FamilyOptions.sSharedParameter_UseParameter;
             }
-            else if (ixType == 1)
+            else if (iShowOnOneLine == 1)
             {
                 return "Yes";
             }
-            else if (ixType == 2)
+            else if (iShowOnOneLine == 2)
             {
                 return "No";
             }
