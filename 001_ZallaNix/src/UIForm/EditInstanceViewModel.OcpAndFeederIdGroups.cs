@@ -424,16 +424,16 @@ namespace ZallaNix.UIForm
     {
       // Devices not set to a custom family record the "Does not matter" default as their initial
       // graphic.
-      string str1 = DMFamily.FamilyDefault("Does not matter");
-      int int32 = pli.InfoFamilyInstanceClassObject.GetInt(OneLineDiagram.OCPFieldName.iFamily);
-      if (int32 == OneLineDiagram.OCPFieldValue.iCustom)
+      string familyDefault = DMFamily.FamilyDefault("Does not matter");
+      int iFamily = pli.InfoFamilyInstanceClassObject.GetInt(OneLineDiagram.OCPFieldName.iFamily);
+      if (iFamily == OneLineDiagram.OCPFieldValue.iCustom)
       {
         string key = pli.InfoFamilyInstanceClassObject.GetString(OneLineDiagram.OCPFieldName.sFamily);
         if (!this.model.ocpFamilyToLabel.ContainsKey(key))
           this.model.AddToOcpGraphics(key);
-        str1 = this.model.ocpFamilyToLabel[key];
+        familyDefault = this.model.ocpFamilyToLabel[key];
       }
-      this.InitPanelState_Add(pli.fi, new Action<PanelListItem, string>(this.OcpGraphicsSave), str1);
+      this.InitPanelState_Add(pli.fi, new Action<PanelListItem, string>(this.OcpGraphicsSave), familyDefault);
     }
 
     private void OcpGraphicsSave(PanelListItem pli, string value)
