@@ -19,7 +19,7 @@ namespace ZallaNix.UIForm
   public class WireSizeRow : ViewModelBase
   {
     ///<summary>Square millimeters per square inch: (25.4 mm / in)^2.</summary>
-    private const double SQUARE_INCHES_PER_SQUARE_MILLIMETER = 645.16;
+    private const double SQUARE_MILLIMETERS_PER_SQUARE_INCH = 645.16;
 
     ///<summary>Square millimeters per circular mil.</summary>
     private const double SQUARE_MILLIMETERS_PER_CIRCULAR_MIL = 0.000506707479;
@@ -196,7 +196,7 @@ namespace ZallaNix.UIForm
       {
         // Stored values are always square inches; metric projects show square millimeters.
         // Imperial shows five decimals because square inch values are small.
-        dArea *= SQUARE_INCHES_PER_SQUARE_MILLIMETER;
+        dArea *= SQUARE_MILLIMETERS_PER_SQUARE_INCH;
         return dArea.ToString("0.####");
       }
       else
@@ -228,7 +228,7 @@ namespace ZallaNix.UIForm
         if(DmUnitUtils.AreAreaProjectUnitsMetric(doc))
         {
           // Dividing by 645.16 turns mm^2 into in^2, e.g. 8.58 mm^2 / 645.16 = 0.0133 in^2.
-          dAreaSquareInches /= SQUARE_INCHES_PER_SQUARE_MILLIMETER;
+          dAreaSquareInches /= SQUARE_MILLIMETERS_PER_SQUARE_INCH;
         }
 
         mapDArea.Add(ixWireSize, dAreaSquareInches);
