@@ -2156,11 +2156,11 @@ namespace ZallaNix.UIForm
         {
             if (IsSpare(pli)) return "";
             int iSizeBreaker = pli.InfoCircuitClassObject.GetInt(CircuitFields.iSizeBreaker);
-            if (iSizeBreaker == 0) // size automatically
+            if (iSizeBreaker == BreakerSize.Auto) // size automatically
             {
                 return sSizeAutomatically;
             }
-            else if (iSizeBreaker == 1) // None
+            else if (iSizeBreaker == BreakerSize.None) // None
             {
                 return sSizeNone;
             }
@@ -2284,11 +2284,11 @@ namespace ZallaNix.UIForm
         {
             if (IsSpare(pli)) return "";
             int iSizeBreaker = pli.InfoCircuitClassObject.GetInt(CircuitFields.iSizeBreakerFrame);
-            if (iSizeBreaker == 0) // size automatically
+            if (iSizeBreaker == BreakerSize.Auto) // size automatically
             {
                 return sSizeSameAsTrip;
             }
-            else if (iSizeBreaker == 1) // None
+            else if (iSizeBreaker == BreakerSize.None) // None
             {
                 return sSizeNone;
             }
@@ -2376,20 +2376,20 @@ namespace ZallaNix.UIForm
             using (Transaction t = new Transaction(doc, "Circuit Edit: " + DescriptionText))
             {
                 t.Start();
-                if (iSizeBreaker == 1) // None
+                if (iSizeBreaker == BreakerSize.None) // None
                 {
                     cr.electricalSystem.Frame = 0;
                     t.Commit();
                     return;
                 }
-                if (iSizeBreaker == 0 && info.GetInt(CircuitFields.iSizeBreaker) == 1)
+                if (iSizeBreaker == BreakerSize.Auto && info.GetInt(CircuitFields.iSizeBreaker) == BreakerSize.None)
                 {//size automatically, and there is no breaker trip OCP, reset frame to none
                     cr.electricalSystem.Frame = 0;
                     t.Commit();
                     return;
                 }
 
-                string sxAmpacity = info.GetString(iSizeBreaker == 0 ? CircuitFields.sxWireAmpacityBreaker : CircuitFields.sxWireAmpacityBreakerFrame);
+                string sxAmpacity = info.GetString(iSizeBreaker == BreakerSize.Auto ? CircuitFields.sxWireAmpacityBreaker : CircuitFields.sxWireAmpacityBreakerFrame);
                 cr.electricalSystem.Frame = DMUtil.atof(sxAmpacity);
 
 
