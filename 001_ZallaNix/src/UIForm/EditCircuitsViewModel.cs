@@ -1303,8 +1303,8 @@ namespace ZallaNix.UIForm
 
             // Conductor setting 3 marks a custom callout. It hides the sized wire, conduit and
             // ambient fields, and shows the custom callout fields.
-            AllCustomCallouts = SelectedCircuits.All(x => !IsSpare(x) && x.InfoCircuitClassObject.GetInt(CircuitFields.iSizeConductor) == 3);
-            AnyCustomCallouts = SelectedCircuits.Any(x => !IsSpare(x) && x.InfoCircuitClassObject.GetInt(CircuitFields.iSizeConductor) == 3);
+            AllCustomCallouts = SelectedCircuits.All(x => !IsSpare(x) && x.InfoCircuitClassObject.GetInt(CircuitFields.iSizeConductor) == Circuit.iSizeConductorCustom);
+            AnyCustomCallouts = SelectedCircuits.Any(x => !IsSpare(x) && x.InfoCircuitClassObject.GetInt(CircuitFields.iSizeConductor) == Circuit.iSizeConductorCustom);
 
 
             // Every bound property is raised. Raising an ItemSource runs its getter, which also
@@ -2917,8 +2917,8 @@ namespace ZallaNix.UIForm
                 }
                 else if (value == EditMultiUtil.Varies)
                 {
-                    AllCustomCallouts = SelectedCircuits.All(x => !IsSpare(x) && x.InfoCircuitClassObject.GetInt(CircuitFields.iSizeConductor) == 3);
-                    AnyCustomCallouts = SelectedCircuits.Any(x => !IsSpare(x) && x.InfoCircuitClassObject.GetInt(CircuitFields.iSizeConductor) == 3);
+                    AllCustomCallouts = SelectedCircuits.All(x => !IsSpare(x) && x.InfoCircuitClassObject.GetInt(CircuitFields.iSizeConductor) == Circuit.iSizeConductorCustom);
+                    AnyCustomCallouts = SelectedCircuits.Any(x => !IsSpare(x) && x.InfoCircuitClassObject.GetInt(CircuitFields.iSizeConductor) == Circuit.iSizeConductorCustom);
                 }
                 else
                 {
@@ -3018,12 +3018,12 @@ namespace ZallaNix.UIForm
             int iSizeConductorOption = conductor.SizeOption;
             string sxWireAmpacityConductor = "";
             int iConductorUpsized = (int)conductor.UpsizeReason;
-            if (iSizeConductor == 0)
+            if (iSizeConductor == Circuit.iSizeConductorAutomatic)
             {
                 iSizeConductorOption = conductor.SizeOption;
             }
 
-            if (iSizeConductor == 2)
+            if (iSizeConductor == Circuit.iSizeConductorValue)
             {
                 sxWireAmpacityConductor = conductor.Wire.sxWireAmpacity();
             }
@@ -3474,7 +3474,7 @@ namespace ZallaNix.UIForm
                 return "";
             }
             int iAmbientTemp = pli.InfoCircuitClassObject.GetInt(CircuitFields.iAmbientTemp);
-            if (iAmbientTemp == 1)
+            if (iAmbientTemp == Circuit.iAmbientTempCustom)
             {
                 dAmbientTemp = pli.InfoCircuitClassObject.GetDouble(CircuitFields.dAmbientTemp).ToString();
                 return "Custom";
@@ -3588,10 +3588,10 @@ namespace ZallaNix.UIForm
         /// </summary>
         private void AmbientTempSave(PanelListItem pli, string value)
         {
-            int iAmbientTemp = 1;
+            int iAmbientTemp = Circuit.iAmbientTempCustom;
             if (value == "Default")
             {
-                iAmbientTemp = 0;
+                iAmbientTemp = Circuit.iAmbientTempDefault;
             }
             DMElementInfo info = pli.InfoCircuitClassObject.Info;
             pli.InfoCircuitClassObject.SetInt(CircuitFields.iAmbientTemp, iAmbientTemp);
@@ -4462,7 +4462,7 @@ namespace ZallaNix.UIForm
             }
             int iCircuitMakeup = pli.InfoCircuitClassObject.GetInt(CircuitFields.iCircuitMakeup);
             double dMakeup = 0.0;
-            if (iCircuitMakeup == 0)
+            if (iCircuitMakeup == Circuit.iCircuitMakeupDefault)
             {
                 DMElementInfo panelInfo = ElementInfo.GetPanelInfo(pli.es.BaseEquipment);
                 if (panelInfo.GetInt("iCircuitMakeup") == 0)
@@ -4618,10 +4618,10 @@ namespace ZallaNix.UIForm
         /// </summary>
         private void CircuitMakeupSave(PanelListItem pli, string value)
         {
-            int iCircuitMakeup = 1;
+            int iCircuitMakeup = Circuit.iCircuitMakeupCustom;
             if (value.Contains("Default"))
             {
-                iCircuitMakeup = 0;
+                iCircuitMakeup = Circuit.iCircuitMakeupDefault;
             }
             DMElementInfo info = pli.InfoCircuitClassObject.Info;
             pli.InfoCircuitClassObject.SetInt(CircuitFields.iCircuitMakeup, iCircuitMakeup);
@@ -4661,11 +4661,11 @@ namespace ZallaNix.UIForm
             int val = pli.InfoCircuitClassObject.GetInt(CircuitFields.iCircuitMakeupEachDevice);
             switch (val)
             {
-                case 0:
+                case Circuit.iCircuitMakeupEachDeviceDefault:
                     return "Default";
-                case 1:
+                case Circuit.iCircuitMakeupEachDeviceYes:
                     return "Yes";
-                case 2:
+                case Circuit.iCircuitMakeupEachDeviceNo:
                     return "No";
             }
             return "Default";
@@ -4755,14 +4755,14 @@ namespace ZallaNix.UIForm
         }
         private void CircuitMakeupEachDeviceSave(PanelListItem pli, string value)
         {
-            int iCircuitMakeupEachDevice = 0;
+            int iCircuitMakeupEachDevice = Circuit.iCircuitMakeupEachDeviceDefault;
             if (value == "Yes")
             {
-                iCircuitMakeupEachDevice = 1;
+                iCircuitMakeupEachDevice = Circuit.iCircuitMakeupEachDeviceYes;
             }
             else if (value == "No")
             {
-                iCircuitMakeupEachDevice = 2;
+                iCircuitMakeupEachDevice = Circuit.iCircuitMakeupEachDeviceNo;
             }
             DMElementInfo info = pli.InfoCircuitClassObject.Info;
             pli.InfoCircuitClassObject.SetInt(CircuitFields.iCircuitMakeupEachDevice, iCircuitMakeupEachDevice);
