@@ -4465,7 +4465,7 @@ namespace ZallaNix.UIForm
             if (iCircuitMakeup == Circuit.iCircuitMakeupDefault)
             {
                 DMElementInfo panelInfo = ElementInfo.GetPanelInfo(pli.es.BaseEquipment);
-                if (panelInfo.GetInt("iCircuitMakeup") == 0)
+                if (panelInfo.GetInt("iCircuitMakeup") == Circuit.iCircuitMakeupDefault)
                 {
                     dMakeup = model.InfoDoc.GetDouble("dCircuitMakeupLength");
                     sCircuitMakeup = ConduitSize.GetLengthAsRevitString(doc, dMakeup);
@@ -4494,7 +4494,7 @@ namespace ZallaNix.UIForm
                     continue;
                 }
                 DMElementInfo panelInfo = ElementInfo.GetPanelInfo(pli.es.BaseEquipment);
-                if (panelInfo.GetInt("iCircuitMakeup") == 0)
+                if (panelInfo.GetInt("iCircuitMakeup") == Circuit.iCircuitMakeupDefault)
                 {
                     if (defaultMethod == "")
                     {
@@ -4680,7 +4680,7 @@ namespace ZallaNix.UIForm
                     continue;
                 }
                 DMElementInfo panelInfo = ElementInfo.GetPanelInfo(pli.es.BaseEquipment);
-                if (panelInfo.GetInt("iCircuitMakeupEachDevice") == 0)
+                if (panelInfo.GetInt("iCircuitMakeupEachDevice") == Circuit.iCircuitMakeupEachDeviceDefault)
                 {
                     if (result == "")
                     {
