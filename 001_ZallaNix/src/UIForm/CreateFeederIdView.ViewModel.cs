@@ -216,7 +216,7 @@ namespace ZallaNix.UIForm
                                         bool isIg = ig.Name == _yes;
                                         Circuit.WireAmpacityConvertOptions convertOptions =
                                             new Circuit.WireAmpacityConvertOptions();
-                                        convertOptions.iAmbientTemp = 0;
+                                        convertOptions.iAmbientTemp = Circuit.iAmbientTempDefault;
                                         convertOptions.dAmbientTemp = dmElement.GetDouble("dAmbientTemperature");
                                         convertOptions.bDisplayAmbientTempError = false;
                                         convertOptions.bStandardFeeder = true;
