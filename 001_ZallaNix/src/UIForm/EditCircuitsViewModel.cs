@@ -2004,10 +2004,10 @@ namespace ZallaNix.UIForm
         private void RoomNameInCircuitInitValue(PanelListItem pli)
         {
             int val = pli.InfoCircuitClassObject.GetInt(CircuitFields.iRoomNameInCircuit);
-            string list = "Default";
-            if (val == RoomNameInCircuit.Yes) list = "Yes";
-            if (val == RoomNameInCircuit.No) list = "No";
-            InitCircuitState_Add(pli.es, RoomNameInCircuitSave, list);
+            string label = "Default";
+            if (val == RoomNameInCircuit.Yes) label = "Yes";
+            if (val == RoomNameInCircuit.No) label = "No";
+            InitCircuitState_Add(pli.es, RoomNameInCircuitSave, label);
         }
         private void RoomNameInCircuitSave(PanelListItem pli, string value)
         {
