@@ -651,8 +651,8 @@ namespace ZallaNix.UIForm
             this.AllOnOneLineDiagram = this.SelectedDevices.All((PanelListItem x) => OneLineDiagram.IsDeviceOnOneLine(x.InfoFamilyInstanceClassObject.Info));
             this.AnyOnOneLineDiagram = this.SelectedDevices.Any((PanelListItem x) => OneLineDiagram.IsDeviceOnOneLine(x.InfoFamilyInstanceClassObject.Info));
             // An iDeviceType of 2 marks a device as equipment.
-            this.AllDevicesAreEquipment = this.SelectedDevices.All((PanelListItem x) => x.InfoFamilyClassObject.GetInt("iDeviceType") == 2);
-            this.AnyDevicesAreEquipment = this.SelectedDevices.Any((PanelListItem x) => x.InfoFamilyClassObject.GetInt("iDeviceType") == 2);
+            this.AllDevicesAreEquipment = this.SelectedDevices.All((PanelListItem x) => x.InfoFamilyClassObject.GetInt("iDeviceType") == FamilyOptions.iDevice_equipment);
+            this.AnyDevicesAreEquipment = this.SelectedDevices.Any((PanelListItem x) => x.InfoFamilyClassObject.GetInt("iDeviceType") == FamilyOptions.iDevice_equipment);
             // Cached list sources are dropped so their getters rebuild them for the new selection
             // on the next binding read.
             this.oneLineGroupItemSource = null;
@@ -725,7 +725,7 @@ namespace ZallaNix.UIForm
             {
                 // Types 8, 16 and 4, as well as any panel, count as distribution equipment; one
                 // such device among the selection hides the branch-circuit section.
-                return this.SelectedDevices.Any((PanelListItem x) => x.InfoFamilyClassObject.Info.GetInt("iDeviceType") == 8 || x.InfoFamilyClassObject.Info.GetInt("iDeviceType") == 16 || x.InfoFamilyClassObject.Info.GetInt("iDeviceType") == 4 || DistributionEquipment.IsPanel(x.fi));
+                return this.SelectedDevices.Any((PanelListItem x) => x.InfoFamilyClassObject.Info.GetInt("iDeviceType") == FamilyOptions.iDevice_panel || x.InfoFamilyClassObject.Info.GetInt("iDeviceType") == FamilyOptions.iDevice_xfmr || x.InfoFamilyClassObject.Info.GetInt("iDeviceType") == FamilyOptions.iDevice_otherDistributionEquipment || DistributionEquipment.IsPanel(x.fi));
             }
         }
 
