@@ -49,7 +49,7 @@ namespace ZallaNix.UIForm
                 // Linking to a shared parameter resets the list override to the default code 14
                 // and clears the custom text, so an older custom size does not sit beside the
                 // link.
-                pli.InfoFamilyInstanceClassObject.SetInt(InstanceFields.iBreakerSizeOverride, 14);
+                pli.InfoFamilyInstanceClassObject.SetInt(InstanceFields.iBreakerSizeOverride, FamilyOptions.iEqu_breakerSize_auto_familyDefault);
                 pli.InfoFamilyInstanceClassObject.SetString(InstanceFields.sxBreakerSize, "");
                 info.SaveDuringTransaction();
             }
@@ -423,7 +423,7 @@ namespace ZallaNix.UIForm
             if (value == FamilyOptions.sSharedParameter_UseParameter)
             {
                 pli.InfoFamilyInstanceClassObject.SetInt(InstanceFields.iWireSize_SharedParameter, FamilyOptions.iSharedParameter_UseParameter);
-                pli.InfoFamilyInstanceClassObject.SetInt(InstanceFields.iWireSizeOverride, 11);
+                pli.InfoFamilyInstanceClassObject.SetInt(InstanceFields.iWireSizeOverride, FamilyOptions.iEqu_wireSize_auto_familyDefault);
                 pli.InfoFamilyInstanceClassObject.SetString(InstanceFields.sxWireSize, "");
                 info.SaveDuringTransaction();
             }
