@@ -161,7 +161,7 @@ namespace ZallaNix.UIForm
                         {
                             // The built description is used only when the document setting
                             // iDMCircuitDescriptions is 1; feeders always show their load name.
-                            if (di.GetInt("iDMCircuitDescriptions") == 1)
+                            if (di.GetInt("iDMCircuitDescriptions") == Options.iCircuitDescription_DM)
                             {
                                 DMElementInfo ei = ElementInfo.GetCircuitInfo(es);
                                 c.Description = Circuit.GetDescription(es, ei, false, false);

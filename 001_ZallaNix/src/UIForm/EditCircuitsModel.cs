@@ -45,7 +45,7 @@ namespace ZallaNix.UIForm
             InfoDoc = ElementInfo.GetDocumentInfo(doc);
             // Only a stored value of 1 hands descriptions to the plug-in; any other value leaves
             // them controlled by Revit.
-            if (InfoDoc.GetInt("iDMCircuitDescriptions") == 1)
+            if (InfoDoc.GetInt("iDMCircuitDescriptions") == Options.iCircuitDescription_DM)
             {
                 IsDescriptionControlledByRevit = false;
             }

@@ -532,7 +532,7 @@ namespace ZallaNix.UIForm
                 DMElementInfo panelInfo = ElementInfo.GetDocumentInfo(pli.fi);
                 // Panel setting 1 shows the generated description. Any other value shows Revit's
                 // load name.
-                bool mcp_show_circuit_description = (panelInfo.GetInt("iDMCircuitDescriptions") == 1);
+                bool mcp_show_circuit_description = (panelInfo.GetInt("iDMCircuitDescriptions") == Options.iCircuitDescription_DM);
 
                 if (eses.Count > 0)
                 {

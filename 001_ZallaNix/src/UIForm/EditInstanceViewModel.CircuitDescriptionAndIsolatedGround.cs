@@ -106,7 +106,7 @@ namespace ZallaNix.UIForm
         {
             // A stored value of 0 means the descriptions are left to Revit, so the editable
             // description controls are hidden and the Revit-controlled notice is shown instead.
-            if (InfoDoc.GetInt("iDMCircuitDescriptions") == 0)
+            if (InfoDoc.GetInt("iDMCircuitDescriptions") == Options.iCircuitDescription_Revit)
             {
                 CircuitDescriptionControlledByRevitIsVisible = true;
                 CircuitDescriptionIsVisible = false;

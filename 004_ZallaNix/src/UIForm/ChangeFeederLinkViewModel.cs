@@ -194,7 +194,7 @@ namespace ZallaNix.UIForm
                         }
                         else
                         {
-                            if (docMap.GetInt("iDMCircuitDescriptions") == 1)
+                            if (docMap.GetInt("iDMCircuitDescriptions") == Options.iCircuitDescription_DM)
                             {
                                 DMElementInfo circuitMap = ElementInfo.GetCircuitInfo(es);
                                 record.Description = Circuit.GetDescription(es, circuitMap, false, false);
