@@ -34,7 +34,7 @@ namespace ZallaNix.MCP.Tools
                     var allInstances = new FilteredElementCollector(doc).OfClass(typeof(RevitLinkInstance)).Cast<RevitLinkInstance>();
                     // Keys are cast to long to match type.Id.GetIdValue() in the lookup below;
                     // each group is ordered by instance id so output is stable.
-                    var instancesByType = allInstances.GroupBy(i => i.GetTypeId().GetIdValue()).ToDictionary(g => g.Key, g => g.OrderBy(i => i.Id.GetIdValue()).ToList());
+                    var instancesByType = allInstances.GroupBy(i => (long)i.GetTypeId().GetIdValue()).ToDictionary(g => g.Key, g => g.OrderBy(i => i.Id.GetIdValue()).ToList());
 
                     var revitLinks = new JArray();
                     // Types are sorted by their safe name so repeated calls list links in the same
