@@ -464,9 +464,9 @@ namespace ZallaNix
             string sDepthIn = "";
             // Open-air configurations have no enclosure, so width, height and depth stay 0 and
             // their text stays empty. Those values are still written to the parameters below.
-            if (EC != 4 && EC != 5) // not VOA or HOA
+            if (EC != iElectrodeConfiguration_VOA && EC != iElectrodeConfiguration_HOA) // not VOA or HOA
             {
-                if ((EC == 1 || EC == 2 || EC == 3) // VCB, VCBB, or HCB
+                if ((EC == iElectrodeConfiguration_VCB || EC == iElectrodeConfiguration_VCBB || EC == iElectrodeConfiguration_HCB) // VCB, VCBB, or HCB
                     && infoPanel.GetInt("iArcEnclosureSize") == iSize_known)
                 {
                     W = infoPanel.GetDouble("dArcEnclosureWidth");
@@ -641,7 +641,7 @@ namespace ZallaNix
 
                 // Calculate Cf
                 double Cf = 1.0;
-                if (EC != 4 && EC != 5) // not VOA or HOA
+                if (EC != iElectrodeConfiguration_VOA && EC != iElectrodeConfiguration_HOA) // not VOA or HOA
                 {
                     // bBig is false only when all four shallow-enclosure limits hold: below 600 V,
                     // width and height under 508 mm, and depth at most 203.2 mm. A 0.6 kV panel is
@@ -1177,37 +1177,37 @@ namespace ZallaNix
 
             // The stored configuration is written as a short code. Values outside 0–5 leave the
             // parameter unchanged.
-            if (EC == 0) // (non-enum version of "Unknown (HCB)")
+            if (EC == iElectrodeConfiguration_unknown) // (non-enum version of "Unknown (HCB)")
             {
                 DMUtil.SetParam(panel,
                     DMP.DMET_ArcFlash_ElectrodeConfiguration,
                     Options.filter(panel, "Unknown (HCB)"), true);
             }
-            else if (EC == 1) // VCB
+            else if (EC == iElectrodeConfiguration_VCB) // VCB
             {
                 DMUtil.SetParam(panel,
                     DMP.DMET_ArcFlash_ElectrodeConfiguration,
                     Options.filter(panel, "VCB"), true);
             }
-            else if (EC == 2) // VCBB
+            else if (EC == iElectrodeConfiguration_VCBB) // VCBB
             {
                 DMUtil.SetParam(panel,
                     DMP.DMET_ArcFlash_ElectrodeConfiguration,
                     Options.filter(panel, "VCBB"), true);
             }
-            else if (EC == 3) // HCB
+            else if (EC == iElectrodeConfiguration_HCB) // HCB
             {
                 DMUtil.SetParam(panel,
                     DMP.DMET_ArcFlash_ElectrodeConfiguration,
                     Options.filter(panel, "HCB"), true);
             }
-            else if (EC == 4) // VOA
+            else if (EC == iElectrodeConfiguration_VOA) // VOA
             {
                 DMUtil.SetParam(panel,
                     DMP.DMET_ArcFlash_ElectrodeConfiguration,
                     Options.filter(panel, "VOA"), true);
             }
-            else if (EC == 5) // HOA
+            else if (EC == iElectrodeConfiguration_HOA) // HOA
             {
                 DMUtil.SetParam(panel,
                     DMP.DMET_ArcFlash_ElectrodeConfiguration,
@@ -1253,7 +1253,7 @@ namespace ZallaNix
         {
             // Any unmatched configuration, voltage or index returns 0. Only 600, 2700 and 14300
             // are recognised voltages.
-            if (ec == 1)
+            if (ec == iElectrodeConfiguration_VCB)
             {
                 // VCB (equipment in a metal box with vertical conductors)
                 if (v == 600)
@@ -1296,7 +1296,7 @@ namespace ZallaNix
                     if (i == 10) return 0.9729;
                 }
             }
-            else if (ec == 2)
+            else if (ec == iElectrodeConfiguration_VCBB)
             {
                 // VCBB (equipment with vertical conductors in an insulated
                 // barrier in a metal box)
@@ -1340,7 +1340,7 @@ namespace ZallaNix
                     if (i == 10) return 0.9825;
                 }
             }
-            else if (ec == 4)
+            else if (ec == iElectrodeConfiguration_VOA)
             {
                 // VOA (vertical conductors or electrodes in open air)
                 if (v == 600)
@@ -1383,7 +1383,7 @@ namespace ZallaNix
                     if (i == 10) return 0.9729;
                 }
             }
-            else if (ec == 5)
+            else if (ec == iElectrodeConfiguration_HOA)
             {
                 // HOA (horizontal conductors or electrodes in open air)
                 if (v == 600)
@@ -1478,7 +1478,7 @@ namespace ZallaNix
             int ec /* IEEE 1584-2018 Table 2 */,
             int i)
         {
-            if (ec == 1)
+            if (ec == iElectrodeConfiguration_VCB)
             {
                 // VCB (equipment in a metal box with vertical conductors)
                 if (i == 1) return 0;
@@ -1489,7 +1489,7 @@ namespace ZallaNix
                 if (i == 6) return -0.12645;
                 if (i == 7) return 0.30226;
             }
-            else if (ec == 2)
+            else if (ec == iElectrodeConfiguration_VCBB)
             {
                 // VCBB (equipment with vertical conductors in an insulated
                 // barrier in a metal box)
@@ -1501,7 +1501,7 @@ namespace ZallaNix
                 if (i == 6) return -0.24066;
                 if (i == 7) return 0.33524;
             }
-            else if (ec == 4)
+            else if (ec == iElectrodeConfiguration_VOA)
             {
                 // VOA (vertical conductors or electrodes in open air)
                 if (i == 1) return 0.00000095606;
@@ -1512,7 +1512,7 @@ namespace ZallaNix
                 if (i == 6) return -0.23584;
                 if (i == 7) return 0.33696;
             }
-            else if (ec == 5)
+            else if (ec == iElectrodeConfiguration_HOA)
             {
                 // HOA (horizontal conductors or electrodes in open air)
                 if (i == 1) return 0;
@@ -1543,7 +1543,7 @@ namespace ZallaNix
             int ec,
             int i)
         {
-            if (ec == 1)
+            if (ec == iElectrodeConfiguration_VCB)
             {
                 // VCB (equipment in a metal box with vertical conductors)
                 if (i == 1) return 0.753364;
@@ -1560,7 +1560,7 @@ namespace ZallaNix
                 if (i == 12) return -1.598;
                 if (i == 13) return 0.957;
             }
-            else if (ec == 2)
+            else if (ec == iElectrodeConfiguration_VCBB)
             {
                 // VCBB (equipment with vertical conductors in an insulated
                 // barrier in a metal box)
@@ -1578,7 +1578,7 @@ namespace ZallaNix
                 if (i == 12) return -1.809;
                 if (i == 13) return 1.19;
             }
-            else if (ec == 4)
+            else if (ec == iElectrodeConfiguration_VOA)
             {
                 // VOA (vertical conductors or electrodes in open air)
                 if (i == 1) return 0.679294;
@@ -1595,7 +1595,7 @@ namespace ZallaNix
                 if (i == 12) return -1.598;
                 if (i == 13) return 0.997;
             }
-            else if (ec == 5)
+            else if (ec == iElectrodeConfiguration_HOA)
             {
                 // HOA (horizontal conductors or electrodes in open air)
                 if (i == 1) return 3.470417;
@@ -1638,7 +1638,7 @@ namespace ZallaNix
             int ec,
             int i)
         {
-            if (ec == 1)
+            if (ec == iElectrodeConfiguration_VCB)
             {
                 // VCB (equipment in a metal box with vertical conductors)
                 if (i == 1) return 2.40021;
@@ -1655,7 +1655,7 @@ namespace ZallaNix
                 if (i == 12) return -1.569;
                 if (i == 13) return 0.9778;
             }
-            else if (ec == 2)
+            else if (ec == iElectrodeConfiguration_VCBB)
             {
                 // VCBB (equipment with vertical conductors in an insulated
                 // barrier in a metal box)
@@ -1673,7 +1673,7 @@ namespace ZallaNix
                 if (i == 12) return -1.742;
                 if (i == 13) return 1.09;
             }
-            else if (ec == 4)
+            else if (ec == iElectrodeConfiguration_VOA)
             {
                 // VOA (vertical conductors or electrodes in open air)
                 if (i == 1) return 3.880724;
@@ -1690,7 +1690,7 @@ namespace ZallaNix
                 if (i == 12) return -1.515;
                 if (i == 13) return 1.115;
             }
-            else if (ec == 5)
+            else if (ec == iElectrodeConfiguration_HOA)
             {
                 // HOA (horizontal conductors or electrodes in open air)
                 if (i == 1) return 3.616266;
@@ -1733,7 +1733,7 @@ namespace ZallaNix
             int ec,
             int i)
         {
-            if (ec == 1)
+            if (ec == iElectrodeConfiguration_VCB)
             {
                 // VCB (equipment in a metal box with vertical conductors)
                 if (i == 1) return 3.825917;
@@ -1750,7 +1750,7 @@ namespace ZallaNix
                 if (i == 12) return -1.568;
                 if (i == 13) return 0.99;
             }
-            else if (ec == 2)
+            else if (ec == iElectrodeConfiguration_VCBB)
             {
                 // VCBB (equipment with vertical conductors in an insulated
                 // barrier in a metal box)
@@ -1768,7 +1768,7 @@ namespace ZallaNix
                 if (i == 12) return -1.677;
                 if (i == 13) return 1.06;
             }
-            else if (ec == 4)
+            else if (ec == iElectrodeConfiguration_VOA)
             {
                 // VOA (vertical conductors or electrodes in open air)
                 if (i == 1) return 3.405454;
@@ -1785,7 +1785,7 @@ namespace ZallaNix
                 if (i == 12) return -1.534;
                 if (i == 13) return 0.979;
             }
-            else if (ec == 5)
+            else if (ec == iElectrodeConfiguration_HOA)
             {
                 // HOA (horizontal conductors or electrodes in open air)
                 if (i == 1) return 2.04049;
@@ -1834,13 +1834,13 @@ namespace ZallaNix
             // table.
             if (bTypical) // type == TYP
             {
-                if (ec == 1) // ELECTRODE_VCB
+                if (ec == iElectrodeConfiguration_VCB) // ELECTRODE_VCB
                 {
                     if (i == 1) return -0.000302;
                     if (i == 2) return 0.03441;
                     if (i == 3) return 0.4325;
                 }
-                else if (ec == 2) // ELECTRODE_VCBB
+                else if (ec == iElectrodeConfiguration_VCBB) // ELECTRODE_VCBB
                 {
                     if (i == 1) return -0.0002976;
                     if (i == 2) return 0.032;
@@ -1855,13 +1855,13 @@ namespace ZallaNix
             }
             else // EQU
             {
-                if (ec == 1) // ELECTRODE_VCB
+                if (ec == iElectrodeConfiguration_VCB) // ELECTRODE_VCB
                 {
                     if (i == 1) return 0.002222;
                     if (i == 2) return -0.02556;
                     if (i == 3) return 0.6222;
                 }
-                else if (ec == 2) // ELECTRODE_VCBB
+                else if (ec == iElectrodeConfiguration_VCBB) // ELECTRODE_VCBB
                 {
                     if (i == 1) return -0.002778;
                     if (i == 2) return 0.1194;
@@ -2271,7 +2271,7 @@ namespace ZallaNix
         {
             double Vocplus = 10.0;
             double VocPlusPlus = 22.0;
-            if (EC == 1)
+            if (EC == iElectrodeConfiguration_VCB)
             {
                 // Equipment in a box with vertical conductors
                 Vocplus = 4;
