@@ -89,7 +89,7 @@ namespace ZallaNix.UIForm
             DMElementInfo docInfo = ElementInfo.GetDocumentInfo(fiModel);
             // A stored value of 0 selects the newer default graphics; any other value keeps the
             // older ones.
-            bool useNewDefaults = docInfo.GetInt("OLD_default_graphics") == 0;
+            bool useNewDefaults = docInfo.GetInt("OLD_default_graphics") == Options.iOLD_default_graphics_OneLine;
             // The number of downstream panels is one of the inputs to choosing the default graphic
             // file and type.
             DistributionEquipment.GetOneLineGraphicType(fiModel, downstreamPanels.Count, new GenerateSingleLine.GenerateSettings.GenerateOneLineFamilySettings(docInfo, useNewDefaults), out graphicFile, out graphicType);
