@@ -240,7 +240,7 @@ namespace ZallaNix.MCP.Tools
             FamilyInstance FromLink(string key)
                 => doc.GetElement(OneLineViewShared.IdOrNull(item.Info, key) ?? ElementId.InvalidElementId) as FamilyInstance;
             var up = FromLink("Link_Upstream");
-            var down = FromLink("");
+            var down = FromLink("Link_Downstream");
 
             string reason = null;
             if (up == null) reason = "NoUpstreamSymbol";
