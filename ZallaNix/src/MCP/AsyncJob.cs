@@ -33,6 +33,9 @@ namespace ZallaNix.MCP
         // Set by a force-reset issued while a job is still running, so that the
         // job's later completion is reported as having arrived after a reset.
         private static bool _resetWhileRunning;
+        // Raised by each Start and handed back to its Complete, so a late completion of a job
+        // that a newer Start has replaced is told apart from the newer job's own.
+        private static long _job;
 
         // ---- Abandonment reporting (cross-process, via HKCU) ----
         //
@@ -313,13 +316,14 @@ namespace ZallaNix.MCP
         }
 
 
-        public static void Start(string operation, JObject startInfo = null, bool? isWorkshared = null, string op = null)
+        /// <summary>Starts a job and returns its number, which its Complete call passes back.</summary>
+        public static long Start(string operation, JObject startInfo = null, bool? isWorkshared = null, string op = null)
         {
             lock (_lock)
             {
                 // Start does not check _running, so an earlier job's state is overwritten. Its
-                // _resetWhileRunning is cleared as well, so its late completion would be reported
-                // against this job.
+                // _resetWhileRunning is cleared as well; its late completion carries the earlier
+                // job's number and so leaves this job alone.
                 _running = true;
                 _startUtc = DateTime.UtcNow;
                 _operation = operation;
@@ -334,10 +338,11 @@ namespace ZallaNix.MCP
                 // Record our start, so a later server start can detect an
                 // abandoned job.
                 WriteMarker(_startUtc);
+                return ++_job;
             }
         }
 
-        public static void Complete(JObject result)
+        public static void Complete(JObject result, long job)
         {
             // Folded in here rather than at the call sites so no caller can
             // ship without it.
@@ -347,11 +352,14 @@ namespace ZallaNix.MCP
             bool afterReset;
             lock (_lock)
             {
+                // A job replaced by a newer Start (after a force-reset, which already reported it
+                // as abandoned) changes nothing of the newer job's state, marker or result.
+                if (job != _job) return;
                 // A late completion after a force-reset still updates
                 // _lastResult — the result really did arrive.
                 _running = false;
                 // Complete also runs after a reset or shutdown has already cleared _running, so it
-                // must not return early the way OnShutdown and ForceReset do.
+                // must not return early on an idle state the way OnShutdown and ForceReset do.
                 _lastResult = result;
                 operation = _operation;
                 op = _op;

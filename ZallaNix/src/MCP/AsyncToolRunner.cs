@@ -29,7 +29,7 @@ namespace ZallaNix.MCP
                 .RunAsync(uiapp => validate?.Invoke(uiapp)?.IsWorkshared)
                 .ConfigureAwait(false);
 
-            AsyncJob.Start(operation, startInfo, isWorkshared, op);
+            long job = AsyncJob.Start(operation, startInfo, isWorkshared, op);
 
             // Every path ends in exactly one Complete: the work's result, a failure built from its
             // exception, or a failure from onNeverRan when the dispatcher drops it. Without this
@@ -40,10 +40,10 @@ namespace ZallaNix.MCP
                 try { result = work(uiapp); }
                 catch (Exception ex) { result = FailFrom(operation, startInfo, ex); }
 
-                AsyncJob.Complete(result);
+                AsyncJob.Complete(result, job);
             }, onNeverRan: ex => AsyncJob.Complete(Fail(
                 operation, startInfo,
-                "The operation did not run: " + ex.Message)));
+                "The operation did not run: " + ex.Message), job));
 
             // This is the immediate reply, sent before the work has run. Start-info keys are
             // copied last, so they can override status and operation.

@@ -69,6 +69,27 @@ namespace ZallaNix.Tests.Tools
         }
 
         [Fact]
+        public void AResetJobsLateCompletionLeavesTheNextJobRunning()
+        {
+            long stuck = AsyncJob.Start("recalculate");
+            AsyncJob.ForceReset();
+            long next = AsyncJob.Start("generate_one_line");
+            try
+            {
+                AsyncJob.Complete(new JObject { ["success"] = true, ["scope"] = "whole" }, stuck);
+                var status = AsyncJob.Status();
+                Assert.Equal(("running", "generate_one_line"), ((string)status["state"], (string)status["operation"]));
+
+                AsyncJob.Complete(new JObject { ["success"] = true, ["panelId"] = 7 }, next);
+                Assert.Equal(7, (int)AsyncJob.Status()["lastResult"]["panelId"]);
+            }
+            finally
+            {
+                AsyncJob.ForceReset();
+            }
+        }
+
+        [Fact]
         public async Task OpenProjectBringsAnAlreadyOpenProjectToTheFront()
         {
             using var revit = new RevitSession();

@@ -154,11 +154,11 @@ namespace ZallaNix.MCP.Tools
             AddProjectCost(startInfo, cost, scope);
             // The job is registered before the detached work is queued, so async_status shows it
             // as soon as this call returns.
-            AsyncJob.Start("recalculate", startInfo, isWorkshared, null);
+            long job = AsyncJob.Start("recalculate", startInfo, isWorkshared, null);
 
             // Fire-and-forget: the result and any failure land in async_status.
             RevitDispatcher.RunDetached(
-                uiapp => RunCalc(uiapp, scope, panelId, document),
+                uiapp => RunCalc(uiapp, scope, panelId, document, job),
                 ex =>
                 {
                     // This handler covers the work failing to be dispatched at all; failures
@@ -166,7 +166,7 @@ namespace ZallaNix.MCP.Tools
                     var f = new JObject { ["success"] = false, ["scope"] = scope,
                         ["error"] = "The recalculation never ran: " + ex.Message };
                     if (panelId != null) f["panelId"] = panelId;
-                    AsyncJob.Complete(f);
+                    AsyncJob.Complete(f, job);
                 });
 
             var result = new JObject { ["status"] = "started", ["scope"] = scope };
@@ -179,7 +179,7 @@ namespace ZallaNix.MCP.Tools
         /// Every path through here ends in exactly one AsyncJob.Complete call: the failure branch
         /// returns after its own, and the rest reach the final one.
         /// </summary>
-        private static void RunCalc(UIApplication uiapp, string scope, long? panelId, string document)
+        private static void RunCalc(UIApplication uiapp, string scope, long? panelId, string document, long job)
         {
             JObject finished;
             // The start time is taken before document resolution, so durationSeconds also includes
@@ -208,7 +208,7 @@ namespace ZallaNix.MCP.Tools
                 {
                     // The failure message comes from r.Exception, assumed set whenever Success is
                     // false.
-                    AsyncJob.Complete(Failure(scope, panelId, startedUtc, r.Exception.Message));
+                    AsyncJob.Complete(Failure(scope, panelId, startedUtc, r.Exception.Message), job);
                     return;
                 }
 
@@ -232,7 +232,7 @@ namespace ZallaNix.MCP.Tools
             {
                 finished = Failure(scope, panelId, startedUtc, ex.Message);
             }
-            AsyncJob.Complete(finished);
+            AsyncJob.Complete(finished, job);
         }
 
         private static JObject Failure(string scope, long? panelId, DateTime startedUtc, string error)
