@@ -875,14 +875,14 @@ namespace ZallaNix
                             SetAsDefaultDraftingView(doc, uidoc.ActiveView as ViewDrafting);
                         }
                     }
-                    // The scale is checked here only when it was not already checked on entry.
-                    if (!need_to_check_the_scale)
+                }
+                // The scale is checked here only when it was not already checked on entry.
+                if (!need_to_check_the_scale)
+                {
+                    if (!CheckScale(doc))
                     {
-                        if (!CheckScale(doc))
-                        {
-                            tg.RollBack();
-                            return;
-                        }
+                        tg.RollBack();
+                        return;
                     }
                 }
                 #endregion
