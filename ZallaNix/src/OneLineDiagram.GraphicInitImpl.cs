@@ -64,7 +64,11 @@ namespace ZallaNix
                 isCustomFileName = Graphic_File != ss.Panel2Graphic;
 
             if (!isCustomFileName)
-                Graphic_File = "";
+            {
+                DMElementInfo iOneLine = ElementInfo.GetOneLineInstanceDeviceInfo(fiOneLine);
+                iOneLine.SetString("Graphic_File", "");
+                iOneLine.SaveDuringTransaction();
+            }
         }
     }
 }
