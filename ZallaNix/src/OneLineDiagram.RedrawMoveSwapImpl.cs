@@ -564,11 +564,11 @@ namespace ZallaNix
 
                         DoSwap(fiS1, fiS2, activeView);
 
-                        fiS1 = fiP1;
-                        fiS2 = fiP2;
-
                         fiN1 = fiS1;
                         fiN2 = fiS2;
+
+                        fiS1 = fiP1;
+                        fiS2 = fiP2;
                     }
                     else
                     {
