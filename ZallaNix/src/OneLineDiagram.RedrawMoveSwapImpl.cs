@@ -548,11 +548,6 @@ namespace ZallaNix
                             fiP2 = FindNextFeeder(feeder2, pN22, fiS2.Id);
                         }
 
-                        // When either feeder runs out of previous segments, the backward walk
-                        // ends. The first-segment check that follows can therefore never pass.
-                        if (fiP1 == null || fiP2 == null)
-                            break;
-
                         DMElementInfo i1 = ElementInfo.GetOneLineInstanceElectricalSystemInfo(fiS1);
                         DMElementInfo i2 = ElementInfo.GetOneLineInstanceElectricalSystemInfo(fiS2);
 
