@@ -92,6 +92,10 @@ namespace ZallaNix
         {
           stripAmps = stripAmps + "/2";
         }
+        else if (_feederTag.Phases == 3)
+        {
+          stripAmps = stripAmps + "/3";
+        }
 
         // the call is the same for single or 3 phase
         if (!string.IsNullOrEmpty(_feederTag.SxNeutralWireSize))

@@ -23,7 +23,8 @@ namespace ZallaNix.Tests.Engine
         public void ShortWithSeparateNeutralMarksMissingNeutral()
         {
             Assert.Equal("100/2D", Tag(true, 2, "", 1, "#8", false, false).Short());
-            Assert.Equal("100NN", Tag(true, 3, "#2", 2, "#8", false, false).Short());
+            Assert.Equal("100/3NN", Tag(true, 3, "#2", 2, "#8", false, false).Short());
+            Assert.Equal("100/3", Tag(true, 3, "#2", 1, "#8", false, false).Short());
         }
 
         [Fact]
