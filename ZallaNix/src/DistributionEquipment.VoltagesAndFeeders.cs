@@ -450,13 +450,13 @@ namespace ZallaNix
     /// <returns></returns>
     public static int GetSecondaryVoltagePhases(FamilyInstance panel)
     {
-        // Three is returned when there is no secondary system, and also for single-phase systems.
-        // Otherwise the phase count is the number of wires minus one, so a 4-wire system gives 3.
+        // Three is returned when there is no secondary system, and also for three-phase systems.
+        // Otherwise the phase count is the number of wires minus one, so a 3-wire system gives 2.
         int iPhase = 3;
         DistributionSysType typeSys = DistributionEquipment.GetSecondaryVoltageSystem(panel);
         if (typeSys != null)
         {
-            if (typeSys.ElectricalPhase == ElectricalPhase.Single)
+            if (typeSys.ElectricalPhase == ElectricalPhase.ThreePhase)
             {
                 iPhase = 3;
             }
