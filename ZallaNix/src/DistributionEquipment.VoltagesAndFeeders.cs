@@ -351,16 +351,15 @@ namespace ZallaNix
                     vt = ds.VoltageLineToLine;
                     if (vt != null)
                     {
-                        // This matches GetVoltageFault. Single-phase or three-wire systems divide
-                        // by √3 and the rest divide by 2, so 480 V gives 240 V here rather than
-                        // 277 V.
-                        if (ds.ElectricalPhase == ElectricalPhase.Single || ds.NumWires == 3)
+                        // Single-phase systems divide by 2 and three-phase systems by √3, so
+                        // 240 V gives 120 V and 480 V gives 277 V.
+                        if (ds.ElectricalPhase == ElectricalPhase.Single)
                         {
-                            dVLN = VT.Actual(vt) / DMUtil.root3;
+                            dVLN = VT.Actual(vt) / 2.0;
                         }
                         else
                         {
-                            dVLN = VT.Actual(vt) / 2.0;
+                            dVLN = VT.Actual(vt) / DMUtil.root3;
                         }
                     }
                 }
