@@ -64,11 +64,9 @@ namespace ZallaNix.UIForm
                 {
                     pli.InfoPanelClassObject.SetInt("iSizeMainBreakerFrame", 4);
                     pli.InfoPanelClassObject.SetString("sxWireAmpacityMainBreakerFrame", "");
-                    // In this branch the save happens before the shared parameter fields are
-                    // reset, so those two writes are not part of this save call.
-                    info.SaveDuringTransaction();
                     pli.InfoPanelClassObject.SetInt(PanelFields.iSizeMainBreakerFrame_SharedParameter, FamilyOptions.iSharedParameter_StandardInput);
                     pli.InfoPanelClassObject.SetString(PanelFields.sSizeMainBreakerFrame_SharedParameter, "");
+                    info.SaveDuringTransaction();
                 }
                 else
                 {
