@@ -87,13 +87,13 @@ namespace ZallaNix.UIForm
                             BusAmpsSelectedItem = EditMultiUtil.Varies;
                             BusAmpsCustomText = EditMultiUtil.Varies;
                             BusAmpsSharedParameterIsVisible = false;
-                            busAmpsTextIsVisible = false;
-                            upstreamDescSharedParameterClassObject = new DMSharedParameterClass()
+                            BusAmpsTextIsVisible = false;
+                            busAmpsSharedParameterClassObject = new DMSharedParameterClass()
                             {
                                 Name = EditMultiUtil.Varies,                                
                             };
-                            upstreamDescSharedParameterClassObject.SetValueToVaries();
-                            RaisePropertyChanged("UpstreamDescSharedParameterText");
+                            busAmpsSharedParameterClassObject.SetValueToVaries();
+                            RaisePropertyChanged("BusAmpsSharedParameterText");
 
                             TurnOff_IgnoreSave_UpdatingField(b);
                             return r;
@@ -355,8 +355,8 @@ namespace ZallaNix.UIForm
         public ICommand BusAmpsSharedParameter_Click { get; set; }
         public void BusAmpsSharedParameter(object obj)
         {
-            // This dereferences busAmpsSharedParameterClassObject. It is only assigned while bus
-            // amps are in parameter mode.
+            // This dereferences busAmpsSharedParameterClassObject. It is only assigned while a
+            // selected panel has its bus amps in parameter mode.
             SelectSharedParamModel model = new SelectSharedParamModel(doc, FirstSelectedFamilyInstance, busAmpsSharedParameterClassObject.SaveString);
             SelectSharedParamViewModel viewmodel = new SelectSharedParamViewModel(model);
             SelectSharedParamView view = new SelectSharedParamView(viewmodel);
