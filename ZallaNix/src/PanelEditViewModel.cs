@@ -726,7 +726,8 @@ namespace UIForm
 
             if (value == Display_Strings.FIXEDSTR)
             {
-                string sFaultText = FaultText;
+                // A restore (the mode shows Varies) puts back each panel's own fault recorded at load.
+                string sFaultText = FaultSelectedItem == EditMultiUtil.Varies ? InitPanelState_Value(pli.fi, FaultTextSave) : FaultText;
                 // With several panels and differing values, the text shows Varies. Each panel then
                 // keeps its own stored dFault instead of parsing "Varies".
                 if (sFaultText == EditMultiUtil.Varies) sFaultText = pli.InfoPanelClassObject.GetDouble("dFault").ToString("0.#####");
