@@ -404,7 +404,8 @@ namespace ZallaNix.UIForm
             // the model matches the displayed value.
             if (value == Display_Strings.FIXEDSTR)
             {
-                var text = this.XFMRImpedanceText;
+                // A restore (the mode shows Varies) puts back each panel's own impedance recorded at load.
+                var text = XFMRImpedanceSelectedItem == EditMultiUtil.Varies ? InitPanelState_Value(pli.fi, XFMRImpedanceTextSave) : this.XFMRImpedanceText;
                 // When the text reads Varies, each panel keeps its own stored impedance instead of
                 // receiving the literal string.
                 if (XFMRImpedanceText == EditMultiUtil.Varies) text = pli.InfoPanelClassObject.GetDouble("dXFMRImpedance").ToString("0.#####");

@@ -235,7 +235,8 @@ namespace ZallaNix.UIForm
             if(value == Display_Strings.FIXEDSTR)
 			{
                 //Save it!
-                var xfmrRatio = XFMRXRRatioText;
+                // A restore (the mode shows Varies) puts back each panel's own ratio recorded at load.
+                var xfmrRatio = XFMRXRRatioSelectedItem == EditMultiUtil.Varies ? InitPanelState_Value(pli.fi, XFMRXRRatioTextSave) : XFMRXRRatioText;
                 // With several panels the text can read Varies. Each panel then keeps its own
                 // value in effect instead of taking that word.
                 if (XFMRXRRatioText == EditMultiUtil.Varies) xfmrRatio = XFMRXRRatioCheck(pli);
