@@ -493,12 +493,6 @@ namespace ZallaNix.UIForm
             }
             set
             {
-                // Strips one leading minus sign before a digit or dot, so "-5" is stored as "5"
-                // and "-.5" as ".5"; a lone "-" and text like "-abc" are kept.
-                if (!string.IsNullOrEmpty(value) && value.Length > 1 && value[0] == '-' && (char.IsDigit(value[1]) || value[1] == '.'))
-                {
-                    value = value.Substring(1);
-                }
                 _value = value;
             }
         }

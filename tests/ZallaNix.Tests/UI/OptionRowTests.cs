@@ -5,7 +5,7 @@ using ZallaNix.UIForm;
 
 namespace ZallaNix.Tests.UI
 {
-    /// <summary>Option rows (choice lists, change detection, which rows are saved) and the name checks of the new-name dialog.</summary>
+    /// <summary>Option rows (choice lists, change detection, which rows are saved), the name checks of the new-name dialog, and the parameter value a dialog shows.</summary>
     public class OptionRowTests
     {
         static KeyValuePair<object, string> Pair(object key, string text) => new KeyValuePair<object, string>(key, text);
@@ -65,6 +65,14 @@ namespace ZallaNix.Tests.UI
             Assert.False(vm.HasErrors);
             vm.CmdOK.Execute(null);
             Assert.True(vm.DialogResult);
+        }
+
+        [Fact]
+        public void ParameterValueKeepsItsMinusSign()
+        {
+            var p = new DMSharedParameterClass { Name = "Offset", Value = "-5" };
+            Assert.Equal("-5", p.Value);
+            Assert.Equal("Offset / -5", p.DialogDisplay);
         }
     }
 }
