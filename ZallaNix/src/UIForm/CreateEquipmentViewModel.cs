@@ -306,11 +306,11 @@ namespace ZallaNix.UIForm
             }
             set
             {
-                if (value != null)
+                // A name not in the level map, such as a saved level since renamed or deleted,
+                // leaves the insert level as it is.
+                if (value != null && levelMap.TryGetValue(value, out Level level))
                 {
-                    // The value must be a key in the level map. Any other name makes the
-                    // dictionary lookup throw.
-                    Model.InsertLevel = levelMap[value];
+                    Model.InsertLevel = level;
                 }
             }
         }
