@@ -101,43 +101,44 @@ namespace ZallaNix.UIForm
                     OneLineFieldValue.iDefault)
                 {
                     string familyTemplate = twi.GetString(rowId, OneLineFieldName.sOneLineFamily0);
-                    // A continue here skips the remaining field checks for this type, not just
-                    // this one, so a "**DEFAULT**" or already-loaded template ends the work for
-                    // the whole type.
-                    if (familyTemplate == "**DEFAULT**") continue;
-                    if (families.Contains(familyTemplate)) continue;
-                    OneLineDiagram.LoadFamilySymbolList(familyTemplate, doc);
-                    families.Add(familyTemplate);
+                    if (familyTemplate != "**DEFAULT**" && !families.Contains(familyTemplate))
+                    {
+                        OneLineDiagram.LoadFamilySymbolList(familyTemplate, doc);
+                        families.Add(familyTemplate);
+                    }
                 }
 
                 if (twi.GetInt(rowId, OneLineFieldName.iOneLineFamily2) !=
                     OneLineFieldValue.iDefault)
                 {
                     string familyTemplate = twi.GetString(rowId, OneLineFieldName.sOneLineFamily2);
-                    if (familyTemplate == "**DEFAULT**") continue;
-                    if (families.Contains(familyTemplate)) continue;
-                    OneLineDiagram.LoadFamilySymbolList(familyTemplate, doc);
-                    families.Add(familyTemplate);
+                    if (familyTemplate != "**DEFAULT**" && !families.Contains(familyTemplate))
+                    {
+                        OneLineDiagram.LoadFamilySymbolList(familyTemplate, doc);
+                        families.Add(familyTemplate);
+                    }
                 }
 
                 if (twi.GetInt(rowId, DownstreamOCPFieldName.iFamily) !=
                     DownstreamOCPFieldValue.iDefault)
                 {
                     string familyTemplate = twi.GetString(rowId, DownstreamOCPFieldName.sFamily);
-                    if (familyTemplate == "**DEFAULT**") continue;
-                    if (families.Contains(familyTemplate)) continue;
-                    OneLineDiagram.LoadFamilySymbolList(familyTemplate, doc);
-                    families.Add(familyTemplate);
+                    if (familyTemplate != "**DEFAULT**" && !families.Contains(familyTemplate))
+                    {
+                        OneLineDiagram.LoadFamilySymbolList(familyTemplate, doc);
+                        families.Add(familyTemplate);
+                    }
                 }
 
                 if (twi.GetInt(rowId, FeederIdFieldName.iFamily) !=
                     FeederIdFieldValue.iDefault)
                 {
                     string familyTemplate = twi.GetString(rowId, FeederIdFieldName.sFamily);
-                    if (familyTemplate == "**DEFAULT**") continue;
-                    if (families.Contains(familyTemplate)) continue;
-                    OneLineDiagram.LoadFamilySymbolList(familyTemplate, doc);
-                    families.Add(familyTemplate);
+                    if (familyTemplate != "**DEFAULT**" && !families.Contains(familyTemplate))
+                    {
+                        OneLineDiagram.LoadFamilySymbolList(familyTemplate, doc);
+                        families.Add(familyTemplate);
+                    }
                 }
 
                 if (twi.GetInt(rowId, OCPFieldName.iFamily) !=

@@ -91,6 +91,34 @@ namespace ZallaNix.Tests.Tools
         }
 
         [Fact]
+        public void UpdatingTheFamilysGraphicsReachesTheLaterTemplatesOfATypeWhoseFirstIsShared()
+        {
+            var fam = new Document(new Autodesk.Revit.ApplicationServices.Application("2026"), "Panelboard", true);
+            using (var t = new Transaction(fam, "family"))
+            {
+                t.Start();
+                var info = ElementInfo.GetFamilyInfo(fam.OwnerFamily);
+                foreach (var (ix, type, ocp) in new[] { (1, "A", "OCP-Fuse"), (2, "B", "OCP-Breaker") })
+                {
+                    fam.FamilyManager.NewType(type);
+                    info.SetInt(DMFamily.TypeName(type), ix);
+                    info.SetBool(ix, ElementInfo.FamilyFields.bIsTypeConfigured, true);
+                    info.SetInt(ix, OneLineDiagram.OneLineFieldName.iOneLineFamily0, OneLineDiagram.OneLineFieldValue.iCustom);
+                    info.SetString(ix, OneLineDiagram.OneLineFieldName.sOneLineFamily0, "SLD-Panel");
+                    info.SetInt(ix, OneLineDiagram.OCPFieldName.iFamily, OneLineDiagram.OCPFieldValue.iCustom);
+                    info.SetString(ix, OneLineDiagram.OCPFieldName.sFamily, ocp);
+                }
+                info.SaveDuringTransaction();
+                t.Commit();
+            }
+            using (new OneLineDiagram.Caches())
+            {
+                UIForm.EditFamilyModel.UpdateSLDFamilies(fam);
+                Assert.Equal(new[] { "OCP-Breaker", "OCP-Fuse", "SLD-Panel" }, OneLineDiagram.cache_FamilySymbolList.Keys.OrderBy(k => k, StringComparer.Ordinal));
+            }
+        }
+
+        [Fact]
         public async Task ListSingleLineTypesListsTheTypesOfTheGraphicsFamily()
         {
             using var s = new RevitSession("Mep family graphic types");
