@@ -215,15 +215,12 @@ namespace ZallaNix.UIForm
 
         private void BuildSingleLineList()
         {
-            // The group lists are copied, so a change here does not change the EquipmentGraphics
+            // The lists are copied, so a change here does not change the EquipmentGraphics
             // lists.
             this.oneLineGroupsPanel = [.. OneLineDiagram.EquipmentGraphics.GroupListPanel];
             this.oneLineGroupsTransformer = [.. OneLineDiagram.EquipmentGraphics.GroupListTransformer];
             this.oneLineGroupsDevice = [.. OneLineDiagram.EquipmentGraphics.GroupListOther];
-            // This is not a copy. The AddRange calls below therefore append the Other and
-            // Transformer graphics to EquipmentGraphics.OneLineListPanel itself, and calling this
-            // again would append them a second time.
-            this.oneLineOneLines = OneLineDiagram.EquipmentGraphics.OneLineListPanel;
+            this.oneLineOneLines = [.. OneLineDiagram.EquipmentGraphics.OneLineListPanel];
             oneLineOneLines.AddRange(OneLineDiagram.EquipmentGraphics.OneLineListOther);
             oneLineOneLines.AddRange(OneLineDiagram.EquipmentGraphics.OneLineListTransformer);
         }

@@ -161,10 +161,9 @@ namespace ZallaNix.UIForm
             oneLineGroupsTransformer = EquipmentGraphics.GroupListTransformer.ToList();
             oneLineGroupsDevice = EquipmentGraphics.GroupListOther.ToList();
 
-            // This list is taken as is, not copied, so the AddRange calls below also grow
-            // EquipmentGraphics.OneLineListPanel; each rebuild would append the other lists to it
-            // again.
-            oneLineOneLines = EquipmentGraphics.OneLineListPanel;
+            // Copied, so the AddRange calls below leave EquipmentGraphics.OneLineListPanel as
+            // loaded.
+            oneLineOneLines = EquipmentGraphics.OneLineListPanel.ToList();
             oneLineOneLines.AddRange(EquipmentGraphics.OneLineListOther);
             oneLineOneLines.AddRange(EquipmentGraphics.OneLineListTransformer);
         }

@@ -91,6 +91,26 @@ namespace ZallaNix.Tests.Tools
         }
 
         [Fact]
+        public void TheFamilyEditorModelLeavesTheLoadedPanelGraphicsAlone()
+        {
+            string path = Path.Combine(UserOptions.CustomizationPath(), OneLineDiagram.EquipmentFileName);
+            byte[] kept = File.Exists(path) ? File.ReadAllBytes(path) : null;
+            File.WriteAllText(path, "*META\tequipment\nVERSION\t1\nTYPE\t1\tPanels\tPANEL\nONE-LINE\tPanel\tSLD-Panel\t1\n"
+                + "TYPE\t2\tTransformers\tTRANSFORMER\nONE-LINE\tTransformer\tSLD-Xfmr\t2\nTYPE\t3\tMotors\tOTHER\nONE-LINE\tMotor\tSLD-Motor\t3\n");
+            try
+            {
+                var model = new UIForm.EditFamilyModel(new Document(new Autodesk.Revit.ApplicationServices.Application("2026"), "Panelboard", true));
+                Assert.Equal(new[] { "SLD-Panel", "SLD-Motor", "SLD-Xfmr" }, model.oneLineOneLines.Select(g => g.File));
+                Assert.Equal("SLD-Panel", OneLineDiagram.EquipmentGraphics.OneLineListPanel.Single().File);
+            }
+            finally
+            {
+                if (kept == null) File.Delete(path);
+                else File.WriteAllBytes(path, kept);
+            }
+        }
+
+        [Fact]
         public void UpdatingTheFamilysGraphicsReachesTheLaterTemplatesOfATypeWhoseFirstIsShared()
         {
             var fam = new Document(new Autodesk.Revit.ApplicationServices.Application("2026"), "Panelboard", true);
