@@ -1653,7 +1653,7 @@ namespace ZallaNix
             // by which option is set. The feeder flag is checked first.
             if (convertOptions.bStandardFeeder)
                 bStandard = tableStandards.GetMapBool("bStandardFeeder");
-            else if (convertOptions.bStandardBranchCircuit)
+            else if (convertOptions.bStandardEquipment)
                 bStandard = tableStandards.GetMapBool("bStandardEquipment");
             else
                 bStandard = tableStandards.GetMapBool("bStandardBranchCircuit");

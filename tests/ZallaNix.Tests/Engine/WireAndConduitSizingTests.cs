@@ -33,6 +33,40 @@ namespace ZallaNix.Tests.Engine
         }
 
         [Fact]
+        public void AmbientDeratingOfABranchCircuitPicksFromTheBranchCircuitStandards()
+        {
+            // Sizing option 1 lists 100 A as an equipment standard and 125 A as a branch-circuit one.
+            var doc = new Autodesk.Revit.DB.Document(new Autodesk.Revit.ApplicationServices.Application("2026"), "Derating");
+            using (var t = new Autodesk.Revit.DB.Transaction(doc, "Tables"))
+            {
+                t.Start();
+                var standards = new DMTable(ElectricalSchemas.GetSizingOptionStandardSchema(), doc);
+                var wires = new DMTable(ElectricalSchemas.GetWireAmpacitySchema(), doc);
+                foreach (var (ix, amps, branch) in new[] { (1, 100, false), (2, 125, true) })
+                {
+                    standards.SetField("ixWireSizingOption", ix, 1);
+                    standards.SetField("sxWireAmpacity", ix, WireAmpacity.sxWireAmpacity(amps, ""));
+                    standards.SetField("bStandardBranchCircuit", ix, branch);
+                    standards.SetField("bStandardEquipment", ix, !branch);
+                    wires.SetField("iAmpacity", ix, amps);
+                    wires.SetField("iWireAmpacity", ix, amps);
+                    wires.SetField("iParallelRuns", ix, 1);
+                    wires.SetField("iTempRating", ix, 90);
+                    wires.SetField("sDescription", ix, "");
+                }
+                standards.SaveDuringTransaction();
+                wires.SaveDuringTransaction();
+                t.Commit();
+            }
+
+            // 100 A at 40 °C needs 100 / sqrt(50/60) ≈ 109.5 A, which only the 125 A branch standard covers.
+            int ixWire = 0;
+            var options = new Circuit.WireAmpacityConvertOptions { iAmbientTemp = 1, dAmbientTemp = 40, iPoles = 1, ixSizingOptionConductor = 1, bStandardBranchCircuit = true };
+            Assert.True(Circuit.getAmbientTempWireSize(doc, 100, options, ref ixWire));
+            Assert.Equal(2, ixWire);
+        }
+
+        [Fact]
         public void ConduitTradeSizeRoundsTheAreaDiameterToAQuarterInch()
         {
             // diameter = 2·sqrt(0.44/π) = 0.7485, nearest quarter inch 0.75
