@@ -2890,7 +2890,7 @@ namespace ZallaNix
                 circuit = es;
                 doc = es.BaseEquipment.Document;
                 DMElementInfo infoDoc = ElementInfo.GetDocumentInfo(es.BaseEquipment.Document);
-                separator = infoDoc.GetString("");
+                separator = infoDoc.GetString("Riser_Address_Separator", Options.Riser_Address_Separator);
                 SetInitDevice_Circuit_Map();
             }
 
