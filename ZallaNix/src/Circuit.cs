@@ -2535,7 +2535,7 @@ namespace ZallaNix
             {
                 DMElementInfo infoPanel = ElementInfo.GetPanelInfo(panel);
                 iCircuitDistanceMethod = infoPanel.GetInt("iCircuitDistanceMethod");
-                dBuildingAngle = infoCircuit.GetDouble("dBuildingAngle");
+                dBuildingAngle = infoPanel.GetDouble("dCircuitBuildingAngle");
 
                 if (iCircuitDistanceMethod == Circuit.iCircuitDistanceMethodDefault)
                 {
