@@ -1841,11 +1841,13 @@ namespace ZallaNix
                     var entity = instance.GetEntity(schDataLists);
                     if (wireSizeDynamic != null && (entity?.Schema == null))
                     {
-                        info.SetInt("iSizeFrame", iSizeFrameValue);
-                        info.SetInt(UIForm.PanelFields.iSizeFrame_SharedParameter, FamilyOptions.iSharedParameter_StandardInput);
+                        // As for the OCP below, the second feeder writes the fields suffixed "2".
+                        string sFrameIndex = ixFeeder == 1 ? "2" : "";
+                        info.SetInt("iSizeFrame" + sFrameIndex, iSizeFrameValue);
+                        info.SetInt(UIForm.PanelFields.iSizeFrame_SharedParameter + sFrameIndex, FamilyOptions.iSharedParameter_StandardInput);
 
                         string sxWireAmpacityNew = WireAmpacity.GetSxWireAmpacityFromAmpsExactMatch(wireSizeDynamic.AsDouble(), instance.Document, true, false, false, -1, "", ref bDisplayError);
-                        info.SetString("sxWireAmpacityFrame", sxWireAmpacityNew);
+                        info.SetString("sxWireAmpacityFrame" + sFrameIndex, sxWireAmpacityNew);
                     }
 
                     // Lock OCP
@@ -1868,7 +1870,7 @@ namespace ZallaNix
                         info.SetString("sxWireAmpacityOCP" + sIndex, sxWireAmpacityNew);
                         info.SetInt("iSizeOCP" + sIndex, iSizeOCPValue);
 
-                        info.SetInt(UIForm.PanelFields.iSizeOCP_SharedParameter, FamilyOptions.iSharedParameter_StandardInput);
+                        info.SetInt(UIForm.PanelFields.iSizeOCP_SharedParameter + sIndex, FamilyOptions.iSharedParameter_StandardInput);
                     }
 
                     info.SaveDuringTransaction();
