@@ -511,12 +511,13 @@ namespace ZallaNix {
         }
 
         public static void GetGround2(DMElementInfo infoDE, FamilyInstance de, out int iGround2, out string sxWireSizeGround2, out int iGround2_family, out string sxWireSizeGround2_family) {
-            // Same resolution as GetGround, using the second ground fields.
+            // Same resolution as GetGround, using the second ground's instance fields. The family
+            // type holds one ground setting, which both feeders follow, as in GetNeutral2.
             iGround2 = infoDE.GetInt("iSizeGround2");
             var infoFamily = ElementInfo.GetFamilyInfo(de);
             var ixFamilyType = infoFamily.GetInt(DMFamily.TypeName(de.Symbol.Name));
-            iGround2_family = infoFamily.GetInt(ixFamilyType, DistributionEquipmentField.iGround2);
-            sxWireSizeGround2_family = infoFamily.GetString(ixFamilyType, DistributionEquipmentField.sGroundSize2);
+            iGround2_family = infoFamily.GetInt(ixFamilyType, DistributionEquipmentField.iGround);
+            sxWireSizeGround2_family = infoFamily.GetString(ixFamilyType, DistributionEquipmentField.sGroundSize);
 
             //if new project, wire size was not remembered, assign wire size from family
             //else keep  wire size
