@@ -361,9 +361,9 @@ namespace ZallaNix
 
         protected void LoadSinglePanel(ElementId idSinglePanel)
         {
-            // listBoxPanelList is replaced only when the panel exists; for a missing id it keeps
-            // whatever it held before.
+            // Both lists start empty, so a missing id leaves them empty rather than null.
             treePanelList = new ObservableCollection<PanelListItem>();
+            listBoxPanelList = new ObservableCollection<PanelListItem>();
             // Reset the memo per Load so no stale answer leaks from one load into the next.
             unusedPanelCache.Clear();
 

@@ -214,6 +214,7 @@ namespace ZallaNix
         protected void LoadSinglePanel(ElementId idSinglePanel)
         {
             treePanelList = new ObservableCollection<PanelListItem>();
+            listBoxPanelList = new ObservableCollection<PanelListItem>();
 
             unusedPanelCache.Clear();
 
