@@ -12,8 +12,8 @@ namespace ZallaNix.Utilities.Shared
     {
         /// <summary>
         /// Keyed by family element ID and family type index; entries live until
-        /// ClearFireFamilyCache, so values read from instance parameters stay as first read for
-        /// that key.
+        /// ClearFireFamilyCache. Loads read from instance parameters are not cached, because they
+        /// differ between instances of one type.
         /// </summary>
         private static readonly Dictionary<(int familyId, int iType), List<CustomConnectorLoad>> _fireFamilyCache
         = new Dictionary<(int, int), List<CustomConnectorLoad>>();
@@ -134,8 +134,9 @@ namespace ZallaNix.Utilities.Shared
                 return cached;
 
             var loads = GetFireFamilyLoadsFromInfoFamily(device, ixFamilyType);
-            // A null result is not cached, so the next call for the same key tries again.
-            if (loads != null)
+            // A null result is not cached, so the next call for the same key tries again; nor are
+            // loads read from instance parameters, which differ between instances of the type.
+            if (loads != null && !loads.Any(l => l.StandByLoad.Setting == PulldownValues.Parameter || l.AlarmLoad.Setting == PulldownValues.Parameter))
             {
                 _fireFamilyCache[cacheKey] = loads;
             }
@@ -326,7 +327,8 @@ namespace ZallaNix.Utilities.Shared
                 return cached;
 
             var loads = GetDataFamilyLoadsFromInfoFamily(device, ixFamilyType);
-            if (loads != null)
+            // Loads read from instance parameters differ between instances, so they are not cached.
+            if (loads != null && !loads.Any(l => l.Load.Setting == PulldownValues.Parameter))
             {
                 _dataFamilyCache[cacheKey] = loads;
             }
