@@ -135,5 +135,29 @@ namespace ZallaNix.Tests.Libraries
             Assert.True(read.Seek(inst.ixBreakerInst));
             Assert.Equal(4, read.dMaxInstCurrent);
         }
+
+        [Fact]
+        public void ValueAssignedToAnEmptyDelayGroupColumnIsWritten()
+        {
+            var lt = new tblLTDelayGroup(db);
+            lt.dLTDelaySlope = 1;
+            lt.AddNew();
+            Assert.True(lt.dLTDelayMin_IsNil());
+            lt.dLTDelayMin = 2.5;
+            lt.Edit();
+            var st = new tblSTDelayGroup(db);
+            st.dSTDelayMin = 1;
+            st.AddNew();
+            Assert.True(st.iSTDelayType_IsNil());
+            st.iSTDelayType = 3;
+            st.Edit();
+
+            var readLt = new tblLTDelayGroup(db);
+            Assert.True(readLt.Seek(lt.ixLTDelayGroup));
+            Assert.Equal(2.5, readLt.dLTDelayMin);
+            var readSt = new tblSTDelayGroup(db);
+            Assert.True(readSt.Seek(st.ixSTDelayGroup));
+            Assert.Equal(3, readSt.iSTDelayType);
+        }
     }
 }
