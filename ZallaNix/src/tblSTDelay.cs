@@ -19,8 +19,8 @@ namespace ZallaNix
                 return this.m_ixSTDelay;
             }
 
-            // Marks the key as changed as well, so an Edit after this setter writes the new key
-            // into the record that was found under the old one.
+            // Marks the key as changed as well; an Edit after this setter seeks the record under
+            // the new key, as Delete does.
             set
             {
                 m_ixSTDelay = value;
@@ -252,8 +252,8 @@ namespace ZallaNix
         {
             m_bAddNew = false;
             m_bEdit = true;
-            // Keeps the key held at call time, so a key changed through the setter is looked up
-            // under its old value and replaced with the new one.
+            // Uses the current key; assigning ixSTDelay before Edit moves the target to the row
+            // with the new key.
             m_ixSTDelayToEdit = m_ixSTDelay;
             Update();
 

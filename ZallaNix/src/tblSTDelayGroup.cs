@@ -17,8 +17,8 @@ namespace ZallaNix
                 return this.m_ixSTDelayGroup;
             }
 
-            // Setting the key marks it for writing. An Edit after a key change moves the record
-            // found under the old key to the new one.
+            // Setting the key marks it for writing. An Edit after a key change seeks the record
+            // under the new key, as Delete does.
             set
             {
                 m_ixSTDelayGroup = value;
@@ -289,8 +289,8 @@ namespace ZallaNix
         {
             m_bAddNew = false;
             m_bEdit = true;
-            // The record to replace is found by the key held when Edit is called, before any key
-            // change takes effect.
+            // Uses the current key; assigning ixSTDelayGroup before Edit moves the target to the
+            // row with the new key.
             m_ixSTDelayGroupToEdit = m_ixSTDelayGroup;
             Update();
 
