@@ -212,7 +212,7 @@ namespace ZallaNix
                     continue;
                 }
                 // Choices, so find closest
-                if (!dbBreakers.SQL("select ixBreakerTripChoice from tblBreakerTripChoice where iAmps = " + iTrip.ToString(), out obj))
+                if (!dbBreakers.SQL("select ixBreakerTripChoice from tblBreakerTripChoice where iAmps = " + iTrip.ToString() + " and ixBreakerTrip = " + ixBreakerTrip.ToString(), out obj))
                     continue;
                 if (ixBreakerTripToCheck == 0 || ixBreakerTripToCheck == ixBreakerTrip)
                 {

@@ -122,6 +122,33 @@ namespace ZallaNix.Tests.Libraries
         }
 
         [Fact]
+        public void RangedTripIsFoundOnlyByItsOwnAmpChoice()
+        {
+            var withChoice = new tblBreakerTrip(db);
+            withChoice.ixBreakerBase = 9001;
+            withChoice.iMinAmps = 100;
+            withChoice.iMaxAmps = 400;
+            withChoice.bChoices = true;
+            withChoice.AddNew();
+            var withoutChoice = new tblBreakerTrip(db);
+            withoutChoice.ixBreakerBase = 9001;
+            withoutChoice.iMinAmps = 100;
+            withoutChoice.iMaxAmps = 400;
+            withoutChoice.bChoices = true;
+            withoutChoice.AddNew();
+            var choice = new tblBreakerTripChoice(db);
+            choice.ixBreakerTrip = withChoice.ixBreakerTrip;
+            choice.iAmps = 225;
+            choice.AddNew();
+
+            var tcc = new TimeCurrentCurve();
+            tcc.dbBreakers = db;
+            Assert.True(tcc.ixBreakerTrip_fromBreakerBase(9001, withChoice.ixBreakerTrip, 225, 480, out int ixFound));
+            Assert.Equal(withChoice.ixBreakerTrip, ixFound);
+            Assert.False(tcc.ixBreakerTrip_fromBreakerBase(9001, withoutChoice.ixBreakerTrip, 225, 480, out ixFound));
+        }
+
+        [Fact]
         public void ValueAssignedToAnEmptyColumnIsWritten()
         {
             var inst = new tblBreakerInst(db);
