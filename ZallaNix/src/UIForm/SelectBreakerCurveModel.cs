@@ -698,10 +698,10 @@ namespace ZallaNix.UIForm
                         }
 
                         // A fixed rating (min equals max), or a row without choices, is always
-                        // kept. A ranged row with choices is kept only if a choice row exists for
-                        // exactly Trip amps.
+                        // kept. A ranged row with choices is kept only if this trip row has a
+                        // choice row for exactly Trip amps.
                         if (!(iMinAmps != iMaxAmps && bChoices != false)
-                            || checkSQLReturn("select ixBreakerTripChoice from tblBreakerTripChoice where iAmps = " + this.Trip.ToString()))
+                            || checkSQLReturn("select ixBreakerTripChoice from tblBreakerTripChoice where iAmps = " + this.Trip.ToString() + " and ixBreakerTrip = " + ixBreakerTrip.ToString()))
                         { //doesn't matter what value it returns, we just want to know if there is a value
                         
                          
