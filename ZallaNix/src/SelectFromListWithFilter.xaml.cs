@@ -124,7 +124,6 @@ namespace ZallaNix {
                     return _theList;
                 }
                 set {
-                    RaisePropertyChanged("TheList");
                     // Only the first assignment seeds the model with the first element. Later
                     // assignments keep whatever the user picked. An empty first list leaves Item
                     // untouched.
@@ -135,6 +134,7 @@ namespace ZallaNix {
                             _model.Item = _theList[0];
                         }
                     }
+                    RaisePropertyChanged("TheList");
                     RaisePropertyChanged("FilteredList");
                 }
             }

@@ -71,9 +71,6 @@ namespace ZallaNix.UIForm
             }
             set
             {
-                // The change notice is raised before the field is assigned, so a bound list reads
-                // the old value at that moment.
-                this.RaisePropertyChanged("TheList");
                 // Only the first assignment preselects item 0, and only when the list has items;
                 // later assignments keep the current pick.
                 bool first = (_theList == null);
@@ -86,6 +83,9 @@ namespace ZallaNix.UIForm
                         this._model.Item = _theList[0];
                     }
                 }
+                // The change notice is raised after the field is assigned, so a bound list reads
+                // the new value.
+                this.RaisePropertyChanged("TheList");
             }
         }
         public object ActiveItem

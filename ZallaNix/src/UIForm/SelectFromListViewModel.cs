@@ -21,8 +21,6 @@ namespace ZallaNix.UIForm
             }
             set
             {
-                // The change notice is raised before the new list is stored.
-                RaisePropertyChanged("TheList");
                 bool firstTime = (_theList == null);
                 _theList = value;
                 // Only the first assignment pre-selects the first item; later lists keep the
@@ -35,6 +33,8 @@ namespace ZallaNix.UIForm
                         _model.Item = _theList[0];
                     }
                 }
+                // The change notice is raised after the new list is stored.
+                RaisePropertyChanged("TheList");
             }
         }
 

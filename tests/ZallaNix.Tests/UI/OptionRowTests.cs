@@ -68,6 +68,19 @@ namespace ZallaNix.Tests.UI
         }
 
         [Fact]
+        public void ListChangeNoticeShowsTheNewList()
+        {
+            var vm = new SelectFromListViewModel(new SelectFromListModel());
+            vm.TheList = new List<object> { "A" };
+            var second = new List<object> { "B" };
+            List<object> seen = null;
+            vm.PropertyChanged += (s, e) => { if (e.PropertyName == nameof(vm.TheList)) seen = vm.TheList; };
+
+            vm.TheList = second;
+            Assert.Same(second, seen);
+        }
+
+        [Fact]
         public void ParameterValueKeepsItsMinusSign()
         {
             var p = new DMSharedParameterClass { Name = "Offset", Value = "-5" };
