@@ -431,10 +431,10 @@ namespace ZallaNix
                     DMUtil.SetParam(oneLineDetail, DMP.DMER_Voltage, 0);
                 }
 
-                // For spare circuits and ordinary circuits, every field in the circuit text and
+                // For spare and space circuits, every field in the circuit text and
                 // number lists is reset, to "" and 0 respectively. Any values a previous transfer
                 // left on the detail are cleared. Other circuit types leave those fields alone.
-                if (es.CircuitType == CircuitType.Spare || es.CircuitType == CircuitType.Circuit)
+                if (es.CircuitType == CircuitType.Spare || es.CircuitType == CircuitType.Space)
                 {
                     foreach (Guid g in DMP.circuit_Text_Guid_List)
                     {
