@@ -113,13 +113,6 @@ namespace ZallaNix
 
         private void Lb_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            // If everything is deselected, the first item is reselected. That raises this handler
-            // again with an added item.
-            if (e.AddedItems.Count == 0 && this.SelectFirstItem)
-            {
-                lb.SelectedIndex = 0;
-            }
-
             if (this.SelectedItemsList != null)
             {
                 // Items are tracked by their ToString text, so two items with the same text cannot
@@ -132,6 +125,13 @@ namespace ZallaNix
                 {
                     this.SelectedItemsList.Remove(val.ToString());
                 }
+            }
+
+            // If everything is deselected, the first item is reselected once the tracked list is
+            // synced. That raises this handler again with an added item.
+            if (e.AddedItems.Count == 0 && this.SelectFirstItem)
+            {
+                lb.SelectedIndex = 0;
             }
 
             this.SelectionChangedList?.Invoke(this, e);

@@ -82,15 +82,6 @@ namespace ZallaNix
         public event SelectionChangedEventHandler SelectionChangedList;
         private void Lb_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            // When the selection becomes empty and SelectFirstItem is set, the first item is
-            // reselected. Setting SelectedIndex raises this handler again.
-            if (e.AddedItems.Count == 0)
-            {
-                if (SelectFirstItem && lb.SelectedItems.Count == 0)
-                {
-                    lb.SelectedIndex = 0;
-                }
-            }
             if (SelectedItemsList != null)
             {
                 // Items are kept in sync by their ToString text, so two items with the same text
@@ -103,6 +94,16 @@ namespace ZallaNix
                 foreach (Object item in e.RemovedItems)
                 {
                     SelectedItemsList.Remove(item.ToString());
+                }
+            }
+            // When the selection becomes empty and SelectFirstItem is set, the first item is
+            // reselected after the tracked list is synced. Setting SelectedIndex raises this
+            // handler again.
+            if (e.AddedItems.Count == 0)
+            {
+                if (SelectFirstItem && lb.SelectedItems.Count == 0)
+                {
+                    lb.SelectedIndex = 0;
                 }
             }
             SelectionChangedList?.Invoke(this, e);
