@@ -477,14 +477,12 @@ namespace ZallaNix
                 int ixBreakerInst = p.GetInt("ixBreakerInst");
                 double dBreakerInst = p.GetDouble("dBreakerInst");
                 int ixLTDelay = p.GetInt("ixLTDelay");
-                // The delay and pickup values are read from the OCP-named fields even for the main
-                // breaker, while the index values use the plain names.
-                double dLTDelay = p.GetDouble("dLTDelayOCP");
+                double dLTDelay = p.GetDouble("dLTDelay");
                 int ixSTPickup = p.GetInt("ixSTPickup");
-                double dSTPickup = p.GetDouble("dSTPickupOCP");
+                double dSTPickup = p.GetDouble("dSTPickup");
                 int iIxT = p.GetInt("iIxT");
                 int ixSTDelay = p.GetInt("ixSTDelay");
-                double dSTDelay = p.GetDouble("dSTDelayOCP");
+                double dSTDelay = p.GetDouble("dSTDelay");
 
                 return TripTime(panel.Document, dBreakerTrip, DistributionEquipment.GetVoltageLineToLineInt(panel),
                     dArcingCurrent, ixBreakerLeaf, ixBreakerInst, dBreakerInst,

@@ -437,14 +437,12 @@ namespace ZallaNix
                 int ixBreakerInst = eInfo.GetInt("ixBreakerInst");
                 double dBreakerInst = eInfo.GetDouble("dBreakerInst");
                 int ixLTDelay = eInfo.GetInt("ixLTDelay");
-                // Some delay and pickup values are read from OCP-named parameters even on the
-                // main-device path.
-                double dLTDelay = eInfo.GetDouble("dLTDelayOCP");
+                double dLTDelay = eInfo.GetDouble("dLTDelay");
                 int ixSTPickup = eInfo.GetInt("ixSTPickup");
-                double dSTPickup = eInfo.GetDouble("dSTPickupOCP");
+                double dSTPickup = eInfo.GetDouble("dSTPickup");
                 int iIxT = eInfo.GetInt("iIxT");
                 int ixSTDelay = eInfo.GetInt("ixSTDelay");
-                double dSTDelay = eInfo.GetDouble("dSTDelayOCP");
+                double dSTDelay = eInfo.GetDouble("dSTDelay");
 
                 return TripTime(panel.Document, iTrip, DistributionEquipment.GetVoltageLineToLineInt(panel), dArcingCurrent, ixBreakerLeaf,
                                 ixBreakerInst, dBreakerInst, ixLTDelay, dLTDelay, ixSTPickup, dSTPickup, iIxT, ixSTDelay, dSTDelay);
