@@ -124,18 +124,18 @@ namespace ZallaNix.Tests.Libraries
         [Fact]
         public void RangedTripIsFoundOnlyByItsOwnAmpChoice()
         {
-            var withChoice = new tblBreakerTrip(db);
-            withChoice.ixBreakerBase = 9001;
-            withChoice.iMinAmps = 100;
-            withChoice.iMaxAmps = 400;
-            withChoice.bChoices = true;
-            withChoice.AddNew();
-            var withoutChoice = new tblBreakerTrip(db);
-            withoutChoice.ixBreakerBase = 9001;
-            withoutChoice.iMinAmps = 100;
-            withoutChoice.iMaxAmps = 400;
-            withoutChoice.bChoices = true;
-            withoutChoice.AddNew();
+            tblBreakerTrip AddRangedTrip()
+            {
+                var trip = new tblBreakerTrip(db);
+                trip.ixBreakerBase = 9001;
+                trip.iMinAmps = 100;
+                trip.iMaxAmps = 400;
+                trip.bChoices = true;
+                trip.AddNew();
+                return trip;
+            }
+            var withChoice = AddRangedTrip();
+            var withoutChoice = AddRangedTrip();
             var choice = new tblBreakerTripChoice(db);
             choice.ixBreakerTrip = withChoice.ixBreakerTrip;
             choice.iAmps = 225;
